@@ -1,0 +1,281 @@
+using Avalonia;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using AppAnimation2d.Core;
+using AppAnimation2d.Core.Audio;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
+using AppAnimation2d.Core.Deform;
+
+namespace AppAnimation2d.App.ViewModels;
+
+/// <summary>
+/// メインウィンドウのビューモデル。
+/// </summary>
+public sealed partial class MainViewModel : ObservableObject, IDisposable
+{
+    [ObservableProperty]
+    private bool animaticView;
+
+    [NotifyPropertyChangedFor(nameof(IsArtDetail), nameof(IsArtLine), nameof(IsArtTone),
+        nameof(IsArtColor), nameof(IsArtUnderlay), nameof(ShowShadeOptions))]
+    [ObservableProperty]
+    private ArtLayer drawArt = ArtLayer.Off;
+
+    [NotifyPropertyChangedFor(nameof(ShowsDetail), nameof(ShowsLine), nameof(ShowsTone),
+        nameof(ShowsColor), nameof(ShowsUnderlay))]
+    [ObservableProperty]
+    private int hiddenArts;
+
+    [ObservableProperty]
+    private bool dimOtherArts;
+
+    private const int MaxAudioPerImport = 20;
+    private ExportQueueViewModel? _exportQueue;
+
+    [ObservableProperty]
+    private AudioSelection? audioSelection;
+
+    private AudioInspectorViewModel? _audioInspector;
+    private static readonly TimeSpan AutosaveTick;
+    private string? _lastSnapshot;
+    private int _autosaveGeneration;
+    private bool _isAutosaving;
+
+    [ObservableProperty]
+    private BrushKind brushKind;
+
+    private IReadOnlyList<PresetCard>? _presetCards;
+    private const double RotationStep = 15;
+
+    [ObservableProperty] private double canvasRotation;
+
+    private static readonly string[] CanvasViewIds =
+    {
+        "none", "canvas", "camera", "turn15", "turn30", "turn45",
+        "turn60", "turn90", "turn120", "turn180",
+    };
+
+    [ObservableProperty]
+    private bool canvasMirrored;
+
+    private LayerRowViewModel? _cursorRow;
+
+    [ObservableProperty]
+    private bool showManipulator;
+
+    private double _playPosition;
+    private double _playLast;
+    private const string AppName = "Motloop";
+
+    [ObservableProperty]
+    private bool isBusy;
+
+    [ObservableProperty]
+    private WorkspaceViewModel workspaces = null!;
+
+    [ObservableProperty]
+    private Thickness playheadColumn;
+
+    [ObservableProperty]
+    private Thickness playheadLine;
+
+    [ObservableProperty]
+    private Swatch? selectedSwatch;
+
+    [ObservableProperty]
+    private ToolKind tool;
+
+    [ObservableProperty]
+    private bool shapeFilled;
+
+    [ObservableProperty]
+    private bool selectAnimate;
+
+    [ObservableProperty]
+    private bool selectAllLayers;
+
+    [ObservableProperty] private bool penCurvature;
+
+    [ObservableProperty] private bool pencilSmooth;
+
+    [ObservableProperty]
+    private Layer? activeLayer;
+
+    [ObservableProperty]
+    private int currentFrame;
+
+    [ObservableProperty]
+    private bool morphPreview;
+
+    [ObservableProperty]
+    private bool isPlaying;
+
+    [ObservableProperty]
+    private bool interpolateDrawings;
+
+    [ObservableProperty]
+    private double currentSubFrame;
+
+    private static readonly Dictionary<ToolKind, string> ShapeIcons = new()
+    {
+        [ToolKind.Pencil] = "✏", [ToolKind.Line] = "╱",
+        [ToolKind.Ellipse] = "◯",
+    };
+
+    [ObservableProperty]
+    private int selectionStart;
+
+    [ObservableProperty]
+    private int selectionEnd;
+
+    private int _selectionAnchor;
+    private CelBlock? _clipboard;
+
+    [ObservableProperty]
+    private bool throughCamera;
+
+    private static readonly PropertyChangedEventArgs HasCameraChanged;
+    private bool _structureRebuildQueued;
+    private int _cellsFrame;
+    private (int, int)? _onlyFrames;
+    private DepthPanelViewModel? _depthPanel;
+    private DrawingsViewModel? _drawings;
+    private static readonly PropertyChangedEventArgs FileNameChanged;
+    private static readonly PropertyChangedEventArgs FileTipChanged;
+    private List<(MotionKey[], RigKey[])>? _keyClipboard;
+
+    [ObservableProperty]
+    private KnifeMode knifeMode;
+
+    private bool _syncingLook;
+
+    [ObservableProperty]
+    private double imageRotation;
+
+    [ObservableProperty]
+    private double imageX;
+
+    [ObservableProperty]
+    private double imageY;
+
+    [ObservableProperty]
+    private bool exportImage;
+
+    [ObservableProperty]
+    private bool layerLocked;
+
+    [ObservableProperty]
+    private bool editImage;
+
+    private DispatcherTimer? _noteTimer;
+
+    [ObservableProperty]
+    private string? statusNote;
+
+    private const int MaxImagesPerImport = 20;
+    private PerspectivePanelViewModel? _perspectivePanel;
+    private static readonly double[] Speeds;
+    private PuppetAssistantViewModel? _puppet;
+    private ImagePuppetAssistantViewModel? _imagePuppet;
+    private PuppeteerViewModel? _puppeteer;
+    private const double MinTakeSeconds = 0.2;
+
+    [ObservableProperty]
+    private bool isRecording;
+
+    [ObservableProperty]
+    private double inputLevel;
+
+    private CaptureTake? _take;
+    private AudioLoop? _takeLoop;
+    private string? _takePath;
+    private Task? _takeWriter;
+    private CancellationTokenSource? _takeStop;
+    private DispatcherTimer? _takeTimer;
+    private bool _finishing;
+    private static readonly PropertyChangedEventArgs[] RigChanged;
+    private const uint SoftShadow = 0xFFC4BCD6u;
+    private const uint DeepShadow = 0xFF8C82A8u;
+    private const uint WarmLight = 0xFF6B5A3Cu;
+
+    [ObservableProperty]
+    private bool shadeCut;
+
+    [NotifyPropertyChangedFor(nameof(ShowShadeOptions))]
+    [ObservableProperty]
+    private bool rasterShading;
+
+    private const double SoundWaitSeconds = 0.5;
+    private AudioLoop? _soundLoop;
+    private int _soundId;
+    private bool _soundDriven;
+    private bool _soundSeen;
+    private bool _hasStoryPanels;
+    private StoryboardViewModel? _story;
+
+    [ObservableProperty]
+    private Guid? editingPanel;
+
+    [ObservableProperty]
+    private bool storyGhost;
+
+    [ObservableProperty]
+    private bool moveAnimationWithShots;
+
+    private static readonly StrokeProfile[] ProfileOrder =
+        System.Enum.GetValues<StrokeProfile>();
+
+    [ObservableProperty]
+    private StrokeCap brushStartCap;
+
+    [ObservableProperty]
+    private StrokeCap brushEndCap;
+
+    [ObservableProperty] private int brushProfileIndex;
+
+    [ObservableProperty] private bool autoTaperStrokes;
+
+    private static readonly (float on, float gap)[] DashPatterns =
+    {
+        (12, 6), (10, 5), (6, 6), (18, 10),
+    };
+
+    private static readonly string[] DashKeys;
+
+    [ObservableProperty]
+    private StrokeJoin brushJoin;
+
+    [ObservableProperty]
+    private int brushDashIndex;
+
+    [ObservableProperty]
+    private bool blobBrush;
+
+    private const double SnapFrames = 1.5;
+    private const double Pull = 0.08;
+    private bool _frameTicking;
+    private double _tickElapsed;
+    private static readonly string[] ChipProperties = { nameof(LivePlaceFps), nameof(OutputSpeed), nameof(FolderName) };
+    private LayerRowViewModel? _rowAnchor;
+    private static readonly string[] LookProperties;
+    private static readonly double[] SizeSteps;
+    private IReadOnlyList<SizeChip>? _sizeChips;
+
+    [ObservableProperty]
+    private double stabilizerLength;
+
+    [ObservableProperty] private EaseCurve pressureCurve = EaseCurve.Exponential;
+    [ObservableProperty] private bool polylineSmooth;
+
+    [ObservableProperty] private bool eraserWholeStroke;
+
+    [ObservableProperty] private Swatch strokeSwatch = Swatch.Black;
+    [ObservableProperty] private Swatch fillSwatch = Swatch.Black;
+
+    private Import360ViewModel? _import360;
+}

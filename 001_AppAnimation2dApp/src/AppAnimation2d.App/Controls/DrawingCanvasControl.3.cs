@@ -1,0 +1,525 @@
+using System.Numerics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Rendering.SceneGraph;
+using Avalonia.Threading;
+using AppAnimation2d.App.Rendering;
+using AppAnimation2d.App.Models;
+using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.ViewModels.Tools;
+using AppAnimation2d.Core;
+using AppAnimation2d.Core.Raster;
+using SkiaSharp;
+
+namespace AppAnimation2d.App.Controls;
+
+/// <summary>Draws every layer at the current frame; pen, brush and eraser edit the active layer's cel.</summary>
+public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
+{
+    protected override void OnPointerExited(PointerEventArgs e)
+    {
+        base.OnPointerExited(e);
+        if (_active is not null || _panning || _clicks.Count > 0) return;
+        _hover = null;
+        InvalidateVisual();
+    }
+
+    protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+    {
+        base.OnPointerWheelChanged(e);
+        // the sequence camera's view is fixed
+        if (InCameraView) return;
+        if (FocusWheel(e)) { e.Handled = true; return; }
+        var before = ToSheet(e.GetPosition(this));
+        Zoom = Math.Clamp(Zoom * (e.Delta.Y > 0 ? 1.1 : 1 / 1.1), MinZoom, 16);
+        // keep the sheet point under the wheel where it was
+        _pan = new Point(e.GetPosition(this).X - before.X * Zoom,
+                         e.GetPosition(this).Y - before.Y * Zoom);
+        InvalidateVisual();
+    }
+
+    // === shapes ===
+
+    /// <summary>What a press on the selected layer moves, in priority order: its path
+    /// (whole key, one controller or one dot of spacing), else its content.</summary>
+    private void BeginMove(Point screen, Layer layer, int clickCount)
+    {
+        if (TryGrabPath(screen, layer, clickCount)) return;
+        _moveMode = MoveMode.Content;
+        _moveStart = SheetToParent(layer, ToSheet(screen));
+        _moveBase = layer.OffsetAt(FrameOf(layer));
+        BeginCompanions(layer);
+    }
+
+    /// <summary>Grabs under the cursor, in this order: a key marker, the pair's
+    /// own controller, then the spacing dots.</summary>
+    private bool TryGrabPath(Point screen, Layer layer, int clickCount)
+    {
+        if (!ShowControls) return false;
+        var keys = layer.Keys;
+        var playhead = FrameOf(layer);
+        var (hx, hy) = layer.OffsetAt(playhead);
+        var here = PathScreen(layer, hx, hy);
+        foreach (var key in keys)
+        {
+            var at = PathScreen(layer, key.X, key.Y);
+            if (Distance(at, screen) > 10) continue;
+            if (key.Frame == playhead || Distance(at, here) > 10)
+            {
+                _moveMode = MoveMode.Key;
+                _moveKey = key;
+                return true;
+            }
+        }
+        for (var k = 0; k < keys.Count - 1; k++)
+        {
+            var (mx, my) = MotionMath.Midpoint(keys[k], keys[k + 1]);
+            if (Distance(PathScreen(layer, mx, my), screen) > 10) continue;
+            if (clickCount >= 2) layer.ClearControl(keys[k]);
+            else { _moveMode = MoveMode.Control; _moveKey = keys[k]; }
+            return true;
+        }
+        return TryGrabSpacingDot(screen, layer);
+    }
+
+    private bool TryGrabSpacingDot(Point screen, Layer layer)
+    {
+        var keys = layer.Keys;
+        for (var k = 0; k < keys.Count - 1; k++)
+        for (var f = keys[k].Frame + 1; f < keys[k + 1].Frame; f++)
+        {
+            var (x, y) = layer.OffsetAt(f);
+            if (Distance(PathScreen(layer, x, y), screen) > 10) continue;
+            _moveMode = MoveMode.Spacing; _moveKey = keys[k]; _spacingFrame = f;
+            return true;
+        }
+        return false;
+    }
+
+    private void ContinueMove(Point sheet, Layer layer)
+    {
+        sheet = SheetToParent(layer, sheet);
+        var (ax, ay) = layer.Anchor();
+        switch (_moveMode)
+        {
+            case MoveMode.Content:
+                var dx = (float)(sheet.X - _moveStart.X);
+                var dy = (float)(sheet.Y - _moveStart.Y);
+                layer.SetKey(FrameOf(layer), _moveBase.X + dx, _moveBase.Y + dy);
+                MoveCompanions(dx, dy);
+                break;
+            case MoveMode.Key when _moveKey is not null:
+                layer.SetKey(_moveKey.Frame, (float)sheet.X - ax, (float)sheet.Y - ay);
+                break;
+            case MoveMode.Control when _moveKey is not null:
+            {
+                var keys = layer.Keys;
+                var k = keys.ToList().IndexOf(_moveKey);
+                if (k < 0 || k >= keys.Count - 1) break;
+                var (cx, cy) = MotionMath.ControlForMidpoint(
+                    _moveKey, keys[k + 1], (float)sheet.X - ax, (float)sheet.Y - ay);
+                layer.SetControl(_moveKey, cx, cy);
+                break;
+            }
+            case MoveMode.Spacing when _moveKey is not null:
+                DragSpacing(sheet, layer, ax, ay);
+                break;
+        }
+    }
+
+    private void DragSpacing(Point sheet, Layer layer, float ax, float ay)
+    {
+        var keys = layer.Keys;
+        if (layer.KeyAt(_moveKey!.Frame) is not { } a || keys.FirstOrDefault(k => k.Frame > a.Frame) is not { } b)
+            return;
+        var progress = MotionMath.ProgressOnPath(a, b, (float)sheet.X - ax, (float)sheet.Y - ay);
+        var original = (float)(_spacingFrame - a.Frame) / (b.Frame - a.Frame);
+        layer.SetCurveForBoth(a, SpacingFit.Fit(a.Curve, original, progress));
+    }
+
+    private Stroke? BuildDragShape(Point sheet, KeyModifiers keys)
+    {
+        var constrain = keys.HasFlag(KeyModifiers.Shift);
+        var fromCenter = keys.HasFlag(KeyModifiers.Alt);
+        var turn = keys.HasFlag(KeyModifiers.Control);
+        var x = (float)_dragStart.X; var y = (float)_dragStart.Y;
+        var x2 = (float)sheet.X; var y2 = (float)sheet.Y;
+        StrokePoint[] shape;
+        switch (Tool)
+        {
+            case ToolKind.Line:
+                // the magnet may steer the line; otherwise shift constrains it
+                shape = MagnetLine(_dragStart, sheet, keys)
+                    ?? ShapeFactory.Line(x, y, x2, y2, constrain);
+                break;
+            case ToolKind.Rectangle:
+                shape = ShapeFactory.Rectangle(ShapeFactory.MakeBox(x, y, x2, y2, constrain, fromCenter));
+                break;
+            case ToolKind.Ellipse:
+                shape = ShapeFactory.Ellipse(ShapeFactory.MakeBox(x, y, x2, y2, constrain, fromCenter));
+                break;
+            case ToolKind.Triangle:
+                shape = ShapeFactory.Triangle(ShapeFactory.MakeBox(x, y, x2, y2, constrain, fromCenter));
+                break;
+            case ToolKind.Polygon or ToolKind.Star:
+            {
+                // The drag's length is the radius.  Ctrl turns the shape toward the drag.
+                var radius = MathF.Sqrt((x2 - x) * (x2 - x) + (y2 - y) * (y2 - y));
+                var facing = turn ? ShapeFactory.RotationToward(x2 - x, y2 - y) : 0f;
+                shape = Tool == ToolKind.Polygon
+                    ? ShapeFactory.Polygon(x, y, radius, PolygonSides, facing)
+                    : ShapeFactory.Star(x, y, radius, PolygonSides, facing, 0.45f);
+                break;
+            }
+            default:
+                return null;
+        }
+
+        var built = NewShapeStroke(Tool is ToolKind.Rectangle or ToolKind.Ellipse or ToolKind.Triangle or ToolKind.Polygon or ToolKind.Star);
+        foreach (var point in shape) built.Add(point);
+        return built;
+    }
+
+    /// <summary>True when the shape spans more than a pixel either way; a click without a drag does not.</summary>
+    private static bool IsBigEnough(Stroke stroke)
+    {
+        var snapshot = stroke.Snapshot();
+        var pts = snapshot.Points;
+        float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+        foreach (var p in pts)
+        {
+            minX = MathF.Min(minX, p.X); maxX = MathF.Max(maxX, p.X);
+            minY = MathF.Min(minY, p.Y); maxY = MathF.Max(maxY, p.Y);
+        }
+        return maxX - minX > 1f || maxY - minY > 1f;
+    }
+
+    // === tools driven by repeated clicks: polyline, arc ===
+
+    private void PolylineClick(Point sheet, PointerPressedEventArgs e)
+    {
+        if (_clicks.Count >= 2 && e.ClickCount >= 2)
+        {
+            // a double-click ends the line, left open
+            FinishPolyline(close: false);
+            return;
+        }
+        if (_clicks.Count >= 3 && Distance(sheet, _clicks[0]) * Zoom <= 10) { FinishPolyline(close: true); return; }
+
+        var snap = e.KeyModifiers.HasFlag(KeyModifiers.Shift) && _clicks.Count > 0;
+        _clicks.Add(snap ? Snap(_clicks[^1], sheet) : sheet);
+        _active = BuildMultiClickPreview(sheet, e.KeyModifiers);
+    }
+
+    private void FinishPolyline(bool close)
+    {
+        if (_clicks.Count >= 2 && _activeCel is not null)
+        {
+            var line = NewShapeStroke(close);
+            foreach (var c in _clicks)
+                line.Add(new StrokePoint((float)c.X, (float)c.Y, 1f, PolylineSmooth, null));
+            _activeCel.Add(Shaded(_activeCel, line));
+        }
+        CancelShape();
+    }
+
+    private void ArcClick(Point sheet, PointerPressedEventArgs e)
+    {
+        _clicks.Add(sheet);
+        if (_clicks.Count < 3) { _active = BuildMultiClickPreview(sheet, e.KeyModifiers); return; }
+
+        var arc = BuildMultiClickPreview(sheet, e.KeyModifiers);
+        if (arc is not null) _activeCel?.Add(Shaded(_activeCel, arc));
+        CancelShape();
+    }
+
+    private Stroke? BuildMultiClickPreview(Point sheet, KeyModifiers keys)
+    {
+        var stroke = NewShapeStroke(false);
+        if (Tool == ToolKind.Polyline)
+        {
+            foreach (var c in _clicks)
+                stroke.Add(new StrokePoint((float)c.X, (float)c.Y, 1f, PolylineSmooth, null));
+            var end = keys.HasFlag(KeyModifiers.Shift) && _clicks.Count > 0 ? Snap(_clicks[^1], sheet) : sheet;
+            stroke.Add(new StrokePoint((float)end.X, (float)end.Y, 1f, PolylineSmooth, null));
+            return stroke;
+        }
+        if (Tool == ToolKind.Arc && _clicks.Count >= 1)
+        {
+            var centre = _clicks[0];
+            var radius = _clicks.Count >= 2 ? _clicks[1] : sheet;
+            foreach (var p in _clicks.Count >= 2
+                ? ShapeFactory.Arc(
+                    (float)centre.X, (float)centre.Y,
+                    (float)radius.X, (float)radius.Y,
+                    (float)sheet.X, (float)sheet.Y)
+                : ShapeFactory.Line((float)centre.X, (float)centre.Y, (float)radius.X, (float)radius.Y, false))
+                stroke.Add(p);
+            return stroke;
+        }
+        return null;
+    }
+
+    private static Point Snap(Point from, Point to)
+    {
+        var snapped = ShapeFactory.SnapDirection((float)from.X, (float)from.Y, (float)to.X, (float)to.Y);
+        return new Point(snapped.X, snapped.Y);
+    }
+
+    private static double Distance(Point a, Point b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+
+    private void CancelShape()
+    {
+        EndMagnet();
+        _clicks.Clear();
+        if (_penBase is not null) _preview = null;
+        _penBase = null;
+        _penAbsorb.Clear();
+        _pen.Clear();
+        _penDragging = false;
+        _penGrab = PenGrab.None;
+        _penClosing = false;
+        _curve.Clear();
+        _curveCorners.Clear();
+        _dragging = false;
+        if (!IsFreehandTool) _active = null;
+        InvalidateVisual();
+    }
+
+    // === drawing ===
+
+    public override void Render(DrawingContext context)
+    {
+        // the work area around the sheet
+        context.DrawRectangle(WorkAreaBrush(), null, new Rect(Bounds.Size));
+
+        if (Project is { } displayed)
+        {
+            // the sequence camera's view; nothing when the project has no sequence
+            var sequence = CameraViewMatrix();
+            context.Custom(new CanvasDrawOperation(
+                new Rect(Bounds.Size),
+                BuildItems(displayed),
+                _renderer,
+                _pan,
+                Zoom,
+                displayed.Canvas.Width,
+                displayed.Canvas.Height,
+                SketchMode || AnimaticView ? StoryPaper : new SKColor(displayed.Canvas.Background),
+                sequence,
+                sequence.HasValue ? null : PerspectiveOverlay(),
+                (float)GhostOpacity,
+                IsPlaying || PerformanceBudget.For(displayed.PerformanceProfile).DraftEffects,
+                _effectCache));
+
+            if (sequence.HasValue)
+            {
+                if (CameraDrawing) DrawBrushCursor(context);
+                return;
+            }
+        }
+
+        DrawSafeZone(context);
+        DrawSheetLabel(context);
+        DrawMotionPath(context);
+        DrawSelection(context);
+        DrawKnife(context);
+        DrawPuppetMarks(context);
+        DrawImageRig(context);
+        DrawAnchors(context);
+        DrawDeform(context);
+        DrawController(context);
+        DrawAttach(context);
+        DrawPivot(context);
+        DrawFocus(context);
+        DrawBrushCursor(context);
+        DrawHud(context);
+        DrawPenOverlay(context);
+        DrawPenCues(context);
+        DrawEditCue(context);
+        DrawWidthOverlay(context);
+        DrawCurvatureOverlay(context);
+        DrawImageEdit(context);
+        DrawCameraOverlay(context);
+        DrawCanvasOverlay(context);
+        DrawPosing(context);
+        DrawAgentOverlay(context);
+    }
+
+    /// <summary>The layer's motion path, with a marker per motion key and per frame
+    /// in between, so the spacing shows on the canvas; with the spacing tool, a
+    /// handle at each pair's midpoint.</summary>
+    private void DrawMotionPath(DrawingContext context)
+    {
+        if (ActiveLayer is not { } layer || !layer.HasMotion || Project is null || IsPlaying || !ShowControls) return;
+        var keys = layer.Keys;
+        var markerBrush = new SolidColorBrush(Color.Parse("#FF8A3D"));
+        var trace = new Pen(new SolidColorBrush(Color.Parse("#FF8A3D"), 0.85), 1.6, new DashStyle([5, 4], 0));
+        var outline = new Pen(new SolidColorBrush(Colors.Black, 0.35), 3.4);
+
+        for (var k = 0; k < keys.Count - 1; k++)
+        {
+            var geometry = new StreamGeometry();
+            using (var ctx = geometry.Open())
+            {
+                for (var seg = 0; seg <= 32; seg++)
+                {
+                    var (x, y) = MotionMath.PathPoint(keys[k], keys[k + 1], seg / 32f);
+                    var sheet = PathScreen(layer, x, y);
+                    if (seg == 0) ctx.BeginFigure(sheet, false);
+                    else ctx.LineTo(sheet);
+                }
+                ctx.EndFigure(false);
+            }
+            context.DrawGeometry(null, outline, geometry);
+            context.DrawGeometry(null, trace, geometry);
+        }
+
+        // every frame's position along it — the slow-ins show as crowding, the
+        // slow-outs as space apart
+        var dot = Tool == ToolKind.Spacing ? 3.6 : 2.6;
+        for (var frame = keys[0].Frame; frame <= keys[^1].Frame; frame++)
+        {
+            var (x, y) = layer.OffsetAt(frame);
+            var onPlayhead = frame == CurrentFrame;
+            context.DrawEllipse(
+                onPlayhead ? Brushes.White : new SolidColorBrush(Color.Parse("#FFD7B0")),
+                new Pen(Brushes.Black, 0.8),
+                PathScreen(layer, x, y),
+                onPlayhead ? 5 : dot, onPlayhead ? 5 : dot);
+        }
+
+        foreach (var key in keys)
+            context.DrawEllipse(markerBrush, new Pen(Brushes.White, 2), PathScreen(layer, key.X, key.Y), 7, 7);
+
+        if (Tool != ToolKind.Spacing) return;
+
+        for (var k = 0; k < keys.Count - 1; k++)
+        {
+            var (mx, my) = MotionMath.Midpoint(keys[k], keys[k + 1]);
+            var at = PathScreen(layer, mx, my);
+            var geometry = new StreamGeometry();
+            using (var ctx = geometry.Open())
+            {
+                ctx.BeginFigure(new Point(at.X, at.Y - 7), true);
+                ctx.LineTo(new Point(at.X + 7, at.Y));
+                ctx.LineTo(new Point(at.X, at.Y + 7));
+                ctx.LineTo(new Point(at.X - 7, at.Y));
+                ctx.EndFigure(true);
+            }
+            context.DrawGeometry(new SolidColorBrush(Color.Parse("#3D9BFF")), new Pen(Brushes.White, 1.8), geometry);
+        }
+    }
+
+    /// <summary>The sheet's cels, in the order they should be drawn — one per
+    /// layer, bottom-most first.</summary>
+    private List<DrawItem> BuildItems(AnimationProject project)
+    {
+        if (SketchMode) return BuildSketchItems();
+        if (AnimaticView) return BuildAnimaticItems(project);
+
+        // one per layer, bottom-most first, with room for the onion skins
+        var items = new List<DrawItem>(project.Layers.Count * (OnionCount + 1));
+        var onion = OnionCount > 0;
+        WrapperBuild? wrapper = null;
+        // the slot each content layer painted, for the joins pass below
+        var contentRanges = new List<(int Slot, Layer Layer)>(project.Layers.Count);
+        foreach (var layer in project.LayersInDrawOrder(CurrentFrame + (float)CurrentSubFrame))
+        {
+            if (onion && !layer.IsColorCard) { AddOnion(items, project); onion = false; }
+            AddWrapped(items, project, layer, ref wrapper);
+            if (!project.IsDrawnDirectly(layer)) continue;
+            if (!IsShown(project, layer)) continue;
+            var from = items.Count;
+            AddFocused(items, project, layer);
+            if (items.Count > from) contentRanges.Add((items.Count - 1, layer));
+        }
+        if (onion) AddOnion(items, project);
+        if (wrapper is not null) FinishWrapped(project, wrapper);
+        AddLiveOnTop(items);
+        if (ShowsStoryGhost) AddStoryGhost(items, project);
+        ApplyArtView(items);
+        ApplyJoins(project, items, contentRanges);
+        NoteRestPose();
+        return items;
+    }
+
+    /// <summary>Whether a layer reaches the drawing: visible under the solo rule, and connected.</summary>
+    private static bool IsShown(AnimationProject project, Layer layer) =>
+        IsLayerVisible(project, layer) && project.IsLayerConnected(layer);
+
+    private static bool IsLayerVisible(AnimationProject project, Layer layer) =>
+        layer.IsVisible && (!project.SoloActive || layer.IsSolo);
+
+    /// <summary>The stroke as the linked palette resolves it — the stroke itself when
+    /// there is no palette.</summary>
+    private static StrokeSnapshot Resolve(Palette? palette, StrokeSnapshot s) => palette?.Resolve(s) ?? s;
+
+    /// <summary>Adds a layer's cel at `time`, appending `extra` (the stroke being
+    /// drawn) or, when `preview` is given, swapping in each stroke's replacement.
+    /// `deformed` turns on the puppet bend for that one frame.
+    /// Skipped only when there is nothing at all to draw.</summary>
+    private static void AddCel(
+        ICollection<DrawItem> items, Layer layer, float time, Stroke? extra, SKColor? tint,
+        IReadOnlyDictionary<Stroke, Stroke>? preview = null, MorphOptions? morphPreview = null,
+        bool deformed = false)
+    {
+        var cel = (int)MathF.Floor(time + 1E-4f);
+        var document = layer.PeekCel(cel);
+        // the palette's assigned colour in place of each stroke's own
+        var palette = layer.LinkedPalette;
+        var strokes = preview is null
+            ? layer.Snapshot(time, deformed)
+            : document.Strokes.Select(s =>
+                Resolve(palette, (preview.TryGetValue(s, out var live) ? live : s).Snapshot())).ToArray();
+        if (extra is not null) strokes = [.. strokes, Resolve(palette, extra.Snapshot())];
+        if (morphPreview is not null && strokes.Length == 0)
+            if (layer.MorphPreview(cel, morphPreview) is { } built) strokes = built;
+        var transform = layer.TotalTransformAt(time);
+        // the picture and the card only when untinted
+        var image = tint is null ? layer.Image : null;
+        var card = tint is null ? layer.Card : CardKind.None;
+        // a raster drawing's own pixels, when the cel holds them
+        var pixels = layer.IsRaster ? (layer.PeekRaster(cel) is { HasPixels: true } sheet ? sheet : null) : null;
+        if (strokes.Length > 0 || image is not null || card != CardKind.None || pixels is not null)
+            items.Add(new DrawItem(strokes, tint, transform, layer.OpacityAt(time), image, card, pixels));
+    }
+
+    // === brush cursor ===
+
+    /// <summary>A circle that shows the current brush size, outlined white and
+    /// black for contrast.</summary>
+    private void DrawBrushCursor(DrawingContext context)
+    {
+        if (_hover is not { } at || _panning || IsPlaying || !IsFreehandTool) return;
+        var radius = Math.Max(FreehandSize * ViewScale() / 2, 2);
+        context.DrawEllipse(null, new Pen(Brushes.White, 2.5), at, radius, radius);
+        context.DrawEllipse(null, new Pen(Brushes.Black, 1.0), at, radius, radius);
+    }
+
+    public bool PenCurvature
+    {
+        get => GetValue(PenCurvatureProperty);
+        set => SetValue(PenCurvatureProperty, value);
+    }
+
+    /// <summary>Click, click, and clicking near the first point closes it.</summary>
+    private void CurvaturePressed(Point local, Point screen, PointerPressedEventArgs e)
+    {
+        if (e.ClickCount >= 2 && _curve.Count >= 2) { FinishCurvature(false); return; }
+        if (_curve.Count >= 3 && Distance(LocalToScreen(ToPoint(_curve[0])), screen) <= 10) { FinishCurvature(true); return; }
+        // Alt on a point toggles it between smooth and corner
+        if (e.KeyModifiers.HasFlag(KeyModifiers.Alt) && CurvePointAt(screen) is { } corner)
+        {
+            _curveCorners[corner] = !_curveCorners[corner];
+            SetCurvaturePreview(local, e.KeyModifiers);
+            return;
+        }
+        if (e.KeyModifiers.HasFlag(KeyModifiers.Shift) && _curve.Count > 0) local = Snap(ToPoint(_curve[^1]), local);
+        _curve.Add(new Vector2((float)local.X, (float)local.Y));
+        _curveCorners.Add(false);
+        SetCurvaturePreview(null, e.KeyModifiers);
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views.Panels;
+
+namespace AppAnimation2d.App.Views;
+
+public sealed partial class MainWindow : Window
+{
+    private static readonly Func<Control>[] PanelFactories =
+    [
+        () => new ToolsPanel(),
+        () => new ColorPanel(),
+        () => new ToolOptionsPanel(),
+        () => new OptionsPanel(),
+        () => new ContextPanel(),
+        () => new TimelinePanel(),
+        () => new NodesPanel(),
+        () => new InspectorPanel(),
+        () => new PerspectivePanel(),
+        () => new DepthPanel(),
+        () => new PuppeteerPanel(),
+        () => new StoryboardPanel(),
+        () => new ShotMonitorPanel(),
+        () => new DrawingsPanel(),
+    ];
+
+    private void OnPerspectiveRequested(object? sender, EventArgs e)
+    {
+        Dock.Layout.SetOpen("perspective", true);
+    }
+
+    private void OnDepthRequested(object? sender, EventArgs e)
+    {
+        Dock.Layout.SetOpen("depth", true);
+    }
+
+    private void OnPuppeteerRequested(object? sender, EventArgs e)
+    {
+        Dock.Layout.SetOpen("puppeteer", true);
+    }
+
+    private void OnShotMonitorRequested(object? sender, EventArgs e)
+    {
+        Dock.Layout.SetOpen("shotMonitor", true);
+    }
+
+    private void OnDrawingsRequested(object? sender, EventArgs e)
+    {
+        Dock.Layout.SetOpen("drawings", true);
+    }
+
+    private void OnPathsRequested(object? sender, EventArgs e)
+    {
+        // Let the dock lay out first, then reveal the inspector.
+        Dispatcher.UIThread.Post(() => Dock.Layout.SetOpen("inspector", true), DispatcherPriority.Background);
+    }
+
+    private void OnExportRequested(object? sender, EventArgs e)
+    {
+        if (sender is MainViewModel vm)
+        {
+            ShowExport(vm);
+        }
+    }
+
+    private void OnExportWindowClosed(object? sender, EventArgs e)
+    {
+        _exportWindow?.Close();
+    }
+
+    private void OnRestoreFocus(object? sender, EventArgs e)
+    {
+        Canvas.Focus();
+    }
+
+    private Button BuildWorkspaceItem()
+    {
+        var button = new Button();
+        button.Classes.Add("wsitem");
+        button.BindClass("active", new Binding("IsActive"), null);
+        button.Bind(Control.TagProperty, new Binding());
+        button.Click += OnWorkspacePicked;
+        button.Bind(ToolTip.TipProperty, new Binding("Description"));
+
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.VerticalAlignment = VerticalAlignment.Center;
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppTextBrush"));
+        label.TextTrimming = TextTrimming.CharacterEllipsis;
+        button.Content = label;
+
+        return button;
+    }
+
+    private static StackPanel BuildReportRow()
+    {
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 10,
+            Margin = new Thickness(0, 1, 0, 1),
+        };
+
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.FontSize = 11.5;
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppTextMutedBrush"));
+        row.Children.Add(label);
+
+        var mark = new TextBlock
+        {
+            Text = "✕",
+            FontSize = 11.5,
+        };
+        mark.Bind(TextBlock.ForegroundProperty, mark.GetResourceObservable("AppPlayheadBrush"));
+        mark.Bind(Visual.IsVisibleProperty, new Binding("IsFailing"));
+        row.Children.Add(mark);
+
+        var detail = new TextBlock();
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.FontSize = 11.5;
+        detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("AppTextSoftBrush"));
+        row.Children.Add(detail);
+
+        return row;
+    }
+}
+
+public sealed record NameResult(string? Name);

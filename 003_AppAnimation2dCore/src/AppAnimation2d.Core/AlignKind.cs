@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core;
+
+public enum AlignKind { Left, CenterH, Right, Top, CenterV, Bottom }

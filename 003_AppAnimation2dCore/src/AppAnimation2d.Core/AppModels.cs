@@ -1,0 +1,59 @@
+using System;
+
+namespace AppAnimation2d.Core;
+
+public enum DockZone { Left, Right, Top, Bottom, Float, Window }
+
+public enum AnchorKind { Corner, AutoSmooth, Symmetric, Free }
+
+public enum ArtLayer : byte { Line, Color, Detail, Underlay, Tone }
+
+public enum CharacterFit { Center, Scale }
+
+public enum CharacterLinkState { Current, Changed, Missing }
+
+[Flags]
+public enum CharacterWarnings
+{
+    None = 0,
+    SheetFitted = 1,
+    FpsDiffers = 2,
+    LongerThanScene = 4,
+    PaletteRenamed = 8,
+    Renamed = 16,
+}
+
+public enum FolderRowKind : byte { Group, Layer, Controller, Effect, Pad }
+
+public enum GpuKind { Unknown, Virtual, Integrated, Dedicated }
+
+public enum HandleMode : byte { Symmetric, Smooth, Free }
+
+public enum HarmonyKind
+{
+    Analogous,
+    Monochromatic,
+    Triad,
+    Complementary,
+    SplitComplementary,
+    Square,
+    Tetrad,
+    Shades,
+    Custom,
+}
+
+public enum KnifeMode { Trim, Line, Free }
+
+public enum LayerType : byte { Vector, Bitmap, ColorCard, Image }
+
+public enum MorphPairing { Proximity, Order }
+
+public enum MotionChannel { X, Y, Rotation, Scale, Z }
+
+public enum PerformanceProfile { Lightweight, Standard, High }
+
+public enum ShadeMode : byte { Normal, Shadow, Light, Cut }
+
+public enum ShortcutChangeStatus { Ok, UnknownCommand, InvalidGesture, Conflict, SameAsPrevious }
+
+public enum StoreRecovery { None, WithoutLog, FromBackup, Fresh, InMemory }

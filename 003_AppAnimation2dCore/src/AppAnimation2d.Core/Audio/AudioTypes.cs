@@ -1,0 +1,45 @@
+using System;
+
+namespace AppAnimation2d.Core.Audio;
+
+public enum AudioTrackKind
+{
+    Dialogue,
+    Music,
+    Effects,
+    Ambience,
+}
+
+public enum ClipHandle
+{
+    None,
+    Body,
+    TrimStart,
+    TrimEnd,
+    FadeIn,
+    FadeOut,
+}
+
+public interface IAudioSource
+{
+    long Frames { get; }
+
+    void Read(long frame, Span<float> destination);
+}
+
+public enum Mouth : byte
+{
+    Rest,
+    MBP,
+    AI,
+    E,
+    O,
+    U,
+    FV,
+    L,
+    WQ,
+    Etc,
+    I,
+    CH,
+    K,
+}

@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core;
+
+public enum CanvasPresetGroup { Drawing, Social, Video, Cinema, Light }

@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core.Help;
+
+public enum HelpInlineKind { Text, Bold, Key, Link }

@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core.Import.Pdf;
+
+public enum ColorSpaceKind : byte { Gray, Rgb, Cmyk, Indexed, Pattern, Tint }

@@ -1,0 +1,8 @@
+namespace AppAnimation2d.Core;
+
+public enum LengthUnit
+{
+    Frames,
+    Seconds,
+    Minutes,
+}

@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core;
+
+public enum SheetResizeMode { Reposition, Scale }

@@ -1,0 +1,3 @@
+namespace AppAnimation2d.Core;
+
+public enum BrushKind : byte { Ink, Pencil, Textured }

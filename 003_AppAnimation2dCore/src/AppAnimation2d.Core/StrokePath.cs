@@ -1,0 +1,7 @@
+namespace AppAnimation2d.Core;
+
+public enum StrokeJoin : byte { Round, Miter, Bevel }
+
+public enum StrokeCap : byte { Round, Taper, Flat, Square }
+
+public enum StrokeProfile : byte { Pressure, Uniform, Diamond, Comet, Drop }
