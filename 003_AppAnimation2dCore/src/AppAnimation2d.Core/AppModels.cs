@@ -46,8 +46,6 @@ public enum KnifeMode { Trim, Line, Free }
 
 public enum LayerType : byte { Vector, Bitmap, ColorCard, Image }
 
-public enum MorphPairing { Proximity, Order }
-
 public enum MotionChannel { X, Y, Rotation, Scale, Z }
 
 public enum PerformanceProfile { Lightweight, Standard, High }

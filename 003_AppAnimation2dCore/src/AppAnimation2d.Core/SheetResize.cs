@@ -2,17 +2,7 @@ using System.Numerics;
 
 namespace AppAnimation2d.Core;
 
-/// <summary>
-/// How the artwork follows when the working sheet changes size.
-/// </summary>
-public enum SheetResizeMode
-{
-    /// <summary>The drawing keeps its scale and shifts by the anchor.</summary>
-    Crop,
-
-    /// <summary>The drawing keeps its aspect ratio and is scaled to fit the new sheet.</summary>
-    Scale
-}
+// SheetResizeMode is declared once, in StageFitting.cs.
 
 /// <summary>
 /// A request to change the working sheet's dimensions, kept as plain numbers rather than as a
@@ -26,7 +16,7 @@ public readonly record struct SheetResize(
 {
     /// <summary>
     /// Uniform scale a Scale resize applies: the smaller of the two axis ratios, since that is the
-    /// one that fits the whole drawing. Always 1 for Crop.
+    /// one that fits the whole drawing. Always 1 for Reposition.
     /// </summary>
     public float ScaleFactor => Mode == SheetResizeMode.Scale
         ? System.Math.Min((float)NewWidth / OldWidth, (float)NewHeight / OldHeight)

@@ -1,15 +1,6 @@
 namespace AppAnimation2d.Core;
 
-/// <summary>
-/// One control point on a <see cref="Stroke"/>'s cubic-Bézier spine:
-/// the anchor position, plus optional in/out handle offsets that shape
-/// the curve through this point (the same model as a pen-tool dot's
-/// handles, independent of any UI).
-/// </summary>
-/// <param name="X">Anchor X.</param>
-/// <param name="Y">Anchor Y.</param>
-/// <param name="Handles">Incoming/outgoing handle offsets, or <see langword="null"/> when the point has none.</param>
-public readonly record struct StrokePoint(float X, float Y, AnchorHandles? Handles);
+// StrokePoint itself is declared once, in AppAnimation2d/Core/Stroke.cs (with pressure and smoothness).
 
 /// <summary>Geometry helpers for <see cref="StrokePoint"/> that don't need a selection model (editor or otherwise).</summary>
 public static class StrokePointExtensions

@@ -31,6 +31,20 @@ public sealed record CharacterOrigin(string Path, long Length, long Ticks)
 public sealed record CharacterElement(string Key, NodeId Node, int Pad, Guid? Palette,
     ulong Design, ulong Motion);
 
+/// <summary>A character imported from another project: its group here, its master node, the file it came
+/// from, the print of its wiring when imported, and its elements.</summary>
+public sealed record CharacterLink(NodeId Group, NodeId Master, CharacterOrigin Origin, ulong Wiring,
+    CharacterElement[] Elements);
+
+/// <summary>What updating a linked character changed: elements updated, added and removed, the local
+/// edits kept, whether the local wiring was kept, and the rig keys dropped.</summary>
+public sealed record CharacterUpdate(int Updated, int Added, int Removed, List<string> Kept, bool WiringKept,
+    int RigKeysDropped)
+{
+    /// <summary>How many elements the update touched.</summary>
+    public int Touched => Updated + Added + Removed;
+}
+
 /// <summary>A saved subtree brought back as live nodes, bound to the process.</summary>
 /// <param name="Group">The subtree's root node.</param>
 /// <param name="Orchestrator">Its Orchestrator input.</param>

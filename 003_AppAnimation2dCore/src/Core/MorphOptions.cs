@@ -8,7 +8,7 @@ public enum MorphPairing
 
     /// <summary>Pair by position in the layer; surplus strokes on either
     /// side stay unpaired.</summary>
-    Index,
+    Order,
 }
 
 /// <summary>

@@ -60,7 +60,7 @@ public sealed class MorphPlan
         return new MorphPlan(morphs.ToArray(), onlyFrom.ToArray(), onlyTo.ToArray());
     }
 
-    /// <summary><see cref="MorphPairing.Index"/>: stroke <i>i</i> with
+    /// <summary><see cref="MorphPairing.Order"/>: stroke <i>i</i> with
     /// stroke <i>i</i>, surplus on either side unpaired.</summary>
     static int[] OrderMatch(int fromCount, int toCount)
     {

@@ -1,4 +1,3 @@
-using AppAnimation2d.Core.Animation;
 
 namespace AppAnimation2d.Core.Audio;
 

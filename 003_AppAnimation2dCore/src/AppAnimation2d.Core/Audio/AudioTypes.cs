@@ -10,16 +10,6 @@ public enum AudioTrackKind
     Ambience,
 }
 
-public enum ClipHandle
-{
-    None,
-    Body,
-    TrimStart,
-    TrimEnd,
-    FadeIn,
-    FadeOut,
-}
-
 public interface IAudioSource
 {
     long Frames { get; }

@@ -1,5 +1,4 @@
 using System.Numerics;
-using AppAnimation2d.Core.Lines;
 
 namespace AppAnimation2d.Core.Deform;
 

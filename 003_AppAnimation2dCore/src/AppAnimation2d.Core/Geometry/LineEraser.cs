@@ -110,7 +110,7 @@ public static class LineEraser
 
 	private static StrokePoint Lerp (StrokePoint a, StrokePoint b, float t) =>
 		new (a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t,
-			 a.Pressure + (b.Pressure - a.Pressure) * t, Fixed: false);
+			 a.Pressure + (b.Pressure - a.Pressure) * t);
 
 	private static Vector2 Pos (StrokePoint p) => new (p.X, p.Y);
 

@@ -5,28 +5,7 @@ using AppAnimation2d.Core.Deform;
 
 namespace AppAnimation2d.Core;
 
-/// <summary>
-/// Error type
-/// </summary>
-public enum RigCheckKind
-{
-    /// <summary>
-    /// turned piece leaves a gap at the joint with its parent
-    /// </summary>
-    JointGap,
-    /// <summary>
-    /// turned piece grows too large against its box
-    /// </summary>
-    PieceSwallowsParent,
-    /// <summary>
-    /// Pivot is not inside the piece
-    /// </summary>
-    PivotOutsidePiece,
-    /// <summary>
-    /// Empty pieces
-    /// </summary>
-    EmptyLayer,
-}
+// RigCheckKind is declared once, in Rigging/RigCheck.cs (with NotAttached).
 
 /// <summary>
 /// Return error

@@ -75,6 +75,24 @@ public sealed partial class NodeGraph
         return ConnectResult.Ok;
     }
 
+    /// <summary>
+    /// Si la salida <paramref name="fromPort"/> de <paramref name="from"/> puede enlazarse con la entrada
+    /// <paramref name="toPort"/> de <paramref name="to"/>: los dos puertos existen, sus tipos se aceptan, el
+    /// enlace no está ya, no cierra un ciclo, y la entrada, si toma una sola fuente, está libre.
+    /// </summary>
+    public ConnectResult CanConnect(NodeId from, int fromPort, NodeId to, int toPort)
+    {
+        if (!IsAlive(from) || !IsAlive(to) || from.Index == to.Index) return ConnectResult.Invalid;
+        ReadOnlySpan<PortSpec> outputs = NodePorts.Outputs(KindOf(from));
+        ReadOnlySpan<PortSpec> inputs = NodePorts.Inputs(KindOf(to));
+        if ((uint)fromPort >= (uint)outputs.Length || (uint)toPort >= (uint)inputs.Length) return ConnectResult.Invalid;
+        if (!NodePorts.Compatible(outputs[fromPort].Type, inputs[toPort].Type)) return ConnectResult.Incompatible;
+        if (IndexOf(new Edge(from, fromPort, to, toPort)) >= 0) return ConnectResult.Duplicate;
+        if (Reaches(to, from)) return ConnectResult.Cycle;
+        if (!inputs[toPort].Multi && InputsOf(to, toPort, default) > 0) return ConnectResult.Occupied;
+        return ConnectResult.Ok;
+    }
+
     public bool Disconnect(NodeId from, int fromPort, NodeId to, int toPort)
     {
         int index = IndexOf(new Edge(from, fromPort, to, toPort));

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using AppAnimation2d.Core.Tiles;
 
 namespace AppAnimation2d.Core.Nodes;
 

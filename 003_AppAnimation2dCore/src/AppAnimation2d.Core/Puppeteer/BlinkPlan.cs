@@ -77,3 +77,16 @@ public static class BlinkPlan
 
     private static int Scaled(int frames, float scale) => Math.Max(1, (int)MathF.Round(frames * scale));
 }
+
+/// <summary>How often a character blinks: every so many seconds, jittered by <paramref name="Variation"/>
+/// (a fraction of that), with the chance of a double blink, from a seed that makes it repeatable.</summary>
+public sealed record BlinkOptions(float EverySeconds, float Variation, float DoubleChance, int Seed)
+{
+    /// <summary>The options within reach: at least a quarter second apart, fractions between 0 and 1.</summary>
+    public BlinkOptions Normalized() => this with
+    {
+        EverySeconds = float.IsFinite(EverySeconds) ? Math.Max(0.25f, EverySeconds) : 4f,
+        Variation = float.IsFinite(Variation) ? Math.Clamp(Variation, 0f, 1f) : 0f,
+        DoubleChance = float.IsFinite(DoubleChance) ? Math.Clamp(DoubleChance, 0f, 1f) : 0f,
+    };
+}

@@ -1,4 +1,3 @@
-using AppAnimation2d.Core.Model;
 
 namespace AppAnimation2d.Core.Tour;
 

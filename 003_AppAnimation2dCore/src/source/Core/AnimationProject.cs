@@ -6,24 +6,7 @@ namespace AppAnimation2d.Core;
 
 public sealed partial class AnimationProject
 {
-    public readonly partial struct GroupPush : IEquatable<GroupPush>
-    {
-        public bool Equals(GroupPush other) =>
-            EqualityComparer<NodeId>.Default.Equals(cgy, other.cgy)
-            && EqualityComparer<float>.Default.Equals(cgz, other.cgz)
-            && EqualityComparer<float>.Default.Equals(cha, other.cha)
-            && EqualityComparer<float>.Default.Equals(chb, other.chb)
-            && EqualityComparer<float>.Default.Equals(chc, other.chc);
-
-        public void Deconstruct(out NodeId Node, out float Dx, out float Dy, out float X, out float Y)
-        {
-            Node = this.Node;
-            Dx = this.Dx;
-            Dy = this.Dy;
-            X = this.X;
-            Y = this.Y;
-        }
-    }
+    // GroupPush is the record struct in Core/AppAnimation2d.Core/AnimationProject.cs: it makes its own Equals and Deconstruct.
 
     private sealed class PushStep(
         AnimationProject project,

@@ -1,4 +1,3 @@
-using AppAnimation2d.Core.Document.Json;
 
 namespace AppAnimation2d.Core;
 

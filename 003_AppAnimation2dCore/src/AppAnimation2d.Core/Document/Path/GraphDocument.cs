@@ -1,6 +1,4 @@
 using System.Text.Json;
-using AppAnimation2d.Core.Document.Json;
-using AppAnimation2d.Core.IO;
 using AppAnimation2d.Core.Nodes;
 
 namespace AppAnimation2d.Core;

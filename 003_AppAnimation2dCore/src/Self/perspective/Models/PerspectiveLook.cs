@@ -11,7 +11,7 @@ public sealed record PerspectiveLook(
     bool PressureFrees = false,
     float Opacity = 0.5f,
     int Density = 24,
-    uint Color = DefaultColor
+    uint Color = PerspectiveLook.DefaultColor
 ) {
     /// <summary>The default grid colour, as packed 0xAABBGGRR.</summary>
     public const uint DefaultColor = 0xFF_3D_9B_FF;
