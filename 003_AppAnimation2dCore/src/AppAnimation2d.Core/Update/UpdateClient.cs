@@ -12,8 +12,13 @@ namespace AppAnimation2d.Core.Update;
 /// </summary>
 public sealed class UpdateClient
 {
-    /// <summary>Where the current update manifest is published.</summary>
-    public static readonly Uri ManifestUrl = new("https://descargas.vendor.example/latest.json");
+    /// <summary>Where the current update manifest is published; an http(s) URL in the
+    /// <c>APPANIMATION2D_UPDATE_URL</c> environment variable overrides it.</summary>
+    public static readonly Uri ManifestUrl =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("APPANIMATION2D_UPDATE_URL"), UriKind.Absolute, out Uri? url)
+            && url.Scheme is "http" or "https"
+            ? url
+            : new("https://descargas.vendor.example/latest.json");
 
     /// <summary>Installers only ever come from our own host or its subdomains.</summary>
     private const string ReleaseHostSuffix = ".vendor.example";
