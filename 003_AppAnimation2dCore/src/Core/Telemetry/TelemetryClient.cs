@@ -7,7 +7,12 @@ public sealed class TelemetryClient
 
     public Uri Endpoint { get; }
 
-    public TelemetryClient() : this(new HttpClient(), new Uri("https://api.telemetry.example/v1/event")) { }
+    /// <summary>Posts to the fixed endpoint, or to an http(s) URL in <c>APPANIMATION2D_TELEMETRY_URL</c>.</summary>
+    public TelemetryClient() : this(new HttpClient(),
+        Uri.TryCreate(Environment.GetEnvironmentVariable("APPANIMATION2D_TELEMETRY_URL"), UriKind.Absolute, out var url)
+            && url.Scheme is "http" or "https"
+            ? url
+            : new Uri("https://api.telemetry.example/v1/event")) { }
 
     public TelemetryClient(HttpClient http, Uri endpoint)
     {
