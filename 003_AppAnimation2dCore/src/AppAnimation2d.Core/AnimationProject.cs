@@ -388,7 +388,7 @@ public sealed partial class AnimationProject
         SetControllerPivot(controller, content is { } box ? new(box.CenterX, box.CenterY) : new(Canvas.Width / 2f, Canvas.Height / 2f));
     }
 
-    private NodeId ParentOf(NodeId node, NodeId[] buffer) => Graph.InputsOf(node, 0, buffer) > 0 ? buffer[0] : NodeId.None;
+    private NodeId ParentOf(NodeId node, Span<NodeId> buffer) => Graph.InputsOf(node, 0, buffer) > 0 ? buffer[0] : NodeId.None;
     public bool HangsFrom(Layer layer, NodeId controller)
     {
         if (!IsController(controller) || !Graph.IsAlive(layer.Node))

@@ -25,4 +25,55 @@ public enum ToolKind
     Pencil,
     Focus,
     Width,
+
+    /// <summary>Moves, frames and keys the scene camera on the sheet.</summary>
+    Camera,
+    /// <summary>Draws the bones of a rig draft; the deform tool animates the finished rig.</summary>
+    Rig,
+    /// <summary>Shows and drags the spacing of the frames along a motion path.</summary>
+    Spacing,
+    /// <summary>Pastes the copied pixels as a stamp.</summary>
+    StampPaste,
+
+    // The shape tools run from Line to Arc, the drag shapes from Line to Star (ShapeFactory).
+    LineTool = Line,
+    StarTool = Star,
+    ArcTool = Arc,
+    Shape = Line,
+    ShapeLine = Line,
+    ShapeEllipse = Ellipse,
+    ShapeTriangle = Triangle,
+    ShapePolygon = Polygon,
+    ShapeStar = Star,
+    ShapePolyline = Polyline,
+    ShapeArc = Arc,
+    Oval = Ellipse,
+    Freehand = Polyline,
+    Tapered = Star,
+    Curve = Arc,
+
+    // Other names the screens give the same tools.
+    Eyedropper = Picker,
+    ColorPicker = Picker,
+    ControlPoint = Anchor,
+    Bezier = Anchor,
+    PathEdit = Anchor,
+    DeformAnchors = Anchor,
+    PivotMove = Pivot,
+    Posing = Pivot,
+    ShapeWidth = Width,
+    Selection = Select,
+    SelectShape = Select,
+    Erase = Eraser,
+    ErasePatch = Eraser,
+    Fill = Bucket,
+    Cup = Bucket,
+    Stroke = Pencil,
+    Mosaic = Pencil,
+    Fountain = Pencil,
+    Curvature = Pen,
+    Path = Pen,
+    DeformPin = Deform,
+    DeformCurve = Deform,
+    CameraMove = Camera,
 }

@@ -99,6 +99,26 @@ public sealed partial class AnimationProject
         return acc;
     }
 
+    /// <summary>The rig offset the pads add to a layer's own pose at a frame: the
+    /// sum of every rig target on it sized to its rig, or null when none drives it.</summary>
+    private RigPose? PadRigOffset(Layer layer, float frame)
+    {
+        if (_pads.Count == 0 || layer.Rig is not { IsEmpty: false } rig
+            || !PadIndex().TryGetValue(layer.Node, out var links))
+            return null;
+        Vector2[]? sum = null;
+        var sample = new Vector2[rig.PoseSize];
+        foreach (var link in links)
+        {
+            var target = link.Pad.Targets[link.Target];
+            if (target.Kind != PadTargetKind.LayerRig || target.RigSize != rig.PoseSize) continue;
+            link.Pad.SampleRig(link.Target, link.Pad.ValueAt(frame), sample);
+            sum ??= new Vector2[rig.PoseSize];
+            for (int i = 0; i < sum.Length; i++) sum[i] += sample[i];
+        }
+        return sum is null ? null : new RigPose(sum);
+    }
+
     /// <summary>The drawing the pads pick for a layer at a frame, the last
     /// pad that picks one winning; -1 when none does.</summary>
     public int PadDrawingAt(NodeId layer, float frame)
@@ -426,7 +446,7 @@ public sealed partial class AnimationProject
 
     // ---------------- structure ----------------
 
-    public PosePad AddPad(string name, PadKind kind, int columns, int rows, IEnumerable<NodeId> nodes)
+    public PosePad AddPad(string name, PadKind kind, int columns, int rows = 1, params IEnumerable<NodeId> nodes)
     {
         var pad = new PosePad(_nextPadId++, name, kind, columns, rows);
         LinkPadToCamera(pad);
@@ -434,7 +454,7 @@ public sealed partial class AnimationProject
             if (TargetFor(node) is { } target && pad.IndexOf(target.Kind, target.Node) < 0)
                 pad.AddTarget(target);
         InsertPad(pad, _pads.Count);
-        History.Record(new PadListStep(this, pad, _pads.Count - 1, add: true));
+        History.Record(new PadListStep(this, pad, _pads.Count - 1, Adding: true));
         return pad;
     }
 
@@ -443,7 +463,7 @@ public sealed partial class AnimationProject
         if (FindPad(id) is not { } pad) return false;
         int index = _pads.IndexOf(pad);
         TakePad(pad);
-        History.Record(new PadListStep(this, pad, index, add: false));
+        History.Record(new PadListStep(this, pad, index, Adding: false));
         return true;
     }
 

@@ -164,7 +164,7 @@ public sealed partial class AnimationProject
 
     private Dictionary<NodeId, PadLink[]> _padIndex;
     private bool _anyPadDepth;
-    private (PosePad Pad, int Key)? _posing;
+    private (PosePad pad, int cell)? _posing;
     private Dictionary<NodeId, float> _poseTest;
     private (Layer, int, Stroke[], Stroke[])? _lastHeldRetouch;
 
@@ -222,6 +222,7 @@ public sealed partial class AnimationProject
         // Cached geometry goes stale on any change.
         Changed += _orbitAnchors.Clear;
         Changed += _floorBoxes.Clear;
+        Changed += ForgetAlternateCels;
         Storyboard.AttachHistory(History);
         Storyboard.AttachSheet(Canvas, Palettes);
         Storyboard.Changed += () => Changed?.Invoke();
@@ -405,6 +406,28 @@ public sealed partial class AnimationProject
             }
         }
         return order;
+    }
+
+    /// <summary>
+    /// The cels of <see cref="AlternateDrawings"/>, in its order: what a pad's drawing
+    /// step indexes. Kept until the project next changes; the renderer reads it too.
+    /// </summary>
+    private DrawingDocument[] AlternateCelsOf(Layer layer)
+    {
+        lock (_alternatesLock)
+        {
+            if (_alternateCels.TryGetValue(layer, out var cached)) return cached;
+            var frames = AlternateDrawings(layer.Node);
+            var cels = new DrawingDocument[frames.Count];
+            for (int i = 0; i < cels.Length; i++) cels[i] = layer.PeekCel(frames[i]);
+            _alternateCels[layer] = cels;
+            return cels;
+        }
+    }
+
+    private void ForgetAlternateCels()
+    {
+        lock (_alternatesLock) _alternateCels.Clear();
     }
 
     /// <summary>

@@ -13,4 +13,4 @@ public interface IGizmoTarget
     void DragTo(int handleId, Vector2 world);
 }
 
-public enum TurnShape { Plane, Cylinder }
+public enum TurnShape { Plane, Cylinder, Flat = Plane, Pin = Plane, Flex = Cylinder }

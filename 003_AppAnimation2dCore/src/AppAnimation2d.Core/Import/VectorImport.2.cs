@@ -7,4 +7,5 @@ public enum ViewKind
     Profile = 2,
     ThreeQuarterBack = 3,
     Back = 4,
+    ThreeQuarterFront = ThreeQuarter,
 }

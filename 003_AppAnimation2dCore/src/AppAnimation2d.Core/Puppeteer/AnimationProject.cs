@@ -87,7 +87,7 @@ public sealed partial class AnimationProject
                 Math.Max(0, templateDrawing)));
             var target = p.Targets.Count - 1;
             for (var cell = 0; cell < p.CellCount; cell++)
-                p.SetCellShape(cell, target, copy, true, record: false);
+                p.SetCellShape(cell, target, copy, true, markPosed: false);
         });
         return true;
     }
@@ -354,7 +354,7 @@ public sealed partial class AnimationProject
     }
 
     /// <summary>Key a full turn forward or back over <paramref name="frames"/> on a cyclic pad.</summary>
-    public bool TurnAround(int id, int frame, int frames, bool forward)
+    public bool TurnAround(int id, int frame, int frames, bool forward = true)
     {
         var pad = FindPad(id);
         if (pad is null || !pad.IsCyclic || frame < 0 || frames < 1
@@ -367,6 +367,22 @@ public sealed partial class AnimationProject
             SetPadKey(id, frame + frames, new Vector2(turn + (forward ? 1 : -1), 0), false);
         }
         return true;
+    }
+
+    /// <summary>
+    /// Drop a pad's keys from <paramref name="from"/> to <paramref name="to"/>, both ends
+    /// included, as one history step. Nothing is recorded when no key sits there.
+    /// </summary>
+    private void ClearPadKeysBetween(PosePad pad, int from, int to)
+    {
+        var doomed = new List<int>();
+        foreach (var key in pad.Track.Keys)
+            if (key.Frame >= from && key.Frame <= to) doomed.Add(key.Frame);
+        if (doomed.Count == 0) return;
+        MutatePad(pad, p =>
+        {
+            foreach (var frame in doomed) p.Track.Remove(frame);
+        });
     }
 
     /// <summary>
@@ -476,7 +492,7 @@ public sealed partial class AnimationProject
         // Place the peg just off the layer's node.
         var (px, py) = Graph.PositionOf(layer.Node);
         Graph.SetPosition(peg, px, py - 70);
-        if (ConnectNodes(peg, 0, layer.Node, input: 0) != ConnectError.None) return NodeId.None;
+        if (ConnectNodes(peg, 0, layer.Node, 0) != ConnectResult.Ok) return NodeId.None;
         // Keep the layer's place in its hierarchy by parenting the peg where the layer was.
         var parent = Graph.ParentOf(layer.Node);
         if (!parent.IsNone) SetParentRecorded(peg, parent);

@@ -348,7 +348,7 @@ public sealed class PosePad {
     return _values[o + count * 2] >= 0.5f;
   }
 
-  internal void SetCellShape(int cell, int target, ReadOnlySpan<Vector2> points, bool visible, bool markPosed) {
+  internal void SetCellShape(int cell, int target, ReadOnlySpan<Vector2> points, bool visible, bool markPosed = true) {
     var o = cell * Stride + _offsets[target];
     var count = Math.Min(points.Length, _targets[target].RigSize);
     for (var i = 0; i < count; i++) { _values[o + i * 2] = points[i].X; _values[o + i * 2 + 1] = points[i].Y; }

@@ -1,3 +1,3 @@
 namespace AppAnimation2d.Core;
 
-public enum PadShapeResult : byte { None, Hidden, Shape }
+public enum PadShapeResult : byte { None, Hidden, Shape, Idle = None }

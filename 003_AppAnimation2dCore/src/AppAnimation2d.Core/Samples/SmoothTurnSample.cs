@@ -95,8 +95,8 @@ public static class SmoothTurnSample
         }
 
         // Turn to the right, then back.
-        project.TurnAround(turn.Id, TurnStart, TurnFrames, playRight: true);
-        project.TurnAround(turn.Id, BackStart, TurnFrames, playRight: false);
+        project.TurnAround(turn.Id, TurnStart, TurnFrames, forward: true);
+        project.TurnAround(turn.Id, BackStart, TurnFrames, forward: false);
 
         rig = new Rig(neck, leftEar, rightEar, faceHead, leftEye, rightEye, nose, mouth, hair, turn);
         project.History.Clear();

@@ -128,7 +128,7 @@ public static class TourMission
                 goal: TourGoal.Exported),
             new TourStep("char.done", "canvas", "learn"),
         ],
-        offerNext: true);
+        Practice: true);
 
     // 直線を2点で作る。
     private static TourStep Stroke(string id, float x1, float y1, float x2, float y2)

@@ -45,8 +45,8 @@ public static class TourPendulum
         var left = rig.PoseAt(Start);
         var right = rig.PoseAt(Far);
         if (left.Length < 2 + BoneCount || right.Length != left.Length) return;
-        layer.SetRigKey(FirstPass, Pass(left, right), EaseCurve.EaseOut, followX: false); // 行きは離れるほど速く
-        layer.SetRigKey(SecondPass, Pass(right, left), EaseCurve.EaseOut, followX: false);
+        layer.SetRigKey(FirstPass, Pass(left, right), EaseCurve.EaseOut, pinRest: false); // 行きは離れるほど速く
+        layer.SetRigKey(SecondPass, Pass(right, left), EaseCurve.EaseOut, pinRest: false);
         foreach (var frame in new[] { Start, Far })
             layer.SetRigCurve(frame, EaseCurve.EaseIn); // 戻る手前で減速し、戻る速さを上げる
     }
@@ -115,5 +115,5 @@ public static class TourPendulum
                 TourGoal.Played, panel: "timeline", sheet: Sheet),
             new TourStep("pendulum.done", "canvas", Help),
         ],
-        offerNext: true);
+        Practice: true);
 }

@@ -55,7 +55,7 @@ public static class TourScript
             new TourStep("first.play", "timeline.play", "timeline", "playback.play", TourGoal.Played, panel: "timeline", sheet: [Canvas]),
             // 書き出しを指す。
             new TourStep("first.done", "top.file", "export", "file.export.mp4", TourGoal.None, sheet: [Canvas]),
-        ], offerNext: false),
+        ], Practice: false),
 
         // ほかの課題の台本。
         TourMission.Chapter,
@@ -86,7 +86,7 @@ public static class TourScript
                 goal: TourGoal.None),
             new TourStep("screen.help", "top.help", "learn", "help.docs",
                 goal: TourGoal.None),
-        ], offerNext: false),
+        ], Practice: false),
 
         // 先の課題。
         TourDepth.Chapter,

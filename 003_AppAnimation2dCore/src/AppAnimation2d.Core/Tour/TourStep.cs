@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace AppAnimation2d.Core.Tour;
 
@@ -23,6 +24,54 @@ public sealed record TourStep(
     string Workspace = null,
     bool AutoFrame = false)
 {
+    /// <summary>
+    /// The lesson scripts (mission, pendulum, first steps) spell the fields in lower case:
+    /// <c>next</c> is the help section, <c>sheet</c> the other places to outline,
+    /// <c>expected</c> the frame the step asks for and <c>afterOpen</c> goes there on opening.
+    /// </summary>
+    [OverloadResolutionPriority(-1)]
+    public TourStep(
+        string id,
+        string target,
+        string help,
+        string shortcut = null,
+        TourGoal goal = TourGoal.None,
+        ToolKind? tool = null,
+        string panel = null,
+        string next = null,
+        string[] sheet = null,
+        TourGuide? guide = null,
+        int expected = -1,
+        int count = 0,
+        TourSeed seed = TourSeed.None,
+        bool afterOpen = false)
+        : this(id, target, help, shortcut, goal, tool, panel, next, sheet, guide, expected, count, seed, null, afterOpen)
+    {
+    }
+
+    /// <summary>
+    /// The workshop names the panel its <c>Group</c>, the help section its <c>BackTopic</c>
+    /// and the other places to outline its <c>Sheet</c>.
+    /// </summary>
+    [OverloadResolutionPriority(-1)]
+    public TourStep(
+        string Id,
+        string Target,
+        string Help,
+        string Shortcut = null,
+        TourGoal Goal = TourGoal.None,
+        ToolKind? Tool = null,
+        string Group = null,
+        string BackTopic = null,
+        string[] Sheet = null,
+        TourGuide? Guide = null,
+        int Frame = -1,
+        int Count = 0,
+        TourSeed Seed = TourSeed.None)
+        : this(Id, Target, Help, Shortcut, Goal, Tool, Group, BackTopic, Sheet, Guide, Frame, Count, Seed, null, false)
+    {
+    }
+
     /// <summary>A target that starts with this names a panel.</summary>
     public const string PanelPrefix = "panel:";
 

@@ -139,7 +139,7 @@ public static class TourDepth
         && CameraMath.DepthAt(camera.Keys, world.Project.FrameCount - 1) >= InEnough;
 
     public static bool IsOrbited(TourWorld world) => world.Project.CameraData is { } camera
-        && MathF.Abs(CameraMath.OrbitAt(camera.Keys, world.Project.FrameCount - 1).DegreesX) >= OrbitEnough;
+        && MathF.Abs(CameraMath.OrbitAt(camera.Keys, world.Project.FrameCount - 1).Yaw) >= OrbitEnough;
 
     public static bool IsPicked(TourStep step, TourWorld world) =>
         step.Count < world.Project.Layers.Count && ReferenceEquals(world.Layer, world.Project.Layers[step.Count]);

@@ -138,7 +138,7 @@ public static class HeadTurnSample
       new Feature(rig.RightEar, 90, 0.97f, true, [rig.RightEarLayer]),
     };
 
-    var pad = project.AddPad(nameOf(FacePart.Turn), PadKind.Turn, Views, parts: [
+    var pad = project.AddPad(nameOf(FacePart.Turn), PadKind.Turn, Views, nodes: [
       rig.LeftEye, rig.RightEye, rig.Nose, rig.Mouth, rig.LeftEar, rig.RightEar]);
     project.AddPadDrawingTarget(pad.Id, rig.HairLayer.Node);
     for (var view = 0; view < Views; view++)
@@ -147,7 +147,7 @@ public static class HeadTurnSample
       project.SetPadCellDrawing(pad.Id, view, rig.HairLayer.Node, HairFor(view));
     }
     project.TurnAround(pad.Id, TurnStart, TurnFrames);
-    project.TurnAround(pad.Id, BackStart, TurnFrames, clockwise: false);
+    project.TurnAround(pad.Id, BackStart, TurnFrames, forward: false);
   }
 
   static void PoseFeature(AnimationProject project, int pad, int view, Feature feature, Rig rig)

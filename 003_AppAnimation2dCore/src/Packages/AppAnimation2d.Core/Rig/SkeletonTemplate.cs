@@ -10,6 +10,11 @@ public static class SkeletonTemplate
     /// <summary>Parent index marking the root.</summary>
     public const int Root = -1;
 
+    /// <summary>The template's height in its own units: every joint of a fitted
+    /// pose sits at a share of it (<see cref="SkeletonPose.Fit"/>). A bone with
+    /// nothing above it to point the way hangs straight down by it.</summary>
+    public const float H = 1f;
+
     /// <summary>The key a joint travels under.</summary>
     public static string KeyOf(SkeletonJoint joint) =>
         "skeleton.joint." + joint switch

@@ -187,7 +187,7 @@ public static class PuppetBuilder
             var controller = ControllerOf(project, created[index]);
             if (PuppetTree.CreatedAncestor(parents, index, created) is { } ancestor
                 && project.ConnectNodes(
-                    ControllerOf(project, created[ancestor]), 0, controller, 0) != AnimateEditResult.Done)
+                    ControllerOf(project, created[ancestor]), 0, controller, 0) != ConnectResult.Ok)
             {
                 return false;
             }
