@@ -28,4 +28,12 @@ public enum FacePart
     PupilRight = RightPupil,
     EarLeft = LeftEar,
     EarRight = RightEar,
+    Style = Project,
+    SatCharacter = Face,
+    ShellHead = Head,
+    ShellHeadBelow = HeadProject,
+    HairRoot = Hair,
+    HeadTurn = Turn,
+    SmoothTurn = SmoothProject,
+    NeckBelow = Neck,
 }
