@@ -83,6 +83,7 @@ internal static class AudioSteps
 
         public long Cost => AudioSteps.Cost;
         private AudioTrack Owner => track;
+        private (string Name, AudioTrackKind Kind) After => @new;
 
         public void Undo() => timeline.ApplyInfo(track, old.Name, old.Kind);
 
@@ -91,7 +92,7 @@ internal static class AudioSteps
         public bool TryMerge(IUndoStep next, bool inGroup)
         {
             if (next is not Info step || step.Owner != track || step._stamp - _stamp > RenameMs) return false;
-            @new = step.@new;
+            @new = step.After;
             _stamp = step._stamp;
             return true;
         }
@@ -104,6 +105,7 @@ internal static class AudioSteps
 
         public long Cost => AudioSteps.Cost;
         private AudioTrack Owner => track;
+        private AudioMix After => @new;
 
         public void Undo() => timeline.ApplyMix(track, old);
 
@@ -114,7 +116,7 @@ internal static class AudioSteps
         {
             if (next is not Mix step || step.Owner != track) return false;
             if (!inGroup && step._stamp - _stamp > SliderMs) return false;
-            @new = step.@new;
+            @new = step.After;
             _stamp = step._stamp;
             return true;
         }
@@ -127,6 +129,7 @@ internal static class AudioSteps
 
         public long Cost => AudioSteps.Cost;
         private AudioTrack Owner => track;
+        private TrackEffects After => @new;
 
         public void Undo() => timeline.ApplyEffects(track, old);
 
@@ -137,7 +140,7 @@ internal static class AudioSteps
         {
             if (next is not Effects step || step.Owner != track) return false;
             if (!inGroup && step._stamp - _stamp > SliderMs) return false;
-            @new = step.@new;
+            @new = step.After;
             _stamp = step._stamp;
             return true;
         }
@@ -149,6 +152,7 @@ internal static class AudioSteps
         private long _stamp = Environment.TickCount64;
 
         public long Cost => AudioSteps.Cost;
+        private float After => @new;
 
         public void Undo() => timeline.ApplyMaster(old);
 
@@ -158,7 +162,7 @@ internal static class AudioSteps
         public bool TryMerge(IUndoStep next, bool inGroup)
         {
             if (next is not Master step || !inGroup && step._stamp - _stamp > SliderMs) return false;
-            @new = step.@new;
+            @new = step.After;
             _stamp = step._stamp;
             return true;
         }

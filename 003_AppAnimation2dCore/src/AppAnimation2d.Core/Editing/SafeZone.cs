@@ -36,12 +36,12 @@ public sealed record SafeZone(string Id, float Left, float Top, float Right, flo
     }
 
     /// <summary>画布预设对应的默认安全区:同名的平台预设取同名安全区,
-    /// Screen 和 Comic 组取 "tv",其余(包括没有预设)为 "none"。</summary>
+    /// Video 和 Cinema 组取 "tv",其余(包括没有预设)为 "none"。</summary>
     public static string ForPreset(CanvasPreset? preset) => preset?.Id switch
     {
         "tiktok" or "shorts" or "reels" or "stories" => preset.Id,
         null => NoneId,
-        _ => preset.Group is CanvasPresetGroup.Screen or CanvasPresetGroup.Comic ? "tv" : NoneId,
+        _ => preset.Group is CanvasPresetGroup.Video or CanvasPresetGroup.Cinema ? "tv" : NoneId,
     };
 
     /// <summary>在 width x height 的画面中的安全矩形(左上角、宽度、高度)。</summary>

@@ -38,7 +38,7 @@ public static class FeelSlider
     /// </summary>
     public static bool TryWeightOf(EaseCurve curve, out float weight)
     {
-        if (curve.Kind is not (CurveKind.Linear or CurveKind.Preset))
+        if (curve.Kind is not (CurveKind.Legacy or CurveKind.Bezier))
         {
             weight = 0f;
             return false;

@@ -76,7 +76,7 @@ internal static class ProjectAudio
 
         foreach (AudioTrackData tr in data.Tracks ?? [])
         {
-            AudioTrackKind kind = Enum.IsDefined(tr.Kind) ? tr.Kind : AudioTrackKind.Extra;
+            AudioTrackKind kind = Enum.IsDefined(tr.Kind) ? tr.Kind : AudioTrackKind.Effects;
             var track = audio.RestoreTrack(tr.Name ?? "", kind,
                 new AudioMix(tr.VolumeDb, tr.Pan, tr.Muted, tr.Solo, tr.Locked, tr.DuckDb),
                 tr.Effects ?? TrackEffects.None);

@@ -39,6 +39,6 @@ public static class SilenceTrim
         long end = clip.Start + Math.Min(clip.Length, last + 1 + PadFrames);
         if (start == clip.Start && end == clip.End) return null;
 
-        return clip.TrimmedStart(start).TrimmedEnd(end);
+        return clip.TrimmedStart(start).TrimmedEnd(end, source.Frames);
     }
 }

@@ -78,9 +78,9 @@ public sealed class TrackChain
             // Coefficients are computed once per snapshot here rather than once per
             // chunk, because the chunk loop is the real time thread.
             HighPass = effects.HasHighPass ? Biquad.HighPass(effects.HighPassHz) : Biquad.Bypass;
-            Low = Biquad.Shelf(LowHz, effects.LowDb, highShelf: false);
+            Low = Biquad.Shelf(LowHz, effects.LowDb, high: false);
             Mid = Biquad.Peak(MidHz, effects.MidDb, MidQ);
-            High = Biquad.Shelf(HighHz, effects.HighDb, highShelf: true);
+            High = Biquad.Shelf(HighHz, effects.HighDb, high: true);
         }
 
         public TrackEffects Effects { get; }

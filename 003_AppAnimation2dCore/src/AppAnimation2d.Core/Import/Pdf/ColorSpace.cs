@@ -50,7 +50,7 @@ public readonly partial record struct ColorSpace
         ColorSpaceKind.Gray    => FromGray(At(c, 0)),
         ColorSpaceKind.Rgb     => FromRgb(At(c, 0), At(c, 1), At(c, 2)),
         ColorSpaceKind.Cmyk    => FromCmyk(At(c, 0), At(c, 1), At(c, 2), At(c, 3)),
-        ColorSpaceKind.Indexed => FromIndex((int)At(c, 0)),
+        ColorSpaceKind.Indexed => FromIndex(c.Length > 0 ? (int)c[0] : 0),
         ColorSpaceKind.Tint    => Darken(Approx, At(c, 0)),
         _                      => Approx,
     };
@@ -67,6 +67,31 @@ public readonly partial record struct ColorSpace
 
     public static uint FromCmyk(float c, float m, float y, float k) =>
         FromRgb((1 - c) * (1 - k), (1 - m) * (1 - k), (1 - y) * (1 - k));
+
+    /// <summary>Indexed: entry <paramref name="index"/> of the lookup, read in the base
+    ///   space, one byte per channel. An index past either end reads the nearest
+    ///   entry; an empty lookup reads black.</summary>
+    private uint FromIndex(int index)
+    {
+        var per = Base switch
+        {
+            ColorSpaceKind.Gray or ColorSpaceKind.Tint => 1,
+            ColorSpaceKind.Cmyk => 4,
+            _ => 3,
+        };
+        var lookup = Lookup ?? [];
+        var count = lookup.Length / per;
+        if (count == 0) return 0;
+        var at = Math.Clamp(index, 0, count - 1) * per;
+        float Channel(int i) => lookup[at + i] / 255f;
+        return Base switch
+        {
+            ColorSpaceKind.Gray => FromGray(Channel(0)),
+            ColorSpaceKind.Cmyk => FromCmyk(Channel(0), Channel(1), Channel(2), Channel(3)),
+            ColorSpaceKind.Tint => Darken(Approx, Channel(0)),
+            _ => FromRgb(Channel(0), Channel(1), Channel(2)),
+        };
+    }
 
     private static uint Darken(uint full, float tint)
     {

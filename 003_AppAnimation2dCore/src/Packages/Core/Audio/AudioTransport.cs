@@ -32,7 +32,7 @@ public sealed class AudioTransport
 
     /// <summary>A short preview of one span; playback stops there by itself.</summary>
     public int Snippet(long start, long length)
-        => Send(new Request(Interlocked.Increment(ref _nextId), new AudioLoop(start, start, start + Math.Max(1L, length))));
+        => Send(new Request(Interlocked.Increment(ref _nextId), new AudioLoop(start, start, start + Math.Max(1L, length), Loop: false)));
 
     public void Stop() => Send(new Request(0, default, true));
 

@@ -19,7 +19,7 @@ public static class BeatDetector
     {
         double[] flux = Flux(source, clip, cancellationToken);
         var beats = new List<long>();
-        int minGap = (int)(Math.Round(MinGapSeconds * AudioGraph.SampleRate) / HopFrames);
+        int minGap = (int)(Math.Round(MinGapSeconds * AudioTime.SampleRate) / HopFrames);
 
         int lastBeat = -minGap;
         for (int i = 0; i + 1 < flux.Length; i++)

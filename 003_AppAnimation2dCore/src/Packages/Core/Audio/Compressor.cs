@@ -11,8 +11,8 @@ public struct Compressor
     private const double AttackSeconds = 0.010;
     private const double ReleaseSeconds = 0.150;
 
-    private static readonly float Attack = (float)(1 - Math.Exp(-1.0 / (AudioGraph.SampleRate * AttackSeconds)));
-    private static readonly float Release = (float)(1 - Math.Exp(-1.0 / (AudioGraph.SampleRate * ReleaseSeconds)));
+    private static readonly float Attack = (float)(1 - Math.Exp(-1.0 / (AudioTime.SampleRate * AttackSeconds)));
+    private static readonly float Release = (float)(1 - Math.Exp(-1.0 / (AudioTime.SampleRate * ReleaseSeconds)));
 
     private float _reduction;
 

@@ -59,7 +59,7 @@ public sealed partial class AudioTimeline(History history)
     {
         var track = new AudioTrack(name, kind);
         InsertTrack(_tracks.Count, track);
-        History.Record(new AudioSteps.Track(this, track, _tracks.Count - 1, Added: true));
+        History.Record(new AudioSteps.Track(this, track, _tracks.Count - 1, added: true));
         return track;
     }
 
@@ -68,7 +68,7 @@ public sealed partial class AudioTimeline(History history)
         int at = _tracks.IndexOf(track);
         if (at < 0) return;
         DetachTrack(track);
-        History.Record(new AudioSteps.Track(this, track, at, Added: false));
+        History.Record(new AudioSteps.Track(this, track, at, added: false));
     }
 
     /// <summary>A un índice entre cero y el número de pistas que quedarían sin ella.</summary>

@@ -42,7 +42,7 @@ public static class CameraMoves {
             case CameraMove.Orbit:    k = k with { Yaw = start.Yaw + OrbitDegrees }; break;
             default:                  k = k with { Shake = 0 }; break; // Impact: settles back to zero
         }
-        var tween = move is CameraMove.SnapZoom or CameraMove.Impact ? Easing.Step : Easing.EaseBoth;
+        var tween = move is CameraMove.SnapZoom or CameraMove.Impact ? Easing.EaseOut : Easing.EaseInOut;
         start = start with { Easing = tween, CustomCurve = null, ZoomCurve = null, RotationCurve = null, ZCurve = null };
         if (move == CameraMove.Impact) start = start with { Shake = 1 };
         return (start, k);

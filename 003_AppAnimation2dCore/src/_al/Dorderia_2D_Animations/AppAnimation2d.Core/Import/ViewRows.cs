@@ -130,7 +130,7 @@ public static class ViewRows
         _ => Enumerable.Range(0, count)
                        .Select(i => 180f * i / (count - 1))
                        .Select(d => d < 22.5f ? ViewKind.Front :
-                                    d < 67.5f ? ViewKind.ThreeQuarterFront :
+                                    d < 67.5f ? ViewKind.ThreeQuarter :
                                     d < 112.5f ? ViewKind.Profile :
                                     d < 157.5f ? ViewKind.ThreeQuarterBack :
                                                  ViewKind.Back)
