@@ -3,7 +3,9 @@ using System.Numerics;
 namespace AppAnimation2d.Core.Import;
 
 /// <summary>Lo que nace de leer un SVG: <see cref="VectorImporter.Read"/>.</summary>
-public sealed class VectorImportException(VectorImportError error) : Exception(error.ToString())
+/// <param name="detail">Lo que dijo el lector del archivo, cuando dijo algo.</param>
+public sealed class VectorImportException(VectorImportError error, string? detail = null)
+    : Exception(detail is null ? error.ToString() : $"{error}: {detail}")
 {
     public VectorImportError Error { get; } = error;
 }

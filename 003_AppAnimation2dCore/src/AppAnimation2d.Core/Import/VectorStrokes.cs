@@ -74,6 +74,30 @@ public static partial class VectorStrokes
         return stroke;
     }
 
+    /// <summary>The subpath's anchor loop on the sheet, or null when it draws nothing. It is
+    ///   closed when the file closes it, when its end comes back to its start (within
+    ///   `CloseEpsilon` of the file's units), or when it is only filled: a fill closes an open
+    ///   subpath on its own. A closed loop that ends on its start keeps that node once.</summary>
+    private static VectorRing? Ring(VectorSubpath sub, VectorItem item, Matrix3x2 m, float scale)
+    {
+        if (sub.Segments.Count == 0) return null;
+
+        var (anchors, ins, outs) = Anchors(sub, m);
+        var returns = Vector2.Distance(anchors[0], anchors[^1]) <= CloseEpsilon * MathF.Max(scale, 1e-6f);
+        var closed = sub.Closed || returns || (item.Fill is not null && item.Stroke is null);
+
+        if (closed && returns && anchors.Count > 2)
+        {
+            // The last node is the first again: its incoming handle is the first's.
+            ins[0] = ins[^1];
+            anchors.RemoveAt(anchors.Count - 1);
+            ins.RemoveAt(ins.Count - 1);
+            outs.RemoveAt(outs.Count - 1);
+        }
+
+        return anchors.Count < 2 ? null : new VectorRing(anchors, ins, outs, closed);
+    }
+
     private static (List<Vector2> Anchors, List<Vector2> Ins, List<Vector2> Outs)
         Anchors(VectorSubpath sub, Matrix3x2 m)
     {
