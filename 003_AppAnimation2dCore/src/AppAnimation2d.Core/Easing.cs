@@ -7,6 +7,12 @@ public enum Easing
     EaseIn,
     EaseOut,
     EaseInOut,
+
+    // The names the App's inspector and morph options give the same curves.
+    In = EaseIn,
+    Out = EaseOut,
+    InOut = EaseInOut,
+    Smooth = EaseInOut,
 }
 
 public enum EaseMode { In, Out, InOut }

@@ -32,4 +32,7 @@ public enum Mouth : byte
     I,
     CH,
     K,
+
+    // The App's name for the mouth at rest.
+    Closed = Rest,
 }
