@@ -6,7 +6,12 @@ public enum DockZone { Left, Right, Top, Bottom, Float, Window }
 
 public enum AnchorKind { Corner, AutoSmooth, Symmetric, Free }
 
-public enum ArtLayer : byte { Line, Color, Detail, Underlay, Tone }
+public enum ArtLayer : byte
+{
+    Line, Color, Detail, Underlay, Tone,
+    // Other names the callers use for the same layers.
+    Outline = Line, Drawing = Line, ColorMatte = Color, BackgroundColor = Underlay, Shade = Tone, Shadows = Tone,
+}
 
 public enum CharacterFit { Center, Scale }
 
@@ -27,7 +32,14 @@ public enum FolderRowKind : byte { Group, Layer, Controller, Effect, Pad }
 
 public enum GpuKind { Unknown, Virtual, Integrated, Dedicated }
 
-public enum HandleMode : byte { Symmetric, Smooth, Free }
+public enum HandleMode : byte
+{
+    Symmetric, Smooth, Free,
+    // Independent handles: explicit ones copied off the curve, blended ones,
+    // and a handle pulled back into its anchor all move alone, as Free does.
+    Explicit = Free, Match = Free, Retracted = Free,
+    Mirrored = Symmetric,
+}
 
 public enum HarmonyKind
 {

@@ -52,7 +52,7 @@ public static partial class JointBuilder
                 spec.Y + spec.Radius * MathF.Sin(angle));
         }
 
-        var cuts = StrokeCutter.Slash(strokes, ring[..(count + 1)]);
+        var cuts = StrokeCutter.Slash(strokes, ring[..(count + 1)], sharpen: false);
         // Remember every cut original so the fully-inside pass skips it.
         var handled = new HashSet<Stroke>(ReferenceEqualityComparer.Instance);
         foreach (var cut in cuts)
@@ -92,6 +92,26 @@ public static partial class JointBuilder
             pieces.Add(piece);
         }
         return removed ? new StrokeCut(cut.Original, [.. pieces]) : null;
+    }
+
+    // A piece the ring cut off lies wholly on one side of it; its middle, halfway along its
+    // length, tells which, while its ends sit on the ring itself.
+    static bool IsPieceInside(Stroke piece, JointSpec spec)
+    {
+        var points = StrokeCurve.Flatten(piece.Snapshot());
+        if (points.Length == 0) return false;
+        if (points.Length == 1) return Contains(spec, points[0].X, points[0].Y);
+        var half = FillGeometry.PathLength(points) / 2;
+        for (var i = 1; i < points.Length; i++)
+        {
+            var step = FillGeometry.Dist(points[i - 1], points[i]);
+            if (step < half) { half -= step; continue; }
+            var t = step > MinSegment ? half / step : 0;
+            return Contains(spec,
+                points[i - 1].X + (points[i].X - points[i - 1].X) * t,
+                points[i - 1].Y + (points[i].Y - points[i - 1].Y) * t);
+        }
+        return Contains(spec, points[^1].X, points[^1].Y);
     }
 
     static void AddFullyInside(

@@ -87,8 +87,6 @@ public sealed class ShapeMorph
             fill: fromSide ? _from.Fill : _to.Fill,
             fillColor: fillColor,
             outline: fromSide ? _from.Outline : _to.Outline,
-            startArrow: 0,
-            endArrow: 0,
             closed: _closed,
             style: fromSide ? _from.Style : _to.Style,
             art: fromSide ? _from.Art : _to.Art,

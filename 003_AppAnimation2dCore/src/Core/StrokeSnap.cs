@@ -70,6 +70,22 @@ public static partial class StrokeSnap
         return true;
     }
 
+    /// <summary>Walks every segment of the points (and the closing one of a closed stroke) and keeps the nearest point found; a lone point is its own segment.</summary>
+    private static void Scan(ReadOnlySpan<StrokePoint> points, bool closed, float x, float y,
+                             ref float bestSq, ref float bestX, ref float bestY)
+    {
+        if (points.Length == 0) return;
+        if (points.Length == 1)
+        {
+            Consider(points[0].X, points[0].Y, points[0].X, points[0].Y, x, y, ref bestSq, ref bestX, ref bestY);
+            return;
+        }
+        for (var i = 1; i < points.Length; i++)
+            Consider(points[i - 1].X, points[i - 1].Y, points[i].X, points[i].Y, x, y, ref bestSq, ref bestX, ref bestY);
+        if (closed && points.Length > 2)
+            Consider(points[^1].X, points[^1].Y, points[0].X, points[0].Y, x, y, ref bestSq, ref bestX, ref bestY);
+    }
+
     private static void Consider(float ax, float ay, float bx, float by, float x, float y, ref float bestSq, ref float bestX, ref float bestY)
     {
         var dx    = bx - ax;

@@ -120,7 +120,7 @@ public sealed partial class CurveDeformer : Deformer, IGizmoTarget
     public Vector2 GetHandle(int handleId)
     {
         var point = _curve[handleId / 3];
-        return handleId % 3 switch { 0 => point.Position, 1 => point.AbsoluteIn, _ => point.AbsoluteOut };
+        return (handleId % 3) switch { 0 => point.Position, 1 => point.AbsoluteIn, _ => point.AbsoluteOut };
     }
 
     public void DragTo(int handleId, Vector2 world)

@@ -61,7 +61,7 @@ public sealed partial class DeformRig
     /// </summary>
     public AttachFrame AttachAt(AttachAnchor anchor)
     {
-        Deformer? active = (Deformer?)Curve ?? Envelope ?? Bones;
+        Deformer? active = (Deformer?)Curve ?? (Deformer?)Envelope ?? Bones;
         return active is null ? AttachFrame.Identity(anchor.Rest) : AttachSolver.Solve(active, anchor);
     }
 

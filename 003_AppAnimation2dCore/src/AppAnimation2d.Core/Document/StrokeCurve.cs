@@ -33,6 +33,61 @@ public static partial class StrokeCurve
         return new Vector2(next.X - prev.X, next.Y - prev.Y) * Tension;
     }
 
+    // A closed path of one or two points is drawn open (see SegmentCount).
+    private static bool Loops(ReadOnlySpan<StrokePoint> pts, bool closed) => closed && pts.Length > 2;
+
+    /// <summary>
+    /// Outgoing tangent of waypoint i, relative to it: its explicit out handle,
+    /// the automatic tangent of a smooth point, or zero at a corner and at the
+    /// tail of an open path.
+    /// </summary>
+    public static Vector2 OutHandle(ReadOnlySpan<StrokePoint> pts, bool closed, int i)
+    {
+        if (!Loops(pts, closed) && i >= pts.Length - 1) return Vector2.Zero;
+        StrokePoint p = pts[i];
+        if (p.Handles is { } h) return h.Out;
+        return p.Smooth ? Auto(pts, closed, i) : Vector2.Zero;
+    }
+
+    /// <summary>
+    /// Incoming tangent of waypoint i, relative to it: its explicit in handle,
+    /// the mirrored automatic tangent of a smooth point, or zero at a corner and
+    /// at the head of an open path.
+    /// </summary>
+    public static Vector2 InHandle(ReadOnlySpan<StrokePoint> pts, bool closed, int i)
+    {
+        if (!Loops(pts, closed) && i <= 0) return Vector2.Zero;
+        StrokePoint p = pts[i];
+        if (p.Handles is { } h) return h.In;
+        return p.Smooth ? -Auto(pts, closed, i) : Vector2.Zero;
+    }
+
+    /// <summary>
+    /// The two Bézier control points of segment i, in the path's own space, and
+    /// whether the segment is a straight line (neither end has a tangent).
+    /// </summary>
+    public static (Vector2 C1, Vector2 C2, bool Straight) Controls(ReadOnlySpan<StrokePoint> pts, bool closed, int i)
+    {
+        StrokePoint a = pts[i];
+        StrokePoint b = pts[(i + 1) % pts.Length];
+        Vector2 outA = OutHandle(pts, closed, i);
+        Vector2 inB = InHandle(pts, closed, (i + 1) % pts.Length);
+        return (new Vector2(a.X, a.Y) + outA, new Vector2(b.X, b.Y) + inB,
+            outA == Vector2.Zero && inB == Vector2.Zero);
+    }
+
+    /// <summary>Point at parameter t along segment i.</summary>
+    public static Vector2 PointAt(ReadOnlySpan<StrokePoint> pts, bool closed, int i, float t)
+    {
+        StrokePoint a = pts[i];
+        StrokePoint b = pts[(i + 1) % pts.Length];
+        Vector2 from = new(a.X, a.Y), to = new(b.X, b.Y);
+        (Vector2 c1, Vector2 c2, bool straight) = Controls(pts, closed, i);
+        if (straight) return Vector2.Lerp(from, to, t);
+        float u = 1 - t;
+        return u * u * u * from + 3 * u * u * t * c1 + 3 * u * t * t * c2 + t * t * t * to;
+    }
+
     /// <summary>
     /// Segments in the path: one per waypoint when it closes, one fewer when
     /// open. One or two points stay open; closing straight back onto them only
@@ -73,12 +128,12 @@ public static partial class StrokeCurve
         int segments = SegmentCount(s);
         for (int i = 0; i < segments; i++)
         {
-            (Vector2 c1, Vector2 c2, bool bent) = Controls(pts, s.Closed, i);
+            (Vector2 c1, Vector2 c2, bool straight) = Controls(pts, s.Closed, i);
             StrokePoint b = pts[(i + 1) % pts.Length];
 
             // Straight edges only end at their anchors. A fixed count would
             // leave exported drawings faceting along every one of them.
-            int steps = bent ? stepsPerCurve > 0 ? stepsPerCurve :
+            int steps = !straight ? stepsPerCurve > 0 ? stepsPerCurve :
                 Steps(pts[i], c1, c2, b) : 1;
 
             for (int j = 1; j <= steps; j++)

@@ -15,4 +15,19 @@ public static partial class PencilShaper
         if (options.CloseShapes && ShouldClose(points, closeTolerance)) return stroke.WithPoints(points, true);
         return FreehandSnap.Apply(stroke, targets, options.JoinEnds, joinTolerance);
     }
+
+    /// A loop: at least three points, released within the tolerance of where it began, and a path
+    /// many times longer than the gap left open, so a short straight flick never closes on itself.
+    private static bool ShouldClose(PointSlice points, float tolerance)
+    {
+        if (points.Length < 3) return false;
+        var gap = MathF.Sqrt(Square(points[^1].X - points[0].X) + Square(points[^1].Y - points[0].Y));
+        if (gap > tolerance) return false;
+        var length = 0f;
+        for (var i = 1; i < points.Length; i++)
+            length += MathF.Sqrt(Square(points[i].X - points[i - 1].X) + Square(points[i].Y - points[i - 1].Y));
+        return length > 0 && length >= gap * MinLoopRatio;
+    }
+
+    private static float Square(float v) => v * v;
 }

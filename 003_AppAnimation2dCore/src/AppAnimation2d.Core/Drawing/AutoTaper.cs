@@ -60,6 +60,35 @@ public static class AutoTaper
         };
     }
 
+    /// <summary>The length of the polyline through the points.</summary>
+    private static float Length(ReadOnlySpan<StrokePoint> pts)
+    {
+        var sum = 0f;
+        for (var i = 1; i < pts.Length; i++)
+            sum += Vector2.Distance(new Vector2(pts[i - 1].X, pts[i - 1].Y), new Vector2(pts[i].X, pts[i].Y));
+        return sum;
+    }
+
+    /// <summary>
+    /// How far the line turns along its length, in degrees: the unsigned angle between each run
+    /// and the next, summed. Repeated points are stepped over.
+    /// </summary>
+    private static float TurnDegrees(ReadOnlySpan<StrokePoint> pts)
+    {
+        var total = 0f;
+        Vector2? before = null;
+        for (var i = 1; i < pts.Length; i++)
+        {
+            var run = new Vector2(pts[i].X - pts[i - 1].X, pts[i].Y - pts[i - 1].Y);
+            if (run.LengthSquared() < 1e-12f)
+                continue;
+            if (before is { } b)
+                total += MathF.Abs(MathF.Atan2(b.X * run.Y - b.Y * run.X, Vector2.Dot(b, run)));
+            before = run;
+        }
+        return total * 180f / MathF.PI;
+    }
+
     /// <summary>The average pressure at each end of the points, and in the middle between them.</summary>
     private static (float First, float Middle, float Last) Pressures(ReadOnlySpan<StrokePoint> pts)
     {

@@ -1466,7 +1466,7 @@ public sealed class Layer
         {
             _shapeBuffer ??= new Vector2[1024];
             var shape  = provider(time, _shapeBuffer, out var layout);
-            if (shape is PadShapeResult.Idle) return null;       // nothing said: the cel as it stands
+            if (shape is PadShapeResult.None) return null;       // nothing said: the cel as it stands
             if (shape is PadShapeResult.Hidden) return [];
             var template = (layout.Template ?? cel).Snapshot(palette);
 

@@ -607,7 +607,7 @@ public sealed partial class AnimationProject
                     shapes.Add(PatchCompose.MovePoints(shape.Points, total));
             return shapes;
         }
-        foreach (var stroke in layer.Snapshot(frame, includeEraser: true))
+        foreach (var stroke in layer.Snapshot(frame, deformed: true))
         {
             if (stroke.IsEraser || stroke.Points.Count < 3) continue;
             if (!stroke.Fill && !stroke.Closed

@@ -104,7 +104,7 @@ public static class FaceSample
 
     internal static Stroke Smile(Vector2 center, float halfWidth, float depth)
     {
-        var stroke = new Stroke(Ink, LineSize, false, drawsOutline: false);
+        var stroke = new Stroke(Ink, LineSize, false, closed: false);
         for (int i = 0; i < 7; i++)
         {
             float x = i / 6f * 2 - 1;

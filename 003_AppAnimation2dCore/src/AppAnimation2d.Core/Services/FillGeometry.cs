@@ -41,6 +41,22 @@ public static class FillGeometry
         return gap > 0.01f && gap <= length * LoopRatio;
     }
 
+    /// <summary>
+    /// Whether (x, y) lies inside the polygon the points outline, closed back to the first point,
+    /// by the even-odd rule: a ray to the right crosses its edges an odd number of times.
+    /// </summary>
+    public static bool Inside(ReadOnlySpan<StrokePoint> pts, float x, float y)
+    {
+        var inside = false;
+        for (int i = 0, j = pts.Length - 1; i < pts.Length; j = i++)
+        {
+            if ((pts[i].Y > y) == (pts[j].Y > y)) continue;
+            var crossX = (pts[j].X - pts[i].X) * (y - pts[i].Y) / (pts[j].Y - pts[i].Y) + pts[i].X;
+            if (x < crossX) inside = !inside;
+        }
+        return inside;
+    }
+
     public static float Dist(StrokePoint a, StrokePoint b)
     {
         var dx = a.X - b.X;

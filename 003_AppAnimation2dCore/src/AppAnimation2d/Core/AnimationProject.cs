@@ -409,7 +409,7 @@ public sealed partial class AnimationProject
                 ? each.PeekRaster(frame) is { } cel
                     ? RasterSilhouette.Of(cel)
                     : Array.Empty<StrokeSnapshot>()
-                : each.Snapshot(frame, clean: true);
+                : each.Snapshot(frame, deformed: true);
             foreach (StrokeSnapshot stroke in clean)
             {
                 strokes.Add(stroke with { Points = PatchCompose.MovePoints(stroke.Points, onSheet) });

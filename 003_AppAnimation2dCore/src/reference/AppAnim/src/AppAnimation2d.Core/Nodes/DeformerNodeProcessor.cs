@@ -17,7 +17,7 @@ internal sealed class DeformerNodeProcessor : INodeProcessor
             {
                 // Only the strokes are posed; everything else on the item is kept
                 var drawn = LayerNodeProcessor.Unwrap(item, out _)!;
-                var posed = owner.Snapshot(context.Time, posedOnly: true);
+                var posed = owner.Snapshot(context.Time, deformed: true);
                 var deformed = ReferenceEquals(posed, drawn.Strokes) ? drawn : drawn with { Strokes = posed };
                 next = ReferenceEquals(drawn, item) ? deformed
                     : item is EffectItem effect && !ReferenceEquals(deformed, drawn) ? effect with { Group = effect.Group! with { Content = [deformed] } }
