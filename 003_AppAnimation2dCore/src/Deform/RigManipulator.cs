@@ -69,6 +69,40 @@ public sealed partial class RigManipulator
         source.CopyTo(saved);
     }
 
+    /// <summary>
+    /// Lleva la pose guardada al empezar por <paramref name="matrix"/> y la pone en el rig: los
+    /// puntos de la curva con sus manijas, los controles de la retícula, o los huesos raíz (los
+    /// hijos los siguen). Sin gesto en curso no hace nada.
+    /// </summary>
+    public void Apply(Matrix3x2 matrix)
+    {
+        if (_rig is not { } rig) return;
+        if (rig.Curve is { } curve && _curve.Length == curve.Curve.Length)
+        {
+            for (var i = 0; i < _curve.Length; i++)
+                _curveWork[i] = new ControlPoint(
+                    Vector2.Transform(_curve[i].Position, matrix),
+                    Vector2.TransformNormal(_curve[i].HandleIn, matrix),
+                    Vector2.TransformNormal(_curve[i].HandleOut, matrix));
+            curve.SetCurve(_curveWork);
+        }
+        else if (rig.Envelope is { } envelope && _lattice.Length == envelope.Lattice.Control.Length)
+        {
+            for (var i = 0; i < _lattice.Length; i++)
+                _latticeWork[i] = Vector2.Transform(_lattice[i], matrix);
+            envelope.SetControls(_latticeWork);
+        }
+        else if (rig.Bones is { } bones && _bones.Length == bones.Skeleton.BoneCount)
+        {
+            var specs = bones.Skeleton.Bones;
+            for (var i = 0; i < _bones.Length; i++)
+                _bonesWork[i] = specs[i].IsRoot ? _bones[i] * matrix : _bones[i];
+            bones.SetLocalPoses(_bonesWork);
+        }
+        else return;
+        rig.Touch();
+    }
+
     public void End() => _rig = null;
 
     public void Cancel()

@@ -53,6 +53,23 @@ public sealed partial class RigOutline
         return curve;
     }
 
+    /// <summary>Raíz y extremo de cada hueso en la pose, con el largo de reposo del hueso.</summary>
+    private static RigOutline PosedBones(RigData data, ReadOnlySpan<Vector2> values, int frame)
+    {
+        var specs = data.Bones;
+        var world = new Matrix3x2[specs.Length];
+        DeformRig.PoseBones(specs, values, world, new Matrix3x2[specs.Length]);
+        var points = new Vector2[specs.Length];
+        var tips = new Vector2[specs.Length];
+        for (var i = 0; i < specs.Length; i++)
+        {
+            var length = Vector2.Distance(specs[i].Origin, specs[i].Tip);
+            points[i] = world[i].Translation;
+            tips[i] = Vector2.Transform(new Vector2(length, 0), world[i]);
+        }
+        return new(data, frame, [], points, tips);
+    }
+
     private static Vector2[] PosedLattice(RigData data, ReadOnlySpan<Vector2> values)
     {
         var spec = data.Lattice!;

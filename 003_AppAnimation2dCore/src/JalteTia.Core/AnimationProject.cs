@@ -602,6 +602,25 @@ public sealed partial class AnimationProject
         return RigTip(arm.Rig);
     }
 
+    /// <summary>
+    /// Where a rig ends, in the layer's own space: the tip of its last bone, the last point of
+    /// its curve, the middle of its envelope; the layer's origin without a rig.
+    /// </summary>
+    private static Vector2 RigTip(RigData? rig)
+    {
+        if (rig is null)
+        {
+            return Vector2.Zero;
+        }
+        return rig.Mode switch
+        {
+            DeformMode.Bones when rig.Bones.Length > 0 => rig.Bones[^1].Tip,
+            DeformMode.Curve when rig.Curve.Length > 0 => rig.Curve[^1].Position,
+            DeformMode.Envelope => rig.Lattice.Origin + (rig.Lattice.Size / 2f),
+            _ => Vector2.Zero,
+        };
+    }
+
     private static Vector2? ToLayerSpace(Layer layer, int frame, Vector2 sheet)
     {
         if (!Matrix3x2.Invert(layer.TotalTransformAt(frame), out var inverse))

@@ -86,6 +86,29 @@ public sealed partial class CurveDeformer : Deformer, IGizmoTarget
         return MathF.Atan2(tangent.Y, tangent.X);
     }
 
+    /// <summary>
+    /// Tramo rígido (paso 6b): los vértices enlazados más allá de <c>_rigidFrom</c> dejan de
+    /// doblarse con la curva y acompañan, como un sólido, al marco que la curva tiene en ese
+    /// punto: se giran lo que allí giró la tangente y se llevan a donde allí llegó la curva. En
+    /// la franja <c>_band</c> que sigue al comienzo del tramo se pasa suavemente de una cosa a la otra.
+    /// </summary>
+    private void Stiffen(ReadOnlySpan<CurveBinding> bindings, ReadOnlySpan<Vector2> rest, Span<Vector2> output)
+    {
+        var restPoint = CurveMath.Evaluate(_rest, _rigidFrom, out var restTangent);
+        var point = CurveMath.Evaluate(_curve, _rigidFrom, out var tangent);
+        float turn = Angle(_curve, tangent) - Angle(_rest, restTangent);
+        var rigid = Matrix3x2.CreateTranslation(-restPoint) * Matrix3x2.CreateRotation(turn) *
+                    Matrix3x2.CreateTranslation(point);
+        for (int i = 0; i < bindings.Length; i++)
+        {
+            float past = bindings[i].T - _rigidFrom;
+            if (past < 0) continue;
+            float weight = _band > 0 ? Math.Clamp(past / _band, 0, 1) : 1;
+            weight = weight * weight * (3 - 2 * weight);
+            output[i] = Vector2.Lerp(output[i], Vector2.Transform(rest[i], rigid), weight);
+        }
+    }
+
     public override void MapPoints(ReadOnlySpan<Vector2> rest, Span<Vector2> destination, int bone = -1)
     {
         var bindings = new CurveBinding[rest.Length];

@@ -71,4 +71,24 @@ public static class CurveMath
             destination[i + 1] = destination[i + 1] with { HandleIn = incoming - p2 };
         }
     }
+
+    /// <summary>
+    /// Punto de la curva en el parámetro <paramref name="t"/>, que va de 0 al número de tramos: la
+    /// parte entera elige el tramo y la fraccionaria recorre ese tramo. Fuera de ese intervalo se
+    /// toma el extremo. Devuelve también la tangente (la derivada del tramo) en ese punto.
+    /// </summary>
+    public static Vector2 Evaluate(ReadOnlySpan<ControlPoint> curve, float t, out Vector2 tangent)
+    {
+        if (curve.Length == 0) { tangent = Vector2.Zero; return Vector2.Zero; }
+        if (curve.Length == 1) { tangent = Vector2.Zero; return curve[0].Position; }
+
+        int segments = SegmentCount(curve);
+        t = Math.Clamp(float.IsFinite(t) ? t : 0, 0, segments);
+        int segment = Math.Min((int)t, segments - 1);
+        float local = t - segment;
+        var a = curve[segment];
+        var b = curve[segment + 1];
+        tangent = CubicTangent(a.Position, a.AbsoluteOut, b.AbsoluteIn, b.Position, local);
+        return Cubic(a.Position, a.AbsoluteOut, b.AbsoluteIn, b.Position, local);
+    }
 }

@@ -193,6 +193,60 @@ public sealed partial class FfdLattice
             destination[i] = new FfdBinding(local, vertices[i] - (Origin + local * Size));
         }
     }
+
+    /// <summary>
+    /// Coloca cada vértice enlazado sobre la retícula actual: el volumen de Bézier de los controles
+    /// (producto de polinomios de Bernstein en los dos ejes) en su fracción de la caja, más el resto
+    /// que quedaba fuera de ella. Con los controles en reposo cada vértice vuelve a su sitio.
+    /// </summary>
+    public void Apply(ReadOnlySpan<FfdBinding> bindings, Span<Vector2> destination)
+    {
+        if (destination.Length != bindings.Length)
+        {
+            throw new ArgumentException("El destino debe tener un vértice por enlace.", nameof(destination));
+        }
+
+        Span<float> across = stackalloc float[MaxPointsPerAxis];
+        Span<float> down = stackalloc float[MaxPointsPerAxis];
+        for (int i = 0; i < bindings.Length; i++)
+        {
+            var (local, residual) = bindings[i];
+            Bernstein(Columns - 1, local.X, across);
+            Bernstein(Rows - 1, local.Y, down);
+            var point = Vector2.Zero;
+            for (int row = 0; row < Rows; row++)
+            {
+                if (down[row] == 0) continue;
+                var line = Vector2.Zero;
+                for (int column = 0; column < Columns; column++)
+                {
+                    line += _control[row * Columns + column] * across[column];
+                }
+
+                point += line * down[row];
+            }
+
+            destination[i] = point + residual;
+        }
+    }
+
+    /// <summary>Los <paramref name="degree"/> + 1 polinomios de Bernstein de ese grado en <paramref name="t"/>.</summary>
+    private static void Bernstein(int degree, float t, Span<float> weights)
+    {
+        // De Casteljau sobre los pesos: cada paso reparte el peso de un punto entre él y el siguiente.
+        float u = 1 - t;
+        weights[0] = 1;
+        for (int step = 1; step <= degree; step++)
+        {
+            weights[step] = weights[step - 1] * t;
+            for (int k = step - 1; k > 0; k--)
+            {
+                weights[k] = weights[k] * u + weights[k - 1] * t;
+            }
+
+            weights[0] *= u;
+        }
+    }
 }
 
 /// <summary>

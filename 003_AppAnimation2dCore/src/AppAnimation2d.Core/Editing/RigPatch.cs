@@ -86,6 +86,52 @@ public static partial class RigPatch
         finally { ArrayPool<StrokeSnapshot>.Shared.Return(buffer, true); }
     }
 
+    //切一条笔迹:被盖住的点去掉,其余连续的点各成一条开放片段写入缓冲区。
+    //曲线笔迹先展平,片段沿着画出来的线走;封闭笔迹从一个被盖住的点起绕一圈,
+    //这样跨过首尾的那段不会断成两截。一个点都没被盖住时返回 false,由调用方原样保留;
+    //全被盖住时返回 true 且不写入任何片段。
+    private static bool ClipStroke(
+        StrokeSnapshot stroke, ReadOnlySpan<StrokeSnapshot> upper, float margin, ref StrokeSnapshot[] buffer, ref int count)
+    {
+        ReadOnlySpan<StrokePoint> points = StrokeCurve.IsCurved(stroke) ? StrokeCurve.Flatten(stroke) : stroke.Points.AsSpan();
+        if (points.IsEmpty) return false;
+
+        var hidden = new bool[points.Length];
+        int firstHidden = -1;
+        for (int i = 0; i < points.Length; i++)
+        {
+            hidden[i] = IsHidden(points[i].X, points[i].Y, upper, margin);
+            if (hidden[i] && firstHidden < 0) firstHidden = i;
+        }
+        if (firstHidden < 0) return false;
+
+        //封闭笔迹:从第一个被盖住的点开始绕一圈,回到它为止。
+        bool ring = stroke.Closed && points.Length >= MinPolygonPoints;
+        int length = ring ? points.Length + 1 : points.Length;
+        var walk = new StrokePoint[length];
+        var covered = new bool[length];
+        for (int k = 0; k < length; k++)
+        {
+            int i = ring ? (firstHidden + k) % points.Length : k;
+            walk[k] = points[i];
+            covered[k] = hidden[i];
+        }
+
+        int start = -1;
+        for (int k = 0; k < length; k++)
+        {
+            if (!covered[k])
+            {
+                if (start < 0) start = k;
+                continue;
+            }
+            EmitRun(stroke, walk, start, k, ref buffer, ref count);
+            start = -1;
+        }
+        EmitRun(stroke, walk, start, length, ref buffer, ref count);
+        return true;
+    }
+
     //把点区间 [start, end) 作为一条开放片段追加到缓冲区;
     //起点无效或不足两个点的区间被丢弃。
     private static void EmitRun(

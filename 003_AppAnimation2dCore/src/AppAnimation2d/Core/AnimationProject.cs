@@ -171,6 +171,127 @@ public sealed partial class AnimationProject
         return yes;
     }
 
+    /// <summary>
+    /// Reaches through the bones: the bone the attach rides (the one nearest its point at rest
+    /// when it names none) and that bone's parent bend as a two-bone arm so the ridden point lands
+    /// on <paramref name="target"/>, or as close as the arm's length allows; a bone without a
+    /// parent only turns toward it. The elbow keeps the side it bends to unless
+    /// <paramref name="flipElbow"/>. Writes the turns into <paramref name="pose"/>; <c>false</c>
+    /// when nothing changed.
+    /// </summary>
+    private static bool ReachBones(DeformRig rig, Vector2[] pose, AttachAnchor anchor, Vector2 target, bool flipElbow)
+    {
+        ReadOnlySpan<BoneSpec> specs = rig.Data.Bones;
+        if (specs.Length == 0 || pose.Length < specs.Length * 2)
+        {
+            return false;
+        }
+        int bone = (uint)anchor.Bone < (uint)specs.Length ? anchor.Bone : NearestRestBone(specs, anchor.Rest);
+        Matrix3x2.Invert(DeformRig.RestWorld(specs[bone]), out Matrix3x2 intoBone);
+        Vector2 reach = Vector2.Transform(anchor.Rest, intoBone); // the ridden point, on the bone's own axes
+        Vector2[] before = (Vector2[])pose.Clone();
+        var world = new Matrix3x2[specs.Length];
+        var local = new Matrix3x2[specs.Length];
+        DeformRig.PoseBones(specs, pose, world, local);
+
+        int parent = specs[bone].Parent;
+        if (parent >= 0)
+        {
+            Vector2 pivot = world[parent].Translation;
+            Vector2 joint = world[bone].Translation;
+            Vector2 hand = Vector2.Transform(reach, world[bone]);
+            float upper = Vector2.Distance(pivot, joint);
+            float lower = reach.Length();
+            Vector2 toTarget = target - pivot;
+            if (upper > 1e-4f && lower > 1e-4f && toTarget.LengthSquared() > 1e-8f)
+            {
+                // Law of cosines: the angle at the shoulder between the target and the upper arm.
+                float span = Math.Clamp(toTarget.Length(), MathF.Abs(upper - lower) + 1e-4f, upper + lower - 1e-4f);
+                float cos = Math.Clamp(((upper * upper) + (span * span) - (lower * lower)) / (2f * upper * span), -1f, 1f);
+                float side = Cross(hand - pivot, joint - pivot) < 0 ? -1f : 1f;
+                if (flipElbow)
+                {
+                    side = -side;
+                }
+                float turn = Wrap(Angle(toTarget) + (side * MathF.Acos(cos)) - Angle(joint - pivot));
+                float parentAngle = MathF.Atan2(world[parent].M12, world[parent].M11);
+                DeformRig.TurnBone(specs, pose, parent, parentAngle + turn);
+                DeformRig.PoseBones(specs, pose, world, local);
+            }
+        }
+
+        if (reach.LengthSquared() > 1e-8f)
+        {
+            Vector2 root = world[bone].Translation;
+            if ((target - root).LengthSquared() > 1e-8f)
+            {
+                DeformRig.TurnBone(specs, pose, bone, Angle(target - root) - Angle(reach));
+            }
+        }
+        return !pose.AsSpan().SequenceEqual(before);
+    }
+
+    /// <summary>The bone whose rest segment passes nearest <paramref name="point"/>.</summary>
+    private static int NearestRestBone(ReadOnlySpan<BoneSpec> specs, Vector2 point)
+    {
+        int best = 0;
+        float bestDistance = float.MaxValue;
+        for (int i = 0; i < specs.Length; i++)
+        {
+            Vector2 along = specs[i].Tip - specs[i].Origin;
+            float t = along.LengthSquared() < 1e-8f ? 0f
+                : Math.Clamp(Vector2.Dot(point - specs[i].Origin, along) / along.LengthSquared(), 0f, 1f);
+            float distance = Vector2.Distance(point, specs[i].Origin + (along * t));
+            if (distance < bestDistance)
+            {
+                bestDistance = distance;
+                best = i;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>
+    /// Reaches along the curve: the two curve points around where the attach's point is bound move
+    /// together with their handles, each by its share of the segment at that spot, until the
+    /// point the curve carries lands on <paramref name="target"/>. A few passes, since the curve's
+    /// turn moves the carried point as well. Writes the moves into <paramref name="pose"/> and
+    /// leaves <paramref name="rig"/> posed with it; <c>false</c> when nothing changed.
+    /// </summary>
+    private static bool ReachCurve(DeformRig rig, RigData rigData, Vector2[] pose, AttachAnchor anchor, Vector2 target)
+    {
+        const int Passes = 4;
+        ReadOnlySpan<ControlPoint> rest = rigData.Curve;
+        if (rig.Curve is not { } curve || rest.Length < 2 || pose.Length < rest.Length * 3)
+        {
+            return false;
+        }
+        Vector2[] point = [anchor.Rest];
+        var binding = new CurveBinding[1];
+        CurveRig.Bind(point, rest, binding);
+        int segment = Math.Min((int)binding[0].T, rest.Length - 2);
+        float u = binding[0].T - segment;
+        float near = ((1 - u) * (1 - u) * (1 - u)) + (3 * (1 - u) * (1 - u) * u);
+        float far = 1 - near;
+        float norm = (near * near) + (far * far);
+
+        Vector2[] before = (Vector2[])pose.Clone();
+        var at = new Vector2[1];
+        for (int pass = 0; pass < Passes; pass++)
+        {
+            curve.MapPoints(point, at);
+            Vector2 miss = target - at[0];
+            if (miss.LengthSquared() < 1e-6f)
+            {
+                break;
+            }
+            pose[segment * 3] += miss * (near / norm);
+            pose[(segment + 1) * 3] += miss * (far / norm);
+            rig.ApplyPose(new RigPose(pose));
+        }
+        return !pose.AsSpan().SequenceEqual(before);
+    }
+
     private static float Angle(Vector2 v) => MathF.Atan2(v.Y, v.X);
 
     /// <summary>The z of <c>a × b</c> — which side of <paramref name="a"/> holds <paramref name="b"/>.</summary>
@@ -181,6 +302,13 @@ public sealed partial class AnimationProject
 
 
     #endregion
+
+    /// <summary>
+    /// The drawing a swap holds on a strokes layer at <paramref name="time"/>, as the layer's own
+    /// swap provider gives it to the layer's snapshot; <c>null</c> when nothing is swapped in.
+    /// </summary>
+    private static DrawingDocument? DrawingSwapCel(Layer layer, float time) =>
+        layer.DrawingSwapProvider?.Invoke(time);
 
     /// <summary>
     /// A layer's drawing to show at <paramref name="frame"/> right now: the
