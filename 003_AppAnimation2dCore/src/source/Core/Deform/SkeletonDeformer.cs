@@ -77,6 +77,77 @@ public sealed partial class SkeletonDeformer : Deformer, IGizmoTarget {
         return Vector2.Distance(p, a + d * t);
     }
 
+    /// <summary>
+    /// The bone whose rest segment, joint to tip, passes nearest to a point at rest; the first of a tie.
+    /// </summary>
+    int NearestBone(Vector2 rest) {
+        var bind = _skeleton.BindWorld;
+        var bones = _skeleton.Bones;
+        int nearest = 0;
+        float best = float.MaxValue;
+        for (int b = 0; b < bones.Length; b++) {
+            var tip = Vector2.Transform(new Vector2(bones[b].Length, 0), bind[b]);
+            float d = DistanceToSegment(rest, bind[b].Translation, tip);
+            if (d < best) { best = d; nearest = b; }
+        }
+        return nearest;
+    }
+
+    /// <summary>
+    /// The handle nearest the cursor within <paramref name="radius"/>, a bone's root or its tip, in the working
+    /// space. On a tie the first one wins: a parent's tip before the child joint that sits on it, so grabbing an
+    /// elbow turns the upper arm.
+    /// </summary>
+    public bool TryHit(Vector2 cursor, float radius, out int handleId, out float distance) {
+        handleId = -1;
+        distance = radius;
+        _skeleton.ComputeWorld(_local, _world);
+        for (int bone = 0; bone < _skeleton.BoneCount; bone++) {
+            Consider(HandleId(bone, JointPart), _world[bone].Translation, cursor, ref handleId, ref distance);
+            Consider(HandleId(bone, TipPart), Tip(bone), cursor, ref handleId, ref distance);
+        }
+        return handleId >= 0;
+    }
+
+    static void Consider(int handle, Vector2 position, Vector2 cursor, ref int bestId, ref float bestDistance) {
+        float d = Vector2.Distance(position, cursor);
+        if (d >= bestDistance && bestId >= 0 || d > bestDistance) return;
+        bestDistance = d;
+        bestId = handle;
+    }
+
+    /// <summary>
+    /// Drags one joint of a bone to <paramref name="world"/>. The root moves the bone's joint there, the bones
+    /// below it following; the tip turns the bone about its joint until it points there, keeping its length.
+    /// Either way only that bone's local pose changes. A handle off the skeleton, or a point on the joint
+    /// itself (no direction to aim at), leaves the pose as it is.
+    /// </summary>
+    public void DragTo(int handleId, Vector2 world) {
+        int bone = handleId / 2;
+        if (handleId < 0 || bone >= _skeleton.BoneCount || !float.IsFinite(world.X) || !float.IsFinite(world.Y)) return;
+        _skeleton.ComputeWorld(_local, _world);
+        int parent = _skeleton.Bones[bone].Parent;
+        var parentWorld = parent == Bone.NoParent ? Matrix3x2.Identity : _world[parent];
+        if (!Matrix3x2.Invert(parentWorld, out var parentInverse)) return;
+
+        var moved = _world[bone];
+        if (handleId % 2 == JointPart) moved.Translation = world;
+        else {
+            var joint = moved.Translation;
+            var from = Tip(bone) - joint;
+            var to = world - joint;
+            if (from.LengthSquared() < 1e-8f || to.LengthSquared() < 1e-8f) return;
+            float turn = MathF.Atan2(to.Y, to.X) - MathF.Atan2(from.Y, from.X);
+            moved *= Matrix3x2.CreateRotation(turn, joint);
+        }
+        // world = local * parent world, so the local pose that puts the bone there:
+        SetLocalPose(bone, moved * parentInverse);
+    }
+
+    // The tip of a bone in the working space: along the bone's own X axis at its length, from the world
+    // pose last computed (callers compute it first).
+    Vector2 Tip(int bone) => Vector2.Transform(new Vector2(_skeleton.Bones[bone].Length, 0), _world[bone]);
+
     // The handle's joint in the working space.
     public Vector2 GetHandle(int handleId) {
         _skeleton.ComputeWorld(_local, _world);
