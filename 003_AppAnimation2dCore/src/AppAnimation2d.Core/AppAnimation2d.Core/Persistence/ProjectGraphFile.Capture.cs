@@ -59,4 +59,11 @@ internal static partial class ProjectGraphFile {
     return new GraphNodeFile(kind, graph.NameOf(id), graph.ColorOf(id), (byte)graph.FlagsOf(id),
         parentIndex, layerIndex, graph.PayloadOf(id), x, y, CaptureKeys(project, id), CapturePivot(project, id));
   }
+
+  /// <summary>
+  /// Las claves de movimiento de vuelta desde el archivo, para quien guarda claves fuera
+  /// del grafo (las capas). Una clave inválida hace lanzar, como en los controladores.
+  /// </summary>
+  internal static MotionKey[] MotionKeys(GraphKeyFile[] keys) =>
+      [.. keys.Select(static key => ToMotionKey(key) ?? throw Corrupt("tiene una clave de movimiento inválida"))];
 }

@@ -68,4 +68,21 @@ internal static partial class ProjectGraphFile {
       Characters = [.. links.Select(link => link with { Path = Path.GetRelativePath(folder, link.Path) })]
     };
   }
+
+  /// <summary>
+  /// La vuelta de <see cref="WithRelativeCharacters"/>: las rutas de los vínculos, absolutas
+  /// desde <paramref name="folder"/>, la carpeta del archivo que se abre. Una ruta que ya era
+  /// absoluta queda igual.
+  /// </summary>
+  public static GraphFile? WithAbsoluteCharacters(GraphFile? graph, string folder) {
+    if (graph?.Characters is not { } links) {
+      return graph;
+    }
+
+    return graph with {
+      Characters = [.. links.Select(link => link?.Path is null ? link
+          : link with { Path = Path.GetFullPath(Path.Combine(folder, link.Path)) })]
+    };
+  }
 }
+

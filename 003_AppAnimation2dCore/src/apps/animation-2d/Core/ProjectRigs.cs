@@ -57,6 +57,44 @@ internal static class ProjectRigs
             new RigOptions(file.RigidTip, file.KeepVolume, file.KeepLength, file.LocalBones)), showDeformers);
     }
 
+    /// <summary>
+    /// El rig de una capa en la forma del archivo, o null si la capa no lleva rig. La retícula
+    /// solo viaja con el modo de envolvente, que es el único que la lee de vuelta.
+    /// </summary>
+    public static RigFile? Capture(RigData? rig)
+    {
+        if (rig == null) return null;
+        var curve = new float[rig.Curve.Length * CurveStride];
+        for (var i = 0; i < rig.Curve.Length; i++)
+        {
+            var p = rig.Curve[i];
+            var o = i * CurveStride;
+            curve[o] = p.Position.X; curve[o + 1] = p.Position.Y;
+            curve[o + 2] = p.HandleIn.X; curve[o + 3] = p.HandleIn.Y;
+            curve[o + 4] = p.HandleOut.X; curve[o + 5] = p.HandleOut.Y;
+        }
+        var bones = new float[rig.Bones.Length * BoneStride];
+        for (var i = 0; i < rig.Bones.Length; i++)
+        {
+            var b = rig.Bones[i];
+            var o = i * BoneStride;
+            bones[o] = b.Origin.X; bones[o + 1] = b.Origin.Y;
+            bones[o + 2] = b.Tip.X; bones[o + 3] = b.Tip.Y;
+            bones[o + 4] = b.Parent;
+        }
+        var l = rig.Lattice;
+        float[] lattice = rig.Mode == DeformMode.Envelope ? [l.Origin.X, l.Origin.Y, l.Size.X, l.Size.Y] : [];
+        var keys = new RigKeyFile[rig.Keys.Length];
+        for (var i = 0; i < keys.Length; i++)
+        {
+            var k = rig.Keys[i];
+            keys[i] = new RigKeyFile(k.Frame, k.Easing, Flatten(k.Pose), k.CustomCurve?.ToStoredCode());
+        }
+        var options = rig.Options;
+        return new RigFile(rig.Mode, curve, lattice, l.Columns, l.Rows, bones, keys,
+            options.RigidTip, options.KeepVolume, options.KeepLength, options.LocalBones);
+    }
+
     /// <summary>x,y,x,y…</summary>
     private static float[] Flatten(RigPose pose)
     {
