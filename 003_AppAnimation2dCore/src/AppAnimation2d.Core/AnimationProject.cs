@@ -362,6 +362,10 @@ public sealed partial class AnimationProject
     public Vector2 ControllerPivot(NodeId controller) =>
         _controllerTracks.TryGetValue(controller, out MotionTrack? track) && track.Pivot is { } pivot ? pivot : Vector2.Zero;
 
+    /// <summary>Whether a controller has a pivot of its own (set by hand, by a joint, or on the first pose).</summary>
+    public bool HasControllerPivot(NodeId controller) =>
+        _controllerTracks.TryGetValue(controller, out MotionTrack? track) && track.Pivot is not null;
+
     /// <summary>
     /// Set a controller's pivot, undoably; ignored off a controller or for a point that is not finite.
     /// </summary>
@@ -433,8 +437,7 @@ public sealed partial class AnimationProject
         if (IsPosing)
         {
             ControllerPose pose = ControllerEditPose(controller, frame);
-            pose.X = x;
-            pose.Y = y;
+            pose = pose with { X = x, Y = y };
             TryPoseController(controller, frame, pose);
         }
         else

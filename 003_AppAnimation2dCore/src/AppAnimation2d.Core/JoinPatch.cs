@@ -7,6 +7,15 @@ public static class JoinPatch
 {
     public static bool CanJoin(StrokeSnapshot[] strokes, float opacity, Matrix3x2 transform) =>
         strokes.Length != 0 && opacity >= 1f && Matrix3x2.Invert(transform, out _);
+
+    /// <summary>The points moved by the matrix into a new array, their handles turned and scaled with them.</summary>
+    public static StrokePoint[] MovePoints(PointSlice points, Matrix3x2 matrix)
+    {
+        ReadOnlySpan<StrokePoint> source = points;
+        var moved = new StrokePoint[source.Length];
+        for (int i = 0; i < moved.Length; i++) moved[i] = source[i].Transformed(matrix);
+        return moved;
+    }
 }
 
 public readonly record struct JointSpec(float X, float Y, float Radius);

@@ -434,7 +434,7 @@ public sealed partial class AnimationProject
             if (TargetFor(node) is { } target && pad.IndexOf(target.Kind, target.Node) < 0)
                 pad.AddTarget(target);
         InsertPad(pad, _pads.Count);
-        History.Record(new PadListStep(this, pad, _pads.Count - 1, add: true));
+        History.Record(new PadListStep(this, pad, _pads.Count - 1, Adding: true));
         return pad;
     }
 
@@ -443,7 +443,7 @@ public sealed partial class AnimationProject
         if (FindPad(id) is not { } pad) return false;
         int index = _pads.IndexOf(pad);
         TakePad(pad);
-        History.Record(new PadListStep(this, pad, index, add: false));
+        History.Record(new PadListStep(this, pad, index, Adding: false));
         return true;
     }
 

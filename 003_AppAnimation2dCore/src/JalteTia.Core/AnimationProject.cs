@@ -264,7 +264,7 @@ public sealed partial class AnimationProject
     {
         _layers.Insert(index, layer);
         ConnectLayerNode(layer, index);
-        History.Record(new LayerStep(this, layer, index, added: true, detached: null));
+        History.Record(new LayerStep(this, layer, index, added: true, snapshot: null));
         StructureChanged?.Invoke();
     }
 
@@ -352,7 +352,7 @@ public sealed partial class AnimationProject
 
         _layers.RemoveAt(index);
         var snapshot = DetachLayerNode(layer);
-        History.Record(new LayerStep(this, layer, index, added: false, detached: snapshot));
+        History.Record(new LayerStep(this, layer, index, added: false, snapshot: snapshot));
         StructureChanged?.Invoke();
         return true;
     }

@@ -26,7 +26,7 @@ namespace AppAnimation2d.Core.Nodes
                 var group = previous.Group;
                 if (settings == group.Settings && settings.Mode != BlurMode.Motion && SameContent(inputs, ports, group.Content)) return false;
             }
-            var content = MaskNodeProcessor.Collect(inputs, ports);
+            var content = MaskNodeProcessor.Collect(inputs, ports, 0);
             object data = content.Length == 0 ? null : settings is null ? content : new EffectItem(new EffectGroup(content, settings, Motion(settings, content, inputs, ports, sources, context.Time)));
             if (Same(value.Data, data)) return false;
             value.Data = data;
@@ -35,7 +35,7 @@ namespace AppAnimation2d.Core.Nodes
 
         private EffectMotion Motion(EffectSettings settings, DrawItem[] content, ReadOnlySpan<NodeValue> inputs, ReadOnlySpan<int> ports, ReadOnlySpan<NodeId> sources, float time)
         {
-            if (settings.Mode != BlurMode.Motion || settings.Kind != BlurKind.Directional) return null;
+            if (settings.Mode != BlurMode.Motion || settings.Kind != EffectKind.Blur) return null;
             var matrices = System.Buffers.ArrayPool<Matrix3x2>.Shared.Rent(content.Length);
             var ids = System.Buffers.ArrayPool<NodeId>.Shared.Rent(content.Length);
             try

@@ -1323,6 +1323,11 @@ public sealed class Layer
     /// </summary>
     internal Func<bool>? InbetweenEnabled { get; set; }
 
+    /// <summary>Whether the inbetweens come on by themselves: for a vector layer whose node is in
+    /// <paramref name="graph"/> and drawn (not bypassed), whenever a time between whole frames is asked for.</summary>
+    internal bool IsInbetweenAuto(NodeGraph graph) =>
+        !IsRaster && graph.IsAlive(_node) && !graph.HasFlag(_node, NodeFlags.Disabled);
+
     private const int MaxInbetweens = 64;
     private const int MaxInbetweenInstants = 192;
     private Dictionary<int, Inbetween>? _inbetweens;

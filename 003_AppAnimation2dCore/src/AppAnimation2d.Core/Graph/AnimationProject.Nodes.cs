@@ -1,5 +1,6 @@
 using AppAnimation2d.Core.Nodes;
 using AppAnimation2d.Core.Perspective;
+using AppAnimation2d.Core.Puppeteer;
 using System.Numerics;
 
 namespace AppAnimation2d.Core;
@@ -20,11 +21,11 @@ public sealed partial class AnimationProject
         layer.ParentTransformProvider = frame => LayerParentTransform(layer, frame);
         layer.InbetweenEnabled = () => layer.IsInbetweenAuto(Graph);
         layer.PadRigProvider = frame => RigPoseForLayer(layer, frame);
-        layer.RigEditOffsetProvider = frame => layer.DeformerNode.IsNone ? default : Mesh.RigPreview.EditOffset(frame);
-        layer.RigKeyRedirect = (frame, displayed) => !layer.DeformerNode.IsNone && Mesh.RigPreview.RedirectKey(frame, displayed);
+        layer.RigEditOffsetProvider = frame => layer.DeformerNode.IsNone ? default : RigEditOffset(layer, frame);
+        layer.RigKeyRedirect = (frame, displayed) => !layer.DeformerNode.IsNone && TryPoseRig(layer, frame, displayed);
         layer.DrawingSwapProvider = frame => DrawingSwapFor(layer, frame);
-        layer.PadOpacityProvider = frame => LayerOpacityAt(layer, frame);
-        layer.PadShapeProvider = (frame, out sampleAt) => LayerShapeAt(layer, frame, out sampleAt);
+        layer.PadOpacityProvider = frame => PadOpacityAt(layer, frame);
+        layer.PadShapeProvider = (float frame, Vector2[] buffer, out PadShapeLayout layout) => PadShapeAt(layer, frame, buffer, out layout);
         layer.SoloChanged += () => OnSoloChanged(layer);
         _layersByNode[id.Index] = layer;
         layer.Changed += RefreshConnectedAfterEdit;
@@ -212,7 +213,7 @@ public sealed partial class AnimationProject
         }
         if (result is not ConnectResult.Ok) return result;
         var connect = Graph.TryConnect(from, fromPort, to, toPort, position);
-        if (connect is ConnectResult.Ok) History.Record(new CableStep(this, new Edge(from, fromPort, to, toPort), PositionOfCable(new Edge(from, fromPort, to, toPort)), add: true));
+        if (connect is ConnectResult.Ok) History.Record(new CableStep(this, new Edge(from, fromPort, to, toPort), PositionOfCable(new Edge(from, fromPort, to, toPort)), connected: true));
         return connect;
     }
 
@@ -222,7 +223,7 @@ public sealed partial class AnimationProject
         var edge = new Edge(from, fromPort, to, toPort);
         int position = PositionOfCable(edge);
         if (!Graph.Disconnect(from, fromPort, to, toPort)) return false;
-        History.Record(new CableStep(this, edge, position, add: false));
+        History.Record(new CableStep(this, edge, position, connected: false));
         return true;
     }
 
@@ -251,7 +252,7 @@ public sealed partial class AnimationProject
         if (kind == NodeKind.Drawing) { var layer = AddLayer(name); MoveNodes([(layer.Node, x, y)]); return layer.Node; }
         var id = Graph.Add(kind, name ?? kind.ToString());
         Graph.SetPosition(id, x, y);
-        History.Record(new NodeLifeStep(this, id, null, add: true));
+        History.Record(new NodeLifeStep(this, id, null, added: true));
         return id;
     }
 
@@ -289,7 +290,7 @@ public sealed partial class AnimationProject
         if (IsEffect(id)) return DissolveEffect(id);
         if (IsOrchestrator(id)) return DissolveOrchestrator(id);
         Graph.Remove(id, out var snapshot);
-        History.Record(new NodeLifeStep(this, id, snapshot, add: false));
+        History.Record(new NodeLifeStep(this, id, snapshot, added: false));
         return true;
     }
 

@@ -22,9 +22,7 @@ public static class MatteShape
         {
             return item;
         }
-        DrawItem solid = item.With();
-        solid.Strokes = Solid(item.Strokes);
-        return solid;
+        return item with { Strokes = Solid(item.Strokes) };
     }
 
     public static StrokeSnapshot[] Solid(StrokeSnapshot[] strokes) =>

@@ -24,7 +24,7 @@ public sealed class PatchCache
         get { lock (_gate) return _entries.Count; }
     }
 
-    internal DrawItem[]? Resolve(NodeId node, float time, ReadOnlySpan<DrawItem> inputs, bool[]? joined)
+    internal DrawItem[]? Resolve(NodeId node, float time, ReadOnlySpan<DrawItem> inputs, bool[]? joined = null)
     {
         var key = new Key(node.Index, BitConverter.SingleToInt32Bits(time));
         lock (_gate)

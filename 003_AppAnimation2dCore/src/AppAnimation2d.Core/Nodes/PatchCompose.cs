@@ -104,6 +104,10 @@ public record DrawItem(StrokeSnapshot[] Strokes, float Dx, float Dy, float Opaci
     ReferenceImage? Image, uint Card = 0, AppAnimation2d.Core.Raster.RasterCel? Pixels = null,
     int PixelsVersion = 0, LinearPart? Linear = null, float Depth = 0f)
 {
+    /// <summary>For the groups that draw their own content (<see cref="EffectItem"/>, <see cref="MaskedItem"/>):
+    /// no strokes of their own, in place, fully opaque.</summary>
+    protected DrawItem() : this([], 0f, 0f, 1f, null) { }
+
     /// <summary>The placement as a matrix: the linear part when present, plus the
     /// translation by Dx/Dy.</summary>
     public System.Numerics.Matrix3x2 Transform => Linear is { } L

@@ -476,7 +476,7 @@ public sealed partial class AnimationProject
         // Place the peg just off the layer's node.
         var (px, py) = Graph.PositionOf(layer.Node);
         Graph.SetPosition(peg, px, py - 70);
-        if (ConnectNodes(peg, 0, layer.Node, input: 0) != ConnectError.None) return NodeId.None;
+        if (ConnectNodes(peg, 0, layer.Node, 0) != ConnectResult.Ok) return NodeId.None;
         // Keep the layer's place in its hierarchy by parenting the peg where the layer was.
         var parent = Graph.ParentOf(layer.Node);
         if (!parent.IsNone) SetParentRecorded(peg, parent);

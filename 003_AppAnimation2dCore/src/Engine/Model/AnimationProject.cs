@@ -156,6 +156,15 @@ namespace AppAnimation2d.Core
                 if (e.From == node || e.To == node) return true;
             return false;
         }
+
+        /// <summary>Whether <see cref="InsertOnCable"/> would take <paramref name="node"/>: a live node
+        /// with no cables of its own, neither end of a cable that is there, nor the composite or the
+        /// display, with one input the cable's source feeds and one output its target takes.</summary>
+        public bool CanInsertOnCable(NodeId node, Edge cable) =>
+            Graph.IsAlive(node) && node != cable.From && node != cable.To
+            && node != CompositeNode && node != DisplayNode
+            && !HasCables(node) && PositionOfCable(cable) >= 0
+            && FindPorts(node, cable) is not null;
         #endregion
 
         #region Joints
@@ -558,7 +567,7 @@ namespace AppAnimation2d.Core
 
             int gap = CompositePosition(mask);
             Graph.Remove(mask, out var snapshot);
-            History.Record(new NodeLifeStep(this, mask, snapshot, remove: false));
+            History.Record(new NodeLifeStep(this, mask, snapshot, added: false));
             foreach (var layer in link?.Content ?? [])
                 ConnectNodes(OutputNodeOf(layer), 0, CompositeNode, 0,
                     position: gap >= 0 ? gap++ : -1);
@@ -568,6 +577,39 @@ namespace AppAnimation2d.Core
                     position: Math.Max(CompositePosition(OutputNodeOf(link!.Content[0])), 0));
             RestoreStacking(before);
             return true;
+        }
+
+        /// <summary>The mask link of <paramref name="mask"/> while it is in force, or null.</summary>
+        MaskLink? MaskLinkOf(NodeId mask)
+        {
+            foreach (var link in MaskLinks())
+                if (link.Mask == mask) return link;
+            return null;
+        }
+
+        /// <summary>Where <paramref name="node"/> is cabled into the composite, counted among the
+        /// composite's inputs from the bottom of the stack; -1 when it is not cabled there.</summary>
+        int CompositePosition(NodeId node)
+        {
+            var cabled = new NodeId[Math.Max(Graph.EdgeCount, 1)];
+            int n = Math.Min(Graph.InputsOf(CompositeNode, 0, cabled), cabled.Length);
+            return node.IsNone ? -1 : Array.IndexOf(cabled, node, 0, n);
+        }
+
+        /// <summary>The composite's inputs in the order <paramref name="order"/> stacks their
+        /// layers: each entry at the place of the topmost layer it brings. Inputs that bring no
+        /// layer are left out, which puts them after these.</summary>
+        NodeId[] CompositeOrder(Layer[] order)
+        {
+            var wanted = new List<NodeId>(order.Length);
+            foreach (var layer in order)
+            {
+                var entry = EntryUnder(layer, CompositeNode);
+                if (entry.IsNone) continue;
+                wanted.Remove(entry);
+                wanted.Add(entry);
+            }
+            return wanted.ToArray();
         }
 
         /// <summary>Reorder the composite's inputs to follow <paramref name="order"/>, recording

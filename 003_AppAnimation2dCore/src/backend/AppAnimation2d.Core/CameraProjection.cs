@@ -1,6 +1,7 @@
 using System.Numerics;
 using AppAnimation2d.Core.Camera;
 using AppAnimation2d.Core.Nodes;
+using AppAnimation2d.Core.Puppeteer;
 
 namespace AppAnimation2d.Core;
 
@@ -64,6 +65,19 @@ public sealed partial class AnimationProject
         if (Graph.IsPlaced(node))
             PlaceBeside(node, deformer);
         StructureChanged?.Invoke();
+    }
+
+    /// <summary>The cables leaving <paramref name="node"/>'s output, each with its place among the cables of the port it
+    /// enters; a list taken up front, so the caller may rewire them as it walks it.</summary>
+    private List<(Edge Edge, int Order)> CablesFrom(NodeId node)
+    {
+        var cables = new List<(Edge Edge, int Order)>();
+        foreach (Edge edge in Graph.Edges)
+        {
+            if (edge.From == node && edge.FromPort == 0)
+                cables.Add((edge, PositionOfCable(edge)));
+        }
+        return cables;
     }
 
     private void DissolveDeformer(Layer layer)
@@ -167,6 +181,100 @@ public sealed partial class AnimationProject
             MathF.Max(Canvas.Width, 1f) / 115.47f);
         return true;
     }
+
+    /// <summary>Whether the layer lies on a plane in depth (a wall or the floor) and is seen from the side when the camera
+    /// orbits, rather than standing up to face the camera.</summary>
+    public static bool IsPlaneIn(Layer layer) => layer.DepthPlane is DepthPlane.Wall or DepthPlane.Floor;
+
+    /// <summary>
+    /// A plane layer's projection through the camera: the map from the sheet (where <paramref name="placed"/> puts the
+    /// layer) to the image, laid on the layer's wall or floor through its feet at its distance. <paramref name="home"/>
+    /// is the feet on the sheet and that distance, which <see cref="OrbitSortOf"/> sorts by.
+    /// </summary>
+    internal PlaneMatrix PlaneInDepth(in DepthView view, Layer layer, in Matrix3x2 placed, float time, out Vector3 home)
+    {
+        float z = DistanceAt(layer, time);
+        Vector2 feet = OrbitAnchorOf(layer, in placed, time);
+        home = new Vector3(feet, z);
+        return DepthPlanes.MatrixOf(in view, layer.DepthPlane, feet, z, layer.KeepSize, out _);
+    }
+
+    /// <summary>
+    /// A standing layer's place in depth: the matrix that follows its own placement, scaling it by its distance and, with
+    /// the camera turned, carrying it round the orbit about its feet (found through <paramref name="placed"/>, which is
+    /// only read then). <paramref name="behind"/> says the layer is at or behind the eye and is not drawn.
+    /// <paramref name="home"/> is the feet on the sheet and the distance, which <see cref="OrbitSortOf"/> sorts by.
+    /// </summary>
+    internal Matrix3x2 PlaceInDepth(in DepthView view, Layer layer, in Matrix3x2 placed, float time, out bool behind,
+        out Vector3 home)
+    {
+        float z = DistanceAt(layer, time);
+        if (!view.HasOrbit)
+        {
+            home = new Vector3(view.Reference, z);
+            behind = view.IsBehind(z);
+            return view.MatrixOf(z, layer.KeepSize);
+        }
+        Vector2 feet = OrbitAnchorOf(layer, in placed, time);
+        home = new Vector3(feet, z);
+        return view.MatrixAt(feet, z, layer.KeepSize, out behind, out _);
+    }
+
+    /// <summary>
+    /// How far the orbit moves a layer in the drawing order: the depth its feet lose (or gain) going round the orbit, so
+    /// what turns away from the eye is drawn earlier and what turns towards it later. Zero without an orbit, or when the
+    /// camera keeps the stacking (<see cref="DepthView.SortByOrbit"/> off).
+    /// </summary>
+    internal float OrbitSortOf(in DepthView view, Layer layer, Vector3 home)
+    {
+        if (!view.HasOrbit || !view.SortByOrbit)
+            return 0f;
+        view.MatrixAt(new Vector2(home.X, home.Y), home.Z, layer.KeepSize, out _, out float finalZ);
+        return home.Z - finalZ;
+    }
+
+    /// <summary>Whether the layers are sorted by the orbit at <paramref name="time"/>: a depth camera turned, and sorting.</summary>
+    private bool OrbitSortsAt(float time) => TryDepthAt(time, out DepthView view) && view.HasOrbit && view.SortByOrbit;
+
+    /// <summary>The layer's <see cref="OrbitSortOf"/> at <paramref name="time"/>, its feet found through its whole transform.</summary>
+    private float OrbitSortAt(Layer layer, float time)
+    {
+        if (!TryDepthAt(time, out DepthView view))
+            return 0f;
+        Matrix3x2 total = layer.TotalTransformAt(time);
+        return OrbitSortOf(in view, layer, new Vector3(OrbitAnchorOf(layer, in total, time), DistanceAt(layer, time)));
+    }
+
+    /// <summary>
+    /// Where the layer stands on the sheet: the bottom centre of everything it draws over all its frames, carried by
+    /// <paramref name="placed"/>. Measured once per layer until the project changes, so a layer's feet do not jump with
+    /// each drawing; the canvas centre while it draws nothing.
+    /// </summary>
+    internal Vector2 OrbitAnchorOf(Layer layer, in Matrix3x2 placed, float time)
+    {
+        Vector2 feet = _orbitAnchors.GetOrAdd(layer.Node.Index, _ =>
+            _floorBoxes.GetOrAdd(layer.Node.Index, _ => FloorBoxOf(layer)) is { } box
+                ? new Vector2(box.CenterX, box.Bottom)
+                : CanvasCenter);
+        return Vector2.Transform(feet, placed);
+    }
+
+    /// <summary>The union of the layer's drawings over all its frames, in its own coordinates; null when it draws nothing.</summary>
+    private static Box? FloorBoxOf(Layer layer)
+    {
+        Box? box = null;
+        foreach (int frame in layer.CelFrames)
+        {
+            if (CelBox(layer, frame) is { } cel)
+                box = Join(box, cel);
+        }
+        return box;
+    }
+
+    /// <summary>Hands a pad the camera's turn, as a fraction of a whole turn, which a pad that follows the camera adds to its
+    /// own; one function shared by every pad.</summary>
+    private void LinkPadToCamera(PosePad pad)
+        => pad.CameraTurn = _yawTurns ??= time => TryDepthAt(time, out DepthView view) ? view.Yaw / 360f : 0f;
 
     public float DistanceAt(Layer layer, float time)
         => layer.Distance + layer.ZOffsetAt(time) + ChainZ(layer.Node, time);

@@ -11,8 +11,8 @@ internal static partial class ProjectGraphFile {
   private static BackdropFile[]? CaptureBackdrops(AnimationProject project, Dictionary<int, int> position) {
     var backdrops = new List<BackdropFile>();
     foreach (Backdrop backdrop in project.Notes.Backdrops) {
-      int scope = backdrop.Scope.IsNone ? -1
-          : project.Graph.IsAlive(backdrop.Scope) && position.TryGetValue(backdrop.Scope.Index, out int s)
+      int scope = backdrop.Scope is not { IsNone: false } owner ? -1
+          : project.Graph.IsAlive(owner) && position.TryGetValue(owner.Index, out int s)
               ? s : -2;
       if (scope == -2) {
         continue; // un grupo que ya no está: la nota se deja

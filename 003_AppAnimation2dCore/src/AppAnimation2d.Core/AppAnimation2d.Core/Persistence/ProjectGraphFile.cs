@@ -146,8 +146,8 @@ internal static partial class ProjectGraphFile {
         continue; // el display y la cámara no entran en la escena
       }
 
-      EdgeResult result = graph.TryConnect(ids[edge.From], edge.FromPort, ids[edge.To], edge.ToPort);
-      if (result != EdgeResult.Ok) {
+      ConnectResult result = graph.TryConnect(ids[edge.From], edge.FromPort, ids[edge.To], edge.ToPort);
+      if (result != ConnectResult.Ok) {
         Trace.TraceWarning($"Importar personaje: se descarta un cable que no es válido");
       }
     }
@@ -159,7 +159,7 @@ internal static partial class ProjectGraphFile {
         throw Corrupt("un cable apunta a un nodo que no existe");
       }
 
-      if (graph.TryConnect(ids[edge.From], edge.FromPort, ids[edge.To], edge.ToPort) != EdgeResult.Ok) {
+      if (graph.TryConnect(ids[edge.From], edge.FromPort, ids[edge.To], edge.ToPort) != ConnectResult.Ok) {
         throw Corrupt("un cable no es válido (puerto, tipo, duplicado o ciclo)");
       }
     }
@@ -223,13 +223,13 @@ internal static partial class ProjectGraphFile {
                  NodeFlags.Visible, NodeFlags.Locked, NodeFlags.Collapsed, NodeFlags.Disabled,
                  NodeFlags.Patch, NodeFlags.Inverted, NodeFlags.Folded,
                }) {
-        graph.SetFlag(id, flag, (nodes[i].Flags & (byte)flag) != 0, silent: true);
+        graph.SetFlag(id, flag, (nodes[i].Flags & (byte)flag) != 0, raise: false);
       }
       if ((nodes[i].Flags & (byte)NodeFlags.Positioned) != 0) {
-        graph.SetPosition(id, nodes[i].X, nodes[i].Y, silent: true);
+        graph.SetPosition(id, nodes[i].X, nodes[i].Y, raise: false);
       }
       if (graph.KindOf(id) != NodeKind.Drawing || nodes[i].Layer < 0) {
-        graph.SetName(id, nodes[i].Name ?? "", silent: true);
+        graph.SetName(id, nodes[i].Name ?? "", raise: false);
       }
     }
 

@@ -94,6 +94,10 @@ public sealed class NodeEvaluator
 
     private readonly object _gate = new();
 
+    /// <summary>Evalúa con las <paramref name="flags"/> como clave de la pasada.</summary>
+    public NodeValue Evaluate(NodeId root, int frame, EvaluationFlags flags, float subFrame = 0f) =>
+        Evaluate(root, frame, (int)flags, subFrame);
+
     public NodeValue Evaluate(NodeId root, int frame, int key = 0, float subFrame = 0f)
     {
         lock (_gate)

@@ -108,8 +108,8 @@ public sealed partial class AnimationProject
     public NodeId AddCamera()
     {
         using var step = History.Group();
-        var camera = Graph.Add(NodeKind.Camera);
-        History.Record(new NodeLifeStep(this, camera, null, create: true));
+        var camera = Graph.Add(NodeKind.Camera, "Camera");
+        History.Record(new NodeLifeStep(this, camera, null, added: true));
 
         // The camera takes the place the display held: between it and whatever
         // that eats the frame, wherever that is, it adds a framing and no more.
@@ -123,9 +123,8 @@ public sealed partial class AnimationProject
         // Its framing keeps the output size the cameras already have, or the canvas.
         var (width, height) = HasCamera ? OutputSizeOfFirst() : (Canvas.Width, Canvas.Height);
 
-        var bank = _bank with { };
-        bank.Entries = [.. _bank.Entries, new CameraEntry(camera,
-            new CameraState(CameraSettings.Default(width, height), []))];
+        var bank = _bank with { Entries = [.. _bank.Entries, new CameraEntry(camera,
+            new CameraState(CameraSettings.Default(width, height), []))] };
         WriteBank(bank);
         _editingCamera = camera;
         MakeRoomForCamera(camera);
@@ -168,7 +167,7 @@ public sealed partial class AnimationProject
 
         if (_editingCamera == camera) _editingCamera = NodeId.None;
         Graph.Remove(camera, out var snapshot);
-        History.Record(new NodeLifeStep(this, camera, snapshot, create: false));
+        History.Record(new NodeLifeStep(this, camera, snapshot, added: false));
         ConnectNodes(composite, 0, display, 0);
         if (!HasCamera && Graph.IsPlaced(DisplayNode))
             Graph.SetPosition(DisplayNode,
@@ -199,11 +198,9 @@ public sealed partial class AnimationProject
     public bool SetCameraCut(int frame, NodeId camera)
     {
         if (frame < 0 || EntryOf(camera) < 0 || !Graph.IsAlive(camera)) return false;
-        var bank = _bank with { };
         var cuts = new List<CameraCut>(_bank.Cuts.Where(c => c.Frame != frame));
         cuts.Add(new CameraCut(frame, camera));
-        bank.Cuts = SortedCuts(cuts);
-        WriteBank(bank);
+        WriteBank(_bank with { Cuts = SortedCuts(cuts) });
         return true;
     }
 
@@ -223,11 +220,9 @@ public sealed partial class AnimationProject
     {
         var cut = _bank.Cuts.FirstOrDefault(c => c.Frame == from);
         if (cut is null || from == to || to < 0) return false;
-        var bank = _bank with { };
         var cuts = new List<CameraCut>(_bank.Cuts.Where(c => c.Frame != from && c.Frame != to));
         cuts.Add(cut with { Frame = to });
-        bank.Cuts = SortedCuts(cuts);
-        WriteBank(bank);
+        WriteBank(_bank with { Cuts = SortedCuts(cuts) });
         return true;
     }
 
