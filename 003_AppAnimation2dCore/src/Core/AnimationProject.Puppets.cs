@@ -326,6 +326,9 @@ public sealed partial class AnimationProject
     public int PosingPadId => _posing?.pad.Id ?? 0;
     public int PosingCell => _posing?.cell ?? -1;
 
+    /// <summary>Whether a cell is being posed, so controller edits go to it rather than to the keys.</summary>
+    public bool IsPosing => _posing is not null;
+
     /// <summary>Starts posing a cell: the pad's preview moves to the cell's
     /// position, and manipulator edits go to that cell until
     /// <see cref="EndPosing"/>.</summary>

@@ -481,6 +481,10 @@ public sealed partial class AnimationProject
         Engine.Register(NodeKind.Mask, new MaskNodeProcessor(Graph));
         Engine.Register(NodeKind.Effect, new EffectNodeProcessor(this));
         Engine.Register(NodeKind.Attach, new AttachNodeProcessor(this));
+        // The kinds that draw nothing of their own, and raster nodes, drawn like any layer's.
+        Engine.Register(NodeKind.Raster, new LayerNodeProcessor(this));
+        Engine.Register(NodeKind.SavedGraph, new SilentNodeProcessor());
+        Engine.Register(NodeKind.Backdrop, new SilentNodeProcessor());
         Graph.Changed += change =>
         {
             if (change.Kind is NodeChangeKind.StateChanged or NodeChangeKind.MotionChanged

@@ -17,9 +17,9 @@ public enum NodeKind : byte
     SavedGraph,
     Raster,
     Backdrop,
-    Orchestrator,
 
     // Los nombres con que la App llama a los mismos nodos.
+    Orchestrator = Composite,
     Attachment = Attach,
     Controller = Peg,
     Image = Raster,

@@ -57,6 +57,27 @@ public static partial class ConnectionSuggestions
         return trimmed;
     }
 
+    /// <summary>The kinds a new node could be made of to take this output: those with an input its type meets.
+    /// Nothing for a node or port that is not there.</summary>
+    private static List<NodeKind> NewKindsForOutput(NodeGraph graph, NodeId from, int fromPort)
+    {
+        var kinds = new List<NodeKind>(Creatable.Length);
+        if (!graph.IsAlive(from)) return kinds;
+        var outputs = NodePorts.Outputs(graph.KindOf(from));
+        if ((uint)fromPort >= (uint)outputs.Length) return kinds;
+        var type = outputs[fromPort].Type;
+        foreach (var kind in Creatable)
+        {
+            foreach (var input in NodePorts.Inputs(kind))
+            {
+                if (!NodePorts.Compatible(type, input.Type)) continue;
+                kinds.Add(kind);
+                break;
+            }
+        }
+        return kinds;
+    }
+
     private static float Distance(NodeGraph graph, NodeId node, Vector2 point)
     {
         var (x, y) = graph.PositionOf(node);
