@@ -25,6 +25,12 @@ public enum NodeKind : byte
     Image = Raster,
     Layer = Drawing,
     LayerRef = Drawing,
+    Node = Drawing,
+    Drawable = Peg,
+    Puppet = Peg,
+    Transformation = Deformer,
+    Weight = Attach,
+    Expression = Composite,
 }
 
 /// <summary>Las banderas de un nodo; se guardan en un byte.</summary>

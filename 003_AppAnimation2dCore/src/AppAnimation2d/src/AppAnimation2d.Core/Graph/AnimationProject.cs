@@ -108,7 +108,7 @@ public sealed partial class AnimationProject
     public NodeId AddCamera()
     {
         using var step = History.Group();
-        var camera = Graph.Add(NodeKind.Camera, "Camera");
+        var camera = Graph.Add(NodeKind.Camera, "");
         History.Record(new NodeLifeStep(this, camera, null, added: true));
 
         // The camera takes the place the display held: between it and whatever
