@@ -16,6 +16,7 @@ public enum EffectKind
     Shading = Shade,
     Adjust = Color,
     ColorFilter = Color,
+    Opacity = Fade,
 }
 
 /// <summary>Cómo desenfoca un efecto de desenfoque. Los pintores lo pasan a los shaders por número.</summary>
@@ -34,6 +35,17 @@ public enum BlurMode
     Motion,
     Streak,
     None,
+
+    // Los nombres con que la App llama a los mismos desenfoques.
+    Off = None,
+    Background = Gaussian,
+    Linear = Directional,
+    Center = Radial,
+    Zoom = Radial,
+    Rotational = Spin,
+    Liquid = Spin,
+    Focus = Band,
+    Tilt = Band,
 }
 
 /// <summary>La calidad del desenfoque: Auto baja la calidad mientras se reproduce.</summary>

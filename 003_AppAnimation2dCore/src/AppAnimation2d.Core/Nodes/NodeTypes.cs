@@ -51,6 +51,11 @@ public enum NodeFlags : byte
     Positioned = Placed,
     Bypassed = Disabled,
     InvertMatte = Inverted,
+
+    // Los nombres con que la App maneja el ojo del nodo: todos encienden y apagan Visible.
+    Mute = Visible,
+    Hidden = Visible,
+    Off = Visible,
 }
 
 /// <summary>Lo que la red guarda de cada nodo, junto a su tipo.</summary>
@@ -112,9 +117,15 @@ public enum ConnectResult
     Incompatible,
     /// <summary>La conexión cerraría un ciclo.</summary>
     Cycle,
+    /// <summary>Los dos puertos son de salida, o los dos de entrada.</summary>
+    SameDirection,
 
     Allowed = Ok,
     Compatible = Ok,
+    Done = Ok,
+    /// <summary>Los nombres con que la App dice que la conexión reemplaza a la que ocupa la entrada.</summary>
+    ReplacesInput = Occupied,
+    Replaced = Occupied,
 }
 
 /// <summary>Qué lleva un puerto.</summary>
