@@ -13,15 +13,11 @@ namespace AppAnimation2d.Core;
 public sealed partial class AnimationProject
 {
     /// <summary>
-    /// Everything above a layer at <paramref name="frame"/>: the controller or attach it hangs from, then the
-    /// orchestrators between it and the master, the same moves the engine gives its drawing.
+    /// What a layer hangs from at <paramref name="frame"/>: the controller chain or the attach above it, as the engine
+    /// wires it into the layer's node. Its place in depth and the orchestrators' look come after the layer's whole
+    /// transform (<see cref="DepthMatrixOf"/>, <see cref="OrchestratorLookOf"/>).
     /// </summary>
-    private Matrix3x2 LayerParentTransform(Layer layer, float frame)
-    {
-        var parent = ParentMatrixOf(layer, frame);
-        var look = OrchestratorLookOf(layer);
-        return look.Matrix.IsIdentity ? parent : parent * look.Matrix;
-    }
+    private Matrix3x2 LayerParentTransform(Layer layer, float frame) => ParentMatrixOf(layer, frame);
 
     /// <summary>
     /// The rig pose the pads add to a layer's own at <paramref name="time"/>: the sum of every rig target on it sized for
@@ -70,12 +66,8 @@ public sealed partial class AnimationProject
 
     /// <summary>
     /// Where a node placed its drawing at <paramref name="time"/>, as the engine places it: a layer's (or its deformer's)
-    /// offset, the controller or attach above it, and its place in depth. Null for a node with no layer behind it.
+    /// whole transform, then its place in depth. Null for a node with no layer behind it.
     /// </summary>
-    private Matrix3x2? SourceTransformAt(NodeId source, float time)
-    {
-        if (OwnerLayerOf(source) is not { } layer) return null;
-        var (x, y) = layer.OffsetAt(time);
-        return Matrix3x2.CreateTranslation(x, y) * ParentMatrixOf(layer, time) * DepthMatrixOf(layer, time);
-    }
+    private Matrix3x2? SourceTransformAt(NodeId source, float time) =>
+        OwnerLayerOf(source) is { } layer ? layer.TotalTransformAt(time) * DepthMatrixOf(layer, time) : null;
 }
