@@ -382,7 +382,7 @@ public sealed partial class AnimationProject
     /// <summary>The pads' rig offset for a layer at a frame while a cell is being
     /// posed; null otherwise.</summary>
     private RigPose? RigEditOffset(Layer layer, float frame)
-        => _posing is null ? null : PadRigOffset(layer, frame);
+        => _posing is null ? null : RigPoseForLayer(layer, frame);
 
     /// <summary>Consumes a rig solve while a cell is being posed: stores the offset
     /// that leaves the solved pose in the viewport, with the cell's own earlier

@@ -185,21 +185,21 @@ public sealed partial class AnimationProject
     /// <summary>
     /// A layer's drawing to show at <paramref name="frame"/> right now: the
     /// swapped-in cel of a strokes layer while a swap holds it
-    /// (<see cref="DrawingSwapCel"/>), the layer's own cel otherwise, <c>null</c>
+    /// (<see cref="DrawingSwapFor"/>), the layer's own cel otherwise, <c>null</c>
     /// on an empty frame.
     /// </summary>
     public DrawingDocument? ShownCel(Layer layer, int frame, float time) =>
-        (layer.IsRaster ? null : DrawingSwapCel(layer, time)) ?? layer.PeekCel(frame);
+        (layer.IsRaster ? null : DrawingSwapFor(layer, time)) ?? layer.PeekCel(frame);
 
     /// <summary>
     /// Brings a swapped-in drawing back to the layer's own cel: its strokes
     /// replace the layer's own drawing at <paramref name="frame"/>. Undoable;
-    /// <c>false</c> when no swap holds a drawing here (<see cref="DrawingSwapCel"/>)
+    /// <c>false</c> when no swap holds a drawing here (<see cref="DrawingSwapFor"/>)
     /// or the layer's own cel already has those strokes. <b>Thread:</b> UI thread.
     /// </summary>
     public bool BringShownDrawing(Layer layer, int frame, float time)
     {
-        if (layer.IsRaster || DrawingSwapCel(layer, time) is not { } shown)
+        if (layer.IsRaster || DrawingSwapFor(layer, time) is not { } shown)
         {
             return false;
         }
