@@ -346,6 +346,9 @@ public sealed partial class AnimationProject
     public int PosingPadId => _posing?.pad.Id ?? 0;
     public int PosingCell => _posing?.cell ?? -1;
 
+    /// <summary>Whether a cell is being posed, so controller edits go to it rather than to the keys.</summary>
+    public bool IsPosing => _posing is not null;
+
     /// <summary>Starts posing a cell: the pad's preview moves to the cell's
     /// position, and manipulator edits go to that cell until
     /// <see cref="EndPosing"/>.</summary>
@@ -399,7 +402,7 @@ public sealed partial class AnimationProject
     /// <summary>The pads' rig offset for a layer at a frame while a cell is being
     /// posed; null otherwise.</summary>
     private RigPose? RigEditOffset(Layer layer, float frame)
-        => _posing is null ? null : PadRigOffset(layer, frame);
+        => _posing is null ? null : RigPoseForLayer(layer, frame);
 
     /// <summary>Consumes a rig solve while a cell is being posed: stores the offset
     /// that leaves the solved pose in the viewport, with the cell's own earlier

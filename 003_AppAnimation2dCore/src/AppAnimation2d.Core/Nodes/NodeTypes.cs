@@ -17,14 +17,20 @@ public enum NodeKind : byte
     SavedGraph,
     Raster,
     Backdrop,
-    Orchestrator,
 
     // Los nombres con que la App llama a los mismos nodos.
+    Orchestrator = Composite,
     Attachment = Attach,
     Controller = Peg,
     Image = Raster,
     Layer = Drawing,
     LayerRef = Drawing,
+    Node = Drawing,
+    Drawable = Peg,
+    Puppet = Peg,
+    Transformation = Deformer,
+    Weight = Attach,
+    Expression = Composite,
 }
 
 /// <summary>Las banderas de un nodo; se guardan en un byte.</summary>
@@ -45,6 +51,11 @@ public enum NodeFlags : byte
     Positioned = Placed,
     Bypassed = Disabled,
     InvertMatte = Inverted,
+
+    // Los nombres con que la App maneja el ojo del nodo: todos encienden y apagan Visible.
+    Mute = Visible,
+    Hidden = Visible,
+    Off = Visible,
 }
 
 /// <summary>Lo que la red guarda de cada nodo, junto a su tipo.</summary>
@@ -106,9 +117,15 @@ public enum ConnectResult
     Incompatible,
     /// <summary>La conexión cerraría un ciclo.</summary>
     Cycle,
+    /// <summary>Los dos puertos son de salida, o los dos de entrada.</summary>
+    SameDirection,
 
     Allowed = Ok,
     Compatible = Ok,
+    Done = Ok,
+    /// <summary>Los nombres con que la App dice que la conexión reemplaza a la que ocupa la entrada.</summary>
+    ReplacesInput = Occupied,
+    Replaced = Occupied,
 }
 
 /// <summary>Qué lleva un puerto.</summary>
