@@ -1,4 +1,3 @@
-using AppAnimation2d.App.Extensions;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;

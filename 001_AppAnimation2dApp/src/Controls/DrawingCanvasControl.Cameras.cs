@@ -4,7 +4,6 @@ using Avalonia.Media;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Camera;
-using AppAnimation2d.Rendering.Cameras;
 using Geometry = Avalonia.Media.Geometry;
 using IBrush = Avalonia.Media.IBrush;
 using IPen = Avalonia.Media.IPen;

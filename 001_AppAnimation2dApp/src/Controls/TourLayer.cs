@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
 using AppAnimation2d.App.Controls;
-using AppAnimation2d.App.Graphics;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.Core;

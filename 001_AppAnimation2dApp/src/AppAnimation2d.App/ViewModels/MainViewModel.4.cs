@@ -7,12 +7,9 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Audio;
-using AppAnimation2d.Core.Commands;
 using AppAnimation2d.Core.Nodes;
-using AppAnimation2d.Core.Project;
 using AppAnimation2d.Core.Puppeteer;
 using AppAnimation2d.Core.Samples;
-using AppAnimation2d.Core.Strokes;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Nodes;
 using AppAnimation2d.Rendering;
-using AppAnimation2d.App.Rendering;
 using AppAnimation2d.App.ViewModels;
 
 namespace AppAnimation2d.App.Controls;

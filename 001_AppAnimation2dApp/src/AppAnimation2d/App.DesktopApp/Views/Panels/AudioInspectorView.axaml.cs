@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using AppAnimation2d.Rendering;
-using AppAnimation2d.Core.Models;
-using AppAnimation2d.Rendering.Audio;
 
 namespace AppAnimation2d.App.Views.Panels;
 

@@ -5,9 +5,6 @@ using Avalonia.Media;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.Core.Audio;
 using AppAnimation2d.Core.Nodes;
-using AppAnimation2d.Core.Nodes.Nodes;
-using AppAnimation2d.Core.Parameters.Float;
-using AppAnimation2d.Core.Parameters.Int;
 
 namespace AppAnimation2d.App.Controls;
 
