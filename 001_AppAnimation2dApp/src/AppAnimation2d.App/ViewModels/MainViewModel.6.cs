@@ -584,9 +584,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool animaticView;
 
-    /// <summary>Loop the art playback (off plays once and rests on the last frame).</summary>
-    [ObservableProperty]
-    private bool animaticLoop = true;
+    // animaticLoop: the built copy is in MainViewModel.cs.
 
     /// <summary>The art layer being drawn on.</summary>
     [ObservableProperty]
@@ -611,9 +609,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool dimOtherArts;
 
-    /// <summary>The sound track rows.</summary>
-    [ObservableProperty]
-    private IReadOnlyList<AudioTrackRowViewModel> audioRows;
+    // audioRows: the built copy is in MainViewModel.cs (with its [] initializer).
 
     /// <summary>The current sound selection.</summary>
     [ObservableProperty]

@@ -22,33 +22,7 @@ namespace AppAnimation2d.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-	[RelayCommand] private void PlayAnimatic() { AnimaticView = true; IsPlaying = true; }
-
-	[RelayCommand] private void FitAnimationToStory() { StoryFitGuide(); }
-	[RelayCommand] private void CycleArt() { Art = Art.Next(ShowMaskArt); }
-	[RelayCommand] private void SplitArt() => Art = Art == RenderArt.Split ? RenderArt.Art : RenderArt.Split;
-	[RelayCommand] private void OpenExport() => IsExportOpen = true;
-
-	[RelayCommand] private void RotateViewLeft() => RotateViewBy(-15);
-	[RelayCommand] private void RotateViewRight() => RotateViewBy(15);
-	[RelayCommand] private void ResetViewRotation() => ResetView();
-	[RelayCommand] private void AddWhiteBackground() { _ = EnsureWhiteBackAsync(); }
-	[RelayCommand] private void ToggleMirrorView() => ViewFlipped = !ViewFlipped;
-	[RelayCommand] private void ToggleManipulator() => IsRigOpen = !IsRigOpen;
-	[RelayCommand] private void ShowSelectedDeformers() => ManipulatorTab = 2;
-	[RelayCommand] private void ShowControl() => ManipulatorTab = 1;
-	[RelayCommand] private void HideAllControls() { ShowManipulators = false; ShowManipFaces = false; ShowManipBodies = false; ShowManipControls = false; }
-	[RelayCommand] private void ToggleThroughCamera() => ThroughCamera = !ThroughCamera;
-
-	[RelayCommand] private void AddOrSelectCamera() { if (Project.Timeline.Cameras.Count > 0) AddAnotherCamera(); else { ThroughCamera = true; AddAnotherCamera(); } }
-	[RelayCommand] private void AddAnotherCamera() { }
-
-	[RelayCommand] private async Task SetLanguageAsync(string code) => await SetLanguage(code);
-	[RelayCommand] private void ToggleOnion() => OnionOn = !OnionOn;
-	[RelayCommand] private void ToggleMorphPreview() => MorphPreview = !MorphPreview;
-	[RelayCommand] private void CopyCels() => CopyFrame();
-	[RelayCommand(CanExecute = nameof(CanPaste))] private void PasteCels() => PasteFrame();
-	[RelayCommand] private void DuplicateFrame() { Range = Range.Expand(Project.FrameCount, CurrentFrame, 1, 1); MakeUniqueNamesAfter(CurrentFrame, Range.End, Project.Templates); }
+	// One-line commands over members that exist nowhere: the built commands are in MainViewModel.cs, MainViewModel.2.cs and src/App/AppAnimation2d.App/ViewModels/MainViewModel.2.cs.
 
 	// Starting play leaves any sketch panel, starts from the range when there is one and
 	// plays the sound only at the real rate or while recording; stopping snaps to the frame.
@@ -158,18 +132,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	}
 
 	// The onion look is a preference: it goes to the settings file and is saved at once.
-	[ObservableProperty]
-	private OnionLook onion;
+	// onion: the built copy is in MainViewModel.cs (read from the settings).
 	partial void OnOnionChanged(OnionLook value) { SettingsService.Set(c => c with { Onion = value }); _ = SettingsService.SaveAsync();
 		OnPropertyChanged(nameof(OnionBefore)); OnPropertyChanged(nameof(OnionAfter));
 		OnPropertyChanged(nameof(OnionOpacity)); OnPropertyChanged(nameof(OnionText)); }
 
 	// View > Play speed: a factor on the real rate, 1 the real rate. The sound plays along only
 	// at the real rate. Stop and play again, so the clock restarts at the rate just set.
-	[ObservableProperty] private double playSpeed = 1;
+	// playSpeed: the built copy is in MainViewModel.cs.
 	partial void OnPlaySpeedChanged(double value) { OnPropertyChanged(nameof(PlaySpeedText)); OnPropertyChanged(nameof(PlaySpeedTip)); if (IsPlaying) { IsPlaying = false; IsPlaying = true; } }
 
-	[ObservableProperty] private double interfaceScale = 5;
+	// interfaceScale: the built copy is in MainViewModel.cs (= 1, a scale factor for InterfaceTransform).
 	partial void OnInterfaceScaleChanged(double value) => OnPropertyChanged(nameof(InterfaceTransform));
 
 	partial void OnRangeStartChanged(int value) => RangeChanged();

@@ -18,30 +18,15 @@ namespace AppAnimation2d.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private bool animaticView;
-
-    [NotifyPropertyChangedFor(nameof(IsArtDetail), nameof(IsArtLine), nameof(IsArtTone),
-        nameof(IsArtColor), nameof(IsArtUnderlay), nameof(ShowShadeOptions))]
-    [ObservableProperty]
-    private ArtLayer drawArt = ArtLayer.Off;
-
-    [NotifyPropertyChangedFor(nameof(ShowsDetail), nameof(ShowsLine), nameof(ShowsTone),
-        nameof(ShowsColor), nameof(ShowsUnderlay))]
-    [ObservableProperty]
-    private int hiddenArts;
-
-    [ObservableProperty]
-    private bool dimOtherArts;
+    // animaticView, drawArt, hiddenArts, dimOtherArts: the built copies are in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs (drawArt = ArtLayer.Detail; ArtLayer has no Off).
 
     private const int MaxAudioPerImport = 20;
     private ExportQueueViewModel? _exportQueue;
 
-    [ObservableProperty]
-    private AudioSelection? audioSelection;
+    // audioSelection: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
 
     private AudioInspectorViewModel? _audioInspector;
-    private static readonly TimeSpan AutosaveTick;
+    // AutosaveTick: the built copy, with its value, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private string? _lastSnapshot;
     private int _autosaveGeneration;
     private bool _isAutosaving;
@@ -54,11 +39,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private double canvasRotation;
 
-    private static readonly string[] CanvasViewIds =
-    {
-        "none", "canvas", "camera", "turn15", "turn30", "turn45",
-        "turn60", "turn90", "turn120", "turn180",
-    };
+    // CanvasViewIds: the built copy is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs (the view.* ids CanvasViewCommandFor is asked for).
 
     [ObservableProperty]
     private bool canvasMirrored;
@@ -121,11 +102,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double currentSubFrame;
 
-    private static readonly Dictionary<ToolKind, string> ShapeIcons = new()
-    {
-        [ToolKind.Pencil] = "✏", [ToolKind.Line] = "╱",
-        [ToolKind.Ellipse] = "◯",
-    };
+    // ShapeIcons: the built copy is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs (path data, read by Geometry.Parse in ShapeIcon).
 
     [ObservableProperty]
     private int selectionStart;
@@ -139,14 +116,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool throughCamera;
 
-    private static readonly PropertyChangedEventArgs HasCameraChanged;
+    // HasCameraChanged: the built copy, with its value, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private bool _structureRebuildQueued;
     private int _cellsFrame;
     private (int, int)? _onlyFrames;
     private DepthPanelViewModel? _depthPanel;
     private DrawingsViewModel? _drawings;
-    private static readonly PropertyChangedEventArgs FileNameChanged;
-    private static readonly PropertyChangedEventArgs FileTipChanged;
+    // FileNameChanged, FileTipChanged: the built copies, with their values, are in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private List<(MotionKey[], RigKey[])>? _keyClipboard;
 
     [ObservableProperty]
@@ -179,7 +155,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private const int MaxImagesPerImport = 20;
     private PerspectivePanelViewModel? _perspectivePanel;
-    private static readonly double[] Speeds;
+    // Speeds: the built copy, with its values, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private PuppetAssistantViewModel? _puppet;
     private ImagePuppetAssistantViewModel? _imagePuppet;
     private PuppeteerViewModel? _puppeteer;
@@ -198,7 +174,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private CancellationTokenSource? _takeStop;
     private DispatcherTimer? _takeTimer;
     private bool _finishing;
-    private static readonly PropertyChangedEventArgs[] RigChanged;
+    // RigChanged: the built copy, with its values, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private const uint SoftShadow = 0xFFC4BCD6u;
     private const uint DeepShadow = 0xFF8C82A8u;
     private const uint WarmLight = 0xFF6B5A3Cu;
@@ -240,12 +216,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private bool autoTaperStrokes;
 
-    private static readonly (float on, float gap)[] DashPatterns =
-    {
-        (12, 6), (10, 5), (6, 6), (18, 10),
-    };
+    // DashPatterns: the built copy is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs (solid first, in step with DashKeys).
 
-    private static readonly string[] DashKeys;
+    // DashKeys: the built copy, with its values, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
 
     [ObservableProperty]
     private StrokeJoin brushJoin;
@@ -260,10 +233,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private const double Pull = 0.08;
     private bool _frameTicking;
     private double _tickElapsed;
-    private static readonly string[] ChipProperties = { nameof(LivePlaceFps), nameof(OutputSpeed), nameof(FolderName) };
+    // ChipProperties: the built copy is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs (the chip properties RefreshChips raises).
     private LayerRowViewModel? _rowAnchor;
-    private static readonly string[] LookProperties;
-    private static readonly double[] SizeSteps;
+    // LookProperties, SizeSteps: the built copies, with their values, are in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.
     private IReadOnlyList<SizeChip>? _sizeChips;
 
     [ObservableProperty]

@@ -44,14 +44,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         new("ShowDeformers"),
     ];
 
-    private static readonly StrokeProfile[] ProfileOrder =
-    [
-        StrokeProfile.Round,
-        StrokeProfile.Flat,
-        StrokeProfile.Linear,
-        StrokeProfile.Taper,
-        StrokeProfile.Calligraphic,
-    ];
+    // ProfileOrder: the built copy is in src/App/AppAnimation2d.App/ViewModels/MainViewModel.cs (every StrokeProfile; Round/Flat/Linear/Taper/Calligraphic are not StrokeProfile members).
 
     /// <summary>Dash and gap lengths per dash style; (0, 0) is solid.</summary>
     private static readonly (float Dash, float Gap)[] DashPatterns =
@@ -66,24 +59,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private static readonly string[] LookProperties =
         ["FrameWidthSlider", "RowHeightSlider", "MajorEvery", "CelStyleIndex", "UseLayerColors", "ShowDrawingNumbers"];
 
-    public static IReadOnlyList<uint> CelColors { get; } =
-    [
-        0xFF4B6CB7, 0xFF3D9BFF, 0xFF34D399, 0xFFFFD166,
-        0xFFFF8A3D, 0xFFFF5C8A, 0xFFB07CFF, 0xFF8A96B8,
-    ];
+    // CelColors: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
 
     private static readonly double[] SizeSteps = [2, 5, 10, 20, 40];
 
-    public static IReadOnlyList<Swatch> BasicSwatches { get; } =
-    [
-        .. new uint[]
-        {
-            0xFF000000, 0xFF5A5A5A, 0xFFB4B4B4, 0xFFFFFFFF,
-            0xFFE53935, 0xFFFF8A3D, 0xFFFFD43B, 0xFF43A047,
-            0xFF26C6DA, 0xFF3D9BFF, 0xFF7E57C2, 0xFFEC407A,
-            0xFF8D6E63, 0xFFFFCCBC,
-        }.Select(LooseSwatch),
-    ];
+    // BasicSwatches: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
 
     /// <summary>
     /// One preset card in the brush gallery — wraps the <see cref="BrushPreset"/> value with its

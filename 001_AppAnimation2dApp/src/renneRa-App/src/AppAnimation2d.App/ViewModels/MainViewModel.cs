@@ -11,73 +11,9 @@ namespace AppAnimation2d.App.ViewModels;
 /// <summary>The editor: project, timeline, selection, and the tool state.</summary>
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private StrokeCap brushEndCap;
+    // The 22 [ObservableProperty] fields brushEndCap to rigHoldPose: the built copies are in src/AppAnimation2d.App/ViewModels/MainViewModel.cs and src/App/AppAnimation2d.App/ViewModels/MainViewModel.cs (with their initializers).
 
-    [ObservableProperty]
-    private int brushProfileIndex;
-
-    [ObservableProperty]
-    private bool autoTaperStrokes;
-
-    [ObservableProperty]
-    private StrokeJoin brushJoin;
-
-    [ObservableProperty]
-    private int brushDashIndex;
-
-    [ObservableProperty]
-    private bool blobBrush;
-
-    [ObservableProperty]
-    private TimelineLook look;
-
-    [ObservableProperty]
-    private bool pressureSensitive;
-
-    [ObservableProperty]
-    private double stabilizerLength;
-
-    [ObservableProperty]
-    private bool simplifyStrokes;
-
-    [ObservableProperty]
-    private bool snapToStrokes;
-
-    [ObservableProperty]
-    private EaseCurve pressureCurve;
-
-    [ObservableProperty]
-    private double anchorTolerance;
-
-    [ObservableProperty]
-    private bool polylineSmooth;
-
-    [ObservableProperty]
-    private bool eraserWholeStroke;
-
-    [ObservableProperty]
-    private bool shapeStroke;
-
-    [ObservableProperty]
-    private Swatch strokeSwatch;
-
-    [ObservableProperty]
-    private Swatch fillSwatch;
-
-    [ObservableProperty]
-    private double rasterHardness;
-
-    [ObservableProperty]
-    private double rasterOpacity;
-
-    [ObservableProperty]
-    private bool tourButtonVisible;
-
-    [ObservableProperty]
-    private bool rigHoldPose;
-
-    private void OnAnimaticViewChanged(bool value)
+    partial void OnAnimaticViewChanged(bool value)
     {
         if (value)
         {
@@ -90,23 +26,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         NotifyAnimatic();
     }
 
-    private void OnAnimaticLoopChanged(bool value)
+    partial void OnAnimaticLoopChanged(bool value)
     {
         NotifyAnimatic();
     }
 
-    private void OnDimOtherArtsChanged(bool value)
+    partial void OnDimOtherArtsChanged(bool value)
     {
         ShowNote(Loc.T(value ? "art.dim.on" : "art.dim.off"));
     }
 
-    private void OnAudioRowsChanged(IReadOnlyList<AudioTrackRowViewModel> value)
+    partial void OnAudioRowsChanged(IReadOnlyList<AudioTrackRowViewModel> value)
     {
         OnPropertyChanged(nameof(HasAudioRows));
         OnPropertyChanged(nameof(ShowAudioFooter));
     }
 
-    private void OnAudioSelectionChanged(AudioSelection? value)
+    partial void OnAudioSelectionChanged(AudioSelection? value)
     {
         OnPropertyChanged(nameof(ShowNodeInspector));
         AudioInspector.Refresh();
@@ -116,23 +52,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private void OnBrushKindChanged(BrushKind value)
+    partial void OnBrushKindChanged(BrushKind value)
     {
         OnPropertyChanged(nameof(BrushStyle));
     }
 
-    private void OnBrushOpacityChanged(double value)
+    partial void OnBrushOpacityChanged(double value)
     {
         OnPropertyChanged(nameof(OpacityPercentText));
     }
 
-    private void OnCanvasRotationChanged(double value)
+    partial void OnCanvasRotationChanged(double value)
     {
         OnPropertyChanged(nameof(IsCanvasRotated));
         OnPropertyChanged(nameof(ViewRotationText));
     }
 
-    private void OnProjectChanging(AnimationProject? oldValue, AnimationProject newValue)
+    partial void OnProjectChanging(AnimationProject? oldValue, AnimationProject newValue)
     {
         if (oldValue is not null)
         {
@@ -140,7 +76,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private void OnProjectChanged(AnimationProject? oldValue, AnimationProject newValue)
+    partial void OnProjectChanged(AnimationProject? oldValue, AnimationProject newValue)
     {
         Subscribe(newValue);
         AudioSelection = null;
@@ -164,7 +100,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(WindowTitle));
     }
 
-    private void OnIsBusyChanged(bool value)
+    partial void OnIsBusyChanged(bool value)
     {
         ((IRelayCommand)NewProjectCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)NewFaceSampleCommand).NotifyCanExecuteChanged();
@@ -181,14 +117,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         NotifyAssociationCommands();
     }
 
-    private void OnSelectedSwatchChanged(Swatch value)
+    partial void OnSelectedSwatchChanged(Swatch value)
     {
         Colors?.NotifyCurrent();
         OnPropertyChanged(nameof(StrokeBrush));
         OnPropertyChanged(nameof(FillBrush));
     }
 
-    private void OnToolChanged(ToolKind value)
+    partial void OnToolChanged(ToolKind value)
     {
         if (value == ToolKind.Morph)
         {
@@ -216,7 +152,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         NotifyToolOptions();
     }
 
-    private void OnShapeFilledChanged(bool value)
+    partial void OnShapeFilledChanged(bool value)
     {
         if (!value && !ShapeStroke)
         {
@@ -224,54 +160,54 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private void OnSelectAnimateChanged(bool value)
+    partial void OnSelectAnimateChanged(bool value)
     {
         OnPropertyChanged(nameof(SelectEdit));
         OnPropertyChanged(nameof(ToolHint));
     }
 
-    private void OnSelectAllLayersChanged(bool value)
+    partial void OnSelectAllLayersChanged(bool value)
     {
         OnPropertyChanged(nameof(SelectActiveLayer));
     }
 
-    private void OnPolygonSidesChanged(double value)
+    partial void OnPolygonSidesChanged(double value)
     {
         OnPropertyChanged(nameof(PolygonSidesInt));
         OnPropertyChanged(nameof(SidesText));
     }
 
-    private void OnBrushSizeChanged(double value)
+    partial void OnBrushSizeChanged(double value)
     {
         OnPropertyChanged(nameof(SizeText));
         NotifyDash();
         MarkSizeChips();
     }
 
-    private void OnSmoothingChanged(double value)
+    partial void OnSmoothingChanged(double value)
     {
         OnPropertyChanged(nameof(SmoothText));
     }
 
-    private void OnFidelityChanged(double value)
+    partial void OnFidelityChanged(double value)
     {
         OnPropertyChanged(nameof(FidelityText));
         SettingsService.Set(s => s with { Fidelity = value });
         SettingsService.SaveAsync();
     }
 
-    private void OnEditByDrawingChanged(bool value)
+    partial void OnEditByDrawingChanged(bool value)
     {
         SettingsService.Set(s => s with { EditByDrawing = value });
         SettingsService.SaveAsync();
     }
 
-    private void OnZoomChanged(double value)
+    partial void OnZoomChanged(double value)
     {
         OnPropertyChanged(nameof(ZoomText));
     }
 
-    private void OnActiveLayerChanged(Layer value)
+    partial void OnActiveLayerChanged(Layer value)
     {
         RefreshDepthPanel();
         if (!IsSketching)
@@ -284,7 +220,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         RefreshLook();
     }
 
-    private void OnCurrentFrameChanged(int value)
+    partial void OnCurrentFrameChanged(int value)
     {
         if (SelectionStart == SelectionEnd)
         {
