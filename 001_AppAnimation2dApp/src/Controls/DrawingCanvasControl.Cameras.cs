@@ -17,7 +17,7 @@ namespace AppAnimation2d.App.Controls;
 /// </summary>
 public sealed partial class DrawingCanvasControl
 {
-    private enum CameraDrag { None, Move, Zoom, Rotate }
+    // CameraDrag: the built enum is in src/AppAnimation2d.App/Controls/DrawingCanvasControl.9.cs.
 
     /// <summary>Frame, masks, safe areas and matte for the view that isn't the sheet's.</summary>
     private void DrawCameraOverlay(DrawingContext context)

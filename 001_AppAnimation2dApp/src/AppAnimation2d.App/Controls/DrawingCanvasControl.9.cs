@@ -8,35 +8,7 @@ namespace AppAnimation2d.App.Controls;
 
 public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
 {
-    // A layer mask: the content it covers, the matte that reveals it, and
-    // whether the reveal is reversed.
-    private sealed partial record CanvasMask
-    {
-        public List<DrawItem> Content
-        {
-            get => dao;
-            init => dao = value;
-        }
-
-        public List<DrawItem> Matte
-        {
-            get => dap;
-            init => dap = value;
-        }
-
-        public bool Inverted
-        {
-            get => daq;
-            init => daq = value;
-        }
-
-        public void Deconstruct(out List<DrawItem> Content, out List<DrawItem> Matte, out bool Inverted)
-        {
-            Content = this.Content;
-            Matte = this.Matte;
-            Inverted = this.Inverted;
-        }
-    }
+    // CanvasMask: the built record is in DrawingCanvasControl.8.cs (positional); this was its decompiled expansion.
 
     private readonly record struct WidthSpot(
         Stroke Stroke,

@@ -11,10 +11,7 @@ namespace AppAnimation2d.App.Views.Panels;
 /// </summary>
 public sealed partial class InspectorView : UserControl
 {
-    public InspectorView()
-    {
-        InitializeComponent();
-    }
+    // Constructor: the built one is in InspectorView.axaml.cs.
 
     /// <summary>
     /// Builds the row for one effect preset: a button that applies it and a

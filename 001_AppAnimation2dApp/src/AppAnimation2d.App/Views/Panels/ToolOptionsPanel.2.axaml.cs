@@ -70,13 +70,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         CanvasHost.Canvas?.ChangeSelectionStyle(s => { s.Profile = prof; return s; });
     }
 
-    private void OnJoinClick(object? sender, RoutedEventArgs e)
-    {
-        var vm = Vm; if (vm is null) return;
-        if ((sender as Control)?.Tag is not string tag) return;
-        var join = Enum.Parse<StrokeJoin>(tag);
-        vm.BrushJoin = join; CanvasHost.Canvas?.ChangeSelectionStyle(s => { s.Join = join; return s; });
-    }
+    // OnJoinClick: the built handler is in src/Apps/App/Views/Panels/ToolOptionsPanel.axaml.cs (the built XAML tags its buttons with StrokeJoin values, not strings).
 
     private void OnDashChanged(object? sender, SelectionChangedEventArgs e)
     {
@@ -96,14 +90,7 @@ public sealed partial class ToolOptionsPanel : UserControl
             CanvasHost.Canvas?.ApplyPathfinder(Enum.Parse<Rendering.PathOperation>(tag));
     }
 
-    // Preset button: build the style via the view model, apply to the selection.
-    private void OnPresetClick(object? sender, RoutedEventArgs e)
-    {
-        var vm = Vm; if (vm is null) return;
-        if ((sender as Control)?.Tag is not BrushPreset p) return;
-        var style = vm.ApplyPreset(p);
-        CanvasHost.Canvas?.ChangeSelectionStyle(_ => style);
-    }
+    // OnPresetClick: the built handler is in src/Apps/App/Views/Panels/ToolOptionsPanel.axaml.cs (the code-behind of the built ToolOptionsPanel.axaml).
 
     // Deform meshes (2D.4.4): Apply warps the selection by its mesh; Reject removes it.
     private void OnDeformApplyClick(object? sender, RoutedEventArgs e) =>

@@ -33,7 +33,7 @@ public sealed partial class NodeGraphControl : Control
 
     private NodeId _scope = NodeId.None;
 
-    private sealed partial record AddEntry(string Text, string? ShortcutId, Action Run);
+    // AddEntry: the built record is in src/AppAnimation2d.App/Controls/NodeGraphControl.cs.
 
 
     private bool Drop(PortRef candidate) => _cable is { } cable && CanDrop(Project, cable, candidate.Node, candidate.Port, candidate.Output);

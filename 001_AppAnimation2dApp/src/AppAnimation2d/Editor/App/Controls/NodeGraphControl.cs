@@ -37,9 +37,9 @@ namespace AppAnimation2d.App.Controls;
 /// </summary>
 public sealed partial class NodeGraphControl : Control
 {
-    private sealed partial record AddEntry(string Text, string ShortcutId, Action Run);
+    // AddEntry: the built record is in src/AppAnimation2d.App/Controls/NodeGraphControl.cs.
 
-    private readonly record struct AudioNodes(List<(AudioTrack, Rect)> Tracks, Rect Master);
+    // AudioNodes: the built record is in src/AppAnimation2d.App/Controls/NodeGraphControl.cs.
 
     private readonly record struct PortRef(NodeId Node, int Port, bool Output);
 

@@ -9,7 +9,7 @@ namespace AppAnimation2d.App.Views.Panels;
 
 public sealed partial class ToolOptionsPanel : UserControl
 {
-    public ToolOptionsPanel() => AvaloniaXamlLoader.Load(this);
+    // Constructor: the built one is in src/AppAnimation2d.App/Views/Panels/ToolOptionsPanel.2.axaml.cs (InitializeComponent).
 
     private void OnPresetClick(object? sender, RoutedEventArgs e)
     {

@@ -3,18 +3,12 @@ using Avalonia.Markup.Xaml;
 
 namespace AppAnimation2d.App.Controls;
 
-public sealed class MorphIcon : UserControl
+public sealed partial class MorphIcon : UserControl
 {
     public MorphIcon()
     {
         InitializeComponent();
     }
 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
+    // InitializeComponent: the Avalonia generator writes it from MorphIcon.axaml.
 }

@@ -85,22 +85,7 @@ public sealed partial class NodeGraphControl : Control
         InvalidateVisual();
     }
 
-    protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
-    {
-        base.OnPointerWheelChanged(e);
-        if (e.KeyModifiers == (KeyModifiers.Control | KeyModifiers.Alt) && e.Delta.Y != 0)   // node density
-        {
-            StepDensity(e.Delta.Y > 0 ? 1 : -1);
-            e.Handled = true;
-            return;
-        }
-        Point cursor = e.GetPosition(this);
-        Point world = ToWorld(cursor);
-        _zoom = Math.Clamp(_zoom * (e.Delta.Y > 0 ? 1.12 : 1 / 1.12), MinZoom, MaxZoom);
-        _pan = new Point(cursor.X - world.X * _zoom, cursor.Y - world.Y * _zoom);
-        InvalidateVisual();
-        e.Handled = true;
-    }
+    // OnPointerWheelChanged: the built handler is in src/AppAnimation2d.App/Controls/NodeGraphControl.3.cs.
 
     private void CommitNodeMove()
     {
