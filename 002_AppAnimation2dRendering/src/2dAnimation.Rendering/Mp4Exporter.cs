@@ -104,7 +104,7 @@ public sealed class Mp4Exporter
             FilePath: ffmpegPath,
             Arguments: Mp4Command.Build(options),
             Input: frames,
-            OnErrorLine: parser.Feed);
+            OnOutputLine: parser.Feed);
 
         var result = await runner.RunAsync(spec, cancellationToken);
         if (result.ExitCode != 0 || frames.RenderedFrames < frames.TotalFrames)
