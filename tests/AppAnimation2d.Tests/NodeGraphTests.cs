@@ -104,6 +104,10 @@ public class NodeGraphTests
         states.Add(State(project));
         var fx = project.AddEffectToLayer(layer, EffectSettings.Default(EffectKind.Fade));
         states.Add(State(project));
+        Assert.False(project.AddNode(NodeKind.Drawing, "Top", 300, 0).IsNone);
+        states.Add(State(project));
+        Assert.True(project.RemoveNode(layer.Node));
+        states.Add(State(project));
         Assert.True(project.RemoveNode(fx));
         states.Add(State(project));
         Assert.True(project.RemoveNode(peg));
