@@ -35,16 +35,20 @@ public class ProjectFileTests
         var path = Path.Combine(Folder(), "scene.a2d");
         var project = new AnimationProject { Name = "scene" };
         project.SetFrameCount(12);
+        project.AuthorFps = 12;
         var ink = project.Layers[0];
         ink.Name = "ink";
         ink.Cel(0).Add(Line(10, 20, 30, 40));
+        ink.Hold(0, 2);
         ink.Cel(5).Add(Line(50, 60, 70, 80));
+        ink.SetKey(4, 15f, -3f);
         ink.SetImage(new ReferenceImage("ref.png", [1, 2, 3, 4, 5], 2, 3, 7f, 8f, 1.5f));
 
         var paint = project.AddRasterLayer("paint");
         var edit = paint.BeginRasterEdit(3);
         edit.DrawPixels(4, 5, 2, 1, [255, 0, 0, 255, 0, 0, 255, 255]);
         edit.Commit();
+        paint.Hold(3, 4);
 
         // Imported the way MainViewModel.ImportAudioAsync does, the decoder's length set by hand.
         var wav = new MemoryStream();
@@ -62,14 +66,21 @@ public class ProjectFileTests
         var peg = project.AddNode(NodeKind.Peg, "peg", 100, 50);
         Assert.Equal(ConnectResult.Ok, project.ConnectNodes(peg, 0, ink.Node, 0));
 
-        await ProjectFile.SaveAsync(project, path);
+        // Saved as ProjectService.SaveQuietAsync does, with the preview the recent list shows
+        // (ThumbnailRenderer is not in the build yet: a few bytes stand for its PNG).
+        byte[] preview = [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3];
+        await ProjectFile.SaveAsync(project, path, default, preview);
         var loaded = await ProjectFile.LoadAsync(path);
+        using (var zip = ZipFile.OpenRead(path))
+            Assert.Equal(preview, await ProjectThumb.ReadAsync(zip));
 
         Assert.Equal("scene", loaded.Name);
-        Assert.Equal(12, loaded.FrameCount);
+        Assert.Equal((12, 12), (loaded.FrameCount, loaded.AuthorFps));
         Assert.Equal(["ink", "paint"], loaded.Layers.Select(l => l.Name));
         var inkBack = loaded.Layers[0];
-        Assert.Equal([0, 5], inkBack.CelFrames);
+        Assert.Equal([0, 1, 2, 5], inkBack.CelFrames);
+        Assert.True(inkBack.ContinuesDrawing(2));
+        Assert.Equal((15f, -3f), (inkBack.KeyAt(4)!.X, inkBack.KeyAt(4)!.Y));
         Assert.Equal(ink.Cel(5).Strokes[0].Snapshot().Points, inkBack.Cel(5).Strokes[0].Snapshot().Points);
         Assert.Equal(0.5f, inkBack.Cel(0).Strokes[0].Snapshot().Points[0].Pressure);
         Assert.Equal(ink.Image!.Data, inkBack.Image!.Data);
@@ -79,6 +90,7 @@ public class ProjectFileTests
         Assert.True(paintBack.IsRaster);
         Assert.Equal(0xFFFF0000u, paintBack.PeekRaster(3)!.PixelAt(4, 5));
         Assert.Equal(0xFF0000FFu, paintBack.PeekRaster(3)!.PixelAt(5, 5));
+        Assert.True(paintBack.ContinuesDrawing(4));
 
         var assetBack = Assert.Single(loaded.Audio.Assets);
         Assert.Equal(asset.Data, assetBack.Data);
