@@ -42,6 +42,7 @@ public class ProjectFileTests
         ink.Hold(0, 2);
         ink.Cel(5).Add(Line(50, 60, 70, 80));
         ink.SetKey(4, 15f, -3f);
+        ink.LinkPalette(project.Palettes.Create("skin", [0xFFAA0000, 0xFF00AA00]).Id);
         ink.SetImage(new ReferenceImage("ref.png", [1, 2, 3, 4, 5], 2, 3, 7f, 8f, 1.5f));
 
         var paint = project.AddRasterLayer("paint");
@@ -62,6 +63,7 @@ public class ProjectFileTests
         var panel = project.Storyboard.Add(30);
         project.Storyboard.SetDialogue(panel, "hola");
         project.Storyboard.DrawingOf(panel).Add(Line(1, 1, 9, 9));
+        var blank = project.Storyboard.Insert(0, 10);
 
         var peg = project.AddNode(NodeKind.Peg, "peg", 100, 50);
         Assert.Equal(ConnectResult.Ok, project.ConnectNodes(peg, 0, ink.Node, 0));
@@ -83,6 +85,7 @@ public class ProjectFileTests
         Assert.Equal((15f, -3f), (inkBack.KeyAt(4)!.X, inkBack.KeyAt(4)!.Y));
         Assert.Equal(ink.Cel(5).Strokes[0].Snapshot().Points, inkBack.Cel(5).Strokes[0].Snapshot().Points);
         Assert.Equal(0.5f, inkBack.Cel(0).Strokes[0].Snapshot().Points[0].Pressure);
+        Assert.Equal([0xFFAA0000, 0xFF00AA00], inkBack.LinkedPalette!.Swatches.Select(w => w.Color));
         Assert.Equal(ink.Image!.Data, inkBack.Image!.Data);
         Assert.Equal((7f, 8f, 1.5f), (inkBack.Image.X, inkBack.Image.Y, inkBack.Image.Scale));
 
@@ -97,9 +100,11 @@ public class ProjectFileTests
         Assert.Equal(100, assetBack.LengthSamples);
         Assert.Equal(clip, Assert.Single(Assert.Single(loaded.Audio.Tracks).Clips));
 
-        var panelBack = Assert.Single(loaded.Storyboard.Panels);
+        Assert.Equal([blank, panel], loaded.Storyboard.Panels.Select(p => p.Id));
+        var panelBack = loaded.Storyboard.Panels[1];
         Assert.Equal((30, "hola"), (panelBack.DurationFrames, panelBack.Dialogue));
-        Assert.Single(loaded.Storyboard.DrawingOf(panelBack.Id).Strokes);
+        Assert.Single(loaded.Storyboard.DrawingOf(panel).Strokes);
+        Assert.Empty(loaded.Storyboard.DrawingOf(blank).Strokes);
 
         Assert.Contains("peg.0 -> ink.0", Edges(loaded));
         Assert.Equal(Edges(project), Edges(loaded));
