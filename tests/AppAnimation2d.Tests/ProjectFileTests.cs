@@ -58,7 +58,11 @@ public class ProjectFileTests
         var asset = new AudioAsset(Guid.NewGuid(), "voice", ".wav", wav.ToArray());
         asset.SetLength(100);
         project.Audio.AddAsset(asset);
-        var clip = AudioImport.Place(project.Audio, asset, "voice", 48);
+        // Only its slowed variant (ProjectService.CreateVariantAsync) is on the timeline; the origin stays with it.
+        var slow = new AudioAsset(Guid.NewGuid(), "voice slow", ".flac", [7, 7, 7]) { Variant = new(asset.Id, 0.5f, 2f) };
+        slow.SetLength(200);
+        project.Audio.AddAsset(slow);
+        var clip = AudioImport.Place(project.Audio, slow, "voice", 48);
 
         var panel = project.Storyboard.Add(30);
         project.Storyboard.SetDialogue(panel, "hola");
@@ -95,9 +99,10 @@ public class ProjectFileTests
         Assert.Equal(0xFF0000FFu, paintBack.PeekRaster(3)!.PixelAt(5, 5));
         Assert.True(paintBack.ContinuesDrawing(4));
 
-        var assetBack = Assert.Single(loaded.Audio.Assets);
+        var assetBack = loaded.Audio.FindAsset(asset.Id)!;
         Assert.Equal(asset.Data, assetBack.Data);
         Assert.Equal(100, assetBack.LengthSamples);
+        Assert.Equal(slow.Variant, loaded.Audio.FindAsset(slow.Id)!.Variant);
         Assert.Equal(clip, Assert.Single(Assert.Single(loaded.Audio.Tracks).Clips));
 
         Assert.Equal([blank, panel], loaded.Storyboard.Panels.Select(p => p.Id));
