@@ -122,7 +122,7 @@ public sealed partial class AboutWindow : Window
         // the offer window.
         CheckButton.IsEnabled = false;
         UpdateStatus.Text = Loc.T("about.checking");
-        var (check, offer) = await UpdateService.CheckAsync(force: true);
+        var (check, offer) = await UpdateService.CheckAsync(manual: true);
         CheckButton.IsEnabled = true;
         UpdateStatus.Text = check switch
         {

@@ -46,14 +46,14 @@ public sealed partial class UpdateWindow : Window
 
     private static string HowToKey(UpdateOffer offer)
     {
-        if (offer is { Channel: DistroChannel.MicrosoftStore }) return "update.how.store";
+        if (offer is { Channel: AppChannel.Store }) return "update.how.store";
         if (offer is { Package: not null }) return "update.how.installer";
         return IsDeb(offer) ? "update.how.deb" : "update.how.page";
     }
 
     private static string MainKey(UpdateOffer offer)
     {
-        if (offer is { Channel: DistroChannel.MicrosoftStore }) return "update.store";
+        if (offer is { Channel: AppChannel.Store }) return "update.store";
         if (offer is { Package: not null }) return "update.download";
         return IsDeb(offer) ? "update.deb" : "update.page";
     }

@@ -134,7 +134,7 @@ public sealed partial class PaletteViewModel : ObservableObject
 
     [ObservableProperty]
     private IReadOnlyList<HarmonyColorItem> harmonyColors = Array.Empty<HarmonyColorItem>();
-    private HarmonyPoint[] _custom = ColorHarmony.Generate(HarmonyKind.Monochrome, 210, 0.75, 0.9);
+    private HarmonyPoint[] _custom = ColorHarmony.Generate(HarmonyKind.Monochromatic, 210, 0.75, 0.9);
     /// <summary>A colour's row in the order, mirrored into the brush as one is picked.</summary>
     public sealed class HarmonyColorItem
     {
