@@ -477,10 +477,10 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         var transform = layer.TotalTransformAt(time);
         // the picture and the card only when untinted
         var image = tint is null ? layer.Image : null;
-        var card = tint is null ? layer.Card : CardKind.None;
+        var card = tint is null ? layer.Card : 0u; // 0 = no colour card
         // a raster drawing's own pixels, when the cel holds them
         var pixels = layer.IsRaster ? (layer.PeekRaster(cel) is { HasPixels: true } sheet ? sheet : null) : null;
-        if (strokes.Length > 0 || image is not null || card != CardKind.None || pixels is not null)
+        if (strokes.Length > 0 || image is not null || card != 0 || pixels is not null)
             items.Add(new DrawItem(strokes, tint, transform, layer.OpacityAt(time), image, card, pixels));
     }
 

@@ -1300,8 +1300,8 @@ public sealed partial class InspectorViewModel : ObservableObject
     }
 
     /// <summary>The resolutions the output can be, from the canvas catalog.</summary>
-    public IReadOnlyList<OutputPreset> OutputPresets { get; } = CanvasCatalog.Presets
-        .Where(p => p.Group != CanvasGroup.Official)
+    public IReadOnlyList<OutputPreset> OutputPresets { get; } = CanvasPresets.DistinctSizes()
+        .Where(p => p.Group != CanvasPresetGroup.Drawing)
         .Select(p => new OutputPreset($"{p.Width} × {p.Height} · {p.Aspect}", p.Width, p.Height))
         .ToArray();
 

@@ -531,6 +531,10 @@ public sealed partial class MainViewModel
         return Project.JointCenterFor(ActiveLayer, CurrentFrame, bounds);
     }
 
+    /// <summary>A joint goes on an unlocked vector layer, where there is a spot for it.</summary>
+    private bool CanAddJoint() =>
+        !ActiveLayer.IsRaster && !ActiveLayer.IsLocked && JointCenter() is not null;
+
     [RelayCommand(CanExecute = nameof(CanAddJoint))]
     private void Joint()
     {
