@@ -330,11 +330,15 @@ public sealed class ImageRigSession
         _ink = _opaque = [];
         if (Layer.PeekRaster(Frame) is not { HasPixels: true } cel || cel.Bounds() is not var (left, top, right, bottom))
             return;
-        _left = left;
-        _top = top;
-        _width = right - left;
-        _height = bottom - top;
-        var rgba = Read(cel, left, top, _width, _height);
+        // The cel's bounds go by whole tiles: the corners that tell the background are those
+        // of the painted pixels themselves.
+        var tiles = Read(cel, left, top, right - left, bottom - top);
+        if (Painted(tiles, right - left, bottom - top) is not var (x0, y0, x1, y1)) return;
+        _left = left + x0;
+        _top = top + y0;
+        _width = x1 - x0;
+        _height = y1 - y0;
+        var rgba = Read(cel, _left, _top, _width, _height);
         _opaque = new bool[_width * _height];
         _ink = new bool[_opaque.Length];
         var background = Background(rgba, _width, _height);
@@ -364,6 +368,20 @@ public sealed class ImageRigSession
                     rgba, ((y - top) * width + x0 - left) * 4, (x1 - x0) * 4);
         }
         return rgba;
+    }
+
+    /// <summary>The box round the pixels with any alpha, the right and bottom edges excluded; null when none has.</summary>
+    private static (int X0, int Y0, int X1, int Y1)? Painted(byte[] rgba, int width, int height)
+    {
+        int x0 = int.MaxValue, y0 = int.MaxValue, x1 = -1, y1 = -1;
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                if (rgba[(y * width + x) * 4 + 3] == 0) continue;
+                x0 = Math.Min(x0, x); x1 = Math.Max(x1, x);
+                y0 = Math.Min(y0, y); y1 = Math.Max(y1, y);
+            }
+        return x1 < 0 ? null : (x0, y0, x1 + 1, y1 + 1);
     }
 
     /// <summary>The background's colour: the colour most of the four corners share, when all four
