@@ -62,7 +62,7 @@ internal static class LineBlur
         }
         var type = draft ? SKColorType.Rgba8888 : SKColorType.RgbaF16;
         var info = new SKImageInfo(Math.Max(1, (int)MathF.Ceiling(area.Width * scale)), Math.Max(1, (int)MathF.Ceiling(area.Height * scale)), type, SKAlphaType.Premul);
-        var place = new Placement(area, scale, sheet, spec.Edges == BlurEdges.Whole);
+        var place = new Placement(area, scale, sheet, spec.Edges == BlurEdges.Extend);
         using var source = Render(canvas, info, draw => { draw.Scale(scale); draw.Translate(-area.Left, -area.Top); draw.DrawPicture(picture); });
         using var result2 = Passes(canvas, info, source, spec, place, pixels);
         canvas.Save();
@@ -102,7 +102,7 @@ internal static class LineBlur
         var bounds = local;
         bounds.Inflate(local.Width, local.Height);
         var canvas = recorder.BeginRecording(bounds, true);
-        if (spec.Edges == BlurEdges.Whole)
+        if (spec.Edges == BlurEdges.Extend)
         {
             canvas.ClipRect(sheet, SKClipOperation.Intersect, false);
         }
@@ -112,8 +112,8 @@ internal static class LineBlur
 
     private static float Shift(BlurSpec spec, float farthest) => spec.Mode switch
     {
-        BlurMode.Linear => spec.Radius,
-        BlurMode.Zoom => spec.Amount * farthest,
+        BlurMode.Directional => spec.Radius,
+        BlurMode.Radial => spec.Amount * farthest,
         _ => MathF.Abs(spec.Angle) * MathF.PI / 180 * farthest,
     };
 
@@ -166,7 +166,8 @@ internal static class LineBlur
                     {
                         // Offsets spread evenly across the part, centred on zero.
                         var t = ((copy + 0.5f) / copies - 0.5f) * part;
-                        draw.SetMatrix(Copy(spec, t, center, radians, place.Scale));
+                        var matrix = Copy(spec, t, center, radians, place.Scale);
+                        draw.SetMatrix(in matrix);
                         if (cropped is null)
                         {
                             draw.DrawRect(whole, paint);
@@ -198,8 +199,8 @@ internal static class LineBlur
 
     private static SKMatrix Copy(BlurSpec spec, float t, SKPoint center, float radians, float scale) => spec.Mode switch
     {
-        BlurMode.Linear => SKMatrix.CreateTranslation(MathF.Cos(radians) * spec.Radius * scale * t, MathF.Sin(radians) * spec.Radius * scale * t),
-        BlurMode.Zoom => SKMatrix.CreateScale(1 + (spec.Amount * t), 1 + (spec.Amount * t), center.X, center.Y),
+        BlurMode.Directional => SKMatrix.CreateTranslation(MathF.Cos(radians) * spec.Radius * scale * t, MathF.Sin(radians) * spec.Radius * scale * t),
+        BlurMode.Radial => SKMatrix.CreateScale(1 + (spec.Amount * t), 1 + (spec.Amount * t), center.X, center.Y),
         _ => SKMatrix.CreateRotation(radians * t, center.X, center.Y),
     };
 

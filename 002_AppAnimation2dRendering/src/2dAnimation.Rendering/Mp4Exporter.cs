@@ -63,7 +63,7 @@ public sealed class Mp4Exporter
     private static void WriteAudio(AudioMixPlan audio, long frames, string path, CancellationToken cancellationToken)
     {
         using var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
-        AudioRender.ToWav(audio, frames, file, WavFormat.Cd, true, cancellationToken: cancellationToken);
+        AudioRender.ToWav(audio, frames, file, WavFormat.Pcm16, true, cancellationToken: cancellationToken);
     }
 
     private async Task<Mp4ExportResult> RunWithFallbackAsync(
@@ -101,15 +101,15 @@ public sealed class Mp4Exporter
         using var frames = new RenderedFramesStream(project, options.Width, options.Height, options.Fps, cancellationToken);
         var parser = new Mp4ProgressParser(frames.TotalFrames, report => progress?.Report(report));
         var spec = new ProcessSpec(
-            FilePath: ffmpegPath,
+            FileName: ffmpegPath,
             Arguments: Mp4Command.Build(options),
             Input: frames,
-            OnErrorLine: parser.Feed);
+            OnOutputLine: parser.Feed);
 
         var result = await runner.RunAsync(spec, cancellationToken);
         if (result.ExitCode != 0 || frames.RenderedFrames < frames.TotalFrames)
         {
-            throw new FfmpegException(FfmpegFailure.ExportFailed, $"FFmpeg terminó con código {result.ExitCode}: {result.Error}");
+            throw new FfmpegException(FfmpegFailure.EncodeFailed, $"FFmpeg terminó con código {result.ExitCode}: {result.Error}");
         }
         progress?.Report(new Mp4Progress(frames.TotalFrames, frames.TotalFrames, 0));
         return new Mp4ExportResult(options.Path, options.Encoder, usedFallback, frames.TotalFrames);

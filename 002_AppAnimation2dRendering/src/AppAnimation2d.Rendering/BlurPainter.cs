@@ -20,7 +20,7 @@ public static class BlurPainter
         // G3-04: dart BLURTYPE_AVERAGEBLUR's TileRule => clamp edges (no transparent
         // fringe appearing at the subject's border); G3-03: the streak mode replays
         // through a one-directional blur, the picked angle is the streak LENGTH axis.
-        bool streak = spec.Mode == BlurMode.Streak && spec.Edges != BlurEdges.Clamp;
+        bool streak = spec.Mode == BlurMode.Streak && spec.Edges != BlurEdges.Extend;
         if (spec.Mode != BlurMode.Gaussian && !streak)
         {
             if (!LineBlur.Draw(canvas, spec, sheet, draft, content)) content(canvas);
@@ -55,7 +55,7 @@ public static class BlurPainter
         float sigma = MathF.Max(spec.Radius / 2f, 0.01f);
         // G3-04: dart TileRule: Decal default vs Clamp edges (no
         // transparent fringe at the subject's border).
-        var blur = spec.Edges == BlurEdges.Clamp
+        var blur = spec.Edges == BlurEdges.Extend
             ? SKImageFilter.CreateBlur(sigma, sigma, SKShaderTileMode.Clamp, null, sheet)
             : SKImageFilter.CreateBlur(sigma, sigma);
         if (!spec.Clip) return blur;

@@ -9,15 +9,16 @@ namespace AppAnimation2d.Rendering;
 public readonly record struct BlurSpec(
     BlurMode Mode, float Radius, float Angle = 0f,
     float CenterX = 0f, float CenterY = 0f, float Amount = 0f,
-    BlurEdges Edges = BlurEdges.Decal, bool Clip = false,
+    BlurEdges Edges = BlurEdges.Transparent, bool Clip = false,
     float BandWidth = 0f, float Feather = 0f)
 {
     public static BlurSpec Gaussian(float radius) => new(BlurMode.Gaussian, radius);
 
     public bool IsIdentity => Mode switch
     {
-        BlurMode.Linear => Amount <= 0,
-        BlurMode.Radial => Angle == 0,
+        BlurMode.Directional => Radius <= 0,
+        BlurMode.Radial => Amount <= 0,
+        BlurMode.Spin => Angle == 0,
         BlurMode.None => true,
         _ => Radius <= 0,
     };

@@ -263,7 +263,7 @@ public static class FrameExporter
         if (effect.Motion is { } motion)
         {
             MotionPainter.Draw(canvas, motion, effect.Content.Length,
-                               EffectPainter.IsDraft(effect.Settings),
+                               EffectPainter.IsDraft(effect.Settings, playing: false),
                                (c, i) => DrawItem(c, effect.Content[i], renderer, sheet));
         }
         else
@@ -304,7 +304,7 @@ public static class FrameExporter
             EffectCache.Shared.Draw(
                 canvas,
                 EffectSignature.Of(effect),
-                EffectPainter.IsDraft(effect.Settings),
+                EffectPainter.IsDraft(effect.Settings, playing: false),
                 c => DrawEffect(c, effect, renderer, sheet));
             return;
         }

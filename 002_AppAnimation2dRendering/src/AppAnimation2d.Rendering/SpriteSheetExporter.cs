@@ -1,4 +1,5 @@
 using AppAnimation2d.Core;
+using AppAnimation2d.Core.Export;
 using AppAnimation2d.Core.Video;
 using SkiaSharp;
 

@@ -1,3 +1,3 @@
 namespace AppAnimation2d.Core;
 
-public enum BrushKind : byte { Ink, Pencil, Textured }
+public enum BrushKind : byte { Ink, Pencil, Textured, Charcoal, Bristle, Flat = Ink, Line = Ink }

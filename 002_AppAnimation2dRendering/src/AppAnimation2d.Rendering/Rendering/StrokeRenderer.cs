@@ -322,8 +322,8 @@ public sealed partial class StrokeRenderer : IDisposable
 
     private static SKBlendMode BlendOf(ShadeMode mode) => mode switch
     {
-        ShadeMode.Erode => SKBlendMode.Multiply,
-        ShadeMode.Lighten => SKBlendMode.Screen,
+        ShadeMode.Shadow => SKBlendMode.Multiply,
+        ShadeMode.Light => SKBlendMode.Screen,
         _ => SKBlendMode.SrcOver,
     };
 }

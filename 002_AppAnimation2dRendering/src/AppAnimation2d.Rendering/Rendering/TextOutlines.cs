@@ -45,7 +45,7 @@ public static class TextOutlines
             baseline += size * LineSpacing;
         }
 
-        return (new VectorItem(subpaths, color), union);
+        return (new VectorItem(subpaths, color, null, 0f, false, null, 0, false), union);
     }
 
     /// <summary>

@@ -71,7 +71,8 @@ public sealed class EffectCache
     {
         using var recorder = new SKPictureRecorder();
         var capture = recorder.BeginRecording(key.Clip, true);
-        capture.SetMatrix(key.Matrix);
+        var matrix = key.Matrix;
+        capture.SetMatrix(in matrix);
         render(capture);
         return recorder.EndRecording();
     }

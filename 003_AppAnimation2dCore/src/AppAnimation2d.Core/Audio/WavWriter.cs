@@ -10,6 +10,11 @@ public enum WavFormat
     Pcm24,
     /// <summary>32-bit float: passes the mix intact (above 0 dB).</summary>
     Float32,
+    /// <summary>16-bit integer: CD quality, what every player reads.</summary>
+    Pcm16,
+
+    PcmInt16 = Pcm16,
+    Float32Wave = Float32,
 }
 
 /// <summary>
@@ -20,7 +25,7 @@ public static class WavWriter
 {
     public const int HeaderBytes = 44;
 
-    public static int BytesPerSample(WavFormat format) => format == WavFormat.Pcm24 ? 3 : 4;
+    public static int BytesPerSample(WavFormat format) => format switch { WavFormat.Pcm24 => 3, WavFormat.Pcm16 => 2, _ => 4 };
 
     public static void WriteHeader(Stream target, long frames, WavFormat format)
     {
@@ -35,7 +40,7 @@ public static class WavWriter
         BinaryPrimitives.WriteUInt32LittleEndian(h[4..], (uint)(dataBytes + HeaderBytes - 8));
         "WAVEfmt "u8.CopyTo(h[8..]);
         BinaryPrimitives.WriteInt32LittleEndian(h[16..], 16);
-        BinaryPrimitives.WriteInt16LittleEndian(h[20..], (short)(format == WavFormat.Pcm24 ? 1 : 3));
+        BinaryPrimitives.WriteInt16LittleEndian(h[20..], (short)(format == WavFormat.Float32 ? 3 : 1));
         BinaryPrimitives.WriteInt16LittleEndian(h[22..], 2);
         BinaryPrimitives.WriteInt32LittleEndian(h[24..], 48000);
         BinaryPrimitives.WriteInt32LittleEndian(h[28..], 48000 * blockAlign);
@@ -55,6 +60,12 @@ public static class WavWriter
         {
             for (int i = 0; i < samples.Length; i++)
                 BinaryPrimitives.WriteSingleLittleEndian(o[(i * 4)..], samples[i]);
+        }
+        else if (format == WavFormat.Pcm16)
+        {
+            for (int i = 0; i < samples.Length; i++)
+                BinaryPrimitives.WriteInt16LittleEndian(o[(i * 2)..],
+                    (short)MathF.Round(Math.Clamp(float.IsFinite(samples[i]) ? samples[i] : 0f, -1f, 1f) * 32_767f));
         }
         else
         {
