@@ -14,6 +14,9 @@ public enum BucketResult
 
     /// <summary>The ring has no interior to fill.</summary>
     NothingToFill,
+
+    // The App's name for the same verdict.
+    Leaked = Leak,
 }
 
 /// <summary>The outcome of a single fill pass.</summary>
