@@ -1,0 +1,237 @@
+using System.Numerics;
+using AppAnimation2d.Core;
+using AppAnimation2d.Core.Deform;
+using AppAnimation2d.Core.Raster;
+using AppAnimation2d.Core.Samples;
+using AppAnimation2d.Rendering;
+
+namespace AppAnimation2d.Tests;
+
+// Jobs: the canvas's knife, eraser, raster edits and bones rig, and the samples the App opens.
+public class DrawingTests
+{
+    static Stroke Line(float x0, float y0, float x1, float y1, bool closed = false, params Vector2[] more)
+    {
+        var stroke = new Stroke(0xFF000000, 4, false, closed: closed);
+        stroke.Add(new StrokePoint(x0, y0));
+        for (var i = 1; i <= 10; i++)
+            stroke.Add(new StrokePoint(x0 + (x1 - x0) * i / 10, y0 + (y1 - y0) * i / 10));
+        foreach (var p in more) stroke.Add(new StrokePoint(p.X, p.Y));
+        stroke.Seal();
+        return stroke;
+    }
+
+    static (AnimationProject Project, DrawingDocument Cel) Drawing(params Stroke[] strokes)
+    {
+        var project = new AnimationProject();
+        var cel = project.Layers[0].Cel(0);
+        foreach (var s in strokes) cel.Add(s);
+        project.History.Clear();
+        return (project, cel);
+    }
+
+    static (float X0, float X1) Span(Stroke s) =>
+        (s.Snapshot().Points.Min(p => p.X), s.Snapshot().Points.Max(p => p.X));
+
+    [Fact]
+    public void KnifeSlash_SplitsTheCrossedLineInTwo_AsOneUndoStep()
+    {
+        var (project, cel) = Drawing(Line(0, 100, 200, 100));
+
+        cel.SplitStrokes(StrokeCutter.Slash(cel.Strokes, [new(100, 50), new(100, 150)], false));
+
+        var spans = cel.Strokes.Select(Span).OrderBy(s => s.X0).ToList();
+        Assert.Equal(2, spans.Count);
+        Assert.Equal((0f, 100f), (spans[0].X0, MathF.Round(spans[0].X1)));
+        Assert.Equal((100f, 200f), (MathF.Round(spans[1].X0), spans[1].X1));
+        project.History.Undo();
+        Assert.Single(cel.Strokes);
+    }
+
+    [Fact]
+    public void KnifeTrim_RemovesTheSpanUpToTheCrossing_AndCutsNothingOnALoneLine()
+    {
+        var target = Line(0, 100, 200, 100);
+        var (_, cel) = Drawing(target, Line(50, 0, 50, 200));
+
+        Assert.Null(StrokeCutter.Trim([target], 150, 100, 10, false));
+        var cut = StrokeCutter.Trim(cel.Strokes, 150, 100, 10, false);
+        Assert.NotNull(cut);
+        cel.SplitStrokes([cut]);
+
+        Assert.Same(target, cut.Original);
+        Assert.Equal(2, cel.Strokes.Count);
+        var (x0, x1) = Span(cel.Strokes[0]);
+        Assert.Equal((0f, 50f), (x0, MathF.Round(x1)));
+    }
+
+    // Scrubbing (tips only) takes just an end, up to the nearest crossing; a span between two crossings stays.
+    [Theory]
+    [InlineData(100f, false, "0-50 150-200")]
+    [InlineData(100f, true, "none")]
+    [InlineData(175f, true, "0-150")]
+    public void KnifeTrim_BetweenCrossings_OrOnlyATip(float x, bool tipsOnly, string left)
+    {
+        var target = Line(0, 100, 200, 100);
+        Stroke[] strokes = [target, Line(50, 0, 50, 200), Line(150, 0, 150, 200)];
+
+        var cut = StrokeCutter.Trim(strokes, x, 100, 10, false, tipsOnly);
+
+        Assert.Equal(left, cut is null ? "none" : string.Join(" ", cut.Pieces.Select(Span)
+            .OrderBy(s => s.X0).Select(s => $"{MathF.Round(s.X0)}-{MathF.Round(s.X1)}")));
+    }
+
+    static Stroke Square() => Line(0, 0, 200, 0, closed: true, new(200, 200), new(0, 200));
+
+    [Fact]
+    public void KnifeOnALoop_SlashCutsItInHalves_AndTrimTakesOneSideBetweenCorners()
+    {
+        var square = Square();
+
+        var halves = StrokeCutter.Slash([square], [new(-50, 100), new(250, 100)], false).Single().Pieces
+            .Select(p => (MathF.Round(p.Snapshot().Points.Min(q => q.Y)), MathF.Round(p.Snapshot().Points.Max(q => q.Y))))
+            .Order().ToList();
+        Assert.Equal([(0f, 100f), (100f, 200f)], halves);
+
+        var kept = Assert.Single(StrokeCutter.Trim([square], 200, 100, 10, false)!.Pieces).Snapshot().Points;
+        Assert.Equal((200f, 200f), (kept[0].X, kept[0].Y));
+        Assert.Equal((200f, 0f), (kept[^1].X, kept[^1].Y));
+        Assert.DoesNotContain(kept.ToArray()[1..^1], p => p.X == 200);
+    }
+
+    static IReadOnlyList<Stroke>? Erase(DrawingDocument cel, float x, float size, float y0 = -50, float y1 = 250)
+    {
+        var eraser = new Stroke(0, size, true);
+        eraser.Add(new StrokePoint(x, y0));
+        eraser.Add(new StrokePoint(x, y1));
+        eraser.Seal();
+        return VectorEraser.Erase(cel.Strokes, EraserPath.From(eraser.Snapshot()));
+    }
+
+    [Fact]
+    public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest()
+    {
+        var (_, cel) = Drawing(Line(0, 100, 200, 100));
+
+        Assert.Null(Erase(cel, 400, 20));
+        cel.ReplaceWith(Erase(cel, 100, 20)!);
+
+        var spans = cel.Strokes.Select(Span).OrderBy(s => s.X0).ToList();
+        Assert.Equal(2, spans.Count);
+        Assert.Equal(0f, spans[0].X0);
+        Assert.InRange(spans[0].X1, 89f, 91f);
+        Assert.InRange(spans[1].X0, 109f, 111f);
+        Assert.Equal(200f, spans[1].X1);
+    }
+
+    [Fact]
+    public void Eraser_ThroughOneSideOfALoop_OpensItAsOnePiece()
+    {
+        var (_, cel) = Drawing(Square());
+
+        var left = Erase(cel, 100, 20, -30, 30)!;
+
+        var piece = Assert.Single(left);
+        var (x0, x1) = Span(piece);
+        Assert.Equal((0f, 200f), (x0, x1));
+    }
+
+    static byte[] Red(int w, int h) =>
+        Enumerable.Range(0, w * h).SelectMany(_ => new byte[] { 255, 0, 0, 255 }).ToArray();
+
+    [Fact]
+    public void RasterEdit_ShowsOnCommit_AndUndoesAsOneStep()
+    {
+        var project = new AnimationProject();
+        var layer = project.AddRasterLayer("paint");
+        project.History.Clear();
+
+        var edit = layer.BeginRasterEdit(0);
+        edit.DrawPixels(10, 10, 2, 2, Red(2, 2));
+        Assert.Equal(0u, layer.PeekRaster(0)!.PixelAt(10, 10));
+        edit.Commit();
+
+        Assert.Equal(0xFFFF0000u, layer.PeekRaster(0)!.PixelAt(11, 11));
+        project.History.Undo();
+        Assert.Equal(0u, layer.PeekRaster(0)!.PixelAt(11, 11));
+        Assert.False(project.History.CanUndo);
+    }
+
+    [Fact]
+    public void CutRasterToLayer_MovesTheRegionsPixelsToANewLayerAbove()
+    {
+        var project = new AnimationProject();
+        var source = project.AddRasterLayer("paint");
+        var edit = source.BeginRasterEdit(0);
+        edit.DrawPixels(10, 10, 2, 2, Red(2, 2));
+        edit.DrawPixels(50, 50, 2, 2, Red(2, 2));
+        edit.Commit();
+        project.History.Clear();
+        var region = new RasterRegion(project.Canvas.Width, project.Canvas.Height);
+        for (var y = 0; y < 20; y++)
+            for (var x = 0; x < 20; x++)
+                region[x, y] = true;
+
+        var piece = project.CutRasterToLayer(source, 0, region, "piece");
+
+        Assert.NotNull(piece);
+        Assert.Equal(project.Layers.ToList().IndexOf(source) + 1, project.Layers.ToList().IndexOf(piece));
+        Assert.Equal(0xFFFF0000u, piece.PeekRaster(0)!.PixelAt(11, 11));
+        Assert.Equal(0u, piece.PeekRaster(0)!.PixelAt(50, 50));
+        Assert.Equal(0u, source.PeekRaster(0)!.PixelAt(11, 11));
+        Assert.Equal(0xFFFF0000u, source.PeekRaster(0)!.PixelAt(50, 50));
+        Assert.Null(project.CutRasterToLayer(source, 0, region, "empty"));
+
+        project.History.Undo();
+        Assert.DoesNotContain(piece, project.Layers);
+        Assert.Equal(0xFFFF0000u, source.PeekRaster(0)!.PixelAt(11, 11));
+    }
+
+    [Fact]
+    public void BonesPose_BendsTheStrokeTheBoneWeights_AndRestLeavesItAlone()
+    {
+        var project = new AnimationProject();
+        var layer = project.Layers[0];
+        layer.Cel(0).Add(Line(100, 100, 300, 100));
+        var rig = RigData.NewBones().WithBone(new(100, 100), new(200, 100), 5)!
+            .WithBone(new(200, 100), new(300, 100), 5)!;
+        layer.SetRig(rig);
+
+        var rest = layer.Snapshot(0, true)[0].Points;
+        Assert.Equal(new StrokePoint(300, 100), rest[^1]);
+
+        // The second bone turned a quarter down about its root: its tip goes from (300,100) to (200,200).
+        layer.SetRig(rig.WithKey(0, new RigPose([default, default, default, new(-100, 100)])));
+        var bent = layer.Snapshot(0, true)[0].Points;
+
+        Assert.InRange(bent[0].X, 99f, 101f);
+        Assert.InRange(bent[0].Y, 99f, 101f);
+        Assert.InRange(bent[^1].X, 190f, 210f);
+        Assert.InRange(bent[^1].Y, 190f, 210f);
+    }
+
+    static List<Vector2> Placed(AnimationProject project, float frame) =>
+        project.Layers.SelectMany(layer => layer.Snapshot(frame, true)
+            .SelectMany(s => s.Points.ToArray())
+            .Select(p => Vector2.Transform(new Vector2(p.X, p.Y), layer.TotalTransformAt(frame)))).ToList();
+
+    [Theory]
+    [InlineData("face", 10)]
+    [InlineData("head", HeadTurnSample.TurnStart + HeadTurnSample.TurnFrames / 2)]
+    [InlineData("smooth", SmoothTurnSample.TurnStart + SmoothTurnSample.TurnFrames / 2)]
+    public void Sample_BuildsAndItsPadKeysMoveTheDrawing(string sample, int frame)
+    {
+        Func<FacePart, string> name = part => part.ToString();
+        var project = sample switch
+        {
+            "face" => FaceSample.Build(name),
+            "head" => HeadTurnSample.Build(name),
+            _ => SmoothTurnSample.Build(name),
+        };
+
+        Assert.NotEmpty(project.Pads);
+        var still = Placed(project, 0);
+        Assert.NotEmpty(still);
+        Assert.NotEqual(still, Placed(project, frame));
+    }
+}
