@@ -136,6 +136,22 @@ public class DrawingTests
         Assert.Equal((0f, 200f), (x0, x1));
     }
 
+    [Fact]
+    public void Eraser_ThroughAFilledShape_LeavesFillPiecesWithoutALineAndTheLineInPieces()
+    {
+        var shape = new Stroke(0xFF000000, 4, false, fill: true, fillColor: 0xFFFF0000, closed: true);
+        foreach (var p in new Vector2[] { new(0, 0), new(200, 0), new(200, 200), new(0, 200) })
+            shape.Add(new StrokePoint(p.X, p.Y));
+        shape.Seal();
+        var (_, cel) = Drawing(shape);
+
+        var left = Erase(cel, 100, 20)!;
+
+        Assert.Equal(2, left.Count(s => s.Fill && !s.Outline));
+        Assert.Equal(2, left.Count(s => !s.Fill && s.Outline));
+        Assert.Equal(4, left.Count);
+    }
+
     static byte[] Red(int w, int h) =>
         Enumerable.Range(0, w * h).SelectMany(_ => new byte[] { 255, 0, 0, 255 }).ToArray();
 

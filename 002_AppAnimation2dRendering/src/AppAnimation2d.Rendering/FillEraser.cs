@@ -31,7 +31,7 @@ public static class FillEraser
     {
         var dense = points.Select(p => new AppAnimation2d.Core.StrokePoint(p.X, p.Y, 1f, false, null)).ToArray();
         return original.WithPoints(new AppAnimation2d.Core.PointSlice(dense, dense.Length), false)
-            .Derive(closed: false);
+            .Derive(outline: false, closed: false);
     }
 
     private static SkiaSharp.SKPath Polygon(AppAnimation2d.Core.StrokePoint[] points)
