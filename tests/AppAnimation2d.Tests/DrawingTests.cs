@@ -10,12 +10,15 @@ namespace AppAnimation2d.Tests;
 // Jobs: the canvas's knife, eraser, raster edits and bones rig, and the samples the App opens.
 public class DrawingTests
 {
-    static Stroke Line(float x0, float y0, float x1, float y1, bool closed = false, params Vector2[] more)
+    static Stroke Line(float x0, float y0, float x1, float y1, bool closed = false, params Vector2[] more) =>
+        Line(x0, y0, x1, y1, false, closed, more);
+
+    static Stroke Line(float x0, float y0, float x1, float y1, bool smooth, bool closed, params Vector2[] more)
     {
         var stroke = new Stroke(0xFF000000, 4, false, closed: closed);
         stroke.Add(new StrokePoint(x0, y0));
         for (var i = 1; i <= 10; i++)
-            stroke.Add(new StrokePoint(x0 + (x1 - x0) * i / 10, y0 + (y1 - y0) * i / 10));
+            stroke.Add(new StrokePoint(x0 + (x1 - x0) * i / 10, y0 + (y1 - y0) * i / 10, 1, smooth));
         foreach (var p in more) stroke.Add(new StrokePoint(p.X, p.Y));
         stroke.Seal();
         return stroke;
@@ -33,17 +36,23 @@ public class DrawingTests
     static (float X0, float X1) Span(Stroke s) =>
         (s.Snapshot().Points.Min(p => p.X), s.Snapshot().Points.Max(p => p.X));
 
-    [Fact]
-    public void KnifeSlash_SplitsTheCrossedLineInTwo_AsOneUndoStep()
+    // A smooth line's pieces are fitted back to curves (CurveRestore); sharpening tapers the cut ends only.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void KnifeSlash_SplitsTheCrossedLineInTwo_AsOneUndoStep(bool smooth)
     {
-        var (project, cel) = Drawing(Line(0, 100, 200, 100));
+        var (project, cel) = Drawing(Line(0, 100, 200, 100, smooth, false));
 
-        cel.SplitStrokes(StrokeCutter.Slash(cel.Strokes, [new(100, 50), new(100, 150)], false));
+        cel.SplitStrokes(StrokeCutter.Slash(cel.Strokes, [new(100, 50), new(100, 150)], true));
 
-        var spans = cel.Strokes.Select(Span).OrderBy(s => s.X0).ToList();
-        Assert.Equal(2, spans.Count);
-        Assert.Equal((0f, 100f), (spans[0].X0, MathF.Round(spans[0].X1)));
-        Assert.Equal((100f, 200f), (MathF.Round(spans[1].X0), spans[1].X1));
+        var pieces = cel.Strokes.OrderBy(s => Span(s).X0).ToList();
+        Assert.Equal(2, pieces.Count);
+        Assert.Equal((0f, 100f), (Span(pieces[0]).X0, MathF.Round(Span(pieces[0]).X1)));
+        Assert.Equal((100f, 200f), (MathF.Round(Span(pieces[1]).X0), Span(pieces[1]).X1));
+        Assert.Equal((StrokeCap.Round, StrokeCap.Taper), (pieces[0].Style.Start, pieces[0].Style.End));
+        Assert.Equal((StrokeCap.Taper, StrokeCap.Round), (pieces[1].Style.Start, pieces[1].Style.End));
+        Assert.Equal(smooth, StrokeCurve.IsCurved(pieces[1].Snapshot()));
         project.History.Undo();
         Assert.Single(cel.Strokes);
     }
@@ -108,10 +117,12 @@ public class DrawingTests
         return VectorEraser.Erase(cel.Strokes, EraserPath.From(eraser.Snapshot()));
     }
 
-    [Fact]
-    public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest(bool smooth)
     {
-        var (_, cel) = Drawing(Line(0, 100, 200, 100));
+        var (_, cel) = Drawing(Line(0, 100, 200, 100, smooth, false));
 
         Assert.Null(Erase(cel, 400, 20));
         cel.ReplaceWith(Erase(cel, 100, 20)!);
@@ -122,6 +133,7 @@ public class DrawingTests
         Assert.InRange(spans[0].X1, 89f, 91f);
         Assert.InRange(spans[1].X0, 109f, 111f);
         Assert.Equal(200f, spans[1].X1);
+        Assert.All(cel.Strokes, s => Assert.Equal(smooth, StrokeCurve.IsCurved(s.Snapshot())));
     }
 
     [Fact]
