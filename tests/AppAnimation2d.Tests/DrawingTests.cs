@@ -176,9 +176,11 @@ public class DrawingTests
 
         var edit = layer.BeginRasterEdit(0);
         edit.DrawPixels(10, 10, 2, 2, Red(2, 2));
+        edit.DrawPixels(10, 10, 1, 1, [0, 0, 255, 128]); // half blue over red, source over
         Assert.Equal(0u, layer.PeekRaster(0)!.PixelAt(10, 10));
         edit.Commit();
 
+        Assert.Equal(0xFF7F0080u, layer.PeekRaster(0)!.PixelAt(10, 10));
         Assert.Equal(0xFFFF0000u, layer.PeekRaster(0)!.PixelAt(11, 11));
         project.History.Undo();
         Assert.Equal(0u, layer.PeekRaster(0)!.PixelAt(11, 11));
@@ -216,26 +218,29 @@ public class DrawingTests
     }
 
     [Fact]
-    public void BonesPose_BendsTheStrokeTheBoneWeights_AndRestLeavesItAlone()
+    public void BonesPose_BendsTheStrokeTheBoneWeights_FromRestAtFrameZero()
     {
         var project = new AnimationProject();
         var layer = project.Layers[0];
         layer.Cel(0).Add(Line(100, 100, 300, 100));
+        layer.Hold(0, 10);
         var rig = RigData.NewBones().WithBone(new(100, 100), new(200, 100), 5)!
             .WithBone(new(200, 100), new(300, 100), 5)!;
-        layer.SetRig(rig);
+        Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
 
-        var rest = layer.Snapshot(0, true)[0].Points;
-        Assert.Equal(new StrokePoint(300, 100), rest[^1]);
+        // The second bone turned a quarter down about its root, keyed at frame 10: its tip goes from
+        // (300,100) to (200,200). The first key starts the move from rest at frame 0.
+        layer.SetRig(rig.WithKey(10, new RigPose([default, default, default, new(-100, 100)])));
 
-        // The second bone turned a quarter down about its root: its tip goes from (300,100) to (200,200).
-        layer.SetRig(rig.WithKey(0, new RigPose([default, default, default, new(-100, 100)])));
-        var bent = layer.Snapshot(0, true)[0].Points;
-
+        Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
+        var bent = layer.Snapshot(10, true)[0].Points;
         Assert.InRange(bent[0].X, 99f, 101f);
         Assert.InRange(bent[0].Y, 99f, 101f);
         Assert.InRange(bent[^1].X, 190f, 210f);
         Assert.InRange(bent[^1].Y, 190f, 210f);
+        var half = layer.Snapshot(5, true)[0].Points[^1];
+        Assert.InRange(half.X, 210f, 290f);
+        Assert.InRange(half.Y, 110f, 190f);
     }
 
     static List<Vector2> Placed(AnimationProject project, float frame) =>
