@@ -90,6 +90,17 @@ public class DrawingTests
             .OrderBy(s => s.X0).Select(s => $"{MathF.Round(s.X0)}-{MathF.Round(s.X1)}")));
     }
 
+    [Fact]
+    public void KnifeTrim_WhereTheNearestLineHasNothingToCut_TakesTheNextOne()
+    {
+        var lone = Line(0, 100, 200, 100);
+        var crossed = Line(0, 106, 200, 106);
+        Stroke[] strokes = [lone, crossed, Line(50, 103, 50, 200)];
+
+        Assert.Same(crossed, StrokeCutter.Trim(strokes, 150, 101, 10, false)?.Original);
+        Assert.Null(StrokeCutter.Trim(strokes, 150, 130, 10, false));
+    }
+
     static Stroke Square() => Line(0, 0, 200, 0, closed: true, new(200, 200), new(0, 200));
 
     [Fact]
@@ -122,7 +133,8 @@ public class DrawingTests
     [InlineData(true)]
     public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest(bool smooth)
     {
-        var (_, cel) = Drawing(Line(0, 100, 200, 100, smooth, false));
+        var line = Line(0, 100, 200, 100, smooth, false);
+        var (project, cel) = Drawing(line);
 
         Assert.Null(Erase(cel, 400, 20));
         cel.ReplaceWith(Erase(cel, 100, 20)!);
@@ -134,6 +146,8 @@ public class DrawingTests
         Assert.InRange(spans[1].X0, 109f, 111f);
         Assert.Equal(200f, spans[1].X1);
         Assert.All(cel.Strokes, s => Assert.Equal(smooth, StrokeCurve.IsCurved(s.Snapshot())));
+        project.History.Undo();
+        Assert.Same(line, Assert.Single(cel.Strokes));
     }
 
     [Fact]
@@ -214,6 +228,11 @@ public class DrawingTests
 
         project.History.Undo();
         Assert.DoesNotContain(piece, project.Layers);
+        Assert.Equal(0xFFFF0000u, source.PeekRaster(0)!.PixelAt(11, 11));
+
+        // A copy, moved by (5, 5): the source keeps its pixels.
+        var copy = project.CutRasterToLayer(source, 0, region, "copy", keepInSource: true, offsetX: 5, offsetY: 5)!;
+        Assert.Equal((0xFFFF0000u, 0u), (copy.PeekRaster(0)!.PixelAt(16, 16), copy.PeekRaster(0)!.PixelAt(10, 10)));
         Assert.Equal(0xFFFF0000u, source.PeekRaster(0)!.PixelAt(11, 11));
     }
 
