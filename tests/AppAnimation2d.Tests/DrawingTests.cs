@@ -196,6 +196,15 @@ public class DrawingTests
 
         Assert.Equal(0xFF7F0080u, layer.PeekRaster(0)!.PixelAt(10, 10));
         Assert.Equal(0xFFFF0000u, layer.PeekRaster(0)!.PixelAt(11, 11));
+
+        // Painting over pixels already there: the cel keeps them until the commit, and gets them back on undo.
+        var over = layer.BeginRasterEdit(0);
+        over.DrawPixels(11, 11, 1, 1, [0, 0, 255, 255]);
+        Assert.Equal(0xFFFF0000u, layer.PeekRaster(0)!.PixelAt(11, 11));
+        over.Commit();
+        Assert.Equal(0xFF0000FFu, layer.PeekRaster(0)!.PixelAt(11, 11));
+        project.History.Undo();
+        Assert.Equal(0xFFFF0000u, layer.PeekRaster(0)!.PixelAt(11, 11));
         project.History.Undo();
         Assert.Equal(0u, layer.PeekRaster(0)!.PixelAt(11, 11));
         Assert.False(project.History.CanUndo);
@@ -236,8 +245,12 @@ public class DrawingTests
         Assert.Equal(0xFFFF0000u, source.PeekRaster(0)!.PixelAt(11, 11));
     }
 
-    [Fact]
-    public void BonesPose_BendsTheStrokeTheBoneWeights_FromRestAtFrameZero()
+    // A two-bone arm along the line, (100,100)-(200,100)-(300,100). Turning a bone a quarter down about its
+    // root, keyed at frame 10, takes the line's far end there; turning the first carries the second with it.
+    [Theory]
+    [InlineData(3, 200f, 200f)]
+    [InlineData(1, 100f, 300f)]
+    public void BonesPose_BendsTheStrokeTheBoneWeights_FromRestAtFrameZero(int tipOf, float x, float y)
     {
         var project = new AnimationProject();
         var layer = project.Layers[0];
@@ -245,21 +258,20 @@ public class DrawingTests
         layer.Hold(0, 10);
         var rig = RigData.NewBones().WithBone(new(100, 100), new(200, 100), 5)!
             .WithBone(new(200, 100), new(300, 100), 5)!;
-        Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
+        var pose = new Vector2[4];
+        pose[tipOf] = new(-100, 100);
 
-        // The second bone turned a quarter down about its root, keyed at frame 10: its tip goes from
-        // (300,100) to (200,200). The first key starts the move from rest at frame 0.
-        layer.SetRig(rig.WithKey(10, new RigPose([default, default, default, new(-100, 100)])));
+        layer.SetRig(rig.WithKey(10, new RigPose(pose)));
 
         Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
         var bent = layer.Snapshot(10, true)[0].Points;
         Assert.InRange(bent[0].X, 99f, 101f);
         Assert.InRange(bent[0].Y, 99f, 101f);
-        Assert.InRange(bent[^1].X, 190f, 210f);
-        Assert.InRange(bent[^1].Y, 190f, 210f);
+        Assert.InRange(bent[^1].X, x - 10, x + 10);
+        Assert.InRange(bent[^1].Y, y - 10, y + 10);
         var half = layer.Snapshot(5, true)[0].Points[^1];
-        Assert.InRange(half.X, 210f, 290f);
-        Assert.InRange(half.Y, 110f, 190f);
+        Assert.InRange(half.X, x + 10, 290f);
+        Assert.InRange(half.Y, 110f, y - 10);
     }
 
     static List<Vector2> Placed(AnimationProject project, float frame) =>
