@@ -1,6 +1,7 @@
 using System.Numerics;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Deform;
+using AppAnimation2d.Core.Puppeteer;
 using AppAnimation2d.Core.Raster;
 using AppAnimation2d.Core.Samples;
 using AppAnimation2d.Rendering;
@@ -272,6 +273,27 @@ public class DrawingTests
         var half = layer.Snapshot(5, true)[0].Points[^1];
         Assert.InRange(half.X, x + 10, 290f);
         Assert.InRange(half.Y, 110f, y - 10);
+    }
+
+    [Fact]
+    public void PadCellRigPose_BendsTheRiggedLayerWhereThePadIsKeyedToIt()
+    {
+        var project = new AnimationProject();
+        var layer = project.Layers[0];
+        layer.Cel(0).Add(Line(100, 100, 300, 100));
+        layer.Hold(0, 10);
+        layer.SetRig(RigData.NewBones().WithBone(new(100, 100), new(200, 100), 5)!
+            .WithBone(new(200, 100), new(300, 100), 5)!);
+        var pad = project.AddPad("bend", PadKind.Slider, 2, 1, layer.Node);
+
+        Assert.True(project.SetPadCellRig(pad.Id, 1, layer.Node, new RigPose([default, default, default, new(-100, 100)])));
+        project.SetPadKey(pad.Id, 0, Vector2.Zero);
+        project.SetPadKey(pad.Id, 10, Vector2.UnitX);
+
+        Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
+        var bent = layer.Snapshot(10, true)[0].Points[^1];
+        Assert.InRange(bent.X, 190f, 210f);
+        Assert.InRange(bent.Y, 190f, 210f);
     }
 
     static List<Vector2> Placed(AnimationProject project, float frame) =>
