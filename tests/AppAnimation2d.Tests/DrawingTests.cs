@@ -158,9 +158,10 @@ public class DrawingTests
 
         var left = Erase(cel, 100, 20, -30, 30)!;
 
-        var piece = Assert.Single(left);
-        var (x0, x1) = Span(piece);
-        Assert.Equal((0f, 200f), (x0, x1));
+        var piece = Assert.Single(left).Snapshot().Points;
+        Assert.InRange(piece[0].X, 109f, 111f);
+        Assert.InRange(piece[^1].X, 89f, 91f);
+        Assert.Equal((0f, 200f), (piece.Min(p => p.X), piece.Max(p => p.X)));
     }
 
     [Fact]
