@@ -124,21 +124,22 @@ public class DrawingTests
     {
         var eraser = new Stroke(0, size, true);
         eraser.Add(new StrokePoint(x, y0));
-        eraser.Add(new StrokePoint(x, y1));
+        if (y1 != y0) eraser.Add(new StrokePoint(x, y1)); // else one dab, a click
         eraser.Seal();
         return VectorEraser.Erase(cel.Strokes, EraserPath.From(eraser.Snapshot()));
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest(bool smooth)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public void Eraser_SplitsTheLineWhereItPassed_AndKeepsTheRest(bool smooth, bool dab)
     {
         var line = Line(0, 100, 200, 100, smooth, false);
         var (project, cel) = Drawing(line);
 
         Assert.Null(Erase(cel, 400, 20));
-        cel.ReplaceWith(Erase(cel, 100, 20)!);
+        cel.ReplaceWith((dab ? Erase(cel, 100, 20, 100, 100) : Erase(cel, 100, 20))!);
 
         var spans = cel.Strokes.Select(Span).OrderBy(s => s.X0).ToList();
         Assert.Equal(2, spans.Count);
@@ -164,8 +165,11 @@ public class DrawingTests
         Assert.Equal((0f, 200f), (piece.Min(p => p.X), piece.Max(p => p.X)));
     }
 
-    [Fact]
-    public void Eraser_ThroughAFilledShape_LeavesFillPiecesWithoutALineAndTheLineInPieces()
+    // Through the middle both fill and line are cut; a dab inside only holes the fill and keeps the line whole.
+    [Theory]
+    [InlineData(false, 2, 2)]
+    [InlineData(true, 1, 1)]
+    public void Eraser_ThroughAFilledShape_LeavesFillPiecesWithoutALineAndTheLineInPieces(bool dab, int fills, int lines)
     {
         var shape = new Stroke(0xFF000000, 4, false, fill: true, fillColor: 0xFFFF0000, closed: true);
         foreach (var p in new Vector2[] { new(0, 0), new(200, 0), new(200, 200), new(0, 200) })
@@ -173,11 +177,11 @@ public class DrawingTests
         shape.Seal();
         var (_, cel) = Drawing(shape);
 
-        var left = Erase(cel, 100, 20)!;
+        var left = (dab ? Erase(cel, 100, 20, 100, 100) : Erase(cel, 100, 20))!;
 
-        Assert.Equal(2, left.Count(s => s.Fill && !s.Outline));
-        Assert.Equal(2, left.Count(s => !s.Fill && s.Outline));
-        Assert.Equal(4, left.Count);
+        Assert.Equal(fills, left.Count(s => s.Fill && !s.Outline));
+        Assert.Equal(lines, left.Count(s => !s.Fill && s.Outline));
+        Assert.Equal(fills + lines, left.Count);
     }
 
     static byte[] Red(int w, int h) =>
