@@ -267,7 +267,8 @@ public class DrawingTests
         var pose = new Vector2[4];
         pose[tipOf] = new(-100, 100);
 
-        layer.SetRig(rig.WithKey(10, new RigPose(pose)));
+        layer.SetRig(rig);
+        Assert.True(layer.SetRigKey(10, new RigPose(pose))); // as the canvas keys a dragged pose
 
         Assert.Equal(new StrokePoint(300, 100), layer.Snapshot(0, true)[0].Points[^1]);
         var bent = layer.Snapshot(10, true)[0].Points;
