@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Input;
+using AppAnimation2d.Core;
 using KeyInput = Avalonia.Input.Key;
 
 namespace AppAnimation2d.App.Services;
