@@ -215,7 +215,7 @@ public sealed partial class NodeGraphControl : Control
                 ? SegmentDistance(screen, a, new Point(b.X - 34 * _zoom, a.Y))
                 : BendsFor(project, cable) is { Length: > 0 } bends
                     ? RouteDistance(screen, Route(a, b, bends), Ends(cable))
-                    : TrunkOf(cable, out var trunk) ? CurveDistance(screen, trunk.Hub, b, TrunkEnds(cable, trunk).To)
+                    : TrunkOf(cable, out var trunk) ? CurveDistance(screen, trunk.Hub, b, TrunkEnds(cable, trunk).Ends)
                     : CurveDistance(screen, a, b, Ends(cable));
             if (d > reach) continue;
             reach = d;
@@ -471,8 +471,8 @@ public sealed partial class NodeGraphControl : Control
                     foreach (var id in _selected)
                         if (project.FindLayer(id) is { } l) layers.Add(l);
                     layers.Sort((a, b) => e.Delta.Y > 0
-                        ? project.DepthOf(a).Order.CompareTo(project.DepthOf(b).Order)
-                        : project.DepthOf(b).Order.CompareTo(project.DepthOf(a).Order));
+                        ? project.DepthOf(a).Depth.CompareTo(project.DepthOf(b).Depth)
+                        : project.DepthOf(b).Depth.CompareTo(project.DepthOf(a).Depth));
                     foreach (var layer in layers)
                         project.NudgeLayer(layer, e.Delta.Y > 0 ? 1 : -1);
                 }
@@ -517,8 +517,8 @@ public sealed partial class NodeGraphControl : Control
         // Front-most first going front, back-most first going back, so the group
         // keeps its relative order rather than everything converging.
         layers.Sort((a, b) =>
-            key is Key.PageUp or Key.Home ? project.DepthOf(a).Group.CompareTo(project.DepthOf(b).Group)
-                                          : project.DepthOf(b).Group.CompareTo(project.DepthOf(a).Group));
+            key is Key.PageUp or Key.Home ? project.DepthOf(a).Depth.CompareTo(project.DepthOf(b).Depth)
+                                          : project.DepthOf(b).Depth.CompareTo(project.DepthOf(a).Depth));
         using (project.History.Group())
             foreach (var layer in layers)
             {

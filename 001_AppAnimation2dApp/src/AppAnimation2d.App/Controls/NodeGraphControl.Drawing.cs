@@ -108,7 +108,7 @@ public sealed partial class NodeGraphControl : Control
     {
         if (project.Graph.KindOf(id) == NodeKind.Group)
         {
-            return Action(Loc.T("node.ctx.group.orchestrate"), onClick: () => GroupToOrchestrator(id));
+            return Action(Loc.T("node.ctx.group.orchestrate"), null, () => GroupToOrchestrator(id));
         }
         if (project.IsOrchestrator(id) && !project.IsMasterOrchestrator(id) && _selected.Count <= 1)
         {
@@ -117,14 +117,14 @@ public sealed partial class NodeGraphControl : Control
                 Header = Loc.T("node.kind.composite"),
                 ItemsSource = new List<Control>
                 {
-                    Action(Loc.T("node.ctx.orch.pack"), onClick: () => Regroup(project.PackOrchestrator(id))),
-                    Action(Loc.T("node.ctx.orch.togroup"), onClick: () => Regroup(project.OrchestratorToGroup(id))),
+                    Action(Loc.T("node.ctx.orch.pack"), null, () => Regroup(project.PackOrchestrator(id))),
+                    Action(Loc.T("node.ctx.orch.togroup"), null, () => Regroup(project.OrchestratorToGroup(id))),
                 }
             };
         }
         // Offered when a selected node feeds an orchestrator.
         if (project.Graph.Edges.ToArray().Any(e => _selected.Contains(e.From) && project.IsOrchestrator(e.To)))
-            return Action(Loc.T("node.ctx.orchestrate"), onClick: OrchestrateSelection);
+            return Action(Loc.T("node.ctx.orchestrate"), null, OrchestrateSelection);
         return null;
     }
 

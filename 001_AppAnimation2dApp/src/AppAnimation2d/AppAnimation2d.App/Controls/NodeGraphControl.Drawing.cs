@@ -132,7 +132,7 @@ namespace AppAnimation2d.App.Controls
         /// </summary>
         private static string CompositeSubtitle(AnimationProject project, NodeId id)
         {
-            var input = Loc.F("node.sub.composite", project.Graph.InputsOf(id, 0));
+            var input = Loc.F("node.sub.composite", project.Graph.InputsOf(id, 0, default));
             var shift = TimeShiftText.Summary(project.OrchestratorOf(id));
             return shift.Length == 0 ? input : input + " · " + shift;
         }
@@ -188,7 +188,7 @@ namespace AppAnimation2d.App.Controls
             var position = layer != null ? $"{depth.Item1}/{depth.Item2} · " : "";
             var detail = layer?.Type switch
             {
-                LayerType.Color => Loc.F("node.sub.colorcard", ThemeColors.ToHex(layer.Card)),
+                LayerType.ColorCard => Loc.F("node.sub.colorcard", ThemeColors.ToHex(layer.Card)),
                 LayerType.Bitmap => Loc.F("node.sub.bitmap", layer.CelCount),
                 LayerType.Image => Loc.F("node.sub.image", layer.Image.Name),
                 _ => Loc.F("node.sub.drawing", layer?.CelCount ?? 0)

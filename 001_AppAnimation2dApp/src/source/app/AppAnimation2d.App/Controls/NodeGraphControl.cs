@@ -36,7 +36,7 @@ public sealed partial class NodeGraphControl : Control
         _hoverCable = _hoverNode.IsNone && _hoverPort is null ? CableAt(_pointer) : null;
         TrackPreview();
         NodeId header = FrameHeaderAt(_pointer);
-        base.Cursor = _hoverPort is null && _hoverEye.IsNone && _hoverChevron.IsNone && _hoverOrder.Arrow <= 0
+        base.Cursor = _hoverPort is null && _hoverEye.IsNone && _hoverChevron.IsNone && _hoverOrder.order <= 0
             ? (_hoverNode.IsNone && header.IsNone
                 ? (_hoverCable is null ? new Cursor(StandardCursorType.Arrow) : new Cursor(StandardCursorType.Hand))
                 : new Cursor(StandardCursorType.SizeAll))
