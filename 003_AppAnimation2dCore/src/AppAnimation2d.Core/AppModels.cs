@@ -2,7 +2,13 @@ using System;
 
 namespace AppAnimation2d.Core;
 
-public enum DockZone { Left, Right, Top, Bottom, Float, Window }
+public enum DockZone
+{
+    Left, Right, Top, Bottom, Float, Window,
+    // How a panel view is laid out, not where the layout keeps it: a Fill slot shares its
+    // zone's free height; Whole is a panel maximised over the window.
+    Fill, Whole,
+}
 
 public enum AnchorKind { Corner, AutoSmooth, Symmetric, Free }
 

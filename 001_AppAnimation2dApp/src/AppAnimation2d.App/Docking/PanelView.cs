@@ -72,6 +72,95 @@ public sealed class PanelView : Border
     /// <summary>The resize grip was let go.</summary>
     public event Action<PanelView>? ResizeEnded;
 
+    /// <summary>A card for <paramref name="content"/>: header with the title (<paramref name="titleKey"/>, a
+    /// Loc key), theme, collapse, detach and close buttons; the body scrolls unless told not to.</summary>
+    public PanelView(Visual host, string panelId, string titleKey, Control content, bool scroll = true)
+    {
+        _host = host;
+        PanelId = panelId;
+        Padding = new Thickness(2);
+
+        var title = new TextBlock
+        {
+            FontSize = 12,
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(8, 0, 0, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        title.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("[" + titleKey + "]") { Source = Loc.Instance });
+        UseResource(title, TextBlock.ForegroundProperty, TextKey);
+
+        var theme = ToolButton("◐", "panel.theme");
+        theme.Click += (_, _) => ShowThemeMenu(theme);
+        _collapse = ToolButton("▾", "panel.collapse");
+        _collapse.Click += OnCollapseClick;
+        var detach = ToolButton("⧉", "panel.detach");
+        detach.Click += OnDetachClick;
+        var close = ToolButton("✕", "panel.close");
+        close.Click += OnCloseClick;
+
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1 };
+        buttons.Children.Add(theme);
+        buttons.Children.Add(_collapse);
+        buttons.Children.Add(detach);
+        buttons.Children.Add(close);
+        var bar = new DockPanel { Height = 24 };
+        DockPanel.SetDock(buttons, Avalonia.Controls.Dock.Right);
+        bar.Children.Add(buttons);
+        bar.Children.Add(title);
+
+        _header = new Border { Child = bar, Cursor = new Cursor(StandardCursorType.SizeAll) };
+        UseResource(_header, Border.BackgroundProperty, HeaderKey);
+        _header.PointerPressed += OnHeaderPressed;
+        _header.PointerMoved += OnHeaderMoved;
+        _header.PointerReleased += OnHeaderReleased;
+        _header.PointerCaptureLost += OnHeaderCaptureLost;
+
+        if (scroll)
+        {
+            _scroll = new ScrollViewer { Content = content };
+            _scroll.PropertyChanged += OnScrollPropertyChanged;
+            _bodyHost = _scroll;
+        }
+        else
+        {
+            _bodyHost = content;
+        }
+
+        _grip = new Border
+        {
+            Height = 6,
+            Background = Brushes.Transparent,
+            Cursor = new Cursor(StandardCursorType.SizeNorthSouth),
+            IsVisible = false,
+        };
+        _grip.PointerPressed += OnGripPressed;
+        _grip.PointerMoved += OnGripMoved;
+        _grip.PointerReleased += OnGripReleased;
+
+        var layout = new DockPanel();
+        DockPanel.SetDock(_header, Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(_grip, Avalonia.Controls.Dock.Bottom);
+        layout.Children.Add(_header);
+        layout.Children.Add(_grip);
+        layout.Children.Add(_bodyHost);
+
+        _card = new Border
+        {
+            CornerRadius = new CornerRadius(9),
+            BorderThickness = new Thickness(1),
+            ClipToBounds = true,
+            Child = layout,
+        };
+        UseResource(_card, Border.BackgroundProperty, CardKey);
+        UseResource(_card, Border.BorderBrushProperty, LineKey);
+        _card.AddHandler(PointerPressedEvent, OnCardPressed, RoutingStrategies.Tunnel);
+
+        _scope = new ThemeVariantScope { Child = _card };
+        Child = _scope;
+    }
+
     /// <summary>Bring the body into line with how the host is laid out.</summary>
     public void Apply(DockZone zone, bool collapsed)
     {
