@@ -441,8 +441,8 @@ public sealed partial class MainWindow : Window
         var service = ShortcutService.Current;
         var id = service.MatchPlain(
             ShortcutKeys.NameOf(e.Key),
-            control: false, alt: false, shift: e.KeyModifiers == KeyModifiers.Shift,
-            command: false);
+            ctrl: false, alt: false, shift: e.KeyModifiers == KeyModifiers.Shift,
+            meta: false);
         if (id is null)
         {
             return false;

@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
         button.BindClass("active", new Binding("IsActive"), null);
         button.Bind(Control.TagProperty, new Binding());
         button.Click += OnWorkspacePicked;
-        button.Bind(ToolTip.TipProperty, new Binding("Description"));
+        button.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
         var label = new TextBlock();
         label.Bind(TextBlock.TextProperty, new Binding("Name"));
