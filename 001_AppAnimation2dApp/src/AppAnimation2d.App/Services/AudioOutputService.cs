@@ -139,7 +139,7 @@ public sealed class AudioOutputService : IDisposable
     // Backends preferidos según el sistema operativo.
     private static MiniAudioBackend[] Backends()
     {
-        if (OperatingSystem.IsWindows()) { return [MiniAudioBackend.WASAPI]; }
+        if (OperatingSystem.IsWindows()) { return [MiniAudioBackend.Wasapi]; }
         if (OperatingSystem.IsMacOS()) { return [MiniAudioBackend.CoreAudio]; }
         return [MiniAudioBackend.PulseAudio, MiniAudioBackend.Alsa];
     }

@@ -90,8 +90,8 @@ public sealed class FileAssociationService
     {
         var exePath = ResolveExecutablePath();
         var iconPath = ResolveWindowsIconPath(exePath);
-        var progId = Strings.All["file.type.project"];
-        var entries = FileAssociation.WindowsRegistry(exePath, iconPath, progId.nameKey, progId.enNameKey, Loc.Instance.ActiveLanguage == "en");
+        var typeName = Strings.All["file.type.project"];
+        var entries = FileAssociation.WindowsRegistry(exePath, iconPath, typeName.es, typeName.en, Loc.Instance.ActiveLanguage == "en");
 
         foreach (var entry in entries)
         {

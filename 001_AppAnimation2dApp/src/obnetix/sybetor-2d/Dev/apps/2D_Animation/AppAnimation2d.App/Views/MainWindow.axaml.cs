@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
     {
         if (DataContext is not MainViewModel vm) return;
         vm.Fill.Report(result);
-        if (result is BucketResult.Filled or BucketResult.Tooled)
+        if (result is BucketResult.Filled or BucketResult.Recolored)
             vm.ShowNote(vm.Fill.ResultText);
     }
 
