@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Media.Imaging;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
@@ -298,6 +301,31 @@ public sealed partial class MainWindow : Window
                 break;
         }
     }
+
+    // --- Dropping characters on the canvas -------------------------------------
+
+    /// <summary>Project files dragged over the canvas: the overlay says they will come in as characters.</summary>
+    private void OnCanvasDragOver(object? sender, DragEventArgs e)
+    {
+        var characters = DroppedProjects(e).Count > 0;
+        e.DragEffects = characters ? DragDropEffects.Copy : DragDropEffects.None;
+        DropOverlay.IsVisible = characters;
+    }
+
+    /// <summary>Each dropped project comes in as a character, above the active layer.</summary>
+    private async void OnCanvasDrop(object? sender, DragEventArgs e)
+    {
+        DropOverlay.IsVisible = false;
+        var files = DroppedProjects(e);
+        if (files.Count == 0 || DataContext is not MainViewModel vm)
+            return;
+        e.Handled = true;
+        await vm.ImportCharactersAsync(files, new CharacterPlace(Above: vm.ActiveLayer));
+    }
+
+    private static List<IStorageFile> DroppedProjects(DragEventArgs e)
+        => e.DataTransfer.TryGetFiles()?.OfType<IStorageFile>()
+            .Where(file => file.Name.EndsWith(".a2d", StringComparison.OrdinalIgnoreCase)).ToList() ?? [];
 
     // --- Windows -------------------------------------------------------------
 
