@@ -191,7 +191,7 @@ public sealed partial class TimelinePanel : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(BuildTagChipsPanel),
             ItemTemplate = new FuncDataTemplate<LayerRowViewModel.TagChip>((chip, _) => BuildTagChip(chip)),
         };
-        tagChips.Bind(ItemsControl.ItemsSourceProperty, RowBinding("Tags"));
+        tagChips.Bind(ItemsControl.ItemsSourceProperty, RowBinding("TagChips"));
         tags.Children.Add(tagChips);
         panel.Children.Add(tags);
 
@@ -308,7 +308,7 @@ public sealed partial class TimelinePanel : UserControl
         maskMark.Bind(ToolTip.TipProperty, RowBinding("MaskTip"));
         nameDock.Children.Add(maskMark);
 
-        var joinMark = new Path
+        var joinMark = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse("M1,2 Q6,10 11,2"),
             StrokeThickness = 2,

@@ -22,6 +22,7 @@ public sealed partial class TimelinePanel : UserControl
     public TimelinePanel()
     {
         InitializeComponent();
+        InitTimeline();
     }
 
     private static Button CreateChipButton()
