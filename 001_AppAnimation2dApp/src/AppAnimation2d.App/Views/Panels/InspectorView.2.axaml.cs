@@ -39,7 +39,7 @@ public sealed partial class InspectorView : UserControl
         remove.Classes.Add("ghost");
         remove.Classes.Add("sm");
         remove.Classes.Add("danger");
-        remove.Bind(IsVisibleProperty, new Binding("CanRemove"));
+        remove.Bind(IsVisibleProperty, new Binding("IsUser"));
         remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
         ToolTip.SetTip(remove, new TExtension("tip.effect.preset.remove").ProvideValue(null!));
 

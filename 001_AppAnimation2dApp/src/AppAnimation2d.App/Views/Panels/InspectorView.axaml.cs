@@ -10,6 +10,7 @@ public sealed partial class InspectorView : UserControl
     public InspectorView()
     {
         InitializeComponent();
+        AttachTemplates();
     }
 
     private void OnPresetClick(object? sender, RoutedEventArgs e)

@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using System;
 using Avalonia.Controls.Shapes;
@@ -15,9 +15,19 @@ namespace AppAnimation2d.App.Views.Panels;
 
 public sealed partial class InspectorView : Avalonia.Controls.UserControl
 {
-    private void InitializeComponent()
+    /// <summary>The chip lists of the XAML take their panels and templates from the builders below.</summary>
+    private void AttachTemplates()
     {
-        global::Avalonia.Markup.Xaml.XamlLoader.Load(this);
+        ColorChipsList.ItemsPanel = ColorSwatchPanel;
+        ColorChipsList.ItemTemplate = ColorSwatchTemplate;
+        CardChipsList.ItemsPanel = AccentSwatchPanel;
+        CardChipsList.ItemTemplate = AccentSwatchTemplate;
+        FocusChipsList.ItemsPanel = ActionButtonPanel;
+        FocusChipsList.ItemTemplate = ActionButtonTemplate;
+        OutputPresetsList.ItemsPanel = PresetPanel;
+        OutputPresetsList.ItemTemplate = PresetTemplate;
+        EffectPresetsList.ItemsPanel = ActionButtonPanel;
+        EffectPresetsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEffectPresetRow());
     }
 
     private ITemplate<Panel?> ColorSwatchPanel =>
@@ -65,11 +75,7 @@ public sealed partial class InspectorView : Avalonia.Controls.UserControl
         };
         button.Click += OnColorClick;
         button.Bind(TemplatedControl.BackgroundProperty, new Binding("Brush"));
-        button.Bind(TemplatedControl.BorderBrushProperty, new Binding("IsSelected")
-        {
-            Converter = BoolConverters.Not,
-            ConverterParameter = "x",
-        });
+        button.Bind(TemplatedControl.BorderBrushProperty, button.GetResourceObservable("AppSwatchRingBrush"));
         button.BorderThickness = new Thickness(2);
 
         var content = new Panel();
@@ -105,7 +111,7 @@ public sealed partial class InspectorView : Avalonia.Controls.UserControl
             MinHeight = 0,
             CornerRadius = new CornerRadius(11),
         };
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
         button.Bind(TemplatedControl.BackgroundProperty, new Binding("Brush"));
         button.Bind(TemplatedControl.BorderBrushProperty, button.GetResourceObservable("AppBorderStrongBrush"));
         button.BorderThickness = new Thickness(1);
@@ -117,8 +123,8 @@ public sealed partial class InspectorView : Avalonia.Controls.UserControl
         var button = new Button();
         button.Classes.Add("ghost");
         button.Classes.Add("sm");
-        button.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.Bind(ContentControl.ContentProperty, new Binding("Name"));
+        button.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
         SetLocalizedTip(button, "tip.camera.focus.on");
         return button;
     }
@@ -126,7 +132,7 @@ public sealed partial class InspectorView : Avalonia.Controls.UserControl
     private Control BuildPresetButton()
     {
         var button = new Button();
-        button.Bind(ContentControl.ContentProperty, new Binding("Name"));
+        button.Bind(ContentControl.ContentProperty, new Binding("Label"));
         button.Margin = new Thickness(0);
         button.Padding = new Thickness(8, 2, 8, 2);
         button.FontSize = 11;
