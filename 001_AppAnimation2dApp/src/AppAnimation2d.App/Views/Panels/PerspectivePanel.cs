@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -31,7 +32,7 @@ public sealed partial class PerspectivePanel : UserControl
     private void InitializeComponent()
     {
         var root = new StackPanel { Spacing = 10, MinWidth = 220, MaxWidth = 340 };
-        root.Bind(StyledElement.DataContextProperty, new Binding("Perspective"));
+        root.Bind(StyledElement.DataContextProperty, new Binding("PerspectivePanel"));
 
         root.Styles.Add(new Style(x => x.OfType<Border>().Class("section"))
         {
