@@ -17,7 +17,13 @@ namespace AppAnimation2d.App.Views.Panels;
 /// </summary>
 public sealed partial class ToolOptionsPanel : UserControl
 {
-    public ToolOptionsPanel() => InitializeComponent();
+    public ToolOptionsPanel()
+    {
+        InitializeComponent();
+        // The fill preset chips are built in code (BuildFillPresetChip).
+        FillPresetsList.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new WrapPanel { ItemSpacing = 4, LineSpacing = 4 });
+        FillPresetsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildFillPresetChip());
+    }
 
     // DataContext may be the UserControl's own control-bar VM; the tools live on MainViewModel.
     private MainViewModel? Vm => DataContext as MainViewModel;
@@ -59,7 +65,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         var cap = Enum.Parse<StrokeCap>(parts[1]);
         bool start = parts[0] == "start";
         if (start) vm.BrushStartCap = cap; else vm.BrushEndCap = cap;
-        CanvasHost.Canvas?.ChangeSelectionStyle(s => { if (start) s.Start = cap; else s.End = cap; return s; });
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => start ? s with { Start = cap } : s with { End = cap });
     }
 
     private void OnProfileChanged(object? sender, SelectionChangedEventArgs e)
@@ -67,7 +73,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         var vm = Vm; if (vm is null || sender is not ComboBox cb || cb.SelectedIndex < 0 || (!cb.IsDropDownOpen && !cb.IsKeyboardFocusWithin)) return;
         vm.BrushProfileIndex = cb.SelectedIndex;
         var prof = vm.BrushProfile;
-        CanvasHost.Canvas?.ChangeSelectionStyle(s => { s.Profile = prof; return s; });
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Profile = prof });
     }
 
     // OnJoinClick: the built handler is in src/Apps/App/Views/Panels/ToolOptionsPanel.axaml.cs (the built XAML tags its buttons with StrokeJoin values, not strings).

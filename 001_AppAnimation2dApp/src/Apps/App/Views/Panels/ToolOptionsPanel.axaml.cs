@@ -1,7 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
+using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.Core;
 
@@ -11,33 +11,19 @@ public sealed partial class ToolOptionsPanel : UserControl
 {
     // Constructor: the built one is in src/AppAnimation2d.App/Views/Panels/ToolOptionsPanel.2.axaml.cs (InitializeComponent).
 
+    /// <summary>A brush preset card: its knobs go onto the tool, and its style onto the selected strokes.</summary>
     private void OnPresetClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is not MainViewModel vm || sender is not RadioButton { Tag: StrokePreset preset } button)
+        if (DataContext is not MainViewModel vm || (sender as Control)?.Tag is not BrushPreset preset)
         {
             return;
         }
 
-        if (preset == StrokePreset.Highlighter)
-        {
-            vm.StrokeWidth = Math.Max(vm.StrokeWidth, 8);
-            vm.Opacity = 0.35;
-            vm.StrokeStyle = vm.StrokeStyle with { Join = StrokeJoin.Smooth };
-        }
-        else if (preset == StrokePreset.Dash)
-        {
-            vm.StrokeStyle = vm.StrokeStyle with { DashArray = "8 4", Start = StrokeCap.Flat, End = StrokeCap.Flat, Profile = StrokeProfile.None };
-        }
-        else if (preset == StrokePreset.Taper)
-        {
-            vm.StrokeStyle = vm.StrokeStyle with { Profile = StrokeProfile.Taper, DashArray = null };
-        }
-        else
-        {
-            vm.StrokeStyle = vm.StrokeStyle with { DashArray = null, Start = StrokeCap.Round, End = StrokeCap.Round, Profile = StrokeProfile.None, Join = StrokeJoin.Smooth };
-        }
+        var style = vm.ApplyPreset(preset);
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Brush = style.Brush, Start = style.Start, End = style.End, Profile = style.Profile });
     }
 
+    /// <summary>A cap button of the older strip (radio group "strokestart" or "strokeend"): the same job as OnCapClick.</summary>
     private void OnStrokeStartClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel vm || sender is not RadioButton { Tag: StrokeCap cap })
@@ -46,13 +32,11 @@ public sealed partial class ToolOptionsPanel : UserControl
         }
 
         bool start = GroupName(sender) == "strokestart";
-        vm.StrokeStyle = vm.StrokeStyle with
-        {
-            Start = start ? cap : vm.StrokeStyle.Start,
-            End = start ? vm.StrokeStyle.End : cap,
-        };
+        if (start) vm.BrushStartCap = cap; else vm.BrushEndCap = cap;
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => start ? s with { Start = cap } : s with { End = cap });
     }
 
+    /// <summary>A profile button of the older strip: the same job as OnProfileChanged.</summary>
     private void OnProfileClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not MainViewModel vm || sender is not RadioButton { Tag: StrokeProfile profile })
@@ -60,17 +44,25 @@ public sealed partial class ToolOptionsPanel : UserControl
             return;
         }
 
-        vm.StrokeStyle = vm.StrokeStyle with { Profile = profile };
+        vm.BrushProfileIndex = Math.Max(0, Array.IndexOf(Enum.GetValues<StrokeProfile>(), profile));
+        var chosen = vm.BrushProfile;
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Profile = chosen });
     }
 
+    /// <summary>A corner join button (Tag: a StrokeJoin, or its name): the default for the next stroke, and the selection's.</summary>
     private void OnJoinClick(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is not MainViewModel vm || sender is not RadioButton { Tag: StrokeJoin join })
+        if (DataContext is not MainViewModel vm) return;
+        StrokeJoin join;
+        switch ((sender as Control)?.Tag)
         {
-            return;
+            case StrokeJoin j: join = j; break;
+            case string name when Enum.TryParse(name, out StrokeJoin parsed): join = parsed; break;
+            default: return;
         }
 
-        vm.StrokeStyle = vm.StrokeStyle with { Join = join };
+        vm.BrushJoin = join;
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Join = join });
     }
 
     private static string GroupName(object? sender) => sender is RadioButton { GroupName: { } name } ? name : string.Empty;
