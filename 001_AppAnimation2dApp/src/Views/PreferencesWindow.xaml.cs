@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AppAnimation2d.App.Localization;
@@ -25,7 +26,7 @@ public sealed partial class PreferencesWindow : Window
 
         var groupHeader = new TextBlock();
         groupHeader.Classes.Add("groupbullet");
-        groupHeader.Bind(TextBlock.TextProperty, new Binding("GroupHeader") { StringFormat = "● {0}" });
+        groupHeader.Bind(TextBlock.TextProperty, new Binding("GroupTitle") { StringFormat = "● {0}" });
         groupHeader.Bind(Visual.IsVisibleProperty, new Binding("IsGroupStart"));
         root.Children.Add(groupHeader);
 
@@ -46,14 +47,14 @@ public sealed partial class PreferencesWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        actionName.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        actionName.Bind(TextBlock.TextProperty, new Binding("Name"));
         actionName.Bind(TextBlock.ForegroundProperty, actionName.GetResourceObservable("AppTextBrush"));
         mainGrid.Children.Add(actionName);
 
         var gesture = new TextBlock();
         Grid.SetColumn(gesture, 1);
         gesture.Classes.Add("gesture");
-        gesture.BindClass("custom", new Binding("IsCustom"), null);
+        gesture.BindClass("custom", new Binding("IsCustomized"), null);
         gesture.BindClass("capturing", new Binding("IsCapturing"), null);
         gesture.Bind(TextBlock.TextProperty, new Binding("GestureText"));
         mainGrid.Children.Add(gesture);
@@ -61,14 +62,14 @@ public sealed partial class PreferencesWindow : Window
         var changeButton = new Button { Margin = new Thickness(0, 0, 6, 0) };
         Grid.SetColumn(changeButton, 2);
         SetLocalizedContent(changeButton, "prefs.change", services);
-        changeButton.Bind(Button.CommandProperty, new Binding("CaptureCommand"));
+        changeButton.Bind(Button.CommandProperty, new Binding("ChangeCommand"));
         changeButton.Bind(Visual.IsVisibleProperty, new Binding("!IsCapturing"));
         mainGrid.Children.Add(changeButton);
 
         var cancelCaptureButton = new Button { Margin = new Thickness(0, 0, 6, 0) };
         Grid.SetColumn(cancelCaptureButton, 2);
         SetLocalizedContent(cancelCaptureButton, "prefs.capture.cancel", services);
-        cancelCaptureButton.Bind(Button.CommandProperty, new Binding("CancelCaptureCommand"));
+        cancelCaptureButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         cancelCaptureButton.Bind(Visual.IsVisibleProperty, new Binding("IsCapturing"));
         mainGrid.Children.Add(cancelCaptureButton);
 
@@ -76,7 +77,7 @@ public sealed partial class PreferencesWindow : Window
         Grid.SetColumn(resetButton, 3);
         SetLocalizedContent(resetButton, "prefs.reset", services);
         resetButton.Bind(Button.CommandProperty, new Binding("ResetCommand"));
-        resetButton.Bind(InputElement.IsEnabledProperty, new Binding("IsCustom"));
+        resetButton.Bind(InputElement.IsEnabledProperty, new Binding("IsCustomized"));
         mainGrid.Children.Add(resetButton);
 
         var conflictGrid = new Grid
@@ -89,20 +90,20 @@ public sealed partial class PreferencesWindow : Window
 
         var conflictText = new TextBlock();
         conflictText.Classes.Add("warning");
-        conflictText.Bind(TextBlock.TextProperty, new Binding("ConflictText"));
+        conflictText.Bind(TextBlock.TextProperty, new Binding("ConflictMessage"));
         conflictGrid.Children.Add(conflictText);
 
         var takeButton = new Button();
         Grid.SetColumn(takeButton, 1);
         SetLocalizedContent(takeButton, "prefs.conflict.take", services);
-        takeButton.Bind(Button.CommandProperty, new Binding("TakeConflictCommand"));
+        takeButton.Bind(Button.CommandProperty, new Binding("TakeFromOtherCommand"));
         takeButton.Classes.Add("accent");
         conflictGrid.Children.Add(takeButton);
 
         var cancelConflictButton = new Button();
         Grid.SetColumn(cancelConflictButton, 2);
         SetLocalizedContent(cancelConflictButton, "prefs.capture.cancel", services);
-        cancelConflictButton.Bind(Button.CommandProperty, new Binding("CancelConflictCommand"));
+        cancelConflictButton.Bind(Button.CommandProperty, new Binding("DiscardConflictCommand"));
         conflictGrid.Children.Add(cancelConflictButton);
 
         return root;
