@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using AppAnimation2d.App.ViewModels;
 
 namespace AppAnimation2d.App.Views.Panels;
 
@@ -12,5 +14,20 @@ public sealed partial class ContextPanel : UserControl
     public ContextPanel()
     {
         InitializeComponent();
+    }
+
+    /// <summary>Import: the picked images come in as reference images over the sheet.</summary>
+    private async void OnImportImageClick(object? sender, RoutedEventArgs e) =>
+        await ImportAsync(MainViewModel.ImageImportMode.Reference, multiple: true);
+
+    /// <summary>Background: one picked image goes behind the drawing.</summary>
+    private async void OnBackgroundImageClick(object? sender, RoutedEventArgs e) =>
+        await ImportAsync(MainViewModel.ImageImportMode.Background, multiple: false);
+
+    private async System.Threading.Tasks.Task ImportAsync(MainViewModel.ImageImportMode mode, bool multiple)
+    {
+        if (DataContext is not MainViewModel vm) return;
+        var files = await vm.Projects.PickImagesAsync(multiple);
+        if (files.Count > 0) await vm.ImportImagesAsync(files, mode);
     }
 }
