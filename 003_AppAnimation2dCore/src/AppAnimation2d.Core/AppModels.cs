@@ -2,7 +2,9 @@ using System;
 
 namespace AppAnimation2d.Core;
 
-public enum DockZone { Left, Right, Top, Bottom, Float, Window }
+/// <summary>Where a panel sits. Fill: in a slot of a stacked column, resized by its grip;
+/// Whole: maximised, the panel has the window to itself. Both come after the saved zones so their numbers stay.</summary>
+public enum DockZone { Left, Right, Top, Bottom, Float, Window, Fill, Whole }
 
 public enum AnchorKind { Corner, AutoSmooth, Symmetric, Free }
 

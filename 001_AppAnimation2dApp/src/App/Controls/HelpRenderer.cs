@@ -197,7 +197,7 @@ public sealed class HelpRenderer
 
     private Inline Inline(HelpInline inline, double size) => inline.Kind switch
     {
-        HelpInlineKind.Strong => new Run(inline.Text)
+        HelpInlineKind.Bold => new Run(inline.Text)
         {
             FontWeight = FontWeight.SemiBold,
             Foreground = Brush("AppTextBrush")
