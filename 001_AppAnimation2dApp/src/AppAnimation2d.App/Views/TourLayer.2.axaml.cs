@@ -240,10 +240,11 @@ public sealed partial class TourLayer : UserControl
                 vm.Colors.NewPaletteCommand.Execute(null);
                 break;
             case TourGoal.AskEffect:
-                vm.SetDrawArt(ArtLayer.Effects);
+                // An effect on the current layer, as the nodes panel's Add would put it.
+                vm.Project.AddEffectToLayer(vm.ActiveLayer, EffectSettings.Default(EffectKind.Glow));
                 break;
             case TourGoal.MakePerspective:
-                vm.Project.Canvas.UsePerspective(AppAnimation2d.Core.Perspective.PerspectiveKind.Orthographic);
+                vm.Project.Canvas.UsePerspective(AppAnimation2d.Core.Perspective.PerspectiveKind.Isometric);
                 break;
             case TourGoal.KickSense:
                 var free = vm.Inspector.Feel.Cards.FirstOrDefault(c => !c.IsSelected);
@@ -293,7 +294,7 @@ public sealed partial class TourLayer : UserControl
         var size = project.Canvas;
         if (CanvasPresets.Find("tiktok") is not { } to) return;
         project.ResizeSheet(new SheetResize(size.Width, size.Height, to.Width, to.Height,
-            Ax: 0.5f, Ay: 0.5f, Mode: SheetResizeMode.Fit), true);
+            AnchorX: 0.5f, AnchorY: 0.5f, Mode: SheetResizeMode.Scale), true);
     }
 
     bool PerformEdit(TourStep step, MainViewModel vm)
@@ -369,7 +370,7 @@ public sealed partial class TourLayer : UserControl
         if (_vm is not { } vm || !await vm.ConfirmLeaveAsync(UnsavedContext.NewProject)) return false;
         _returnPath = vm.ProjectPath;
         _spaceBefore = vm.Workspaces?.Current?.Id;
-        vm.StartNewProject(new NewProjectSpec(PracticeWidth, PracticeHeight, PracticeFps, 2),
+        vm.StartNewProject(new NewProjectSpec(PracticeWidth, PracticeHeight, PracticeFps, 2, WhiteBackground: false),
             Loc.T("tour.chapter." + chapter));
 
         return true;
@@ -412,7 +413,7 @@ public sealed partial class TourLayer : UserControl
         RestoreBrushSize();
 
         if (step.Seed == TourSeed.FaceBones) { StartCleanFace(vm); return; }
-        vm.StartNewProject(new NewProjectSpec(PracticeWidth, PracticeHeight, PracticeFps, 2),
+        vm.StartNewProject(new NewProjectSpec(PracticeWidth, PracticeHeight, PracticeFps, 2, WhiteBackground: false),
             Loc.T("tour.chapter." + _cursor.Chapter.Id));
         TourSeeds.Apply(step.Seed, vm.Project, vm.ActiveLayer, Loc.T("layer.background.white"));
         if (step.Seed == TourSeed.Depth)
