@@ -25,7 +25,7 @@ public sealed partial class TimelinePanel : UserControl
             BorderThickness = new Thickness(0, 0, 1, 1),
             Cursor = new Cursor(StandardCursorType.Hand),
         };
-        row.Bind(Layoutable.HeightProperty, RowBinding("RowHeight"));
+        row.Bind(Layoutable.HeightProperty, RowBinding("Height"));
         row.Bind(Border.BackgroundProperty, RowBinding("RowBackground"));
         BindResource(row, Border.BorderBrushProperty, "AppBorderFaintBrush");
         row.Loaded += OnLayerNameLoaded;
@@ -45,12 +45,12 @@ public sealed partial class TimelinePanel : UserControl
     {
         var menu = new ContextMenu();
 
-        var drawings = RowMenuItem("layer.menu.drawings", "IsLayer");
+        var drawings = RowMenuItem("layer.menu.drawings", "IsLayerRow");
         drawings.Click += OnDrawingsClick;
         SetLocalized(drawings, ToolTip.TipProperty, Tr("tip.layer.drawings"));
         menu.Items.Add(drawings);
 
-        var paletteFromImage = RowMenuItem("layer.menu.palettefromimage", "IsImageLayer");
+        var paletteFromImage = RowMenuItem("layer.menu.palettefromimage", "HasImage");
         paletteFromImage.Click += OnPaletteFromImageClick;
         SetLocalized(paletteFromImage, ToolTip.TipProperty, Tr("tip.layer.palettefromimage"));
         menu.Items.Add(paletteFromImage);
@@ -65,7 +65,7 @@ public sealed partial class TimelinePanel : UserControl
         menu.Items.Add(maskWith);
 
         var maskStatus = new MenuItem { IsEnabled = false };
-        maskStatus.Bind(MenuItem.HeaderProperty, RowBinding("MaskStatusText"));
+        maskStatus.Bind(MenuItem.HeaderProperty, RowBinding("MaskByText"));
         maskStatus.Bind(Visual.IsVisibleProperty, RowBinding("IsMasked"));
         menu.Items.Add(maskStatus);
 
@@ -78,7 +78,7 @@ public sealed partial class TimelinePanel : UserControl
 
         var maskShape = RowMenuItem("mask.menu.showshape", "IsMasked");
         maskShape.ToggleType = MenuItemToggleType.CheckBox;
-        maskShape.Bind(MenuItem.IsCheckedProperty, RowBinding("MaskShapeVisible", BindingMode.OneWay));
+        maskShape.Bind(MenuItem.IsCheckedProperty, RowBinding("MaskShapeShown", BindingMode.OneWay));
         maskShape.Click += OnMaskShapeClick;
         SetLocalized(maskShape, ToolTip.TipProperty, Tr("tip.mask.showshape"));
         menu.Items.Add(maskShape);
@@ -87,7 +87,7 @@ public sealed partial class TimelinePanel : UserControl
         unmask.Click += OnUnmaskClick;
         menu.Items.Add(unmask);
 
-        var maskGroup = RowMenuItem("mask.menu.group", "IsFolder");
+        var maskGroup = RowMenuItem("mask.menu.group", "IsGroupRow");
         maskGroup.SubmenuOpened += OnMaskGroupOpened;
         SetLocalized(maskGroup, ToolTip.TipProperty, Tr("tip.mask.group"));
         maskGroup.Items.Add(new MenuItem { Header = "…" });
@@ -98,7 +98,7 @@ public sealed partial class TimelinePanel : UserControl
         menu.Items.Add(unmaskGroup);
 
         var separator = new Separator();
-        separator.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        separator.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         menu.Items.Add(separator);
 
         var join = RowMenuItem("join.menu", "CanJoin");
@@ -130,7 +130,7 @@ public sealed partial class TimelinePanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
             ColumnSpacing = 8,
         };
-        opacity.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        opacity.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(opacity, ToolTip.TipProperty, Tr("tip.layer.opacity"));
 
         var opacityLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
@@ -154,32 +154,32 @@ public sealed partial class TimelinePanel : UserControl
         opacity.Children.Add(opacityValue);
         panel.Children.Add(opacity);
 
-        var visible = OptionCheckBox("layer.options.visible", "Visible");
+        var visible = OptionCheckBox("layer.options.visible", "IsVisible");
         SetLocalized(visible, ToolTip.TipProperty, TipText("tip.visible", "layer.visible"));
         panel.Children.Add(visible);
 
-        var locked = OptionCheckBox("layer.options.locked", "Locked");
-        locked.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        var locked = OptionCheckBox("layer.options.locked", "IsLocked");
+        locked.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(locked, ToolTip.TipProperty, TipText("tip.layer.lock", "layer.lock"));
         panel.Children.Add(locked);
 
-        var solo = OptionCheckBox("layer.options.solo", "Solo");
-        solo.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        var solo = OptionCheckBox("layer.options.solo", "IsSolo");
+        solo.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(solo, ToolTip.TipProperty, TipText("tip.layer.solo", "layer.solo"));
         panel.Children.Add(solo);
 
         var guide = OptionCheckBox("layer.options.guide", "IsGuide");
-        guide.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        guide.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(guide, ToolTip.TipProperty, Tr("tip.layer.guide"));
         panel.Children.Add(guide);
 
         var deformers = OptionCheckBox("layer.options.deformers", "ShowDeformers");
-        deformers.Bind(Visual.IsVisibleProperty, RowBinding("HasDeformers"));
+        deformers.Bind(Visual.IsVisibleProperty, RowBinding("HasRig"));
         SetLocalized(deformers, ToolTip.TipProperty, Tr("tip.layer.deformers"));
         panel.Children.Add(deformers);
 
         var tags = new StackPanel { Spacing = 5 };
-        tags.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        tags.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(tags, ToolTip.TipProperty, Tr("tip.layer.tag"));
 
         var tagsLabel = new TextBlock { FontSize = 12 };
@@ -200,7 +200,7 @@ public sealed partial class TimelinePanel : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
-        delete.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        delete.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         SetLocalized(delete, ContentControl.ContentProperty, Tr("layer.options.delete"));
         delete.Click += OnLayerDeleteClick;
         panel.Children.Add(delete);
@@ -215,50 +215,50 @@ public sealed partial class TimelinePanel : UserControl
     private Grid BuildLayerRowGrid()
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("5,Auto,Auto,Auto,Auto,*,Auto,Auto") };
-        grid.Bind(Layoutable.MarginProperty, RowBinding("IndentMargin"));
+        grid.Bind(Layoutable.MarginProperty, RowBinding("Indent"));
 
         var colorStrip = new Border { CornerRadius = new CornerRadius(0, 2, 2, 0) };
-        colorStrip.Bind(Border.BackgroundProperty, RowBinding("ColorBrush"));
+        colorStrip.Bind(Border.BackgroundProperty, RowBinding("TagBrush"));
         grid.Children.Add(colorStrip);
 
         var eye = RowToggle(1);
-        eye.Bind(ToggleButton.IsCheckedProperty, RowBinding("Visible"));
+        eye.Bind(ToggleButton.IsCheckedProperty, RowBinding("IsVisible"));
         eye.Bind(Visual.IsVisibleProperty, RowBinding("!IsVisibilityInherited"));
         SetLocalized(eye, ToolTip.TipProperty, TipText("tip.visible", "layer.visible"));
         eye.Content = new Panel
         {
             Children =
             {
-                RowIcon(new IconView { Glyph = AppIcons.Eye }, "Visible"),
-                RowIcon(new IconView { Glyph = AppIcons.EyeOff }, "!Visible"),
+                RowIcon(new IconView { Glyph = AppIcons.Eye }, "IsVisible"),
+                RowIcon(new IconView { Glyph = AppIcons.EyeOff }, "!IsVisible"),
             },
         };
         grid.Children.Add(eye);
 
         var lockToggle = RowToggle(2);
-        lockToggle.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
-        lockToggle.Bind(ToggleButton.IsCheckedProperty, RowBinding("Locked"));
+        lockToggle.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
+        lockToggle.Bind(ToggleButton.IsCheckedProperty, RowBinding("IsLocked"));
         SetLocalized(lockToggle, ToolTip.TipProperty, TipText("tip.layer.lock", "layer.lock"));
         lockToggle.Content = new Panel
         {
             Children =
             {
-                RowIcon(new IconView { Glyph = AppIcons.Lock }, "Locked"),
-                RowIcon(new IconView { Glyph = AppIcons.Unlock }, "!Locked"),
+                RowIcon(new IconView { Glyph = AppIcons.Lock }, "IsLocked"),
+                RowIcon(new IconView { Glyph = AppIcons.Unlock }, "!IsLocked"),
             },
         };
         grid.Children.Add(lockToggle);
 
         var soloToggle = RowToggle(3);
-        soloToggle.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
-        soloToggle.Bind(ToggleButton.IsCheckedProperty, RowBinding("Solo"));
+        soloToggle.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
+        soloToggle.Bind(ToggleButton.IsCheckedProperty, RowBinding("IsSolo"));
         SetLocalized(soloToggle, ToolTip.TipProperty, TipText("tip.layer.solo", "layer.solo"));
         soloToggle.Content = RowIcon(new IconView { Glyph = AppIcons.Solo });
         grid.Children.Add(soloToggle);
 
         var deformerToggle = RowToggle(4);
         deformerToggle.Bind(ToggleButton.IsCheckedProperty, RowBinding("ShowDeformers"));
-        deformerToggle.Bind(Visual.IsVisibleProperty, RowBinding("HasDeformers"));
+        deformerToggle.Bind(Visual.IsVisibleProperty, RowBinding("HasRig"));
         SetLocalized(deformerToggle, ToolTip.TipProperty, Tr("tip.layer.deformers"));
         var deformerGlyph = new TextBlock { Text = "◈", FontSize = 13 };
         BindResource(deformerGlyph, TextBlock.ForegroundProperty, "DeformerBrush");
@@ -274,14 +274,14 @@ public sealed partial class TimelinePanel : UserControl
         };
         Grid.SetColumn(kindBadge, 4);
         kindBadge.Bind(Visual.IsVisibleProperty, RowBinding("ShowKindBadge"));
-        kindBadge.Bind(TextBlock.TextProperty, RowBinding("KindBadge"));
+        kindBadge.Bind(TextBlock.TextProperty, RowBinding("Glyph"));
         kindBadge.Bind(TextBlock.ForegroundProperty, RowBinding("KindBrush"));
         grid.Children.Add(kindBadge);
 
         var folder = new Button();
         Grid.SetColumn(folder, 4);
         folder.Classes.Add("rowbtn");
-        folder.Bind(Visual.IsVisibleProperty, RowBinding("IsFolder"));
+        folder.Bind(Visual.IsVisibleProperty, RowBinding("IsGroupRow"));
         folder.Bind(Control.TagProperty, new Binding());
         folder.Click += OnFolderClick;
         SetLocalized(folder, ToolTip.TipProperty, Tr("tip.tl.folder"));
@@ -331,7 +331,7 @@ public sealed partial class TimelinePanel : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         DockPanel.SetDock(timeShift, Dock.Right);
-        timeShift.Bind(TextBlock.TextProperty, RowBinding("TimeShiftText"));
+        timeShift.Bind(TextBlock.TextProperty, RowBinding("TimeShift"));
         timeShift.Bind(Visual.IsVisibleProperty, RowBinding("HasTimeShift"));
         BindResource(timeShift, TextBlock.ForegroundProperty, "AppTextMutedBrush");
         SetLocalized(timeShift, ToolTip.TipProperty, Tr("tip.time.shift"));
@@ -373,14 +373,14 @@ public sealed partial class TimelinePanel : UserControl
         };
         Grid.SetColumn(rowOpacity, 6);
         rowOpacity.Bind(RangeBase.ValueProperty, RowBinding("OpacityPercent"));
-        rowOpacity.Bind(Visual.IsVisibleProperty, RowBinding("IsImageLayer"));
+        rowOpacity.Bind(Visual.IsVisibleProperty, RowBinding("HasImage"));
         SetLocalized(rowOpacity, ToolTip.TipProperty, Tr("tip.layer.opacity"));
         grid.Children.Add(rowOpacity);
 
         var options = new Button();
         Grid.SetColumn(options, 7);
         options.Classes.Add("rowbtn");
-        options.Bind(Visual.IsVisibleProperty, RowBinding("IsLayer"));
+        options.Bind(Visual.IsVisibleProperty, RowBinding("IsLayerRow"));
         options.Click += OnLayerOptionsClick;
         SetLocalized(options, ToolTip.TipProperty, Tr("tip.layer.options"));
         options.Content = RowIcon(new IconView { Glyph = AppIcons.More });

@@ -35,7 +35,7 @@ public sealed partial class TimelinePanel : UserControl
         header.Child = layers;
 
         var highlight = new Border { Opacity = 0.55, IsHitTestVisible = false };
-        highlight.Bind(Border.BackgroundProperty, new Binding("HighlightBrush"));
+        highlight.Bind(Border.BackgroundProperty, new Binding("HeaderBrush"));
         layers.Children.Add(highlight);
 
         var level = new ProgressBar
@@ -49,8 +49,8 @@ public sealed partial class TimelinePanel : UserControl
             Background = TransparentBrush,
             IsHitTestVisible = false,
         };
-        level.Bind(RangeBase.ValueProperty, new Binding("Level"));
-        level.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
+        level.Bind(RangeBase.ValueProperty, new Binding("MeterLevel"));
+        level.Bind(TemplatedControl.ForegroundProperty, new Binding("KindBrush"));
         layers.Children.Add(level);
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("4,Auto,Auto,Auto,*,Auto") };
@@ -61,10 +61,10 @@ public sealed partial class TimelinePanel : UserControl
             Margin = new Thickness(0, 3, 0, 3),
             CornerRadius = new CornerRadius(2),
         };
-        accent.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        accent.Bind(Border.BackgroundProperty, new Binding("KindBrush"));
         row.Children.Add(accent);
 
-        row.Children.Add(CreateRowToggle(1, "IsMute", "tip.audio.mute",
+        row.Children.Add(CreateRowToggle(1, "IsMuted", "tip.audio.mute",
             CreateRowLetter("audio.mute.letter", "AppPlayheadBrush")));
         row.Children.Add(CreateRowToggle(2, "IsSolo", "tip.audio.solo",
             CreateRowLetter("audio.solo.letter", "AppSoloBrush")));
@@ -82,14 +82,14 @@ public sealed partial class TimelinePanel : UserControl
             Padding = new Thickness(4, 0, 4, 0),
             MinHeight = 0,
         };
-        nameBox.Bind(TextBox.TextProperty, new Binding("DisplayName"));
+        nameBox.Bind(TextBox.TextProperty, new Binding("Name"));
         SetLocalized(nameBox, ToolTip.TipProperty, "tip.audio.name");
         nameStack.Children.Add(nameBox);
 
         var kindRun = new Run();
-        kindRun.Bind(Run.TextProperty, new Binding("KindLabel"));
+        kindRun.Bind(Run.TextProperty, new Binding("KindName"));
         var countRun = new Run();
-        countRun.Bind(Run.TextProperty, new Binding("CountLabel"));
+        countRun.Bind(Run.TextProperty, new Binding("VolumeText"));
         var info = new TextBlock
         {
             Margin = new Thickness(4, 0, 0, 0),
@@ -123,7 +123,7 @@ public sealed partial class TimelinePanel : UserControl
         options.Children.Add(title);
 
         var kind = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-        kind.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedKindIndex"));
+        kind.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("KindIndex"));
         foreach (var key in new[] { "audio.kind.dialogue", "audio.kind.music", "audio.kind.effects", "audio.kind.ambience" })
         {
             var item = new ComboBoxItem();
@@ -132,15 +132,15 @@ public sealed partial class TimelinePanel : UserControl
         }
         options.Children.Add(kind);
 
-        options.Children.Add(CreateSliderRow("audio.track.volume.label", -60, 6, "TrackDb", "{0:+0.0;-0.0;0} dB", 58));
-        options.Children.Add(CreateSliderRow("audio.track.pan", -100, 100, "TrackPan", "{0:F0}", 36));
+        options.Children.Add(CreateSliderRow("audio.track.volume.label", -60, 6, "VolumeDb", "{0:+0.0;-0.0;0} dB", 58));
+        options.Children.Add(CreateSliderRow("audio.track.pan", -100, 100, "PanPercent", "{0:F0}", 36));
 
         var help = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11.5 };
         SetLocalized(help, TextBlock.TextProperty, "audio.track.help");
         BindResource(help, TextBlock.ForegroundProperty, "AppTextMutedBrush");
         options.Children.Add(help);
 
-        options.Children.Add(CreateFlyoutAction("audio.track.fit", "FitCommand"));
+        options.Children.Add(CreateFlyoutAction("audio.track.fit", "FitAnimationCommand"));
         options.Children.Add(CreateFlyoutAction("audio.track.remove", "RemoveCommand"));
 
         return options;
