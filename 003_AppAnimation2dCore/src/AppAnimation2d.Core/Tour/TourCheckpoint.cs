@@ -46,6 +46,64 @@ public static class TourChecker
             + (rig is not null ? rig.Keys.Length : 0);
     }
 
+    /// <summary>
+    /// Whether the step's goal is reached, measured on the sheet against the world as it stood when the
+    /// step began. A goal with a guide is checked against the guide; a goal nothing on the sheet can show
+    /// (a key pressed, a palette written) counts as met, as the screen alone names it.
+    /// </summary>
+    public static bool IsMet(TourStep step, TourWorld world, TourBaseline start)
+    {
+        var guide = step.Guide;
+        var main = MainStroke(world);
+        bool grew = Score(world) > start.Score;
+        int frame = step.Frame >= 0 ? step.Frame : world.Frame;
+        int last = world.Project.FrameCount - 1;
+        return step.Goal switch
+        {
+            TourGoal.PickTool or TourGoal.ToolSelected or TourGoal.CameraTool => step.Tool is not { } tool || world.Tool == tool,
+            TourGoal.Draw or TourGoal.Strokes => grew && Strokes(world).Count(s => s.Count > 0) >= Math.Max(1, step.Count),
+            TourGoal.Tone or TourGoal.ToneStroke => world.DrawTone && grew,
+            TourGoal.Erased => guide is { } zone ? IsErased(zone, world) : Score(world) < start.Score,
+            TourGoal.Thicker => start.Thickness > 0f && ThickestOf(world) >= start.Thickness * ThickerBy,
+            TourGoal.PoseAt => HasPose(frame, world),
+            TourGoal.FillAt => guide is { } seed && Strokes(world).Any(s => s.Fill && FillsPoint(s, seed, world)),
+            TourGoal.PathAt => guide is { } path && Strokes(world).Any(s => FollowsPath(s, path, world)),
+            TourGoal.ShapeAt => guide is { } box && Strokes(world).Any(s => CoversBox(s, box, world)),
+            TourGoal.LineAt => guide is { } line && Strokes(world).Any(s => FollowsLine(s, line, world)),
+            TourGoal.PointAt => guide is { } point && HasPointNear(point, world),
+            TourGoal.Drag or TourGoal.MovedTo => guide is { } to && IsAt(to, world),
+            TourGoal.PivotAt => guide is { } pivot && IsPivotAt(pivot, world),
+            TourGoal.HasPivot => world.Project.PivotOnSheet(world.Layer, world.Frame) is not null,
+            TourGoal.BoneAt or TourGoal.BonesAt => guide is { } bone && HasBone(bone, world),
+            TourGoal.Bones => (world.Draft ?? world.Layer.Rig) is { } rig && rig.Bones.Length >= Math.Max(1, step.Count),
+            TourGoal.Grown => main is not null && start.Size != default && SizeOf(main).Length() >= start.Size.Length() * GrownBy,
+            TourGoal.Halved => main is not null && start.Size != default && SizeOf(main).Length() <= start.Size.Length() * 0.6f,
+            TourGoal.Turned => main is not null && TurnBetween(AngleOf(main), start.Angle) >= TurnedBy,
+            TourGoal.Gone => !Strokes(world).Any(s => s.Count > 0),
+            TourGoal.Played => world.Playing,
+            TourGoal.Frame or TourGoal.TimelineFrame => step.Frame < 0 || world.Frame == step.Frame,
+            TourGoal.TimelineLast or TourGoal.LastFrame or TourGoal.Last => world.Frame == last,
+            TourGoal.Extended or TourGoal.BecameFrame => world.Project.FrameCount > start.FrameCount,
+            TourGoal.LayerNear => TourDepth.IsNear(step, world),
+            TourGoal.LayerFar => TourDepth.IsFar(step, world),
+            TourGoal.LayerPicked or TourGoal.BackgroundPicked => TourDepth.IsPicked(step, world),
+            TourGoal.BackgroundTurned => TourDepth.IsTurned(step, world),
+            TourGoal.PickColor or TourGoal.PickedColor => world.Color != start.Color,
+            TourGoal.EffectAdded or TourGoal.Blurred => TourTricks.EffectsOf(world) is { Length: > 0 } now && now != start.Effects,
+            TourGoal.DeformEdited or TourGoal.DeformApplied => world.DeformEdited,
+            TourGoal.Kind => CurvesOf(world) != start.Curves,
+            TourGoal.Gaze or TourGoal.Tapped => PadsOf(world) != start.Pads,
+            TourGoal.CameraPanned => TourDepth.IsPanned(world),
+            TourGoal.CameraOrbited => TourDepth.IsOrbited(world),
+            TourGoal.CameraMovedIn => TourDepth.IsMovedIn(world),
+            TourGoal.WorkspaceIs => step.Workspace is null || world.WorkspaceId == step.Workspace,
+            TourGoal.ExportOpen => world.ExportOpen,
+            TourGoal.Exported => world.ExportsDone > start.ExportsDone,
+            TourGoal.Saved => world.Saved,
+            _ => TourTricks.IsMet(step, world, start),
+        };
+    }
+
     /// <summary>Does this looker even do what the lesson asks?</summary>
     public static bool WrongTool(TourStep step, TourWorld world)
         => step.Tool is { } wanted && IsCanvasGoal(step.Goal) && world.Tool != wanted;
