@@ -42,6 +42,7 @@ public sealed partial class TimelinePanel : UserControl
     {
         NamesList.ItemTemplate = new FuncDataTemplate<LayerRowViewModel>((_, _) => BuildLayerNameRow());
         AudioNames.ItemTemplate = new FuncDataTemplate<AudioTrackRowViewModel>((_, _) => BuildAudioTrackHeader());
+        CelColorsList.ItemTemplate = new FuncDataTemplate<uint>((argb, _) => BuildCelColorChip(argb));
         InitScroll();
         // The names follow the cells up and down; the cells own the vertical scroll.
         CellsScroll.ScrollChanged += (_, _) => NamesScroll.Offset = new Vector(0, CellsScroll.Offset.Y);
@@ -253,6 +254,27 @@ public sealed partial class TimelinePanel : UserControl
     {
         if (_vm is null || (sender as StyledElement)?.DataContext is not AudioTrackRowViewModel track) return;
         _vm.SelectAudioTrack(track.Track);
+    }
+
+    // ---- look and length flyouts -----------------------------------------------------------------
+
+    /// <summary>The length box starts from the project's length in the chosen unit.</summary>
+    private void OnLengthOpening(object? sender, EventArgs e) => _vm?.PrepareLength();
+
+    /// <summary>One cel colour of the look flyout: a swatch that makes it the cel colour (SetCelColor takes hex).</summary>
+    private Control BuildCelColorChip(uint argb)
+    {
+        var chip = new Button
+        {
+            Width = 20,
+            Height = 20,
+            MinHeight = 0,
+            Padding = new Thickness(0),
+            CornerRadius = new CornerRadius(10),
+            Background = new SolidColorBrush(Color.FromUInt32(argb)),
+        };
+        chip.Click += (_, _) => _vm?.SetCelColorCommand.Execute(argb.ToString("X8", System.Globalization.CultureInfo.InvariantCulture));
+        return chip;
     }
 
     // ---- cell grid ------------------------------------------------------------------------------
