@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using AppAnimation2d.App.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace AppAnimation2d.App.Views.Panels;
 
