@@ -15,6 +15,302 @@ namespace AppAnimation2d.App.Controls;
 /// <summary>Draws every layer at the current frame; pen, brush and eraser edit the active layer's cel.</summary>
 public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
 {
+    /// <summary>Which handler took the press: the move carries it on and the release finishes it.</summary>
+    private enum PointerGesture
+    {
+        None, Pan, Puppet, Hud, Guide, Perspective, Camera, Controller, ImageRig, Image, Attach, Focus,
+        Freehand, WholeErase, Raster, Select, Anchor, Move, Pen, Deform, Knife, DragShape, Pivot, Width,
+    }
+
+    private PointerGesture _gesture;
+
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        base.OnPointerPressed(e);
+        Focus();
+        var point = e.GetCurrentPoint(this);
+        var screen = point.Position;
+        var keys = e.KeyModifiers;
+        _hover = screen;
+        _gesture = PressGesture(e, point, screen, keys);
+        if (_gesture != PointerGesture.None)
+            e.Handled = true;
+        InvalidateVisual();
+    }
+
+    /// <summary>Hands the press to the first thing that takes it: the view (pan), the overlays that
+    /// sit over every tool (puppet marks, brush HUD, rulers, perspective, camera, rigs, image,
+    /// attach points), then the active tool on the active layer.</summary>
+    private PointerGesture PressGesture(PointerPressedEventArgs e, PointerPoint point, Point screen, KeyModifiers keys)
+    {
+        if (point.Properties.IsMiddleButtonPressed
+            || (point.Properties.IsLeftButtonPressed && keys.HasFlag(KeyModifiers.Meta)))
+        {
+            if (InCameraView) return PointerGesture.None;   // the sequence camera's view is fixed
+            _panning = true;
+            _panStart = screen;
+            _panOrigin = _pan;
+            e.Pointer.Capture(this);
+            return PointerGesture.Pan;
+        }
+        if (!point.Properties.IsLeftButtonPressed && !IsPenEraser(point))
+            return PointerGesture.None;
+        if (IsPlaying && !CameraDrawing) return PointerGesture.None;
+
+        if (PuppetPressed(point)) return PointerGesture.Puppet;
+        if (HudPressed(point, e)) return PointerGesture.Hud;
+        if (TryBeginGuide(screen, keys, e.Pointer)) return PointerGesture.Guide;
+        if (TryBeginPerspectiveHandle(screen, e.Pointer)) return PointerGesture.Perspective;
+        if (CameraPressed(screen, e)) return PointerGesture.Camera;
+        if (ControllerPressed(screen, e)) return PointerGesture.Controller;
+        if (ImageRigPressed(point, keys)) { e.Pointer.Capture(this); return PointerGesture.ImageRig; }
+        if (ImagePressed(screen, e)) { e.Pointer.Capture(this); return PointerGesture.Image; }
+        if (AttachPressed(screen, e)) return PointerGesture.Attach;
+        if (Tool == ToolKind.Focus)
+        {
+            if (!FocusPressed(screen, e)) return PointerGesture.None;
+            e.Pointer.Capture(this);
+            return PointerGesture.Focus;
+        }
+        if (IsPickClick(keys))
+        {
+            PickColorAt(screen);
+            return PointerGesture.None;
+        }
+
+        if (ActiveLayer is not { } layer || layer.IsLocked) return PointerGesture.None;
+        if (RasterPressed(e, layer, point))
+            return _raster is null ? PointerGesture.None : PointerGesture.Raster;
+
+        var local = ToLocal(screen);
+        switch (Tool)
+        {
+            case ToolKind.Brush or ToolKind.Eraser or ToolKind.Pencil:
+                if (IsWholeEraser && !IsPenEraser(point))
+                {
+                    BeginGroup();
+                    _wholeErase = true;
+                    EraseWholeAt(layer, screen);
+                    e.Pointer.Capture(this);
+                    return PointerGesture.WholeErase;
+                }
+                BeginRetouch(layer);
+                _activeCel = layer.Cel(FrameOf(layer));
+                BeginMagnet(point, keys);
+                BeginFreehand(point);
+                e.Pointer.Capture(this);
+                return PointerGesture.Freehand;
+            case ToolKind.Bucket:
+                BucketClick(layer, screen);
+                return PointerGesture.None;
+            case ToolKind.Picker:
+                PickColorAt(screen);
+                return PointerGesture.None;
+            case ToolKind.Select:
+                SelectPressed(e, layer);
+                return PointerGesture.Select;
+            case ToolKind.Anchor:
+                AnchorPressed(e, layer);
+                e.Pointer.Capture(this);
+                return PointerGesture.Anchor;
+            case ToolKind.Move or ToolKind.Spacing:
+                BeginGroup();
+                BeginMove(screen, layer, e.ClickCount);
+                e.Pointer.Capture(this);
+                return PointerGesture.Move;
+            case ToolKind.Pen:
+                _activeCel = layer.Cel(FrameOf(layer));
+                PenPressed(local, screen, e);
+                return PointerGesture.Pen;
+            case ToolKind.Deform or ToolKind.Rig:
+                if (!DeformPressed(e, layer)) return PointerGesture.None;
+                e.Pointer.Capture(this);
+                return PointerGesture.Deform;
+            case ToolKind.Knife:
+                KnifePressed(e, layer);
+                return PointerGesture.Knife;
+            case ToolKind.Line or ToolKind.Rectangle or ToolKind.Ellipse or ToolKind.Triangle
+                or ToolKind.Polygon or ToolKind.Star:
+                _activeCel = layer.Cel(FrameOf(layer));
+                _dragStart = local;
+                _dragging = true;
+                _active = null;
+                e.Pointer.Capture(this);
+                return PointerGesture.DragShape;
+            case ToolKind.Polyline:
+                _activeCel = layer.Cel(FrameOf(layer));
+                PolylineClick(local, e);
+                return PointerGesture.None;
+            case ToolKind.Arc:
+                _activeCel = layer.Cel(FrameOf(layer));
+                ArcClick(local, e);
+                return PointerGesture.None;
+            case ToolKind.Pivot:
+                PivotPressed(screen, e);
+                e.Pointer.Capture(this);
+                return PointerGesture.Pivot;
+            case ToolKind.Width:
+                if (!WidthPressed(screen, e)) return PointerGesture.None;
+                e.Pointer.Capture(this);
+                return PointerGesture.Width;
+            default:
+                // Morph, Camera (with no handle under the press) and StampPaste take no press on the sheet.
+                return PointerGesture.None;
+        }
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        var screen = e.GetPosition(this);
+        var keys = e.KeyModifiers;
+        _hover = screen;
+        switch (_gesture)
+        {
+            case PointerGesture.Pan:
+                _pan = new Point(_panOrigin.X + screen.X - _panStart.X, _panOrigin.Y + screen.Y - _panStart.Y);
+                break;
+            case PointerGesture.Hud: HudMoved(screen); break;
+            case PointerGesture.Guide: UpdateGuide(screen); break;
+            case PointerGesture.Perspective: DragPerspectiveHandle(screen); break;
+            case PointerGesture.Camera: CameraMoved(screen); break;
+            case PointerGesture.Controller: ControllerMoved(screen, keys); break;
+            case PointerGesture.ImageRig: ImageRigMoved(screen); break;
+            case PointerGesture.Image: ImageMoved(ToLocal(screen, false), keys); break;
+            case PointerGesture.Attach: AttachMoved(screen); break;
+            case PointerGesture.Focus: FocusMoved(screen); break;
+            case PointerGesture.Freehand: ContinueFreehand(e); break;
+            case PointerGesture.WholeErase:
+                if (ActiveLayer is { } erased) EraseWholeAt(erased, screen);
+                break;
+            case PointerGesture.Raster: RasterMoved(e); break;
+            case PointerGesture.Select: SelectMoved(e); break;
+            case PointerGesture.Anchor: AnchorMoved(e); break;
+            case PointerGesture.Move:
+                if (ActiveLayer is { } moved) ContinueMove(ToSheet(screen), moved);
+                break;
+            case PointerGesture.Pen: PenMoved(ToLocal(screen), keys); break;
+            case PointerGesture.Deform: DeformMoved(e); break;
+            case PointerGesture.Knife: KnifeMoved(screen); break;
+            case PointerGesture.DragShape:
+                _active = BuildDragShape(ToLocal(screen), keys);
+                break;
+            case PointerGesture.Pivot: PivotMoved(screen, keys); break;
+            case PointerGesture.Width: WidthMoved(screen); break;
+            default:
+                HoverMoved(screen, keys);
+                break;
+        }
+        InvalidateVisual();
+    }
+
+    /// <summary>No press held: the tools that preview under the pointer follow it.</summary>
+    private void HoverMoved(Point screen, KeyModifiers keys)
+    {
+        if (ActiveLayer is null) return;
+        switch (Tool)
+        {
+            case ToolKind.Pen:
+                PenMoved(ToLocal(screen), keys);
+                break;
+            case ToolKind.Polyline or ToolKind.Arc when _clicks.Count > 0:
+                _active = BuildMultiClickPreview(ToLocal(screen), keys);
+                break;
+            case ToolKind.Width:
+                WidthMoved(screen);
+                break;
+        }
+        UpdateHoverCursor(screen);
+    }
+
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
+    {
+        base.OnPointerReleased(e);
+        var gesture = _gesture;
+        _gesture = PointerGesture.None;
+        _releasing = true;
+        try
+        {
+            FinishGesture(gesture, e);
+        }
+        finally
+        {
+            _releasing = false;
+        }
+        if (ReferenceEquals(e.Pointer.Captured, this))
+            e.Pointer.Capture(null);
+        InvalidateVisual();
+    }
+
+    private void FinishGesture(PointerGesture gesture, PointerReleasedEventArgs e)
+    {
+        switch (gesture)
+        {
+            case PointerGesture.Pan: _panning = false; break;
+            case PointerGesture.Hud: HudReleased(); break;
+            case PointerGesture.Guide: EndGuide(); break;
+            case PointerGesture.Perspective: EndPerspectiveHandle(); break;
+            case PointerGesture.Camera: CameraReleased(); break;
+            case PointerGesture.Controller: ControllerReleased(); break;
+            case PointerGesture.ImageRig: ImageRigReleased(); break;
+            case PointerGesture.Image: ImageReleased(); break;
+            case PointerGesture.Attach: AttachReleased(); break;
+            case PointerGesture.Focus: FocusReleased(); break;
+            case PointerGesture.Freehand:
+                CommitFreehand();
+                EndRetouch();
+                break;
+            case PointerGesture.WholeErase:
+                _wholeErase = false;
+                EndGroup();
+                break;
+            case PointerGesture.Raster: RasterReleased(); break;
+            case PointerGesture.Select: SelectReleased(e); break;
+            case PointerGesture.Anchor: AnchorReleased(e); break;
+            case PointerGesture.Move:
+                _moveMode = MoveMode.None;
+                _moveKey = null;
+                EndCompanions();
+                EndGroup();
+                break;
+            case PointerGesture.Pen: PenReleased(); break;
+            case PointerGesture.Deform: DeformReleased(); break;
+            case PointerGesture.Knife: KnifeReleased(); break;
+            case PointerGesture.DragShape:
+                if (_active is { } shape && _activeCel is { } cel && IsBigEnough(shape))
+                    cel.Add(Shaded(cel, shape));
+                CancelShape();
+                _active = null;
+                _activeCel = null;
+                break;
+            case PointerGesture.Pivot: PivotReleased(); break;
+            case PointerGesture.Width: WidthReleased(); break;
+        }
+    }
+
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        base.OnPointerCaptureLost(e);
+        if (_releasing) return;
+        // Taken away mid-gesture (a window on top, another pointer): drop what is unfinished.
+        switch (_gesture)
+        {
+            case PointerGesture.Pan: _panning = false; break;
+            case PointerGesture.Freehand:
+                CommitFreehand();
+                EndRetouch();
+                break;
+            case PointerGesture.Deform: DeformCaptureLost(); break;
+            case PointerGesture.Knife: KnifeCancel(); break;
+            case PointerGesture.DragShape: CancelShape(); break;
+            case PointerGesture.Raster: RasterReleased(); break;
+            case PointerGesture.None: return;
+            default: EndGroup(); break;
+        }
+        _gesture = PointerGesture.None;
+        InvalidateVisual();
+    }
+
     protected override void OnPointerExited(PointerEventArgs e)
     {
         base.OnPointerExited(e);
