@@ -11,6 +11,7 @@ public enum ArtLayer : byte
     Line, Color, Detail, Underlay, Tone,
     // Other names the callers use for the same layers.
     Outline = Line, Drawing = Line, ColorMatte = Color, BackgroundColor = Underlay, Shade = Tone, Shadows = Tone,
+    BottomLine = Tone,
 }
 
 public enum CharacterFit { Center, Scale }
@@ -54,7 +55,13 @@ public enum HarmonyKind
     Custom,
 }
 
-public enum KnifeMode { Trim, Line, Free }
+public enum KnifeMode
+{
+    Trim, Line, Free,
+    // The canvas's names: the scrub trims as it passes, the pin cuts along one straight line,
+    // through follows the free path.
+    Scrub = Trim, Pin = Line, Through = Free,
+}
 
 public enum LayerType : byte { Vector, Bitmap, ColorCard, Image }
 
@@ -62,7 +69,7 @@ public enum MotionChannel { X, Y, Rotation, Scale, Z }
 
 public enum PerformanceProfile { Lightweight, Standard, High }
 
-public enum ShadeMode : byte { Normal, Shadow, Light, Cut }
+public enum ShadeMode : byte { Normal, Shadow, Light, Cut, Lighter = Light }
 
 public enum ShortcutChangeStatus { Ok, UnknownCommand, InvalidGesture, Conflict, SameAsPrevious }
 

@@ -8,6 +8,9 @@ public readonly record struct StrokeStyle(BrushKind Brush = BrushKind.Ink, Strok
     public const float MiterLimit = 4f;
 
     public bool IsClassic => this == default;
+
+    /// <summary>The classic style: ink, round ends and joins, pressure-shaped.</summary>
+    public static StrokeStyle Round => default;
     public bool IsDashed => Dash > 0f && Gap > 0f;
 
     /// <summary>Build from the editor's decoded fields, which may carry anything a save/project file did.</summary>

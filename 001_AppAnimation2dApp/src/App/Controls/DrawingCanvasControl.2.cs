@@ -190,7 +190,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
 
     /// <summary>The cursor trail for Smooth, its width fixed on screen</summary>
     private Stroke SmoothTrailStroke() => new(unchecked((uint)0x553D9BFF),
-        (float)(36 / ViewScale()), drawArt: DrawArt);
+        (float)(36 / ViewScale()), false, art: DrawArt);
 
     private void ApplySmooth(DrawingDocument cel, Stroke trail)
     {
@@ -265,11 +265,11 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     public Avalonia.Media.Color? ShapeStrokeColor { get => GetValue(ShapeStrokeColorProperty); set => SetValue(ShapeStrokeColorProperty, value); }
     public Avalonia.Media.Color? ShapeFillColor { get => GetValue(ShapeFillColorProperty); set => SetValue(ShapeFillColorProperty, value); }
     private Stroke NewShapeStroke(bool closed = false) => new(
-        (ShapeStrokeColor ?? BrushColor).ToUInt32(), (float)BrushSize, filled: false,
-        fill: ShapeFilled, fillColor: (ShapeFillColor ?? BrushColor).ToUInt32(), stroke: ShapeStroke,
+        (ShapeStrokeColor ?? BrushColor).ToUInt32(), (float)BrushSize, isEraser: false,
+        fill: ShapeFilled, fillColor: (ShapeFillColor ?? BrushColor).ToUInt32(), outline: ShapeStroke,
         swatchId: ShapeStrokeColor is { } ? ShapeStrokeSwatchId : BrushSwatchId,
         fillSwatchId: ShapeFillColor is { } ? ShapeFillSwatchId : BrushSwatchId,
-        closed: closed, style: ShapeLineStyle, drawArt: DrawArt, shade: DrawShade);
+        closed: closed, style: ShapeLineStyle, art: DrawArt, shade: DrawShade);
     // Shape line style, like pen cap/join
     public StrokeStyle ShapeLineStyle { get => GetValue(ShapeLineStyleProperty); set => SetValue(ShapeLineStyleProperty, value); }
 
@@ -280,7 +280,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         if (Tool != ToolKind.Shape || !HasSelection) return;
         if (fill) ApplyStyleToSelection(s => s.Derive(fillColor: (ShapeFillColor ?? BrushColor).ToUInt32(),
             fillSwatchId: ShapeFillColor is { } ? ShapeFillSwatchId : BrushSwatchId));
-        else ApplyStyleToSelection(s => s.Derive(colorValue: (ShapeStrokeColor ?? BrushColor).ToUInt32(),
+        else ApplyStyleToSelection(s => s.Derive(color: (ShapeStrokeColor ?? BrushColor).ToUInt32(),
             swatchId: ShapeStrokeColor is { } ? ShapeStrokeSwatchId : BrushSwatchId));
     }
 
@@ -338,7 +338,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     private void TourAddStroke(StrokePoint[] points, bool closed)
     {
         if (ActiveLayer is not { } layer) return;
-        var stroke = new Stroke(BrushColor.ToUInt32(), (float)BrushSize, closed: closed, drawArt: DrawArt);
+        var stroke = new Stroke(BrushColor.ToUInt32(), (float)BrushSize, false, closed: closed, art: DrawArt);
         foreach (var p in points) stroke.Add(p);
         stroke.Seal();
         var cel = layer.Cel(FrameOf(layer));

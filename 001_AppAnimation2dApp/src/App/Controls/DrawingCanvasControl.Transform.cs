@@ -66,7 +66,7 @@ public sealed partial class DrawingCanvasControl
             case SelectDrag.Marquee:
                 FinishMarquee(e.KeyModifiers.HasFlag(KeyModifiers.Shift));
                 break;
-            case SelectDrag.Move or SelectDrag.Resize or SelectDrag.Rotate:
+            case SelectDrag.Move or SelectDrag.Scale or SelectDrag.Rotate:
                 CommitPreview();
                 break;
         }
@@ -197,7 +197,7 @@ public sealed partial class DrawingCanvasControl
     {
         if (!HasSelection || SelectionCel is not { } cel) return;
         var map = _selection.ToDictionary(s => s, change);
-        cel.ReplaceStrokes(map, recordStyle: true);
+        cel.ReplaceStrokes(map);
         _selection = [.. map.Values];
         SelectionChanged?.Invoke();
     }

@@ -428,7 +428,7 @@ public sealed partial class DrawingCanvasControl
     {
         if (DrawArt != ArtLayer.ColorMatte) return default;
         StrokeShade print = default;
-        if (ShadeTarget.TryAt(cel.Strokes, x, y, ShadeMode, ShadeOneColor, ref print)) return print;
+        if (ShadeTarget.TryAt(cel.Strokes, x, y, ShadeMode, ShadeOneColor, out print)) return print;
         ShadeMissed?.Invoke();
         return print;
     }

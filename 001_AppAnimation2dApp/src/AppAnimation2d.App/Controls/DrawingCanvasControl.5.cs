@@ -174,7 +174,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 var line = plain ? item : item with { Strokes = art.Line };
                 detail.Add(matte.Count > 0
                     ? new DrawItem([], null, Matrix3x2.Identity, 1f, null, 0, null,
-                        new CanvasMask([line], matte.ToList(), Alpha: true), null, null, null)
+                        new CanvasMask([line], matte.ToList(), Inverted: false), null, null, null)
                     : line);
             }
             if (art.Detail.Length > 0)

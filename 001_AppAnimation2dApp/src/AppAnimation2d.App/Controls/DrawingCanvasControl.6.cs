@@ -208,7 +208,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             finished = PencilShaper.Finish(finished, Pencil,
                 FreehandSnap.Targets(layer, FrameOf(layer)), (float)(12 / zoom), (float)(28 / zoom));
         }
-        return StrokeFinish.Simplify(finished, fit: true, threshold: fit, tolerance: tolerance);
+        return StrokeFinish.Simplify(finished, true, fit, tolerance);
     }
 
     private void BeginPenClose(PointerPressedEventArgs e)
@@ -292,7 +292,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                     cel.ReplaceStrokes(new Dictionary<Stroke, Stroke>
                     {
                         [_penBase] = _penBase.WithPoints(_pen.ToArray(), closed: close ? true : null),
-                    }, undo: false);
+                    });
                 }
                 else
                 {

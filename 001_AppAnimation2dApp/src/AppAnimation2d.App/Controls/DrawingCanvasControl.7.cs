@@ -356,7 +356,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             {
                 return false;
             }
-            return raster.Bounds() is { } bounds && (bounds.X1 - bounds.X0) * (bounds.Y1 - bounds.Y0) < backdrop;
+            return raster.Bounds() is { } bounds && (bounds.Right - bounds.Left) * (bounds.Bottom - bounds.Top) < backdrop;
         }
         // 矢量图层:指针压在这一格的某条线上。
         if (layer.PeekCel(FrameOf(layer)) is not { } drawing
@@ -388,7 +388,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             StrokeSnapshot[] strokes = other.IsRaster
                 ? (other.PeekRaster(FrameOf(other)) is { } bits
                     ? RasterSilhouette.Of(bits) : [])
-                : other.Snapshot(FrameOf(other), playback: true);
+                : other.Snapshot(FrameOf(other), deformed: true);
             foreach (StrokeSnapshot stroke in strokes)
             {
                 if (stroke.IsEraser)
@@ -456,8 +456,8 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         Point p = SheetToScreen(snap.Point);
         string color = snap.Kind switch
         {
-            PivotSnapKind.Neutral => "#34D399",
-            PivotSnapKind.Plane => "#7CC4FF",
+            PivotSnapKind.Center => "#34D399",
+            PivotSnapKind.Ring => "#7CC4FF",
             _ => "#FFD166",
         };
         // 画成菱形。

@@ -170,7 +170,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection {
             Both(ref low, ref high, item.Pixels is null ? 0 : RuntimeHelpers.GetHashCode(item.Pixels));
             Both(ref low, ref high, item.Pixels?.Version ?? 0);
             Both(ref low, ref high, (int)item.Card);
-            Both(ref low, ref high, (int)(item.Tint ?? default));
+            Both(ref low, ref high, (int)(uint)(item.Tint ?? default));
             low.Add(item.Transform);
             high.Add(item.Transform);
             low.Add(item.Tilt);

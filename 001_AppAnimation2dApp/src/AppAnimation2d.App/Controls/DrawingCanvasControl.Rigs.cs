@@ -64,10 +64,10 @@ public sealed partial class DrawingCanvasControl
         var curve = outline.Curve;
         int n = CurveMath.SegmentCount(curve) * CurveSamples;
         System.Numerics.Vector2 tangent = default;
-        var previous = OtherScreen(layer, CurveMath.Evaluate(curve, 0, ref tangent));
+        var previous = OtherScreen(layer, CurveMath.Evaluate(curve, 0, out tangent));
         for (int i = 1; i <= n; i++)
         {
-            var p = OtherScreen(layer, CurveMath.Evaluate(curve, i / 16f, ref tangent));
+            var p = OtherScreen(layer, CurveMath.Evaluate(curve, i / 16f, out tangent));
             context.DrawLine(OtherCurvePen, previous, p);
             previous = p;
         }

@@ -359,10 +359,10 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         ReadOnlySpan<ControlPoint> points = deformer.Curve;
         var samples = CurveMath.SegmentCount(points) * CurveSamples;
         Vector2 scratch = default;
-        var previous = DeformScreen(CurveMath.Evaluate(points, 0f, ref scratch));
+        var previous = DeformScreen(CurveMath.Evaluate(points, 0f, out scratch));
         for (var i = 1; i <= samples; i++)
         {
-            var next = DeformScreen(CurveMath.Evaluate(points, i / 16f, ref scratch));
+            var next = DeformScreen(CurveMath.Evaluate(points, i / 16f, out scratch));
             context.DrawLine(CurvePen, previous, next);
             previous = next;
         }

@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace AppAnimation2d.Core.Deform;
 
-public enum DeformMode { Curve, Envelope, Bones }
+public enum DeformMode { Curve, Envelope, Bones, Lattice = Envelope, Skeleton = Bones }
 
 public interface IGizmoTarget
 {

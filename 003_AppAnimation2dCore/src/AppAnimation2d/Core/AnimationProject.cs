@@ -112,6 +112,30 @@ public sealed partial class AnimationProject
         return piece;
     }
 
+    /// <summary>
+    /// Lifts a vector layer's selected strokes out onto a layer of their own, just above the
+    /// source, moving with the source's keys so nothing shifts on screen. The strokes themselves
+    /// move (the same instances), from whichever of the source's drawings holds them. Undoable.
+    /// <b>Thread:</b> UI thread.
+    /// </summary>
+    public Layer ExtractStrokes(Layer source, IEnumerable<Stroke> strokes)
+    {
+        var picked = strokes.ToHashSet();
+        using var _ = History.Group();
+        Layer piece = NewLayer(source.Name);
+        InsertLayer(_layers.IndexOf(source) + 1, piece);
+        piece.CopyMotionFrom(source);
+        foreach (int frame in source.CelFrames)
+        {
+            if (source.PeekCel(frame) is not { } cel) continue;
+            var moving = cel.Strokes.Where(picked.Contains).ToList();
+            if (moving.Count == 0) continue;
+            cel.RemoveStrokes(moving);
+            piece.Cel(frame).AddRange(moving);
+        }
+        return piece;
+    }
+
     #region Reach attach
 
     /// <summary>

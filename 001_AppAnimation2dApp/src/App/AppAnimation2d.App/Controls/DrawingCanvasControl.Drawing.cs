@@ -107,7 +107,7 @@ public partial class DrawingCanvasControl
         min = max = default;
         if (!ShowManipulator || !ShowControls || IsPlaying) return false;
 
-        if (_deformRig is not { } rig || !RigManipulator.TryBounds(rig, ref min, ref max)) return false;
+        if (_deformRig is not { } rig || !RigManipulator.TryBounds(rig, out min, out max)) return false;
 
         // Screen-constant so the bracket reads as a cage whatever the zoom.
         var pad = new Vector2(HitTester.PixelsToWorld(12, (float)Zoom));
@@ -515,7 +515,7 @@ public partial class DrawingCanvasControl
         }
 
         if (_penGrab == PenGrab.None && Distance(LocalToScreen(new Point(last.X, last.Y)), screen) <= 8)
-            _penGrab = e.KeyModifiers.HasFlag(KeyModifiers.Alt) ? PenGrab.Corner : PenGrab.Move;
+            _penGrab = e.KeyModifiers.HasFlag(KeyModifiers.Alt) ? PenGrab.Retract : PenGrab.Anchor;
 
         if (_penGrab == PenGrab.None) return false;
 

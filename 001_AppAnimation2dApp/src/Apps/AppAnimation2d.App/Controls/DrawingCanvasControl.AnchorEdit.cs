@@ -281,9 +281,11 @@ public sealed partial class DrawingCanvasControl
             _paths.Add(whole);
             if (AnchorTools.NearestSegment(whole, (float)local.X, (float)local.Y, reach) is { } along)
             {
-                _anchors[whole] = [along.Index, (along.Index + 1) % whole.Count];
+                // The segment runs up to AfterIndex: it starts one anchor before.
+                var start = (along.AfterIndex - 1 + whole.Count) % whole.Count;
+                _anchors[whole] = [start, (start + 1) % whole.Count];
                 AnchorSelectionChanged?.Invoke();
-                BeginAnchorMove(local, (whole, along.Index));
+                BeginAnchorMove(local, (whole, start));
                 return;
             }
             _anchors[whole] = [.. Enumerable.Range(0, whole.Count)];
@@ -325,16 +327,17 @@ public sealed partial class DrawingCanvasControl
         foreach (var stroke in _paths)
         {
             if (AnchorTools.NearestSegment(stroke, (float)local.X, (float)local.Y, reach) is not { } along) continue;
+            var start = (along.AfterIndex - 1 + stroke.Count) % stroke.Count;
             if (clicks >= 2)
             {
-                ApplyAnchorEdit(AnchorTools.InsertAt(stroke, along.Index, along.Distance, along.T));
+                ApplyAnchorEdit(AnchorTools.InsertAt(stroke, start, along.X, along.Y));
                 return true;
             }
             if (!shift) ClearAnchorsKeepingDrag();
             _paths.Add(stroke);
-            _anchors[stroke] = [along.Index, (along.Index + 1) % stroke.Count];
+            _anchors[stroke] = [start, (start + 1) % stroke.Count];
             AnchorSelectionChanged?.Invoke();
-            BeginAnchorMove(local, (stroke, along.Index));
+            BeginAnchorMove(local, (stroke, start));
             return true;
         }
         return false;

@@ -33,9 +33,9 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             erasing ? BrushColor.ToUInt32() : WithOpacity(BrushColor.ToUInt32(), BrushOpacity),
             (float)BrushSize,
             erasing,
-            swatch: erasing ? 0 : BrushSwatchId,
+            swatchId: erasing ? 0 : BrushSwatchId,
             style: erasing ? default : BrushStyle,
-            artLayer: DrawArt,
+            art: DrawArt,
             shade: erasing ? default : ShadeAt(_activeCel, start.X, start.Y));
         _active.Add(start);
     }
@@ -73,10 +73,10 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             new StrokeFinishOptions(
                 Simplify: SimplifyStrokes,
                 Snap: SnapToStrokes,
-                SnapDistance: snap,
-                TaperEnds: AutoTaperStrokes,
+                SnapTolerance: snap,
+                AutoTaper: AutoTaperStrokes,
                 FitTolerance: fitTolerance,
-                AnchorSpan: anchorSpan));
+                CornerSpan: anchorSpan));
     }
 
     /// <summary>The fit thresholds in sheet units: the tolerance follows the fidelity setting,
@@ -132,7 +132,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
 
     /// <summary>The dash pattern of a selected stroke, with its gap.</summary>
     public void ChangeSelectionDash(float dash, float gap)
-    { if (Tool == ToolKind.Selection) ApplyStyleToSelection(s => s.Derive(style: s.Style.Derive(dash: dash, gap: gap))); }
+    { if (Tool == ToolKind.Selection) ApplyStyleToSelection(s => s.Derive(style: s.Style with { Dash = dash, Gap = gap })); }
 
     /// <summary>Size a selection's ends from its shape.</summary>
     public void AutoTaperSelection()

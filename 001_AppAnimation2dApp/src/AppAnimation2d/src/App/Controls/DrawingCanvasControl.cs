@@ -108,7 +108,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         var width = MathF.Max(0.5f, MathF.Abs(Vector2.Dot(offset, spot.Normal)) * 2f);
         var result = WidthEdit.Apply(spot.Stroke.Snapshot(), spot.Along, width, spot.Reach);
         var style = spot.Stroke.Style;
-        style.Profile = StrokeProfile.None;
+        style = style with { Profile = StrokeProfile.None };
         _widthEdited = spot.Stroke
             .Derive(null, null, result.Size, null, null, null, null, null, null, style, null, null)
             .WithPoints(result.Points, null);
@@ -225,16 +225,12 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         foreach (var matte in project.MatteLayersOf(node))
             if (matte.IsVisible) AddLive(mattes, matte);
         if (mattes.Count == 0) return Group(content, null);
-        var item = EmptyItem;
-        item.Mask = new CanvasMask(content, mattes, project.Graph.HasFlag(node, NodeFlags.InvertMatte));
-        return item;
+        return EmptyItem with { Mask = new CanvasMask(content, mattes, project.Graph.HasFlag(node, NodeFlags.InvertMatte)) };
     }
 
     private static DrawItem Group(List<DrawItem> content, EffectSettings? settings)
     {
-        var item = EmptyItem;
-        item.Effect = new CanvasEffect(content, settings, null);
-        return item;
+        return EmptyItem with { Effect = new CanvasEffect(content, settings, null) };
     }
 
     private DrawItem EffectGroupItem(AnimationProject project, NodeId node, List<DrawItem> content, List<NodeId> sources)
@@ -246,10 +242,8 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         var transforms = new Matrix3x2[content.Count];
         for (var i = 0; i < transforms.Length; i++)
             transforms[i] = LayerTransform(content[i]);
-        var item = EmptyItem;
-        item.Effect = new CanvasEffect(content, settings,
-            project.MotionFor(settings, transforms, CollectionsMarshal.AsSpan(sources), time));
-        return item;
+        return EmptyItem with { Effect = new CanvasEffect(content, settings,
+            project.MotionFor(settings, transforms, CollectionsMarshal.AsSpan(sources), time)) };
     }
 
     public void ZoomTo(double zoom)
