@@ -311,6 +311,39 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         InvalidateVisual();
     }
 
+    /// <summary>The keys the click-by-click tools answer: Enter and Escape end the line where it
+    /// is, Backspace takes back its last point, Escape drops a knife mid-drag.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled) return;
+        switch (e.Key)
+        {
+            case Key.Escape when _knifeDrag:
+                KnifeCancel();
+                break;
+            case Key.Escape or Key.Enter when Tool == ToolKind.Pen:
+                EndPenWithEscape();
+                break;
+            case Key.Enter when Tool == ToolKind.Polyline && _clicks.Count >= 2:
+                FinishPolyline(close: false);
+                break;
+            case Key.Escape when Tool is ToolKind.Polyline or ToolKind.Arc && _clicks.Count > 0:
+                CancelShape();
+                break;
+            case Key.Back when Tool == ToolKind.Pen && PenCurvature:
+                CurvatureRemoveLast();
+                break;
+            case Key.Back when Tool == ToolKind.Pen:
+                PenRemoveLast();
+                break;
+            default:
+                return;
+        }
+        e.Handled = true;
+        InvalidateVisual();
+    }
+
     protected override void OnPointerExited(PointerEventArgs e)
     {
         base.OnPointerExited(e);
