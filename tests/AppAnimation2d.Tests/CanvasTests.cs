@@ -102,7 +102,7 @@ public class CanvasTests
 
         Drag(window, canvas, (400, 300), (600, 300));
 
-        Assert.Empty(layer.PeekCel(0)?.Strokes ?? []);
+        Assert.Empty(layer.PeekCel(0)?.Strokes ?? (IReadOnlyList<Stroke>)Array.Empty<Stroke>());
         window.Close();
     }
 
@@ -119,7 +119,7 @@ public class CanvasTests
 
         Drag(window, canvas, (500, 200), (500, 300), (500, 400));
 
-        Assert.Equal([kept], cel.Strokes);
+        Assert.Equal(new[] { kept }, cel.Strokes);
         window.Close();
     }
 
@@ -170,12 +170,12 @@ public class CanvasTests
         Drag(window, canvas, (250, 250), (400, 320), (550, 350));
 
         Assert.True(canvas.HasSelection);
-        Assert.Equal([inside], canvas.SelectedStrokes);
+        Assert.Equal(new[] { inside }, canvas.SelectedStrokes);
         Assert.Same(layer, canvas.SelectionLayer);
 
         // A click on the other line picks it instead.
         Click(window, canvas, 1000, 800);
-        Assert.Equal([outside], canvas.SelectedStrokes);
+        Assert.Equal(new[] { outside }, canvas.SelectedStrokes);
 
         // A click on empty sheet lets the selection go.
         Click(window, canvas, 1500, 200);
