@@ -474,7 +474,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public void StartNewProject(NewProjectSpec spec, string? name = null)
     {
         Project = _projects.CreateNew(spec, name);
-        BeginDocument(recovered: null);
+        BeginDocument(adoptedSnapshot: null);
     }
 
     [RelayCommand(CanExecute = nameof(CanUseFile))]

@@ -364,6 +364,37 @@ public sealed partial class MainViewModel
 	}
 
 	/// <summary>
+	/// One tick of the autosave timer: a snapshot of the document is written once the policy's
+	/// interval has passed with changes pending. A save or a new document meanwhile (the generation
+	/// moved on) makes the snapshot stale, and it is discarded at once. A failed write is retried on a
+	/// later tick; it is nothing to interrupt the user about.
+	/// </summary>
+	private async Task AutosaveAsync()
+	{
+		var now = DateTimeOffset.UtcNow;
+		if (_isAutosaving || !new AutosavePolicy().ShouldSave(now, _lastAutosave, _projects.Session.HasChanges, IsBusy))
+			return;
+		_isAutosaving = true;
+		int generation = _autosaveGeneration;
+		var path = AutosavePath.For(_projects.Session.Path, AutosavePath.DefaultUnsavedDirectory, _documentId);
+		try
+		{
+			await AutosavePath.WriteAsync(Project, path);
+			if (generation != _autosaveGeneration)
+			{
+				if (path != _lastSnapshot) await DiscardSnapshotsAsync(path);
+				return;
+			}
+			_lastAutosave = now;
+			var stale = _lastSnapshot;
+			_lastSnapshot = path;
+			if (stale != path) await DiscardSnapshotsAsync(stale);
+		}
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+		finally { _isAutosaving = false; }
+	}
+
+	/// <summary>
 	/// A successful save supersedes the snapshots: the last one written and the one beside the
 	/// saved file are discarded.
 	/// </summary>
@@ -435,6 +466,49 @@ public sealed partial class MainViewModel
 			return;
 		}
 	}
+
+	/// <summary>
+	/// Opens a project by its path: the one given on the command line, a recent file, or the one the
+	/// tour goes back to. No path (or a missing file with <paramref name="createScratchIfMissing"/>)
+	/// leaves a fresh document. <paramref name="replace"/> false asks first about unsaved changes.
+	/// Returns whether a project is open from the path; on failure the recovery offer follows when
+	/// <paramref name="offerRecoveryOnFailure"/> asks for it.
+	/// </summary>
+	public async Task<bool> OpenStartupProjectAsync(string? path, bool offerRecoveryOnFailure = true,
+		bool replace = true, bool createScratchIfMissing = false)
+	{
+		if (string.IsNullOrWhiteSpace(path) || IsBusy)
+		{
+			if (offerRecoveryOnFailure) await OfferRecoveryAsync();
+			return false;
+		}
+		if (!File.Exists(path))
+		{
+			if (createScratchIfMissing) // a fresh sheet the size and pace of the one on screen
+				StartNewProject(new NewProjectSpec(Project.Canvas.Width, Project.Canvas.Height, Project.AuthorFps,
+					Math.Max(NewProjectSpec.MinSeconds, Project.FrameCount / Math.Max(1, Project.AuthorFps)), true));
+			ShowNote(Loc.F("file.recent.gone", Path.GetDirectoryName(path) ?? path));
+			if (offerRecoveryOnFailure) await OfferRecoveryAsync();
+			return false;
+		}
+		if (!replace && !await ConfirmLeaveAsync(UnsavedContext.OpenProject)) return false;
+		AnimationProject? opened = null;
+		await RunBusyAsync(async () => opened = await _projects.OpenPathAsync(path));
+		if (opened is null)
+		{
+			if (offerRecoveryOnFailure) await OfferRecoveryAsync();
+			return false;
+		}
+		Project = opened;
+		BeginDocument(_projects.RecoveredSnapshot);
+		return true;
+	}
+
+	/// <summary>Asks for one image file; its name and bytes, or null when cancelled.</summary>
+	public Task<(string Name, byte[] Data)?> PickImageAsync() => _projects.PickImageAsync();
+
+	/// <summary>Shows an error in the file-error dialog beside this window.</summary>
+	public Task ShowErrorAsync(string text) => _projects.ShowErrorAsync(text);
 
 	// ---------------------------------------------------------------------------------------
 	// Brush presets

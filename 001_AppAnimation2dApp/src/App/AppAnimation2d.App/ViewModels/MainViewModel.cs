@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using AppAnimation2d.Core.Deform;
+using AppAnimation2d.App.Localization;
 
 namespace AppAnimation2d.App.ViewModels;
 
@@ -152,6 +153,32 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private string? statusNote;
+
+    /// <summary>How long a note stays in the status line before the tool hint comes back.</summary>
+    private static readonly TimeSpan NoteTime = TimeSpan.FromSeconds(4);
+
+    /// <summary>Shows a short note in the status line; a newer note replaces it and restarts its time.</summary>
+    public void ShowNote(string text)
+    {
+        StatusNote = text;
+        if (_noteTimer is null)
+        {
+            _noteTimer = new DispatcherTimer { Interval = NoteTime };
+            _noteTimer.Tick += (_, _) => { _noteTimer.Stop(); StatusNote = null; };
+        }
+        _noteTimer.Stop();
+        _noteTimer.Start();
+    }
+
+    /// <summary>True (and says so in the status line) when the layer — the active one unless
+    /// given — is locked, so the edit that asked is skipped.</summary>
+    public bool IsLayerLocked(Layer? layer = null)
+    {
+        layer ??= ActiveLayer;
+        if (layer is null || !layer.IsLocked) return false;
+        ShowNote(Loc.T("layer.locked.note"));
+        return true;
+    }
 
     private const int MaxImagesPerImport = 20;
     private PerspectivePanelViewModel? _perspectivePanel;
