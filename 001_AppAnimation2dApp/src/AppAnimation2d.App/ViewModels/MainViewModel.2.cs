@@ -337,6 +337,43 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     bool CanPaste() => _clipboard is not null;
 
+    /// <summary>Copies the motion and rig keys of the selected layers inside the frame selection
+    /// (Ctrl+F6), one entry per layer in selection order.</summary>
+    [RelayCommand]
+    void CopyKeys()
+    {
+        int start = SelectionStart, end = Math.Max(SelectionStart, SelectionEnd);
+        _keyClipboard = SelectedLayers()
+            .Select(l => (l.CopyKeys(start, end), l.CopyRigKeys(start, end)))
+            .ToList();
+        PasteKeysCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>Pastes the copied keys at the playhead (Ctrl+Shift+F6) onto the layers from the
+    /// selection down, one copied layer each; the earliest copied key lands on the playhead and the
+    /// spacing between keys, across layers too, is kept. One undo step.</summary>
+    [RelayCommand(CanExecute = nameof(CanPasteKeys))]
+    void PasteKeys()
+    {
+        var clip = _keyClipboard;
+        if (clip is null || IsLayerLocked()) return;
+        var frames = clip.SelectMany(c => c.Item1.Select(k => k.Frame).Concat(c.Item2.Select(k => k.Frame))).ToList();
+        if (frames.Count == 0) return;
+        int first = frames.Min(), at = CurrentFrame;
+        var targets = PasteTargets(clip.Count);
+        using (Project.History.Group())
+            for (int i = 0; i < targets.Count && i < clip.Count; i++)
+            {
+                var (motion, rig) = clip[i];
+                if (targets[i].IsLocked) continue;
+                if (motion.Length > 0) targets[i].PasteKeys(motion, at + motion[0].Frame - first);
+                if (rig.Length > 0) targets[i].PasteRigKeys(rig, at + rig[0].Frame - first);
+            }
+        SelectLayers(targets);
+    }
+
+    bool CanPasteKeys() => _keyClipboard is { Count: > 0 };
+
     /// <summary>Put one cel back exactly — strokes and colours for a layer, pixels for a bitmap.</summary>
     static void PasteInto(Layer layer, int frame, object? content)
     {

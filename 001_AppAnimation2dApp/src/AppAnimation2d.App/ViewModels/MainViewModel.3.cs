@@ -53,6 +53,61 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             await _projects.ShowErrorAsync(Localization.Loc.F("image.error.some", failed));
     }
 
+    /// <summary>Imports picked images as reference layers, half see-through and hidden from export (Ctrl+I).</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    async Task ImportImage()
+    {
+        var files = await _projects.PickImagesAsync();
+        if (files.Count > 0) await ImportImagesAsync(files, ImageImportMode.Reference);
+    }
+
+    /// <summary>Imports picked images as background layers, opaque and exported (Ctrl+Shift+I).</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    async Task ImportBackground()
+    {
+        var files = await _projects.PickImagesAsync();
+        if (files.Count > 0) await ImportImagesAsync(files, ImageImportMode.Background);
+    }
+
+    /// <summary>Places a picked image as pixels on the current frame (Ctrl+Alt+I): onto the active
+    /// bitmap layer when it is one and unlocked, else onto a new bitmap layer. One undo step.</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    async Task PlaceBitmap()
+    {
+        if (await _projects.PickImageAsync() is not { } picked) return;
+        var sheet = Project.Canvas;
+        var bitmap = await Task.Run(() => RasterImport.Decode(picked.Data, sheet.Width, sheet.Height));
+        if (bitmap is null)
+        {
+            await _projects.ShowErrorAsync(Localization.Loc.T("image.error.invalid"));
+            return;
+        }
+        Layer? target = ActiveLayer.IsRaster && !ActiveLayer.IsLocked ? ActiveLayer : null;
+        ActiveLayer = BitmapImport.Place(Project, target, picked.Name, CurrentFrame, bitmap);
+        RefreshLook();
+    }
+
+    /// <summary>Imports picked images as a sequence: sorted by name (frame2 before frame10), one per
+    /// frame from the playhead on a new bitmap layer, the project lengthened to hold them.</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    async Task ImportSequence()
+    {
+        var files = await _projects.PickImagesAsync();
+        if (files.Count == 0) return;
+        var ordered = BitmapImport.NaturalOrder(files, f => f.Name);
+        var sheet = Project.Canvas;
+        var frames = await Task.Run(() =>
+            BitmapImport.DecodeAll(ordered.Select(f => f.Data).ToList(), sheet.Width, sheet.Height));
+        int failed = frames.Count(b => b is null) + files.Count - ordered.Count;
+        if (failed < files.Count)
+        {
+            ActiveLayer = BitmapImport.PlaceSequence(Project, ordered[0].Name, CurrentFrame, frames);
+            RefreshLook();
+        }
+        if (failed > 0)
+            await _projects.ShowErrorAsync(Localization.Loc.F("image.error.some", failed));
+    }
+
     /// <summary>Same light as the active row, not one shade off it - two different
     /// "selected" greys read as a bug rather than nesting.</summary>
     private static IBrush ExtraName => TimelineBrushes.ExtraName;

@@ -337,6 +337,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
   /// <summary>Whether any panel exists.</summary>
   public bool HasStoryPanels => _hasStoryPanels;
 
+  /// <summary>True while a storyboard panel is open for sketching.</summary>
+  public bool IsSketching => EditingPanel.HasValue;
+
   /// <summary>
   /// The layer the viewport is editing: the panel's sketch while one is in
   /// flight, else the active layer. Both ends of the pair forward, so the
@@ -510,6 +513,54 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
   /// <summary>The style a stroke inks with from the drawing tools.</summary>
   public StrokeStyle BrushStyle => new(BrushKind, BrushStartCap, BrushEndCap,
     BrushProfile, BrushJoin, DashLength, GapLength);
+
+  /// <summary>The drawing tools' style as one value, for the tool options' quick looks: read,
+  /// it is <see cref="BrushStyle"/>; written, it sets the ribbon's knobs it is made of (the dash
+  /// becomes the nearest dash choice at the current size).</summary>
+  public StrokeStyle StrokeStyle
+  {
+    get => BrushStyle;
+    set
+    {
+      BrushKind = value.Brush;
+      BrushStartCap = value.Start;
+      BrushEndCap = value.End;
+      BrushProfileIndex = Math.Max(0, Array.IndexOf(ProfileOrder, value.Profile));
+      BrushJoin = value.Join;
+      BrushDashIndex = DashIndexOf(value);
+    }
+  }
+
+  /// <summary>The dash choice nearest a style's dash and gap, in brush widths; solid (the first) when undashed.</summary>
+  private int DashIndexOf(StrokeStyle style)
+  {
+    if (!style.IsDashed || BrushSize <= 0) return 0;
+    float on = style.Dash / (float)BrushSize, off = style.Gap / (float)BrushSize;
+    int best = 0;
+    float nearest = float.MaxValue;
+    for (int i = 0; i < DashPatterns.Length; i++)
+    {
+      var (dash, gap) = DashPatterns[i];
+      if (dash <= 0f) continue;
+      float d = Math.Abs(dash - on) + Math.Abs(gap - off);
+      if (d < nearest) { nearest = d; best = i; }
+    }
+    return best;
+  }
+
+  /// <summary>The brush width, under the name the tool options use.</summary>
+  public double StrokeWidth
+  {
+    get => BrushSize;
+    set => BrushSize = value;
+  }
+
+  /// <summary>The brush opacity (0..1), under the name the tool options use.</summary>
+  public double Opacity
+  {
+    get => BrushOpacity;
+    set => BrushOpacity = value;
+  }
 
   /// <summary>The ribbon's profile choices, in their display order.</summary>
   public IReadOnlyList<string> ProfileNames => [.. ProfileNameKeys()];
