@@ -157,6 +157,27 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         }
     }
 
+    /// <summary>Reads the bindings from a file the user picked. A file that is not a
+    /// shortcuts export leaves the current bindings as they are and says so.</summary>
+    public async Task ImportAsync(string path)
+    {
+        try
+        {
+            if (!await _service.ImportAsync(path))
+            {
+                Status = Loc.T("prefs.import.error");
+                return;
+            }
+            DiscardConflict();
+            Status = Loc.T("prefs.saved");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Trace.TraceError("No se pudieron importar los atajos: " + ex);
+            Status = Loc.T("prefs.import.error");
+        }
+    }
+
     /// <summary>True when the characters in both strings match ignoring case
     /// and accents. An empty query matches everything.</summary>
     public static bool Matches(string text, string query)

@@ -391,6 +391,30 @@ public sealed partial class ProjectService
         return files.Count > 0 ? files[0] : null;
     }
 
+    /// <summary>Reads a picked character file: the document, the name it is placed under (the file's
+    /// name) and, for a file on disk, the origin that lets it be updated later. Null when it cannot be
+    /// read; the error has already been shown.</summary>
+    public async Task<(AnimationProject Character, string Name, CharacterOrigin? Origin)?> ReadCharacterAsync(IStorageFile file)
+    {
+        string name = Path.GetFileNameWithoutExtension(file.Name);
+        try
+        {
+            if (file.TryGetLocalPath() is { } path)
+            {
+                var origin = CharacterOrigin.Of(path);
+                var character = await Task.Run(() => ProjectFile.LoadAsync(path));
+                return (character, name, origin);
+            }
+            await using var stream = await file.OpenReadAsync();
+            return (await ProjectFile.LoadAsync(stream), name, null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            await ShowErrorAsync(Loc.F("character.error.open", ex.Message));
+            return null;
+        }
+    }
+
     /// <summary>Reads the document a linked character points at. Null when it cannot be read; the error has
     /// already been shown.</summary>
     public async Task<(AnimationProject Project, CharacterOrigin? Origin)?> ReadLinkedCharacterAsync(CharacterLink link)
