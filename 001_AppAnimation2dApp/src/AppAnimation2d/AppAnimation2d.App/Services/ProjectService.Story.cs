@@ -16,6 +16,7 @@ namespace AppAnimation2d.App.Services;
 public sealed partial class ProjectService
 {
     private const string PngExtension = ".png";
+    private const string PdfExtension = ".pdf";
 
     /// <summary>The storyboard as an MP4 animatic; the sound comes from the project itself.</summary>
     public async Task ExportAnimaticAsync(AnimationProject project, bool numbers)
@@ -51,7 +52,8 @@ public sealed partial class ProjectService
         }
     }
 
-    /// <summary>The storyboard as PNG sheets: one file, or one per page numbered after the chosen name.</summary>
+    /// <summary>The storyboard as sheets: PNG, one file or one per page numbered after the chosen name;
+    /// or, when a .pdf name is chosen, one A4 PDF with every page.</summary>
     public async Task ExportStorySheetAsync(AnimationProject project)
     {
         if (project.Storyboard.Count == 0)
@@ -61,20 +63,34 @@ public sealed partial class ProjectService
         try
         {
             var type = new FilePickerFileType(Loc.T("file.type.png")) { Patterns = ["*.png"] };
-            string? picked = await PickSavePathAsync("file.dialog.storysheet", type, project.Name + Loc.T("story.sheet.suffix"), PngExtension);
+            string? picked = await PickSavePathAsync("file.dialog.storysheet", [type, FilePickerFileTypes.Pdf],
+                project.Name + Loc.T("story.sheet.suffix"), PngExtension);
             if (picked is null)
             {
                 return;
             }
-            string path = picked.EndsWith(PngExtension, StringComparison.OrdinalIgnoreCase) ? picked : picked + PngExtension;
             var text = new StorySheetText(project.Name, Loc.T("story.action"), Loc.T("story.dialogue"), Loc.T("story.notes"),
                 Loc.T("story.sheet.page"), Loc.T("story.sheet.seconds"));
             int pages = StorySheetRenderer.PageCount(project);
-            for (int page = 0; page < pages; page++)
+            string path;
+            if (picked.EndsWith(PdfExtension, StringComparison.OrdinalIgnoreCase))
             {
-                string target = pages == 1 ? path : Path.ChangeExtension(path, null) + $"-{page + 1}{PngExtension}";
-                byte[] png = await Task.Run(() => StorySheetRenderer.RenderPng(project, page, text));
-                await File.WriteAllBytesAsync(target, png);
+                path = picked;
+                await Task.Run(() =>
+                {
+                    using var output = File.Create(path);
+                    StorySheetPdf.Write(project, text, output);
+                });
+            }
+            else
+            {
+                path = picked.EndsWith(PngExtension, StringComparison.OrdinalIgnoreCase) ? picked : picked + PngExtension;
+                for (int page = 0; page < pages; page++)
+                {
+                    string target = pages == 1 ? path : Path.ChangeExtension(path, null) + $"-{page + 1}{PngExtension}";
+                    byte[] png = await Task.Run(() => StorySheetRenderer.RenderPng(project, page, text));
+                    await File.WriteAllBytesAsync(target, png);
+                }
             }
             await ShowMessageAsync(Loc.T("story.sheet.exported.title"), Loc.F("story.sheet.exported.body", pages, path));
         }

@@ -692,7 +692,11 @@ public sealed partial class ProjectService
     private static FilePickerFileType ProjectType() => new(Loc.T("file.type.project")) { Patterns = ["*.a2d"] };
 
     /// <summary>Save-file dialog with the given title, suggested name and file type; null when nothing was picked.</summary>
-    private static async Task<string?> PickSavePathAsync(string titleKey, FilePickerFileType type, string suggestedName, string extension)
+    private static Task<string?> PickSavePathAsync(string titleKey, FilePickerFileType type, string suggestedName, string extension)
+        => PickSavePathAsync(titleKey, [type], suggestedName, extension);
+
+    /// <summary>The same dialog offering several file types, the first one chosen to begin with.</summary>
+    private static async Task<string?> PickSavePathAsync(string titleKey, IReadOnlyList<FilePickerFileType> types, string suggestedName, string extension)
     {
         var provider = StorageProvider();
         if (provider is null)
@@ -704,7 +708,7 @@ public sealed partial class ProjectService
             Title = Loc.T(titleKey),
             SuggestedFileName = suggestedName,
             DefaultExtension = extension.TrimStart('.'),
-            FileTypeChoices = [type]
+            FileTypeChoices = types
         };
         var file = await provider.SaveFilePickerAsync(options);
         return file?.TryGetLocalPath();
