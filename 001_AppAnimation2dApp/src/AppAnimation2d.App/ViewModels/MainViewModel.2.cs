@@ -122,6 +122,30 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>The drawing layers and what sits with them (folders, pads, controllers), as the
+    /// project's folder tree lays them out: each at its folder depth, a folded folder's contents
+    /// left out. Effects are not repeated here: their rows stand above, beside the camera.</summary>
+    void AddFolderRows(List<LayerRowViewModel> rows, List<Layer> shown)
+    {
+        foreach (var f in TimelineFolders.Rows(Project, shown))
+        {
+            LayerRowViewModel row;
+            switch (f.Kind)
+            {
+                case FolderRowKind.Effect: continue;
+                case FolderRowKind.Layer: row = new LayerRowViewModel(Project, f.Layer, rows.Count) { Depth = f.Depth }; break;
+                case FolderRowKind.Pad: row = new LayerRowViewModel(Project, f.Pad, rows.Count) { Depth = f.Depth }; break;
+                default: row = new LayerRowViewModel(Project, f.Node, rows.Count, (RowKind)f.Kind) { Depth = f.Depth }; break;
+            }
+            for (int frame = 0; frame < Project.FrameCount; frame++) row.Cells.Add(new CellViewModel(row, frame));
+            rows.Add(row);
+        }
+    }
+
+    /// <summary>A folder opened or closed (a group's flags changed): the rows it shows or hides change.</summary>
+    bool FolderChanged(NodeChange change) =>
+        change.Kind == NodeChangeKind.FlagsChanged && Project.Graph.KindOf(change.Node) == NodeKind.Group;
+
     /// <summary>A node was added, removed, re-parented or regrouped, or a folder changed: the
     /// rows are rebuilt. Coalesced: a drag wire's undo and redo would otherwise rebuild the
     /// timeline twice.</summary>
@@ -242,6 +266,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             foreach (var k in keys) key |= k.Frame == c.Frame;
             c.Update(false, c.Frame == CurrentFrame, picked && c.Frame == CurrentFrame,
                      false, key, drawn, false, false);
+        }
+    }
+
+    /// <summary>An effect row's cell glyphs: its keyframes, and the span between the first and
+    /// the last one drawn as the effect's animated stretch.</summary>
+    void RefreshEffectRow(LayerRowViewModel row, bool picked)
+    {
+        var keys = Project.EffectKeys(row.Node);
+        int first = keys.Count > 1 ? keys[0].Frame : int.MaxValue;
+        int last = keys.Count > 1 ? keys[^1].Frame : int.MinValue;
+        foreach (var c in CellsToRefresh(row))
+        {
+            bool key = false;
+            foreach (var k in keys) key |= k.Frame == c.Frame;
+            c.Update(false, c.Frame == CurrentFrame, picked && c.Frame == CurrentFrame,
+                     false, key, c.Frame >= first && c.Frame <= last, false, false);
         }
     }
 
@@ -461,6 +501,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     // --- undo / edit ----------------------------------------------------
+
+    /// <summary>Drops the keys picked on the timeline: an undo or redo moves the keys they name.</summary>
+    void ClearPickedKeys() => _pickedKeys.Clear();
+
 
     [RelayCommand(CanExecute = nameof(CanUndo))]
     void Undo()

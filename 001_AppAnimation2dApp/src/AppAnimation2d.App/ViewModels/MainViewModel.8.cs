@@ -235,4 +235,75 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 	}
 
 	partial void OnRigHoldPoseChanged(bool value) { _ = SettingsService.UpdateAsync(c => c with { RigHoldPose = value }); }
+
+	// ---------------------------------------------------------------------------------------
+	// The layer look panel, filled from the active layer and written back to it
+
+	/// <summary>Fills the layer look (opacity, lock, picture place and export) from the active layer;
+	/// the writes it makes are not sent back to the layer.</summary>
+	void RefreshLook()
+	{
+		var layer = ActiveLayer;
+		_syncingLook = true;
+		try
+		{
+			LayerOpacity = layer.Opacity;
+			LayerLocked = layer.IsLocked;
+			ExportImage = layer.ExportImage;
+			if (layer.Image is { } image)
+			{
+				ImageScale = image.Scale;
+				ImageRotation = image.Rotation;
+				ImageX = image.X;
+				ImageY = image.Y;
+			}
+			else EditImage = false;
+		}
+		finally { _syncingLook = false; }
+		OnPropertyChanged(nameof(CanEditImage));
+		OnPropertyChanged(nameof(ScaleText));
+	}
+
+	/// <summary>Moves or scales the active layer's picture to the panel's values.</summary>
+	void PlaceImage()
+	{
+		OnPropertyChanged(nameof(ScaleText));
+		if (!_syncingLook) ActiveLayer.PlaceImage((float)ImageX, (float)ImageY, (float)ImageScale);
+	}
+
+	/// <summary>The layer opacity as a percentage.</summary>
+	public string OpacityText => $"{LayerOpacity:P0}";
+
+	/// <summary>The picture's turn in whole degrees.</summary>
+	public string RotationText => $"{Math.Round(ImageRotation):0}°";
+
+	/// <summary>The picture's scale as a percentage.</summary>
+	public string ScaleText => $"{ImageScale:P0}";
+
+	/// <summary>The picture can be moved on the canvas: the layer has one and is not locked.</summary>
+	public bool CanEditImage => !LayerLocked && ActiveLayer.Image is not null;
+
+	/// <summary>The project's rates changed in the model (an undo, a loaded file): the boxes follow.
+	/// Their own handlers write back the same rates, which the project ignores.</summary>
+	void SyncFrameRates()
+	{
+		AuthorFps = Project.AuthorFps;
+		OutputFps = Project.OutputFps;
+	}
+
+	// The knife's and the focus blur's modes as radio buttons.
+	public bool KnifeTrim { get => KnifeMode == KnifeMode.Trim; set { if (value) KnifeMode = KnifeMode.Trim; } }
+	public bool KnifeLine { get => KnifeMode == KnifeMode.Line; set { if (value) KnifeMode = KnifeMode.Line; } }
+	public bool KnifeFree { get => KnifeMode == KnifeMode.Free; set { if (value) KnifeMode = KnifeMode.Free; } }
+
+	public bool FocusDirectional { get => FocusMode == BlurMode.Directional; set { if (value) FocusMode = BlurMode.Directional; } }
+	public bool FocusRadial { get => FocusMode == BlurMode.Radial; set { if (value) FocusMode = BlurMode.Radial; } }
+	public bool FocusSpin { get => FocusMode == BlurMode.Spin; set { if (value) FocusMode = BlurMode.Spin; } }
+	public bool FocusBand { get => FocusMode == BlurMode.Band; set { if (value) FocusMode = BlurMode.Band; } }
+	/// <summary>The plain, even blur.</summary>
+	public bool FocusSoft { get => FocusMode == BlurMode.Gaussian; set { if (value) FocusMode = BlurMode.Gaussian; } }
+
+	// The tool buttons' names for the knife and the focus tools.
+	public bool IsKnifeTool { get => IsKnife; set => IsKnife = value; }
+	public bool IsFocusTool { get => IsFocus; set => IsFocus = value; }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AppAnimation2d.App.Localization;
@@ -249,5 +250,27 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         FollowCameraCut(value);
         RefreshCells(true);
         ScrubSound(value);
+    }
+
+    /// <summary>Makes this program the one that opens project files (.a2d) for the user, and says
+    /// what was done or why it could not be.</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    private Task AssociateFiles() => RunBusyAsync(async () => await ReportAssociationAsync(await _association.ApplyAsync()));
+
+    /// <summary>Undoes <see cref="AssociateFiles"/>: project files no longer open with this program.</summary>
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
+    private Task RemoveFileAssociation() => RunBusyAsync(async () => await ReportAssociationAsync(await _association.RemoveAsync()));
+
+    private Task ReportAssociationAsync(FileAssociationReport report)
+    {
+        if (string.IsNullOrEmpty(report.Text)) return Task.CompletedTask;
+        return report.Success ? _projects.ShowInfoAsync(AppName, report.Text) : _projects.ShowErrorAsync(report.Text);
+    }
+
+    /// <summary>The association commands wait while a file job runs, like the other file commands.</summary>
+    private void NotifyAssociationCommands()
+    {
+        AssociateFilesCommand.NotifyCanExecuteChanged();
+        RemoveFileAssociationCommand.NotifyCanExecuteChanged();
     }
 }
