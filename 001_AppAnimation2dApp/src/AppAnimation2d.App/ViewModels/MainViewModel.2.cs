@@ -539,7 +539,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         => _projects.ConfirmCanLeaveAsync(
             ProjectName,
             context,
-            save: () => RunBusyAsync(() => _projects.SaveAsync(Project, CurrentFrame)));
+            saveAsync: () => RunBusyAsync(() => _projects.SaveAsync(Project, CurrentFrame)));
 
     [RelayCommand(CanExecute = nameof(CanUseFile))]
     async Task NewProject()

@@ -42,7 +42,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
                 Project.AddImageLayer(
                     Localization.Loc.F(reference ? "layer.reference" : "layer.background", taken[i].Name),
-                    ri, reference ? 0.5f : 1f, visible: !reference);
+                    ri, reference ? 0.5f : 1f, export: !reference);
             }
 
         if (files.Count > 20) failed += files.Count - 20;
@@ -289,7 +289,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     l.SetKey(CurrentFrame, x, y);
                 }
                 if (l.Rig is { IsEmpty: false } r)
-                    l.SetRigKey(CurrentFrame, r.PoseAt(CurrentFrame), Easing.Linear, trackBoundary: false);
+                    l.SetRigKey(CurrentFrame, r.PoseAt(CurrentFrame), Easing.Linear, pinRest: false);
             }
     }
 
@@ -320,7 +320,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 if (l.Rig is { IsEmpty: false } r)
                 {
                     l.SetRigKey(CurrentFrame, RigPose.Zero(r.PoseSize),
-                        Easing.Linear, trackBoundary: false);
+                        Easing.Linear, pinRest: false);
                     keyed++;
                 }
             }
@@ -433,7 +433,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return unit switch
         {
             LengthUnit.Frames => Project.FrameCount.ToString(),
-            LengthUnit.Clock => TimelineLength.Clock(seconds),
+            LengthUnit.Minutes => TimelineLength.Clock(seconds),
             _ => Math.Round(seconds, 2).ToString(System.Globalization.CultureInfo.InvariantCulture),
         };
     }

@@ -539,7 +539,7 @@ public sealed partial class MainViewModel
     private void Joint()
     {
         if (IsLayerLocked() || JointCenter() is not { } center) return;
-        var spec = new JointSpec(center.X, center.Y);
+        var spec = new JointSpec(center.X, center.Y, AnimationProject.DefaultJointRadius);
         Project.AddJoint(ActiveLayer, CurrentFrame, spec,
             BrushStyle, SelectedSwatch.Color.ToUInt32(), (float)BrushSize);
     }

@@ -25,9 +25,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
   {
     var (mode, color) = tone switch
     {
-      "deep" => (ShadeMode.Deep, DeepShadow),
+      "deep" => (ShadeMode.Shadow, DeepShadow),
       "light" => (ShadeMode.Light, WarmLight),
-      _ => (ShadeMode.Deep, SoftShadow),
+      _ => (ShadeMode.Shadow, SoftShadow),
     };
     ShadeMode = mode;
     ShadeCut = false;

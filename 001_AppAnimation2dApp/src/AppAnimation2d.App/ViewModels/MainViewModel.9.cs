@@ -11,7 +11,11 @@ namespace AppAnimation2d.App.ViewModels;
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     /// <summary>调色板色块</summary>
-    public sealed record Swatch(Color Color, IBrush Brush, int Id = 0);
+    public sealed record Swatch(Color Color, IBrush Brush, int Id = 0)
+    {
+        /// <summary>黑色散色块：描边与填充在选色之前的颜色</summary>
+        public static Swatch Black { get; } = new(Colors.Black, Brushes.Black);
+    }
 
     /// <summary>时间轴上的音频标记：点击跳到标记位置</summary>
     public sealed partial class MarkerChip

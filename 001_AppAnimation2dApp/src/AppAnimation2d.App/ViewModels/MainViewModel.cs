@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>Las cuentas que el trago reporta, una sola vez cada una.</summary>
     static IEnumerable<string> CharacterUpdateNotes(string name, CharacterUpdate update)
     {
-        yield return update.Touched
+        yield return update.Touched > 0
             ? Loc.F("character.update.done", name, update.Updated, update.Added, update.Removed)
             : Loc.F("character.update.same", name);
         if (update.Kept.Count > 0)
@@ -65,12 +65,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         var notes = new List<string>();
         var warn = result.Warnings;
-        if (warn.HasFlag(CharacterWarnings.MissingFthrSheet)) notes.Add(Loc.T("character.warn.sheet"));
-        if (warn.HasFlag(CharacterWarnings.AuthorFpsMismatch))
+        if (warn.HasFlag(CharacterWarnings.SheetFitted)) notes.Add(Loc.T("character.warn.sheet"));
+        if (warn.HasFlag(CharacterWarnings.FpsDiffers))
             notes.Add(Loc.F("character.warn.fps", character.AuthorFps, Project.AuthorFps));
-        if (warn.HasFlag(CharacterWarnings.SharedLayerLonger))
+        if (warn.HasFlag(CharacterWarnings.LongerThanScene))
             notes.Add(Loc.F("character.warn.longer", character.FrameCount, Project.FrameCount));
-        if (warn.HasFlag(CharacterWarnings.PaletteCollision))
+        if (warn.HasFlag(CharacterWarnings.PaletteRenamed))
             notes.Add(Loc.T("character.warn.palette"));
         return notes;
     }
@@ -194,7 +194,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string ToolHint => StatusNote ?? Loc.T(
         Tool == ToolKind.Select && SelectAnimate ? "hint.select.animate" :
         Tool == ToolKind.Eraser && EraserWholeStroke ? "hint.eraser.stroke" :
-        Tool == ToolKind.Knife && KnifeMode != KnifeMode.Cut ? "hint.knife.slash" :
+        Tool == ToolKind.Knife && KnifeMode != KnifeMode.Line ? "hint.knife.slash" :
         "hint." + Tool.ToString().ToLowerInvariant());
 
     public string LanguageLabel => Loc.Instance.ActiveLanguage.ToUpperInvariant();

@@ -85,11 +85,11 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         var result = _service.Set(row.Id, gestureText);
         switch (result.Status)
         {
-            case ShortcutChangeStatus.Changed:
+            case ShortcutChangeStatus.Ok:
                 Status = Loc.T("prefs.saved");
                 CancelCapture();
                 break;
-            case ShortcutChangeStatus.Unchanged:
+            case ShortcutChangeStatus.SameAsPrevious:
                 CancelCapture();
                 break;
             case ShortcutChangeStatus.Conflict when result.OtherId is { } other:
@@ -109,7 +109,7 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         if (row is null) return;
         var text = row.ProposedText;
         DiscardConflict();
-        if (_service.Take(row.Id, text).Status == ShortcutChangeStatus.Changed)
+        if (_service.Take(row.Id, text).Status == ShortcutChangeStatus.Ok)
             Status = Loc.T("prefs.saved");
     }
 

@@ -244,10 +244,10 @@ public sealed partial class StoryboardViewModel : ObservableObject
     private void BackToAnimation() => _main.EditingPanel = null;
 
     [RelayCommand]
-    private Task ExportAnimatic() => _main.ExportAnimaticAsync(numbered: false);
+    private Task ExportAnimatic() => _main.ExportAnimaticAsync(numbers: false);
 
     [RelayCommand]
-    private Task ExportAnimaticNumbered() => _main.ExportAnimaticAsync(numbered: true);
+    private Task ExportAnimaticNumbered() => _main.ExportAnimaticAsync(numbers: true);
 
     [RelayCommand]
     private Task ExportSheet() => _main.ExportStorySheetAsync();

@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
+using AppAnimation2d.App.Views;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Audio;
 using AppAnimation2d.Core.Autosave;
@@ -684,7 +685,7 @@ public sealed partial class MainViewModel
 		if (await _projects.ReadCharacterAsync(file) is not var (character, name, origin)) return;
 		var fit = character.Canvas.Width == Project.Canvas.Width &&
 		          character.Canvas.Height == Project.Canvas.Height
-			? CharacterFit.Lock
+			? CharacterFit.Center
 			: await _projects.AskCharacterFitAsync(name, character.Canvas, Project.Canvas);
 
 		var result = Project.ImportCharacter(character, name, fit, place, origin);

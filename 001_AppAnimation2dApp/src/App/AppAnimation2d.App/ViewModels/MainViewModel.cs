@@ -268,7 +268,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private double stabilizerLength;
 
-    [ObservableProperty] private EaseCurve pressureCurve = EaseCurve.Exponential;
+    [ObservableProperty] private EaseCurve pressureCurve = PressureCurves.Normal;
     [ObservableProperty] private bool polylineSmooth;
 
     [ObservableProperty] private bool eraserWholeStroke;

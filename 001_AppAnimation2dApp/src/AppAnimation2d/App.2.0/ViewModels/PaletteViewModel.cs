@@ -403,7 +403,7 @@ public sealed partial class PaletteViewModel : ObservableObject
         byte[] bytes = data;
         var colors = await Task.Run(() => ImagePalette.FromBytes(bytes, count));
         if (colors.Length == 0) { await _main.ShowErrorAsync(Loc.T("image.error.invalid")); return null; }
-        return Project.Palettes.Create(Loc.F("palette.fromimage", name), colors, folderId: NewPaletteFolder);
+        return Project.Palettes.Create(Loc.F("palette.fromimage", name), colors, folder: NewPaletteFolder);
     }
 
     /// <summary>The chooser names whatever the active layer points at.</summary>
@@ -527,7 +527,7 @@ public sealed partial class PaletteViewModel : ObservableObject
     private void NewPalette()
     {
         var palette = Project.Palettes.Create(Loc.F("palette.default", Project.Palettes.Palettes.Count + 1),
-            HarmonyColors.Select(c => c.Argb), folderId: NewPaletteFolder);
+            HarmonyColors.Select(c => c.Argb), folder: NewPaletteFolder);
         _main.ActiveLayer?.LinkPalette(palette.Id);
     }
 
@@ -566,7 +566,7 @@ public sealed partial class PaletteViewModel : ObservableObject
             // Adding a colour when nothing is linked makes a palette around it rather than writing it
             // into someone else's.
             var created = Project.Palettes.Create(Loc.F("palette.default", Project.Palettes.Palettes.Count + 1),
-                new[] { argb }, folderId: NewPaletteFolder);
+                new[] { argb }, folder: NewPaletteFolder);
             _main.ActiveLayer?.LinkPalette(created.Id);
             return;
         }

@@ -451,11 +451,11 @@ public sealed partial class ProjectService
         var owner = Owner();
         if (owner is null)
         {
-            return CharacterFit.KeepSize;
+            return CharacterFit.Center;
         }
         string prompt = Loc.F("character.fit.prompt", name, character.Width, character.Height, scene.Width, scene.Height);
         var dialog = new ConfirmDialog(Loc.T("character.fit.title"), prompt, Loc.T("character.fit.scale"), Loc.T("character.fit.keep"));
-        return await dialog.ShowDialog<bool?>(owner) == true ? CharacterFit.Scale : CharacterFit.KeepSize;
+        return await dialog.ShowDialog<bool?>(owner) == true ? CharacterFit.Scale : CharacterFit.Center;
     }
     public event Action<string>? Saved;
     public AnimationProject CreateNew(NewProjectSpec? spec = null, string? name = null)
