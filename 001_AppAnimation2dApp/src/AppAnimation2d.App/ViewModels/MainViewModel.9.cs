@@ -14,7 +14,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public sealed record Swatch(Color Color, IBrush Brush, int Id = 0)
     {
         /// <summary>黑色散色块：描边与填充在选色之前的颜色</summary>
-        public static Swatch Black { get; } = new(Colors.Black, Brushes.Black);
+        public static Swatch Black { get; } = new(Avalonia.Media.Colors.Black, Brushes.Black);
     }
 
     /// <summary>时间轴上的音频标记：点击跳到标记位置</summary>

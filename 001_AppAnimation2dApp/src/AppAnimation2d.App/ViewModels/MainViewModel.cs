@@ -111,6 +111,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public ProjectService Projects => _projects;
     public string ProjectName => Project.Name;
+    /// <summary>The project's file name, or its name while it has no file yet.</summary>
+    public string FileName => _projects.Session.Path is { } path ? System.IO.Path.GetFileName(path) : Project.Name;
+    /// <summary>Where the project's file is, in full; its name while it has none.</summary>
+    public string FileTip => _projects.Session.Path ?? Project.Name;
     public string WindowTitle => _projects.Session.TitleFor(Project.Name, AppName);
     public PaletteViewModel Colors { get; }
     public string ZoomText => Loc.F("status.zoom", (Zoom * 100).ToString("F0"));

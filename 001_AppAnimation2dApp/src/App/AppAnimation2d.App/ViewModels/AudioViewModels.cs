@@ -117,4 +117,7 @@ public sealed partial class AudioTrackRowViewModel(MainViewModel owner, AudioTra
 public sealed record AudioSelection(AudioTrack? Track, AudioClip? Clip, bool IsMaster = false)
 {
     public static AudioSelection Master { get; } = new(null, null, true);
+
+    /// Nothing picked: no track, no clip, not the master.
+    public static AudioSelection None { get; } = new(null, null);
 }

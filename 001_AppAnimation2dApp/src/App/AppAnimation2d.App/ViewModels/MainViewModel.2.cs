@@ -406,6 +406,8 @@ public sealed partial class MainViewModel
 		var stale = _lastSnapshot;
 		_lastSnapshot = null;
 		_ = DiscardSnapshotsAsync(stale, AutosavePath.Beside(path));
+		OnPropertyChanged(FileNameChanged); // a Save As names a new file
+		OnPropertyChanged(FileTipChanged);
 	}
 
 	/// <summary>
@@ -420,6 +422,8 @@ public sealed partial class MainViewModel
 			? owner : Guid.NewGuid();
 		_lastSnapshot = adoptedSnapshot;
 		if (stale != adoptedSnapshot) _ = DiscardSnapshotsAsync(stale);
+		OnPropertyChanged(FileNameChanged);
+		OnPropertyChanged(FileTipChanged);
 		// A document is one liveness window: a character offer answered for the last one is not
 		// carried into this one, where a different character may now be linked.
 		OfferCharacterUpdates();

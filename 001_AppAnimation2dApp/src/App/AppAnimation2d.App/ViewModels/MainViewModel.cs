@@ -195,7 +195,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private double inputLevel;
 
     private CaptureTake? _take;
-    private AudioLoop? _takeLoop;
+    private AudioLoop _takeLoop;
     private string? _takePath;
     private Task? _takeWriter;
     private CancellationTokenSource? _takeStop;
@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool rasterShading;
 
     private const double SoundWaitSeconds = 0.5;
-    private AudioLoop? _soundLoop;
+    private AudioLoop _soundLoop;
     private int _soundId;
     private bool _soundDriven;
     private bool _soundSeen;
