@@ -1,0 +1,64 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using AppAnimation2d.App.ViewModels;
+
+[assembly: AvaloniaTestApplication(typeof(AppAnimation2d.Tests.MainViewModelTestApp))]
+
+namespace AppAnimation2d.Tests;
+
+/// <summary>A bare application on Avalonia's headless platform: the view model's timers and
+/// notifications want a UI thread, not a window.</summary>
+public sealed class MainViewModelTestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<MainViewModelTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>The editor's view model made as the App makes it (<c>new MainViewModel()</c>), driven
+/// through its commands as the menus and shortcuts drive it.</summary>
+public class MainViewModelTests
+{
+    [AvaloniaFact]
+    public void AddLayer_adds_one_active_layer_and_Undo_takes_it_back()
+    {
+        var vm = new MainViewModel();
+        int before = vm.Project.Layers.Count;
+
+        vm.AddLayerCommand.Execute(null);
+
+        Assert.Equal(before + 1, vm.Project.Layers.Count);
+        Assert.Contains(vm.ActiveLayer, vm.Project.Layers);
+        Assert.True(vm.UndoCommand.CanExecute(null));
+
+        vm.UndoCommand.Execute(null);
+
+        Assert.Equal(before, vm.Project.Layers.Count);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void ShowNote_puts_the_note_in_the_status_line()
+    {
+        var vm = new MainViewModel();
+
+        vm.ShowNote("Hecho");
+
+        Assert.Equal("Hecho", vm.StatusNote);
+        Assert.Equal("Hecho", vm.ToolHint);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void A_locked_active_layer_refuses_the_edit_and_says_so()
+    {
+        var vm = new MainViewModel();
+        Assert.False(vm.IsLayerLocked());
+
+        vm.ActiveLayer.IsLocked = true;
+
+        Assert.True(vm.IsLayerLocked());
+        Assert.False(string.IsNullOrEmpty(vm.StatusNote));
+        vm.Dispose();
+    }
+}
