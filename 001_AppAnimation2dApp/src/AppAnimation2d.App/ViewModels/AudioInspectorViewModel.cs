@@ -354,7 +354,7 @@ public sealed partial class AudioInspectorViewModel : ObservableObject
     private double? _measured;
 
     public IReadOnlyList<LoudnessTarget> Targets => _targets ??=
-        AudioAnalysis.Targets.Select(t => new LoudnessTarget(this, t.Key, t.Lufs)).ToArray();
+        AudioAnalysis.Targets.Select(t => new LoudnessTarget(this, t.Name, t.Target)).ToArray();
 
     [RelayCommand]
     private async Task MeasureLoudness()

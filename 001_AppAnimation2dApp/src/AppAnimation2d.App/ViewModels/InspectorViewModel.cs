@@ -44,7 +44,7 @@ public sealed partial class InspectorViewModel : ObservableObject
     public bool IsDeformer => HasNode && Kind == NodeKind.Deformer;
 
     /// <summary>Whether the rig panel applies to the chosen layer.</summary>
-    public bool ShowRig => (IsDrawing && Layer?.Type == LayerType.Object) || IsDeformer;
+    public bool ShowRig => (IsDrawing && Layer?.Type == LayerType.Vector) || IsDeformer;
     public bool ShowMotion => ShowRig && IsDrawing;
     public bool IsColorCard => IsDrawing && Layer?.Type == LayerType.ColorCard;
     public bool IsBitmap => IsDrawing && Layer?.Type == LayerType.Bitmap;
@@ -769,7 +769,7 @@ public sealed partial class InspectorViewModel : ObservableObject
             _feelChannels = Project.UsesDepth ? [.. LayerChannels, "feel.channel.depth", "tip.feel.channel.depth"] : LayerChannels;
             var index = ChannelIndex(_feelChannels.Length / 2);
             // A drawing's third channel is its depth.
-            var channel = index == 2 ? MotionChannel.Depth : (MotionChannel)index;
+            var channel = index == 2 ? MotionChannel.Z : (MotionChannel)index;
             return new FeelTarget(
                 () => layer.KeyAt(key.Frame)?.CurveOf(channel),
                 curve => { if (layer.KeyAt(key.Frame) is { } k) layer.SetChannelCurve(k, channel, curve); });
@@ -966,7 +966,7 @@ public sealed partial class InspectorViewModel : ObservableObject
     public double RigRigidTip
     {
         get => (Layer?.Rig?.Options.RigidTip ?? 0f) * 100.0;
-        set => EditRigOptions(o => { o.RigidTip = (float)(value / 100.0); return o; });
+        set => EditRigOptions(o => o with { RigidTip = (float)(value / 100.0) });
     }
 
     /// <summary>How many hanging pieces the rig has to attach.</summary>
@@ -995,13 +995,13 @@ public sealed partial class InspectorViewModel : ObservableObject
     public bool RigKeepLength
     {
         get => Layer?.Rig?.Options.KeepLength == true;
-        set => EditRigOptions(o => { o.KeepLength = value; return o; });
+        set => EditRigOptions(o => o with { KeepLength = value });
     }
 
     public bool RigKeepVolume
     {
         get => Layer?.Rig?.Options.KeepVolume == true;
-        set => EditRigOptions(o => { o.KeepVolume = value; return o; });
+        set => EditRigOptions(o => o with { KeepVolume = value });
     }
 
     private void EditRigOptions(Func<RigOptions, RigOptions> change)
@@ -1180,7 +1180,7 @@ public sealed partial class InspectorViewModel : ObservableObject
     public bool BlurExtend
     {
         get => Effect.Edges == BlurEdges.Extend;
-        set => Edit(Effect with { Edges = value ? BlurEdges.Extend : BlurEdges.Solid });
+        set => Edit(Effect with { Edges = value ? BlurEdges.Extend : BlurEdges.Transparent });
     }
 
     public bool BlurClip
@@ -1522,31 +1522,31 @@ public sealed partial class InspectorViewModel : ObservableObject
     public decimal? ControllerX
     {
         get => (decimal)Pose.X;
-        set { if (value is { } v) { var p = Pose; p.X = (float)v; SetPose(p); } }
+        set { if (value is { } v) SetPose(Pose with { X = (float)v }); }
     }
 
     public decimal? ControllerY
     {
         get => (decimal)Pose.Y;
-        set { if (value is { } v) { var p = Pose; p.Y = (float)v; SetPose(p); } }
+        set { if (value is { } v) SetPose(Pose with { Y = (float)v }); }
     }
 
     public decimal? ControllerAngle
     {
         get => (decimal)Pose.Angle;
-        set { if (value is { } v) { var p = Pose; p.Angle = (float)v; SetPose(p); } }
+        set { if (value is { } v) SetPose(Pose with { Angle = (float)v }); }
     }
 
     public decimal? ControllerScaleX
     {
         get => (decimal)(Pose.ScaleX * 100f);
-        set { if (value is { } v && v != 0m) { var p = Pose; p.ScaleX = (float)v / 100f; SetPose(p); } }
+        set { if (value is { } v && v != 0m) SetPose(Pose with { ScaleX = (float)v / 100f }); }
     }
 
     public decimal? ControllerScaleY
     {
         get => (decimal)(Pose.ScaleY * 100f);
-        set { if (value is { } v && v != 0m) { var p = Pose; p.ScaleY = (float)v / 100f; SetPose(p); } }
+        set { if (value is { } v && v != 0m) SetPose(Pose with { ScaleY = (float)v / 100f }); }
     }
 
     public bool HasControllerKey => IsPeg && Project.ControllerMotion(Node).KeyAt(Frame) is not null;
@@ -1588,11 +1588,7 @@ public sealed partial class InspectorViewModel : ObservableObject
     [RelayCommand]
     private void ResetControllerTurn()
     {
-        var pose = Pose;
-        pose.Angle = 0f;
-        pose.ScaleX = 1f;
-        pose.ScaleY = 1f;
-        SetPose(pose);
+        SetPose(Pose with { Angle = 0f, ScaleX = 1f, ScaleY = 1f });
     }
 
     [RelayCommand]

@@ -44,9 +44,9 @@ public sealed partial class PerspectivePanelViewModel : ObservableObject
     public IReadOnlyList<KindTile> Kinds { get; }
 
     public bool HasGuide => Guide is not null;
-    public bool IsFisheye => Guide?.Kind is PerspectiveKind.FisheyeSpherical or PerspectiveKind.FisheyeFlat;
+    public bool IsFisheye => Guide?.Kind is PerspectiveKind.FisheyeSpherical or PerspectiveKind.Fisheye4;
     public bool IsIsometric => Guide?.Kind is PerspectiveKind.Isometric;
-    public bool CanAddPoint => Guide is { Kind: PerspectiveKind.Free } g && g.Points.Length < 16;
+    public bool CanAddPoint => Guide is { Kind: PerspectiveKind.Infinite } g && g.Points.Length < 16;
 
     public string Summary => Guide is { } g
         ? Loc.F("persp.panel.summary", Loc.T("persp.kind." + g.Kind.ToString().ToLowerInvariant()), g.Families().Length)
@@ -346,7 +346,7 @@ public sealed partial class PerspectivePanelViewModel : ObservableObject
         private Vector2 _at = at;
 
         public string Label => Loc.F("persp.point", index + 1);
-        public bool CanRemove => owner.CanAddPoint || (owner.Guide is { Kind: PerspectiveKind.Free, Points: { } points } && points.Length > 1);
+        public bool CanRemove => owner.CanAddPoint || (owner.Guide is { Kind: PerspectiveKind.Infinite, Points: { } points } && points.Length > 1);
 
         public decimal? X
         {

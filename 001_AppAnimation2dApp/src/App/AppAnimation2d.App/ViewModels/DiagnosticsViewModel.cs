@@ -53,7 +53,7 @@ public sealed partial class DiagnosticsViewModel : ObservableObject, IDisposable
 
     public IReadOnlyList<ProfileOption> ProfileOptions { get; } =
     [
-        new(PerformanceProfile.Light, "profile.light"),
+        new(PerformanceProfile.Lightweight, "profile.light"),
         new(PerformanceProfile.Standard, "profile.standard"),
         new(PerformanceProfile.High, "profile.high"),
     ];
