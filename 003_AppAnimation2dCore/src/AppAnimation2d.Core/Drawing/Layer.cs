@@ -1143,6 +1143,10 @@ public sealed class Layer
 
     public bool HasRigKey(int frame) => _rig?.HasKeyAt(frame) == true;
 
+    /// <summary>The frames from the first rig key to the last, where the pose is animated; null with fewer than two keys.</summary>
+    public (int First, int Last)? RigKeySpan
+        => _rig is { } rig && rig.Keys.Length > 1 ? (rig.Keys[0].Frame, rig.Keys[^1].Frame) : null;
+
     /// <summary>Restores a rig by value; undo and redo return through here.</summary>
     internal void RestoreRig(RigData? rig, bool showDeformers)
     {
