@@ -37,4 +37,35 @@ public sealed partial class AnimationProject
         MutatePad(pad, p => p.CopyCell(from, to));
         return true;
     }
+
+    /// <summary>Copies one half of the pad onto the other, mirrored (a turn around its ring), as one undo step.
+    /// Each target reads from its partner on the other side, the node named with left and right swapped
+    /// (<see cref="PadMirror.Partner"/>), or from itself when it has none. False when the pad has no cells to mirror.</summary>
+    public bool MirrorPad(int id, bool leftToRight)
+    {
+        if (FindPad(id) is not { } pad || pad.Columns < 2 || pad.Targets.Count == 0) return false;
+        var partner = new int[pad.Targets.Count];
+        for (int t = 0; t < partner.Length; t++)
+        {
+            partner[t] = t;
+            var target = pad.Targets[t];
+            if (PadMirror.Partner(Graph.NameOf(target.Node)) is not { } other) continue;
+            for (int u = 0; u < partner.Length; u++)
+                if (u != t && pad.Targets[u].Kind == target.Kind && pad.Targets[u].RigSize == target.RigSize
+                    && Graph.NameOf(pad.Targets[u].Node) == other)
+                {
+                    partner[t] = u;
+                    break;
+                }
+        }
+        MutatePad(pad, p => p.Mirror(leftToRight, partner));
+        return true;
+    }
+
+    /// <summary>Whether a turnaround adds the camera's turn to its own, as one undo step.</summary>
+    public void SetPadFollowsCamera(int id, bool follows)
+    {
+        if (FindPad(id) is not { IsCyclic: true } pad || pad.FollowsCamera == follows) return;
+        MutatePad(pad, p => p.FollowsCamera = follows);
+    }
 }
