@@ -214,10 +214,10 @@ public sealed partial class Import360ViewModel : ObservableObject, IDisposable
             {
                 switch (pose.State)
                 {
-                    case PoseState.Pose:
+                    case PoseState.Shown:
                         matched++;
                         break;
-                    case PoseState.Interpolated:
+                    case PoseState.Mounted:
                         interpolated++;
                         break;
                     default:

@@ -367,7 +367,7 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     {
         if (Selected is not { } item) return;
         if (IsPosingMode) IsPosingMode = false;
-        Project.SetPadKey(item.Id, _main.CurrentFrame, ToVector(Value), addPose: true);
+        Project.SetPadKey(item.Id, _main.CurrentFrame, ToVector(Value), nearestTurn: true);
         Project.SetPadPreview(item.Id, null);
     }
 
