@@ -14,7 +14,7 @@ public sealed record BrushPreset(string Key, BrushKind Kind, double Size, double
     [
         new("ink.fine",    BrushKind.Ink,     2,  1,            StrokeCap.Round, StrokeCap.Round, StrokeProfile.Uniform),
         new("ink.nib",     BrushKind.Ink,     7,  1,            StrokeCap.Taper, StrokeCap.Taper, StrokeProfile.Uniform),
-        new("ink.chinese", BrushKind.Ink,     20, 1,            StrokeCap.Taper, StrokeCap.Taper, StrokeProfile.Bristle),
+        new("ink.chinese", BrushKind.Bristle, 20, 1,            StrokeCap.Taper, StrokeCap.Taper, StrokeProfile.Pressure),
         new("pencil.2b",   BrushKind.Pencil,  4,  0.9,          StrokeCap.Round, StrokeCap.Round, StrokeProfile.Uniform),
         new("pencil.soft", BrushKind.Pencil,  10, 0.75,         StrokeCap.Round, StrokeCap.Taper, StrokeProfile.Uniform),
         new("charcoal",    BrushKind.Charcoal, 18, 1,           StrokeCap.Round, StrokeCap.Taper, StrokeProfile.Uniform),
