@@ -122,6 +122,30 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>The drawing layers and what sits with them (folders, pads, controllers), as the
+    /// project's folder tree lays them out: each at its folder depth, a folded folder's contents
+    /// left out. Effects are not repeated here: their rows stand above, beside the camera.</summary>
+    void AddFolderRows(List<LayerRowViewModel> rows, List<Layer> shown)
+    {
+        foreach (var f in TimelineFolders.Rows(Project, shown))
+        {
+            LayerRowViewModel row;
+            switch (f.Kind)
+            {
+                case FolderRowKind.Effect: continue;
+                case FolderRowKind.Layer: row = new LayerRowViewModel(Project, f.Layer, rows.Count) { Depth = f.Depth }; break;
+                case FolderRowKind.Pad: row = new LayerRowViewModel(Project, f.Pad, rows.Count) { Depth = f.Depth }; break;
+                default: row = new LayerRowViewModel(Project, f.Node, rows.Count, (RowKind)f.Kind) { Depth = f.Depth }; break;
+            }
+            for (int frame = 0; frame < Project.FrameCount; frame++) row.Cells.Add(new CellViewModel(row, frame));
+            rows.Add(row);
+        }
+    }
+
+    /// <summary>A folder opened or closed (a group's flags changed): the rows it shows or hides change.</summary>
+    bool FolderChanged(NodeChange change) =>
+        change.Kind == NodeChangeKind.FlagsChanged && Project.Graph.KindOf(change.Node) == NodeKind.Group;
+
     /// <summary>A node was added, removed, re-parented or regrouped, or a folder changed: the
     /// rows are rebuilt. Coalesced: a drag wire's undo and redo would otherwise rebuild the
     /// timeline twice.</summary>
@@ -245,6 +269,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>An effect row's cell glyphs: its keyframes, and the span between the first and
+    /// the last one drawn as the effect's animated stretch.</summary>
+    void RefreshEffectRow(LayerRowViewModel row, bool picked)
+    {
+        var keys = Project.EffectKeys(row.Node);
+        int first = keys.Count > 1 ? keys[0].Frame : int.MaxValue;
+        int last = keys.Count > 1 ? keys[^1].Frame : int.MinValue;
+        foreach (var c in CellsToRefresh(row))
+        {
+            bool key = false;
+            foreach (var k in keys) key |= k.Frame == c.Frame;
+            c.Update(false, c.Frame == CurrentFrame, picked && c.Frame == CurrentFrame,
+                     false, key, c.Frame >= first && c.Frame <= last, false, false);
+        }
+    }
+
     void RefreshStructureRow(LayerRowViewModel row)
     {
         if (row.IsPadRow) { RefreshPadRow(row); return; }
@@ -337,6 +377,43 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     bool CanPaste() => _clipboard is not null;
 
+    /// <summary>Copies the motion and rig keys of the selected layers inside the frame selection
+    /// (Ctrl+F6), one entry per layer in selection order.</summary>
+    [RelayCommand]
+    void CopyKeys()
+    {
+        int start = SelectionStart, end = Math.Max(SelectionStart, SelectionEnd);
+        _keyClipboard = SelectedLayers()
+            .Select(l => (l.CopyKeys(start, end), l.CopyRigKeys(start, end)))
+            .ToList();
+        PasteKeysCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>Pastes the copied keys at the playhead (Ctrl+Shift+F6) onto the layers from the
+    /// selection down, one copied layer each; the earliest copied key lands on the playhead and the
+    /// spacing between keys, across layers too, is kept. One undo step.</summary>
+    [RelayCommand(CanExecute = nameof(CanPasteKeys))]
+    void PasteKeys()
+    {
+        var clip = _keyClipboard;
+        if (clip is null || IsLayerLocked()) return;
+        var frames = clip.SelectMany(c => c.Item1.Select(k => k.Frame).Concat(c.Item2.Select(k => k.Frame))).ToList();
+        if (frames.Count == 0) return;
+        int first = frames.Min(), at = CurrentFrame;
+        var targets = PasteTargets(clip.Count);
+        using (Project.History.Group())
+            for (int i = 0; i < targets.Count && i < clip.Count; i++)
+            {
+                var (motion, rig) = clip[i];
+                if (targets[i].IsLocked) continue;
+                if (motion.Length > 0) targets[i].PasteKeys(motion, at + motion[0].Frame - first);
+                if (rig.Length > 0) targets[i].PasteRigKeys(rig, at + rig[0].Frame - first);
+            }
+        SelectLayers(targets);
+    }
+
+    bool CanPasteKeys() => _keyClipboard is { Count: > 0 };
+
     /// <summary>Put one cel back exactly — strokes and colours for a layer, pixels for a bitmap.</summary>
     static void PasteInto(Layer layer, int frame, object? content)
     {
@@ -425,6 +502,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // --- undo / edit ----------------------------------------------------
 
+    /// <summary>Drops the keys picked on the timeline: an undo or redo moves the keys they name.</summary>
+    void ClearPickedKeys() => _pickedKeys.Clear();
+
+
     [RelayCommand(CanExecute = nameof(CanUndo))]
     void Undo()
     {
@@ -458,7 +539,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         => _projects.ConfirmCanLeaveAsync(
             ProjectName,
             context,
-            save: () => RunBusyAsync(() => _projects.SaveAsync(Project, CurrentFrame)));
+            saveAsync: () => RunBusyAsync(() => _projects.SaveAsync(Project, CurrentFrame)));
 
     [RelayCommand(CanExecute = nameof(CanUseFile))]
     async Task NewProject()
@@ -474,7 +555,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public void StartNewProject(NewProjectSpec spec, string? name = null)
     {
         Project = _projects.CreateNew(spec, name);
-        BeginDocument(recovered: null);
+        BeginDocument(adoptedSnapshot: null);
     }
 
     [RelayCommand(CanExecute = nameof(CanUseFile))]

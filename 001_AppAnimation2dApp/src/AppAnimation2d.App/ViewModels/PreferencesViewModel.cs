@@ -85,11 +85,11 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         var result = _service.Set(row.Id, gestureText);
         switch (result.Status)
         {
-            case ShortcutChangeStatus.Changed:
+            case ShortcutChangeStatus.Ok:
                 Status = Loc.T("prefs.saved");
                 CancelCapture();
                 break;
-            case ShortcutChangeStatus.Unchanged:
+            case ShortcutChangeStatus.SameAsPrevious:
                 CancelCapture();
                 break;
             case ShortcutChangeStatus.Conflict when result.OtherId is { } other:
@@ -109,7 +109,7 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         if (row is null) return;
         var text = row.ProposedText;
         DiscardConflict();
-        if (_service.Take(row.Id, text).Status == ShortcutChangeStatus.Changed)
+        if (_service.Take(row.Id, text).Status == ShortcutChangeStatus.Ok)
             Status = Loc.T("prefs.saved");
     }
 
@@ -154,6 +154,27 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
         {
             Trace.TraceError("No se pudieron exportar los atajos: " + ex);
             Status = Loc.T("prefs.export.error");
+        }
+    }
+
+    /// <summary>Reads the bindings from a file the user picked. A file that is not a
+    /// shortcuts export leaves the current bindings as they are and says so.</summary>
+    public async Task ImportAsync(string path)
+    {
+        try
+        {
+            if (!await _service.ImportAsync(path))
+            {
+                Status = Loc.T("prefs.import.error");
+                return;
+            }
+            DiscardConflict();
+            Status = Loc.T("prefs.saved");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Trace.TraceError("No se pudieron importar los atajos: " + ex);
+            Status = Loc.T("prefs.import.error");
         }
     }
 

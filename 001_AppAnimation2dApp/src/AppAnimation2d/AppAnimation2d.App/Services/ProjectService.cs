@@ -391,6 +391,30 @@ public sealed partial class ProjectService
         return files.Count > 0 ? files[0] : null;
     }
 
+    /// <summary>Reads a picked character file: the document, the name it is placed under (the file's
+    /// name) and, for a file on disk, the origin that lets it be updated later. Null when it cannot be
+    /// read; the error has already been shown.</summary>
+    public async Task<(AnimationProject Character, string Name, CharacterOrigin? Origin)?> ReadCharacterAsync(IStorageFile file)
+    {
+        string name = Path.GetFileNameWithoutExtension(file.Name);
+        try
+        {
+            if (file.TryGetLocalPath() is { } path)
+            {
+                var origin = CharacterOrigin.Of(path);
+                var character = await Task.Run(() => ProjectFile.LoadAsync(path));
+                return (character, name, origin);
+            }
+            await using var stream = await file.OpenReadAsync();
+            return (await ProjectFile.LoadAsync(stream), name, null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            await ShowErrorAsync(Loc.F("character.error.open", ex.Message));
+            return null;
+        }
+    }
+
     /// <summary>Reads the document a linked character points at. Null when it cannot be read; the error has
     /// already been shown.</summary>
     public async Task<(AnimationProject Project, CharacterOrigin? Origin)?> ReadLinkedCharacterAsync(CharacterLink link)
@@ -427,11 +451,11 @@ public sealed partial class ProjectService
         var owner = Owner();
         if (owner is null)
         {
-            return CharacterFit.KeepSize;
+            return CharacterFit.Center;
         }
         string prompt = Loc.F("character.fit.prompt", name, character.Width, character.Height, scene.Width, scene.Height);
         var dialog = new ConfirmDialog(Loc.T("character.fit.title"), prompt, Loc.T("character.fit.scale"), Loc.T("character.fit.keep"));
-        return await dialog.ShowDialog<bool?>(owner) == true ? CharacterFit.Scale : CharacterFit.KeepSize;
+        return await dialog.ShowDialog<bool?>(owner) == true ? CharacterFit.Scale : CharacterFit.Center;
     }
     public event Action<string>? Saved;
     public AnimationProject CreateNew(NewProjectSpec? spec = null, string? name = null)
@@ -668,7 +692,11 @@ public sealed partial class ProjectService
     private static FilePickerFileType ProjectType() => new(Loc.T("file.type.project")) { Patterns = ["*.a2d"] };
 
     /// <summary>Save-file dialog with the given title, suggested name and file type; null when nothing was picked.</summary>
-    private static async Task<string?> PickSavePathAsync(string titleKey, FilePickerFileType type, string suggestedName, string extension)
+    private static Task<string?> PickSavePathAsync(string titleKey, FilePickerFileType type, string suggestedName, string extension)
+        => PickSavePathAsync(titleKey, [type], suggestedName, extension);
+
+    /// <summary>The same dialog offering several file types, the first one chosen to begin with.</summary>
+    private static async Task<string?> PickSavePathAsync(string titleKey, IReadOnlyList<FilePickerFileType> types, string suggestedName, string extension)
     {
         var provider = StorageProvider();
         if (provider is null)
@@ -680,7 +708,7 @@ public sealed partial class ProjectService
             Title = Loc.T(titleKey),
             SuggestedFileName = suggestedName,
             DefaultExtension = extension.TrimStart('.'),
-            FileTypeChoices = [type]
+            FileTypeChoices = types
         };
         var file = await provider.SaveFilePickerAsync(options);
         return file?.TryGetLocalPath();
