@@ -438,7 +438,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         // The rule runs through the guide's first point.
         Vector2? eye = guide.Kind switch
         {
-            PerspectiveKind.Horizontal => null,
+            PerspectiveKind.Isometric => null,
             _ => guide.Points.Length > 0 ? guide.Points[0] : null,
         };
         if (eye is null) return;
