@@ -8,16 +8,7 @@ using AppAnimation2d.App.Controls;
 using AppAnimation2d.Core;
 using AppAnimation2d.Rendering;
 
-[assembly: AvaloniaTestApplication(typeof(AppAnimation2d.Tests.CanvasTestApp))]
-
 namespace AppAnimation2d.Tests;
-
-/// <summary>A bare application for the headless canvas tests: no theme, the canvas draws its own.</summary>
-public sealed class CanvasTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<CanvasTestApp>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
-}
 
 // Job: the drawing canvas takes the pointer and hands it to the tool (OnPointerPressed/Moved/Released).
 public class CanvasTests

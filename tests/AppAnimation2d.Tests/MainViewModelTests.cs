@@ -3,17 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using AppAnimation2d.App.ViewModels;
 
-[assembly: AvaloniaTestApplication(typeof(AppAnimation2d.Tests.MainViewModelTestApp))]
-
 namespace AppAnimation2d.Tests;
-
-/// <summary>A bare application on Avalonia's headless platform: the view model's timers and
-/// notifications want a UI thread, not a window.</summary>
-public sealed class MainViewModelTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<MainViewModelTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
 
 /// <summary>The editor's view model made as the App makes it (<c>new MainViewModel()</c>), driven
 /// through its commands as the menus and shortcuts drive it.</summary>

@@ -17,7 +17,8 @@ using AppAnimation2d.Core;
 
 namespace AppAnimation2d.Tests;
 
-/// <summary>The App as Program builds it (App.axaml: theme, palette, styles), on the headless platform.</summary>
+/// <summary>The App as Program builds it (App.axaml: theme, palette, styles), on the headless platform; every
+/// headless test of the assembly runs in it.</summary>
 public static class MainWindowTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
@@ -64,7 +65,7 @@ public class MainWindowTests
         ((MainViewModel)window.DataContext!).OpenShotMonitorCommand.Execute(null);
         window.UpdateLayout();
         Assert.Contains(window.GetVisualDescendants().OfType<PanelView>(), v => v.PanelId == PanelIds.ShotMonitor);
-        window.Close();
+        window.Hide(); // closing ends the shared store (AppStore.Close), as at exit
     }
 
     [AvaloniaFact]
@@ -75,7 +76,8 @@ public class MainWindowTests
         Assert.True(menus.Count >= 6);
 
         // Opened, a flyout's items take the window's model as their data context: every leaf item then has
-        // its command, but for the five the window handles itself (clear recent, exit, tour, diagnostics, about).
+        // its command, but for the five the window handles itself (exit, reset windows, tour, diagnostics, about); the recent
+        // files and the window list are built by the window, each entry with its own click.
         var withoutCommand = 0;
         foreach (var button in menus)
         {
@@ -102,7 +104,7 @@ public class MainWindowTests
         // The window menu lists every panel.
         var windowMenu = window.FindControl<MenuItem>("WindowMenu")!;
         Assert.True(windowMenu.ItemCount >= PanelIds.All.Length);
-        window.Close();
+        window.Hide();
     }
 
     private static IEnumerable<MenuItem> Items(IEnumerable<object?> items)
@@ -112,6 +114,8 @@ public class MainWindowTests
             if (entry is not MenuItem item)
                 continue;
             yield return item;
+            if (item.Name is "RecentMenu" or "WindowMenu")
+                continue;
             foreach (var inner in Items(item.Items))
                 yield return inner;
         }

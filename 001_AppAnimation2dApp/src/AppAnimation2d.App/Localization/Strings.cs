@@ -2643,5 +2643,15 @@ public static class Strings
             ["node.ctx.cables.type"] = ("Cables por tipo", "Cables by type"),
             ["node.ctx.cables.square"] = ("Cables en ángulo recto", "Square cables"),
             ["window.reset"] = ("Restablecer ventanas", "Reset windows"),
+            ["panel.context"] = ("Contexto", "Context"),
+            ["panel.depth"] = ("Profundidad", "Depth"),
+            ["panel.drawings"] = ("Dibujos", "Drawings"),
+            ["panel.options"] = ("Opciones", "Options"),
+            ["panel.perspective"] = ("Perspectiva", "Perspective"),
+            ["panel.puppeteer"] = ("Titiritero", "Puppeteer"),
+            ["panel.shotMonitor"] = ("Monitor de planos", "Shot monitor"),
+            ["panel.storyboard"] = ("Storyboard", "Storyboard"),
+            ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
+            ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
         };
 }
