@@ -79,11 +79,15 @@ public class MainWindowTests
         // its command, but for the five the window handles itself (exit, reset windows, tour, diagnostics, about); the recent
         // files and the window list are built by the window, each entry with its own click.
         var withoutCommand = 0;
+        var bound = new List<object>();
         foreach (var button in menus)
         {
             button.Flyout!.ShowAt(button);
-            foreach (var item in Items(((MenuFlyout)button.Flyout).Items))
-                if (item.ItemCount == 0 && item.Name is not ("RecentMenu" or "WindowMenu") && item.Command is null)
+            var all = Items(((MenuFlyout)button.Flyout).Items).ToList();
+            bound.AddRange(all.Select(i => i.Command).OfType<object>());
+            var built = all.Where(i => i.Name is "RecentMenu" or "WindowMenu").SelectMany(i => Items(i.Items)).ToHashSet();
+            foreach (var item in all.Where(i => !built.Contains(i)))
+                if (item.ItemCount == 0 && item.Command is null && item.Name is not ("RecentMenu" or "WindowMenu"))
                     withoutCommand++;
             button.Flyout.Hide();
         }
@@ -91,7 +95,6 @@ public class MainWindowTests
 
         // The commands only the menu reaches (samples, import, perspective, rig, length...) are bound.
         var vm = (MainViewModel)window.DataContext!;
-        var items = menus.SelectMany(b => Items(((MenuFlyout)b.Flyout!).Items)).ToList();
         foreach (var command in new object[]
                  {
                      vm.NewBallSampleCommand, vm.NewSmoothTurnSampleCommand, vm.ImportVectorsCommand,
@@ -99,7 +102,7 @@ public class MainWindowTests
                      vm.AddKeyCommand, vm.BakeRigCommand, vm.LengthPresetCommand, vm.SetLanguageCommand,
                      vm.UsePerspectiveCommand, vm.OpenPuppeteerPanelCommand, vm.OpenShotMonitorCommand,
                  })
-            Assert.Contains(items, i => ReferenceEquals(i.Command, command));
+            Assert.Contains(bound, c => ReferenceEquals(c, command));
 
         // The window menu lists every panel.
         var windowMenu = window.FindControl<MenuItem>("WindowMenu")!;
@@ -114,8 +117,6 @@ public class MainWindowTests
             if (entry is not MenuItem item)
                 continue;
             yield return item;
-            if (item.Name is "RecentMenu" or "WindowMenu")
-                continue;
             foreach (var inner in Items(item.Items))
                 yield return inner;
         }
