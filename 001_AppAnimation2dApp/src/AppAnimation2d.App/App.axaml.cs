@@ -1,9 +1,10 @@
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
+using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views;
 
 namespace AppAnimation2d.App;
 
@@ -38,17 +39,24 @@ public partial class App : Application
         await TelemetryService.Instance.LoadAsync(AppBuild.Version);
         await TelemetryService.Instance.StartSessionAsync();
 
-        // The main window and its startup dialogs (App.MainWindow.cs).
-        var shown = false;
-        ShowMainWindow(desktop, ref shown);
-        if (!shown)
-        {
-            desktop.MainWindow = new Window { Title = "Garrorel", Content = "Garrorel" };
-            desktop.MainWindow.Show();
-        }
+        var mainWindow = new MainWindow { DataContext = new MainViewModel() };
+        desktop.MainWindow = mainWindow;
+        mainWindow.Show();
+        await ShowStartupDialogsAsync(mainWindow);
     }
 
-    /// <summary>Builds and shows the main window, then the startup dialogs; sets <paramref name="shown"/>.
-    /// Written in App.MainWindow.cs, which joins the build with MainWindow and MainViewModel.</summary>
-    partial void ShowMainWindow(IClassicDesktopStyleApplicationLifetime desktop, ref bool shown);
+    /// <summary>The update offer comes first; the tour waits for it (MainWindow.StartupDialogsClosed).</summary>
+    private static async Task ShowStartupDialogsAsync(MainWindow mainWindow)
+    {
+        try
+        {
+            // UpdateService decides by itself whether a check is due (settings and UpdatePolicy).
+            if (await UpdateService.CheckOnStartAsync() is { } offer)
+                await new UpdateWindow(offer).ShowDialog(mainWindow);
+        }
+        finally
+        {
+            mainWindow.StartupDialogsClosed();
+        }
+    }
 }
