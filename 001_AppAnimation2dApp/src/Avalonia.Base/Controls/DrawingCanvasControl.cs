@@ -169,7 +169,8 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     {
         if (IsPlaying || layer.IsLocked)
             return RigRole.None;
-        if (Tool == ToolKind.Rig)
+        // The Deform tool drafts the rig until it is applied (or while its rest is edited), then animates it.
+        if (Tool == ToolKind.Rig || Tool == ToolKind.Deform && (!layer.HasRig || DeformRest))
             return RigRole.Draft;
         return Tool == ToolKind.Deform && ShowControls && layer.HasRig && layer.ShowDeformers
             ? RigRole.Animate
