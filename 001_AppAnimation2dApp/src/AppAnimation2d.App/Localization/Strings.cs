@@ -2653,5 +2653,9 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // services: file type (File menu)
+            ["menu.filetype"] = ("Tipo de archivo", "File type"),
+            ["menu.filetype.associate"] = ("Abrir los proyectos con Garrorel", "Open projects with Garrorel"),
+            ["menu.filetype.remove"] = ("Dejar de abrir los proyectos con Garrorel", "Stop opening projects with Garrorel"),
         };
 }
