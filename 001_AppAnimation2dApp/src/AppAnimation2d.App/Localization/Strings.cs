@@ -2657,5 +2657,10 @@ public static class Strings
             ["menu.filetype"] = ("Tipo de archivo", "File type"),
             ["menu.filetype.associate"] = ("Abrir los proyectos con Garrorel", "Open projects with Garrorel"),
             ["menu.filetype.remove"] = ("Dejar de abrir los proyectos con Garrorel", "Stop opening projects with Garrorel"),
+            // services: audio inspector buttons
+            ["lips.build"] = ("Crear sincronía labial", "Build lip sync"),
+            ["lips.apply"] = ("Aplicar a la capa de boca", "Apply to the mouth layer"),
+            ["lips.clear"] = ("Quitar sincronía labial", "Clear lip sync"),
+            ["marker.add"] = ("Añadir marcador", "Add marker"),
         };
 }

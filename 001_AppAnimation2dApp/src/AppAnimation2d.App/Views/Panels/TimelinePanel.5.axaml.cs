@@ -17,6 +17,12 @@ public sealed partial class TimelinePanel : UserControl
 {
     private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
+    /// <summary>The master row above the tracks opens the master bus (volume, loudness, mix export) in the audio inspector.</summary>
+    private void OnMasterRowPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (DataContext is ViewModels.MainViewModel vm) vm.SelectAudioMaster();
+    }
+
     private Control BuildAudioTrackHeader()
     {
         var header = new Border
