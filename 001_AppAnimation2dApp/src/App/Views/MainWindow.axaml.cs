@@ -324,6 +324,11 @@ public sealed partial class MainWindow : Window
             Classes = { "mini" },
             TextWrapping = TextWrapping.Wrap,
         });
+
+        // The sheet's own settings (size, background, rulers, guides) sit behind this button too.
+        var settings = new Button { Content = Loc.T("canvas.title") + "…" };
+        settings.Click += OnCanvasSettingsClick;
+        SafeZoneMenu.Children.Add(settings);
     }
 
     /// <remarks>
@@ -406,9 +411,28 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Команды, живущие не во вьюмодели, а в самом окне.</summary>
-    private ICommand? WindowCommandFor(string id) => id == "panel.diagnostics"
-        ? new RelayCommand(() => ShowDiagnosticsAsync())
-        : null;
+    private ICommand? WindowCommandFor(string id) => id switch
+    {
+        "panel.diagnostics" => new RelayCommand(() => ShowDiagnosticsAsync()),
+        "file.exit" => new RelayCommand(Close),
+        "edit.selectall" => new RelayCommand(Canvas.SelectAll),
+        "view.rulers" => new RelayCommand(() => ToggleCanvasView(rulers: true)),
+        "view.guides" => new RelayCommand(() => ToggleCanvasView(guides: true)),
+        "view.snap" => new RelayCommand(() => ToggleCanvasView(snap: true)),
+        // panel.tools, panel.timeline ...: shows or hides that docked panel, as its Window-menu check does.
+        _ when id.StartsWith("panel.", StringComparison.Ordinal) && PanelIds.All.Contains(id["panel.".Length..])
+            => new RelayCommand(() => Dock.Layout.SetOpen(id["panel.".Length..], !Dock.Layout.Get(id["panel.".Length..]).Open)),
+        _ => null,
+    };
+
+    /// <summary>Rulers, guides and snapping are the sheet's view settings (the canvas-settings window's boxes).</summary>
+    private void ToggleCanvasView(bool rulers = false, bool guides = false, bool snap = false)
+    {
+        if (Canvas.Project is not { } project) return;
+        var view = project.Canvas;
+        view.SetView(view.ShowRulers ^ rulers, view.ShowGuides ^ guides, view.SnapToGuides ^ snap);
+        Canvas.InvalidateVisual();
+    }
 
     // Сначала поле ввода получает свои правки текста, затем граф узлов и холст — свои
     // клавиши выделения; только если никто не взял сочетание, выполняется сама команда.

@@ -381,7 +381,7 @@ public sealed partial class TourLayer : UserControl
             RenderTransform = new ScaleTransform(),
             Child = DotButton,
         });
-        DotHolder.Bind(IsVisibleProperty, new Binding("IsDotVisible"));
+        DotHolder.Bind(IsVisibleProperty, new Binding("TourButtonVisible"));
 
         Content = new Panel
         {

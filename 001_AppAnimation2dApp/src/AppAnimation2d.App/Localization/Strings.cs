@@ -2653,5 +2653,10 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // windows, help, tour, settings (windows branch)
+            ["help.section.basics"] = ("Lo básico", "Basics"),
+            ["help.section.drawing"] = ("Dibujo", "Drawing"),
+            ["help.section.timing"] = ("Tiempo y movimiento", "Timing and motion"),
+            ["help.section.export"] = ("Exportar", "Export"),
         };
 }

@@ -85,9 +85,19 @@ public sealed partial class MainWindow : Window
         Canvas.SelectionChanged += OnStrokeSelectionCommitRequested;
 
         ShortcutService.Current.Changed += OnShortcutsChanged;
+        // A bare letter (B, E, M ...) picks its command before the focused control sees it; the other
+        // plain keys (F1, Space, Delete ...) bubble up to OnBubbleKeyDown.
+        AddHandler(KeyDownEvent, OnTunnelKeyDown, RoutingStrategies.Tunnel);
         Loc.Instance.LanguageChanged += RefreshWindowMenu;
         RefreshWindowMenu();
         RefreshMenuGestures();
+    }
+
+    private void OnTunnelKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Handled || IsTyping(e) || DataContext is not MainViewModel vm)
+            return;
+        TryRunPlainShortcut(e, vm);
     }
 
     /// <summary>"ToolOptionsPanel" -> "toolOptions", "ShotMonitorPanel" -> "shotMonitor".</summary>
@@ -400,6 +410,13 @@ public sealed partial class MainWindow : Window
     private void OnAboutClick(object? sender, RoutedEventArgs e) => _ = new AboutWindow().ShowDialog(this);
 
     private void OnHelpClick(object? sender, RoutedEventArgs e) => ShowHelp(null);
+
+    /// <summary>Size, background, rulers and guides of the open project's sheet.</summary>
+    private void OnCanvasSettingsClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm)
+            _ = new CanvasSettingsWindow(vm.Project).ShowDialog(this);
+    }
 
     private void OnDiagnosticsClick(object? sender, RoutedEventArgs e) => _ = ShowDiagnosticsAsync();
 

@@ -83,7 +83,9 @@ public static class TourChecker
             TourGoal.Played => world.Playing,
             TourGoal.Frame or TourGoal.TimelineFrame => step.Frame < 0 || world.Frame == step.Frame,
             TourGoal.TimelineLast or TourGoal.LastFrame or TourGoal.Last => world.Frame == last,
-            TourGoal.Extended or TourGoal.BecameFrame => world.Project.FrameCount > start.FrameCount,
+            // Extend holds the drawing on to the frame shown (the last one): the sheet there grows, not the length.
+            TourGoal.Extended => grew,
+            TourGoal.BecameFrame => world.Project.FrameCount > start.FrameCount,
             TourGoal.LayerNear => TourDepth.IsNear(step, world),
             TourGoal.LayerFar => TourDepth.IsFar(step, world),
             TourGoal.LayerPicked or TourGoal.BackgroundPicked => TourDepth.IsPicked(step, world),
