@@ -2662,5 +2662,10 @@ public static class Strings
             ["lips.apply"] = ("Aplicar a la capa de boca", "Apply to the mouth layer"),
             ["lips.clear"] = ("Quitar sincronía labial", "Clear lip sync"),
             ["marker.add"] = ("Añadir marcador", "Add marker"),
+            // windows, help, tour, settings (windows branch)
+            ["help.section.basics"] = ("Lo básico", "Basics"),
+            ["help.section.drawing"] = ("Dibujo", "Drawing"),
+            ["help.section.timing"] = ("Tiempo y movimiento", "Timing and motion"),
+            ["help.section.export"] = ("Exportar", "Export"),
         };
 }
