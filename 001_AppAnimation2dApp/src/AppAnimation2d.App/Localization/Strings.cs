@@ -2653,5 +2653,7 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // Project and files, recovery
+            ["recover.no"] = ("Descartar", "Discard"),
         };
 }

@@ -150,7 +150,7 @@ public sealed class FileAssociationService
 
     private static string MimePackagePath => Path.Combine(MimeDirectory, "packages", MimeFile);
 
-    private static string IconPath => Path.Combine(DataHome, "icons", "hicolor", "256x256", "apps", "motloop.png");
+    private static string IconPath => Path.Combine(DataHome, "icons", "hicolor", "256x256", "apps", FileAssociation.LinuxIconName + ".png");
 
     private static async Task<FileAssociationReport> ApplyLinuxAsync()
     {

@@ -88,6 +88,7 @@ public sealed partial class MainWindow : Window
         Loc.Instance.LanguageChanged += RefreshWindowMenu;
         RefreshWindowMenu();
         RefreshMenuGestures();
+        FillRecent(); // the Recent submenu has its entries before it is first opened
     }
 
     /// <summary>"ToolOptionsPanel" -> "toolOptions", "ShotMonitorPanel" -> "shotMonitor".</summary>
@@ -396,6 +397,11 @@ public sealed partial class MainWindow : Window
         => SettingsService.Current.ShowDiagnosticsOnStart ? ShowDiagnosticsAsync() : Task.CompletedTask;
 
     private void OnExitClick(object? sender, RoutedEventArgs e) => Close();
+
+    private void OnCanvasSettingsClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm) _ = new CanvasSettingsWindow(vm.Project).ShowDialog(this);
+    }
 
     private void OnAboutClick(object? sender, RoutedEventArgs e) => _ = new AboutWindow().ShowDialog(this);
 

@@ -39,7 +39,7 @@ public sealed partial class ProjectService
         string name = candidate.ProjectPath is { } path
             ? Loc.F("recover.prompt.file", Path.GetFileName(path), when)
             : Loc.F("recover.prompt.new", when);
-        var answer = await new ConfirmDialog(Loc.T("recover.title"), name, Loc.T("recover.yes")).ShowDialog<bool?>(owner);
+        var answer = await new ConfirmDialog(Loc.T("recover.title"), name, Loc.T("recover.yes"), Loc.T("recover.no")).ShowDialog<bool?>(owner);
         if (answer is null)
         {
             return null;
