@@ -2667,5 +2667,7 @@ public static class Strings
             ["help.section.drawing"] = ("Dibujo", "Drawing"),
             ["help.section.timing"] = ("Tiempo y movimiento", "Timing and motion"),
             ["help.section.export"] = ("Exportar", "Export"),
+            // Project and files, recovery
+            ["recover.no"] = ("Descartar", "Discard"),
         };
 }

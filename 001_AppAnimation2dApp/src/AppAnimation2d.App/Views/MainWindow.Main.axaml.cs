@@ -91,6 +91,7 @@ public sealed partial class MainWindow : Window
         Loc.Instance.LanguageChanged += RefreshWindowMenu;
         RefreshWindowMenu();
         RefreshMenuGestures();
+        FillRecent(); // the Recent submenu has its entries before it is first opened
     }
 
     private void OnTunnelKeyDown(object? sender, KeyEventArgs e)
@@ -406,6 +407,11 @@ public sealed partial class MainWindow : Window
         => SettingsService.Current.ShowDiagnosticsOnStart ? ShowDiagnosticsAsync() : Task.CompletedTask;
 
     private void OnExitClick(object? sender, RoutedEventArgs e) => Close();
+
+    private void OnCanvasSettingsClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm) _ = new CanvasSettingsWindow(vm.Project).ShowDialog(this);
+    }
 
     private void OnAboutClick(object? sender, RoutedEventArgs e) => _ = new AboutWindow().ShowDialog(this);
 
