@@ -474,7 +474,7 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        TryRunPlainShortcut(e, vm, special: true);
+        if (!TryRunPlainShortcut(e, vm, special: true)) TryRunPlainShortcut(e, vm);
     }
 
     /// <remarks>Клавиша пришла из текстового поля или фокус стоит в нём.</remarks>

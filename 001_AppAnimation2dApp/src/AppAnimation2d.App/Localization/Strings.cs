@@ -2653,5 +2653,14 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // drawing tools: tool options
+            ["options.shape.stroke"] = ("Contorno", "Stroke"),
+            ["options.shape.fill"] = ("Relleno", "Fill"),
+            ["options.pen.curvature"] = ("Curvatura", "Curvature"),
+            ["options.pen.blob"] = ("Pincel de manchas", "Blob brush"),
+            ["options.knife.trim"] = ("Recortar", "Trim"),
+            ["options.knife.line"] = ("Recta", "Straight"),
+            ["options.knife.free"] = ("Libre", "Free"),
+            ["options.knife.sharpen"] = ("Afilar los cortes", "Sharpen the cuts"),
         };
 }

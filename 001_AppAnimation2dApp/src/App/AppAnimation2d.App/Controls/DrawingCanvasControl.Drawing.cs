@@ -335,7 +335,7 @@ public partial class DrawingCanvasControl
     //  Blob brush
     // =====================================================================
     /// <summary>
-    /// Whether pen strokes are merged into the strokes they touch as one blob.
+    /// Whether brush strokes are merged into the strokes they touch as one blob.
     /// </summary>
     public bool BlobBrush
     {
@@ -343,7 +343,7 @@ public partial class DrawingCanvasControl
         set => SetValue(BlobBrushProperty, value);
     }
 
-    bool IsBlobbing => Tool == ToolKind.Pen && BlobBrush;
+    bool IsBlobbing => Tool == ToolKind.Brush && BlobBrush;
 
     // =====================================================================
     //  Pathfinder: union / subtract / intersect over a selection
