@@ -2669,5 +2669,14 @@ public static class Strings
             ["help.section.export"] = ("Exportar", "Export"),
             // Project and files, recovery
             ["recover.no"] = ("Descartar", "Discard"),
+            // drawing tools: tool options
+            ["options.shape.stroke"] = ("Contorno", "Stroke"),
+            ["options.shape.fill"] = ("Relleno", "Fill"),
+            ["options.pen.curvature"] = ("Curvatura", "Curvature"),
+            ["options.pen.blob"] = ("Pincel de manchas", "Blob brush"),
+            ["options.knife.trim"] = ("Recortar", "Trim"),
+            ["options.knife.line"] = ("Recta", "Straight"),
+            ["options.knife.free"] = ("Libre", "Free"),
+            ["options.knife.sharpen"] = ("Afilar los cortes", "Sharpen the cuts"),
         };
 }
