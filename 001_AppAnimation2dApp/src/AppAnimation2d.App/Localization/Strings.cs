@@ -2653,5 +2653,12 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // media: trace a picture into vectors
+            ["tool.trace"] = ("Calcar", "Trace"),
+            ["tip.trace"] = ("Calca la imagen de la capa en formas vectoriales, en una capa nueva", "Trace the layer's picture into vector shapes, on a new layer"),
+            ["trace.note.noimage"] = ("La capa activa no tiene imagen que calcar.", "The active layer has no picture to trace."),
+            ["trace.error.empty"] = ("No se encontró nada que calcar en la imagen.", "Nothing to trace was found in the picture."),
+            ["trace.layer"] = ("Calco: {0}", "Trace: {0}"),
+            ["trace.done"] = ("Calcadas {0} formas en {1} colores.", "Traced {0} shapes in {1} colors."),
         };
 }

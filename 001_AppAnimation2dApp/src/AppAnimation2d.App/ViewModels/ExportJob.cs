@@ -93,9 +93,17 @@ public sealed partial class ExportJobViewModel : ObservableObject
     {
         var dir = Directory.Exists(Path) ? Path : System.IO.Path.GetDirectoryName(Path);
         if (dir == null || !Directory.Exists(dir)) return;
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dir)
+        try
         {
-            UseShellExecute = true,
-        });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dir)
+            {
+                UseShellExecute = true,
+            });
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            // No file manager to show it with (no xdg-open): said on the row rather than a crash.
+            Error = ex.Message;
+        }
     }
 }

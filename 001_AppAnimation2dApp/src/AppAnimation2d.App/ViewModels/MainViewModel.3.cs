@@ -108,6 +108,56 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             await _projects.ShowErrorAsync(Localization.Loc.F("image.error.some", failed));
     }
 
+    /// <summary>Traces the active layer's picture into vector shapes (ImageTracer): line and colour
+    /// shapes on a new layer over the picture at the current frame. One undo step (the Tools
+    /// panel's Trace).</summary>
+    [RelayCommand]
+    private async Task TraceImage()
+    {
+        if (ActiveLayer.Image is not { } picture)
+        {
+            ShowNote(Localization.Loc.T("trace.note.noimage"));
+            return;
+        }
+        var traced = await Task.Run(() =>
+        {
+            using var bitmap = ReferenceImages.TryDecode(picture.Data);
+            if (bitmap is null) return null;
+            var image = new AppAnimation2d.Core.Tracing.TraceBitmap(bitmap.Width, bitmap.Height,
+                Array.ConvertAll(bitmap.Pixels, c => (uint)c));
+            return AppAnimation2d.Core.Tracing.ImageTracer.Trace(image,
+                new AppAnimation2d.Core.Tracing.TraceOptions(AppAnimation2d.Core.Tracing.TraceMode.Both),
+                ImagePalette.FromBytes(picture.Data, 8));
+        });
+        if (traced is null || traced.Items.Count == 0)
+        {
+            await _projects.ShowErrorAsync(Localization.Loc.T("trace.error.empty"));
+            return;
+        }
+
+        // Where the picture is drawn: its corner, turn and scale (ReferenceImages.Draw).
+        var to = System.Numerics.Matrix3x2.CreateScale(picture.Scale)
+            * System.Numerics.Matrix3x2.CreateRotation(picture.Rotation * MathF.PI / 180f)
+            * System.Numerics.Matrix3x2.CreateTranslation(picture.X, picture.Y);
+        int strokes = 0;
+        Layer layer;
+        using (Project.History.Group())
+        {
+            layer = Project.AddLayer(Localization.Loc.F("trace.layer", picture.Name));
+            var cel = layer.Cel(CurrentFrame);
+            foreach (var item in traced.Items)
+                foreach (var stroke in AppAnimation2d.Core.Import.VectorStrokes.From(item.Item, to))
+                {
+                    cel.Add(stroke);
+                    strokes++;
+                }
+            layer.Hold(CurrentFrame, Math.Max(CurrentFrame, Project.FrameCount - 1));
+        }
+        ActiveLayer = layer;
+        RefreshLook();
+        ShowNote(Localization.Loc.F("trace.done", strokes, traced.Colors.Length));
+    }
+
     /// <summary>Same light as the active row, not one shade off it - two different
     /// "selected" greys read as a bug rather than nesting.</summary>
     private static IBrush ExtraName => TimelineBrushes.ExtraName;

@@ -424,8 +424,8 @@ public static class SvgReader
         private void Shape(List<VectorSubpath> subpaths, Context context, bool fill)
         {
             var paint = context.Paint;
-            uint? fillColour = fill ? paint.Fill : null;
-            uint? strokeColour = paint.Stroke;
+            uint? fillColour = fill && paint.Fill is { } pf ? SvgStyle.WithAlpha(pf, paint.FillOpacity) : null;
+            uint? strokeColour = paint.Stroke is { } ps ? SvgStyle.WithAlpha(ps, paint.StrokeOpacity) : null;
             if (fillColour is null && strokeColour is null) return;
 
             var drawn = new List<VectorSubpath>(subpaths.Count);

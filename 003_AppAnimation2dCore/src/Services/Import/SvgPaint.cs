@@ -7,7 +7,7 @@ namespace AppAnimation2d.Core.Import;
 /// carry an unresolved <c>url(#id)</c> paint server (a gradient).</summary>
 public sealed record SvgPaint(
     uint? Fill, uint? Stroke, float StrokeWidth, float Opacity, bool EvenOdd, bool Hidden,
-    string? FillRef, string? StrokeRef)
+    string? FillRef, string? StrokeRef, float FillOpacity = 1f, float StrokeOpacity = 1f)
 {
     public static readonly SvgPaint Default = new(0xFF000000, null, 1f, 1f, false, false, null, null);
 }
@@ -66,10 +66,11 @@ public static partial class SvgStyle
             paint = paint with { Hidden = true };
         if (props.TryGetValue("fill", out string? fill)) paint = PaintOf(fill, paint, true);
         if (props.TryGetValue("stroke", out string? stroke)) paint = PaintOf(stroke, paint, false);
-        if (props.TryGetValue("fill-opacity", out string? fillOpacity) && Number(fillOpacity) is { } fo && paint.Fill is { } fc)
-            paint = paint with { Fill = WithAlpha(fc, fo) };
-        if (props.TryGetValue("stroke-opacity", out string? strokeOpacity) && Number(strokeOpacity) is { } so && paint.Stroke is { } sc)
-            paint = paint with { Stroke = WithAlpha(sc, so) };
+        // Inherited apart from the colour, so a child's own fill still takes a group's fill-opacity.
+        if (props.TryGetValue("fill-opacity", out string? fillOpacity) && Number(fillOpacity) is { } fo)
+            paint = paint with { FillOpacity = Math.Clamp(fo, 0f, 1f) };
+        if (props.TryGetValue("stroke-opacity", out string? strokeOpacity) && Number(strokeOpacity) is { } so)
+            paint = paint with { StrokeOpacity = Math.Clamp(so, 0f, 1f) };
         if (props.TryGetValue("opacity", out string? opacity) && Number(opacity) is { } op)
             paint = paint with { Opacity = paint.Opacity * Math.Clamp(op, 0f, 1f) };
         if (props.TryGetValue("stroke-width", out string? strokeWidth) && Length(strokeWidth) is { } sw)

@@ -29,7 +29,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
             .Select(p => new PresetItem(this, p))
             .ToArray();
         Rates = FrameRate.Standard;
-        Formats = Enum.GetValues<ExportFormat>()
+        Formats = Enum.GetValues<ExportFormat>().Distinct()
             .Select(f => new FormatItem(this, f, Wanted(saved.ExportFormats, f)))
             .ToArray();
 
