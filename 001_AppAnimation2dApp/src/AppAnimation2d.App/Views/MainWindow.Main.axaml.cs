@@ -408,11 +408,6 @@ public sealed partial class MainWindow : Window
 
     private void OnExitClick(object? sender, RoutedEventArgs e) => Close();
 
-    private void OnCanvasSettingsClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainViewModel vm) _ = new CanvasSettingsWindow(vm.Project).ShowDialog(this);
-    }
-
     private void OnAboutClick(object? sender, RoutedEventArgs e) => _ = new AboutWindow().ShowDialog(this);
 
     private void OnHelpClick(object? sender, RoutedEventArgs e) => ShowHelp(null);
