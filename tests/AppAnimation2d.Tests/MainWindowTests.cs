@@ -76,7 +76,7 @@ public class MainWindowTests
         Assert.True(menus.Count >= 6);
 
         // Opened, a flyout's items take the window's model as their data context: every leaf item then has
-        // its command, but for the five the window handles itself (exit, reset windows, tour, diagnostics, about); the recent
+        // its command, but for the six the window handles itself (exit, canvas settings, reset windows, tour, diagnostics, about); the recent
         // files and the window list are built by the window, each entry with its own click.
         var withoutCommand = 0;
         var bound = new List<object>();
@@ -91,7 +91,7 @@ public class MainWindowTests
                     withoutCommand++;
             button.Flyout.Hide();
         }
-        Assert.Equal(5, withoutCommand);
+        Assert.Equal(6, withoutCommand);
 
         // The commands only the menu reaches (samples, import, perspective, rig, length...) are bound.
         var vm = (MainViewModel)window.DataContext!;
