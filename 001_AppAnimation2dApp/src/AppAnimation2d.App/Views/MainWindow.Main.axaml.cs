@@ -214,6 +214,8 @@ public sealed partial class MainWindow : Window
     {
         if (DataContext is not MainViewModel vm)
             return;
+        // The marks the assistant's second step places are clicked on this canvas.
+        Canvas.PuppetMarks = vm.PuppetMarks;
         vm.PuppetAssistantRequested -= OnPuppetAssistantRequested;
         vm.PuppetAssistantRequested += OnPuppetAssistantRequested;
         vm.ImagePuppetAssistantRequested -= OnImagePuppetAssistantRequested;
@@ -228,7 +230,16 @@ public sealed partial class MainWindow : Window
         => ShowPuppetWindow(new PuppetAssistantWindow(model));
 
     private void OnImagePuppetAssistantRequested(ImagePuppetAssistantViewModel model)
-        => ShowPuppetWindow(new ImagePuppetAssistantWindow(model));
+    {
+        // Views, joints and regions are picked and painted on the canvas while the assistant is open.
+        Canvas.ImageRig = model.Session;
+        var window = new ImagePuppetAssistantWindow(model);
+        window.Closed += (_, _) =>
+        {
+            if (ReferenceEquals(Canvas.ImageRig, model.Session)) Canvas.ImageRig = null;
+        };
+        ShowPuppetWindow(window);
+    }
 
     /// <summary>One assistant at a time: a new request replaces the open one.</summary>
     private void ShowPuppetWindow(Window window)
