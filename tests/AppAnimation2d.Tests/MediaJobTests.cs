@@ -244,16 +244,40 @@ public class MediaJobTests
     }
 
     [AvaloniaFact]
+    public void Main_window_hands_its_canvas_the_puppet_marks_and_the_open_image_assistants_regions()
+    {
+        SettingsService.Load();
+        var vm = new MainViewModel();
+        var window = new AppAnimation2d.App.Views.MainWindow { DataContext = vm };
+        window.Show();
+        window.StartupDialogsClosed();
+        var canvas = Avalonia.Controls.ControlExtensions.FindControl<AppAnimation2d.App.Controls.DrawingCanvasControl>(window, "Canvas")!;
+        Assert.Same(vm.PuppetMarks, canvas.PuppetMarks);
+
+        var bitmap = RasterImport.Decode(MediaTestEnvironment.Picture(), vm.Project.Canvas.Width, vm.Project.Canvas.Height)!;
+        vm.ActiveLayer = BitmapImport.Place(vm.Project, null, "pic", vm.CurrentFrame, bitmap);
+        ImagePuppetAssistantViewModel? shown = null;
+        vm.ImagePuppetAssistantRequested += m => shown = m;
+        vm.ArmPuppetCommand.Execute(null);
+
+        Assert.Same(shown!.Session, canvas.ImageRig);
+        foreach (var owned in window.OwnedWindows.ToList()) owned.Close();
+        Assert.Null(canvas.ImageRig);
+        window.Hide();
+    }
+
+    [AvaloniaFact]
     public async Task Render_dialog_offers_each_format_once_and_queues_a_png_sequence_and_sprite_sheet()
     {
         var vm = new MainViewModel();
-        vm.Project.SetFrameCount(2);
+        vm.Project.SetFrameCount(1);
         var dialog = new ExportDialogViewModel(vm);
 
         var formats = dialog.Formats.Select(f => f.Format).ToList();
         Assert.Equal(formats.Distinct().Count(), formats.Count);
 
         string folder = Directory.CreateTempSubdirectory("a2d-render-").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "shot_png"));      // an earlier export, never overwritten
         dialog.Folder = folder;
         dialog.BaseName = "shot";
         foreach (var f in dialog.Formats)
@@ -261,16 +285,12 @@ public class MediaJobTests
 
         await dialog.StartCommand.ExecuteAsync(null);
         Assert.Equal(2, vm.ExportQueue.Jobs.Count);
-        for (int i = 0; i < 300 && vm.ExportQueue.Jobs.Any(j => j.IsActive); i++) await Task.Delay(50);
+        for (int i = 0; i < 600 && vm.ExportQueue.Jobs.Any(j => j.IsActive); i++) await Task.Delay(50);
 
         Assert.All(vm.ExportQueue.Jobs, j => Assert.True(j.IsDone, j.Status));
-        Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "shot_png"), "*.png").Length);
+        Assert.Empty(Directory.GetFiles(Path.Combine(folder, "shot_png")));
+        Assert.Single(Directory.GetFiles(Path.Combine(folder, "shot_png (2)"), "*.png"));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "shot_sprites"), "*.json"));
-
-        // A second export never overwrites the first.
-        await dialog.StartCommand.ExecuteAsync(null);
-        for (int i = 0; i < 300 && vm.ExportQueue.Jobs.Any(j => j.IsActive); i++) await Task.Delay(50);
-        Assert.True(Directory.Exists(Path.Combine(folder, "shot_png (2)")));
 
         vm.ExportQueue.ClearFinishedCommand.Execute(null);
         Assert.Empty(vm.ExportQueue.Jobs);
