@@ -30,7 +30,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
             DrawRigViews(context, rig);
         if (rig.Mode == ImageRigMode.Characterize)
             DrawRigSkeleton(context, rig);
-        if (rig.Mode == ImageRigMode.Brush && _hover is { } pointer)
+        if (rig.Mode is ImageRigMode.Brush or ImageRigMode.Merge && _hover is { } pointer)
         {
             // 刷指當前骨的色。
             var pen = new Pen(new SolidColorBrush(

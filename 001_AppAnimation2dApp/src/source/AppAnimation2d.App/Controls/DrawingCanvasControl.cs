@@ -597,6 +597,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 _rigDrag = rig.JointAt(local, (float)(12 / Zoom));
                 return true;
             case ImageRigMode.PaintRegions:
+            case ImageRigMode.Merge:            // the assign step paints over the grown pieces too
                 _rigPainting = true;
                 _rigErase = modifiers.HasFlag(KeyModifiers.Shift);
                 rig.Paint(local, _rigErase);
@@ -634,7 +635,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 InvalidateVisual();
             }
         }
-        else if (rig.Mode == ImageRigMode.PaintRegions)
+        else if (rig.Mode is ImageRigMode.PaintRegions or ImageRigMode.Merge)
         {
             InvalidateVisual();
         }
