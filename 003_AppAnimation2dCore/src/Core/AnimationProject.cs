@@ -489,7 +489,7 @@ public sealed partial class AnimationProject
         {
             if (change.Kind is NodeChangeKind.StateChanged or NodeChangeKind.MotionChanged
                 or NodeChangeKind.TopologyChanged or NodeChangeKind.Resurfaced
-                or NodeChangeKind.Removed or NodeChangeKind.OutputPinFilled)
+                or NodeChangeKind.Removed or NodeChangeKind.OutputPinFilled or NodeChangeKind.FlagsChanged)
                 Changed?.Invoke();
             if ((IsOrchestrator(change.Node) || IsOrchestrator(change.Other)
                 || IsWrapper(change.Node) || IsWrapper(change.Other))

@@ -153,7 +153,7 @@ public sealed partial class NodeGraphControl : Control
 
     private void RefreshPalette()
     {
-        _brushes = GraphBrushes.Of(GraphPalette.For(GraphTheme.Dark, ActualThemeVariant == ThemeVariant.Light));
+        _brushes = GraphBrushes.Of(GraphPalette.For(GraphTheme, ActualThemeVariant == ThemeVariant.Light));
         _texts.Clear();
         _hintCache.Clear();
         GraphThemeChanged?.Invoke();
@@ -306,7 +306,7 @@ public sealed partial class NodeGraphControl : Control
         if (_previewBitmap is null || _previewBitmap.PixelSize.Width != width || _previewBitmap.PixelSize.Height != height)
         {
             _previewBitmap?.Dispose();
-            _previewBitmap = new WriteableBitmap(new PixelSize(width, height), new Avalonia.Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+            _previewBitmap = new WriteableBitmap(new PixelSize(width, height), new Avalonia.Vector(96, 96), PixelFormat.Rgba8888, AlphaFormat.Unpremul);
         }
         using var destination = _previewBitmap.Lock();
         var buffer = source.GetPixelSpan();

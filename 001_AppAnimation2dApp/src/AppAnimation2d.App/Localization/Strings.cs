@@ -2653,5 +2653,9 @@ public static class Strings
             ["panel.storyboard"] = ("Storyboard", "Storyboard"),
             ["panel.toolOptions"] = ("Opciones de herramienta", "Tool options"),
             ["prefs.import.error"] = ("Ese archivo no es una exportación de atajos.", "That file is not a shortcuts export."),
+            // Nodes: the density menu
+            ["node.density.compact"] = ("Compacta", "Compact"),
+            ["node.density.normal"] = ("Normal", "Normal"),
+            ["node.density.wide"] = ("Amplia", "Wide"),
         };
 }

@@ -447,7 +447,7 @@ public sealed partial class InspectorViewModel : ObservableObject
             var language = Loc.Instance.ActiveLanguage;
             if (_effectKindNames is not { } cached || cached.Language != language)
             {
-                cached = (language, Enum.GetValues<EffectKind>().Select(KindText).ToArray());
+                cached = (language, Enum.GetValues<EffectKind>().Distinct().Select(KindText).ToArray());
                 _effectKindNames = cached;
             }
             return cached.Names;
@@ -1113,7 +1113,7 @@ public sealed partial class InspectorViewModel : ObservableObject
         if (_blurNames is not { } cached || cached.Language != language)
         {
             cached = (language,
-                Enum.GetValues<BlurMode>().Select(BlurText).ToArray(),
+                Enum.GetValues<BlurMode>().Distinct().Select(BlurText).ToArray(),
                 Enum.GetValues<BlurQuality>().Select(q => Loc.T("blur.quality." + q.ToString().ToLowerInvariant()))
                     .ToArray());
             _blurNames = cached;

@@ -21,13 +21,13 @@ public sealed partial class NodeGraphControl : Control
         _hoverEye = NodeId.None; _hoverChevron = NodeId.None;
         foreach (NodeId node in ShownNodes())
         {
-            if (project!.Graph.KindOf(node) != NodeKind.Backdrop) continue;
+            if (project!.Graph.KindOf(node) != NodeKind.Group) continue;
             Rect screen = ScreenRectOf(node);
             if (Grab(ChevronRect(screen), 22).Contains(_pointer)) _hoverChevron = node;
             if (Grab(IsFrame(node) ? GroupEyeRect(screen) : EyeRect(screen), 22).Contains(_pointer)) _hoverEye = node;
         }
         if (_hoverEye.IsNone && !_hoverNode.IsNone
-            && project!.Graph.KindOf(_hoverNode) != NodeKind.Backdrop
+            && project!.Graph.KindOf(_hoverNode) != NodeKind.Group
             && Grab(EyeRect(WorldToScreen(NodeRect(_hoverNode))), 22).Contains(_pointer))
             _hoverEye = _hoverNode;
         _hoverPort = PortAt(_pointer, PortRadius * _zoom + 6, null);
@@ -214,7 +214,7 @@ public sealed partial class NodeGraphControl : Control
         {
             // Deleting a frame dissolves it but keeps the nodes inside.
             foreach (NodeId format in _selected.ToArray())
-                if (project.Graph.IsAlive(format) && project.Graph.KindOf(format) == NodeKind.Backdrop) project.UngroupNode(format);
+                if (project.Graph.IsAlive(format) && project.Graph.KindOf(format) == NodeKind.Group) project.UngroupNode(format);
                 else project.RemoveNode(format);
         }
         _selected.Clear();
@@ -231,7 +231,7 @@ public sealed partial class NodeGraphControl : Control
     private void UngroupSelection()                        // Ctrl+Shift+G
     {
         if (Project is not { } project) return;
-        NodeId[] frames = _selected.Where(id => project.Graph.IsAlive(id) && project.Graph.KindOf(id) == NodeKind.Backdrop).ToArray();
+        NodeId[] frames = _selected.Where(id => project.Graph.IsAlive(id) && project.Graph.KindOf(id) == NodeKind.Group).ToArray();
         if (frames.Length == 0) return;
         using (project.History.Group())
             foreach (NodeId frame in frames) project.UngroupNode(frame);
@@ -242,7 +242,7 @@ public sealed partial class NodeGraphControl : Control
     {
         if (Project is not { } project || _selected.Count != 1) return;
         NodeId format = _selected.First();
-        if (project.Graph.KindOf(format) == NodeKind.Backdrop) EnterScope(format); else ActivateSelected();
+        if (project.Graph.KindOf(format) == NodeKind.Group) EnterScope(format); else ActivateSelected();
     }
 
     private void RenameSelected()                          // F2
@@ -259,7 +259,7 @@ public sealed partial class NodeGraphControl : Control
 
     private static bool TryConnectFirstCompatible(AnimationProject project, NodeId from, NodeId to)
     {
-        if (project.Graph.KindOf(from) == NodeKind.Backdrop || project.Graph.KindOf(to) == NodeKind.Backdrop) return false;
+        if (project.Graph.KindOf(from) == NodeKind.Group || project.Graph.KindOf(to) == NodeKind.Group) return false;
         var outputs = NodePorts.Outputs(project.Graph.KindOf(from));
         var inputs = NodePorts.Inputs(project.Graph.KindOf(to));
         for (int o = 0; o < outputs.Length; o++)
