@@ -105,7 +105,7 @@ public sealed partial class NodeGraphControl : Control
 
     private void SelectInsideMarquee(bool add)
     {
-        Rect rect = new(_marqueeStart, _pointer);
+        Rect rect = new Rect(_marqueeStart, _pointer).Normalize();
         if (rect.Width < 3 && rect.Height < 3) return;
         if (!add) _selected.Clear();
         foreach (NodeId format in ShownNodes())
