@@ -2685,5 +2685,9 @@ public static class Strings
             ["trace.error.empty"] = ("No se encontró nada que calcar en la imagen.", "Nothing to trace was found in the picture."),
             ["trace.layer"] = ("Calco: {0}", "Trace: {0}"),
             ["trace.done"] = ("Calcadas {0} formas en {1} colores.", "Traced {0} shapes in {1} colors."),
+            // Nodes: the density menu
+            ["node.density.compact"] = ("Compacta", "Compact"),
+            ["node.density.normal"] = ("Normal", "Normal"),
+            ["node.density.wide"] = ("Amplia", "Wide"),
         };
 }
