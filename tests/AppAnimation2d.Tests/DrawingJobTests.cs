@@ -202,4 +202,635 @@ public class DrawingJobTests
         Assert.Equal(ToolKind.Ellipse, canvas.Tool);
         window.Hide();
     }
+
+    // ------------------------------------------------------------------ job 13: brush and its options
+
+    [AvaloniaFact]
+    public void Brush_TheOptionsPanelsCapJoinAndSizeChip_ShapeTheNextStroke()
+    {
+        var (window, vm, canvas) = Start();
+        vm.Tool = ToolKind.Brush;
+        window.UpdateLayout();
+        var options = window.GetLogicalDescendants().OfType<ToolOptionsPanel>().First();
+
+        Press<ToggleButton>(options, b => b.Tag as string == "end:Taper");
+        Press<ToggleButton>(options, b => b.Tag as string == "Bevel");
+        vm.SizeChips[3].IsChecked = true;
+        vm.StabilizerLength = 12;
+
+        Drag(window, canvas, (400, 300), (500, 320), (600, 340), (700, 360));
+
+        var stroke = Assert.Single(Strokes(vm.ActiveLayer));
+        Assert.Equal(StrokeCap.Taper, stroke.Style.End);
+        Assert.Equal(StrokeJoin.Bevel, stroke.Style.Join);
+        Assert.Equal(vm.SizeChips[3].Size, stroke.Size, 3);
+        Assert.True(vm.UndoCommand.CanExecute(null));
+        window.Hide();
+    }
+
+    [AvaloniaFact]
+    public void Brush_APresetCardSetsTheBrushTheCanvasDrawsWith()
+    {
+        var (window, vm, canvas) = Start();
+        vm.Tool = ToolKind.Brush;
+        window.UpdateLayout();
+        var options = window.GetLogicalDescendants().OfType<ToolOptionsPanel>().First();
+        var preset = BrushPreset.All.Last();
+
+        Press<Button>(options, b => ReferenceEquals(b.Tag, preset));
+
+        Assert.Equal(preset.Size, vm.BrushSize, 3);
+        Assert.Equal(preset.Size, canvas.BrushSize, 3);
+        Assert.Equal(preset.Kind, canvas.BrushStyle.Brush);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 14: pencil
+
+    [AvaloniaFact]
+    public void Pencil_DragLaysOnePencilLine()
+    {
+        var (window, vm, canvas) = Start();
+        vm.CommandFor("tool.pencil")!.Execute(null);
+
+        Drag(window, canvas, (400, 300), (450, 330), (500, 360), (600, 380));
+
+        var stroke = Assert.Single(Strokes(vm.ActiveLayer));
+        Assert.False(stroke.IsEraser);
+        var points = stroke.Snapshot().Points;
+        Assert.InRange(points.Min(p => p.X), 390, 410);
+        Assert.InRange(points.Max(p => p.X), 590, 610);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 15: pen
+
+    [AvaloniaFact]
+    public void Pen_ClicksThenEnter_LayOnePath_AndCurvatureRunsThroughTheClicks()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Pen);
+        Click(window, canvas, 300, 300);
+        Click(window, canvas, 500, 500);
+        Click(window, canvas, 700, 300);
+        Key(window, Avalonia.Input.Key.Enter);
+
+        var bezier = Assert.Single(Strokes(layer));
+        Assert.Equal(3, bezier.Count);
+
+        canvas.PenCurvature = true;
+        Click(window, canvas, 300, 700);
+        Click(window, canvas, 500, 900);
+        Click(window, canvas, 700, 700);
+        Key(window, Avalonia.Input.Key.Enter);
+
+        Assert.Equal(2, Strokes(layer).Count);
+        var curve = Strokes(layer)[1].Snapshot().Points;
+        Assert.Contains(curve, p => Math.Abs(p.X - 500) < 3 && Math.Abs(p.Y - 900) < 3);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Pen_EscapeWithOnePointDrawsNothing()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Pen);
+        Click(window, canvas, 300, 300);
+        Key(window, Avalonia.Input.Key.Escape);
+        Assert.Empty(Strokes(layer));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void BlobBrush_TwoOverlappingStrokesBecomeOneFilledBlob()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Brush);
+        canvas.BlobBrush = true;
+        canvas.BrushSize = 30;
+
+        Drag(window, canvas, (300, 300), (400, 300), (500, 300), (600, 300));
+        Drag(window, canvas, (450, 200), (450, 300), (450, 400), (450, 500));
+
+        var blob = Assert.Single(Strokes(layer));
+        Assert.True(blob.Fill);
+        Assert.True(blob.Closed);
+        window.Close();
+    }
+
+    // ------------------------------------------------------------------ job 16: shapes
+
+    [AvaloniaTheory]
+    [InlineData(ToolKind.Line, false)]
+    [InlineData(ToolKind.Rectangle, true)]
+    [InlineData(ToolKind.Ellipse, true)]
+    [InlineData(ToolKind.Triangle, true)]
+    [InlineData(ToolKind.Polygon, true)]
+    [InlineData(ToolKind.Star, true)]
+    public void Shape_DragDrawsTheShapeItsToolNames(ToolKind tool, bool closed)
+    {
+        var (window, canvas, _, layer) = Open(tool);
+        canvas.PolygonSides = 6;
+        canvas.ShapeFilled = true;
+
+        Drag(window, canvas, (500, 500), (600, 550), (700, 600));
+
+        var shape = Assert.Single(Strokes(layer));
+        Assert.Equal(closed, shape.Closed);
+        var points = shape.Snapshot().Points;
+        switch (tool)
+        {
+            case ToolKind.Rectangle: Assert.Equal(4, points.Select(p => (MathF.Round(p.X), MathF.Round(p.Y))).Distinct().Count()); break;
+            case ToolKind.Triangle: Assert.Equal(3, points.Select(p => (MathF.Round(p.X), MathF.Round(p.Y))).Distinct().Count()); break;
+            case ToolKind.Polygon: Assert.Equal(6, points.Select(p => (MathF.Round(p.X), MathF.Round(p.Y))).Distinct().Count()); break;
+            case ToolKind.Star: Assert.Equal(12, points.Select(p => (MathF.Round(p.X), MathF.Round(p.Y))).Distinct().Count()); break;
+            case ToolKind.Ellipse: Assert.True(points.Length >= 4 && points.All(p => p.Smooth)); break;
+        }
+        if (closed) Assert.True(shape.Fill);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Shape_PolylineByClicksAndEnter_ArcByThreeClicks_AndAClickWithoutDragDrawsNothing()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Rectangle);
+        Click(window, canvas, 500, 500);
+        Assert.Empty(Strokes(layer));
+
+        canvas.Tool = ToolKind.Polyline;
+        Click(window, canvas, 300, 300);
+        Click(window, canvas, 400, 500);
+        Click(window, canvas, 600, 350);
+        Key(window, Avalonia.Input.Key.Enter);
+        var polyline = Assert.Single(Strokes(layer));
+        Assert.Equal(3, polyline.Count);
+
+        // The arc runs from the first click to the second, through the third.
+        canvas.Tool = ToolKind.Arc;
+        Click(window, canvas, 1000, 500);
+        Click(window, canvas, 1400, 500);
+        Click(window, canvas, 1200, 300);
+        Assert.Equal(2, Strokes(layer).Count);
+        var arc = Strokes(layer)[1].Snapshot().Points;
+        Assert.InRange(Vector2.Distance(new Vector2(arc[0].X, arc[0].Y), new Vector2(1000, 500)), 0, 2);
+        Assert.InRange(Vector2.Distance(new Vector2(arc[^1].X, arc[^1].Y), new Vector2(1400, 500)), 0, 2);
+        Assert.All(arc, p => Assert.InRange(Vector2.Distance(new Vector2(p.X, p.Y), new Vector2(1200, 500)), 195, 205));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Shape_StrokeOff_LeavesOnlyTheFill_AndFillOffBringsTheStrokeBack()
+    {
+        var vm = new MainViewModel();
+        vm.ShapeFilled = true;
+        vm.ShapeStroke = false;
+        Assert.True(vm.ShapeFilled);
+        vm.ShapeFilled = false;
+        Assert.True(vm.ShapeStroke);   // a shape keeps one of the two
+
+        var (window, canvas, _, layer) = Open(ToolKind.Ellipse);
+        canvas.ShapeFilled = true;
+        canvas.ShapeStroke = false;
+        Drag(window, canvas, (500, 500), (700, 600));
+        var shape = Assert.Single(Strokes(layer));
+        Assert.True(shape.Fill);
+        Assert.False(shape.Outline);
+        window.Close();
+        vm.Dispose();
+    }
+
+    // ------------------------------------------------------------------ job 17: eraser on a bitmap layer
+
+    [AvaloniaFact]
+    public void Eraser_OnABitmapLayer_ClearsThePixelsItPasses()
+    {
+        var (window, vm, canvas) = Start();
+        vm.AddBitmapLayerCommand.Execute(null);
+        var layer = vm.ActiveLayer;
+        Assert.True(layer.IsRaster);
+        var fill = layer.BeginRasterEdit(0);
+        fill.Fill(10, 10, Red, 0.1f);
+        Assert.True(fill.Commit());
+
+        vm.Tool = ToolKind.Eraser;
+        vm.BrushSize = 20;
+        Drag(window, canvas, (500, 200), (500, 300), (500, 400), (500, 500));
+
+        var pixels = layer.PeekRaster(0)!;
+        Assert.Equal(0u, pixels.PixelAt(500, 350) >> 24);
+        Assert.Equal(Red, pixels.PixelAt(900, 350));
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 18: bucket
+
+    [AvaloniaFact]
+    public void Bucket_OutsideAnyShape_SaysItWouldLeak_AndInsideFillsAndSaysSo()
+    {
+        var (window, vm, canvas) = Start();
+        vm.ActiveLayer.Cel(0).Add(Square(300, 300, 700, 700));
+        vm.Tool = ToolKind.Bucket;
+
+        Click(window, canvas, 1200, 800);
+        Assert.False(vm.Fill.ResultOk);
+        Assert.Equal(Loc.T("fill.result.leak"), vm.Fill.ResultText);
+        Assert.Single(Strokes(vm.ActiveLayer));
+
+        Click(window, canvas, 500, 500);
+        Assert.True(vm.Fill.ResultOk);
+        Assert.Equal(Loc.T("fill.result.filled"), vm.StatusNote);
+        Assert.Contains(Strokes(vm.ActiveLayer), s => s.Fill);
+        window.Hide();
+    }
+
+    [AvaloniaFact]
+    public void Bucket_OnABitmapLayer_FloodsTheOpenArea()
+    {
+        var (window, vm, canvas) = Start();
+        vm.AddBitmapLayerCommand.Execute(null);
+        vm.Tool = ToolKind.Bucket;
+
+        Click(window, canvas, 500, 500);
+
+        Assert.True(vm.Fill.ResultOk);
+        var pixels = vm.ActiveLayer.PeekRaster(0)!;
+        Assert.NotEqual(0u, pixels.PixelAt(100, 100) >> 24);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 19: colour picker
+
+    [AvaloniaFact]
+    public void Picker_TakesTheColourOnce_ThenGivesBackTheTool_AndOffTheSheetTakesNone()
+    {
+        var (window, vm, canvas) = Start();
+        vm.ActiveLayer.Cel(0).Add(Square(300, 300, 700, 700, Red, fill: true));
+        vm.Tool = ToolKind.Brush;
+
+        vm.Colors.StartPickerCommand.Execute(null);
+        Assert.Equal(ToolKind.Picker, canvas.Tool);
+        Click(window, canvas, 500, 500);
+        Assert.Equal(Red, vm.SelectedSwatch.Color.ToUInt32());
+        Assert.Equal(ToolKind.Brush, vm.Tool);
+
+
+        // Off the sheet there is no colour to take: the brush colour stays.
+        vm.Tool = ToolKind.Picker;
+        Click(window, canvas, -200, -200);
+        Assert.Equal(Red, vm.SelectedSwatch.Color.ToUInt32());
+        Assert.Equal(ToolKind.Picker, vm.Tool);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 20: select, transform, clipboard, pathfinder
+
+    [AvaloniaFact]
+    public void Select_OptionsButtons_CopyPasteDuplicateFlipOrderDelete()
+    {
+        var (window, vm, canvas) = Start();
+        var cel = vm.ActiveLayer.Cel(0);
+        var a = Line(300, 300, 500, 300);
+        var b = Line(300, 500, 500, 600);
+        cel.Add(a);
+        cel.Add(b);
+        vm.Tool = ToolKind.Select;
+
+        Click(window, canvas, 400, 300);
+        Assert.Equal(new[] { a }, canvas.SelectedStrokes);
+
+        canvas.CopySelection();
+        canvas.PasteSelection();
+        Assert.Equal(3, cel.Strokes.Count);
+        canvas.DuplicateSelection();
+        Assert.Equal(4, cel.Strokes.Count);
+
+        canvas.FlipSelection(horizontal: false);
+        var flipped = canvas.SelectedStrokes.Single();
+        Assert.NotSame(cel.Strokes[3], cel.Strokes[0]);
+        canvas.ReorderSelection(toFront: false);
+        Assert.Same(flipped, cel.Strokes[0]);
+        canvas.DeleteSelection();
+        Assert.Equal(3, cel.Strokes.Count);
+        Assert.False(canvas.HasSelection);
+
+        // Ctrl+A, Ctrl+C, Delete from the keyboard reach the canvas first.
+        canvas.Focus();
+        Key(window, Avalonia.Input.Key.A, RawInputModifiers.Control);
+        Assert.Equal(3, canvas.SelectedStrokes.Count);
+        Key(window, Avalonia.Input.Key.Delete);
+        Assert.Empty(cel.Strokes);
+        window.Hide();
+    }
+
+    [AvaloniaFact]
+    public void Pathfinder_UnitesTwoOverlappingShapes_AndNeedsTwo()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Select);
+        var cel = layer.Cel(0);
+        cel.Add(Square(300, 300, 600, 600, fill: true));
+        cel.Add(Square(450, 450, 750, 750, fill: true));
+
+        canvas.SelectAll();
+        canvas.ApplyPathfinder(PathOperation.Unite);
+
+        var united = Assert.Single(cel.Strokes);
+        Assert.True(united.Fill);
+
+        canvas.SelectAll();
+        canvas.ApplyPathfinder(PathOperation.Subtract);   // one shape: nothing to combine
+        Assert.Same(united, Assert.Single(cel.Strokes));
+        window.Close();
+    }
+
+    // ------------------------------------------------------------------ job 21: move tool, motion keys
+
+    [AvaloniaFact]
+    public void Move_DragsKeyTheLayerAtEachFrame_AndTheFramesBetweenFollowThePath()
+    {
+        var (window, vm, canvas) = Start();
+        var layer = vm.ActiveLayer;
+        layer.Cel(0).Add(Line(300, 300, 500, 300));
+        vm.Tool = ToolKind.Move;
+
+        Drag(window, canvas, (400, 300), (450, 300), (500, 300));
+        vm.CurrentFrame = 10;
+        Drag(window, canvas, (500, 300), (550, 400), (600, 500));
+
+        Assert.True(layer.HasMotion);
+        Assert.Equal(2, layer.Keys.Count);
+        var (x0, _) = layer.OffsetAt(0);
+        var (x10, y10) = layer.OffsetAt(10);
+        var (x5, y5) = layer.OffsetAt(5);
+        Assert.InRange(x0, 95, 105);
+        Assert.InRange(y10, 195, 205);
+        Assert.InRange(x5, x0, x10);
+        Assert.InRange(y5, 1, y10 - 1);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 22: anchor points
+
+    [AvaloniaFact]
+    public void Anchor_ClickTheLineThenDragOneOfItsPoints()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Anchor);
+        var stroke = new Stroke(Ink, 4, false);
+        stroke.Add(new StrokePoint(300, 300));
+        stroke.Add(new StrokePoint(500, 300));
+        stroke.Add(new StrokePoint(700, 300));
+        stroke.Seal();
+        layer.Cel(0).Add(stroke);
+
+        Click(window, canvas, 400, 300);                       // the line's points come up
+        Drag(window, canvas, (500, 300), (500, 350), (500, 400));
+
+        var moved = Assert.Single(Strokes(layer)).Snapshot().Points;
+        Assert.Equal(3, moved.Length);
+        Assert.InRange(moved[1].Y, 395, 405);
+        Assert.Equal(300, moved[0].Y, 1);
+        window.Close();
+    }
+
+    // ------------------------------------------------------------------ job 23: knife
+
+    [AvaloniaFact]
+    public void Knife_StraightCutSplitsTheLine_AndTrimTakesTheSpanItScrubs()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Knife);
+        layer.Cel(0).Add(Line(300, 300, 700, 300));
+        canvas.KnifeMode = KnifeMode.Line;
+
+        Drag(window, canvas, (500, 200), (500, 300), (500, 400));
+        Assert.Equal(2, Strokes(layer).Count);
+
+        // Trim: a cross, scrubbed on its right arm, loses that arm.
+        var (window2, canvas2, _, layer2) = Open(ToolKind.Knife);
+        layer2.Cel(0).Add(Line(300, 500, 700, 500));
+        layer2.Cel(0).Add(Line(500, 300, 500, 700));
+        canvas2.KnifeMode = KnifeMode.Trim;
+        Drag(window2, canvas2, (600, 490), (600, 500), (600, 510));
+        Assert.DoesNotContain(Strokes(layer2).SelectMany(s => s.Snapshot().Points), p => p.X > 510);
+        window.Close();
+        window2.Close();
+    }
+
+    // ------------------------------------------------------------------ job 24: width tool
+
+    [AvaloniaFact]
+    public void Width_DragOutFromALineWidensIt_AndOffALineSaysSo()
+    {
+        var (window, vm, canvas) = Start();
+        var line = Line(300, 300, 700, 300);
+        vm.ActiveLayer.Cel(0).Add(line);
+        vm.IsArtLine = true;   // the tool takes the lines of the art being drawn
+        vm.Tool = ToolKind.Width;
+
+        Drag(window, canvas, (500, 300), (500, 310), (500, 330));
+        var widened = Assert.Single(Strokes(vm.ActiveLayer));
+        Assert.NotSame(line, widened);
+        // Dragged 30 px off the middle: the line is about 60 px wide there; one undo takes it back.
+        Assert.InRange(WidthEdit.Probe(widened.Snapshot(), new Vector2(500, 300)).Width, 40, 70);
+        vm.UndoCommand.Execute(null);
+        Assert.Same(line, Assert.Single(Strokes(vm.ActiveLayer)));
+
+        Click(window, canvas, 500, 800);
+        Assert.Equal(Loc.T("width.no.line"), vm.StatusNote);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 25: pivot and focus blur
+
+    [AvaloniaFact]
+    public void Pivot_AClickPutsTheLayersPivotThere()
+    {
+        var (window, canvas, project, layer) = Open(ToolKind.Pivot);
+        layer.Cel(0).Add(Line(300, 300, 700, 300));
+
+        Drag(window, canvas, (600, 400), (610, 410), (620, 420));
+
+        var pivot = project.PivotOnSheet(layer, 0);
+        Assert.NotNull(pivot);
+        Assert.InRange(pivot!.Value.X, 615, 625);
+        Assert.InRange(pivot.Value.Y, 415, 425);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Focus_ADragPutsABlurOnTheLayer_AsOneUndoStep()
+    {
+        var (window, vm, canvas) = Start();
+        vm.ActiveLayer.Cel(0).Add(Line(300, 300, 700, 300));
+        vm.FocusSoft = true;
+        vm.Tool = ToolKind.Focus;
+
+        Drag(window, canvas, (500, 500), (550, 500), (700, 500));
+
+        Assert.False(vm.Project.FocusEffectOf(vm.ActiveLayer).IsNone);
+        vm.UndoCommand.Execute(null);
+        Assert.True(vm.Project.FocusEffectOf(vm.ActiveLayer).IsNone);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 26: paint on a bitmap layer
+
+    [AvaloniaFact]
+    public void Bitmap_TheBrushPaintsPixels_AndAVectorToolThereSaysSo()
+    {
+        var (window, vm, canvas) = Start();
+        vm.CommandFor("layer.new.bitmap")!.Execute(null);
+        vm.Tool = ToolKind.Brush;
+        vm.BrushSize = 12;
+
+        Drag(window, canvas, (300, 300), (400, 300), (500, 300));
+        var pixels = vm.ActiveLayer.PeekRaster(0)!;
+        Assert.NotEqual(0u, pixels.PixelAt(400, 300) >> 24);
+        Assert.Equal(0u, pixels.PixelAt(400, 600) >> 24);
+        Assert.Empty(Strokes(vm.ActiveLayer));
+
+        vm.Tool = ToolKind.Knife;
+        vm.ShowNote("");
+        Click(window, canvas, 400, 400);
+        Assert.False(string.IsNullOrEmpty(vm.StatusNote));
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 27: shading while drawing
+
+    [AvaloniaFact]
+    public void Shading_AToneStrokeOverAColourAreaTakesItsShade_AndTheToneButtonsSetTheMode()
+    {
+        var vm = new MainViewModel();
+        vm.ShadeToneCommand.Execute("light");
+        Assert.Equal(ShadeMode.Light, vm.ShadeMode);
+        vm.ShadeToneCommand.Execute("deep");
+        Assert.Equal(ShadeMode.Shadow, vm.ShadeMode);
+        var deep = vm.SelectedSwatch.Color;
+        vm.ShadeToneCommand.Execute("soft");
+        Assert.NotEqual(deep, vm.SelectedSwatch.Color);
+
+        var (window, canvas, _, layer) = Open(ToolKind.Brush);
+        var area = Square(300, 300, 700, 700, Red, fill: true);
+        layer.Cel(0).Add(area.Derive(art: ArtLayer.Color));
+        canvas.DrawArt = ArtLayer.Tone;
+        canvas.ShadeMode = ShadeMode.Shadow;
+
+        Drag(window, canvas, (400, 500), (500, 510), (600, 520));
+
+        var tone = Strokes(layer).Single(s => s.Art == ArtLayer.Tone);
+        Assert.Equal(ShadeMode.Shadow, tone.Shade.Mode);
+        window.Close();
+        vm.Dispose();
+    }
+
+    // ------------------------------------------------------------------ job 28: art categories
+
+    [AvaloniaFact]
+    public void Art_CycleSplitHideAndDim()
+    {
+        var (window, vm, canvas) = Start();
+        vm.IsArtLine = true;
+
+        canvas.Focus();
+        Key(window, Avalonia.Input.Key.L, RawInputModifiers.Shift);   // Shift+L cycles
+        Assert.Equal(ArtLayer.Color, vm.DrawArt);
+        Assert.Equal(ArtLayer.Color, canvas.DrawArt);
+        vm.CycleArtCommand.Execute(null);
+        Assert.Equal(ArtLayer.Tone, vm.DrawArt);
+        Assert.Equal(Loc.F("art.note", Loc.T("art.tone")), vm.StatusNote);
+        vm.IsArtLine = true;
+
+        // A filled line shape splits into its line and its colour.
+        vm.ActiveLayer.Cel(0).Add(Square(300, 300, 700, 700, Red, fill: true));
+        vm.SplitArtCommand.Execute(null);
+        var parts = Strokes(vm.ActiveLayer);
+        Assert.Equal(2, parts.Count);
+        Assert.Contains(parts, s => s.Art == ArtLayer.Color && s.Fill && !s.Outline);
+        Assert.Contains(parts, s => s.Art == ArtLayer.Line && !s.Fill);
+        vm.SplitArtCommand.Execute(null);
+        Assert.Equal(Loc.T("art.split.none"), vm.StatusNote);
+
+        vm.ShowsColor = false;
+        Assert.NotEqual(0, canvas.HiddenArts & (1 << (int)ArtLayer.Color));
+        vm.ShowsColor = true;
+        Assert.Equal(0, canvas.HiddenArts);
+        vm.DimOtherArts = true;
+        Assert.True(canvas.DimOtherArts);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 29: retouch a held drawing
+
+    [AvaloniaFact]
+    public void Retouch_OneFrameOfAHeldBlock_ThenCarryItToTheBlock()
+    {
+        var (window, vm, canvas) = Start();
+        var layer = vm.ActiveLayer;
+        var drawing = Line(300, 300, 700, 300);
+        for (var f = 0; f < 4; f++)
+            layer.Cel(f).Add(drawing);
+        layer.Cel(4).Add(Line(300, 600, 700, 600));
+        vm.CurrentFrame = 1;
+        vm.Tool = ToolKind.Brush;
+
+        Drag(window, canvas, (400, 500), (500, 500), (600, 500));
+        Assert.Equal(2, Strokes(layer, 1).Count);
+        Assert.Single(Strokes(layer, 2));
+
+        vm.CommandFor("drawing.block")!.Execute(null);
+        foreach (var f in new[] { 0, 2, 3 })
+            Assert.Equal(2, Strokes(layer, f).Count);
+        Assert.Single(Strokes(layer, 4));
+        Assert.Equal(Loc.F("retouch.block.done", 3), vm.StatusNote);
+
+        // Nothing left to carry: the program says so.
+        vm.CommandFor("drawing.block")!.Execute(null);
+        Assert.Equal(Loc.T("retouch.block.none"), vm.StatusNote);
+        window.Hide();
+    }
+
+    // ------------------------------------------------------------------ job 30: canvas view
+
+    [AvaloniaFact]
+    public void View_ZoomFitRotateFlipBackdropSafeZoneAndSnap()
+    {
+        var (window, vm, canvas) = Start();
+        var fitted = canvas.Zoom;
+        Assert.Equal(fitted, vm.Zoom, 6);
+
+        // The wheel zooms about the pointer: the sheet point under it stays put.
+        var under = At(window, canvas, 500, 500);
+        window.MouseWheel(under, new Avalonia.Vector(0, 1));
+        Assert.True(canvas.Zoom > fitted);
+        Assert.Equal(canvas.Zoom, vm.Zoom, 6);
+        var again = At(window, canvas, 500, 500);
+        Assert.InRange(again.X - under.X, -1, 1);
+        Assert.InRange(again.Y - under.Y, -1, 1);
+
+        vm.CommandFor("view.fit")!.Execute(null);
+        Assert.Equal(fitted, canvas.Zoom, 6);
+        vm.CommandFor("view.zoom.in")!.Execute(null);
+        Assert.Equal(fitted * 1.25, canvas.Zoom, 6);
+
+        vm.CommandFor("view.rotate.right")!.Execute(null);
+        Assert.NotEqual(0, vm.CanvasRotation);
+        vm.CommandFor("view.rotate.reset")!.Execute(null);
+        Assert.Equal(0, vm.CanvasRotation);
+        vm.CommandFor("view.flip")!.Execute(null);
+        Assert.True(vm.CanvasMirrored);
+
+        var layers = vm.Project.Layers.Count;
+        var active = vm.ActiveLayer;
+        vm.AddWhiteBackgroundCommand.Execute(null);
+        Assert.Equal(layers + 1, vm.Project.Layers.Count);
+        Assert.Same(active, vm.ActiveLayer);
+
+        vm.Project.Canvas.SetShowSafeZone(true);
+        vm.Project.Canvas.SetShowThirds(true);
+        Assert.True(vm.Project.Canvas.ShowSafeZone && vm.Project.Canvas.ShowThirds);
+
+        vm.SnapGuides = true;
+        Assert.True(vm.Project.Canvas.SnapToGuides);
+
+        // Through the camera needs a camera: without one it stays off.
+        vm.ToggleThroughCameraCommand.Execute(null);
+        Assert.False(vm.ThroughCamera);
+        window.Hide();
+    }
 }

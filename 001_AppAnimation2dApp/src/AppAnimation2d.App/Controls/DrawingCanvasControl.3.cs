@@ -265,7 +265,10 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 EndGroup();
                 break;
             case PointerGesture.Raster: RasterReleased(); break;
-            case PointerGesture.Select: SelectReleased(e); break;
+            case PointerGesture.Select:
+                SelectReleased(e);
+                EndRetouch();
+                break;
             case PointerGesture.Anchor: AnchorReleased(e); break;
             case PointerGesture.Move:
                 _moveMode = MoveMode.None;
@@ -284,7 +287,10 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 _activeCel = null;
                 break;
             case PointerGesture.Pivot: PivotReleased(); break;
-            case PointerGesture.Width: WidthReleased(); break;
+            case PointerGesture.Width:
+                WidthReleased();
+                EndRetouch();
+                break;
         }
     }
 
@@ -338,7 +344,9 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
                 PenRemoveLast();
                 break;
             default:
-                return;
+                // The selection's keys (Ctrl+A, Delete, arrows...) while the canvas has the focus.
+                if (!HandleSelectionKey(e.Key, e.KeyModifiers)) return;
+                break;
         }
         e.Handled = true;
         InvalidateVisual();

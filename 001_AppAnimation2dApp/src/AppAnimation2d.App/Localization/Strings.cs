@@ -2662,5 +2662,13 @@ public static class Strings
             ["options.knife.line"] = ("Recta", "Straight"),
             ["options.knife.free"] = ("Libre", "Free"),
             ["options.knife.sharpen"] = ("Afilar los cortes", "Sharpen the cuts"),
+            ["options.shade.raster"] = ("Sombrear sobre el color", "Shade over the color"),
+            ["options.shade.shadow"] = ("Sombra", "Shadow"),
+            ["options.shade.light"] = ("Luz", "Light"),
+            ["options.shade.normal"] = ("Normal", "Plain"),
+            ["options.shade.soft"] = ("Sombra suave", "Soft shadow"),
+            ["options.shade.deep"] = ("Sombra honda", "Deep shadow"),
+            ["options.shade.warm"] = ("Luz cálida", "Warm light"),
+            ["options.shade.cut"] = ("Línea de corte", "Cut line"),
         };
 }
