@@ -479,6 +479,21 @@ public class DrawingJobTests
         window.Hide();
     }
 
+    [AvaloniaFact]
+    public void Picker_AltClickWithTheBrushTakesTheColour_AndLaysNoStroke()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Brush);
+        layer.Cel(0).Add(Square(300, 300, 700, 700, 0xFF00FF00, fill: true));
+        uint? picked = null;
+        canvas.ColorPicked += c => picked = c;
+
+        Click(window, canvas, 500, 500, RawInputModifiers.Alt);
+
+        Assert.Equal(0xFF00FF00, picked);
+        Assert.Single(Strokes(layer));
+        window.Close();
+    }
+
     // ------------------------------------------------------------------ job 20: select, transform, clipboard, pathfinder
 
     [AvaloniaFact]
