@@ -2689,5 +2689,13 @@ public static class Strings
             ["node.density.compact"] = ("Compacta", "Compact"),
             ["node.density.normal"] = ("Normal", "Normal"),
             ["node.density.wide"] = ("Amplia", "Wide"),
+            ["options.shade.raster"] = ("Sombrear sobre el color", "Shade over the color"),
+            ["options.shade.shadow"] = ("Sombra", "Shadow"),
+            ["options.shade.light"] = ("Luz", "Light"),
+            ["options.shade.normal"] = ("Normal", "Plain"),
+            ["options.shade.soft"] = ("Sombra suave", "Soft shadow"),
+            ["options.shade.deep"] = ("Sombra honda", "Deep shadow"),
+            ["options.shade.warm"] = ("Luz cálida", "Warm light"),
+            ["options.shade.cut"] = ("Línea de corte", "Cut line"),
         };
 }
