@@ -191,6 +191,8 @@ public class CameraJobTests
         window.Show();
         var model = vm.PerspectivePanel;
         var toggles = panel.GetLogicalDescendants().OfType<ToggleSwitch>().ToList();
+        // One tile per kind of guide (the enum's other names for the fisheyes are not kinds of their own).
+        Assert.Equal(7, model.Kinds.Count);
 
         model.Kinds.Single(k => k.Kind == PerspectiveKind.Infinite).UseCommand.Execute(null);
         vm.PerspectivePanel.Refresh();

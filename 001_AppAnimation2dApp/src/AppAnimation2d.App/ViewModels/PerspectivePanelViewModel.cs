@@ -24,7 +24,7 @@ public sealed partial class PerspectivePanelViewModel : ObservableObject
     public PerspectivePanelViewModel(MainViewModel main)
     {
         _main = main;
-        Kinds = Enum.GetValues<PerspectiveKind>().Select(k => new KindTile(this, k)).ToArray();
+        Kinds = Enum.GetValues<PerspectiveKind>().Distinct().Select(k => new KindTile(this, k)).ToArray();
         RefreshPresets();
     }
 
