@@ -368,6 +368,22 @@ public class RigJobTests
     }
 
     [AvaloniaFact]
+    public void BlinkShortcut_BlinksTheFaceSamplesBlinkPad()
+    {
+        var vm = new MainViewModel();
+        vm.StartFaceSample();
+        var id = vm.Project.Pads.Single(p => p.Kind == PadKind.Blink).Id;
+        int before = vm.Project.FindPad(id)!.Track.Keys.Count();
+        vm.CurrentFrame = 2;
+
+        vm.BlinkShortcutCommand.Execute(null);
+
+        Assert.Equal(before + 4, vm.Project.FindPad(id)!.Track.Keys.Count());
+        Assert.Equal(id, vm.Puppeteer.Selected!.Id);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void BlinkShortcut_WithNoSliderPad_SaysThereIsNone()
     {
         var vm = new MainViewModel();

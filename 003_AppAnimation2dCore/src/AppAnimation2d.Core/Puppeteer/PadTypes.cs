@@ -7,7 +7,8 @@ public enum PadKind
     Blink,
     Gaze,
     Free,
-    Slider,
+    // The App's name for the one-row blink pad.
+    Slider = Blink,
 }
 
 /// <summary>Cómo se mezclan las poses entre las celdas del pad.</summary>
