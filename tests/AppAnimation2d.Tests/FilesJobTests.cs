@@ -382,7 +382,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 6: New with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
+    // Job 6: New (and a sample) with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
     // Opening another file with changes, Save writes the open one first. Closing the window asks too.
     [AvaloniaFact]
     public async Task UnsavedChanges_AskBeforeNewOpenAndClose_SaveDiscardCancel()
@@ -400,6 +400,10 @@ public class FilesJobDialogTests
         await cancelled;
         Assert.Same(edited, vm.Project);
         Assert.True(vm.HasUnsavedChanges);
+        var sample = vm.NewBallSampleCommand.ExecuteAsync(null); // a sample asks the same
+        FilesJob.ClickCancel(await FilesJob.Dialog<ExitDialog>(window));
+        await sample;
+        Assert.Same(edited, vm.Project);
 
         var discarded = vm.NewProjectCommand.ExecuteAsync(null);
         FilesJob.Click(await FilesJob.Dialog<ExitDialog>(window), "DiscardButton");

@@ -19,7 +19,7 @@ public sealed class SettingsStore
         _path = path
             ?? Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS")
             ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 "AppAnimation2d", "settings.json");
     }
 

@@ -142,7 +142,7 @@ public sealed class FileAssociationService
     // --- Linux ---
 
     private static string DataHome =>
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); // ~/.local/share
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify); // ~/.local/share
 
     private static string ApplicationsDirectory => Path.Combine(DataHome, "applications");
 

@@ -17,7 +17,7 @@ public sealed class LocalStore : IDisposable
 	/// </summary>
 	private const int SchemaVersion = 1;
 	public static string DefaultPath => Path.Combine (
-		Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "AppAnimation2d", "store.db");
+		Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "AppAnimation2d", "store.db");
 	/// <summary>
 	/// The file every part of the app uses. An override lets a test or a second install
 	/// live beside the first without sharing its settings.
