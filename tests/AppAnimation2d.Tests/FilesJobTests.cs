@@ -527,7 +527,7 @@ public class FilesJobDialogTests
     }
 
     // Job 4: the Recent menu lists the opened files with their thumbnails; pin brings one to the top, remove takes
-    // it off, a missing file is dropped with a note, and an entry's click opens its file.
+    // it off, a missing file is dropped with a note, clear keeps the pinned, and an entry's click opens its file.
     [AvaloniaFact]
     public async Task RecentMenu_PinRemoveOpenAndTheMissingFile()
     {
@@ -563,6 +563,12 @@ public class FilesJobDialogTests
         Row(paths[2]).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await FilesJob.Until(() => !AppStore.Recent.List(RecentProjects.MaxKept).Any(r => r.Path == paths[2]));
         Assert.Equal(Loc.F("file.recent.gone", folder), vm.StatusNote);
+
+        // Clear unpinned keeps the pinned one.
+        FilesJob.Click(RowButton(paths[0], 2));
+        var clear = ((IEnumerable<object>)recent.ItemsSource!).OfType<MenuItem>().Single(m => Equals(m.Header, Loc.T("file.recent.clear")));
+        clear.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal([paths[0]], AppStore.Recent.List(RecentProjects.MaxKept).Select(r => r.Path));
 
         Row(paths[0]).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await FilesJob.Until(() => vm.ProjectPath == paths[0]);
