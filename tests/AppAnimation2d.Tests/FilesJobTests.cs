@@ -249,6 +249,11 @@ public class FilesJobTests
         Assert.Equal(before + 1, vm.Project.Layers.Count);
         Assert.True(vm.Project.Graph.IsAncestor(link.Group, vm.ActiveLayer.Node));
         Assert.Equal(Loc.F("character.imported", vm.Project.Graph.NameOf(link.Group), 1), vm.StatusNote);
+        // The import is one step of the history (job 10).
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(before, vm.Project.Layers.Count);
+        vm.RedoCommand.Execute(null);
+        Assert.Equal(before + 1, vm.Project.Layers.Count);
 
         await FilesJob.ProjectFileWith(folder, "hero.a2d", "body", "arm");
         File.SetLastWriteTimeUtc(hero, DateTime.UtcNow.AddMinutes(1));
@@ -379,6 +384,32 @@ public class FilesJobDialogTests
         Assert.Null(vm.ProjectPath);
         Assert.False(vm.HasUnsavedChanges);
         Assert.False(vm.UndoCommand.CanExecute(null));
+        FilesJob.Stop(window);
+    }
+
+    // Job 9: a character drawn on another sheet size asks how to fit; scaled to fit, the import is still one undo.
+    [AvaloniaFact]
+    public async Task ImportCharacter_OtherSheet_ScaleToFit_IsOneUndo()
+    {
+        var hero = Path.Combine(FilesJob.Folder(), "hero.a2d");
+        var character = new AnimationProject();
+        character.Canvas.Resize(640, 480);
+        character.Layers[0].Name = "body";
+        await ProjectFile.SaveAsync(character, hero);
+        var (window, vm) = FilesJob.Start();
+        int before = vm.Project.Layers.Count;
+
+        var import = vm.ImportCharactersAsync([FilesJob.LocalFile(hero)], default);
+        var ask = await FilesJob.Dialog<ConfirmDialog>(window);
+        Assert.Equal(Loc.T("character.fit.scale"), ask.FindControl<Button>("YesButton")!.Content);
+        FilesJob.Click(ask, "YesButton");
+        (await FilesJob.Dialog<InfoWindow>(window)).Close(); // the notes: fitted to this sheet
+        await import;
+
+        Assert.Equal(before + 1, vm.Project.Layers.Count);
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(before, vm.Project.Layers.Count);
+        Assert.Empty(vm.Project.Layers.Where(l => l.Name == "body"));
         FilesJob.Stop(window);
     }
 
