@@ -249,6 +249,11 @@ public class FilesJobTests
         Assert.Equal(before + 1, vm.Project.Layers.Count);
         Assert.True(vm.Project.Graph.IsAncestor(link.Group, vm.ActiveLayer.Node));
         Assert.Equal(Loc.F("character.imported", vm.Project.Graph.NameOf(link.Group), 1), vm.StatusNote);
+        // The import is one step of the history (job 10).
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(before, vm.Project.Layers.Count);
+        vm.RedoCommand.Execute(null);
+        Assert.Equal(before + 1, vm.Project.Layers.Count);
 
         await FilesJob.ProjectFileWith(folder, "hero.a2d", "body", "arm");
         File.SetLastWriteTimeUtc(hero, DateTime.UtcNow.AddMinutes(1));
@@ -382,7 +387,33 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 6: New with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
+    // Job 9: a character drawn on another sheet size asks how to fit; scaled to fit, the import is still one undo.
+    [AvaloniaFact]
+    public async Task ImportCharacter_OtherSheet_ScaleToFit_IsOneUndo()
+    {
+        var hero = Path.Combine(FilesJob.Folder(), "hero.a2d");
+        var character = new AnimationProject();
+        character.Canvas.Resize(640, 480);
+        character.Layers[0].Name = "body";
+        await ProjectFile.SaveAsync(character, hero);
+        var (window, vm) = FilesJob.Start();
+        int before = vm.Project.Layers.Count;
+
+        var import = vm.ImportCharactersAsync([FilesJob.LocalFile(hero)], default);
+        var ask = await FilesJob.Dialog<ConfirmDialog>(window);
+        Assert.Equal(Loc.T("character.fit.scale"), ask.FindControl<Button>("YesButton")!.Content);
+        FilesJob.Click(ask, "YesButton");
+        (await FilesJob.Dialog<InfoWindow>(window)).Close(); // the notes: fitted to this sheet
+        await import;
+
+        Assert.Equal(before + 1, vm.Project.Layers.Count);
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(before, vm.Project.Layers.Count);
+        Assert.Empty(vm.Project.Layers.Where(l => l.Name == "body"));
+        FilesJob.Stop(window);
+    }
+
+    // Job 6: New (and a sample) with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
     // Opening another file with changes, Save writes the open one first. Closing the window asks too.
     [AvaloniaFact]
     public async Task UnsavedChanges_AskBeforeNewOpenAndClose_SaveDiscardCancel()
@@ -400,6 +431,10 @@ public class FilesJobDialogTests
         await cancelled;
         Assert.Same(edited, vm.Project);
         Assert.True(vm.HasUnsavedChanges);
+        var sample = vm.NewBallSampleCommand.ExecuteAsync(null); // a sample asks the same
+        FilesJob.ClickCancel(await FilesJob.Dialog<ExitDialog>(window));
+        await sample;
+        Assert.Same(edited, vm.Project);
 
         var discarded = vm.NewProjectCommand.ExecuteAsync(null);
         FilesJob.Click(await FilesJob.Dialog<ExitDialog>(window), "DiscardButton");
@@ -523,7 +558,7 @@ public class FilesJobDialogTests
     }
 
     // Job 4: the Recent menu lists the opened files with their thumbnails; pin brings one to the top, remove takes
-    // it off, a missing file is dropped with a note, and an entry's click opens its file.
+    // it off, a missing file is dropped with a note, clear keeps the pinned, and an entry's click opens its file.
     [AvaloniaFact]
     public async Task RecentMenu_PinRemoveOpenAndTheMissingFile()
     {
@@ -559,6 +594,12 @@ public class FilesJobDialogTests
         Row(paths[2]).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await FilesJob.Until(() => !AppStore.Recent.List(RecentProjects.MaxKept).Any(r => r.Path == paths[2]));
         Assert.Equal(Loc.F("file.recent.gone", folder), vm.StatusNote);
+
+        // Clear unpinned keeps the pinned one.
+        FilesJob.Click(RowButton(paths[0], 2));
+        var clear = ((IEnumerable<object>)recent.ItemsSource!).OfType<MenuItem>().Single(m => Equals(m.Header, Loc.T("file.recent.clear")));
+        clear.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal([paths[0]], AppStore.Recent.List(RecentProjects.MaxKept).Select(r => r.Path));
 
         Row(paths[0]).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await FilesJob.Until(() => vm.ProjectPath == paths[0]);
