@@ -392,4 +392,273 @@ public class TimelineJobTests
         Assert.Equal(11, vm.CurrentFrame);
         vm.Dispose();
     }
+
+    // ---- job 37: keyframes -----------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job37_F6_Keys_Every_Selected_Layer_Shift_F6_Removes_And_A_Dragged_Key_Moves()
+    {
+        var vm = new MainViewModel();
+        var a = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var b = vm.ActiveLayer;
+        vm.ToggleLayerSelection(RowOf(vm, a));
+        vm.SetFrame(4);
+
+        vm.AddKeyFrameCommand.Execute(null);
+        Assert.NotNull(a.KeyAt(4));
+        Assert.NotNull(b.KeyAt(4));
+
+        vm.MoveKeyFrame(RowOf(vm, b), rig: false, 4, 9);     // the key dragged along its row
+        Assert.Null(b.KeyAt(4));
+        Assert.NotNull(b.KeyAt(9));
+
+        vm.RemoveKeyFrameCommand.Execute(null);
+        Assert.Null(a.KeyAt(4));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job37_A_Locked_Key_Stays_And_A_Rest_Key_Without_A_Rig_Says_So()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        vm.SetFrame(2);
+        vm.AddKeyFrameCommand.Execute(null);
+        layer.IsLocked = true;
+
+        vm.MoveKeyFrame(RowOf(vm, layer), rig: false, 2, 6);
+        Assert.NotNull(layer.KeyAt(2));
+
+        layer.IsLocked = false;
+        vm.AddRestKeyCommand.Execute(null);                  // F7 on a layer with no bones
+        Assert.Equal(Loc.T("rig.note.norig"), vm.StatusNote);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job37_Copied_Keys_Paste_At_The_Play_Head_Keeping_Their_Spacing()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        Assert.False(vm.PasteKeysCommand.CanExecute(null));
+        layer.SetKey(1, 10, 0);
+        layer.SetKey(3, 40, 0);                              // (a first key at frame 0 comes with them)
+        vm.BeginSelect(RowOf(vm, layer), 1, extend: false);
+        vm.UpdateSelect(4);
+
+        vm.CopyKeysCommand.Execute(null);                    // Ctrl+F6
+        vm.SetFrame(10);
+        vm.PasteKeysCommand.Execute(null);                   // Ctrl+Shift+F6
+
+        Assert.Equal(10f, layer.KeyAt(10)!.X);
+        Assert.Equal(40f, layer.KeyAt(12)!.X);
+        Assert.Null(layer.KeyAt(11));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job37_The_Feel_Panel_Eases_The_Key_And_Saves_Its_Curve()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        layer.SetKey(0, 0, 0);
+        layer.SetKey(8, 100, 0);
+        vm.SetFrame(0);
+        vm.Inspector.Inspect(layer.Node);
+        var feel = vm.Inspector.Feel;
+        Assert.True(feel.HasTarget);
+
+        var card = feel.Cards.First(c => c.Curve != layer.KeyAt(0)!.CurveOf(MotionChannel.X));
+        feel.Pick(card);
+        Assert.Equal(card.Curve, layer.KeyAt(0)!.CurveOf(MotionChannel.X));
+        Assert.True(card.IsSelected);
+
+        var custom = EaseCurve.CubicBezier(0.9f, 0.05f, 0.1f, 0.95f);
+        feel.EditCurve(custom);                              // the advanced editor's curve
+        int saved = feel.SavedCards.Count;
+        Assert.True(feel.CanSave);
+        feel.SaveCurrent();
+        Assert.Equal(saved + 1, feel.SavedCards.Count);
+        Assert.False(feel.CanSave);                          // the same curve is not saved twice
+
+        feel.DeleteSaved(feel.SavedCards.First(s => s.Curve == custom));
+        Assert.Equal(saved, feel.SavedCards.Count);
+        vm.Dispose();
+    }
+
+    // ---- job 38: alternates and the Drawings panel ---------------------------------------------
+
+    [AvaloniaFact]
+    public void Job38_Brackets_Cycle_The_Cel_Through_The_Layers_Drawings()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        Draw(layer, 0, 100);
+        Draw(layer, 1, 400);
+        layer.PasteCel(2, layer.CopyCel(0));                 // the first drawing held again later
+        var second = layer.PeekCel(1)!.Strokes[0].Snapshot().Points.ToArray();
+        vm.SetFrame(0);
+
+        vm.NextAlternateCommand.Execute(null);               // ]
+        Assert.Equal(second, layer.PeekCel(0)!.Strokes[0].Snapshot().Points.ToArray());
+        vm.PreviousAlternateCommand.Execute(null);           // [
+        Assert.Equal(100f, layer.PeekCel(0)!.Strokes[0].Snapshot().Points[0].X);
+
+        vm.SetFrame(5);                                      // an empty cel has nothing to cycle
+        vm.NextAlternateCommand.Execute(null);
+        Assert.False(layer.HasDrawing(5));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job38_The_Drawings_Panel_Applies_Renames_And_Forgets_A_Drawing()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        Draw(layer, 0, 100);
+        Draw(layer, 1, 400);
+        vm.OpenDrawings(layer);
+        var panel = vm.Drawings;
+        panel.SetShown(true);
+        Assert.Equal(2, panel.Items.Count);
+
+        vm.BeginSelect(RowOf(vm, layer), 4, extend: false);
+        vm.UpdateSelect(5);
+        panel.ApplyCommand.Execute(panel.Items[1]);
+        Assert.True(layer.HasDrawing(4) && layer.HasDrawing(5));
+        Assert.Equal(400f, layer.PeekCel(5)!.Strokes[0].Snapshot().Points[0].X);
+
+        var item = panel.Items[1];
+        item.BeginEdit();
+        item.EditText = "Walk";
+        panel.CommitRename(item);
+        Assert.Equal("Walk", vm.Project.LayerDrawings(layer.Node)[1].Name);
+
+        layer.Cel(4).Clear();
+        layer.Cel(5).Clear();
+        layer.Cel(1).Clear();                                // no cel shows it now: only the library keeps it
+        panel.ForgetCommand.Execute(panel.Items.First(i => i.Label == "Walk"));
+        Assert.DoesNotContain(vm.Project.LayerDrawings(layer.Node), d => d.Name == "Walk");
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job38_A_Bitmap_Layer_Lists_No_Drawings_And_Says_Why()
+    {
+        var vm = new MainViewModel();
+        vm.AddBitmapLayerCommand.Execute(null);
+        vm.Drawings.SetShown(true);
+
+        Assert.Empty(vm.Drawings.Items);
+        Assert.Equal(Loc.T("drawings.raster"), vm.Drawings.Hint);
+        vm.Dispose();
+    }
+
+    // ---- job 39: tween / morph -------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job39_Morph_Fills_The_Frames_Between_Two_Drawings_As_Its_Preview_Shows()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        Draw(layer, 0, 100);
+        Draw(layer, 4, 500);
+        vm.SetFrame(0);
+
+        vm.ToggleMorphPreviewCommand.Execute(null);
+        Assert.True(vm.MorphPreview);
+        var preview = layer.MorphPreview(2, vm.Morph.Options);
+        Assert.NotNull(preview);
+
+        vm.MorphCelsCommand.Execute(null);
+
+        Assert.All(new[] { 1, 2, 3 }, f => Assert.True(layer.HasDrawing(f)));
+        float mid = layer.PeekCel(2)!.Strokes[0].Snapshot().Points[0].X;
+        Assert.InRange(mid, 101f, 499f);
+        Assert.Equal(preview![0].Points[0].X, mid, 1);
+        Assert.Equal((0, 4), (vm.SelectionStart, vm.SelectionEnd));
+
+        vm.ClearMorphCommand.Execute(null);
+        Assert.False(layer.HasDrawing(2));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job39_Morph_With_One_Drawing_Says_There_Is_Nothing_To_Tween()
+    {
+        var vm = new MainViewModel();
+        Draw(vm.ActiveLayer, 0);
+        vm.SetFrame(0);
+
+        vm.MorphCelsCommand.Execute(null);
+
+        Assert.Equal(Loc.T("morph.note.none"), vm.StatusNote);
+        Assert.False(vm.ActiveLayer.HasDrawing(1));
+        vm.Dispose();
+    }
+
+    // ---- job 40: masks -----------------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job40_Mask_With_The_Layer_Below_Invert_Show_The_Shape_And_Unmask()
+    {
+        var vm = new MainViewModel();
+        var shape = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var content = vm.ActiveLayer;
+
+        vm.MaskWithBelow(content);
+        var link = vm.Project.MaskOf(content);
+        Assert.NotNull(link);
+        Assert.Equal(new[] { shape }, link!.Matte);
+        Assert.True(RowOf(vm, content).IsMasked);
+
+        vm.SetLayerMaskInverted(content, true);
+        vm.SetLayerMaskShapeShown(content, true);
+        Assert.True(RowOf(vm, content).MaskInverted);
+        Assert.True(RowOf(vm, content).MaskShapeShown);
+
+        vm.UnmaskLayer(content);
+        Assert.Null(vm.Project.MaskOf(content));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job40_The_Bottom_Layer_Has_Nothing_Below_To_Mask_With()
+    {
+        var vm = new MainViewModel();
+        vm.AddColorCardCommand.Execute(null);                // a card is no shape either
+        var bottom = vm.Project.Layers[1];
+
+        vm.MaskWithBelow(bottom);
+
+        Assert.Null(vm.Project.MaskOf(bottom));
+        Assert.Equal(Loc.T("mask.note.nobelow"), vm.StatusNote);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job40_A_Chosen_Layer_Masks_A_Layer_Or_A_Whole_Group()
+    {
+        var vm = new MainViewModel();
+        var a = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var b = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var shape = vm.ActiveLayer;
+
+        vm.MaskLayerWith(a, shape);                          // "Mask with" > the top layer
+        Assert.Equal(new[] { shape }, vm.Project.MaskOf(a)!.Matte);
+        vm.MaskLayerWith(a, shape);                          // picked again: still one link
+        Assert.Single(vm.Project.MaskLinks(), l => l.Content.Contains(a));
+        vm.UnmaskLayer(a);
+
+        var group = vm.Project.GroupNodes(new[] { a.Node, b.Node }, "Body");
+        vm.MaskGroupWith(group, shape);
+        Assert.True(vm.Project.IsGroupMasked(group));
+        vm.UnmaskGroup(group);
+        Assert.False(vm.Project.IsGroupMasked(group));
+        vm.Dispose();
+    }
 }

@@ -26,7 +26,7 @@ public sealed partial class InspectorViewModel : ObservableObject
     {
         _main = parent;
         CardChips = CardPresets.Select(c => new CardChip(this, c)).ToArray();
-        Feel = new FeelViewModel(() => _main.Project.History.Group());
+        Feel = new FeelViewModel(() => _main.Project.History.Group(), AppAnimation2d.App.Services.AppStore.Curves);
     }
 
     AnimationProject Project => _main.Project;

@@ -106,9 +106,9 @@ public sealed class LayerRowViewModel : ObservableObject
     /// <summary>True for structure rows other than groups.</summary>
     public bool IsStructureRowNotGroup => IsStructureRow && !IsGroupRow;
 
-    /// <summary>Fold arrow — ▸ when the node is collapsed in the node tree (P4.5).</summary>
+    /// <summary>Fold arrow — ▸ when the group is folded on the timeline (P4.5).</summary>
     public string FolderGlyph => _project.Graph.IsAlive(_structureNode)
-        && _project.Graph.HasFlag(_structureNode, NodeFlags.Collapsed) ? "▸" : "▾";
+        && _project.Graph.HasFlag(_structureNode, NodeFlags.Folded) ? "▸" : "▾";
 
     /// <summary>Tree depth — indent levels in the nested row list.</summary>
     public int Depth { get; init; }

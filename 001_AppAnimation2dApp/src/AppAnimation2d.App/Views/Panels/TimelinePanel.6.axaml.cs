@@ -132,7 +132,7 @@ public sealed partial class TimelinePanel : UserControl
         if (_vm is null || RowOf(sender) is not { } row) return;
         var graph = _vm.Project.Graph;
         if (!graph.IsAlive(row.Node)) return;
-        _vm.Project.SetGroupCollapsed(row.Node, !graph.HasFlag(row.Node, NodeFlags.Collapsed));
+        _vm.Project.SetNodeFlag(row.Node, NodeFlags.Folded, !graph.HasFlag(row.Node, NodeFlags.Folded));
     }
 
     private void OnLayerDeleteClick(object? sender, RoutedEventArgs e)
