@@ -1,5 +1,15 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AppAnimation2d.App.Controls;
+using AppAnimation2d.App.Views;
+using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
@@ -660,5 +670,341 @@ public class TimelineJobTests
         vm.UnmaskGroup(group);
         Assert.False(vm.Project.IsGroupMasked(group));
         vm.Dispose();
+    }
+
+    /// <summary>The timeline panel over the view model, in a window of its own, laid out.</summary>
+    private static (Window Window, TimelinePanel Panel) ShowTimeline(MainViewModel vm)
+    {
+        var panel = new TimelinePanel { DataContext = vm };
+        var window = new Window { Width = 1200, Height = 400, Content = panel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, panel);
+    }
+
+    /// <summary>Where the middle of a cell sits in the window.</summary>
+    private static Point CellPoint(TimelinePanel panel, MainViewModel vm, LayerRowViewModel row, int frame)
+    {
+        var host = panel.FindControl<ItemsControl>("CellsHost")!;
+        double y = vm.Rows.TakeWhile(r => r != row).Sum(r => r.Height) + row.Height / 2;
+        return host.TranslatePoint(new Point((frame + 0.5) * vm.CellWidth, y), TopLevel.GetTopLevel(panel)!)!.Value;
+    }
+
+    [AvaloniaFact]
+    public void Job34_The_Grid_Selects_By_Press_And_Drag_And_Ctrl_Wheel_Widens_The_Columns()
+    {
+        var vm = new MainViewModel();
+        vm.AddLayerCommand.Execute(null);
+        var (window, panel) = ShowTimeline(vm);
+        var bottom = RowOf(vm, vm.Project.Layers[0]);
+
+        window.MouseMove(CellPoint(panel, vm, bottom, 2));
+        window.MouseDown(CellPoint(panel, vm, bottom, 2), MouseButton.Left);
+        window.MouseMove(CellPoint(panel, vm, bottom, 5), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(CellPoint(panel, vm, bottom, 5), MouseButton.Left);
+
+        Assert.Same(vm.Project.Layers[0], vm.ActiveLayer);
+        Assert.Equal((2, 5), (vm.SelectionStart, vm.SelectionEnd));
+
+        double width = vm.CellWidth;
+        window.MouseWheel(CellPoint(panel, vm, bottom, 1), new Vector(0, 2), RawInputModifiers.Control);
+        Assert.Equal(width + 4, vm.CellWidth);
+        window.Close();
+        vm.Dispose();
+    }
+
+    // ---- job 41: folders and groups ------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job41_The_Folder_Button_Folds_A_Group_On_The_Timeline_And_Ungroup_Takes_It_Apart()
+    {
+        var vm = new MainViewModel();
+        var a = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var b = vm.ActiveLayer;
+        var group = vm.Project.GroupNodes(new[] { a.Node, b.Node }, "Body"); // the node graph's Ctrl+G
+        var (window, panel) = ShowTimeline(vm);
+
+        Button FolderButton() => panel.GetVisualDescendants().OfType<Button>()
+            .First(x => x.IsVisible && x.DataContext is LayerRowViewModel { IsGroupRow: true } && Grid.GetColumn(x) == 4);
+        LayerRowViewModel GroupRow() => vm.Rows.Single(r => r.IsGroupRow);
+        Assert.Equal("▾", GroupRow().FolderGlyph);
+        Assert.Contains(vm.Rows, r => r.IsLayerRow && r.Layer == a);
+
+        FolderButton().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("▸", GroupRow().FolderGlyph);
+        Assert.DoesNotContain(vm.Rows, r => r.IsLayerRow && (r.Layer == a || r.Layer == b));
+
+        FolderButton().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(vm.Rows, r => r.IsLayerRow && r.Layer == a);
+
+        vm.Inspector.Inspect(group);
+        vm.Inspector.UngroupCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(vm.Rows, r => r.IsGroupRow);
+        Assert.False(vm.Project.Graph.IsAlive(group));
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job41_A_Group_Never_Spans_Two_Levels()
+    {
+        var vm = new MainViewModel();
+        var a = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var b = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var c = vm.ActiveLayer;
+        vm.Project.GroupNodes(new[] { a.Node, b.Node });
+
+        Assert.True(vm.Project.GroupNodes(new[] { b.Node, c.Node }).IsNone);
+        vm.Dispose();
+    }
+
+    // ---- job 42: the timeline's look ---------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job42_The_Look_Lays_Out_The_Grid_And_Is_Saved_In_The_Settings()
+    {
+        var vm = new MainViewModel();
+        vm.ResetTimelineLookCommand.Execute(null);
+
+        vm.FrameWidthSlider = 40;
+        vm.RowHeightSlider = 30;
+        vm.MajorEvery = 4;
+        vm.CelStyleIndex = 1;
+        vm.UseLayerColors = false;
+        vm.ShowDrawingNumbers = false;
+        vm.SetCelColorCommand.Execute("FF5BC0F8");
+        vm.ZoomTimeline(-1, vertical: true);                 // Ctrl+Shift+wheel: one notch shorter
+
+        Assert.Equal(new TimelineLook(40, 28, 4, (TimelineCelStyle)1, false, 0xFF5BC0F8, false), vm.Look);
+        Assert.All(vm.Rows, r => Assert.Equal(28, r.Height));
+        Assert.All(vm.FrameHeaders, h => Assert.Equal(40, h.Width));
+        Assert.Equal(vm.Look, SettingsService.Current.Timeline);
+        var next = new MainViewModel();                      // the next start reads it back
+        Assert.Equal(vm.Look, next.Look);
+        next.Dispose();
+
+        vm.ResetTimelineLookCommand.Execute(null);
+        Assert.Equal(new TimelineLook(), vm.Look);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job42_Out_Of_Range_Sizes_Clamp_And_A_Colour_That_Is_Not_Hex_Is_Ignored()
+    {
+        var vm = new MainViewModel();
+        vm.ResetTimelineLookCommand.Execute(null);
+
+        vm.FrameWidthSlider = 500;
+        vm.ZoomTimeline(-100, vertical: true);
+        vm.SetCelColorCommand.Execute("blue");
+
+        Assert.Equal(TimelineLook.MaxWidth, vm.CellWidth);
+        Assert.Equal(TimelineLook.MinHeight, vm.RowHeight);
+        Assert.Equal(TimelineLook.DefaultCelColor, vm.Look.CelColor);
+        vm.ResetTimelineLookCommand.Execute(null);
+        vm.Dispose();
+    }
+
+    // ---- jobs 43-45: playback ------------------------------------------------------------------
+
+    /// <summary>Plays through the frame requests the window would answer, one every 50 ms, for the given seconds.</summary>
+    private static void Tick(MainViewModel vm, ref Action<TimeSpan>? pending, double seconds, ref double clock)
+    {
+        for (double end = clock + seconds; clock < end - 1e-9 && pending is { } next; )
+        {
+            clock += 0.05;
+            pending = null;
+            next(TimeSpan.FromSeconds(clock));
+        }
+    }
+
+    [AvaloniaFact]
+    public void Job43_Play_Advances_At_The_Frame_Rate_Pause_Stops_And_The_Steps_Stay_Inside()
+    {
+        var vm = new MainViewModel();
+        Action<TimeSpan>? pending = null;
+        vm.RequestFrame = cb => pending = cb;
+        vm.AuthorFps = 12;
+        vm.OutputFps = 12;
+        double clock = 0;
+
+        vm.TogglePlayCommand.Execute(null);                  // Space
+        Assert.True(vm.IsPlaying);
+        Tick(vm, ref pending, 0.0, ref clock);
+        pending!(TimeSpan.FromSeconds(clock));               // the first tick sets the clock's zero
+        Tick(vm, ref pending, 1.0, ref clock);
+        Assert.InRange(vm.CurrentFrame, 10, 13);
+
+        vm.TogglePlayCommand.Execute(null);
+        Assert.False(vm.IsPlaying);
+        int stopped = vm.CurrentFrame;
+        Tick(vm, ref pending, 0.5, ref clock);
+        Assert.Equal(stopped, vm.CurrentFrame);
+
+        vm.FirstFrameCommand.Execute(null);                  // Home
+        vm.PreviousFrameCommand.Execute(null);
+        Assert.Equal(0, vm.CurrentFrame);
+        vm.NextFrameCommand.Execute(null);                   // →
+        Assert.Equal(1, vm.CurrentFrame);
+        vm.LastFrameCommand.Execute(null);                   // End
+        vm.NextFrameCommand.Execute(null);
+        Assert.Equal(vm.Project.FrameCount - 1, vm.CurrentFrame);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job44_The_Range_Bounds_First_Last_And_Play_And_Play_Loops_Inside_It()
+    {
+        var vm = new MainViewModel();
+        Action<TimeSpan>? pending = null;
+        vm.RequestFrame = cb => pending = cb;
+        vm.AuthorFps = 12;
+        vm.OutputFps = 12;
+        vm.LoopRange = true;
+        Assert.False(vm.ClearRangeCommand.CanExecute(null));
+
+        vm.SetFrame(3);
+        vm.SetRangeInCommand.Execute(null);                  // Shift+I
+        vm.SetFrame(8);
+        vm.SetRangeOutCommand.Execute(null);                 // Shift+O
+        Assert.Equal((3, 8), (vm.Range.Start, vm.Range.End));
+        vm.FirstFrameCommand.Execute(null);
+        Assert.Equal(3, vm.CurrentFrame);
+        vm.LastFrameCommand.Execute(null);
+        Assert.Equal(8, vm.CurrentFrame);
+
+        vm.SetFrame(15);
+        vm.PlayRangeCommand.Execute(null);                   // Shift+P starts at the range
+        Assert.Equal(3, vm.CurrentFrame);
+        double clock = 0;
+        pending!(TimeSpan.Zero);
+        for (int i = 0; i < 40; i++)
+        {
+            Tick(vm, ref pending, 0.05, ref clock);
+            Assert.InRange(vm.CurrentFrame, 3, 8);
+        }
+        vm.TogglePlayCommand.Execute(null);
+
+        vm.MoveRangeMarker(isStart: true, 20);               // the start marker dragged past the end stops at it
+        Assert.Equal(8, vm.RangeStart);
+        vm.ClearRangeCommand.Execute(null);
+        Assert.False(vm.HasRange);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job44_Without_Loop_Play_Stops_At_The_Ranges_End()
+    {
+        var vm = new MainViewModel();
+        Action<TimeSpan>? pending = null;
+        vm.RequestFrame = cb => pending = cb;
+        vm.AuthorFps = 12;
+        vm.OutputFps = 12;
+        vm.SetFrame(4);
+        vm.SetRangeOutCommand.Execute(null);                 // an out point alone: the range starts at 0
+        Assert.Equal((0, 4), (vm.Range.Start, vm.Range.End));
+        vm.LoopRange = false;
+
+        vm.PlayRangeCommand.Execute(null);
+        double clock = 0;
+        pending!(TimeSpan.Zero);
+        Tick(vm, ref pending, 1.5, ref clock);
+
+        Assert.False(vm.IsPlaying);
+        Assert.Equal(4, vm.CurrentFrame);
+        vm.LoopRange = true;
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job45_Play_Speed_Cycles_And_Half_Speed_Covers_Half_The_Frames()
+    {
+        var vm = new MainViewModel();
+        Assert.Equal("1×", vm.PlaySpeedText);
+        vm.CyclePlaySpeedCommand.Execute(null);
+        Assert.Equal("2×", vm.PlaySpeedText);
+        vm.CyclePlaySpeedCommand.Execute(null);
+        Assert.Equal("¼×", vm.PlaySpeedText);
+        vm.CyclePlaySpeedCommand.Execute(null);
+        Assert.Equal(0.5, vm.PlaySpeed);
+        Assert.Equal(Loc.F("tip.playspeed", "½×"), vm.PlaySpeedTip);
+
+        Action<TimeSpan>? pending = null;
+        vm.RequestFrame = cb => pending = cb;
+        vm.AuthorFps = 12;
+        vm.OutputFps = 12;
+        vm.TogglePlayCommand.Execute(null);
+        double clock = 0;
+        pending!(TimeSpan.Zero);
+        Tick(vm, ref pending, 1.0, ref clock);
+        Assert.InRange(vm.CurrentFrame, 4, 7);
+        vm.TogglePlayCommand.Execute(null);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job45_The_Fps_Menus_Set_The_Projects_Rates_And_Ignore_What_Is_Not_A_Number()
+    {
+        var vm = new MainViewModel();
+
+        vm.SetAuthorFpsCommand.Execute("24");
+        vm.SetOutputFpsCommand.Execute("12");
+        Assert.Equal((24, 12), (vm.Project.AuthorFps, vm.Project.OutputFps));
+        Assert.Equal(Loc.F("tl.fps", "12"), vm.FpsText);
+
+        vm.SetAuthorFpsCommand.Execute("fast");
+        vm.SetOutputFpsCommand.Execute("-5");
+        Assert.Equal((24, 12), (vm.Project.AuthorFps, vm.Project.OutputFps));
+        vm.Dispose();
+    }
+
+    // ---- job 46: onion skin ------------------------------------------------------------------
+
+    [AvaloniaFact]
+    public void Job46_The_Onion_Settings_Clamp_Pick_Colour_Pairs_And_Are_Saved()
+    {
+        var vm = new MainViewModel();
+        bool on = vm.OnionSkin;
+        vm.ToggleOnionCommand.Execute(null);                 // Ctrl+Shift+O
+        Assert.Equal(!on, vm.OnionSkin);
+
+        vm.OnionBefore = 3;
+        vm.OnionAfter = 9;                                   // at most five
+        vm.OnionOpacity = 0.01;                              // at least a tenth
+        vm.PickOnionColorsCommand.Execute("1");
+        vm.PickOnionColorsCommand.Execute("7");              // no such pair: kept
+
+        Assert.Equal((3, 5, 0.1), (vm.Onion.Before, vm.Onion.After, vm.Onion.Opacity));
+        Assert.Equal(OnionLook.ColorPairs[1], (vm.Onion.PreviousColor, vm.Onion.NextColor));
+        Assert.Equal("−3 / +5", vm.OnionText);
+        Assert.Equal(vm.Onion, SettingsService.Current.Onion);
+
+        vm.Onion = new OnionLook();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job46_The_Main_Windows_Canvas_Draws_With_The_Onion_Look_And_Morph_Options_Set()
+    {
+        var vm = new MainViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var canvas = window.FindControl<DrawingCanvasControl>("Canvas")!;
+
+        vm.OnionAfter = 4;
+        vm.PickOnionColorsCommand.Execute("2");
+        vm.Morph.Step = 3;
+
+        Assert.Equal(vm.Onion, canvas.OnionLook);
+        Assert.Equal(4, canvas.OnionLook.After);
+        Assert.Equal(3, canvas.MorphOptions.Step);
+        vm.Onion = new OnionLook();
     }
 }

@@ -211,6 +211,7 @@ public sealed partial class MainViewModel
         if (AdvanceFromSound()) return;
         _playPosition = Range.Wrap(
             _playPosition + _tickElapsed * Project.AuthorFps, Project.FrameCount, out var ended);
+        if (ended) _shownPosition = double.NaN; // the range's end is shown as it is, not glided past
         ShowPosition(_playPosition);
         if (ended) IsPlaying = false;
     }
