@@ -1007,4 +1007,31 @@ public class TimelineJobTests
         Assert.Equal(3, canvas.MorphOptions.Step);
         vm.Onion = new OnionLook();
     }
+
+    [AvaloniaFact]
+    public void Job32_The_Rows_Options_Button_Opens_The_Layer_Options_Whose_Delete_Removes_That_Layer()
+    {
+        var vm = new MainViewModel();
+        var bottom = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var top = vm.ActiveLayer;
+        var (window, panel) = ShowTimeline(vm);
+
+        var options = panel.GetVisualDescendants().OfType<Button>()
+            .First(b => b.IsVisible && Grid.GetColumn(b) == 7 && b.DataContext is LayerRowViewModel r && r.Layer == bottom);
+        options.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var name = options.GetVisualAncestors().OfType<Control>()
+            .First(c => Avalonia.Controls.Primitives.FlyoutBase.GetAttachedFlyout(c) is not null);
+        var flyout = (Flyout)Avalonia.Controls.Primitives.FlyoutBase.GetAttachedFlyout(name)!;
+        Assert.True(flyout.IsOpen);
+        var delete = ((StackPanel)flyout.Content!).Children.OfType<Button>().Last();
+        Assert.Equal(Loc.T("layer.options.delete"), delete.Content);
+        delete.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal(new[] { top }, vm.Project.Layers);
+        window.Close();
+        vm.Dispose();
+    }
 }
