@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Headless.XUnit;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
@@ -7,22 +6,10 @@ using SkiaSharp;
 
 namespace AppAnimation2d.Tests;
 
-/// <summary>Settings and the local store the colour and media jobs write go to a temp folder, never
-/// to the real HOME; set before anything reads them.</summary>
+/// <summary>The pictures the colour and media jobs import (settings and the store go to the temp folder
+/// FilesJobTests.cs names for the whole test assembly).</summary>
 internal static class MediaTestEnvironment
 {
-    public static readonly string Root = Path.Combine(Path.GetTempPath(), "a2d-media-tests-" + Environment.ProcessId);
-
-    [ModuleInitializer]
-    internal static void Init()
-    {
-        Directory.CreateDirectory(Root);
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(Root, "settings.json"));
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_STORE") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(Root, "store.db"));
-    }
-
     /// <summary>A small PNG: white, a red block on the left half, a blue block on the right.</summary>
     public static byte[] Picture(int width = 64, int height = 48)
     {

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -19,21 +18,6 @@ using AppAnimation2d.Core.Nodes;
 using AppAnimation2d.Rendering;
 
 namespace AppAnimation2d.Tests;
-
-static class NodesJobTestsSetup
-{
-    // The graph's theme and density go to the settings file, saved presets to the store: both to a temp folder.
-    [ModuleInitializer]
-    internal static void UseTempSettings()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "motloop-tests-" + Environment.ProcessId);
-        Directory.CreateDirectory(folder);
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(folder, "settings.json"));
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_STORE") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(folder, "store.db"));
-    }
-}
 
 // Jobs (JOBS.md 69-72): the Nodes panel over the editor's model, as the dock shows it: add a node from its Add
 // menu, connect two nodes by dragging a cable, group, enter the group and leave it by its breadcrumb, ungroup,

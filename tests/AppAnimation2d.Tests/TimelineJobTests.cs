@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -17,23 +16,6 @@ using AppAnimation2d.Core;
 using AppAnimation2d.Core.Nodes;
 
 namespace AppAnimation2d.Tests;
-
-/// <summary>Keeps the settings file and the local store the timeline's preferences and saved curves write to
-/// out of the real home, for every test of the assembly.</summary>
-internal static class TimelineTestHome
-{
-    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "motloop-tests-" + Environment.ProcessId);
-
-    [ModuleInitializer]
-    internal static void Init()
-    {
-        Directory.CreateDirectory(Folder);
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(Folder, "settings.json"));
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_STORE") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(Folder, "store.db"));
-    }
-}
 
 /// <summary>Jobs 31-46: layers, the timeline grid and playback, driven as the timeline's buttons, menus and keys
 /// drive the editor's view model (made as App makes it).</summary>
