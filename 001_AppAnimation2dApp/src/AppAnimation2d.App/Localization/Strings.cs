@@ -2658,5 +2658,14 @@ public static class Strings
             ["help.section.drawing"] = ("Dibujo", "Drawing"),
             ["help.section.timing"] = ("Tiempo y movimiento", "Timing and motion"),
             ["help.section.export"] = ("Exportar", "Export"),
+            ["diag.threads.label"] = ("Hilos", "Threads"),
+            ["ws.dialog.title"] = ("Espacio de trabajo", "Workspace"),
+            ["ws.menu.create"] = ("Guardar como espacio nuevo…", "Save as a new workspace…"),
+            ["ws.menu.update"] = ("Actualizar con la disposición actual", "Update with the current layout"),
+            ["ws.menu.restore"] = ("Restaurar los espacios de serie", "Restore the built-in workspaces"),
+            ["ws.menu.rename"] = ("Cambiar nombre…", "Rename…"),
+            ["ws.menu.duplicate"] = ("Duplicar…", "Duplicate…"),
+            ["ws.menu.delete"] = ("Eliminar", "Delete"),
+            ["ws.menu.reset"] = ("Restablecer", "Reset"),
         };
 }

@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Media.Imaging;
 using AppAnimation2d.App.Localization;
@@ -156,6 +157,56 @@ public sealed partial class MainWindow : Window
             workspaces.Apply(item);
             WorkspaceButton.Flyout?.Hide();
         }
+    }
+
+    private async Task<string?> AskWorkspaceNameAsync(string name)
+    {
+        WorkspaceButton.Flyout?.Hide();
+        var answer = await new NameDialog(Loc.T("ws.dialog.title"), Loc.T("ws.dialog.name"), name).ShowDialog<NameResult?>(this);
+        return answer?.Name;
+    }
+
+    /// <summary>The row a context-menu entry was opened on (the menu takes its row's data context).</summary>
+    private static WorkspaceViewModel.WorkspaceItem? WorkspaceOf(object? sender)
+        => (sender as MenuItem)?.DataContext as WorkspaceViewModel.WorkspaceItem
+           ?? (sender as MenuItem)?.FindLogicalAncestorOfType<ContextMenu>()?.PlacementTarget?.Tag as WorkspaceViewModel.WorkspaceItem;
+
+    private async void OnWorkspaceCreateClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel { Workspaces: { } spaces } && await AskWorkspaceNameAsync("") is { } name)
+            spaces.CreateFromCurrent(name);
+    }
+
+    private void OnWorkspaceUpdateClick(object? sender, RoutedEventArgs e)
+        => (DataContext as MainViewModel)?.Workspaces?.UpdateCurrent();
+
+    private void OnWorkspaceRestoreClick(object? sender, RoutedEventArgs e)
+        => (DataContext as MainViewModel)?.Workspaces?.RestoreBuiltIns();
+
+    private async void OnWorkspaceRenameClick(object? sender, RoutedEventArgs e)
+    {
+        if (WorkspaceOf(sender) is { } item && DataContext is MainViewModel { Workspaces: { } spaces }
+            && await AskWorkspaceNameAsync(item.Name) is { } name)
+            spaces.Rename(item, name);
+    }
+
+    private async void OnWorkspaceDuplicateClick(object? sender, RoutedEventArgs e)
+    {
+        if (WorkspaceOf(sender) is { } item && DataContext is MainViewModel { Workspaces: { } spaces }
+            && await AskWorkspaceNameAsync(item.Name) is { } name)
+            spaces.Duplicate(item, name);
+    }
+
+    private void OnWorkspaceDeleteClick(object? sender, RoutedEventArgs e)
+    {
+        if (WorkspaceOf(sender) is { } item)
+            (DataContext as MainViewModel)?.Workspaces?.Delete(item);
+    }
+
+    private void OnWorkspaceResetClick(object? sender, RoutedEventArgs e)
+    {
+        if (WorkspaceOf(sender) is { } item)
+            (DataContext as MainViewModel)?.Workspaces?.ResetBuiltIn(item);
     }
 
     /// <summary>Subscribes one handler on the model and remembers how to unsubscribe it.</summary>

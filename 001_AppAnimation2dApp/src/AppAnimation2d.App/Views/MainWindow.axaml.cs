@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.App.Views.Panels;
 
@@ -94,6 +95,18 @@ public sealed partial class MainWindow : Window
         label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("AppTextBrush"));
         label.TextTrimming = TextTrimming.CharacterEllipsis;
         button.Content = label;
+
+        // Right click: the workspace's own commands (WorkspaceViewModel "wired to the context menu").
+        var rename = new MenuItem { Header = Loc.T("ws.menu.rename") };
+        rename.Click += OnWorkspaceRenameClick;
+        var duplicate = new MenuItem { Header = Loc.T("ws.menu.duplicate") };
+        duplicate.Click += OnWorkspaceDuplicateClick;
+        var delete = new MenuItem { Header = Loc.T("ws.menu.delete") };
+        delete.Click += OnWorkspaceDeleteClick;
+        var reset = new MenuItem { Header = Loc.T("ws.menu.reset") };
+        reset.Bind(Visual.IsVisibleProperty, new Binding("CanReset"));
+        reset.Click += OnWorkspaceResetClick;
+        button.ContextMenu = new ContextMenu { ItemsSource = new[] { rename, duplicate, delete, reset } };
 
         return button;
     }

@@ -366,7 +366,7 @@ public sealed partial class TourLayer : UserControl
     private void OnMoreClick(object? sender, RoutedEventArgs e)
     {
         var step = _cursor.Step;
-        string section = step.HelpSection is { } help ? "#" + Loc.T(help) : "";
+        string section = step.HelpSection is { } help ? "#" + AppAnimation2d.Core.Help.HelpText.Anchor(Loc.T(help)) : "";
         _host?.ShowHelp(step.Help + section);
     }
 

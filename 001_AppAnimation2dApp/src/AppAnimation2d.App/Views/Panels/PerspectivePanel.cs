@@ -73,12 +73,12 @@ public sealed partial class PerspectivePanel : UserControl
         });
 
         var header = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 12.5, TextWrapping = TextWrapping.Wrap };
-        header.Bind(TextBlock.TextProperty, new Binding("Header"));
+        header.Bind(TextBlock.TextProperty, new Binding("Owner"));
         header.Bind(TextBlock.ForegroundProperty, header.GetResourceObservable("AppInfoBrush"));
         root.Children.Add(header);
 
         var headerHelp = new TextBlock();
-        headerHelp.Bind(TextBlock.TextProperty, new Binding("HelpText"));
+        headerHelp.Bind(TextBlock.TextProperty, new Binding("Summary"));
         headerHelp.Classes.Add("help");
         root.Children.Add(headerHelp);
 
@@ -112,7 +112,7 @@ public sealed partial class PerspectivePanel : UserControl
         box.Bind(Visual.IsVisibleProperty, new Binding("HasBox"));
 
         var info = new TextBlock { FontSize = 11.5 };
-        info.Bind(TextBlock.TextProperty, new Binding("BoxInfo"));
+        info.Bind(TextBlock.TextProperty, new Binding("BoxKindText"));
         info.Bind(TextBlock.ForegroundProperty, info.GetResourceObservable("AppInfoBrush"));
         box.Children.Add(info);
 
@@ -146,18 +146,18 @@ public sealed partial class PerspectivePanel : UserControl
         grid.Children.Add(RowValue(3, "BoxSize", "{0:0}"));
 
         grid.Children.Add(RowLabel("persp.box.lens", 4, "tip.persp.box.lens"));
-        grid.Children.Add(RowSlider(4, 12, 200, "BoxLens"));
-        grid.Children.Add(RowValue(4, "BoxLens", "{0:0} mm"));
+        grid.Children.Add(RowSlider(4, 12, 200, "BoxLensMm"));
+        grid.Children.Add(RowValue(4, "BoxLensMm", "{0:0} mm"));
 
         box.Children.Add(grid);
 
         var lensHelp = new TextBlock();
-        lensHelp.Bind(TextBlock.TextProperty, new Binding("BoxLensHelp"));
+        lensHelp.Bind(TextBlock.TextProperty, new Binding("BoxLensText"));
         lensHelp.Classes.Add("help");
         box.Children.Add(lensHelp);
 
         box.Children.Add(LocalizedCheckBox("persp.box.fisheye", "BoxFisheye", "tip.persp.box.fisheye"));
-        box.Children.Add(LocalizedCheckBox("persp.box.follows", "BoxFollows", "tip.persp.box.follows"));
+        box.Children.Add(LocalizedCheckBox("persp.box.follows", "BoxFollowsCamera", "tip.persp.box.follows"));
 
         var release = WideButton("persp.box.release", "ReleaseBoxCommand");
         Localize(release, ToolTip.TipProperty, "tip.persp.box.release");
@@ -172,13 +172,13 @@ public sealed partial class PerspectivePanel : UserControl
         var body = new StackPanel { Spacing = 6 };
 
         var visible = new ToggleSwitch();
-        visible.Bind(ToggleButton.IsCheckedProperty, new Binding("IsGuideVisible"));
+        visible.Bind(ToggleButton.IsCheckedProperty, new Binding("Visible"));
         Localize(visible, ToggleSwitch.OnContentProperty, "persp.visible");
         Localize(visible, ToggleSwitch.OffContentProperty, "persp.hidden");
         body.Children.Add(visible);
 
         var magnet = new ToggleSwitch();
-        magnet.Bind(ToggleButton.IsCheckedProperty, new Binding("IsMagnetEnabled"));
+        magnet.Bind(ToggleButton.IsCheckedProperty, new Binding("Snap"));
         Localize(magnet, ToggleSwitch.OnContentProperty, "persp.magnet.on");
         Localize(magnet, ToggleSwitch.OffContentProperty, "persp.magnet.off");
         Localize(magnet, ToolTip.TipProperty, "tip.persp.magnet");
@@ -189,19 +189,19 @@ public sealed partial class PerspectivePanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
             ColumnSpacing = 8,
         };
-        strength.Bind(InputElement.IsEnabledProperty, new Binding("IsMagnetEnabled"));
+        strength.Bind(InputElement.IsEnabledProperty, new Binding("Snap"));
         Localize(strength, ToolTip.TipProperty, "tip.persp.strength");
         strength.Children.Add(RowLabel("persp.strength", 0, null));
-        strength.Children.Add(RowSlider(0, 0, 100, "MagnetStrength"));
-        strength.Children.Add(RowValue(0, "MagnetStrength", "{0:0} %"));
+        strength.Children.Add(RowSlider(0, 0, 100, "StrengthPercent"));
+        strength.Children.Add(RowValue(0, "StrengthPercent", "{0:0} %"));
         body.Children.Add(strength);
 
-        var pressure = LocalizedCheckBox("persp.pressure", "UsePressure", "tip.persp.pressure");
-        pressure.Bind(InputElement.IsEnabledProperty, new Binding("IsMagnetEnabled"));
+        var pressure = LocalizedCheckBox("persp.pressure", "PressureFrees", "tip.persp.pressure");
+        pressure.Bind(InputElement.IsEnabledProperty, new Binding("Snap"));
         body.Children.Add(pressure);
 
         var section = Section(body);
-        section.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveGuide"));
+        section.Bind(InputElement.IsEnabledProperty, new Binding("HasGuide"));
         return section;
     }
 
@@ -219,14 +219,14 @@ public sealed partial class PerspectivePanel : UserControl
         };
 
         grid.Children.Add(RowLabel("persp.opacity", 0, null));
-        grid.Children.Add(RowSlider(0, 5, 100, "GuideOpacity"));
-        grid.Children.Add(RowValue(0, "GuideOpacity", "{0:0} %"));
+        grid.Children.Add(RowSlider(0, 5, 100, "OpacityPercent"));
+        grid.Children.Add(RowValue(0, "OpacityPercent", "{0:0} %"));
 
         grid.Children.Add(RowLabel("persp.density", 1, "tip.persp.density"));
-        var density = RowSlider(1, 4, 96, "LineDensity");
+        var density = RowSlider(1, 4, 96, "Density");
         Localize(density, ToolTip.TipProperty, "tip.persp.density");
         grid.Children.Add(density);
-        grid.Children.Add(RowValue(1, "LineDensity", "{0:0}"));
+        grid.Children.Add(RowValue(1, "Density", "{0:0}"));
 
         body.Children.Add(grid);
 
@@ -237,7 +237,7 @@ public sealed partial class PerspectivePanel : UserControl
         body.Children.Add(colors);
 
         var section = Section(body);
-        section.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveGuide"));
+        section.Bind(InputElement.IsEnabledProperty, new Binding("HasGuide"));
         return section;
     }
 
@@ -253,10 +253,10 @@ public sealed partial class PerspectivePanel : UserControl
         };
         horizon.Bind(Visual.IsVisibleProperty, new Binding("!IsIsometric"));
         horizon.Children.Add(RowLabel("persp.horizon", 0, "tip.persp.horizon"));
-        horizon.Children.Add(RowSlider(0, -45, 45, "HorizonAngle"));
+        horizon.Children.Add(RowSlider(0, -45, 45, "Horizon"));
         var resetHorizon = new Button { MinWidth = 48, Padding = new Thickness(4, 2) };
         Grid.SetColumn(resetHorizon, 2);
-        resetHorizon.Bind(ContentControl.ContentProperty, new Binding("HorizonAngle") { StringFormat = "{0:0.#}°" });
+        resetHorizon.Bind(ContentControl.ContentProperty, new Binding("Horizon") { StringFormat = "{0:0.#}°" });
         resetHorizon.Bind(Button.CommandProperty, new Binding("ResetHorizonCommand"));
         Localize(resetHorizon, ToolTip.TipProperty, "tip.persp.horizon.reset");
         horizon.Children.Add(resetHorizon);
@@ -278,7 +278,7 @@ public sealed partial class PerspectivePanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("76,*,Auto"),
             ColumnSpacing = 8,
         };
-        radius.Bind(Visual.IsVisibleProperty, new Binding("HasRadius"));
+        radius.Bind(Visual.IsVisibleProperty, new Binding("IsFisheye"));
         radius.Children.Add(RowLabel("persp.radius", 0, "tip.persp.radius"));
         var radiusSlider = new Slider { Minimum = 50 };
         radiusSlider.Bind(RangeBase.MaximumProperty, new Binding("RadiusMax"));
@@ -301,7 +301,7 @@ public sealed partial class PerspectivePanel : UserControl
         body.Children.Add(WideButton("persp.clear", "ClearCommand"));
 
         var section = Section(body);
-        section.Bind(Visual.IsVisibleProperty, new Binding("HasActiveGuide"));
+        section.Bind(Visual.IsVisibleProperty, new Binding("HasGuide"));
         return section;
     }
 
@@ -316,7 +316,7 @@ public sealed partial class PerspectivePanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             ColumnSpacing = 6,
         };
-        save.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveGuide"));
+        save.Bind(InputElement.IsEnabledProperty, new Binding("HasGuide"));
 
         var name = new TextBox();
         name.Bind(TextBox.TextProperty, new Binding("PresetName"));

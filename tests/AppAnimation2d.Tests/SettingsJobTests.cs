@@ -1,0 +1,184 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using AppAnimation2d.App.Localization;
+using AppAnimation2d.App.Services;
+using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.Core;
+
+namespace AppAnimation2d.Tests;
+
+/// <summary>The settings, store and usage-data files of the test run live in a temp folder, never under the
+/// real HOME (set before SettingsService, AppStore or TelemetryService first read them).</summary>
+internal static class TestFiles
+{
+    public static readonly string Folder = Path.Combine(Path.GetTempPath(), "appanimation2d-tests-" + Environment.ProcessId);
+
+    public static string SettingsPath => Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS")!;
+
+    [ModuleInitializer]
+    internal static void Redirect()
+    {
+        Directory.CreateDirectory(Folder);
+        foreach (var (name, file) in new[]
+                 {
+                     ("APPANIMATION2D_SETTINGS", "settings.json"),
+                     ("APPANIMATION2D_STORE", "store.db"),
+                     ("APPANIMATION2D_TELEMETRY", "telemetry.json"),
+                 })
+        {
+            if (Environment.GetEnvironmentVariable(name) is null)
+                Environment.SetEnvironmentVariable(name, Path.Combine(Folder, file));
+        }
+    }
+}
+
+// Jobs: Preferences (every section saved to settings.json and read back at the next start), the keyboard
+// shortcuts (change, conflict, reset, export and import), the theme and the colour roles.
+public class SettingsJobTests
+{
+    [AvaloniaFact]
+    public async Task Preferences_EverySectionIsSaved_AndReadBackAtTheNextStart()
+    {
+        SettingsService.Load();
+        var before = SettingsService.Current;
+        var prefs = new PreferencesViewModel("interface");
+        Assert.True(prefs.IsInterface);
+
+        prefs.InterfaceScale = 1.25;              // interface
+        prefs.ShowTooltips = !before.ShowTooltips;
+        prefs.SectionIndex = 2;                   // drawing
+        Assert.True(prefs.IsDrawing);
+        prefs.BrushSize = 17;
+        prefs.RasterHardness = 0.4;
+        prefs.SectionIndex = 3;                   // playback
+        prefs.OutputFps = 25;
+        prefs.LoopPlayback = !before.LoopPlayback;
+        prefs.SectionIndex = 4;                   // performance
+        prefs.ProfileIndex = (int)PerformanceProfile.Lightweight;
+        prefs.ShowDiagnosticsOnStart = !before.ShowDiagnosticsOnStart;
+        prefs.Dispose();                          // closing flushes the pending save
+        await SettingsService.SaveAsync();
+
+        var onDisk = await new SettingsStore(TestFiles.SettingsPath).LoadAsync();
+        Assert.Equal(1.25, onDisk.InterfaceScale);
+        Assert.Equal(!before.ShowTooltips, onDisk.ShowTooltips);
+        Assert.Equal(17, onDisk.BrushSize);
+        Assert.Equal(0.4, onDisk.RasterHardness);
+        Assert.Equal(25, onDisk.OutputFps);
+        Assert.Equal(!before.LoopPlayback, onDisk.LoopPlayback);
+        Assert.Equal(PerformanceProfile.Lightweight, onDisk.Profile);
+        Assert.Equal(!before.ShowDiagnosticsOnStart, onDisk.ShowDiagnosticsOnStart);
+
+        // The next start reads the file once; the window shows what was saved.
+        SettingsService.Load();
+        var again = new PreferencesViewModel();
+        Assert.True(again.IsKeyboard);
+        Assert.Equal(1.25, again.InterfaceScale);
+        Assert.Equal(17, again.BrushSize);
+        Assert.Equal(25, again.OutputFps);
+        Assert.Equal((int)PerformanceProfile.Lightweight, again.ProfileIndex);
+        again.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Shortcut_TakenKey_IsOfferedToMove_DiscardKeepsBoth_TakeMovesIt_ResetGivesItBack()
+    {
+        var service = ShortcutService.Current;
+        service.ResetAll();
+        var prefs = new PreferencesViewModel();
+        var eraser = prefs.Rows.Single(r => r.Id == "tool.eraser");
+
+        // B is the brush's: the capture is refused and offered as a move.
+        prefs.BeginCapture(eraser);
+        prefs.Capture("B");
+        Assert.Equal("E", service.TextFor("tool.eraser"));
+        Assert.Equal("B", service.TextFor("tool.brush"));
+        Assert.NotEmpty(eraser.ConflictWith);
+
+        prefs.DiscardConflict();
+        Assert.Empty(eraser.ConflictWith);
+        Assert.Equal("E", service.TextFor("tool.eraser"));
+        Assert.Equal("B", service.TextFor("tool.brush"));
+
+        prefs.BeginCapture(eraser);
+        prefs.Capture("B");
+        prefs.TakeFromOther();
+        Assert.Equal("B", service.TextFor("tool.eraser"));
+        Assert.Equal("", service.TextFor("tool.brush"));
+        Assert.True(prefs.HasChanges);
+
+        // A free key is taken at once.
+        var brush = prefs.Rows.Single(r => r.Id == "tool.brush");
+        prefs.BeginCapture(brush);
+        prefs.Capture("Shift+Z");
+        Assert.Equal("Shift+Z", service.TextFor("tool.brush"));
+
+        prefs.Reset(eraser);
+        Assert.Equal("E", service.TextFor("tool.eraser"));
+        prefs.ResetAllCommand.Execute(null);
+        Assert.Equal("B", service.TextFor("tool.brush"));
+        Assert.False(prefs.HasChanges);
+        prefs.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Shortcuts_ExportThenImport_BringsTheBindingsBack_AndAFileOfAnotherKindIsRefused()
+    {
+        var service = ShortcutService.Current;
+        service.ResetAll();
+        var prefs = new PreferencesViewModel();
+        var file = Path.Combine(TestFiles.Folder, "shortcuts.json");
+        service.Set("tool.eraser", "Z");
+        await prefs.ExportAsync(file);
+        Assert.True(File.Exists(file));
+
+        service.ResetAll();
+        Assert.Equal("E", service.TextFor("tool.eraser"));
+        await prefs.ImportAsync(file);
+        Assert.Equal("Z", service.TextFor("tool.eraser"));
+        Assert.Equal(Loc.T("prefs.saved"), prefs.Status);
+
+        var other = Path.Combine(TestFiles.Folder, "not-shortcuts.json");
+        await File.WriteAllTextAsync(other, "{\"Version\":1,\"Name\":\"a project\"}");
+        await prefs.ImportAsync(other);
+        Assert.Equal(Loc.T("prefs.import.error"), prefs.Status);
+        Assert.Equal("Z", service.TextFor("tool.eraser"));
+
+        service.ResetAll();
+        prefs.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Theme_LightAndBack_ThePanelThemeAndAColourRole_AreKeptAndReset()
+    {
+        SettingsService.Load();
+        var prefs = new PreferencesViewModel("interface");
+        prefs.ThemeIndex = 1; // light
+        Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);
+        Assert.Equal("light", SettingsService.Current.Theme);
+        prefs.ThemeIndex = 0;
+        Assert.Equal(ThemeVariant.Dark, Application.Current.RequestedThemeVariant);
+        prefs.Dispose();
+
+        // One panel drawn in the other theme; "" follows the app again.
+        AppAppearance.SetPanelTheme("timeline", "light");
+        Assert.Equal(ThemeVariant.Light, AppAppearance.PanelVariant("timeline"));
+        AppAppearance.SetPanelTheme("timeline", "");
+        Assert.Null(AppAppearance.PanelVariant("timeline"));
+
+        // A colour role: a typed colour is kept in the settings, a wrong one is refused, Reset gives the default.
+        AppTheme.Initialize();
+        var role = new ThemeRoleViewModel(ThemeRole.KeyMotion);
+        role.Hex = "#FF00FF";
+        Assert.True(role.IsCustom);
+        Assert.Equal(0xFFFF00FFu, AppTheme.Colors.Get("key.motion"));
+        Assert.Equal(0xFFFF00FFu, SettingsService.Current.ThemeColors!["key.motion"]);
+        role.Hex = "not a colour";
+        Assert.Equal(0xFFFF00FFu, AppTheme.Colors.Get("key.motion"));
+        role.ResetCommand.Execute(null);
+        Assert.False(role.IsCustom);
+        Assert.Equal(ThemeColors.DefaultOf("key.motion"), AppTheme.Colors.Get("key.motion"));
+    }
+}
