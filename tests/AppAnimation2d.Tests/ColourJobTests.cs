@@ -7,7 +7,7 @@ using SkiaSharp;
 namespace AppAnimation2d.Tests;
 
 /// <summary>The pictures the colour and media jobs import (settings and the store go to the temp folder
-/// FilesJobTests.cs names for the whole test assembly).</summary>
+/// SettingsJobTests.cs names for the whole test assembly).</summary>
 internal static class MediaTestEnvironment
 {
     /// <summary>A small PNG: white, a red block on the left half, a blue block on the right.</summary>

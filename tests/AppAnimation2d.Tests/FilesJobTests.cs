@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -19,20 +18,6 @@ namespace AppAnimation2d.Tests;
 
 // Jobs: project and files, recovery (issue 16). Each goes through MainViewModel as App makes it
 // (`new MainViewModel()`), its ProjectService and the windows those open over the main window.
-
-/// <summary>Where the program keeps its settings and store during the tests: a temp folder, never the real HOME.</summary>
-internal static class FilesJobHome
-{
-    [ModuleInitializer]
-    internal static void KeepOffTheRealHome()
-    {
-        var home = Directory.CreateTempSubdirectory("motloop-tests").FullName;
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(home, "settings.json"));
-        if (Environment.GetEnvironmentVariable("APPANIMATION2D_STORE") is null)
-            Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(home, "store.db"));
-    }
-}
 
 /// <summary>The desktop lifetime App runs under, naming the main window the dialogs open over.</summary>
 public class FilesDesktopLifetime : DispatchProxy
