@@ -271,6 +271,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         OnPropertyChanged(nameof(SelectedLayerCount));
         OnPropertyChanged(nameof(CompanionLayers));
+        JoinSelectedCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>Pulls the cel rows in from a tree selection, so clicking a node
