@@ -16,7 +16,7 @@ public enum ArtLayer : byte
 {
     Line, Color, Detail, Underlay, Tone,
     // Other names the callers use for the same layers.
-    Outline = Line, Drawing = Line, ColorMatte = Color, BackgroundColor = Underlay, Shade = Tone, Shadows = Tone,
+    Outline = Line, Drawing = Line, ColorMatte = Color, BackgroundColor = Tone, Shade = Tone, Shadows = Tone,
     BottomLine = Tone,
 }
 
