@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using AppAnimation2d.App.Controls;
@@ -79,5 +80,27 @@ public class CanvasViewJobTests
         vm.CommandFor("view.rotate.reset")!.Execute(null);
         window.UpdateLayout();
         Assert.Null(canvas.RenderTransform);
+    }
+
+    // Job 27: the shading options show where the canvas shades, on the Tone art, and not on the others.
+    [AvaloniaFact]
+    public void ShadingOptions_ShowWithTheBrushOnTheToneArt_Only()
+    {
+        var vm = new MainViewModel { Tool = ToolKind.Brush };
+        var panel = new AppAnimation2d.App.Views.Panels.ToolOptionsPanel { DataContext = vm };
+        var window = new Window { Content = panel };
+        window.Show();
+        var shadow = panel.GetLogicalDescendants().OfType<RadioButton>()
+            .First(r => r.GroupName == "shademode");
+
+        vm.SetDrawArt(ArtLayer.Tone);
+        window.UpdateLayout();
+        Assert.True(shadow.IsEffectivelyVisible);
+        foreach (var art in new[] { ArtLayer.Line, ArtLayer.Color, ArtLayer.Underlay })
+        {
+            vm.SetDrawArt(art);
+            window.UpdateLayout();
+            Assert.False(shadow.IsEffectivelyVisible);
+        }
     }
 }
