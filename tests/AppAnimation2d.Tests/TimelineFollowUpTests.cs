@@ -1,0 +1,90 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AppAnimation2d.App.Localization;
+using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views.Panels;
+using AppAnimation2d.Core;
+
+namespace AppAnimation2d.Tests;
+
+/// <summary>Follow-ups to jobs 37 and 41 found by running them in the program: what the Feel panel shows as
+/// chosen, the group row's fold arrow, and the Inspector's ungroup button.</summary>
+public class TimelineFollowUpTests
+{
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 1200, Height = 900, Content = content };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static Button ButtonFor(Control root, object dataContext) => root.GetVisualDescendants().OfType<Button>()
+        .First(b => b.IsVisible && b.Classes.Contains("feelcard") && ReferenceEquals(b.DataContext, dataContext));
+
+    [AvaloniaFact]
+    public void Job37_The_Feel_Panel_Shows_The_Picked_Curve_And_Channel_As_Chosen()
+    {
+        var vm = new MainViewModel();
+        var layer = vm.ActiveLayer;
+        layer.SetKey(0, 0, 0);
+        layer.SetKey(8, 100, 0);
+        vm.SetFrame(0);
+        vm.Inspector.Inspect(layer.Node);
+        var feel = vm.Inspector.Feel;
+        var panel = new FeelPanel { DataContext = feel };
+        panel.Resources["AppAccentWashBrush"] = Brushes.Gold;   // the theme's wash for a chosen card
+        var window = Show(panel);
+
+        var picked = feel.Cards.First(c => c.Curve != layer.KeyAt(0)!.CurveOf(MotionChannel.X));
+        var other = feel.Cards.First(c => c != picked);
+        feel.Pick(picked);
+        Dispatcher.UIThread.RunJobs();
+
+        var chosen = Colors.Gold;
+        Color? Look(object item) => (ButtonFor(panel, item).Background as ISolidColorBrush)?.Color;
+        Assert.Equal(chosen, Look(picked));
+        Assert.NotEqual(chosen, Look(other));
+        Assert.Equal(chosen, Look(feel.Channels.First(c => c.IsSelected)));
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job41_A_Group_Row_Shows_Its_Fold_Arrow_Alone_And_The_Inspectors_Ungroup_Button_Says_Ungroup()
+    {
+        var vm = new MainViewModel();
+        var a = vm.ActiveLayer;
+        vm.AddLayerCommand.Execute(null);
+        var group = vm.Project.GroupNodes(new[] { a.Node, vm.ActiveLayer.Node }, "Body");
+        var timeline = new TimelinePanel { DataContext = vm };
+        var window = Show(timeline);
+
+        // column 4 of a group row holds the fold arrow; the kind mark stays for the other structure rows
+        var groupRow = vm.Rows.Single(r => r.IsGroupRow);
+        var marks = timeline.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => Grid.GetColumn(t) == 4 && t.Parent is Grid && ReferenceEquals(t.DataContext, groupRow)).ToList();
+        Assert.NotEmpty(marks);
+        Assert.All(marks, t => Assert.False(t.IsVisible));
+        Assert.Contains(timeline.GetVisualDescendants().OfType<Button>(),
+            b => b.IsVisible && Grid.GetColumn(b) == 4 && ReferenceEquals(b.DataContext, groupRow));
+        window.Close();
+
+        vm.Inspector.Inspect(group);
+        var inspector = new InspectorView { DataContext = vm.Inspector };
+        window = Show(inspector);
+        var ungroup = inspector.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.IsVisible && ReferenceEquals(b.Command, vm.Inspector.UngroupCommand));
+        Assert.Equal(Loc.T("node.ctx.ungroup"), ungroup.Content);
+
+        ungroup.Command!.Execute(ungroup.CommandParameter);   // what the button's click runs
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(vm.Project.Graph.IsAlive(group));
+        window.Close();
+        vm.Dispose();
+    }
+}
