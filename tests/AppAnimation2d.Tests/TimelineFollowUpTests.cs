@@ -55,6 +55,21 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
+    public void Job39_The_Morph_Options_Show_No_Unfilled_Placeholder()
+    {
+        var vm = new MainViewModel();
+        vm.Tool = ToolKind.Morph;
+        var options = new ToolOptionsPanel { DataContext = vm };
+        var window = Show(options);
+
+        var shown = options.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).ToList();
+        Assert.Contains(shown, t => t.Text == Loc.T("morph.steps"));
+        Assert.DoesNotContain(shown, t => t.Text?.Contains("{0}") == true);
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void Job41_A_Group_Row_Shows_Its_Fold_Arrow_Alone_And_The_Inspectors_Ungroup_Button_Says_Ungroup()
     {
         var vm = new MainViewModel();

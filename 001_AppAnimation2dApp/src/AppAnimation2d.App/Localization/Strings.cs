@@ -2697,5 +2697,7 @@ public static class Strings
             ["options.shade.deep"] = ("Sombra honda", "Deep shadow"),
             ["options.shade.warm"] = ("Luz cálida", "Warm light"),
             ["options.shade.cut"] = ("Línea de corte", "Cut line"),
+            // Timeline follow-up: the morph options' caption
+            ["morph.steps"] = ("Pasos", "Steps"),
         };
 }
