@@ -2706,5 +2706,7 @@ public static class Strings
             ["ws.menu.duplicate"] = ("Duplicar…", "Duplicate…"),
             ["ws.menu.delete"] = ("Eliminar", "Delete"),
             ["ws.menu.reset"] = ("Restablecer", "Reset"),
+            // Timeline follow-up: the morph options' caption
+            ["morph.steps"] = ("Pasos", "Steps"),
         };
 }
