@@ -32,7 +32,7 @@ internal static class MediaTestEnvironment
 public class ColourJobTests
 {
     [AvaloniaFact]
-    public async Task Palette_panel_makes_a_palette_adds_harmony_and_a_variant_and_saves_it_to_the_library()
+    public void Palette_panel_makes_a_palette_adds_harmony_and_a_variant_and_saves_it_to_the_library()
     {
         var vm = new MainViewModel();
         var colors = vm.Colors;
@@ -49,7 +49,8 @@ public class ColourJobTests
         colors.NewVariantCommand.Execute(null);
         Assert.Equal(2, vm.Project.Palettes.Palettes.Count);
 
-        await colors.SaveToLibraryCommand.ExecuteAsync(null);
+        // The library takes it at once; the file write goes on behind (not awaited: other tests' saves share its lock).
+        _ = colors.SaveToLibraryCommand.ExecuteAsync(null);
         Assert.Equal(saved + 1, SettingsService.Current.SavedPalettes!.Length);
         Assert.Equal(colors.CurrentPalette!.Swatches.Count, SettingsService.Current.SavedPalettes[^1].Colors.Length);
         vm.Dispose();

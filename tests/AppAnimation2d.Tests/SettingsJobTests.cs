@@ -59,8 +59,8 @@ public class SettingsJobTests
         prefs.ProfileIndex = (int)PerformanceProfile.Lightweight;
         prefs.ShowDiagnosticsOnStart = !before.ShowDiagnosticsOnStart;
         prefs.Dispose();                          // closing flushes the pending save
-        await SettingsService.SaveAsync();
 
+        await FilesJob.Until(() => File.Exists(TestFiles.SettingsPath) && File.ReadAllText(TestFiles.SettingsPath).Contains("1.25"));
         var onDisk = await new SettingsStore(TestFiles.SettingsPath).LoadAsync();
         Assert.Equal(1.25, onDisk.InterfaceScale);
         Assert.Equal(!before.ShowTooltips, onDisk.ShowTooltips);
