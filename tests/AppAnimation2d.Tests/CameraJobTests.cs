@@ -19,14 +19,6 @@ namespace AppAnimation2d.Tests;
 // several cameras and cuts); camera move presets and shake; perspective guides and the snapping magnet.
 public class CameraJobTests
 {
-    static CameraJobTests()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "camerajobtests-" + Environment.ProcessId);
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(dir, "settings.json"));
-        Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(dir, "store.db"));
-    }
-
     [AvaloniaFact]
     public void Camera_AddedOnce_KeyedEasedAndFitted_AndSeenThrough()
     {

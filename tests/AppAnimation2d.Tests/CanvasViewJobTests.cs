@@ -17,17 +17,10 @@ namespace AppAnimation2d.Tests;
 // Job 30 (issue 17): the canvas view turned by the view model, as the main window joins canvas and viewport.
 public class CanvasViewJobTests
 {
-    static CanvasViewJobTests()
-    {
-        var home = Path.Combine(Path.GetTempPath(), "canvas-view-job-tests");
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(home, "settings.json"));
-    }
-
     [AvaloniaFact]
     public void RotateRight_TurnsTheSheetAboutItsCentre_AndAStrokeLandsUnderThePointer()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
         var vm = new MainViewModel();
         var window = new MainWindow { DataContext = vm };

@@ -28,20 +28,13 @@ public class DrawingJobTests
     private const uint Ink = 0xFF000000;
     private const uint Red = 0xFFFF0000;
 
-    static DrawingJobTests()
-    {
-        // The main window reads and writes its settings; keep them out of the real HOME.
-        var home = Path.Combine(Path.GetTempPath(), "drawing-job-tests");
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(home, "settings.json"));
-    }
-
     // ------------------------------------------------------------------ helpers
 
     /// <summary>The main window as the App starts it, with its canvas and model.</summary>
     private static (MainWindow Window, MainViewModel Vm, DrawingCanvasControl Canvas) Start()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
+        SettingsService.Set(s => s with { TourOffered = true }); // answered at an earlier start: no card over the sheet
         ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
         var vm = new MainViewModel();
         var window = new MainWindow { DataContext = vm };

@@ -56,7 +56,7 @@ internal static class FilesJob
     /// the window set as the lifetime's main window.</summary>
     public static (MainWindow Window, MainViewModel Vm) Start()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         Loc.Instance.SetPreference(SettingsService.Current.Language);
         ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
         var vm = new MainViewModel();
@@ -83,7 +83,7 @@ internal static class FilesJob
     /// <summary>The dialog of type <typeparamref name="T"/> shown over <paramref name="owner"/>.</summary>
     public static async Task<T> Dialog<T>(Window owner) where T : Window
     {
-        for (int i = 0; i < 300; i++)
+        for (int i = 0; i < 1000; i++)
         {
             Dispatcher.UIThread.RunJobs();
             if (owner.OwnedWindows.OfType<T>().FirstOrDefault(w => w.IsVisible) is { } dialog) return dialog;
@@ -105,7 +105,7 @@ internal static class FilesJob
 
     public static async Task Until(Func<bool> done)
     {
-        for (int i = 0; i < 100 && !done(); i++)
+        for (int i = 0; i < 500 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);

@@ -14,6 +14,8 @@ using AppAnimation2d.App.Views;
 using AppAnimation2d.Core;
 
 [assembly: AvaloniaTestApplication(typeof(AppAnimation2d.Tests.MainWindowTestApp))]
+// The program's services are one per process (settings, shortcuts, language, the store): its tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AppAnimation2d.Tests;
 
@@ -32,7 +34,7 @@ public class MainWindowTests
     /// <summary>The start's steps up to the main window, as App.OnFrameworkInitializationCompleted runs them.</summary>
     private static MainWindow Start()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         Loc.Instance.SetPreference(SettingsService.Current.Language);
         ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
         AppTheme.Initialize();

@@ -9,14 +9,6 @@ namespace AppAnimation2d.Tests;
 // Rig follow-up: join pieces picked together on the timeline; a PDF (or AI) page imported as vectors.
 public class RigFollowUpTests
 {
-    static RigFollowUpTests()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "rigfollowuptests-" + Environment.ProcessId);
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(dir, "settings.json"));
-        Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(dir, "store.db"));
-    }
-
     [AvaloniaFact]
     public void JoinSelected_WakesUpWhenASecondRowIsPicked_AndPatchesTheUpperPiece()
     {

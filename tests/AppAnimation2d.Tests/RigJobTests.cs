@@ -18,14 +18,6 @@ namespace AppAnimation2d.Tests;
 // joints, split a piece, patch and join; test bend and the rig check; puppeteer pose pads and head turn; blink.
 public class RigJobTests
 {
-    static RigJobTests()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "rigjobtests-" + Environment.ProcessId);
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(dir, "settings.json"));
-        Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(dir, "store.db"));
-    }
-
     private const uint Ink = 0xFF000000;
 
     private static Stroke Line(float x0, float y0, float x1, float y1)

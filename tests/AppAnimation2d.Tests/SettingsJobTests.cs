@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless.XUnit;
@@ -6,6 +7,9 @@ using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.Core;
+using Xunit.v3;
+
+[assembly: AppAnimation2d.Tests.TestFiles.FirstStart]
 
 namespace AppAnimation2d.Tests;
 
@@ -16,6 +20,36 @@ internal static class TestFiles
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "appanimation2d-tests-" + Environment.ProcessId);
 
     public static string SettingsPath => Environment.GetEnvironmentVariable("APPANIMATION2D_SETTINGS")!;
+
+    /// <summary>Waits, in line behind them, for the settings saves in flight (SettingsService's save lock): a file
+    /// opened meanwhile would be read half written, or make the save fail.</summary>
+    public static async Task SavesDone()
+    {
+        var saving = (SemaphoreSlim)typeof(SettingsService)
+            .GetField("SaveLock", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        await saving.WaitAsync().ConfigureAwait(false);
+        saving.Release();
+    }
+
+    /// <summary>The start's one read of the settings file, once the earlier tests' saves are written.</summary>
+    public static void LoadSettings()
+    {
+        SavesDone().GetAwaiter().GetResult();
+        SettingsService.Load();
+    }
+
+    /// <summary>Every test starts as a first start does: no settings file, the defaults, the default keys.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class FirstStartAttribute : BeforeAfterTestAttribute
+    {
+        public override void Before(MethodInfo methodUnderTest, IXunitTest test)
+        {
+            SavesDone().GetAwaiter().GetResult();
+            File.Delete(SettingsPath);
+            SettingsService.Set(_ => new AppSettings());
+            ShortcutService.Current.Load(null);
+        }
+    }
 
     [ModuleInitializer]
     internal static void Redirect()
@@ -41,7 +75,7 @@ public class SettingsJobTests
     [AvaloniaFact]
     public async Task Preferences_EverySectionIsSaved_AndReadBackAtTheNextStart()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         var before = SettingsService.Current;
         var prefs = new PreferencesViewModel("interface");
         Assert.True(prefs.IsInterface);
@@ -60,7 +94,7 @@ public class SettingsJobTests
         prefs.ShowDiagnosticsOnStart = !before.ShowDiagnosticsOnStart;
         prefs.Dispose();                          // closing flushes the pending save
 
-        await FilesJob.Until(() => File.Exists(TestFiles.SettingsPath) && File.ReadAllText(TestFiles.SettingsPath).Contains("1.25"));
+        await TestFiles.SavesDone();
         var onDisk = await new SettingsStore(TestFiles.SettingsPath).LoadAsync();
         Assert.Equal(1.25, onDisk.InterfaceScale);
         Assert.Equal(!before.ShowTooltips, onDisk.ShowTooltips);
@@ -72,7 +106,7 @@ public class SettingsJobTests
         Assert.Equal(!before.ShowDiagnosticsOnStart, onDisk.ShowDiagnosticsOnStart);
 
         // The next start reads the file once; the window shows what was saved.
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         var again = new PreferencesViewModel();
         Assert.True(again.IsKeyboard);
         Assert.Equal(1.25, again.InterfaceScale);
@@ -153,7 +187,7 @@ public class SettingsJobTests
     [AvaloniaFact]
     public void Theme_LightAndBack_ThePanelThemeAndAColourRole_AreKeptAndReset()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         var prefs = new PreferencesViewModel("interface");
         prefs.ThemeIndex = 1; // light
         Assert.Equal(ThemeVariant.Light, Application.Current!.RequestedThemeVariant);

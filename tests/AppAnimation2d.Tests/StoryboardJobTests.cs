@@ -18,14 +18,6 @@ namespace AppAnimation2d.Tests;
 // the animatic, fit to the story, story ghost, previous and next shot, the shot monitor, cameras cut from the story.
 public class StoryboardJobTests
 {
-    static StoryboardJobTests()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "storyjobtests-" + Environment.ProcessId);
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("APPANIMATION2D_SETTINGS", Path.Combine(dir, "settings.json"));
-        Environment.SetEnvironmentVariable("APPANIMATION2D_STORE", Path.Combine(dir, "store.db"));
-    }
-
     [AvaloniaFact]
     public void Panels_AddDuplicateMoveDelete_AndKeepTheirTextAndDuration()
     {

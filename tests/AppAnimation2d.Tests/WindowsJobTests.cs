@@ -25,7 +25,7 @@ public class WindowsJobTests
     /// <summary>The start's steps up to the main window, as App.OnFrameworkInitializationCompleted runs them.</summary>
     private static MainWindow Start()
     {
-        SettingsService.Load();
+        TestFiles.LoadSettings();
         Loc.Instance.SetPreference("es");
         ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
         AppTheme.Initialize();

@@ -30,8 +30,10 @@ public static class SettingsService
 
     public static async Task SaveAsync()
     {
-        await SaveLock.WaitAsync();
-        try { await Store.SaveAsync(Current); }
+        // The write runs and resumes off the UI thread, so the lock is released even when the caller's
+        // dispatcher stops first (at exit, or a headless test's at its end).
+        await SaveLock.WaitAsync().ConfigureAwait(false);
+        try { await Task.Run(() => Store.SaveAsync(Current)).ConfigureAwait(false); }
         // A locked or otherwise unwritable OS location must not crash the app —
         // the preference simply won't survive this session.
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
