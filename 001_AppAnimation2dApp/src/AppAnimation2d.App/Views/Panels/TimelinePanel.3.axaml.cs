@@ -26,7 +26,7 @@ public sealed partial class TimelinePanel : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
         };
         row.Bind(Layoutable.HeightProperty, RowBinding("Height"));
-        row.Bind(Border.BackgroundProperty, RowBinding("RowBackground"));
+        row.Bind(Border.BackgroundProperty, RowBinding("TagTint"));
         BindResource(row, Border.BorderBrushProperty, "AppBorderFaintBrush");
         row.Loaded += OnLayerNameLoaded;
 
@@ -223,7 +223,7 @@ public sealed partial class TimelinePanel : UserControl
 
         var eye = RowToggle(1);
         eye.Bind(ToggleButton.IsCheckedProperty, RowBinding("IsVisible"));
-        eye.Bind(Visual.IsVisibleProperty, RowBinding("!IsVisibilityInherited"));
+        eye.Bind(Visual.IsVisibleProperty, RowBinding("!IsPadRow"));
         SetLocalized(eye, ToolTip.TipProperty, TipText("tip.visible", "layer.visible"));
         eye.Content = new Panel
         {
