@@ -106,9 +106,6 @@ public sealed class LayerRowViewModel : ObservableObject
     /// <summary>True for structure rows other than groups.</summary>
     public bool IsStructureRowNotGroup => IsStructureRow && !IsGroupRow;
 
-    /// <summary>The kind mark shows on structure rows; a group's column holds its fold arrow instead.</summary>
-    public bool ShowKindBadge => IsStructureRowNotGroup;
-
     /// <summary>Fold arrow — ▸ when the group is folded on the timeline (P4.5).</summary>
     public string FolderGlyph => _project.Graph.IsAlive(_structureNode)
         && _project.Graph.HasFlag(_structureNode, NodeFlags.Folded) ? "▸" : "▾";

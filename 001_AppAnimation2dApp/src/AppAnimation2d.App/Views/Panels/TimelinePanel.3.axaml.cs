@@ -273,7 +273,7 @@ public sealed partial class TimelinePanel : UserControl
             IsHitTestVisible = false,
         };
         Grid.SetColumn(kindBadge, 4);
-        kindBadge.Bind(Visual.IsVisibleProperty, RowBinding("ShowKindBadge"));
+        kindBadge.Bind(Visual.IsVisibleProperty, RowBinding("IsStructureRowNotGroup"));
         kindBadge.Bind(TextBlock.TextProperty, RowBinding("Glyph"));
         kindBadge.Bind(TextBlock.ForegroundProperty, RowBinding("KindBrush"));
         grid.Children.Add(kindBadge);
