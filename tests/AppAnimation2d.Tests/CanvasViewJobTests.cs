@@ -7,9 +7,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using AppAnimation2d.App.Controls;
-using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
-using AppAnimation2d.App.Views;
 using AppAnimation2d.Core;
 
 namespace AppAnimation2d.Tests;
@@ -20,15 +18,7 @@ public class CanvasViewJobTests
     [AvaloniaFact]
     public void RotateRight_TurnsTheSheetAboutItsCentre_AndAStrokeLandsUnderThePointer()
     {
-        TestFiles.LoadSettings();
-        ShortcutService.Current.Load(SettingsService.Current.KeyBindings);
-        var vm = new MainViewModel();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        window.StartupDialogsClosed();
-        var canvas = window.FindControl<DrawingCanvasControl>("Canvas")!;
-        window.UpdateLayout();
-        canvas.FitToView();
+        var (window, vm, canvas) = DrawingJobTests.Start();
         Point At(float x, float y) => canvas.TranslatePoint(canvas.SheetPoint(x, y), window)!.Value;
         var (w, h) = (vm.Project.Canvas.Width, vm.Project.Canvas.Height);
         var centre = At(w / 2f, h / 2f);

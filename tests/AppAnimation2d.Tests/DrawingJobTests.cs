@@ -31,7 +31,7 @@ public class DrawingJobTests
     // ------------------------------------------------------------------ helpers
 
     /// <summary>The main window as the App starts it, with its canvas and model.</summary>
-    private static (MainWindow Window, MainViewModel Vm, DrawingCanvasControl Canvas) Start()
+    internal static (MainWindow Window, MainViewModel Vm, DrawingCanvasControl Canvas) Start()
     {
         TestFiles.LoadSettings();
         SettingsService.Set(s => s with { TourOffered = true }); // answered at an earlier start: no card over the sheet
