@@ -509,6 +509,28 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
+    // Job 98: after a crash the start offers the unsaved project's autosave, the frame rate New Project saved being
+    // no edit of the start project: no *, nothing to undo.
+    [AvaloniaFact]
+    public async Task Start_WithTheSavedFrameRate_IsUntouched_AndOffersTheUnsavedProjectsAutosave()
+    {
+        await SettingsService.UpdateAsync(s => s with { OutputFps = 24 });
+        var (window, vm) = FilesJob.Start();
+        Assert.DoesNotContain("*", vm.WindowTitle);
+        Assert.False(vm.UndoCommand.CanExecute(null));
+        var dir = AutosavePath.DefaultUnsavedDirectory;
+        Directory.CreateDirectory(dir);
+        foreach (var stale in Directory.GetFiles(dir)) File.Delete(stale);
+        await FilesJob.ProjectFileWith(dir, Guid.NewGuid().ToString("N") + AutosavePath.Extension, "two", "strokes");
+
+        var offer = vm.OfferRecoveryAsync();
+        FilesJob.Click(await FilesJob.Dialog<ConfirmDialog>(window), "YesButton");
+        await offer;
+
+        Assert.Equal(["two", "strokes"], vm.Project.Layers.Select(l => l.Name));
+        FilesJob.Stop(window);
+    }
+
     // Job 7: the Canvas settings window (View menu) picks a preset, rotates it, adds a guide and applies the size
     // as one undoable step.
     [AvaloniaFact]

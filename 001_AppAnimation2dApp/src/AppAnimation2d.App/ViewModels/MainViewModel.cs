@@ -258,7 +258,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     readonly ProjectService _projects = new ProjectService();
 
     [ObservableProperty] private AnimationProject project =
-        new(n => Loc.F("layer.default", n)) { Name = Loc.T("project.default.name") };
+        new(n => Loc.F("layer.default", n)) { Name = Loc.T("project.default.name"), OutputFps = SettingsService.Current.OutputFps };
 
     [ObservableProperty]
     private IReadOnlyList<LayerRowViewModel> rows = Array.Empty<LayerRowViewModel>();
