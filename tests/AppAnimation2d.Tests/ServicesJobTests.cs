@@ -266,3 +266,52 @@ public class ServicesJobTests
         vm.Dispose();
     }
 }
+
+/// <summary>A first start under a fresh HOME: no ~/.config nor ~/.local/share yet (nor their XDG overrides), the
+/// usage-data state at its default place, an empty working folder. All put back when disposed.</summary>
+internal sealed class FreshHome : IDisposable
+{
+    private static readonly string[] Names = ["HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "APPANIMATION2D_TELEMETRY"];
+    private readonly Dictionary<string, string?> _before = Names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+    private readonly string _workingBefore = Environment.CurrentDirectory;
+
+    public string Home { get; } = Directory.CreateTempSubdirectory("a2d-home").FullName;
+    public string WorkingFolder { get; } = Directory.CreateTempSubdirectory("a2d-working").FullName;
+
+    public FreshHome()
+    {
+        foreach (var name in Names) Environment.SetEnvironmentVariable(name, null);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.CurrentDirectory = WorkingFolder;
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = _workingBefore;
+        foreach (var (name, value) in _before) Environment.SetEnvironmentVariable(name, value);
+    }
+}
+
+// Jobs: usage data and the audio cache at a first start, when the folders under HOME are not made yet. HOME and the
+// working folder are the process's own: these run alone.
+[Collection(nameof(FilesDialogs))]
+public class ServicesFirstStartJobTests
+{
+    // Job 95: switched on at the first start, before anything made ~/.config, usage data is still on at the next start.
+    [AvaloniaFact]
+    public async Task UsageData_OnAtAFirstStartWithoutConfigFolder_IsStillOnAtTheNextStart()
+    {
+        _ = TelemetryService.Instance; // the test run's own, its state kept in the test folder
+        using var fresh = new FreshHome();
+        var first = new TelemetryService();                                // App's start makes the store first
+        await first.LoadAsync(AppBuild.Version);
+        await first.SetEnabledAsync(true);                                 // Preferences
+        Directory.CreateDirectory(Path.Combine(fresh.Home, ".config"));    // the settings saved at that start
+
+        var next = new TelemetryService();
+        await next.LoadAsync(AppBuild.Version);
+
+        Assert.True(next.Enabled);
+        Assert.Empty(Directory.GetFileSystemEntries(fresh.WorkingFolder));
+    }
+}

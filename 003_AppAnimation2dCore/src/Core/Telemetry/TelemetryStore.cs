@@ -12,7 +12,7 @@ public sealed class TelemetryStore
     {
         _path = path
             ?? Environment.GetEnvironmentVariable("APPANIMATION2D_TELEMETRY")
-            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                             "AppAnimation2d", "telemetry.json");
     }
 
