@@ -11,6 +11,7 @@ using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.App.Views;
 using AppAnimation2d.Core;
+using AppAnimation2d.Core.Audio;
 
 namespace AppAnimation2d.Tests;
 
@@ -313,5 +314,22 @@ public class ServicesFirstStartJobTests
 
         Assert.True(next.Enabled);
         Assert.Empty(Directory.GetFileSystemEntries(fresh.WorkingFolder));
+    }
+
+    // Job 63: a first start without ~/.local/share decodes an imported sound into the cache under HOME.
+    [AvaloniaFact]
+    public async Task ImportAudio_AtAFirstStartWithoutDataFolder_CachesUnderHome()
+    {
+        var (window, vm) = FilesJob.Start();
+        using (var fresh = new FreshHome())
+        {
+            var import = vm.ImportAudioAsync([new AudioFileData("voice", ".wav", ImportTests.MonoWav(48000, 0.25f))]);
+            await FilesJob.Until(() => import.IsCompleted);
+
+            Assert.Single(vm.Project.Audio.Tracks);
+            Assert.True(Directory.Exists(AudioCache.DefaultRoot(Path.Combine(fresh.Home, ".local", "share"))));
+            Assert.Empty(Directory.GetFileSystemEntries(fresh.WorkingFolder));
+        }
+        FilesJob.Stop(window);
     }
 }

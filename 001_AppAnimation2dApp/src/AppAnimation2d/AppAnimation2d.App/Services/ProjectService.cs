@@ -29,7 +29,7 @@ public sealed partial class ProjectService
     /// <summary>Everyone decodes through this one, so the cache is shared (spec 028: a FLAC asset is
     /// never decoded twice).</summary>
     private AudioDecoder Decoder => _audioDecoder ??= new AudioDecoder(_runner, new AudioCache(
-        AudioCache.DefaultRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData))));
+        AudioCache.DefaultRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify))));
 
     public DecodedAudio Decoded(Guid assetId) => _decoded.GetValueOrDefault(assetId);
 
