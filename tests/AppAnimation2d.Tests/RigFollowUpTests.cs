@@ -1,12 +1,16 @@
 using System.Text;
 using Avalonia.Headless.XUnit;
 using AppAnimation2d.App.Localization;
+using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.Core.Import;
+using AppAnimation2d.Rendering;
+using SkiaSharp;
 
 namespace AppAnimation2d.Tests;
 
-// Rig follow-up: join pieces picked together on the timeline; a PDF (or AI) page imported as vectors.
+// Rig follow-up: join pieces picked together on the timeline; a PDF (or AI) page imported as vectors;
+// a 360° turnaround sheet built into pieces.
 public class RigFollowUpTests
 {
     [AvaloniaFact]
@@ -69,6 +73,33 @@ public class RigFollowUpTests
         Assert.False(strokes[1].Fill); // drawn with S: a line, not a blue plate
         Assert.True(strokes[1].Outline);
         Assert.Equal(0xFF0000FFu, strokes[1].Color);
+        vm.Dispose();
+    }
+
+    /// <summary>Four views side by side: a skin head over a blue body, the eye or nose turning away, the back's hair.</summary>
+    private const string TurnSheet = """
+        <svg xmlns="http://www.w3.org/2000/svg" width="800" height="300" viewBox="0 0 800 300">
+          <g><ellipse cx="100" cy="190" rx="50" ry="80" fill="#3366cc"/><circle cx="100" cy="80" r="40" fill="#f0c090"/><circle cx="85" cy="75" r="6" fill="#000"/></g>
+          <g><ellipse cx="300" cy="190" rx="42" ry="80" fill="#3366cc"/><circle cx="300" cy="80" r="40" fill="#f0c090"/><circle cx="280" cy="75" r="6" fill="#000"/></g>
+          <g><ellipse cx="500" cy="190" rx="30" ry="80" fill="#3366cc"/><circle cx="500" cy="80" r="40" fill="#f0c090"/><path d="M 460 80 L 440 90 L 460 95 Z" fill="#c33"/></g>
+          <g><ellipse cx="700" cy="190" rx="50" ry="80" fill="#3366cc"/><circle cx="700" cy="80" r="40" fill="#604020"/></g>
+        </svg>
+        """;
+
+    [AvaloniaFact]
+    public async Task Turnaround_TheFrontViewsMatchedPieces_ShowInTheGif()
+    {
+        var vm = new MainViewModel();
+        var wizard = vm.OpenImport360With(new ImageFileData("turn.svg", Encoding.UTF8.GetBytes(TurnSheet)), 0);
+        await wizard.PickCommand.ExecuteAsync(null);
+        for (var step = 1; step < Import360ViewModel.LastStep; step++) await wizard.NextCommand.ExecuteAsync(null);
+        wizard.BuildCommand.Execute(null);
+
+        var gif = await GifExporter.ExportTimelineAsync(vm.Project, 0, 0, 480, 270);
+        using var frame = SKBitmap.Decode(gif);
+        // The head is matched in the front view (only the back's is another colour): its skin shows.
+        Assert.Contains(frame.Pixels, p => p.Red > 220 && p.Green is > 170 and < 210 && p.Blue is > 120 and < 165);
+        wizard.Dispose();
         vm.Dispose();
     }
 }

@@ -80,14 +80,14 @@ public static class TurnBuilder
             ToCanvas(a.Points, canvas, bottomCenter, height);
             project.SetPadCellShape(pad, 2 * s, layer.Node, canvas, a.State != PoseState.Mounted);
             project.SetPadCellDepth(pad, 2 * s, layer.Node, depth[i, s]);
-            if (fold) project.SetPadCellOpacity(pad, 2 * s, layer.Node, a.State == PoseState.Mounted ? 1f : 0f);
+            if (fold) project.SetPadCellOpacity(pad, 2 * s, layer.Node, a.State == PoseState.Shown ? 1f : 0f);
 
             if (2 * s + 1 >= cells) break;
             Midway(a.Points, b.Points, joined, MathF.Tau / ringViews);
             ToCanvas(joined, canvas, bottomCenter, height);
             project.SetPadCellShape(pad, 2 * s + 1, layer.Node, canvas, b.State != PoseState.Mounted);
             project.SetPadCellDepth(pad, 2 * s + 1, layer.Node, depth[i, next]);
-            if (fold) project.SetPadCellOpacity(pad, 2 * s + 1, layer.Node, ((a.State == PoseState.Mounted ? 1f : 0f) + (b.State == PoseState.Mounted ? 1f : 0f)) / 2f);
+            if (fold) project.SetPadCellOpacity(pad, 2 * s + 1, layer.Node, ((a.State == PoseState.Shown ? 1f : 0f) + (b.State == PoseState.Shown ? 1f : 0f)) / 2f);
         }
     }
 
