@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using AppAnimation2d.App.Docking;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
@@ -214,5 +215,18 @@ public class SettingsJobTests
         role.ResetCommand.Execute(null);
         Assert.False(role.IsCustom);
         Assert.Equal(ThemeColors.DefaultOf("key.motion"), AppTheme.Colors.Get("key.motion"));
+    }
+
+    [AvaloniaFact]
+    public void InterfaceScale_MovedInPreferences_ScalesTheMainWindow()
+    {
+        var (window, vm, _) = DrawingJobTests.Start();
+        var prefs = new PreferencesViewModel("interface", vm);
+        prefs.InterfaceScale = 1.5;
+        window.UpdateLayout();
+        var dock = window.FindControl<PanelManager>("Dock")!;
+        Assert.Equal(1.5, dock.TransformToVisual(window)!.Value.M11, 3);
+        prefs.Dispose();
+        window.Hide();
     }
 }
