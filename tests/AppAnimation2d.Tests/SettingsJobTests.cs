@@ -1,12 +1,16 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
 using AppAnimation2d.App.Docking;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using Xunit.v3;
 
@@ -228,5 +232,35 @@ public class SettingsJobTests
         Assert.Equal(1.5, dock.TransformToVisual(window)!.Value.M11, 3);
         prefs.Dispose();
         window.Hide();
+    }
+
+    [AvaloniaFact]
+    public void ColourRole_InTheInspector_ShowsItsColour_AfterAChangeAResetAndAWrongValue()
+    {
+        TestFiles.LoadSettings();
+        AppTheme.Initialize();
+        var vm = new MainViewModel();
+        vm.Inspector.Inspect(vm.Project.DisplayNode);
+        var view = new InspectorView { DataContext = vm.Inspector };
+        var window = new Window { Content = view, Width = 400, Height = 900 };
+        window.Show();
+        var hexes = view.GetVisualDescendants().OfType<TextBox>().Where(t => t.DataContext is ThemeRoleViewModel).ToList();
+        var hex = hexes[0];
+        var swatch = ((Grid)hex.Parent!).Children.OfType<Border>().Single();
+        var role = (ThemeRoleViewModel)hex.DataContext!;
+        string shipped = hex.Text!;
+
+        role.Chips[6].ApplyCommand.Execute(null);
+        Assert.Equal(role.Hex, hex.Text);
+        Assert.Equal(AppTheme.Get("key.motion"), ((ISolidColorBrush)swatch.Background!).Color);
+        vm.Inspector.ResetThemeCommand.Execute(null);
+        Assert.Equal(shipped, hex.Text);
+        Assert.Equal(AppTheme.Get("key.motion"), ((ISolidColorBrush)swatch.Background!).Color);
+        hex.Focus();
+        hex.Text = "zzz";
+        hexes[1].Focus();
+        Assert.Equal(shipped, hex.Text);
+        window.Close();
+        vm.Dispose();
     }
 }

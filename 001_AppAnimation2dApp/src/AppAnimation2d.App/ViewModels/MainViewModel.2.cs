@@ -682,6 +682,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Loc.Instance.LanguageChanged -= NotifyTexts;
         ShortcutService.Current.Changed -= NotifyShortcutTexts;
         AppAppearance.ThemeChanged -= OnThemeChanged;
+        Inspector.Unbind();
     }
 
     /// <summary>The Depth panel's model, made on first open.</summary>

@@ -345,6 +345,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Colors = new PaletteViewModel(this);
         Inspector = new InspectorViewModel(this);
         Inspector.Inspect(activeLayer.Node);
+        Inspector.Bind(); // its texts and colour roles follow the language and the theme
         Inspector.PropertyChanged += (_, _) =>
         {
             OnPropertyChanged(nameof(ActiveController));

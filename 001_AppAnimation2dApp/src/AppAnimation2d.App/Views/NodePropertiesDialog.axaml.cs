@@ -32,6 +32,7 @@ public sealed partial class NodePropertiesDialog : Window
 		_project = main.Project;
 		_inspector = new InspectorViewModel(main);
 		_inspector.Inspect(node);
+		_inspector.Bind();
 		Body.DataContext = _inspector;
 		_project.Changed += _inspector.Refresh;
 		_project.StructureChanged += _inspector.Refresh;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 
 using AppAnimation2d.App.ViewModels;
@@ -39,4 +40,9 @@ public sealed partial class InspectorView : UserControl
             vm.SetEffectColor(chip.Argb);
         }
     }
+
+    // A colour role's box takes each valid value as it is typed; left with one the role refused
+    // ("put the field back"), it shows the role's colour again (the binding skips an unchanged value).
+    private void OnRoleHexLostFocus(object? sender, RoutedEventArgs e) =>
+        BindingOperations.GetBindingExpressionBase((TextBox)sender!, TextBox.TextProperty)?.UpdateTarget();
 }
