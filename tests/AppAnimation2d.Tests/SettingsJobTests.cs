@@ -10,6 +10,7 @@ using AppAnimation2d.App.Docking;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views;
 using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using Xunit.v3;
@@ -262,5 +263,19 @@ public class SettingsJobTests
         Assert.Equal(shipped, hex.Text);
         window.Close();
         vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void ThemeBox_AfterTheLanguageBoxChangesTheLanguage_ShowsItsChoiceInTheNewLanguage()
+    {
+        Loc.Instance.SetPreference("en");
+        var window = new PreferencesWindow("interface");
+        window.Show();
+        var prefs = (PreferencesViewModel)window.DataContext!;
+        var theme = window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(box => box.Items.OfType<ComboBoxItem>().Any(item => Equals(item.Content, Loc.T("prefs.theme.dark"))));
+        prefs.LanguageIndex = 1; // Español
+        Assert.Equal(Loc.T("prefs.theme.dark"), theme.SelectionBoxItem);
+        window.Close();
     }
 }

@@ -320,6 +320,12 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
     /// without writing the preference back.</summary>
     private void SyncLanguage()
     {
+        // A box shows the words its choice had when picked: the Theme box is given its choice again.
+        int theme = ThemeIndex;
+        _loading = true;
+        ThemeIndex = -1;
+        ThemeIndex = theme;
+        _loading = false;
         int index = Math.Max(0, Array.IndexOf(LanguageCodes, Loc.Instance.Preference));
         if (index == LanguageIndex) return;
         _syncingLanguage = true;
