@@ -19,14 +19,16 @@ public class StringsTests
         return dir!.FullName;
     }
 
-    // Keys written out in the code: Loc.T/F/Has("key"), Loc.Instance["key"], new T/TipExtension("key"), and {loc:T key} in XAML.
-    private static IEnumerable<string> LiteralKeys()
+    // Keys written out in the code: Loc.T/F/Has("key"), Loc.Instance["key"], new T/TipExtension("key"), a panel header's
+    // ToolButton("glyph", "key"), and {loc:T key} in XAML (or only the XAML of the views named).
+    private static IEnumerable<string> LiteralKeys(params string[] views)
     {
-        var code = new Regex(@"(?:Loc\.(?:T|F|Has)\(|Loc\.Instance\[|new (?:T|Tip)Extension\(|TipComposer\.For\()""([a-z0-9][a-z0-9._-]*)""");
+        var code = new Regex(@"(?:Loc\.(?:T|F|Has)\(|Loc\.Instance\[|new (?:T|Tip)Extension\(|TipComposer\.For\(|ToolButton\(""[^""]*"", )""([a-z0-9][a-z0-9._-]*)""");
         var xaml = new Regex(@"\{(?:loc|l|lang|t):(?:T|Tip) (?:Key=)?'?([a-z0-9][a-z0-9._-]*)");
         foreach (var file in Directory.EnumerateFiles(AppFolder, "*.*", SearchOption.AllDirectories))
         {
             if (file.Contains("CompiledAvaloniaXaml") || file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")) continue;
+            if (views.Length > 0 && !views.Contains(Path.GetFileName(file))) continue;
             var pattern = file.EndsWith(".cs") ? code : file.EndsWith(".axaml") ? xaml : null;
             if (pattern is null) continue;
             foreach (Match match in pattern.Matches(File.ReadAllText(file)))
@@ -41,6 +43,16 @@ public class StringsTests
             .Where(key => !Strings.All.TryGetValue(key, out var text) || string.IsNullOrWhiteSpace(text.es) || string.IsNullOrWhiteSpace(text.en))
             .Order().ToList();
         Assert.Empty(missing);
+    }
+
+    // {loc:T key} passes no values: a key the colour and puppeteer panels name must have no {0} left to fill.
+    [Fact]
+    public void EveryKeyTheColourAndPuppeteerPanelsName_HasNoPlaceholder()
+    {
+        var placeholder = new Regex(@"\{\d+[^}]*\}");
+        var unfilled = LiteralKeys("ColorPanel.axaml", "PuppeteerPanel.axaml").Distinct()
+            .Where(key => Strings.All.TryGetValue(key, out var text) && placeholder.IsMatch(text.en)).Order().ToList();
+        Assert.Empty(unfilled);
     }
 
     // Keys the code builds from an enum's name: an enum with aliases may print any of a value's names.

@@ -411,6 +411,11 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
 
     public int PosingCell => IsPosingMode ? Project.PosingCell : -1;
 
+    /// <summary>What the canvas's banner says while a cell is posed: the view of a turn, else its column and row.</summary>
+    public string PosingBanner => !IsPosingMode || Selected?.Pad is not { } pad ? ""
+        : pad.IsCyclic ? Loc.F("pad.posing.view", pad.Name, TurnViewNames.Of(PosingCell, pad.Columns))
+        : Loc.F("pad.posing.banner", pad.Name, PosingCell % pad.Columns + 1, PosingCell / pad.Columns + 1);
+
     // ---- Cell copy -------------------------------------------------------
 
     private int _copiedCell = -1;
@@ -426,6 +431,7 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     {
         OnPropertyChanged(nameof(IsPosingMode));
         OnPropertyChanged(nameof(PosingCell));
+        OnPropertyChanged(nameof(PosingBanner));
         OnPropertyChanged(nameof(CanPaste));
         NotifyDrawing(); // the pick follows the cell
     }
