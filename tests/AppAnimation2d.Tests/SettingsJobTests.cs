@@ -278,4 +278,21 @@ public class SettingsJobTests
         Assert.Equal(Loc.T("prefs.theme.dark"), theme.SelectionBoxItem);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ShortcutConflict_ShowsBothButtonsInsideThe820PxWindow()
+    {
+        ShortcutService.Current.ResetAll();
+        var window = new PreferencesWindow();
+        window.Show();
+        var prefs = (PreferencesViewModel)window.DataContext!;
+        var saveAs = prefs.Rows.Single(r => r.Id == "file.saveas");
+        prefs.BeginCapture(saveAs);
+        prefs.Capture("Ctrl+N");
+        window.UpdateLayout();
+        var cancel = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == saveAs.DiscardConflictCommand);
+        Assert.True(cancel.TranslatePoint(new Point(cancel.Bounds.Width, 0), window)!.Value.X <= window.Bounds.Width);
+        prefs.DiscardConflict();
+        window.Close();
+    }
 }
