@@ -1,11 +1,17 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.VisualTree;
+using AppAnimation2d.App.Docking;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views;
+using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using Xunit.v3;
 
@@ -214,5 +220,79 @@ public class SettingsJobTests
         role.ResetCommand.Execute(null);
         Assert.False(role.IsCustom);
         Assert.Equal(ThemeColors.DefaultOf("key.motion"), AppTheme.Colors.Get("key.motion"));
+    }
+
+    [AvaloniaFact]
+    public void InterfaceScale_MovedInPreferences_ScalesTheMainWindow()
+    {
+        var (window, vm, _) = DrawingJobTests.Start();
+        var prefs = new PreferencesViewModel("interface", vm);
+        prefs.InterfaceScale = 1.5;
+        window.UpdateLayout();
+        var dock = window.FindControl<PanelManager>("Dock")!;
+        Assert.Equal(1.5, dock.TransformToVisual(window)!.Value.M11, 3);
+        prefs.Dispose();
+        window.Hide();
+    }
+
+    [AvaloniaFact]
+    public void ColourRole_InTheInspector_ShowsItsColour_AfterAChangeAResetAndAWrongValue()
+    {
+        TestFiles.LoadSettings();
+        AppTheme.Initialize();
+        var vm = new MainViewModel();
+        vm.Inspector.Inspect(vm.Project.DisplayNode);
+        var view = new InspectorView { DataContext = vm.Inspector };
+        var window = new Window { Content = view, Width = 400, Height = 900 };
+        window.Show();
+        var hexes = view.GetVisualDescendants().OfType<TextBox>().Where(t => t.DataContext is ThemeRoleViewModel).ToList();
+        var hex = hexes[0];
+        var swatch = ((Grid)hex.Parent!).Children.OfType<Border>().Single();
+        var role = (ThemeRoleViewModel)hex.DataContext!;
+        string shipped = hex.Text!;
+
+        role.Chips[6].ApplyCommand.Execute(null);
+        Assert.Equal(role.Hex, hex.Text);
+        Assert.Equal(AppTheme.Get("key.motion"), ((ISolidColorBrush)swatch.Background!).Color);
+        vm.Inspector.ResetThemeCommand.Execute(null);
+        Assert.Equal(shipped, hex.Text);
+        Assert.Equal(AppTheme.Get("key.motion"), ((ISolidColorBrush)swatch.Background!).Color);
+        hex.Focus();
+        hex.Text = "zzz";
+        hexes[1].Focus();
+        Assert.Equal(shipped, hex.Text);
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void ThemeBox_AfterTheLanguageBoxChangesTheLanguage_ShowsItsChoiceInTheNewLanguage()
+    {
+        Loc.Instance.SetPreference("en");
+        var window = new PreferencesWindow("interface");
+        window.Show();
+        var prefs = (PreferencesViewModel)window.DataContext!;
+        var theme = window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(box => box.Items.OfType<ComboBoxItem>().Any(item => Equals(item.Content, Loc.T("prefs.theme.dark"))));
+        prefs.LanguageIndex = 1; // Español
+        Assert.Equal(Loc.T("prefs.theme.dark"), theme.SelectionBoxItem);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ShortcutConflict_ShowsBothButtonsInsideThe820PxWindow()
+    {
+        ShortcutService.Current.ResetAll();
+        var window = new PreferencesWindow();
+        window.Show();
+        var prefs = (PreferencesViewModel)window.DataContext!;
+        var saveAs = prefs.Rows.Single(r => r.Id == "file.saveas");
+        prefs.BeginCapture(saveAs);
+        prefs.Capture("Ctrl+N");
+        window.UpdateLayout();
+        var cancel = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == saveAs.DiscardConflictCommand);
+        Assert.True(cancel.TranslatePoint(new Point(cancel.Bounds.Width, 0), window)!.Value.X <= window.Bounds.Width);
+        prefs.DiscardConflict();
+        window.Close();
     }
 }
