@@ -238,6 +238,24 @@ public class DrawingJobTests
         window.Hide();
     }
 
+    // Issue 27: a pencil-kind stroke (its presets, the pencil's grain) paints on the sheet and in an export.
+    [AvaloniaFact]
+    public void Brush_APencilPresetsStroke_ShowsInTheExportedFrame()
+    {
+        var (window, vm, canvas) = Start();
+        vm.Tool = ToolKind.Brush;
+        window.UpdateLayout();
+        var options = window.GetLogicalDescendants().OfType<ToolOptionsPanel>().First();
+        Press<Button>(options, b => b.Tag is BrushPreset { Key: "pencil.soft" });
+
+        Drag(window, canvas, (400, 300), (500, 300), (600, 300), (700, 300));
+
+        Assert.Equal(BrushKind.Pencil, Assert.Single(Strokes(vm.ActiveLayer)).Style.Brush);
+        using var frame = FrameExporter.Render(vm.Project, 0, vm.Project.Canvas.Width, vm.Project.Canvas.Height);
+        Assert.Contains(Enumerable.Range(420, 260), x => frame.GetPixel(x, 300).Alpha > 60);
+        window.Hide();
+    }
+
     // ------------------------------------------------------------------ job 14: pencil
 
     [AvaloniaFact]

@@ -1,3 +1,3 @@
 namespace AppAnimation2d.Core;
 
-public enum BrushKind : byte { Ink, Pencil, Textured, Charcoal, Bristle, Flat = Ink, Line = Ink }
+public enum BrushKind : byte { Ink, Pencil, Textured, Charcoal = Pencil, Bristle = Textured, Flat = Ink, Line = Ink }
