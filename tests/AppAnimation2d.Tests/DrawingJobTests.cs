@@ -386,6 +386,22 @@ public class DrawingJobTests
         window.Close();
     }
 
+    // Issue 27: before any stroke or fill pick, a shape takes the chosen colour for both.
+    [AvaloniaFact]
+    public void Shape_InTheMainWindow_TakesTheChosenColourForLineAndFill()
+    {
+        var (window, vm, canvas) = Start();
+        vm.SelectedSwatch = MainViewModel.BasicSwatches.First(s => s.Color == Colors.Magenta);
+        vm.Tool = ToolKind.Rectangle;
+        vm.ShapeFilled = true;
+
+        Drag(window, canvas, (500, 500), (600, 550), (700, 600));
+
+        var shape = Assert.Single(Strokes(vm.ActiveLayer));
+        Assert.Equal((0xFFFF00FFu, 0xFFFF00FFu), (shape.Color, shape.FillColor));
+        window.Hide();
+    }
+
     [AvaloniaFact]
     public void Shape_StrokeOff_LeavesOnlyTheFill_AndFillOffBringsTheStrokeBack()
     {

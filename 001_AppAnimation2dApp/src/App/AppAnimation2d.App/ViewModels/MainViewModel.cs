@@ -273,8 +273,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private bool eraserWholeStroke;
 
-    [ObservableProperty] private Swatch strokeSwatch = Swatch.Black;
-    [ObservableProperty] private Swatch fillSwatch = Swatch.Black;
+    [ObservableProperty] private Swatch? strokeSwatch;
+    [ObservableProperty] private Swatch? fillSwatch;
 
     private Import360ViewModel? _import360;
 }
