@@ -467,6 +467,29 @@ public class DrawingJobTests
         window.Hide();
     }
 
+    // Issue 27: each fill-preset chip shows its picture and tip, and the highlight follows the chip clicked.
+    [AvaloniaFact]
+    public void Bucket_ThePresetChipsShowTheirPictureAndTip_AndTheClickedOneLights()
+    {
+        var (window, vm, _) = Start();
+        vm.Tool = ToolKind.Bucket;
+        window.UpdateLayout();
+        var chips = window.GetVisualDescendants().OfType<RadioButton>().Where(r => r.GroupName == "fillpreset").ToList();
+        Assert.Equal(vm.Fill.Presets.Count, chips.Count);
+        Assert.All(chips, c => Assert.NotNull(c.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().First().Data));
+        Assert.Equal(vm.Fill.Presets.Select(p => p.Tip), chips.Select(c => ToolTip.GetTip(c) as string));
+
+        foreach (var i in new[] { 1, 3, 4 })
+        {
+            var at = chips[i].TranslatePoint(new Point(chips[i].Bounds.Width / 2, chips[i].Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        Assert.Equal([4], chips.Select((c, i) => (c, i)).Where(x => x.c.IsChecked == true).Select(x => x.i));
+        Assert.Equal(4, vm.Fill.Presets.Single(p => p.IsSelected).Index);
+        window.Hide();
+    }
+
     [AvaloniaFact]
     public void Bucket_OnABitmapLayer_FloodsTheOpenArea()
     {

@@ -15,19 +15,19 @@ public sealed partial class ToolOptionsPanel : UserControl
         var chip = new RadioButton { GroupName = "fillpreset" };
         chip.Classes.Add("chip");
         chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
-        chip.Bind(ToolTip.TipProperty, new Binding("Name"));
+        chip.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
         var fillShape = new Path();
         fillShape.Classes.Add("shape");
-        fillShape.Bind(Path.DataProperty, new Binding("Geometry"));
+        fillShape.Bind(Path.DataProperty, new Binding("Main"));
         fillShape.Bind(Shape.StrokeProperty, fillShape.GetResourceObservable("AppAccentBrush"));
         fillShape.Bind(Shape.FillProperty, new Binding("FillBrush"));
 
         var outline = new Path { StrokeDashArray = new AvaloniaList<double> { 1.6, 1.6 } };
         outline.Classes.Add("shape");
-        outline.Bind(Path.DataProperty, new Binding("OutlineGeometry"));
+        outline.Bind(Path.DataProperty, new Binding("Extra"));
         outline.Bind(Shape.StrokeProperty, outline.GetResourceObservable("AppOrangeBrush"));
-        outline.Bind(Visual.IsVisibleProperty, new Binding("ShowOutline"));
+        outline.Bind(Visual.IsVisibleProperty, new Binding("HasExtra"));
 
         var preview = new Panel { Width = 24, Height = 24 };
         preview.Children.Add(fillShape);
