@@ -643,13 +643,30 @@ public class DrawingJobTests
         stroke.Seal();
         layer.Cel(0).Add(stroke);
 
-        Click(window, canvas, 400, 300);                       // the line's points come up
-        Drag(window, canvas, (500, 300), (500, 350), (500, 400));
+        Click(window, canvas, 400, 300);                       // the line's points come up, its first segment taken
+        Drag(window, canvas, (700, 300), (700, 350), (700, 400));
 
         var moved = Assert.Single(Strokes(layer)).Snapshot().Points;
         Assert.Equal(3, moved.Length);
-        Assert.InRange(moved[1].Y, 395, 405);
-        Assert.Equal(300, moved[0].Y, 1);
+        Assert.InRange(moved[2].Y, 395, 405);
+        Assert.Equal(300, moved[1].Y, 1);
+        window.Close();
+    }
+
+    // Issue 27: a click on a line's second segment takes that segment's two points, and Delete removes those.
+    [AvaloniaFact]
+    public void Anchor_AClickOnTheSecondSegmentTakesItsTwoPoints()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Anchor);
+        var stroke = new Stroke(Ink, 4, false);
+        foreach (var x in new[] { 300, 500, 700, 900 }) stroke.Add(new StrokePoint(x, 300));
+        stroke.Seal();
+        layer.Cel(0).Add(stroke);
+
+        Click(window, canvas, 600, 300);
+        canvas.AnchorDelete();
+
+        Assert.Equal([300f, 900f], Assert.Single(Strokes(layer)).Snapshot().Points.Select(p => p.X));
         window.Close();
     }
 

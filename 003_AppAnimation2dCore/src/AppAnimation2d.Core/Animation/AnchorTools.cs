@@ -51,7 +51,7 @@ public static partial class AnchorTools
             var d = MathF.Sqrt((px - x) * (px - x) + (py - y) * (py - y));
             if (d > r) continue;
             r = d;
-            best = (eng[i + 1], px, py, d);
+            best = (eng[i + 1] + 1, px, py, d);
         }
         return best;
     }
