@@ -837,6 +837,23 @@ public class DrawingJobTests
         window.Hide();
     }
 
+    // Issue 27: the art strip beside the canvas carries the dim toggle to the canvas.
+    [AvaloniaFact]
+    public void Art_TheStripBesideTheCanvasDimsTheOtherArts()
+    {
+        var (window, vm, canvas) = Start();
+        var strip = window.GetVisualDescendants().OfType<ArtStrip>().Single();
+        var dim = strip.GetVisualDescendants().OfType<ToggleButton>().Single(b => ToolTip.GetTip(b) as string == Loc.T("tip.art.dim"));
+
+        var at = dim.TranslatePoint(new Point(dim.Bounds.Width / 2, dim.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+
+        Assert.True(vm.DimOtherArts);
+        Assert.True(canvas.DimOtherArts);
+        window.Hide();
+    }
+
     // ------------------------------------------------------------------ job 29: retouch a held drawing
 
     [AvaloniaFact]
