@@ -476,7 +476,8 @@ public class DrawingJobTests
         window.UpdateLayout();
         var chips = window.GetVisualDescendants().OfType<RadioButton>().Where(r => r.GroupName == "fillpreset").ToList();
         Assert.Equal(vm.Fill.Presets.Count, chips.Count);
-        Assert.All(chips, c => Assert.NotNull(c.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().First().Data));
+        Assert.All(chips.Select(c => c.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().First()),
+            p => Assert.True(p.Data is not null && p.StrokeThickness > 0));
         Assert.Equal(vm.Fill.Presets.Select(p => p.Tip), chips.Select(c => ToolTip.GetTip(c) as string));
 
         foreach (var i in new[] { 1, 3, 4 })

@@ -17,13 +17,13 @@ public sealed partial class ToolOptionsPanel : UserControl
         chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
         chip.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
-        var fillShape = new Path();
+        var fillShape = new Path { StrokeThickness = 1.8 };
         fillShape.Classes.Add("shape");
         fillShape.Bind(Path.DataProperty, new Binding("Main"));
         fillShape.Bind(Shape.StrokeProperty, fillShape.GetResourceObservable("AppAccentBrush"));
         fillShape.Bind(Shape.FillProperty, new Binding("FillBrush"));
 
-        var outline = new Path { StrokeDashArray = new AvaloniaList<double> { 1.6, 1.6 } };
+        var outline = new Path { StrokeThickness = 1.8, StrokeDashArray = new AvaloniaList<double> { 1.6, 1.6 } };
         outline.Classes.Add("shape");
         outline.Bind(Path.DataProperty, new Binding("Extra"));
         outline.Bind(Shape.StrokeProperty, outline.GetResourceObservable("AppOrangeBrush"));
