@@ -238,6 +238,24 @@ public class DrawingJobTests
         window.Hide();
     }
 
+    // Issue 27: a pencil-kind stroke (its presets, the pencil's grain) paints on the sheet and in an export.
+    [AvaloniaFact]
+    public void Brush_APencilPresetsStroke_ShowsInTheExportedFrame()
+    {
+        var (window, vm, canvas) = Start();
+        vm.Tool = ToolKind.Brush;
+        window.UpdateLayout();
+        var options = window.GetLogicalDescendants().OfType<ToolOptionsPanel>().First();
+        Press<Button>(options, b => b.Tag is BrushPreset { Key: "pencil.soft" });
+
+        Drag(window, canvas, (400, 300), (500, 300), (600, 300), (700, 300));
+
+        Assert.Equal(BrushKind.Pencil, Assert.Single(Strokes(vm.ActiveLayer)).Style.Brush);
+        using var frame = FrameExporter.Render(vm.Project, 0, vm.Project.Canvas.Width, vm.Project.Canvas.Height);
+        Assert.Contains(Enumerable.Range(420, 260), x => frame.GetPixel(x, 300).Alpha > 60);
+        window.Hide();
+    }
+
     // ------------------------------------------------------------------ job 14: pencil
 
     [AvaloniaFact]
@@ -368,6 +386,22 @@ public class DrawingJobTests
         window.Close();
     }
 
+    // Issue 27: before any stroke or fill pick, a shape takes the chosen colour for both.
+    [AvaloniaFact]
+    public void Shape_InTheMainWindow_TakesTheChosenColourForLineAndFill()
+    {
+        var (window, vm, canvas) = Start();
+        vm.SelectedSwatch = MainViewModel.BasicSwatches.First(s => s.Color == Colors.Magenta);
+        vm.Tool = ToolKind.Rectangle;
+        vm.ShapeFilled = true;
+
+        Drag(window, canvas, (500, 500), (600, 550), (700, 600));
+
+        var shape = Assert.Single(Strokes(vm.ActiveLayer));
+        Assert.Equal((0xFFFF00FFu, 0xFFFF00FFu), (shape.Color, shape.FillColor));
+        window.Hide();
+    }
+
     [AvaloniaFact]
     public void Shape_StrokeOff_LeavesOnlyTheFill_AndFillOffBringsTheStrokeBack()
     {
@@ -430,6 +464,30 @@ public class DrawingJobTests
         Assert.True(vm.Fill.ResultOk);
         Assert.Equal(Loc.T("fill.result.filled"), vm.StatusNote);
         Assert.Contains(Strokes(vm.ActiveLayer), s => s.Fill);
+        window.Hide();
+    }
+
+    // Issue 27: each fill-preset chip shows its picture and tip, and the highlight follows the chip clicked.
+    [AvaloniaFact]
+    public void Bucket_ThePresetChipsShowTheirPictureAndTip_AndTheClickedOneLights()
+    {
+        var (window, vm, _) = Start();
+        vm.Tool = ToolKind.Bucket;
+        window.UpdateLayout();
+        var chips = window.GetVisualDescendants().OfType<RadioButton>().Where(r => r.GroupName == "fillpreset").ToList();
+        Assert.Equal(vm.Fill.Presets.Count, chips.Count);
+        Assert.All(chips.Select(c => c.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().First()),
+            p => Assert.True(p.Data is not null && p.StrokeThickness > 0));
+        Assert.Equal(vm.Fill.Presets.Select(p => p.Tip), chips.Select(c => ToolTip.GetTip(c) as string));
+
+        foreach (var i in new[] { 1, 3, 4 })
+        {
+            var at = chips[i].TranslatePoint(new Point(chips[i].Bounds.Width / 2, chips[i].Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        Assert.Equal([4], chips.Select((c, i) => (c, i)).Where(x => x.c.IsChecked == true).Select(x => x.i));
+        Assert.Equal(4, vm.Fill.Presets.Single(p => p.IsSelected).Index);
         window.Hide();
     }
 
@@ -586,13 +644,30 @@ public class DrawingJobTests
         stroke.Seal();
         layer.Cel(0).Add(stroke);
 
-        Click(window, canvas, 400, 300);                       // the line's points come up
-        Drag(window, canvas, (500, 300), (500, 350), (500, 400));
+        Click(window, canvas, 400, 300);                       // the line's points come up, its first segment taken
+        Drag(window, canvas, (700, 300), (700, 350), (700, 400));
 
         var moved = Assert.Single(Strokes(layer)).Snapshot().Points;
         Assert.Equal(3, moved.Length);
-        Assert.InRange(moved[1].Y, 395, 405);
-        Assert.Equal(300, moved[0].Y, 1);
+        Assert.InRange(moved[2].Y, 395, 405);
+        Assert.Equal(300, moved[1].Y, 1);
+        window.Close();
+    }
+
+    // Issue 27: a click on a line's second segment takes that segment's two points, and Delete removes those.
+    [AvaloniaFact]
+    public void Anchor_AClickOnTheSecondSegmentTakesItsTwoPoints()
+    {
+        var (window, canvas, _, layer) = Open(ToolKind.Anchor);
+        var stroke = new Stroke(Ink, 4, false);
+        foreach (var x in new[] { 300, 500, 700, 900 }) stroke.Add(new StrokePoint(x, 300));
+        stroke.Seal();
+        layer.Cel(0).Add(stroke);
+
+        Click(window, canvas, 600, 300);
+        canvas.AnchorDelete();
+
+        Assert.Equal([300f, 900f], Assert.Single(Strokes(layer)).Snapshot().Points.Select(p => p.X));
         window.Close();
     }
 
@@ -759,6 +834,23 @@ public class DrawingJobTests
         vm.ShowsColor = true;
         Assert.Equal(0, canvas.HiddenArts);
         vm.DimOtherArts = true;
+        Assert.True(canvas.DimOtherArts);
+        window.Hide();
+    }
+
+    // Issue 27: the art strip beside the canvas carries the dim toggle to the canvas.
+    [AvaloniaFact]
+    public void Art_TheStripBesideTheCanvasDimsTheOtherArts()
+    {
+        var (window, vm, canvas) = Start();
+        var strip = window.GetVisualDescendants().OfType<ArtStrip>().Single();
+        var dim = strip.GetVisualDescendants().OfType<ToggleButton>().Single(b => ToolTip.GetTip(b) as string == Loc.T("tip.art.dim"));
+
+        var at = dim.TranslatePoint(new Point(dim.Bounds.Width / 2, dim.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+
+        Assert.True(vm.DimOtherArts);
         Assert.True(canvas.DimOtherArts);
         window.Hide();
     }
