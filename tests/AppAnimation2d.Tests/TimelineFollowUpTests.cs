@@ -102,4 +102,27 @@ public class TimelineFollowUpTests
         window.Close();
         vm.Dispose();
     }
+
+    [AvaloniaFact]
+    public void Job42_A_Chosen_Cel_Colour_Paints_The_Drawn_Cells_And_Hash_Numbers_Them()
+    {
+        var vm = new MainViewModel();
+        var line = new Stroke(0xFF000000, 4, false);
+        line.Add(new StrokePoint(10, 10));
+        line.Add(new StrokePoint(90, 60));
+        line.Seal();
+        vm.ActiveLayer.PasteCel(2, [line]);
+        var timeline = new TimelinePanel { DataContext = vm };
+        var window = Show(timeline);
+
+        vm.SetCelColorCommand.Execute("FF5BC0F8");   // a chip of the look flyout; "#" is on by default
+        Dispatcher.UIThread.RunJobs();
+
+        var cel = vm.Rows.Single(r => r.IsLayerRow && ReferenceEquals(r.Layer, vm.ActiveLayer)).Cells[2];   // off the selected current frame
+        var shown = timeline.GetVisualDescendants().Where(v => ReferenceEquals(v.DataContext, cel)).ToList();
+        Assert.Contains(shown.OfType<Border>(), b => (b.Background as ISolidColorBrush)?.Color == Color.FromUInt32(0xFF5BC0F8));
+        Assert.Contains(shown.OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "1");
+        window.Close();
+        vm.Dispose();
+    }
 }

@@ -228,7 +228,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                          row.Layer.KeyAt(c.Frame) is not null,
                          c.Frame >= first && c.Frame <= last,
                          row.Layer.HasRigKey(c.Frame),
-                         span is { } keySpan && c.Frame >= keySpan.First && c.Frame <= keySpan.Last);
+                         span is { } keySpan && c.Frame >= keySpan.First && c.Frame <= keySpan.Last, Look);
                 any |= c.HasKey || c.HasRigKey;
             }
             if (!frameOnly) row.HasKeys = any; // a view change redraws with the same keys

@@ -1,6 +1,9 @@
+using System.Globalization;
+
 using Avalonia.Media;
 
 using AppAnimation2d.App.Services;
+using AppAnimation2d.Core;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -21,6 +24,8 @@ public sealed partial class CellViewModel : ObservableObject
     [ObservableProperty] private bool inRigTween;
     [ObservableProperty] private bool deformerKey;
     [ObservableProperty] private bool deformerTween;
+    [ObservableProperty] private IBrush mark = TimelineBrushes.TextMajor;
+    [ObservableProperty] private string? drawingNumber;
 
     public CellViewModel(LayerRowViewModel row, int frame)
     {
@@ -32,6 +37,10 @@ public sealed partial class CellViewModel : ObservableObject
     private static IBrush Selected => TimelineBrushes.CellSelected;
     private static IBrush Drawn => TimelineBrushes.CellDrawn;
     private static IBrush InRange => TimelineBrushes.CellRange;
+
+    // one brush a cel colour, so a repaint hands each cell the brush it already holds
+    private static readonly Dictionary<uint, IBrush> CelBrushes = new();
+    private static readonly TimelineLook Plain = new();
 
     public LayerRowViewModel Row { get; }
 
@@ -50,11 +59,12 @@ public sealed partial class CellViewModel : ObservableObject
         Number = number;
     }
 
-    /// <summary>Recomputes the brush from the row model; called for the cells a change touched.</summary>
+    /// <summary>Recomputes the brush from the row model and the timeline's look; called for the cells a change touched.</summary>
     public void Update(
         bool drawn, bool isCurrentFrame, bool isSelected, bool inRange,
-        bool key, bool tween, bool rigKey, bool rigTween)
+        bool key, bool tween, bool rigKey, bool rigTween, TimelineLook? look = null)
     {
+        look ??= Plain;
         bool deformer = Row.IsDeformerRow;
         HasDrawing = drawn && !deformer;
         InRigTween = rigTween && !deformer;
@@ -63,9 +73,15 @@ public sealed partial class CellViewModel : ObservableObject
         DeformerKey = rigKey && deformer;
         DeformerTween = rigTween && deformer;
         InTween = tween;
+        // the cel colour, or the layer's tag when the look takes layer colours: a block fills the cell, a dot marks it
+        uint argb = look.LayerColors && Row.TagColor != 0 ? Row.TagColor : look.CelColor;
+        if (!CelBrushes.TryGetValue(argb, out var cel)) CelBrushes[argb] = cel = new SolidColorBrush(argb);
+        bool blocks = look.Style == TimelineCelStyle.Blocks;
+        Mark = blocks ? TimelineBrushes.TextMajor : cel;
+        DrawingNumber = look.DrawingNumbers && Number > 0 && !Continues ? Number.ToString(CultureInfo.InvariantCulture) : null;
         Fill = isSelected ? Selected
             : inRange ? InRange
-            : drawn ? Drawn
+            : drawn && blocks ? cel
             : isCurrentFrame ? TimelineBrushes.CurrentColumn
             : Row.Index % 2 == 0 ? TimelineBrushes.EmptyA : TimelineBrushes.EmptyB;
     }
