@@ -1,6 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -12,7 +15,8 @@ using AppAnimation2d.Core;
 namespace AppAnimation2d.Tests;
 
 /// <summary>Follow-ups to jobs 37 and 41 found by running them in the program: what the Feel panel shows as
-/// chosen, the group row's fold arrow, and the Inspector's ungroup button.</summary>
+/// chosen, the group row's fold arrow, and the Inspector's ungroup button; then the timeline's look on its cells
+/// (job 42) and a drawing's rename in the Drawings panel (job 38).</summary>
 public class TimelineFollowUpTests
 {
     private static Window Show(Control content)
@@ -122,6 +126,35 @@ public class TimelineFollowUpTests
         var shown = timeline.GetVisualDescendants().Where(v => ReferenceEquals(v.DataContext, cel)).ToList();
         Assert.Contains(shown.OfType<Border>(), b => (b.Background as ISolidColorBrush)?.Color == Color.FromUInt32(0xFF5BC0F8));
         Assert.Contains(shown.OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "1");
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job38_A_Drawing_Renamed_In_Its_Card_Takes_The_Name()
+    {
+        var vm = new MainViewModel();
+        var line = new Stroke(0xFF000000, 4, false);
+        line.Add(new StrokePoint(10, 10));
+        line.Add(new StrokePoint(90, 60));
+        line.Seal();
+        vm.ActiveLayer.PasteCel(0, [line]);
+        var panel = new DrawingsPanel { DataContext = vm };
+        var window = Show(panel);
+
+        var card = panel.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext is DrawingItemViewModel);
+        card.ContextMenu!.Open(card);
+        Dispatcher.UIThread.RunJobs();
+        var rename = card.ContextMenu.Items.OfType<MenuItem>().Single(m => Equals(m.Header, Loc.T("node.ctx.rename")));
+        rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var name = card.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsVisible);
+        Assert.True(name.IsFocused);
+        name.Text = "Walk";
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Walk", vm.Project.LayerDrawings(vm.ActiveLayer.Node)[0].Name);
         window.Close();
         vm.Dispose();
     }
