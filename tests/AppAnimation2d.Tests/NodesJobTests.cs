@@ -493,4 +493,29 @@ public class NodesJobTests
         Assert.False(project.ControllerMotion(peg).HasMotion);
         vm.Dispose();
     }
+
+    [AvaloniaFact]
+    public void Job69_B_On_A_Clicked_Node_Bypasses_It_In_The_Main_Window_Not_Picking_The_Brush()
+    {
+        var (window, vm, _) = DrawingJobTests.Start();
+        window.FindControl<PanelManager>("Dock")!.Layout.SetOpen(PanelIds.Nodes, true);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var graph = window.GetLogicalDescendants().OfType<NodeGraphControl>().Single();
+        Press(Item(graph.AddMenuItems(), Loc.T("nodes.add.control")));
+        var peg = Assert.Single(Nodes(vm.Project, NodeKind.Peg));
+        vm.Project.MoveNodes([(peg, 300, 60)]);
+        vm.Tool = ToolKind.Eraser;
+
+        var at = graph.TranslatePoint(Body(vm.Project, peg), window)!.Value;
+        window.MouseMove(at);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        window.KeyPressQwerty(PhysicalKey.B, RawInputModifiers.None);
+        window.KeyReleaseQwerty(PhysicalKey.B, RawInputModifiers.None);
+
+        Assert.True(vm.Project.IsBypassed(peg));
+        Assert.Equal(ToolKind.Eraser, vm.Tool);
+        window.Close();
+    }
 }

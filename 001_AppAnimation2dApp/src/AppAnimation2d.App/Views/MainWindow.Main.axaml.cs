@@ -12,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Media.Imaging;
+using AppAnimation2d.App.Controls;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.Services;
 using AppAnimation2d.App.ViewModels;
@@ -87,7 +88,8 @@ public sealed partial class MainWindow : Window
 
         ShortcutService.Current.Changed += OnShortcutsChanged;
         // A bare letter (B, E, M ...) picks its command before the focused control sees it; the other
-        // plain keys (F1, Space, Delete ...) bubble up to OnBubbleKeyDown.
+        // plain keys (F1, Space, Delete ...) bubble up to OnBubbleKeyDown. The focused node graph has its
+        // own letters (B bypass, X cutter ...) first: those it leaves bubble up there too.
         AddHandler(KeyDownEvent, OnTunnelKeyDown, RoutingStrategies.Tunnel);
         Loc.Instance.LanguageChanged += RefreshWindowMenu;
         RefreshWindowMenu();
@@ -97,7 +99,7 @@ public sealed partial class MainWindow : Window
 
     private void OnTunnelKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Handled || IsTyping(e) || DataContext is not MainViewModel vm)
+        if (e.Handled || IsTyping(e) || e.Source is NodeGraphControl || DataContext is not MainViewModel vm)
             return;
         TryRunPlainShortcut(e, vm);
     }
