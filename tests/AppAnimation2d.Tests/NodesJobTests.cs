@@ -516,6 +516,6 @@ public class NodesJobTests
 
         Assert.True(vm.Project.IsBypassed(peg));
         Assert.Equal(ToolKind.Eraser, vm.Tool);
-        window.Close();
+        window.Hide();
     }
 }
