@@ -27,6 +27,15 @@ public class TimelineFollowUpTests
         return window;
     }
 
+    private static Stroke Line()
+    {
+        var line = new Stroke(0xFF000000, 4, false);
+        line.Add(new StrokePoint(10, 10));
+        line.Add(new StrokePoint(90, 60));
+        line.Seal();
+        return line;
+    }
+
     private static Button ButtonFor(Control root, object dataContext) => root.GetVisualDescendants().OfType<Button>()
         .First(b => b.IsVisible && b.Classes.Contains("feelcard") && ReferenceEquals(b.DataContext, dataContext));
 
@@ -111,11 +120,7 @@ public class TimelineFollowUpTests
     public void Job42_A_Chosen_Cel_Colour_Paints_The_Drawn_Cells_And_Hash_Numbers_Them()
     {
         var vm = new MainViewModel();
-        var line = new Stroke(0xFF000000, 4, false);
-        line.Add(new StrokePoint(10, 10));
-        line.Add(new StrokePoint(90, 60));
-        line.Seal();
-        vm.ActiveLayer.PasteCel(2, [line]);
+        vm.ActiveLayer.PasteCel(2, [Line()]);
         var timeline = new TimelinePanel { DataContext = vm };
         var window = Show(timeline);
 
@@ -134,11 +139,7 @@ public class TimelineFollowUpTests
     public void Job38_A_Drawing_Renamed_In_Its_Card_Takes_The_Name()
     {
         var vm = new MainViewModel();
-        var line = new Stroke(0xFF000000, 4, false);
-        line.Add(new StrokePoint(10, 10));
-        line.Add(new StrokePoint(90, 60));
-        line.Seal();
-        vm.ActiveLayer.PasteCel(0, [line]);
+        vm.ActiveLayer.PasteCel(0, [Line()]);
         var panel = new DrawingsPanel { DataContext = vm };
         var window = Show(panel);
 
@@ -156,6 +157,19 @@ public class TimelineFollowUpTests
 
         Assert.Equal("Walk", vm.Project.LayerDrawings(vm.ActiveLayer.Node)[0].Name);
         window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job42_A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
+    {
+        var vm = new MainViewModel();
+        vm.ActiveLayer.PasteCel(2, [Line()]);
+        var row = vm.Rows.Single(r => r.IsLayerRow && ReferenceEquals(r.Layer, vm.ActiveLayer));
+
+        row.TagChips[1].ApplyCommand.Execute(null);   // a swatch of the layer options' Tag row; "Tag" is on by default
+
+        Assert.Equal(Color.FromUInt32(row.TagColor), (row.Cells[2].Fill as ISolidColorBrush)?.Color);
         vm.Dispose();
     }
 }

@@ -151,6 +151,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// timeline twice.</summary>
     void OnGraphStructure(NodeChange change)
     {
+        if (change.Kind == NodeChangeKind.Recolored) RefreshCells(); // a layer's tag colours its cels
         bool rows = change.Kind is NodeChangeKind.Added or NodeChangeKind.Removed
                                  or NodeChangeKind.Parented or NodeChangeKind.BecameGroup
                                  or NodeChangeKind.Reordered;
