@@ -1,6 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -12,7 +15,8 @@ using AppAnimation2d.Core;
 namespace AppAnimation2d.Tests;
 
 /// <summary>Follow-ups to jobs 37 and 41 found by running them in the program: what the Feel panel shows as
-/// chosen, the group row's fold arrow, and the Inspector's ungroup button.</summary>
+/// chosen, the group row's fold arrow, and the Inspector's ungroup button; then the timeline's look on its cells
+/// (job 42) and a drawing's rename in the Drawings panel (job 38).</summary>
 public class TimelineFollowUpTests
 {
     private static Window Show(Control content)
@@ -21,6 +25,15 @@ public class TimelineFollowUpTests
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+    private static Stroke Line()
+    {
+        var line = new Stroke(0xFF000000, 4, false);
+        line.Add(new StrokePoint(10, 10));
+        line.Add(new StrokePoint(90, 60));
+        line.Seal();
+        return line;
     }
 
     private static Button ButtonFor(Control root, object dataContext) => root.GetVisualDescendants().OfType<Button>()
@@ -100,6 +113,63 @@ public class TimelineFollowUpTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(vm.Project.Graph.IsAlive(group));
         window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job42_A_Chosen_Cel_Colour_Paints_The_Drawn_Cells_And_Hash_Numbers_Them()
+    {
+        var vm = new MainViewModel();
+        vm.ActiveLayer.PasteCel(2, [Line()]);
+        var timeline = new TimelinePanel { DataContext = vm };
+        var window = Show(timeline);
+
+        vm.SetCelColorCommand.Execute("FF5BC0F8");   // a chip of the look flyout; "#" is on by default
+        Dispatcher.UIThread.RunJobs();
+
+        var cel = vm.Rows.Single(r => r.IsLayerRow && ReferenceEquals(r.Layer, vm.ActiveLayer)).Cells[2];   // off the selected current frame
+        var shown = timeline.GetVisualDescendants().Where(v => ReferenceEquals(v.DataContext, cel)).ToList();
+        Assert.Contains(shown.OfType<Border>(), b => (b.Background as ISolidColorBrush)?.Color == Color.FromUInt32(0xFF5BC0F8));
+        Assert.Contains(shown.OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "1");
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job38_A_Drawing_Renamed_In_Its_Card_Takes_The_Name()
+    {
+        var vm = new MainViewModel();
+        vm.ActiveLayer.PasteCel(0, [Line()]);
+        var panel = new DrawingsPanel { DataContext = vm };
+        var window = Show(panel);
+
+        var card = panel.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext is DrawingItemViewModel);
+        card.ContextMenu!.Open(card);
+        Dispatcher.UIThread.RunJobs();
+        var rename = card.ContextMenu.Items.OfType<MenuItem>().Single(m => Equals(m.Header, Loc.T("node.ctx.rename")));
+        rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var name = card.GetVisualDescendants().OfType<TextBox>().Single(t => t.IsVisible);
+        Assert.True(name.IsFocused);
+        name.Text = "Walk";
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("Walk", vm.Project.LayerDrawings(vm.ActiveLayer.Node)[0].Name);
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Job42_A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
+    {
+        var vm = new MainViewModel();
+        vm.ActiveLayer.PasteCel(2, [Line()]);
+        var row = vm.Rows.Single(r => r.IsLayerRow && ReferenceEquals(r.Layer, vm.ActiveLayer));
+
+        row.TagChips[1].ApplyCommand.Execute(null);   // a swatch of the layer options' Tag row; "Tag" is on by default
+
+        Assert.Equal(Color.FromUInt32(row.TagColor), (row.Cells[2].Fill as ISolidColorBrush)?.Color);
         vm.Dispose();
     }
 }

@@ -151,6 +151,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// timeline twice.</summary>
     void OnGraphStructure(NodeChange change)
     {
+        if (change.Kind == NodeChangeKind.Recolored) RefreshCells(); // a layer's tag colours its cels
         bool rows = change.Kind is NodeChangeKind.Added or NodeChangeKind.Removed
                                  or NodeChangeKind.Parented or NodeChangeKind.BecameGroup
                                  or NodeChangeKind.Reordered;
@@ -228,7 +229,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                          row.Layer.KeyAt(c.Frame) is not null,
                          c.Frame >= first && c.Frame <= last,
                          row.Layer.HasRigKey(c.Frame),
-                         span is { } keySpan && c.Frame >= keySpan.First && c.Frame <= keySpan.Last);
+                         span is { } keySpan && c.Frame >= keySpan.First && c.Frame <= keySpan.Last, Look);
                 any |= c.HasKey || c.HasRigKey;
             }
             if (!frameOnly) row.HasKeys = any; // a view change redraws with the same keys
