@@ -161,6 +161,27 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
+    public async Task Job38_A_Renamed_Drawing_Reopens_As_One_Card_Each_With_Its_Name()
+    {
+        var vm = new MainViewModel();
+        for (int f = 0; f < 3; f++) vm.ActiveLayer.PasteCel(f, [.. Enumerable.Range(0, f + 1).Select(_ => Line())]);   // three different drawings
+        var drawings = vm.Drawings;
+        drawings.SetShown(true);
+        var walk = drawings.Items[0];
+        walk.BeginEdit();
+        walk.EditText = "Walk";
+        drawings.CommitRename(walk);
+
+        var path = Path.Combine(FilesJob.Folder(), "walk.a2d");
+        await ProjectFile.SaveAsync(vm.Project, path);
+        vm.Project = await ProjectFile.LoadAsync(path);   // what Open does, without the recent list
+
+        Assert.Equal(["Walk", Loc.F("drawings.item", 2), Loc.F("drawings.item", 3)], drawings.Items.Select(i => i.Label));
+        Assert.DoesNotContain(drawings.Items, i => i.Detail == Loc.T("drawings.unused"));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void Job42_A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
     {
         var vm = new MainViewModel();

@@ -165,8 +165,10 @@ internal static class ProjectLayers
             {
                 DrawingData drawing = library[i]
                     ?? throw new InvalidDataException(Damaged + "la biblioteca de una capa tiene un hueco.");
-                items[i] = new LibraryDrawing(drawing.Name ?? "",
-                    [.. await ProjectStrokes.ReadAsync(Entry(zip, drawing.Entry), cancellationToken)]);
+                List<Stroke> strokes = await ProjectStrokes.ReadAsync(Entry(zip, drawing.Entry), cancellationToken);
+                // El dibujo que un fotograma sostiene vuelve a ser el de ese fotograma, como antes de guardar.
+                items[i] = new LibraryDrawing(drawing.Name,
+                    [.. strokesRead.Values.FirstOrDefault(read => Layer.SameDrawing(read, strokes)) ?? strokes]);
             }
             layer.RestoreDrawingLibrary(items);
         }
