@@ -295,4 +295,20 @@ public class SettingsJobTests
         prefs.DiscardConflict();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void PerformanceBox_AfterTheLanguageBoxChangesTheLanguage_ShowsItsChoiceInTheNewLanguage()
+    {
+        Loc.Instance.SetPreference("en");
+        var window = new PreferencesWindow("performance");
+        window.Show();
+        var prefs = (PreferencesViewModel)window.DataContext!;
+        var profile = window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(box => box.Items.OfType<ComboBoxItem>().Any(item => Equals(item.Content, Loc.T("profile.light"))));
+        prefs.SectionIndex = 1; // Interface, where the language box is
+        prefs.LanguageIndex = 1; // Español
+        prefs.SectionIndex = 4;
+        Assert.Equal(((ComboBoxItem)profile.SelectedItem!).Content, profile.SelectionBoxItem);
+        window.Close();
+    }
 }

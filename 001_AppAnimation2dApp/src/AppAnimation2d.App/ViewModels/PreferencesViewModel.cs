@@ -320,11 +320,14 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
     /// without writing the preference back.</summary>
     private void SyncLanguage()
     {
-        // A box shows the words its choice had when picked: the Theme box is given its choice again.
+        // A box shows the words its choice had when picked: the Theme and Performance boxes are given their choice again.
         int theme = ThemeIndex;
+        int profile = ProfileIndex;
         _loading = true;
         ThemeIndex = -1;
         ThemeIndex = theme;
+        ProfileIndex = -1;
+        ProfileIndex = profile;
         _loading = false;
         int index = Math.Max(0, Array.IndexOf(LanguageCodes, Loc.Instance.Preference));
         if (index == LanguageIndex) return;
