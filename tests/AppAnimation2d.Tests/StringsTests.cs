@@ -45,12 +45,12 @@ public class StringsTests
         Assert.Empty(missing);
     }
 
-    // {loc:T key} passes no values: a key the colour and puppeteer panels name must have no {0} left to fill.
+    // {loc:T key} passes no values: a key the colour, puppeteer, inspector and timeline panels name must have no {0} left to fill.
     [Fact]
-    public void EveryKeyTheColourAndPuppeteerPanelsName_HasNoPlaceholder()
+    public void EveryKeyTheseFourPanelsName_HasNoPlaceholder()
     {
         var placeholder = new Regex(@"\{\d+[^}]*\}");
-        var unfilled = LiteralKeys("ColorPanel.axaml", "PuppeteerPanel.axaml").Distinct()
+        var unfilled = LiteralKeys("ColorPanel.axaml", "PuppeteerPanel.axaml", "InspectorView.axaml", "TimelinePanel.axaml").Distinct()
             .Where(key => Strings.All.TryGetValue(key, out var text) && placeholder.IsMatch(text.en)).Order().ToList();
         Assert.Empty(unfilled);
     }
