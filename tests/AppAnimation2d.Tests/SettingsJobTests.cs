@@ -266,20 +266,6 @@ public class SettingsJobTests
     }
 
     [AvaloniaFact]
-    public void ThemeBox_AfterTheLanguageBoxChangesTheLanguage_ShowsItsChoiceInTheNewLanguage()
-    {
-        Loc.Instance.SetPreference("en");
-        var window = new PreferencesWindow("interface");
-        window.Show();
-        var prefs = (PreferencesViewModel)window.DataContext!;
-        var theme = window.GetVisualDescendants().OfType<ComboBox>()
-            .Single(box => box.Items.OfType<ComboBoxItem>().Any(item => Equals(item.Content, Loc.T("prefs.theme.dark"))));
-        prefs.LanguageIndex = 1; // Español
-        Assert.Equal(Loc.T("prefs.theme.dark"), theme.SelectionBoxItem);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public void ShortcutConflict_ShowsBothButtonsInsideThe820PxWindow()
     {
         ShortcutService.Current.ResetAll();
@@ -297,16 +283,20 @@ public class SettingsJobTests
     }
 
     [AvaloniaFact]
-    public void PerformanceBox_AfterTheLanguageBoxChangesTheLanguage_ShowsItsChoiceInTheNewLanguage()
+    public void ThemeAndPerformanceBoxes_AfterTheLanguageBoxChangesTheLanguage_ShowTheirChoiceInTheNewLanguage()
     {
         Loc.Instance.SetPreference("en");
         var window = new PreferencesWindow("performance");
         window.Show();
         var prefs = (PreferencesViewModel)window.DataContext!;
-        var profile = window.GetVisualDescendants().OfType<ComboBox>()
-            .Single(box => box.Items.OfType<ComboBoxItem>().Any(item => Equals(item.Content, Loc.T("profile.light"))));
-        prefs.SectionIndex = 1; // Interface, where the language box is
+        ComboBox Box(string item) => window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(box => box.Items.OfType<ComboBoxItem>().Any(i => Equals(i.Content, Loc.T(item))));
+        var profile = Box("profile.light");
+        prefs.SectionIndex = 1; // Interface, where the theme and language boxes are
+        window.UpdateLayout();
+        var theme = Box("prefs.theme.dark");
         prefs.LanguageIndex = 1; // Español
+        Assert.Equal(Loc.T("prefs.theme.dark"), theme.SelectionBoxItem);
         prefs.SectionIndex = 4;
         Assert.Equal(((ComboBoxItem)profile.SelectedItem!).Content, profile.SelectionBoxItem);
         window.Close();
