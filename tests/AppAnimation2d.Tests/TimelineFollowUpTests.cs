@@ -182,6 +182,30 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
+    public async Task Job38_A_Drawing_Placed_Again_Further_On_Reopens_As_One_Drawing_Still_Held_On_Both_Frames()
+    {
+        var vm = new MainViewModel();
+        vm.ActiveLayer.PasteCel(0, [Line()]);            // A
+        vm.ActiveLayer.PasteCel(2, [Line(), Line()]);    // B
+        var drawings = vm.Drawings;
+        drawings.SetShown(true);
+        vm.CurrentFrame = 4;
+        drawings.ApplyCommand.Execute(drawings.Items[0]);   // A placed again from its card
+
+        var path = Path.Combine(FilesJob.Folder(), "again.a2d");
+        await ProjectFile.SaveAsync(vm.Project, path);
+        vm.Project = await ProjectFile.LoadAsync(path);
+
+        Assert.Equal(2, drawings.Items.Count);
+        var layer = vm.ActiveLayer;
+        Stroke[] before = [.. layer.PeekCel(0)!.Strokes];
+        layer.Cel(0).Add(Line());                        // a stroke added to A on frame 1, as the canvas's retouch ends it
+        vm.Project.FinishRetouch(layer, 0, before);
+        Assert.Equal(2, layer.PeekCel(4)!.Strokes.Count);
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void Job42_A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
     {
         var vm = new MainViewModel();

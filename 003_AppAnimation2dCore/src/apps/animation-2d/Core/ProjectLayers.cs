@@ -78,18 +78,19 @@ internal static class ProjectLayers
         }
         else
         {
-            IReadOnlyList<Stroke>? held = null;
-            string? heldEntry = null;
+            // Todo fotograma que sostiene el mismo dibujo, vecino o no, nombra la misma entrada.
+            var written = new List<(IReadOnlyList<Stroke> Strokes, string Entry)>();
             foreach (int frame in layer.CelFrames)
             {
                 DrawingDocument? cel = layer.PeekCel(frame);
                 if (cel is not { Strokes.Count: > 0 }) continue;
-                if (held is null || heldEntry is null || !Layer.SameDrawing(held, cel.Strokes))
+                string? heldEntry = written.FirstOrDefault(w => Layer.SameDrawing(w.Strokes, cel.Strokes)).Entry;
+                if (heldEntry is null)
                 {
                     heldEntry = $"{folder}f{frame}.bin";
                     drawings.Add(new ImageFile(heldEntry, ProjectStrokes.Write(cel.Snapshot())));
+                    written.Add((cel.Strokes, heldEntry));
                 }
-                held = cel.Strokes;
                 cels.Add(new CelData(frame, heldEntry));
             }
         }
