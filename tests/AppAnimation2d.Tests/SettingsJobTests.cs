@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
@@ -280,6 +281,32 @@ public class SettingsJobTests
         Assert.True(cancel.TranslatePoint(new Point(cancel.Bounds.Width, 0), window)!.Value.X <= window.Bounds.Width);
         prefs.DiscardConflict();
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Language_ChosenInTheViewMenu_IsChecked_AndTheBoxesAndNotesShownTakeIt()
+    {
+        Loc.Instance.SetPreference("en");
+        var (window, vm, _) = DrawingJobTests.Start();
+        var pads = new Window { Content = new PuppeteerPanel { DataContext = vm } };
+        pads.Show();
+        string note = vm.Puppeteer.TargetSummary;
+        var view = window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, Loc.T("menu.view")));
+        view.Flyout!.ShowAt(view);
+        var language = ((MenuFlyout)view.Flyout).Items.OfType<MenuItem>().Single(m => Equals(m.Header, Loc.T("prefs.language")));
+
+        language.Items.OfType<MenuItem>().Single(m => Equals(m.CommandParameter, "es")).Command!.Execute("es");
+        window.UpdateLayout();
+
+        Assert.Equal([false, true, false], language.Items.OfType<MenuItem>().Select(m => m.IsChecked));
+        ComboBox Box(IReadOnlyList<string> names) => window.GetVisualDescendants().OfType<ComboBox>()
+            .Single(b => b.ItemsSource is IEnumerable<string> items && items.SequenceEqual(names));
+        Assert.Equal(vm.ProfileNames[vm.BrushProfileIndex], Box(vm.ProfileNames).SelectionBoxItem);
+        Assert.Equal(vm.DashNames[vm.BrushDashIndex], Box(vm.DashNames).SelectionBoxItem);
+        Assert.NotEqual(note, vm.Puppeteer.TargetSummary);
+        Assert.Contains(pads.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.Puppeteer.TargetSummary);
+        pads.Close();
+        window.Hide();
     }
 
     [AvaloniaFact]

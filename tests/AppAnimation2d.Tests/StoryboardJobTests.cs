@@ -137,6 +137,40 @@ public class StoryboardJobTests
     }
 
     [AvaloniaFact]
+    public void ShotMonitor_ShowsThePanelUnderThePlayHead_AndNoPanelPastTheStory()
+    {
+        var vm = new MainViewModel();
+        for (int i = 1; i <= 3; i++)
+        {
+            vm.Story.AddCommand.Execute(null);
+            vm.Story.Selected!.Action = $"Action {i}";
+            vm.Story.Selected.Dialogue = $"Line {i}";
+        }
+        var monitor = new ShotMonitorPanel { DataContext = vm };
+        var window = new Window { Width = 300, Height = 600, Content = monitor };
+        window.Show();
+        List<string?> Shown() => [.. monitor.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text)];
+
+        var board = vm.Project.Storyboard;
+        vm.CurrentFrame = board.StartAt(1) + 1;
+        window.UpdateLayout();
+        int left = board.Panels[1].DurationFrames - 1;
+        Assert.Contains(Loc.F("story.monitor.title", 2, 3), Shown());
+        Assert.Contains(Loc.F("story.monitor.left", left, (left / (double)vm.Project.AuthorFps).ToString("0.0")), Shown());
+        Assert.Contains("Action 2", Shown());
+        Assert.Contains("Line 2", Shown());
+        Assert.Contains(monitor.GetVisualDescendants().OfType<Image>(), i => i.IsEffectivelyVisible && i.Source is not null);
+
+        vm.Project.SetFrameCount(board.TotalFrames + 10);
+        vm.CurrentFrame = board.TotalFrames + 2;
+        window.UpdateLayout();
+        Assert.Contains(Loc.T("story.monitor.none"), Shown());
+        Assert.DoesNotContain("Action 2", Shown());
+        window.Close();
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public void StoryGhost_WithNoPanels_SaysThereIsNothingToShow_AndTakesAColour()
     {
         var vm = new MainViewModel();

@@ -83,6 +83,39 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
+    public void Job39_The_Morph_Options_Pair_By_Order_And_Keep_The_First_Colours()
+    {
+        var vm = new MainViewModel();
+        vm.Tool = ToolKind.Morph;
+        var layer = vm.ActiveLayer;
+        // the same order on both frames, the places swapped: by position the square would turn into the circle
+        layer.PasteCel(0, [Shape(0xFFFF0000, 100, round: false), Shape(0xFF0000FF, 700, round: true)]);
+        layer.PasteCel(5, [Shape(0xFF00FF00, 700, round: false), Shape(0xFF0000FF, 100, round: true)]);
+        var options = new ToolOptionsPanel { DataContext = vm };
+        var window = Show(options);
+
+        options.GetVisualDescendants().OfType<RadioButton>().Single(r => Equals(r.Content, Loc.T("morph.pairing.order"))).IsChecked = true;
+        options.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, Loc.T("morph.blendcolor"))).IsChecked = false;
+        vm.SetFrame(0);
+        vm.MorphCelsCommand.Execute(null);
+
+        var square = layer.PeekCel(2)!.Strokes[0].Snapshot();
+        Assert.Equal(0xFFFF0000, square.Color);
+        Assert.InRange(square.Points.Average(p => p.X), 300f, 700f);   // on its way to the right
+        window.Close();
+        vm.Dispose();
+    }
+
+    private static Stroke Shape(uint color, float left, bool round)
+    {
+        var box = new Box(left, 100, left + 200, 300);
+        var shape = new Stroke(color, 4, false, closed: true);
+        foreach (var point in round ? ShapeFactory.Ellipse(box) : ShapeFactory.Rectangle(box)) shape.Add(point);
+        shape.Seal();
+        return shape;
+    }
+
+    [AvaloniaFact]
     public void Job41_A_Group_Row_Shows_Its_Fold_Arrow_Alone_And_The_Inspectors_Ungroup_Button_Says_Ungroup()
     {
         var vm = new MainViewModel();

@@ -384,10 +384,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             nameof(SizeText), nameof(SmoothText), nameof(OpacityText), nameof(RotationText),
             nameof(ScaleText), nameof(ToolTitle), nameof(ShapeName),
             nameof(SidesText), nameof(ToolHint), nameof(LanguageLabel),
-            nameof(IsLangAuto), nameof(IsLangEs), nameof(IsLangEn), nameof(ProfileNames),
+            nameof(IsLangAuto), nameof(IsLangEs), nameof(IsLangEn), nameof(ProfileNames), nameof(BrushProfileIndex),
+            nameof(DashNames), nameof(BrushDashIndex),
             nameof(MasterRowText), nameof(PlaySpeedTip), nameof(StoryOverflowText), nameof(SketchLabel), nameof(FidelityText),
             nameof(FileName), nameof(FileTip),
         }) OnPropertyChanged(name);
+        _puppeteer?.NotifySelection();
     }
 
     [RelayCommand]

@@ -92,6 +92,7 @@ public sealed partial class MainWindow : Window
         // own letters (B bypass, X cutter ...) first: those it leaves bubble up there too.
         AddHandler(KeyDownEvent, OnTunnelKeyDown, RoutingStrategies.Tunnel);
         Loc.Instance.LanguageChanged += RefreshWindowMenu;
+        Loc.Instance.LanguageChanged += Canvas.InvalidateVisual;   // the sheet label is drawn in words
         RefreshWindowMenu();
         RefreshMenuGestures();
         FillRecent(); // the Recent submenu has its entries before it is first opened
