@@ -133,11 +133,12 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     /// else below it; failing both it floats over the sheet's own corner</summary>
     private MediaPoint LabelSpot(double labelHeight, int sheetHeight)
     {
+        var x = Math.Max(_pan.X, RulerInset + 6);   // a sheet running under the left ruler keeps its label in view
         var above = _pan.Y - labelHeight - 10;
-        if (above >= RulerInset + 2) return new MediaPoint(_pan.X, above);
+        if (above >= RulerInset + 2) return new MediaPoint(x, above);
         var below = _pan.Y + sheetHeight * Zoom + 8;
-        return below + labelHeight <= Bounds.Height - 2 ? new MediaPoint(_pan.X, below)
-            : new MediaPoint(_pan.X + 8, _pan.Y + 8);
+        return below + labelHeight <= Bounds.Height - 2 ? new MediaPoint(x, below)
+            : new MediaPoint(x + 8, _pan.Y + 8);
     }
 
     private void WarnIfOutside(Stroke stroke)
