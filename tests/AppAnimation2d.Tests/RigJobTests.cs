@@ -1,13 +1,17 @@
 using System.Numerics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AppAnimation2d.App.Controls;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Deform;
 using AppAnimation2d.Core.Puppeteer;
@@ -308,6 +312,28 @@ public class RigJobTests
         vm.Puppeteer.CreatePadCommand.Execute(null);
         Assert.Empty(vm.Project.Pads);
         Assert.Equal(Loc.T("pad.targets.none"), vm.StatusNote);
+        vm.Dispose();
+    }
+
+    // Issue 32: the panel's Pose cells toggle starts posing, and the posing block shows.
+    [AvaloniaFact]
+    public void PuppeteerPanel_PoseCellsToggle_StartsPosingAndShowsItOn()
+    {
+        var vm = new MainViewModel();
+        vm.StartFaceSample();
+        var panel = new PuppeteerPanel { DataContext = vm };
+        var window = new Window { Width = 400, Height = 1400, Content = panel };
+        window.Show();
+        var toggle = panel.GetVisualDescendants().OfType<ToggleButton>().Single(t => t.Content as string == Loc.T("pad.pose"));
+
+        window.MouseDown(toggle.TranslatePoint(new Point(8, 8), window)!.Value, MouseButton.Left);
+        window.MouseUp(toggle.TranslatePoint(new Point(8, 8), window)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(vm.Puppeteer.IsPosingMode);
+        Assert.True(toggle.IsChecked);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == vm.Puppeteer.PosingBanner);
+        window.Close();
         vm.Dispose();
     }
 

@@ -1120,6 +1120,7 @@ public static class Strings
             ["pad.note.noblink"] = ("No hay ningún pad de parpadeo. Crea uno primero.", "There's no blink pad. Create one first."),
             ["pad.note.nofill"] = ("No hay celdas vacías que rellenar", "No empty cells to fill"),
             ["pad.oncanvas"] = ("En el lienzo", "On canvas"),
+            ["pad.pose"] = ("Posar celdas", "Pose cells"),
             ["pad.posing.banner"] = ("Posando {0}: columna {1}, fila {2}", "Posing {0}: column {1}, row {2}"),
             ["pad.posing.view"] = ("Posando {0}: vista {1}", "Posing {0}: {1} view"),
             ["pad.size.points"] = ("{0} puntos", "{0} points"),
