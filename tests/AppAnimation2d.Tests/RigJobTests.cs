@@ -337,6 +337,28 @@ public class RigJobTests
         vm.Dispose();
     }
 
+    // Issue 32: with On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
+    [AvaloniaFact]
+    public void MainWindow_PadOverTheCanvas_KeysWhereItIsDragged_AndHidesWhenUnticked()
+    {
+        var (window, vm, _) = DrawingJobTests.Start();
+        vm.StartFaceSample();
+        Dispatcher.UIThread.RunJobs();
+        var pad = window.GetVisualDescendants().OfType<PosePadControl>()
+            .Single(p => !p.GetVisualAncestors().OfType<PuppeteerPanel>().Any());
+        Assert.True(pad.IsEffectivelyVisible);
+
+        window.MouseDown(pad.TranslatePoint(new Point(66, 66), window)!.Value, MouseButton.Left);
+        window.MouseMove(pad.TranslatePoint(new Point(17, 17), window)!.Value, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(pad.TranslatePoint(new Point(17, 17), window)!.Value, MouseButton.Left);
+
+        Assert.Equal(Vector2.Zero, vm.Puppeteer.Selected!.Pad.ValueAt(vm.CurrentFrame)); // the top-left cell, keyed
+        vm.Puppeteer.ShowOnCanvas = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(pad.IsEffectivelyVisible);
+        window.Hide();
+    }
+
     [AvaloniaFact]
     public void HeadTurn_TurnsAroundAndSmoothsTheTurn_ButNotPastTheEnd()
     {

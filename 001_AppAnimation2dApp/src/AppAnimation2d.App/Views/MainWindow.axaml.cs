@@ -46,6 +46,13 @@ public sealed partial class MainWindow : Window
         Dock.Layout.SetOpen("puppeteer", true);
     }
 
+    // The pad over the canvas poses through the same puppeteer calls as the panel's pad.
+    private PuppeteerViewModel? Puppeteer => (DataContext as MainViewModel)?.Puppeteer;
+    private void OnPadPicked() => Puppeteer?.BeginDrag();
+    private void OnPadShow(Point value) => Puppeteer?.Drag(value);
+    private void OnPadReleased() => Puppeteer?.EndDrag();
+    private void OnPadCellPicked(int cell) => Puppeteer?.PickCell(cell);
+
     private void OnShotMonitorRequested(object? sender, EventArgs e)
     {
         Dock.Layout.SetOpen("shotMonitor", true);
