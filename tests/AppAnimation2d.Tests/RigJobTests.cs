@@ -1,13 +1,17 @@
 using System.Numerics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AppAnimation2d.App.Controls;
 using AppAnimation2d.App.Localization;
 using AppAnimation2d.App.ViewModels;
+using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Deform;
 using AppAnimation2d.Core.Puppeteer;
@@ -309,6 +313,50 @@ public class RigJobTests
         Assert.Empty(vm.Project.Pads);
         Assert.Equal(Loc.T("pad.targets.none"), vm.StatusNote);
         vm.Dispose();
+    }
+
+    // Issue 32: the panel's Pose cells toggle starts posing, and the posing block shows.
+    [AvaloniaFact]
+    public void PuppeteerPanel_PoseCellsToggle_StartsPosingAndShowsItOn()
+    {
+        var vm = new MainViewModel();
+        vm.StartFaceSample();
+        var panel = new PuppeteerPanel { DataContext = vm };
+        var window = new Window { Width = 400, Height = 1400, Content = panel };
+        window.Show();
+        var toggle = panel.GetVisualDescendants().OfType<ToggleButton>().Single(t => t.Content as string == Loc.T("pad.pose"));
+
+        window.MouseDown(toggle.TranslatePoint(new Point(8, 8), window)!.Value, MouseButton.Left);
+        window.MouseUp(toggle.TranslatePoint(new Point(8, 8), window)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(vm.Puppeteer.IsPosingMode);
+        Assert.True(toggle.IsChecked);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == vm.Puppeteer.PosingBanner);
+        window.Close();
+        vm.Dispose();
+    }
+
+    // Issue 32: with On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
+    [AvaloniaFact]
+    public void MainWindow_PadOverTheCanvas_KeysWhereItIsDragged_AndHidesWhenUnticked()
+    {
+        var (window, vm, _) = DrawingJobTests.Start();
+        vm.StartFaceSample();
+        Dispatcher.UIThread.RunJobs();
+        var pad = window.GetVisualDescendants().OfType<PosePadControl>()
+            .Single(p => !p.GetVisualAncestors().OfType<PuppeteerPanel>().Any());
+        Assert.True(pad.IsEffectivelyVisible);
+
+        window.MouseDown(pad.TranslatePoint(new Point(66, 66), window)!.Value, MouseButton.Left);
+        window.MouseMove(pad.TranslatePoint(new Point(17, 17), window)!.Value, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(pad.TranslatePoint(new Point(17, 17), window)!.Value, MouseButton.Left);
+
+        Assert.Equal(Vector2.Zero, vm.Puppeteer.Selected!.Pad.ValueAt(vm.CurrentFrame)); // the top-left cell, keyed
+        vm.Puppeteer.ShowOnCanvas = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(pad.IsEffectivelyVisible);
+        window.Hide();
     }
 
     [AvaloniaFact]
