@@ -695,6 +695,25 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
+    [AvaloniaFact]
+    public void Job34_The_Wheel_Over_The_Names_Scrolls_The_Cells_And_The_Names_Stay_In_Line()
+    {
+        var vm = new MainViewModel();
+        for (int i = 0; i < 20; i++) vm.AddLayerCommand.Execute(null);
+        var (window, panel) = ShowTimeline(vm);
+        var names = panel.FindControl<ScrollViewer>("NamesScroll")!;
+        var cells = panel.FindControl<ScrollViewer>("CellsScroll")!;
+
+        var over = names.TranslatePoint(new Point(names.Bounds.Width / 2, names.Bounds.Height / 2), window)!.Value;
+        window.MouseWheel(over, new Vector(0, -2));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(cells.Offset.Y > 0);
+        Assert.Equal(cells.Offset.Y, names.Offset.Y);
+        window.Close();
+        vm.Dispose();
+    }
+
     // ---- job 41: folders and groups ------------------------------------------------------------
 
     [AvaloniaFact]

@@ -46,11 +46,12 @@ public sealed partial class TimelinePanel : UserControl
         InitScroll();
         // The names follow the cells up and down; the cells own the vertical scroll.
         CellsScroll.ScrollChanged += (_, _) => NamesScroll.Offset = new Vector(0, CellsScroll.Offset.Y);
-        NamesScroll.PointerWheelChanged += (_, e) =>
+        // Taken on the way down, before the names' own scroller moves them alone.
+        NamesScroll.AddHandler(PointerWheelChangedEvent, (_, e) =>
         {
             CellsScroll.Offset = new Vector(CellsScroll.Offset.X, Math.Max(0, CellsScroll.Offset.Y - e.Delta.Y * 40));
             e.Handled = true;
-        };
+        }, RoutingStrategies.Tunnel);
         DataContextChanged += (_, _) => _vm = DataContext as MainViewModel;
         _vm = DataContext as MainViewModel;
     }
