@@ -337,6 +337,37 @@ public class RigJobTests
         vm.Dispose();
     }
 
+    // Issue 37: the drawing box shows "(No swap)" on a cell never posed, after a cell was given a drawing: a cell
+    // change ends and begins posing, and the box's list is rebuilt on the way.
+    [AvaloniaFact]
+    public void PuppeteerPanel_ANeverPosedCell_ShowsNoSwapInTheDrawingBox()
+    {
+        var vm = new MainViewModel();
+        var puppeteer = vm.Puppeteer;
+        var panel = new PuppeteerPanel { DataContext = vm };
+        var window = new Window { Width = 400, Height = 1400, Content = panel };
+        window.Show();
+        vm.StartFaceSample();
+        var mouth = vm.Project.Layers.Single(l => l.Name == Loc.T("sample.face.mouth"));
+        mouth.PasteCel(9, [Line(10, 10, 30, 30)]);              // a second drawing to swap to
+        vm.ActiveLayer = mouth;
+        puppeteer.NewSize = 1;                                  // a 3×3 gaze pad
+        puppeteer.CreatePadCommand.Execute(null);
+        puppeteer.IsPosingMode = true;
+        Dispatcher.UIThread.RunJobs();
+        var box = panel.GetVisualDescendants().OfType<ComboBox>().Single(b => ReferenceEquals(b.ItemsSource, puppeteer.DrawingChoices));
+        box.SelectedIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, puppeteer.DrawingChoice);
+
+        puppeteer.PickCell(0);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(0, puppeteer.DrawingChoice);
+        Assert.Equal(Loc.T("pad.drawing.none"), box.SelectedItem);
+        window.Close();
+        vm.Dispose();
+    }
+
     // Issue 32: with On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
     [AvaloniaFact]
     public void MainWindow_PadOverTheCanvas_KeysWhereItIsDragged_AndHidesWhenUnticked()

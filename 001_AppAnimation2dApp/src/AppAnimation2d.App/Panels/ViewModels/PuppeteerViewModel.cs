@@ -155,6 +155,7 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     {
         get
         {
+            if (_swapping) return -1;
             if (Selected is not { } item || !IsPosingMode) return 0;
             return Project.PadCellDrawing(item.Id, Project.PosingCell, _main.ActiveLayer) + 1;
         }
@@ -177,8 +178,11 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
         var choices = BuildDrawingChoices();
         if (!_drawingChoices.SequenceEqual(choices))
         {
+            _swapping = true;
+            OnPropertyChanged(nameof(DrawingChoice));
             _drawingChoices = choices;
             OnPropertyChanged(nameof(DrawingChoices));
+            _swapping = false;
         }
         OnPropertyChanged(nameof(DrawingChoice)); // the current cell's drawing
     }
@@ -563,6 +567,10 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
 
     public string LookLayerLabel => Loc.F("turn.look.layer", _main.ActiveLayer.Name);
 
+    /// <summary>While a box's list is swapped its pick reads -1: a new list clears the box, and its binding would not
+    /// send the same pick again, so it is let go first and announced after.</summary>
+    private bool _swapping;
+
     private IReadOnlyList<string> _depthChoices = [];
     public IReadOnlyList<string> DepthChoices => _depthChoices;
 
@@ -583,6 +591,7 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     {
         get
         {
+            if (_swapping) return -1;
             if (!IsPosingMode || Selected is not { } item) return 0;
             return ChoiceForDepth(Project.PadCellDepth(item.Id, Project.PosingCell, _main.ActiveLayer.Node));
         }
@@ -648,8 +657,11 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
         var choices = BuildDepthChoices();
         if (!_depthChoices.SequenceEqual(choices))
         {
+            _swapping = true;
+            OnPropertyChanged(nameof(DepthChoice));
             _depthChoices = choices;
             OnPropertyChanged(nameof(DepthChoices));
+            _swapping = false;
         }
         OnPropertyChanged(nameof(DepthChoice));
     }
