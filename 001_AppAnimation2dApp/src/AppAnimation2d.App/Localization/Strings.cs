@@ -1606,7 +1606,7 @@ public static class Strings
             ["story.add"] = ("Añadir viñeta", "Add panel"),
             ["story.animatic"] = ("Animática", "Animatic"),
             ["story.animatic.fit"] = ("Ajustar duración", "Fit length"),
-            ["story.animatic.overflow"] = ("El storyboard dura {0}, pero la animación solo {1}", "The storyboard runs {0}, but the animation only {1}"),
+            ["story.animatic.overflow"] = ("El storyboard dura {0} s, pero la animación solo {1} s", "The storyboard runs {0} s, but the animation only {1} s"),
             ["story.animatic.suffix"] = (" - animática", " - animatic"),
             ["story.back"] = ("Volver a la animación", "Back to animation"),
             ["story.cuts"] = ("Cortes de cámara", "Camera cuts"),
