@@ -175,16 +175,8 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
         OnPropertyChanged(nameof(ThresholdPercent));
         OnPropertyChanged(nameof(CanPickDrawing));
         OnPropertyChanged(nameof(DrawingLayerLabel));
-        var choices = BuildDrawingChoices();
-        if (!_drawingChoices.SequenceEqual(choices))
-        {
-            _swapping = true;
-            OnPropertyChanged(nameof(DrawingChoice));
-            _drawingChoices = choices;
-            OnPropertyChanged(nameof(DrawingChoices));
-            _swapping = false;
-        }
-        OnPropertyChanged(nameof(DrawingChoice)); // the current cell's drawing
+        // The drawings to swap to, and the current cell's pick among them.
+        Swap(ref _drawingChoices, BuildDrawingChoices(), nameof(DrawingChoices), nameof(DrawingChoice));
     }
 
     // What the next pad points at.
@@ -654,16 +646,21 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
         OnPropertyChanged(nameof(WheelLabel));
         OnPropertyChanged(nameof(CellOpacityPercent));
         OnPropertyChanged(nameof(LookLayerLabel));
-        var choices = BuildDepthChoices();
-        if (!_depthChoices.SequenceEqual(choices))
+        Swap(ref _depthChoices, BuildDepthChoices(), nameof(DepthChoices), nameof(DepthChoice));
+    }
+
+    /// <summary>Takes a box's new list when its words changed, then announces the box's pick.</summary>
+    private void Swap(ref IReadOnlyList<string> list, List<string> choices, string listName, string pickName)
+    {
+        if (!list.SequenceEqual(choices))
         {
             _swapping = true;
-            OnPropertyChanged(nameof(DepthChoice));
-            _depthChoices = choices;
-            OnPropertyChanged(nameof(DepthChoices));
+            OnPropertyChanged(pickName);
+            list = choices;
+            OnPropertyChanged(listName);
             _swapping = false;
         }
-        OnPropertyChanged(nameof(DepthChoice));
+        OnPropertyChanged(pickName);
     }
 
     /// <summary>Name of the cell the knob is on, for a turning pad.</summary>
