@@ -326,4 +326,16 @@ public class DrawingTests
         Assert.NotEmpty(still);
         Assert.NotEqual(still, Placed(project, frame));
     }
+
+    // Issue 40: the sample's head is round all the way: at about two o'clock, just inside its line, it is skin.
+    [Fact]
+    public void FaceSample_TheHeadHasNoCutAtTheUpperRight()
+    {
+        var project = FaceSample.Build(part => part.ToString());
+        using var frame = FrameExporter.Render(project, 0, project.Canvas.Width, project.Canvas.Height);
+        float angle = -MathF.PI / 8, reach = FaceSample.Radius * 0.96f;
+        var pixel = frame.GetPixel((int)(project.Canvas.Width / 2f + reach * MathF.Cos(angle)),
+            (int)(project.Canvas.Height / 2f + reach * MathF.Sin(angle)));
+        Assert.Equal(0xFFFFDDB8u, (uint)pixel);
+    }
 }

@@ -94,7 +94,7 @@ public static class FaceSample
 
     internal static Stroke Circle(Vector2 center, float rx, float ry, uint fill)
     {
-        var stroke = new Stroke(Ink, LineSize, false, true, fill);
+        var stroke = new Stroke(Ink, LineSize, false, true, fill, closed: true);
         foreach (StrokePoint point in ShapeFactory.Ellipse(new Box(
             center.X - rx, center.Y - ry, center.X + rx, center.Y + ry)))
             stroke.Add(point);
