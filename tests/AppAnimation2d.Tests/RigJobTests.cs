@@ -368,6 +368,28 @@ public class RigJobTests
         vm.Dispose();
     }
 
+    // Issue 40: another kind in the new-pad box shows that kind's default size, and + makes it.
+    [AvaloniaFact]
+    public void PuppeteerPanel_AnotherKind_ShowsItsDefaultSize_AndPlusMakesIt()
+    {
+        var vm = new MainViewModel();
+        var puppeteer = vm.Puppeteer;
+        var panel = new PuppeteerPanel { DataContext = vm };
+        var window = new Window { Width = 400, Height = 1400, Content = panel };
+        window.Show();
+        vm.StartFaceSample();
+        Dispatcher.UIThread.RunJobs();
+        var box = panel.GetVisualDescendants().OfType<ComboBox>().Single(b => b.ItemsSource is string[] names && names.SequenceEqual(puppeteer.SizeNames));
+
+        puppeteer.NewKind = 3;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Loc.F("pad.size.views", 8), box.SelectedItem);
+        puppeteer.CreatePadCommand.Execute(null);
+        Assert.Equal(8, vm.Project.Pads[^1].Columns);
+        window.Close();
+        vm.Dispose();
+    }
+
     // Issue 32: with On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
     [AvaloniaFact]
     public void MainWindow_PadOverTheCanvas_KeysWhereItIsDragged_AndHidesWhenUnticked()

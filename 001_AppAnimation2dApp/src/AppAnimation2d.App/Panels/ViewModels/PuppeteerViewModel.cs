@@ -233,19 +233,23 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     private static int Clamp(int index, int count) => index < 0 || index >= count ? count - 1 : index;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SizeNames))]
     private int _newKind;
 
     [ObservableProperty]
     private int _newSize = 1;
 
-    // The Size list follows the chosen kind, so its pick resets to that kind's default.
-    partial void OnNewKindChanged(int value) => NewSize = value switch
+    // The Size list follows the chosen kind, so its pick resets to that kind's default
+    // (after the new list is announced: a new list clears the box's pick).
+    partial void OnNewKindChanged(int value)
     {
-        1 => SliderSizes.Length - 1,
-        3 => DefaultTurnSize,
-        _ => 1
-    };
+        OnPropertyChanged(nameof(SizeNames));
+        NewSize = value switch
+        {
+            1 => SliderSizes.Length - 1,
+            3 => DefaultTurnSize,
+            _ => 1
+        };
+    }
 
     public ObservableCollection<PuppeteerPadItem> Pads { get; } = [];
 
