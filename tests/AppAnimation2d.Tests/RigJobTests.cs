@@ -315,15 +315,22 @@ public class RigJobTests
         vm.Dispose();
     }
 
-    // Issue 32: the panel's Pose cells toggle starts posing, and the posing block shows.
-    [AvaloniaFact]
-    public void PuppeteerPanel_PoseCellsToggle_StartsPosingAndShowsItOn()
+    // The puppeteer panel in a window, on the Face sample.
+    static (MainViewModel, PuppeteerPanel, Window) FacePanel()
     {
         var vm = new MainViewModel();
         vm.StartFaceSample();
         var panel = new PuppeteerPanel { DataContext = vm };
         var window = new Window { Width = 400, Height = 1400, Content = panel };
         window.Show();
+        return (vm, panel, window);
+    }
+
+    // Issue 32: the panel's Pose cells toggle starts posing, and the posing block shows.
+    [AvaloniaFact]
+    public void PuppeteerPanel_PoseCellsToggle_StartsPosingAndShowsItOn()
+    {
+        var (vm, panel, window) = FacePanel();
         var toggle = panel.GetVisualDescendants().OfType<ToggleButton>().Single(t => t.Content as string == Loc.T("pad.pose"));
 
         window.MouseDown(toggle.TranslatePoint(new Point(8, 8), window)!.Value, MouseButton.Left);
@@ -342,12 +349,8 @@ public class RigJobTests
     [AvaloniaFact]
     public void PuppeteerPanel_ANeverPosedCell_ShowsNoSwapInTheDrawingBox()
     {
-        var vm = new MainViewModel();
+        var (vm, panel, window) = FacePanel();
         var puppeteer = vm.Puppeteer;
-        var panel = new PuppeteerPanel { DataContext = vm };
-        var window = new Window { Width = 400, Height = 1400, Content = panel };
-        window.Show();
-        vm.StartFaceSample();
         var mouth = vm.Project.Layers.Single(l => l.Name == Loc.T("sample.face.mouth"));
         mouth.PasteCel(9, [Line(10, 10, 30, 30)]);              // a second drawing to swap to
         vm.ActiveLayer = mouth;
@@ -372,13 +375,8 @@ public class RigJobTests
     [AvaloniaFact]
     public void PuppeteerPanel_AnotherKind_ShowsItsDefaultSize_AndPlusMakesIt()
     {
-        var vm = new MainViewModel();
+        var (vm, panel, window) = FacePanel();
         var puppeteer = vm.Puppeteer;
-        var panel = new PuppeteerPanel { DataContext = vm };
-        var window = new Window { Width = 400, Height = 1400, Content = panel };
-        window.Show();
-        vm.StartFaceSample();
-        Dispatcher.UIThread.RunJobs();
         var box = panel.GetVisualDescendants().OfType<ComboBox>().Single(b => b.ItemsSource is string[] names && names.SequenceEqual(puppeteer.SizeNames));
 
         puppeteer.NewKind = 3;
