@@ -267,7 +267,7 @@ public sealed partial class DrawingCanvasControl
             Color color = Color.Parse(_marqueeEnd.X < _marqueeStart.X ? "#34D399" : "#3D9BFF");
             context.DrawRectangle(new SolidColorBrush(color, 0.14),
                 new Pen(new SolidColorBrush(color), 1.4, new DashStyle([5, 3], 0)),
-                new Rect(start, end));
+                new Rect(start, end).Normalize());
         }
         if (!HasSelection || !ReferenceEquals(_selectionLayer, ActiveLayer)
             || CurrentBox() is not { } box) return;
