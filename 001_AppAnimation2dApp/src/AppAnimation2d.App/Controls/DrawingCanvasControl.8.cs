@@ -167,6 +167,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection {
             Both(ref low, ref high, item.Strokes.Length);
             foreach (var stroke in item.Strokes) Both(ref low, ref high, RuntimeHelpers.GetHashCode(stroke));
             Both(ref low, ref high, item.Image is null ? 0 : RuntimeHelpers.GetHashCode(item.Image));
+            Both(ref low, ref high, item.Picture is null ? 0 : RuntimeHelpers.GetHashCode(item.Picture));
             Both(ref low, ref high, item.Pixels is null ? 0 : RuntimeHelpers.GetHashCode(item.Pixels));
             Both(ref low, ref high, item.Pixels?.Version ?? 0);
             Both(ref low, ref high, (int)item.Card);
