@@ -30,6 +30,7 @@ public sealed class TimelineRulerControl : Control {
     private MainViewModel? _vm;
     private ScrollViewer? _scroll;
     private object? _defaultTip;
+    private bool _defaultTipRead;
     private ISolidColorBrush? _onionBefore;
     private ISolidColorBrush? _onionAfter;
 
@@ -218,7 +219,10 @@ public sealed class TimelineRulerControl : Control {
         if (vm is null) {
             return;
         }
-        _defaultTip ??= ToolTip.GetTip(this);
+        if (!_defaultTipRead) {
+            _defaultTip = ToolTip.GetTip(this);
+            _defaultTipRead = true;
+        }
         Point p = e.GetPosition(this);
         int frame = (int)(p.X / vm.CellWidth);
         // The flag's tip shows in the top part of its cell.
