@@ -56,7 +56,7 @@ public sealed partial class PuppeteerViewModel(MainViewModel main) : ObservableO
     /// picks the first slider pad, so the shortcut always does something.</summary>
     public void BlinkFromShortcut()
     {
-        if (Selected is not { Pad.IsSlider: true })
+        if (Selected is not { Pad.IsSlider: true, Pad.IsCyclic: false })
         {
             var blink = Pads.FirstOrDefault(p => p.Pad.Kind == PadKind.Slider);
             if (blink is null)
