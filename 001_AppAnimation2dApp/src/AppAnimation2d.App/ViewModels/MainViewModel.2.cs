@@ -584,7 +584,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand(CanExecute = nameof(CanUseFile))]
     Task ExportMp4() => RunBusyAsync(() => _projects.ExportMp4Async(Project));
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanUseFile))]
     Task ExportSequence() => RunBusyAsync(() => _projects.ExportSequenceAsync(Project));
 
     bool CanUseFile() => !IsBusy;

@@ -111,6 +111,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         ((IRelayCommand)SaveProjectAsCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)ExportGifCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)ExportMp4Command).NotifyCanExecuteChanged();
+        ((IRelayCommand)ExportSequenceCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)ExportAudioCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)ExportStemsCommand).NotifyCanExecuteChanged();
         ((IRelayCommand)ImportCharacterCommand).NotifyCanExecuteChanged();
