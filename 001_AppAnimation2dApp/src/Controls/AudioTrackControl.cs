@@ -21,6 +21,9 @@ public sealed class AudioTrackControl : Control
 
     private readonly Dictionary<(AudioClip Clip, int Fps), Geometry> _waves = [];
 
+    /// <summary>Cell width the cached waveforms were built for.</summary>
+    private double _wavesCell = double.NaN;
+
     /// <summary>Clip under an in-flight drag: the clip as the gesture found it, and its latest replacement in
     /// the track. Every move is applied to the start clip with the whole delta from the origin.</summary>
     private (AudioClip Start, AudioClip Current, ClipHandle Handle, Point Origin, bool Gain, IDisposable Group)? _drag;
@@ -148,6 +151,11 @@ public sealed class AudioTrackControl : Control
     /// decoded audio; the clip is then drawn as an empty block.</summary>
     private Geometry? Wave(AudioClip clip, Rect rect)
     {
+        if (_wavesCell != Cell)
+        {
+            _waves.Clear();
+            _wavesCell = Cell;
+        }
         var key = (clip, Fps);
         if (_waves.TryGetValue(key, out var cached)) return cached;
         var decoded = _row!.Owner.Projects.Decoded(clip.AssetId);
