@@ -26,7 +26,7 @@ internal static class PerspectiveLines
         canvas.ClipRect(area);
         canvas.Concat(sheetToScreen);
         paint.Color = color;
-        paint.StrokeWidth = 1f / Math.Max(1e-4f, sheetToScreen.ScaleX);
+        paint.StrokeWidth = 1f / Math.Max(1e-4f, new Vector2(sheetToScreen.ScaleX, sheetToScreen.SkewY).Length());
         foreach (var family in families) DrawFamily(canvas, paint, family, density, pitch, center, reach);
         canvas.Restore();
     }
