@@ -256,8 +256,8 @@ public sealed partial class StrokeRenderer : IDisposable
                && strokes[end].Art == ArtLayer.Tone
                && (strokes[end].IsEraser || strokes[end].Shade == shade)) end++;
 
-        // A run that starts with an eraser is skipped as a whole.
-        if (strokes[start].IsEraser) return end;
+        // An eraser that starts a run has nothing of the run beneath it, so only the eraser is skipped.
+        if (strokes[start].IsEraser) return start + 1;
 
         var bounds = ToneBounds(strokes, start, end);
         _tonePaint.BlendMode = BlendOf(shade.Mode);
