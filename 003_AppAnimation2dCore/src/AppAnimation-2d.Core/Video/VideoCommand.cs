@@ -55,6 +55,7 @@ public static class VideoCommand
         // Tagged as BT.709 so players do not guess the color handling.
         arguments.AddRange(
         [
+            "-vf", "scale=out_color_matrix=bt709:out_range=tv",
             "-colorspace", "bt709",
             "-color_primaries", "bt709",
             "-color_trc", "bt709",
