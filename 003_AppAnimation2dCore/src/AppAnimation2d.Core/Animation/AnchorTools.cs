@@ -331,7 +331,8 @@ public static partial class AnchorTools
             outv = DefaultHandle(pts, closed, i);
         else if (outv == Vector2.Zero) // open tail end: mirror the in handle
             outv = -inv;
-        if (!symmetric) return new AnchorHandles(-outv.X, -outv.Y, outv.X, outv.Y, HandleMode.Explicit);
+        if (inv == Vector2.Zero) inv = -outv;
+        if (!symmetric) return new AnchorHandles(inv.X, inv.Y, outv.X, outv.Y, HandleMode.Explicit);
         return AnchorHandles.FromOut(outv, HandleMode.Symmetric);
     }
 
