@@ -438,7 +438,10 @@ public sealed partial class AnimationProject
         {
             ControllerPose pose = ControllerEditPose(controller, frame);
             pose = pose with { X = x, Y = y };
-            TryPoseController(controller, frame, pose);
+            if (!TryPoseController(controller, frame, pose))
+            {
+                MutateController(controller, track => track.Set(frame, x, y));
+            }
         }
         else
         {
