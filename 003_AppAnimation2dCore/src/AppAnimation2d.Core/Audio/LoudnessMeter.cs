@@ -50,7 +50,7 @@ public sealed class LoudnessMeter
         double ungated = Mean(blocks, Power(AbsoluteGate));
         if (ungated <= 0) return Silence;
 
-        double ceiling = Math.Max(Power(AbsoluteGate), ungated * Power(RelativeGate));
+        double ceiling = Math.Max(Power(AbsoluteGate), ungated * Math.Pow(10, RelativeGate / 10));
         double gated = Mean(blocks, ceiling);
         return gated <= 0 ? Silence : Lufs(gated);
     }
