@@ -51,6 +51,10 @@ public sealed class RigData
         if (parent >= 0)
         {
             origin = _bones[parent].Tip;
+            if (Vector2.Distance(origin, tip) < MinBoneLength)
+            {
+                return null;
+            }
         }
 
         var bones = _bones.Append(new BoneSpec(origin, tip, parent)).ToArray();
