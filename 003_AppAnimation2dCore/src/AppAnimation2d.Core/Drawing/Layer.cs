@@ -420,6 +420,7 @@ public sealed class Layer
         foreach (var (f, cel) in state.Rasters) _rasters[f] = cel;
         _library = state.Library;
         _look    = state.Look;
+        _anchor  = null;
         ForgetDeformed();
 
         Changed?.Invoke();
@@ -434,16 +435,20 @@ public sealed class Layer
     {
         var before = CaptureDesign();
 
-        _cels.Clear();
-        _rasters.Clear();
-        foreach (var f in source.CelFrames) PasteCel(f, source.CopyCel(f));
-        foreach (var f in source.RasterFrames) PasteRaster(f, source.CopyRaster(f));
-        _library = source._library;
-        _look    = source._look;
+        using (History.Group())
+        {
+            _cels.Clear();
+            _rasters.Clear();
+            foreach (var f in source.CelFrames) PasteCel(f, source.CopyCel(f));
+            foreach (var f in source.RasterFrames) PasteRaster(f, source.CopyRaster(f));
+            _library = source._library;
+            _look    = source._look;
+            _anchor  = null;
 
-        var after = CaptureDesign();
-        ForgetDeformed();
-        History.Record(new DesignStep(this, before, after));
+            var after = CaptureDesign();
+            ForgetDeformed();
+            History.Record(new DesignStep(this, before, after));
+        }
         Changed?.Invoke();
     }
 
@@ -908,7 +913,11 @@ public sealed class Layer
         var cleared = 0;
         using (History.Group())
             for (var f = from + 1; f < to; f++)
-                if (HasDrawing(f)) { PeekCel(f)!.Clear(); cleared++; }
+                if (HasDrawing(f))
+                {
+                    if (IsRaster) PeekRaster(f)!.Clear(); else PeekCel(f)!.Clear();
+                    cleared++;
+                }
         return cleared;
     }
 
@@ -1081,7 +1090,7 @@ public sealed class Layer
         if (_rasters.TryGetValue(frame, out var cel)) return cel;
         cel = new RasterCel();
         cel.AttachHistory(History);
-        cel.Changed += () => Changed?.Invoke();
+        cel.Changed += () => { _anchor = null; Changed?.Invoke(); };
         return _rasters[frame] = cel;
     }
 
@@ -1355,6 +1364,8 @@ public sealed class Layer
                     MorphPlan.Build(A.Strokes, B.Strokes, MorphOptions.Default));
             if (cached.Plan.IsEmpty) return null;
 
+            (Guid, int)? stamp = palette is null ? null : (palette.Id, palette.Version);
+            if (cached.PaletteStamp != stamp) { cached.Instants.Clear(); cached.PaletteStamp = stamp; }
             if (cached.Instants.TryGetValue(key, out var hit)) return hit;
             if (cached.Instants.Count > MaxInbetweenInstants) cached.Instants.Clear();
 
@@ -1449,6 +1460,7 @@ public sealed class Layer
         public StrokeSnapshot[] B { get; } = B;
         public MorphPlan Plan { get; } = plan;
         public Dictionary<int, StrokeSnapshot[]> Instants { get; } = [];
+        public (Guid, int)? PaletteStamp { get; set; }
     }
 
     /// <summary>
