@@ -145,24 +145,50 @@ public static class PieceTracks
         for (int index = 0; index < tracks.Count; index++)
         {
             var pieces = tracks[index].Pieces;
+            int start = FirstView(pieces);
+            int cut = -1;
             Vector2[]? previous = null;
-            for (int v = 0; v < pieces.Length; v++)
+            for (int k = 0; k < pieces.Length && cut < 0; k++)
             {
+                int v = (start + k) % pieces.Length;
                 var p = pieces[v];
                 if (p is null) { previous = null; continue; }
                 if (previous is null) { previous = p.Outline; continue; }
                 Outline.Align(previous, p.Outline, out float cost);
                 if (cost <= MaxAlignCost) { previous = p.Outline; continue; }
-                var split = new PieceTrack(pieces.Length);
-                for (int w = v; w < pieces.Length; w++)
-                {
-                    split.Pieces[w] = pieces[w];
-                    pieces[w] = null;
-                }
-                tracks.Add(split);
-                break;
+                cut = k;
             }
+            // A whole ring whose one change is the one it starts at is cut again at the seam, or halfway round
+            // when that change is the seam itself.
+            if (cut < 0 && pieces.Length > 2 && Array.TrueForAll(pieces, p => p is not null))
+            {
+                Outline.Align(pieces[(start + pieces.Length - 1) % pieces.Length]!.Outline, pieces[start]!.Outline, out float wrap);
+                if (wrap > MaxAlignCost) cut = start == 0 ? pieces.Length / 2 : pieces.Length - start;
+            }
+            if (cut < 0) continue;
+            var split = new PieceTrack(pieces.Length);
+            for (int w = cut; w < pieces.Length; w++)
+            {
+                int u = (start + w) % pieces.Length;
+                split.Pieces[u] = pieces[u];
+                pieces[u] = null;
+            }
+            tracks.Add(split);
         }
+    }
+
+    private static int FirstView(ViewPiece?[] pieces)
+    {
+        int n = pieces.Length;
+        for (int v = 0; v < n; v++)
+            if (pieces[v] is not null && pieces[(v + n - 1) % n] is null) return v;
+        if (n == 0 || pieces[0] is null) return 0;
+        for (int v = 0; v < n; v++)
+        {
+            Outline.Align(pieces[(v + n - 1) % n]!.Outline, pieces[v]!.Outline, out float cost);
+            if (cost > MaxAlignCost) return v;
+        }
+        return 0;
     }
 
     private static float ColorDistance(uint p, uint q)
