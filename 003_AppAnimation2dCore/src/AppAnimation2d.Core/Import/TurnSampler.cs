@@ -107,6 +107,10 @@ public static class Arc
 {
     public static float X(float xa, float xb, float theta, float step)
     {
+        // Con media vuelta o más entre vistas la cuerda no fija el arco: se une por el coseno.
+        if (step >= MathF.PI)
+            return (xa + xb) * 0.5f + (xa - xb) * 0.5f * MathF.Cos(theta * MathF.PI / step);
+
         var (sin, cos) = MathF.SinCos(step);
         var yb = (xb - xa * cos) / sin;
 
