@@ -36,7 +36,8 @@ public static partial class VectorStrokes
 
         // Nothing merged away: the rings stand as they are.
         if (regioned.Count == rings.Count)
-            return rings.Select(r => Make(r, item, scale, item.Fill is not null, item.Fill is null)).ToList();
+            return rings.Select(r => Make(r, item, scale, item.Fill is not null,
+                item.Fill is null || item.Stroke is not null)).ToList();
 
         var strokes = regioned.Select(r => Make(r, item, scale, true, false)).ToList();
 
