@@ -16,13 +16,15 @@ public static class PadMirror
     public static string? Partner(string name)
     {
         string lower = name.ToLowerInvariant();
-        foreach ((string over, string back) in Pairs)
-        {
-            if (Swap(name, lower, over, back) is { } flipped)
-                return flipped;
-            if (Swap(name, lower, back, over) is { } flipped2)
-                return flipped2;
-        }
+        // Capitals that truly start a word first; then, for a name in capitals with nothing between words ("ARMLEFT"), any capital.
+        foreach (bool strict in new[] { true, false })
+            foreach ((string over, string back) in Pairs)
+            {
+                if (Swap(name, lower, over, back, strict) is { } flipped)
+                    return flipped;
+                if (Swap(name, lower, back, over, strict) is { } flipped2)
+                    return flipped2;
+            }
         return null;
     }
 
@@ -30,12 +32,12 @@ public static class PadMirror
     /// Only where the word is its own: the first match that starts and
     /// ends a word is swapped, one inside a longer word is skipped.
     /// </summary>
-    private static string? Swap(string name, string lower, string from, string to)
+    private static string? Swap(string name, string lower, string from, string to, bool strict)
     {
         for (int at = lower.IndexOf(from, StringComparison.Ordinal); at >= 0;
              at = lower.IndexOf(from, at + 1, StringComparison.Ordinal))
         {
-            if (!StartsWord(name, at) || !EndsWord(name, at + from.Length))
+            if (!StartsWord(name, at, strict) || !EndsWord(name, at + from.Length))
                 continue;
             string found = name.Substring(at, from.Length);
             return name[..at] + MatchCase(found, to) + name[(at + from.Length)..];
@@ -43,9 +45,10 @@ public static class PadMirror
         return null;
     }
 
-    /// <summary>A word starts at the start, after a non-letter, at a capital, or with a non-letter of its own, as "_l" does.</summary>
-    private static bool StartsWord(string name, int at) =>
-        !char.IsLetter(name[at]) || at == 0 || !char.IsLetter(name[at - 1]) || char.IsUpper(name[at]);
+    /// <summary>A word starts at the start, after a non-letter, at a capital (when strict, one that follows or precedes a small letter), or with a non-letter of its own, as "_l" does.</summary>
+    private static bool StartsWord(string name, int at, bool strict) =>
+        !char.IsLetter(name[at]) || at == 0 || !char.IsLetter(name[at - 1])
+        || (char.IsUpper(name[at]) && (!strict || !char.IsUpper(name[at - 1]) || (at + 1 < name.Length && char.IsLower(name[at + 1]))));
 
     private static bool EndsWord(string name, int end) =>
         end == name.Length || !char.IsLetter(name[end]) || char.IsUpper(name[end]);
