@@ -68,9 +68,12 @@ public static class MaskContour
 
             firstStep ??= (cx, cy);
 
-            // Stop once the walk has returned to its start.
-            if (cx == startX && cy == startY && path.Count > 1 && firstStep == (path[1].x, path[1].y))
+            // Stop once the walk has returned to its start and repeats its first step.
+            if (path.Count > 1 && path[^1] == (startX, startY) && firstStep == (cx, cy))
+            {
+                path.RemoveAt(path.Count - 1);
                 break;
+            }
             if (step + 1 >= budget)
                 break;
         }
