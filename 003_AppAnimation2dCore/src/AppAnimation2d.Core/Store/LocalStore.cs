@@ -503,7 +503,7 @@ public sealed class LocalStore : IDisposable
 	{
 		lock (_gate)
 		{
-			if (FilePath == ":memory:" || _lock is null) return;
+			if (FilePath == ":memory:" || _lock is null || Recovery == StoreRecovery.InMemory) return;
 			string tmp = BackupPath + ".tmp"; // VACUUM INTO refuses an existing file.
 			try
 			{
