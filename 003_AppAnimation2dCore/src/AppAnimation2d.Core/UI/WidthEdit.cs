@@ -97,7 +97,7 @@ public static class WidthEdit
 
         // The outline is built to Size times the largest pressure, so those tops are what bound it
         // rather than any floor of Size; a floor there would round a tapered ribbon off again.
-        var size = MathF.Max(stroke.Size, Max(widths));
+        var size = Max(widths);
         for (var i = 0; i < path.Length; i++)
         {
             path[i].Pressure = Math.Clamp((widths[i] / size - 0.25f) / 0.75f, 0f, 1f);
