@@ -201,6 +201,13 @@ public sealed partial class AnimationProject
     private void AfterPadChange(PosePad pad)
     {
         _padIndex = null;
+        MarkTargetsDirty(pad);
+        Changed?.Invoke();
+    }
+
+    /// <summary>Marks every node the pad drives, and a driven layer's deformer, for re-evaluation.</summary>
+    private void MarkTargetsDirty(PosePad pad)
+    {
         foreach (var target in pad.Targets)
         {
             Engine.MarkDirty(target.Node);
@@ -208,7 +215,6 @@ public sealed partial class AnimationProject
             if (layer is not null && !layer.DeformerNode.IsNone)
                 Engine.MarkDirty(layer.DeformerNode);
         }
-        Changed?.Invoke();
     }
 
     internal PosePad RestorePad(int id, PadKind kind, PadState state)
@@ -496,6 +502,7 @@ public sealed partial class AnimationProject
     {
         if (FindPad(id) is not { } pad || (uint)target >= (uint)pad.Targets.Count)
             return false;
+        MarkTargetsDirty(pad);
         MutatePad(pad, p => p.RemoveTarget(target));
         return true;
     }

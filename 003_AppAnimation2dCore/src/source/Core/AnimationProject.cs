@@ -121,6 +121,7 @@ public sealed partial class AnimationProject
         private void Apply(PadState state)
         {
             var home = TimelineFolders.PadFolder(project.Graph, pad);
+            project.MarkTargetsDirty(pad);
             pad.Restore(state);
             project.AfterPadChange(pad);
             project.AfterPadMoved(pad, home);
