@@ -125,7 +125,8 @@ public sealed class PdfFile
         {
             if (lexer.Next() is not PdfNumber numberToken) break;
             if (lexer.Next() is not PdfNumber offsetToken) break;
-            if (!_cache.ContainsKey((int)numberToken.Value) && first + (int)offsetToken.Value < data.Length)
+            if (!_cache.ContainsKey((int)numberToken.Value) && first + (int)offsetToken.Value < data.Length
+                && _packed.GetValueOrDefault((int)numberToken.Value, -1) == streamNumber)
                 _cache[(int)numberToken.Value] = new PdfLexer(data, first + (int)offsetToken.Value).Next() ?? PdfNull.Instance;
         }
         return _cache.GetValueOrDefault(wanted);
