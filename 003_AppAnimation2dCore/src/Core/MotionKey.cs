@@ -82,7 +82,7 @@ public sealed class MotionKey
             case MotionChannel.Rotation: CurveAngle = curve == Curve ? null : curve; break;
             case MotionChannel.Scale: CurveScale = curve == Curve ? null : curve; break;
             case MotionChannel.Z: CurveZ = curve == Curve ? null : curve; break;
-            default: Curve = curve; break;
+            default: if (curve is not null) Curve = curve; break;
         }
     }
 
