@@ -56,7 +56,7 @@ public readonly record struct PerspectiveCamera(float Yaw, float Pitch, float Ro
 
         var converging = families.Where(f => f.Kind == FamilyKind.Radial).Select(f => f.A).ToArray();
 
-        if (converging.Length == 2 && families[1].Kind == FamilyKind.Parallel)
+        if (converging.Length == 2 && families[0].Kind == FamilyKind.Parallel)
             converging = [.. converging, Center + families[0].B * Focal * FarAway];
 
         var points = converging.Length switch
