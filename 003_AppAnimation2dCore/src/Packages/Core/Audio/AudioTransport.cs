@@ -25,6 +25,8 @@ public sealed class AudioTransport
     private int _nextId;
     private float _masterPeak;
     private float _masterRms;
+    private long _segmentPlayed;
+    private int _fade = -1;
 
     /// <summary>Plays the current selection, restarting it. Returns the
     /// transport id the frontend shows progress for.</summary>
@@ -78,17 +80,17 @@ public sealed class AudioTransport
     public void Fill(Span<float> output)
     {
         long now = Stopwatch.GetTimestamp();
-        bool fadeOut = false;
         Request? request = Interlocked.Exchange(ref _pending, null);
         if (request != null)
         {
             // A stop has nothing to fade out of unless something is playing.
-            fadeOut = request.Stop && _current != null;
+            if (request.Stop && _current != null && _fade < 0) _fade = 0;
             if (!request.Stop) Begin(request);
         }
+        bool fadeOut = _fade >= 0;
         long playedBefore = _played;
         Render(output, fadeOut);
-        if (fadeOut) _current = null;
+        if (fadeOut && (_fade += output.Length / 2) >= DeclickFrames) { _current = null; _fade = -1; }
         Publish(_current?.Id ?? 0, playedBefore, now);
     }
 
@@ -96,14 +98,15 @@ public sealed class AudioTransport
     {
         _current = request;
         _played = 0;
+        _fade = -1;
         _mixer.Reset();
     }
 
     /// <summary>Renders into a zeroed buffer and walks the loop with it. A
     /// segment boundary inside one callback splits the block rather than
     /// truncating it. Each piece gets the boundary declick.
-    /// <paramref name="fadeOut"/> ramps the block down to silence
-    /// (the tail of a stop).</summary>
+    /// <paramref name="fadeOut"/> ramps the block along the stop fade toward
+    /// silence (the tail of a stop).</summary>
     private void Render(Span<float> output, bool fadeOut = false)
     {
         output.Clear();
@@ -119,24 +122,27 @@ public sealed class AudioTransport
             Span<float> block = output.Slice(done * 2, chunk * 2);
             _mixer.Render(Plan, position, block);
             KeepMeters();
-            Declick(block, position, loop.Value, _played == 0 || position == loop.Value.Low);
+            if (_played == 0 || position == loop.Value.Low) _segmentPlayed = _played;
+            long head = _played - _segmentPlayed;
+            Declick(block, position, loop.Value, head < DeclickFrames, (int)Math.Min(head, DeclickFrames));
             _played += chunk;
             done += chunk;
         }
-        if (fadeOut) FadeOut(output);
+        if (fadeOut) FadeOut(output, _fade);
         Scale(output, MonitorGain);
     }
 
     /// <summary>Ramps the head of a block at a segment start and the tail
-    /// over the last frames of a loop's span.</summary>
-    private static void Declick(Span<float> block, long position, AudioLoop loop, bool segmentStart)
+    /// over the last frames of a loop's span; <paramref name="head"/> is how
+    /// many frames of the segment precede this block.</summary>
+    private static void Declick(Span<float> block, long position, AudioLoop loop, bool segmentStart, int head)
     {
         int frames = block.Length / 2;
         if (!segmentStart && loop.High - (position + frames) > DeclickFrames) return;
         for (int i = 0; i < frames; i++)
         {
             long frame = position + i;
-            int toEnd = segmentStart ? i + 1 : DeclickFrames;
+            int toEnd = segmentStart ? head + i + 1 : DeclickFrames;
             float gain = Math.Min(1f, Math.Min(toEnd, loop.High - frame) / (float)DeclickFrames);
             if (gain >= 1f) continue;
             block[i * 2] *= gain;
@@ -144,13 +150,14 @@ public sealed class AudioTransport
         }
     }
 
-    /// <summary>Ramps the block to silence over <see cref="DeclickFrames"/>.</summary>
-    private static void FadeOut(Span<float> output)
+    /// <summary>Ramps the block to silence over <see cref="DeclickFrames"/>,
+    /// <paramref name="from"/> frames into the fade.</summary>
+    private static void FadeOut(Span<float> output, int from)
     {
         int frames = output.Length / 2;
         for (int i = 0; i < frames; i++)
         {
-            float gain = Math.Max(0f, 1f - (i + 1) / (float)DeclickFrames);
+            float gain = Math.Max(0f, 1f - (from + i + 1) / (float)DeclickFrames);
             output[i * 2] *= gain;
             output[i * 2 + 1] *= gain;
         }
