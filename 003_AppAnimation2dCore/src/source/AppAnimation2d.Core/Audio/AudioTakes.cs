@@ -12,14 +12,29 @@ public static class AudioTakes
     {
         foreach (var candidate in timeline.Tracks)
             if (candidate.Kind == AudioTrackKind.Dialogue
-                && candidate.Name.StartsWith(name, StringComparison.Ordinal)
+                && IsNamed(candidate.Name, name)
                 && IsFree(candidate, start, end))
                 return candidate;
         int same = 0;
         foreach (var candidate in timeline.Tracks)
-            if (candidate.Name.StartsWith(name, StringComparison.Ordinal))
+            if (IsNamed(candidate.Name, name))
                 same++;
         return timeline.AddTrack(same == 0 ? name : $"{name} {same + 1}", AudioTrackKind.Dialogue);
+    }
+
+    private static bool IsNamed(string trackName, string name)
+    {
+        if (string.Equals(trackName, name, StringComparison.Ordinal))
+            return true;
+        if (!trackName.StartsWith(name + " ", StringComparison.Ordinal))
+            return false;
+        var rest = trackName.Substring(name.Length + 1);
+        if (rest.Length == 0)
+            return false;
+        foreach (var c in rest)
+            if (c < '0' || c > '9')
+                return false;
+        return true;
     }
 
     private static bool IsFree(AudioTrack track, long start, long end)
