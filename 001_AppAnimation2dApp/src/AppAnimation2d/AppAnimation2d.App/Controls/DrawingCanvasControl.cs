@@ -412,7 +412,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         {
             var touching = _marqueeEnd.X < _marqueeStart.X;
             var accent = Color.Parse(touching ? "#34D399" : "#3D9BFF");
-            var rect = new Rect(SheetToScreen(_marqueeStart), SheetToScreen(_marqueeEnd));
+            var rect = new Rect(SheetToScreen(_marqueeStart), SheetToScreen(_marqueeEnd)).Normalize();
             context.DrawRectangle(new SolidColorBrush(accent, 0.14),
                 new Pen(new SolidColorBrush(accent), 1.4, new DashStyle([5, 3], 0)), rect);
         }

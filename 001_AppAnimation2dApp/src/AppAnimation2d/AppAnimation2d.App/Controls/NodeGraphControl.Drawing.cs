@@ -121,7 +121,7 @@ namespace AppAnimation2d.App.Controls
         {
             // A caixa de seleção só se desenha durante o arrasto de seleção.
             if (_drag != DragMode.Marquee) return;
-            var rect = new Rect(_marqueeStart, _pointer);
+            var rect = new Rect(_marqueeStart, _pointer).Normalize();
             context.DrawRectangle(new SolidColorBrush(_brushes.SelectionColor, 0.12),
                 new Pen(new SolidColorBrush(_brushes.SelectionColor), 1.2,
                     new DashStyle(new double[] { 4, 3 }, 0)), rect);

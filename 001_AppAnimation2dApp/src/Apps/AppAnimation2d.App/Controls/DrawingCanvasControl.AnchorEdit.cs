@@ -80,7 +80,7 @@ public sealed partial class DrawingCanvasControl
     private void DrawAnchorMarquee(DrawingContext context)
     {
         if (_anchorDrag != AnchorDrag.Marquee) return;
-        var rect = new Avalonia.Rect(LocalToScreen(_marqueeStart), LocalToScreen(_marqueeEnd));
+        var rect = new Avalonia.Rect(LocalToScreen(_marqueeStart), LocalToScreen(_marqueeEnd)).Normalize();
         context.DrawRectangle(new SolidColorBrush(Color.Parse("#3D9BFF"), 0.14), GizmoPen, rect);
     }
 
