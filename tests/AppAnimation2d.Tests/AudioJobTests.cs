@@ -228,4 +228,43 @@ public class AudioJobTests
         Assert.Null(track.Clips[0].Lips);
         vm.Dispose();
     }
+
+    [Fact]
+    public void Transport_InBlocksShorterThanTheDeclick_RampsInAndFadesOutWithoutAJump()
+    {
+        var timeline = new AudioTimeline(new AppAnimation2d.Core.History());
+        var asset = timeline.AddAsset(new AudioAsset(Guid.NewGuid(), "tone", "wav", []));
+        var source = new PcmMemorySource(Enumerable.Repeat(0.5f, 2 * Rate).ToArray());
+        timeline.AddClip(timeline.AddTrack("tone", AudioTrackKind.Music), new AudioClip(asset.Id, 0, 0, Rate, 0f));
+        var transport = new AudioTransport { Plan = AudioMixPlan.ForExport(timeline, _ => source) };
+        var heard = new List<float>();
+        var block = new float[2 * 64];
+        void Fill(int blocks)
+        {
+            for (var b = 0; b < blocks; b++)
+            {
+                transport.Fill(block);
+                for (var i = 0; i < block.Length; i += 2) heard.Add(block[i]);
+            }
+        }
+
+        transport.Play(new AudioLoop(0, 0, Rate, Loop: false));
+        Fill(10);
+        transport.Stop();
+        Fill(10);
+
+        for (var i = 1; i < heard.Count; i++)
+            Assert.True(MathF.Abs(heard[i] - heard[i - 1]) < 0.01f, $"a jump at frame {i}");
+        Assert.Equal(0f, heard[^1]);
+    }
+
+    [Fact]
+    public void RecordVoice_ATakeSkipsATrackWhoseNameOnlyBeginsWithTheTakesName()
+    {
+        var timeline = new AudioTimeline(new AppAnimation2d.Core.History());
+        var other = timeline.AddTrack("Takes old", AudioTrackKind.Dialogue);
+        var track = AudioTakes.TrackFor(timeline, "Takes", 0, 100);
+        Assert.NotSame(other, track);
+        Assert.Equal("Takes", track.Name);
+    }
 }

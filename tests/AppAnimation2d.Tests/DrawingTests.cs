@@ -217,6 +217,29 @@ public class DrawingTests
     }
 
     [Fact]
+    public void Raster_ClearBetween_ClearsPaintedFrames_AndThePivotFollowsNewPaint()
+    {
+        var project = new AnimationProject();
+        var layer = project.AddRasterLayer("paint");
+        var edit = layer.BeginRasterEdit(0);
+        edit.DrawPixels(10, 10, 2, 2, Red(2, 2));
+        edit.Commit();
+        Assert.Equal((64f, 64f), layer.Anchor());
+        var more = layer.BeginRasterEdit(0);
+        more.DrawPixels(300, 300, 2, 2, Red(2, 2));
+        more.Commit();
+        Assert.Equal((192f, 192f), layer.Anchor());
+
+        var mid = layer.BeginRasterEdit(2);
+        mid.DrawPixels(10, 10, 2, 2, Red(2, 2));
+        mid.Commit();
+        Assert.Equal(1, layer.ClearBetween(0, 4));
+        Assert.False(layer.HasDrawing(2));
+        project.History.Undo();
+        Assert.True(layer.HasDrawing(2));
+    }
+
+    [Fact]
     public void CutRasterToLayer_MovesTheRegionsPixelsToANewLayerAbove()
     {
         var project = new AnimationProject();

@@ -147,4 +147,17 @@ public class ImportTests
         w.Flush();
         return stream.ToArray();
     }
+
+    [Fact]
+    public void Svg_APathFilledAndStroked_KeepsItsOutlineOverTheFill()
+    {
+        var svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"100\">"
+                  + "<path d=\"M10 10 L90 10 L90 90 Z\" fill=\"#ff0000\" stroke=\"#0000ff\" stroke-width=\"4\"/></svg>";
+        var item = Assert.Single(VectorImport.Read(Encoding.UTF8.GetBytes(svg)).Items);
+        var stroke = Assert.Single(VectorStrokes.From(item, Matrix3x2.Identity));
+        Assert.True(stroke.Fill);
+        Assert.True(stroke.Outline);
+        Assert.Equal(0xFF0000FFu, stroke.Color);
+        Assert.Equal(0xFFFF0000u, stroke.FillColor);
+    }
 }

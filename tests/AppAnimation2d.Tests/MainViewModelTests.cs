@@ -51,4 +51,18 @@ public class MainViewModelTests
         Assert.False(string.IsNullOrEmpty(vm.StatusNote));
         vm.Dispose();
     }
+
+    [AvaloniaFact]
+    public void ExportSequence_IsOffWhileAFileJobRuns_AndSaysSo()
+    {
+        var vm = new MainViewModel();
+        bool told = false;
+        vm.ExportSequenceCommand.CanExecuteChanged += (_, _) => told = true;
+        vm.IsBusy = true;
+        Assert.False(vm.ExportSequenceCommand.CanExecute(null));
+        Assert.True(told);
+        vm.IsBusy = false;
+        Assert.True(vm.ExportSequenceCommand.CanExecute(null));
+        vm.Dispose();
+    }
 }

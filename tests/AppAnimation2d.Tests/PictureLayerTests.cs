@@ -57,4 +57,21 @@ public class PictureLayerTests
         Assert.Equal(SKColors.Green, frame.GetPixel(cx + 100, cy));
         Assert.NotEqual(SKColors.Blue, frame.GetPixel(cx - 200, cy));
     }
+
+    [Fact]
+    public void Tone_AfterALeadingEraser_IsStillDrawn()
+    {
+        StrokePoint[] line = [new(10, 32), new(54, 32)];
+        var paint = new StrokeSnapshot(0xFFFF0000, 20, false, line, Art: ArtLayer.Color);
+        var eraser = new StrokeSnapshot(0xFF000000, 8, true, line, Art: ArtLayer.Tone);
+        var hatch = new StrokeSnapshot(0xFF000000, 8, false, line, Art: ArtLayer.Tone);
+        using var bitmap = new SKBitmap(64, 64);
+        using (var canvas = new SKCanvas(bitmap))
+        using (var renderer = new StrokeRenderer())
+        {
+            canvas.Clear(SKColors.Transparent);
+            renderer.Draw(canvas, [paint, eraser, hatch]);
+        }
+        Assert.Equal(SKColors.Black, bitmap.GetPixel(32, 32));
+    }
 }

@@ -482,4 +482,22 @@ public class RigJobTests
         Assert.Equal(Loc.T("pad.note.noblink"), vm.StatusNote);
         vm.Dispose();
     }
+
+    [AvaloniaFact]
+    public void BlinkShortcut_WithATurnSelected_BlinksTheBlinkPadAndNotTheTurn()
+    {
+        var vm = new MainViewModel();
+        vm.StartFaceSample();
+        var blink = vm.Project.Pads.Single(p => p.Kind == PadKind.Blink).Id;
+        var turn = vm.Project.AddPad("Turn", PadKind.Turn, 8);
+        vm.Puppeteer.Refresh();
+        vm.Puppeteer.SelectPad(turn.Id);
+        vm.CurrentFrame = 2;
+
+        vm.BlinkShortcutCommand.Execute(null);
+
+        Assert.Empty(turn.Track.Keys);
+        Assert.Equal(blink, vm.Puppeteer.Selected!.Id);
+        vm.Dispose();
+    }
 }

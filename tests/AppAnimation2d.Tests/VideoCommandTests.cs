@@ -73,6 +73,30 @@ public class VideoCommandTests
         Assert.Equal(audioCodec, audio);
     }
 
+    [Fact]
+    public async Task Video_Red_ComesBackRed_WhenDecodedAsItsBt709Tag()
+    {
+        var ffmpeg = await ImportTests.Ffmpeg();
+        var runner = new ProcessRunner();
+        var folder = Directory.CreateTempSubdirectory("video").FullName;
+        var path = Path.Combine(folder, "out.mp4");
+        var encoder = FfmpegEncoders.SoftwareFrom(await new FfmpegEncoders(runner).ListAsync(ffmpeg, TestContext.Current.CancellationToken));
+        var red = new byte[Width * Height * 4 * Frames];
+        for (var i = 0; i < red.Length; i += 4) (red[i + 2], red[i + 3]) = (255, 255);
+        var options = new VideoExportOptions(ExportFormat.Mp4, Width, Height, FrameRate.Ntsc, encoder, 500, path, null);
+
+        var result = await runner.RunAsync(new ProcessSpec(ffmpeg, VideoCommand.Build(options), new MemoryStream(red)),
+            TestContext.Current.CancellationToken);
+
+        Assert.True(result.ExitCode == 0, result.Error);
+        var rgb = Path.Combine(folder, "out.rgb");
+        var decode = await runner.RunAsync(new ProcessSpec(ffmpeg, ["-v", "error", "-i", path, "-frames:v", "1",
+            "-vf", "scale=in_color_matrix=bt709", "-f", "rawvideo", "-pix_fmt", "rgb24", rgb]), TestContext.Current.CancellationToken);
+        Assert.True(decode.ExitCode == 0, decode.Error);
+        var pixel = File.ReadAllBytes(rgb).AsSpan((Height / 2 * Width + Width / 2) * 3, 3).ToArray();
+        Assert.True(pixel[0] > 240 && pixel[1] < 10 && pixel[2] < 10, string.Join(",", pixel));
+    }
+
     [Theory]
     [InlineData(WavFormat.Float32)]
     [InlineData(WavFormat.Pcm24)]
