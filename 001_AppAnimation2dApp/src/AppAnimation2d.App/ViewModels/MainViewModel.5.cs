@@ -288,7 +288,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
       // Not this transport yet: hold for half a second before letting go, so
       // a device that comes up late still drives playback.
-      if (!_soundSeen && _playClock.Elapsed.TotalSeconds < 0.5)
+      if (!_soundSeen && _playClock.Elapsed.TotalSeconds < SoundWaitSeconds)
       {
         return true;
       }
