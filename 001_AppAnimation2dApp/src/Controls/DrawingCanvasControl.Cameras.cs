@@ -16,7 +16,7 @@ namespace AppAnimation2d.App.Controls;
 /// </summary>
 public sealed partial class DrawingCanvasControl
 {
-    // CameraDrag: the built enum is in src/AppAnimation2d.App/Controls/DrawingCanvasControl.9.cs.
+    // CameraDrag: the built enum is in src/AppAnimation2d.App/Controls/DrawingCanvasControl.NestedTypes.cs.
 
     /// <summary>Frame, masks, safe areas and matte for the view that isn't the sheet's.</summary>
     private void DrawCameraOverlay(DrawingContext context)

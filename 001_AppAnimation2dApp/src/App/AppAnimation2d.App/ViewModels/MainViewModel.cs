@@ -19,12 +19,12 @@ namespace AppAnimation2d.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-    // animaticView, drawArt, hiddenArts, dimOtherArts: the built copies are in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs (drawArt = ArtLayer.Detail; ArtLayer has no Off).
+    // animaticView, drawArt, hiddenArts, dimOtherArts: the built copies are in src/AppAnimation2d.App/ViewModels/MainViewModel.TimelineLayout.cs (drawArt = ArtLayer.Detail; ArtLayer has no Off).
 
     private const int MaxAudioPerImport = 20;
     private ExportQueueViewModel? _exportQueue;
 
-    // audioSelection: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
+    // audioSelection: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.TimelineLayout.cs.
 
     private AudioInspectorViewModel? _audioInspector;
     // AutosaveTick: the built copy, with its value, is in src/AppAnimation2d/App/ViewModels/MainViewModel.cs.

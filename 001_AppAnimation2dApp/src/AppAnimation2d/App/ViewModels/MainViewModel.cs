@@ -59,11 +59,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private static readonly string[] LookProperties =
         ["FrameWidthSlider", "RowHeightSlider", "MajorEvery", "CelStyleIndex", "UseLayerColors", "ShowDrawingNumbers"];
 
-    // CelColors: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
+    // CelColors: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.TimelineLayout.cs.
 
     private static readonly double[] SizeSteps = [2, 5, 10, 20, 40];
 
-    // BasicSwatches: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.6.cs.
+    // BasicSwatches: the built copy is in src/AppAnimation2d.App/ViewModels/MainViewModel.TimelineLayout.cs.
 
     /// <summary>
     /// One preset card in the brush gallery — wraps the <see cref="BrushPreset"/> value with its

@@ -9,7 +9,7 @@ namespace AppAnimation2d.App.Views.Panels;
 
 public sealed partial class ToolOptionsPanel : UserControl
 {
-    // Constructor: the built one is in src/AppAnimation2d.App/Views/Panels/ToolOptionsPanel.2.axaml.cs (InitializeComponent).
+    // Constructor: the built one is in src/AppAnimation2d.App/Views/Panels/ToolOptionsPanel.Actions.axaml.cs (InitializeComponent).
 
     /// <summary>A brush preset card: its knobs go onto the tool, and its style onto the selected strokes.</summary>
     private void OnPresetClick(object? sender, RoutedEventArgs e)

@@ -85,7 +85,7 @@ public sealed partial class NodeGraphControl : Control
         InvalidateVisual();
     }
 
-    // OnPointerWheelChanged: the built handler is in src/AppAnimation2d.App/Controls/NodeGraphControl.3.cs.
+    // OnPointerWheelChanged: the built handler is in src/AppAnimation2d.App/Controls/NodeGraphControl.Pointer.cs.
 
     private void CommitNodeMove()
     {

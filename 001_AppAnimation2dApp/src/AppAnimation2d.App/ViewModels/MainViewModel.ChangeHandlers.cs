@@ -22,7 +22,7 @@ namespace AppAnimation2d.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-	// One-line commands over members that exist nowhere: the built commands are in MainViewModel.cs, MainViewModel.2.cs and src/App/AppAnimation2d.App/ViewModels/MainViewModel.2.cs.
+	// One-line commands over members that exist nowhere: the built commands are in MainViewModel.cs, MainViewModel.Timeline.cs and src/App/AppAnimation2d.App/ViewModels/MainViewModel.AudioAutosave.cs.
 
 	// Starting play leaves any sketch panel, starts from the range when there is one and
 	// plays the sound only at the real rate or while recording; stopping snaps to the frame.

@@ -8,7 +8,7 @@ namespace AppAnimation2d.App.Controls;
 
 public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
 {
-    // CanvasMask: the built record is in DrawingCanvasControl.8.cs (positional); this was its decompiled expansion.
+    // CanvasMask: the built record is in DrawingCanvasControl.DrawOperation.cs (positional); this was its decompiled expansion.
 
     private readonly record struct WidthSpot(
         Stroke Stroke,
