@@ -25,7 +25,7 @@ namespace AppAnimation2d.App.Views;
 /// that open windows and panels, the closing guard and the window menu. The other
 /// fragments hold the recent menu, preferences, key bindings and tour (App/Views), the
 /// panel factories and request handlers (AppAnimation2d.App/Views) and the load, data
-/// context and canvas callbacks (obnetix/.../Views).
+/// context and canvas callbacks (MainWindow.CanvasCallbacks.axaml.cs).
 /// </summary>
 public sealed partial class MainWindow : Window
 {
