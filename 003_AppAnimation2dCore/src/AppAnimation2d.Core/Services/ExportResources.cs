@@ -1,7 +1,7 @@
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// The machine budget an export may safely used (roo 0). The project renders every frame
+/// The machine budget an export may safely used. The project renders every frame
 /// independently, and a frame costs RAM: the composite drawable, the smoothing tree and every
 /// raster shader underneath a percent-sized brush, roughly `width² × 4 × 4` bytes. Running one
 /// per core on first-generation hardware used to exhaust the memory the machine had to spare,

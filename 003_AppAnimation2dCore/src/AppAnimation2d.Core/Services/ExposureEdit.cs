@@ -1,14 +1,14 @@
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// Change drawing length edits (roo 0) over one or more layers' runs of consecutive frames,
+/// Change drawing length edits over one or more layers' runs of consecutive frames,
 /// recording a single history step that also keeps the continuous mark holds aligned.
 /// </summary>
 public static class ExposureEdit
 {
     /// <summary>
     /// Each layer's drawn-content exposure blocks as (first frame, length) pairs: the touching
-    /// frames the changes merge into and run together (roo 0).
+    /// frames the changes merge into and run together.
     /// A repeated drawing is never a new key: it continues the block it sits in, whether the two
     /// saved as one drawing or (on a pre-run file) as linked levels.
     /// </summary>
@@ -124,7 +124,7 @@ public static class ExposureEdit
     /// Set every block in the range to exactly n frames, one history step: each drawing keeps
     /// its pace and its holds, the extra slots repeat the held frame, and the range is never
     /// over-filled – only layers already reaching the range grow, and only as far as the block
-    /// that needs the most (roo 0). Returns the last frame to select after, or null when
+    /// that needs the most. Returns the last frame to select after, or null when
     /// nothing changed (all locked layers, or no drawing in the range).
     /// </summary>
     public static int? SetEach(AnimationProject project, IReadOnlyList<Layer> layers, int from, int to, int each)

@@ -1,14 +1,14 @@
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// A named point on the motion-feel scale (roo 0): an easing curve with its localized name key
+/// A named point on the motion-feel scale: an easing curve with its localized name key
 /// and its position on the slider.
 /// </summary>
 public sealed record FeelPreset(
     string Id,
     string NameKey,
     EaseCurve Curve,
-    // The curve's position on the [0, 1] slider (roo 0): where the named presets sit on the
+    // The curve's position on the [0, 1] slider: where the named presets sit on the
     // same cubic-bezier scale the slider reads.
     float Weight);
 
@@ -18,7 +18,7 @@ public static class FeelPresets
     public static FeelPreset? Match(EaseCurve curve) =>
         All.FirstOrDefault(p => p.Curve == curve);
 
-    /// <summary>The named presets in display order, from the roo 0 table.</summary>
+    /// <summary>The named presets in display order.</summary>
     public static IReadOnlyList<FeelPreset> All { get; } =
     [
         new("robotic", "feel.robotic", EaseCurve.Linear, 0.0f),

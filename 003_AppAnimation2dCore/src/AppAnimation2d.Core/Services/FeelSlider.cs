@@ -1,7 +1,7 @@
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// The 0–100 motion-feel slider (roo 0). Weight 0 is robotic (Linear); up to 0.7 the slider
+/// The 0–100 motion-feel slider. Weight 0 is robotic (Linear); up to 0.7 the slider
 /// bends a cubic bezier from (0.33, 0.33, 0.67, 0.67) into the heavy (0.65, 0, 0.35, 1); past
 /// 0.7 the handles overshoot towards (0.3, -0.5, 0.5, 1.6) for a snappy zone. Weights snap to
 /// whole slots, so the selection highlight can read a keyframe's curve back to its position.
@@ -16,7 +16,7 @@ public static class FeelSlider
 
     public static EaseCurve CurveAt(float weight)
     {
-        // The 100 slots (roo 0): a sub-slot drag of the thumb seats no microscopic change.
+        // The 100 slots: a sub-slot drag of the thumb seats no microscopic change.
         var t = MathF.Round(Math.Clamp(weight, 0f, 1f) * Steps) / Steps;
         if (t <= 0f) return EaseCurve.Linear;
         if (t <= HeavyAt)

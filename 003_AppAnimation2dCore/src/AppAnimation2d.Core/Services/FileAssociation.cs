@@ -4,7 +4,7 @@ using System.Text;
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// Everything the project file format needs to be registered as Garrorel (roo 0): the .a2d
+/// Everything the project file format needs to be registered as Garrorel: the .a2d
 /// identity, and the per-platform records that make the OS show the Garrorel icon and open the
 /// file with the app.
 ///
@@ -79,7 +79,7 @@ public static class FileAssociation
     public const string BrandName = "Garrorel";
 
     /// <summary>
-    /// The desktop entry that makes .a2d open in Garrorel on a FreeDesktop.org shell (roo 0):
+    /// The desktop entry that makes .a2d open in Garrorel on a FreeDesktop.org shell:
     /// Dolphin/Nautilus resolve it through the MIME name and open the listed app, so this
     /// entry IS the file association.
     /// </summary>

@@ -1,14 +1,14 @@
 namespace AppAnimation2d.Core;
 
 /// <summary>
-/// Geometry decisions of the Bucket fill (roo 0/1). A closed drag of marching points does not
+/// Geometry decisions of the Bucket fill. A closed drag of marching points does not
 /// always come back as a closed polygon; this Core type decides, from the points alone, whether
 /// the path is the nearly-closed loop shape, and prepares outlines for filling; the canvas
 /// recomposes the outline itself when it is.
 /// </summary>
 public static class FillGeometry
 {
-    // A bucket fill's defining gesture: the thinnest stroke size (roo 0).
+    // A bucket fill's defining gesture: the thinnest stroke size.
     public const float BucketStrokeSize = 0.5f;
 
     // How close to closed counts: the gap back to the start, against the whole path.
@@ -16,7 +16,7 @@ public static class FillGeometry
 
     /// <summary>
     /// Whether the stroke is a bucket fill's marching outline: a fill, not eraser, at the
-    /// thinnest size (roo 0/1).
+    /// thinnest size.
     /// </summary>
     public static bool IsBucketFill(StrokeSnapshot s) =>
         s.Fill && !s.IsEraser && s.Size <= BucketStrokeSize;
@@ -68,7 +68,7 @@ public static class FillGeometry
     /// Cuts the outline through the hole once, bridging the two rims' nearest corners with a
     /// two-point detour: "outer, then hole, then outer again" is one simple polygon the engine
     /// fills with the even-odd rule as a ring – the wood under the staff survives, the staff
-    /// stays out (roo 1).
+    /// stays out.
     /// </summary>
     public static StrokePoint[] BridgeHole(StrokePoint[] outer, StrokePoint[] hole)
     {
@@ -94,7 +94,7 @@ public static class FillGeometry
     }
 
     /// <summary>
-    /// The explored outline with its redundant samples dropped (roo 0). The timeline's sample
+    /// The explored outline with its redundant samples dropped. The timeline's sample
     /// span can be seconds of draw while the mark is only a screen span: Ramer–Douglas–Peucker
     /// keeps every point farther than <paramref name="epsilon"/> from the chord it would
     /// replace and drops the near-collinear samples, so the outline stays a faithful copy of

@@ -44,7 +44,7 @@ public sealed class LocalStore : IDisposable
 	/// </summary>
 	public LocalStore (string path): this (path, check: false) { }
 
-	/// <summary>Every method takes it, so the instance is safe to share across threads (ADR-013).</summary>
+	/// <summary>Every method takes it, so the instance is safe to share across threads.</summary>
 	private readonly object _gate = new ();
 
 	private LocalStore (string path, bool check)
@@ -166,7 +166,7 @@ public sealed class LocalStore : IDisposable
 			 "PRAGMA temp_store=MEMORY; " +
 			 "PRAGMA cache_size=-8192;");
 		// Documents and blobs live apart on purpose: blobs can be recreated,
-		// documents cannot (ADR-009).
+		// documents cannot.
 		Run (db,
 			$"""
 			CREATE TABLE IF NOT EXISTS docs(
@@ -185,7 +185,7 @@ public sealed class LocalStore : IDisposable
 			    PRIMARY KEY(collection, key)) WITHOUT ROWID;
 			CREATE INDEX IF NOT EXISTS blobs_by_use ON blobs(collection, accessed);
 			""");
-		// The file header carries the user_version counter (ADR-008), so an incompatible structure
+		// The file header carries the user_version counter, so an incompatible structure
 		// becomes a clear error rather than a column that appears from nowhere later.
 		StoreMigrations.Apply (db, SchemaVersion);
 	}
@@ -263,7 +263,7 @@ public sealed class LocalStore : IDisposable
 	/// <summary>
 	/// Stores binary data (previews, cached bytes) without copying it through a string. The
 	/// blobs table is separate from the documents because a gallery or a cache may be
-	/// emptied while the rest of the store must never lose anything (ADR-009).
+	/// emptied while the rest of the store must never lose anything.
 	/// </summary>
 	public void PutBlob (string collection, string key, ReadOnlySpan<byte> data)
 	{
@@ -279,7 +279,7 @@ public sealed class LocalStore : IDisposable
 			("$c", collection), ("$k", key));
 		if (command.ExecuteScalar () is not byte [] data) return null;
 		// Reading a blob makes it the most recently used, which is what lets the cache
-		// decide what may go first (ADR-009).
+		// decide what may go first.
 		using SqliteCommand touch = Command ("UPDATE blobs SET accessed=$a WHERE collection=$c AND key=$k",
 			("$a", Now ()), ("$c", collection), ("$k", key));
 		touch.ExecuteNonQuery ();
@@ -395,7 +395,7 @@ public sealed class LocalStore : IDisposable
 		if (path == ":memory:") return new LocalStore (path);
 		Directory.CreateDirectory (Path.GetDirectoryName (Path.GetFullPath (path))!);
 		// Only one instance repairs, sets aside or copies: the file may be held by another
-		// process anywhere in the system, and those operations would damage it under it (ADR-013).
+		// process anywhere in the system, and those operations would damage it under it.
 		FileStream? owner = TryLock (path);
 		(SqliteConnection Db, StoreRecovery How) opened = Open (path, owner is not null);
 		LocalStore store = new (path, opened.Db, opened.How, owner!);
@@ -539,7 +539,7 @@ public sealed class LocalStore : IDisposable
 	/// <summary>
 	/// Runs a database operation, recovering once if the file turns out to be damaged.
 	/// Open-time checks cannot see damage that arrives while the app runs, and without
-	/// this a single bad block on disk would end the session (ADR-013).
+	/// this a single bad block on disk would end the session.
 	/// </summary>
 	private T Guard<T> (Func<T> operation)
 	{

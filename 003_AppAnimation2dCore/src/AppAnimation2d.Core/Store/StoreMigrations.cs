@@ -4,7 +4,7 @@ namespace AppAnimation2d.Core;
 
 /// <summary>
 /// Brings the store's schema up to the version this build knows, one step at a time, reading
-/// and writing the version the file header carries (<c>PRAGMA user_version</c>, ADR-008).
+/// and writing the version the file header carries (<c>PRAGMA user_version</c>).
 /// </summary>
 internal static class StoreMigrations
 {

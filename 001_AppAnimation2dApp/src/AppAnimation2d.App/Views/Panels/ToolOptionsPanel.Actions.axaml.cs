@@ -110,7 +110,7 @@ public sealed partial class ToolOptionsPanel : UserControl
             Vm?.RemoveLastBoneCommand.Execute(null);
     }
 
-    // Selection group (spec 2D.5.2): select-all / copy / paste / duplicate / flip / ordering / delete.
+    // Selection group: select-all / copy / paste / duplicate / flip / ordering / delete.
     private void OnSelAllClick(object? sender, RoutedEventArgs e) => CanvasHost.Canvas?.SelectAll();
     private void OnSelCopyClick(object? sender, RoutedEventArgs e) => CanvasHost.Canvas?.CopySelection();
     private void OnSelPasteClick(object? sender, RoutedEventArgs e) => CanvasHost.Canvas?.PasteSelection();

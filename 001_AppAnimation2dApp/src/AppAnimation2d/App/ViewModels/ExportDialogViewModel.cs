@@ -12,10 +12,10 @@ namespace AppAnimation2d.App.ViewModels;
 
 /// <summary>
 /// Five decisions the presenter should not have to think about, and the one number that tells
-/// her whether fifteen hours of rendering fit in the partition (PDF pág. 22). No preview of
-/// the frame: an export is an image, not a vote (pág. 75) — what the audience will get is said
+/// her whether fifteen hours of rendering fit in the partition. No preview of
+/// the frame: an export is an image, not a vote — what the audience will get is said
 /// in numbers she can check, and the <i>same</i> project, quality and settings are what land
-/// in the queue (pág. 44).
+/// in the queue.
 /// </summary>
 public sealed partial class ExportDialogViewModel : ObservableObject
 {
@@ -46,11 +46,11 @@ public sealed partial class ExportDialogViewModel : ObservableObject
             ? Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)
             : saved.ExportFolder;
         baseName = main.Project.Name;
-        // A range is where rehearsal lands (pág. 69): when there is one, it is what is asked for.
+        // A range is where rehearsal lands: when there is one, it is what is asked for.
         onlyRange = main.HasRange;
     }
 
-    /// <summary>Jobs queue; the MP4 is what she watches first (pág. 49).</summary>
+    /// <summary>Jobs queue; the MP4 is what she watches first.</summary>
     public ExportQueueViewModel Queue => _main.ExportQueue;
 
     public IReadOnlyList<PresetItem> Presets { get; }
@@ -125,7 +125,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         var index = Math.Max(0, Array.FindIndex(ExportPreset.All, p => p.Id == savedId));
         var (pw, ph) = _main.Project.OutputSize;
         var (w, h) = ExportPreset.All[index].SizeFor((pw, ph));
-        // Whatever was saved, a preset that does not fit this camera is not offered for it (pág. 22).
+        // Whatever was saved, a preset that does not fit this camera is not offered for it.
         return Math.Abs(pw / (double)ph - w / (double)h) < 0.01 ? index : 0;
     }
 
@@ -164,7 +164,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
 
     partial void OnPresetIndexChanged(int value)
     {
-        // The preset's own rate, when it has one (PDF pág. 22).
+        // The preset's own rate, when it has one.
         if (Preset.Rate is { } rate && RateIndexFor(rate.ForFfmpeg) is { } i) RateIndex = i;
         Refresh();
     }
@@ -189,7 +189,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         Persist();
         var formats = Formats.Where(f => f.IsChecked).Select(f => f.Format).ToList();
 
-        // FFmpeg is the machine's, not the license's (pág. 20): without it the frames and the
+        // FFmpeg is the machine's, not the license's: without it the frames and the
         // FFmpeg-free formats are still exported rather than swallowed by an empty list.
         var projects = _main.Projects;
         var ffmpeg = formats.Any(ExportFormats.UsesFfmpeg) ? await projects.FfmpegPathAsync() : null;
@@ -203,12 +203,12 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         var snapshot = await ProjectSnapshot.CopyAsync(_main.Project);
         var mix = HasAudio ? AudioMixPlan.ForExport(snapshot.Audio, projects.SourceFor) : null;
 
-        // The stems are this same mix, cut per group rather than embedded once (PDF pág. 60-62):
+        // The stems are this same mix, cut per group rather than embedded once:
         // a mix rebuilt here could never be what the video carries.
         Func<AudioTrackKind, AudioMixPlan> stem = kind =>
             AudioMixPlan.Stem(snapshot.Audio, projects.SourceFor, kind);
 
-        // One encode is slow and there is no point running two (pág. 43); image formats are not
+        // One encode is slow and there is no point running two; image formats are not
         // encodes at all and fill in behind the current job.
         var encoder = ffmpeg == null || !formats.Contains(ExportFormat.Mp4)
             ? "libopenh264"
@@ -226,7 +226,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         }
     }
 
-    /// <summary>One request per chosen format: they come out of one pass over the data (pág. 37).</summary>
+    /// <summary>One request per chosen format: they come out of one pass over the data.</summary>
     private IEnumerable<ExportRequest> Requests(List<ExportFormat> formats, string encoder)
     {
         var (width, height) = Size;
@@ -234,7 +234,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         var name = SafeName(BaseName);
         foreach (var format in formats)
         {
-            // Every format gets its own name, so none can silently replace another (pág. 42).
+            // Every format gets its own name, so none can silently replace another.
             var path = format switch
             {
                 ExportFormat.Png => Unique(Path.Combine(Folder, name + "_png")),
@@ -247,7 +247,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         }
     }
 
-    /// <summary>A file that exists is never overwritten (pág. 43, pág. 75).</summary>
+    /// <summary>A file that exists is never overwritten.</summary>
     private static string Unique(string path)
     {
         if (!File.Exists(path) && !Directory.Exists(path)) return path;
@@ -261,10 +261,10 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         }
     }
 
-    /// <summary>Forbidden by the file systems this is handed to (PDF pág. 43).</summary>
+    /// <summary>Forbidden by the file systems this is handed to.</summary>
     private static string SafeName(string name) => SafeFileName.Clean(name, "animacion");
 
-    /// <summary>What was last asked for comes back last time (pág. 75).</summary>
+    /// <summary>What was last asked for comes back last time.</summary>
     private void Persist()
     {
         var formats = string.Join(',', Formats.Where(f => f.IsChecked).Select(f => f.Format.ToString()));
@@ -281,7 +281,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         _ = SettingsService.SaveAsync();
     }
 
-    /// <summary>One format and what producing it touches (PDF pág. 36).</summary>
+    /// <summary>One format and what producing it touches.</summary>
     public sealed partial class FormatItem : ObservableObject
     {
         private readonly ExportDialogViewModel _owner;
@@ -301,7 +301,7 @@ public sealed partial class ExportDialogViewModel : ObservableObject
         partial void OnIsCheckedChanged(bool value) => _owner.Refresh();
     }
 
-    /// <summary>A preset, shown with the frame it produces (pág. 22).</summary>
+    /// <summary>A preset, shown with the frame it produces.</summary>
     public sealed class PresetItem
     {
         private readonly ExportDialogViewModel _owner;

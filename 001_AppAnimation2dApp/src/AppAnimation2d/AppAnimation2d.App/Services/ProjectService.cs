@@ -26,14 +26,14 @@ public sealed partial class ProjectService
     private const int GifShrink = 2;
     private const long MaxImageFileBytes = 100L * 1024 * 1024;
 
-    /// <summary>Everyone decodes through this one, so the cache is shared (spec 028: a FLAC asset is
+    /// <summary>Everyone decodes through this one, so the cache is shared (a FLAC asset is
     /// never decoded twice).</summary>
     private AudioDecoder Decoder => _audioDecoder ??= new AudioDecoder(_runner, new AudioCache(
         AudioCache.DefaultRoot(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify))));
 
     public DecodedAudio Decoded(Guid assetId) => _decoded.GetValueOrDefault(assetId);
 
-    /// <summary>The pull side for a fresh mix (spec 028 §The timeline): a 2 h decode is ~1.4 GB of
+    /// <summary>The pull side for a fresh mix: a 2 h decode is ~1.4 GB of
     /// float, so playback and export read the file instead. Null once the file has gone.</summary>
     public IAudioSource? SourceFor(Guid assetId)
     {
@@ -156,7 +156,7 @@ public sealed partial class ProjectService
     }
 
     /// <summary>Decodes every asset and builds the mix through <c>build</c>: what gets exported is what plays
-    /// (spec 028 §21, one and the same plan). Shared by the WAV and the stems.</summary>
+    /// (one and the same plan). Shared by the WAV and the stems.</summary>
     public async Task<AudioMixPlan?> ExportPlanAsync(
         AnimationProject project, Func<AudioTimeline, Func<Guid, IAudioSource?>, AudioMixPlan> build)
     {

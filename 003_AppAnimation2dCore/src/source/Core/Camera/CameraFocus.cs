@@ -13,7 +13,7 @@ public static class CameraFocus {
     /// <summary>A first aperture worth starting an edit from.</summary>
     public const float DefaultAperture = 6;
 
-    /// <summary>The smallest defocus distance (ADR-0172).</summary>
+    /// <summary>The smallest defocus distance.</summary>
     public const float MinDefocus = .25f;
 
     /// <summary>

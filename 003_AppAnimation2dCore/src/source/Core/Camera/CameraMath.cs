@@ -35,7 +35,7 @@ public static class CameraMath {
     }
 
     /// <summary>
-    /// Focus distance and aperture at a frame (ADR-0138), interpolated between keys; both zero
+    /// Focus distance and aperture at a frame, interpolated between keys; both zero
     /// without keys.
     /// </summary>
     public static (float Focus, float Aperture) FocusAt(ReadOnlySpan<CameraKey> keys, float time) {
@@ -57,7 +57,7 @@ public static class CameraMath {
     }
 
     /// <summary>
-    /// Where the camera stands along its own axis at this time (ADR-0151), eased by the depth
+    /// Where the camera stands along its own axis at this time, eased by the depth
     /// curve; zero without keys.
     /// </summary>
     public static float DepthAt(ReadOnlySpan<CameraKey> keys, float time) {
@@ -112,7 +112,7 @@ public static class CameraMath {
     }
 
     /// <summary>
-    /// The camera's keys with the frames shifted (ADR-0086): a key mapped before zero is dropped,
+    /// The camera's keys with the frames shifted: a key mapped before zero is dropped,
     /// the others keep everything but their frame.
     /// </summary>
     public static CameraKey[] Shifted(ReadOnlySpan<CameraKey> keys, FrameShift shift) {
@@ -127,7 +127,7 @@ public static class CameraMath {
     }
 
     /// <summary>
-    /// The camera's keys with one set (ADR-0146), replacing the key at the same frame, the list
+    /// The camera's keys with one set, replacing the key at the same frame, the list
     /// sorted by frame.
     /// </summary>
     public static CameraKey[] With(ReadOnlySpan<CameraKey> keys, CameraKey key) {
@@ -141,7 +141,7 @@ public static class CameraMath {
         return result;
     }
 
-    /// <summary>The camera's keys without one frame's, in the same order (ADR-0146).</summary>
+    /// <summary>The camera's keys without one frame's, in the same order.</summary>
     public static CameraKey[] Without(ReadOnlySpan<CameraKey> keys, int frame) {
         int left = 0;
         foreach (var k in keys) if (k.Frame != frame) left++;

@@ -35,7 +35,7 @@ public static class CameraMoves {
             case CameraMove.SnapZoom: k = k with { Zoom = start.Zoom * SnapZoomStep }; break;
             case CameraMove.DutchTilt: k = k with { Rotation = start.Rotation + DutchDegrees }; break;
             case CameraMove.Travel:   k = k with { X = start.X + rx * PanShare }; break;
-            // A Z key moves the camera along its own axis (ADR-0151).
+            // A Z key moves the camera along its own axis.
             case CameraMove.DollyIn:  k = k with { Z = start.Z + focal * DollyShare }; break;
             // The counter-zoom holds the subject's on-screen size while the camera dollies.
             case CameraMove.Vertigo:  k = Vertigo(k, start, focal); break;
@@ -57,6 +57,6 @@ public static class CameraMoves {
         return end with { Z = z, Zoom = start.Zoom / counter };
     }
 
-    /// <summary>Whether a move needs the camera's depth (ADR-0139).</summary>
+    /// <summary>Whether a move needs the camera's depth.</summary>
     public static bool NeedsDepth(CameraMove move) => move is CameraMove.DollyIn or CameraMove.Vertigo or CameraMove.Orbit or CameraMove.Impact;
 }

@@ -5,7 +5,7 @@ namespace AppAnimation2d.Core.Deform;
 
 /// <summary>
 /// Turns bone skins and bone weights into deformed points. Linear blend skinning lerps the matrices, so
-/// a strongly bent bone loses volume. Dual-quaternion skinning (ADR-0036) blends rigid transforms instead.
+/// a strongly bent bone loses volume. Dual-quaternion skinning blends rigid transforms instead.
 /// </summary>
 public static class Skinning {
     /// <summary>
@@ -35,7 +35,7 @@ public static class Skinning {
     public static void Apply(DeformMesh mesh, ReadOnlySpan<Matrix3x2> skin) => Linear(mesh.Rest, mesh.Weights, skin, mesh.Current);
 
     /// <summary>
-    /// Dual-quaternion skinning (ADR-0036): every vertex at its rest position, carried by the blend of
+    /// Dual-quaternion skinning: every vertex at its rest position, carried by the blend of
     /// the rigid transforms of the bones it is bound to, so twisting does not collapse the way a
     /// matrix blend does. <paramref name="rotors"/> and <paramref name="duals"/> are working space,
     /// one pair per bone of <paramref name="skin"/>; their contents do not matter when the call starts.

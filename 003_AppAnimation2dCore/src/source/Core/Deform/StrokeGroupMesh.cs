@@ -5,8 +5,8 @@ using System.Numerics;
 namespace AppAnimation2d.Core.Deform;
 
 /// <summary>
-/// Several strokes as one point set in one mesh, so every stroke bends with the same deformer
-/// (ADR-0145). What <see cref="StrokeMesh"/> does for one stroke, for a group.
+/// Several strokes as one point set in one mesh, so every stroke bends with the same deformer.
+/// What <see cref="StrokeMesh"/> does for one stroke, for a group.
 /// </summary>
 public sealed class StrokeGroupMesh {
     // Strokes in document order, with the index of each one's first flattened point, so the

@@ -3,7 +3,7 @@ using System.Numerics;
 namespace AppAnimation2d.Core.Deform;
 
 /// <summary>
-/// A freehand stroke as a mesh (ADR-0057, ADR-0061): its flattened points become the deformer's rest
+/// A freehand stroke as a mesh: its flattened points become the deformer's rest
 /// shape, and pressures travel by index (mesh ↔ stroke) so the committed stroke keeps its width and
 /// identity through the deform. Immutable.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class StrokeMesh {
 
     /// <summary>
     /// Builds the mesh from a stroke: vertices in flatten order, index-aligned with the stroke's own
-    /// flatten (ADR-0066).
+    /// flatten.
     /// </summary>
     public static StrokeMesh Create(Stroke stroke) {
         var points = StrokeCurve.Flatten(stroke.Snapshot());
@@ -38,7 +38,7 @@ public sealed class StrokeMesh {
 
     /// <summary>
     /// The stroke to materialize now: the mesh's current (deformed) points back as stroke points, in the
-    /// same flatten order, pressures carried by the same index (ADR-0065).
+    /// same flatten order, pressures carried by the same index.
     /// </summary>
     public Stroke ToStroke() {
         var current = Mesh.Current;
