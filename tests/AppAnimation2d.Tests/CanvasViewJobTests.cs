@@ -12,7 +12,7 @@ using AppAnimation2d.Core;
 
 namespace AppAnimation2d.Tests;
 
-// Job 30 (issue 17): the canvas view turned by the view model, as the main window joins canvas and viewport.
+// The canvas view turned by the view model, as the main window joins canvas and viewport.
 public class CanvasViewJobTests
 {
     [AvaloniaFact]
@@ -65,7 +65,7 @@ public class CanvasViewJobTests
         Assert.Null(canvas.RenderTransform);
     }
 
-    // Job 27: the shading options show where the canvas shades, on the Tone art, and not on the others.
+    // The shading options show where the canvas shades, on the Tone art, and not on the others.
     [AvaloniaFact]
     public void ShadingOptions_ShowWithTheBrushOnTheToneArt_Only()
     {

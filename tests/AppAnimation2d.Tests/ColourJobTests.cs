@@ -27,7 +27,7 @@ internal static class MediaTestEnvironment
     }
 }
 
-/// <summary>Jobs 47-49: the colour panel, palettes pulled from pictures and strokes, colour cards and
+/// <summary>The colour panel, palettes pulled from pictures and strokes, colour cards and
 /// tag colours, driven through the view models as the Color panel and the inspector drive them.</summary>
 public class ColourJobTests
 {

@@ -20,7 +20,7 @@ using AppAnimation2d.Rendering;
 
 namespace AppAnimation2d.Tests;
 
-// Jobs 12-30 (issue 17): the drawing tools and the canvas view, driven as the program joins them:
+// The drawing tools and the canvas view, driven as the program joins them:
 // the main window over a MainViewModel (its canvas bound to the model), the tools and tool-options panels
 // over the model, or the canvas control alone where only the tool's own gesture is at stake.
 public class DrawingJobTests
@@ -118,7 +118,7 @@ public class DrawingJobTests
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent, button));
     }
 
-    // ------------------------------------------------------------------ job 12: pick a tool
+    // ------------------------------------------------------------------ Pick a tool
 
     [AvaloniaFact]
     public void ToolsPanel_EachButtonPicksItsTool()
@@ -196,7 +196,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 13: brush and its options
+    // ------------------------------------------------------------------ Brush and its options
 
     [AvaloniaFact]
     public void Brush_TheOptionsPanelsCapJoinAndSizeChip_ShapeTheNextStroke()
@@ -238,7 +238,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // Issue 27: a pencil-kind stroke (its presets, the pencil's grain) paints on the sheet and in an export.
+    // A pencil-kind stroke (its presets, the pencil's grain) paints on the sheet and in an export.
     [AvaloniaFact]
     public void Brush_APencilPresetsStroke_ShowsInTheExportedFrame()
     {
@@ -256,7 +256,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 14: pencil
+    // ------------------------------------------------------------------ Pencil
 
     [AvaloniaFact]
     public void Pencil_DragLaysOnePencilLine()
@@ -274,7 +274,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 15: pen
+    // ------------------------------------------------------------------ Pen
 
     [AvaloniaFact]
     public void Pen_ClicksThenEnter_LayOnePath_AndCurvatureRunsThroughTheClicks()
@@ -326,7 +326,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // ------------------------------------------------------------------ job 16: shapes
+    // ------------------------------------------------------------------ Shapes
 
     [AvaloniaTheory]
     [InlineData(ToolKind.Line, false)]
@@ -386,7 +386,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // Issue 27: before any stroke or fill pick, a shape takes the chosen colour for both.
+    // Before any stroke or fill pick, a shape takes the chosen colour for both.
     [AvaloniaFact]
     public void Shape_InTheMainWindow_TakesTheChosenColourForLineAndFill()
     {
@@ -423,7 +423,7 @@ public class DrawingJobTests
         vm.Dispose();
     }
 
-    // ------------------------------------------------------------------ job 17: eraser on a bitmap layer
+    // ------------------------------------------------------------------ Eraser on a bitmap layer
 
     [AvaloniaFact]
     public void Eraser_OnABitmapLayer_ClearsThePixelsItPasses()
@@ -446,7 +446,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 18: bucket
+    // ------------------------------------------------------------------ Bucket
 
     [AvaloniaFact]
     public void Bucket_OutsideAnyShape_SaysItWouldLeak_AndInsideFillsAndSaysSo()
@@ -467,7 +467,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // Issue 27: each fill-preset chip shows its picture and tip, and the highlight follows the chip clicked.
+    // Each fill-preset chip shows its picture and tip, and the highlight follows the chip clicked.
     [AvaloniaFact]
     public void Bucket_ThePresetChipsShowTheirPictureAndTip_AndTheClickedOneLights()
     {
@@ -506,7 +506,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 19: colour picker
+    // ------------------------------------------------------------------ Colour picker
 
     [AvaloniaFact]
     public void Picker_TakesTheColourOnce_ThenGivesBackTheTool_AndOffTheSheetTakesNone()
@@ -545,7 +545,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // ------------------------------------------------------------------ job 20: select, transform, clipboard, pathfinder
+    // ------------------------------------------------------------------ Select, transform, clipboard, pathfinder
 
     [AvaloniaFact]
     public void Select_OptionsButtons_CopyPasteDuplicateFlipOrderDelete()
@@ -605,7 +605,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // ------------------------------------------------------------------ job 21: move tool, motion keys
+    // ------------------------------------------------------------------ Move tool, motion keys
 
     [AvaloniaFact]
     public void Move_DragsKeyTheLayerAtEachFrame_AndTheFramesBetweenFollowThePath()
@@ -631,7 +631,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 22: anchor points
+    // ------------------------------------------------------------------ Anchor points
 
     [AvaloniaFact]
     public void Anchor_ClickTheLineThenDragOneOfItsPoints()
@@ -654,7 +654,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // Issue 27: a click on a line's second segment takes that segment's two points, and Delete removes those.
+    // A click on a line's second segment takes that segment's two points, and Delete removes those.
     [AvaloniaFact]
     public void Anchor_AClickOnTheSecondSegmentTakesItsTwoPoints()
     {
@@ -671,7 +671,7 @@ public class DrawingJobTests
         window.Close();
     }
 
-    // ------------------------------------------------------------------ job 23: knife
+    // ------------------------------------------------------------------ Knife
 
     [AvaloniaFact]
     public void Knife_StraightCutSplitsTheLine_AndTrimTakesTheSpanItScrubs()
@@ -694,7 +694,7 @@ public class DrawingJobTests
         window2.Close();
     }
 
-    // ------------------------------------------------------------------ job 24: width tool
+    // ------------------------------------------------------------------ Width tool
 
     [AvaloniaFact]
     public void Width_DragOutFromALineWidensIt_AndOffALineSaysSo()
@@ -718,7 +718,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 25: pivot and focus blur
+    // ------------------------------------------------------------------ Pivot and focus blur
 
     [AvaloniaFact]
     public void Pivot_AClickPutsTheLayersPivotThere()
@@ -751,7 +751,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 26: paint on a bitmap layer
+    // ------------------------------------------------------------------ Paint on a bitmap layer
 
     [AvaloniaFact]
     public void Bitmap_TheBrushPaintsPixels_AndAVectorToolThereSaysSo()
@@ -774,7 +774,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 27: shading while drawing
+    // ------------------------------------------------------------------ Shading while drawing
 
     [AvaloniaFact]
     public void Shading_AToneStrokeOverAColourAreaTakesItsShade_AndTheToneButtonsSetTheMode()
@@ -802,7 +802,7 @@ public class DrawingJobTests
         vm.Dispose();
     }
 
-    // ------------------------------------------------------------------ job 28: art categories
+    // ------------------------------------------------------------------ Art categories
 
     [AvaloniaFact]
     public void Art_CycleSplitHideAndDim()
@@ -838,7 +838,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // Issue 27: the art strip beside the canvas carries the dim toggle to the canvas.
+    // The art strip beside the canvas carries the dim toggle to the canvas.
     [AvaloniaFact]
     public void Art_TheStripBesideTheCanvasDimsTheOtherArts()
     {
@@ -855,7 +855,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 29: retouch a held drawing
+    // ------------------------------------------------------------------ Retouch a held drawing
 
     [AvaloniaFact]
     public void Retouch_OneFrameOfAHeldBlock_ThenCarryItToTheBlock()
@@ -885,7 +885,7 @@ public class DrawingJobTests
         window.Hide();
     }
 
-    // ------------------------------------------------------------------ job 30: canvas view
+    // ------------------------------------------------------------------ Canvas view
 
     [AvaloniaFact]
     public void View_ZoomFitRotateFlipBackdropSafeZoneAndSnap()

@@ -350,7 +350,7 @@ public class DrawingTests
         Assert.NotEqual(still, Placed(project, frame));
     }
 
-    // Issue 40: the sample's head is round all the way: at about two o'clock, just inside its line, it is skin.
+    // The sample's head is round all the way: at about two o'clock, just inside its line, it is skin.
     [Fact]
     public void FaceSample_TheHeadHasNoCutAtTheUpperRight()
     {

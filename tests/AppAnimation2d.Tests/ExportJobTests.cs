@@ -50,7 +50,7 @@ public class ExportPicker : DispatchProxy
             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, [new DirectoryInfo(path)], null)!;
 }
 
-// Jobs 56-58, 60, 61 (issue 19): the exports that start from a save or folder dialog, driven through MainViewModel's
+// The exports that start from a save or folder dialog, driven through MainViewModel's
 // commands (and the storyboard panel's) over the main window, as the menus and keys run them. The window's storage
 // provider answers the dialog; the progress window and the closing message are the program's own.
 [Collection(nameof(FilesDialogs))]
@@ -139,7 +139,7 @@ public class ExportJobTests
         Assert.StartsWith(Loc.F(prefixKey, "").TrimEnd(), body);
     }
 
-    // Job 56: Ctrl+E, a name picked without its extension: a GIF at half the output size, one frame per frame.
+    // Ctrl+E, a name picked without its extension: a GIF at half the output size, one frame per frame.
     [AvaloniaFact]
     public async Task ExportGif_WritesAHalfSizeGifOfEveryFrame_AndSaysWhere()
     {
@@ -162,7 +162,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 56, the mistake: a folder that has gone since it was picked: the program says it couldn't export.
+    // The mistake: a folder that has gone since it was picked: the program says it couldn't export.
     [AvaloniaFact]
     public async Task ExportGif_IntoAFolderThatIsGone_SaysItCouldNotExport()
     {
@@ -179,7 +179,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 57: Ctrl+Shift+E: ffmpeg found, the MP4 encoded behind the progress window, whose bar reaches the end.
+    // Ctrl+Shift+E: ffmpeg found, the MP4 encoded behind the progress window, whose bar reaches the end.
     [AvaloniaFact]
     public async Task ExportMp4_EncodesEveryFrame_TheProgressBarReachesTheEnd()
     {
@@ -206,7 +206,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 57, the mistake: ffmpeg can't write where the dialog pointed: the encode's failure is said, no file left.
+    // The mistake: ffmpeg can't write where the dialog pointed: the encode's failure is said, no file left.
     [AvaloniaFact]
     public async Task ExportMp4_IntoAFolderThatIsGone_SaysTheEncodeFailed()
     {
@@ -224,7 +224,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 58: Ctrl+Alt+E: a folder picked; a project-named folder in it holds one numbered PNG per frame.
+    // Ctrl+Alt+E: a folder picked; a project-named folder in it holds one numbered PNG per frame.
     [AvaloniaFact]
     public async Task ExportSequence_WritesOneNumberedPngPerFrame_IntoAProjectNamedFolder()
     {
@@ -245,7 +245,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 58, the mistake: a file already bears the sequence folder's name: the program says it couldn't export.
+    // The mistake: a file already bears the sequence folder's name: the program says it couldn't export.
     [AvaloniaFact]
     public async Task ExportSequence_WhereAFileHasTheFoldersName_SaysItCouldNotExport()
     {
@@ -264,7 +264,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 60: a voice clip imported; the mix exported to WAV as long as the animation, then the stems: the mix and
+    // A voice clip imported; the mix exported to WAV as long as the animation, then the stems: the mix and
     // the dialogue track in a folder named after the project.
     [AvaloniaFact]
     public async Task ExportAudio_MixAsLongAsTheAnimation_AndStems_MixAndDialogue()
@@ -300,7 +300,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 60, the mistake: nothing on the timeline to hear: both exports say so and never open their dialog.
+    // The mistake: nothing on the timeline to hear: both exports say so and never open their dialog.
     [AvaloniaFact]
     public async Task ExportAudio_AndStems_WithNoClip_SayThereIsNothing_AndAskNoPath()
     {
@@ -327,7 +327,7 @@ public class ExportJobTests
         }
     }
 
-    // Job 61: the animatic from the storyboard panel, plain and numbered: one frame per panel frame; the panels are
+    // The animatic from the storyboard panel, plain and numbered: one frame per panel frame; the panels are
     // blank, so only the numbered one shows ink (the panel's number).
     [AvaloniaTheory]
     [InlineData(false)]
@@ -360,7 +360,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 61: the story sheet from the storyboard panel: as PNG, one numbered A4 page per twelve panels; with a .pdf
+    // The story sheet from the storyboard panel: as PNG, one numbered A4 page per twelve panels; with a .pdf
     // name, one PDF holding every page.
     [AvaloniaFact]
     public async Task ExportStorySheet_PngPagesNumbered_OrOnePdfOfEveryPage()
@@ -392,7 +392,7 @@ public class ExportJobTests
         finally { FilesJob.Stop(window); }
     }
 
-    // Job 61, the mistakes: with no panel the storyboard exports ask nothing; a sheet saved into a folder that has
+    // The mistakes: with no panel the storyboard exports ask nothing; a sheet saved into a folder that has
     // gone says it could not be saved.
     [AvaloniaFact]
     public async Task StoryExports_WithNoPanel_AskNothing_ASheetIntoAGoneFolder_SaysItCouldNotSave()

@@ -16,7 +16,7 @@ using AppAnimation2d.Core.Autosave;
 
 namespace AppAnimation2d.Tests;
 
-// Jobs: project and files, recovery (issue 16). Each goes through MainViewModel as App makes it
+// Project and files, recovery. Each goes through MainViewModel as App makes it
 // (`new MainViewModel()`), its ProjectService and the windows those open over the main window.
 
 /// <summary>The desktop lifetime App runs under, naming the main window the dialogs open over.</summary>
@@ -123,7 +123,7 @@ internal static class FilesJob
 /// <summary>Jobs whose paths ask nothing of the user: no main window is named, so no dialog opens.</summary>
 public class FilesJobTests
 {
-    // Job 2: the project given on the command line (App.StartupProjectPath) opens as MainWindow's load opens it.
+    // The project given on the command line (App.StartupProjectPath) opens as MainWindow's load opens it.
     [AvaloniaFact]
     public async Task OpenStartupProject_OpensTheFile_Clean_AndRemembersIt()
     {
@@ -140,7 +140,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Job 2, the mistakes: a file that isn't a project, and a path that is gone, leave the open project as it was.
+    // The mistakes: a file that isn't a project, and a path that is gone, leave the open project as it was.
     [AvaloniaFact]
     public async Task OpenStartupProject_NotAProjectOrMissing_KeepsTheOpenProject()
     {
@@ -161,7 +161,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Jobs 3 and 10: an edit marks the title, Save writes the file and takes the mark away; undo and redo
+    // An edit marks the title, Save writes the file and takes the mark away; undo and redo
     // move the mark around the saved point.
     [AvaloniaFact]
     public async Task Save_TakesTheMarkAway_UndoRedoMoveItAroundTheSavedPoint()
@@ -190,7 +190,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Job 8: the samples open as new, unsaved documents; the puppet ones with their pad picked.
+    // The samples open as new, unsaved documents; the puppet ones with their pad picked.
     [AvaloniaTheory]
     [InlineData("ball")]
     [InlineData("face")]
@@ -218,7 +218,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Job 9: a character dropped from another .a2d comes in as a group; after its file changes, Update
+    // A character dropped from another .a2d comes in as a group; after its file changes, Update
     // characters brings the new layer into that group.
     [AvaloniaFact]
     public async Task ImportCharacter_ThenUpdate_BringsTheChangedFileIn()
@@ -234,7 +234,7 @@ public class FilesJobTests
         Assert.Equal(before + 1, vm.Project.Layers.Count);
         Assert.True(vm.Project.Graph.IsAncestor(link.Group, vm.ActiveLayer.Node));
         Assert.Equal(Loc.F("character.imported", vm.Project.Graph.NameOf(link.Group), 1), vm.StatusNote);
-        // The import is one step of the history (job 10).
+        // The import is one step of the history.
         vm.UndoCommand.Execute(null);
         Assert.Equal(before, vm.Project.Layers.Count);
         vm.RedoCommand.Execute(null);
@@ -252,7 +252,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Job 9, the mistake: a character file that isn't a project brings nothing in.
+    // The mistake: a character file that isn't a project brings nothing in.
     [AvaloniaFact]
     public async Task ImportCharacter_NotAProject_BringsNothing()
     {
@@ -268,7 +268,7 @@ public class FilesJobTests
         vm.Dispose();
     }
 
-    // Job 5: on Linux the file type is registered with the XDG files (desktop entry, MIME package, the icon the
+    // On Linux the file type is registered with the XDG files (desktop entry, MIME package, the icon the
     // entry names) and unregistered again.
     [AvaloniaFact]
     public async Task AssociateFiles_WritesTheXdgFiles_RemoveTakesThemAway()
@@ -303,7 +303,7 @@ public class FilesJobTests
         }
     }
 
-    // Job 11: the autosave timer's tick (AutosaveAsync, here without waiting out the policy's interval) writes an
+    // The autosave timer's tick (AutosaveAsync, here without waiting out the policy's interval) writes an
     // unsaved document into the store's autosave folder and a saved one beside its file; Save and close delete them.
     [AvaloniaFact]
     public async Task Autosave_WritesTheSnapshot_SaveAndCloseDeleteIt()
@@ -349,7 +349,7 @@ public class FilesJobTests
 [Collection(nameof(FilesDialogs))]
 public class FilesJobDialogTests
 {
-    // Job 1: Ctrl+N shows the New Project window; a card picked, its size swapped and Create give a fresh sheet.
+    // Ctrl+N shows the New Project window; a card picked, its size swapped and Create give a fresh sheet.
     [AvaloniaFact]
     public async Task NewProject_FromAPresetCard_Swapped_GivesAFreshUnsavedSheet()
     {
@@ -372,7 +372,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 9: a character drawn on another sheet size asks how to fit; scaled to fit, the import is still one undo.
+    // A character drawn on another sheet size asks how to fit; scaled to fit, the import is still one undo.
     [AvaloniaFact]
     public async Task ImportCharacter_OtherSheet_ScaleToFit_IsOneUndo()
     {
@@ -398,7 +398,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 6: New (and a sample) with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
+    // New (and a sample) with unsaved changes asks first: Cancel keeps the work; Discard goes on to the New Project window.
     // Opening another file with changes, Save writes the open one first. Closing the window asks too.
     [AvaloniaFact]
     public async Task UnsavedChanges_AskBeforeNewOpenAndClose_SaveDiscardCancel()
@@ -441,7 +441,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 12: a snapshot newer than the file offers itself when the file opens: Recover opens it as unsaved work;
+    // A snapshot newer than the file offers itself when the file opens: Recover opens it as unsaved work;
     // Discard deletes it and opens the file; one that won't load is set aside (.dañado) and the file opens.
     [AvaloniaFact]
     public async Task RecoveryBesideTheFile_RecoverDiscardOrSetAside()
@@ -488,7 +488,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 12 at start: an unsaved document's snapshot in the store's autosave folder is offered and restored as new work.
+    // An unsaved document's snapshot in the store's autosave folder is offered and restored as new work.
     [AvaloniaFact]
     public async Task OfferRecovery_RestoresAnUnsavedDocumentsSnapshot()
     {
@@ -509,7 +509,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 98: after a crash the start offers the unsaved project's autosave, the frame rate New Project saved being
+    // After a crash the start offers the unsaved project's autosave, the frame rate New Project saved being
     // no edit of the start project: no *, nothing to undo.
     [AvaloniaFact]
     public async Task Start_WithTheSavedFrameRate_IsUntouched_AndOffersTheUnsavedProjectsAutosave()
@@ -531,7 +531,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 7: the Canvas settings window (View menu) picks a preset, rotates it, adds a guide and applies the size
+    // The Canvas settings window (View menu) picks a preset, rotates it, adds a guide and applies the size
     // as one undoable step.
     [AvaloniaFact]
     public async Task CanvasSettings_PresetRotateGuide_ApplyIsOneUndo()
@@ -564,7 +564,7 @@ public class FilesJobDialogTests
         FilesJob.Stop(window);
     }
 
-    // Job 4: the Recent menu lists the opened files with their thumbnails; pin brings one to the top, remove takes
+    // The Recent menu lists the opened files with their thumbnails; pin brings one to the top, remove takes
     // it off, a missing file is dropped with a note, clear keeps the pinned, and an entry's click opens its file.
     [AvaloniaFact]
     public async Task RecentMenu_PinRemoveOpenAndTheMissingFile()

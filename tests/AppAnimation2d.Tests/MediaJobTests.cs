@@ -9,7 +9,7 @@ using AppAnimation2d.Rendering;
 
 namespace AppAnimation2d.Tests;
 
-/// <summary>Jobs 50-62: imports, tracing, the puppet assistants and the render dialog's queue,
+/// <summary>Imports, tracing, the puppet assistants and the render dialog's queue,
 /// driven through the view models the menus, panels and windows drive (the file pickers stand
 /// aside: the tests hand over the bytes a picker would).</summary>
 public class MediaJobTests

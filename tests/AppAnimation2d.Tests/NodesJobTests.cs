@@ -19,7 +19,7 @@ using AppAnimation2d.Rendering;
 
 namespace AppAnimation2d.Tests;
 
-// Jobs (JOBS.md 69-72): the Nodes panel over the editor's model, as the dock shows it: add a node from its Add
+// The Nodes panel over the editor's model, as the dock shows it: add a node from its Add
 // menu, connect two nodes by dragging a cable, group, enter the group and leave it by its breadcrumb, ungroup,
 // arrange, fit; theme and density; copy, paste (through the clip file the clipboard names) and duplicate; effects
 // picked in the Add menu and edited in the Inspector (kinds, blur modes, bypass, keys, recipes, saved presets,
@@ -154,7 +154,7 @@ public class NodesJobTests
         return stroke;
     }
 
-    // ------------------------------------------------------------------ job 69: node graph editing
+    // ------------------------------------------------------------------ Node graph editing
 
     [AvaloniaFact]
     public void NodesPanel_AddsConnectsGroupsEntersUngroupsArrangesAndFits()
@@ -248,7 +248,7 @@ public class NodesJobTests
         }
     }
 
-    // ------------------------------------------------------------------ job 70: copy, paste, duplicate
+    // ------------------------------------------------------------------ Copy, paste, duplicate
 
     private static (NodeId Peg, Layer Layer) ConnectedPair(Scene scene, string name)
     {
@@ -350,7 +350,7 @@ public class NodesJobTests
         scene.Window.Close();
     }
 
-    // ------------------------------------------------------------------ job 71: effects
+    // ------------------------------------------------------------------ Effects
 
     [AvaloniaFact]
     public void Inspector_ListsEachEffectKindAndBlurModeOnce_AtItsOwnIndex()
@@ -433,7 +433,7 @@ public class NodesJobTests
         scene.Window.Close();
     }
 
-    // ------------------------------------------------------------------ job 72: orchestrator and controllers
+    // ------------------------------------------------------------------ Orchestrator and controllers
 
     [AvaloniaFact]
     public void Inspector_OrchestratorCascade_StaggersTheLayers_AndResetTimeUndoesIt()
@@ -495,7 +495,7 @@ public class NodesJobTests
     }
 
     [AvaloniaFact]
-    public void Job69_B_On_A_Clicked_Node_Bypasses_It_In_The_Main_Window_Not_Picking_The_Brush()
+    public void B_On_A_Clicked_Node_Bypasses_It_In_The_Main_Window_Not_Picking_The_Brush()
     {
         var (window, vm, _) = DrawingJobTests.Start();
         window.FindControl<PanelManager>("Dock")!.Layout.SetOpen(PanelIds.Nodes, true);

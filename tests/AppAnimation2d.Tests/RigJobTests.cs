@@ -326,7 +326,7 @@ public class RigJobTests
         return (vm, panel, window);
     }
 
-    // Issue 32: the panel's Pose cells toggle starts posing, and the posing block shows.
+    // The panel's Pose cells toggle starts posing, and the posing block shows.
     [AvaloniaFact]
     public void PuppeteerPanel_PoseCellsToggle_StartsPosingAndShowsItOn()
     {
@@ -344,7 +344,7 @@ public class RigJobTests
         vm.Dispose();
     }
 
-    // Issue 37: the drawing box shows "(No swap)" on a cell never posed, after a cell was given a drawing: a cell
+    // The drawing box shows "(No swap)" on a cell never posed, after a cell was given a drawing: a cell
     // change ends and begins posing, and the box's list is rebuilt on the way.
     [AvaloniaFact]
     public void PuppeteerPanel_ANeverPosedCell_ShowsNoSwapInTheDrawingBox()
@@ -371,7 +371,7 @@ public class RigJobTests
         vm.Dispose();
     }
 
-    // Issue 40: another kind in the new-pad box shows that kind's default size, and + makes it.
+    // Another kind in the new-pad box shows that kind's default size, and + makes it.
     [AvaloniaFact]
     public void PuppeteerPanel_AnotherKind_ShowsItsDefaultSize_AndPlusMakesIt()
     {
@@ -388,7 +388,7 @@ public class RigJobTests
         vm.Dispose();
     }
 
-    // Issue 32: with On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
+    // With On canvas ticked the selected pad stands over the canvas, poses and keys when dragged, and unticked hides.
     [AvaloniaFact]
     public void MainWindow_PadOverTheCanvas_KeysWhereItIsDragged_AndHidesWhenUnticked()
     {

@@ -298,7 +298,7 @@ internal sealed class FreshHome : IDisposable
 [Collection(nameof(FilesDialogs))]
 public class ServicesFirstStartJobTests
 {
-    // Job 95: switched on at the first start, before anything made ~/.config, usage data is still on at the next start.
+    // Switched on at the first start, before anything made ~/.config, usage data is still on at the next start.
     [AvaloniaFact]
     public async Task UsageData_OnAtAFirstStartWithoutConfigFolder_IsStillOnAtTheNextStart()
     {
@@ -316,7 +316,7 @@ public class ServicesFirstStartJobTests
         Assert.Empty(Directory.GetFileSystemEntries(fresh.WorkingFolder));
     }
 
-    // Job 63: a first start without ~/.local/share decodes an imported sound into the cache under HOME.
+    // A first start without ~/.local/share decodes an imported sound into the cache under HOME.
     [AvaloniaFact]
     public async Task ImportAudio_AtAFirstStartWithoutDataFolder_CachesUnderHome()
     {

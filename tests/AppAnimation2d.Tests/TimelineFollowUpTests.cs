@@ -14,9 +14,9 @@ using AppAnimation2d.Core;
 
 namespace AppAnimation2d.Tests;
 
-/// <summary>Follow-ups to jobs 37 and 41 found by running them in the program: what the Feel panel shows as
-/// chosen, the group row's fold arrow, and the Inspector's ungroup button; then the timeline's look on its cells
-/// (job 42) and a drawing's rename in the Drawings panel (job 38).</summary>
+/// <summary>Follow-ups to the Feel panel and the groups found by running them in the program: what the Feel panel
+/// shows as chosen, the group row's fold arrow, and the Inspector's ungroup button; then the timeline's look on its
+/// cells and a drawing's rename in the Drawings panel.</summary>
 public class TimelineFollowUpTests
 {
     private static Window Show(Control content)
@@ -40,7 +40,7 @@ public class TimelineFollowUpTests
         .First(b => b.IsVisible && b.Classes.Contains("feelcard") && ReferenceEquals(b.DataContext, dataContext));
 
     [AvaloniaFact]
-    public void Job37_The_Feel_Panel_Shows_The_Picked_Curve_And_Channel_As_Chosen()
+    public void The_Feel_Panel_Shows_The_Picked_Curve_And_Channel_As_Chosen()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -68,7 +68,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job39_The_Morph_Options_Show_No_Unfilled_Placeholder()
+    public void The_Morph_Options_Show_No_Unfilled_Placeholder()
     {
         var vm = new MainViewModel();
         vm.Tool = ToolKind.Morph;
@@ -83,7 +83,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job39_The_Morph_Options_Pair_By_Order_And_Keep_The_First_Colours()
+    public void The_Morph_Options_Pair_By_Order_And_Keep_The_First_Colours()
     {
         var vm = new MainViewModel();
         vm.Tool = ToolKind.Morph;
@@ -116,7 +116,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job41_A_Group_Row_Shows_Its_Fold_Arrow_Alone_And_The_Inspectors_Ungroup_Button_Says_Ungroup()
+    public void A_Group_Row_Shows_Its_Fold_Arrow_Alone_And_The_Inspectors_Ungroup_Button_Says_Ungroup()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -150,7 +150,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job42_A_Chosen_Cel_Colour_Paints_The_Drawn_Cells_And_Hash_Numbers_Them()
+    public void A_Chosen_Cel_Colour_Paints_The_Drawn_Cells_And_Hash_Numbers_Them()
     {
         var vm = new MainViewModel();
         vm.ActiveLayer.PasteCel(2, [Line()]);
@@ -169,7 +169,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job38_A_Drawing_Renamed_In_Its_Card_Takes_The_Name()
+    public void A_Drawing_Renamed_In_Its_Card_Takes_The_Name()
     {
         var vm = new MainViewModel();
         vm.ActiveLayer.PasteCel(0, [Line()]);
@@ -194,7 +194,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public async Task Job38_A_Renamed_Drawing_Reopens_As_One_Card_Each_With_Its_Name()
+    public async Task A_Renamed_Drawing_Reopens_As_One_Card_Each_With_Its_Name()
     {
         var vm = new MainViewModel();
         for (int f = 0; f < 3; f++) vm.ActiveLayer.PasteCel(f, [.. Enumerable.Range(0, f + 1).Select(_ => Line())]);   // three different drawings
@@ -215,7 +215,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public async Task Job38_A_Drawing_Placed_Again_Further_On_Reopens_As_One_Drawing_Still_Held_On_Both_Frames()
+    public async Task A_Drawing_Placed_Again_Further_On_Reopens_As_One_Drawing_Still_Held_On_Both_Frames()
     {
         var vm = new MainViewModel();
         vm.ActiveLayer.PasteCel(0, [Line()]);            // A
@@ -239,7 +239,7 @@ public class TimelineFollowUpTests
     }
 
     [AvaloniaFact]
-    public void Job42_A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
+    public void A_Tag_Given_To_A_Layer_Colours_Its_Drawn_Cells()
     {
         var vm = new MainViewModel();
         vm.ActiveLayer.PasteCel(2, [Line()]);

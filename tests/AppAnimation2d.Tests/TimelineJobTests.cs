@@ -17,7 +17,7 @@ using AppAnimation2d.Core.Nodes;
 
 namespace AppAnimation2d.Tests;
 
-/// <summary>Jobs 31-46: layers, the timeline grid and playback, driven as the timeline's buttons, menus and keys
+/// <summary>Layers, the timeline grid and playback, driven as the timeline's buttons, menus and keys
 /// drive the editor's view model (made as App makes it).</summary>
 public class TimelineJobTests
 {
@@ -34,10 +34,10 @@ public class TimelineJobTests
     private static LayerRowViewModel RowOf(MainViewModel vm, Layer layer) =>
         vm.Rows.First(r => r.IsLayerRow && ReferenceEquals(r.Layer, layer));
 
-    // ---- job 31: add and remove layers ----------------------------------------------------
+    // ---- Add and remove layers ----------------------------------------------------
 
     [AvaloniaFact]
-    public void Job31_BitmapLayer_And_ColorCard_Join_The_Stack_And_RemoveLayer_Takes_One_Out()
+    public void BitmapLayer_And_ColorCard_Join_The_Stack_And_RemoveLayer_Takes_One_Out()
     {
         var vm = new MainViewModel();
         var first = vm.ActiveLayer;
@@ -60,7 +60,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job31_The_Last_Layer_Cannot_Be_Removed()
+    public void The_Last_Layer_Cannot_Be_Removed()
     {
         var vm = new MainViewModel();
         Assert.Single(vm.Project.Layers);
@@ -71,10 +71,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 32: rename, tag, opacity, delete, reorder ----------------------------------------
+    // ---- Rename, tag, opacity, delete, reorder ----------------------------------------
 
     [AvaloniaFact]
-    public void Job32_The_Row_Renames_Tags_And_Fades_Its_Layer_Each_As_An_Undo_Step()
+    public void The_Row_Renames_Tags_And_Fades_Its_Layer_Each_As_An_Undo_Step()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -98,7 +98,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job32_The_Stack_Moves_A_Layer_Up_And_Down_But_Not_Past_The_Ends()
+    public void The_Stack_Moves_A_Layer_Up_And_Down_But_Not_Past_The_Ends()
     {
         var vm = new MainViewModel();
         var bottom = vm.ActiveLayer;
@@ -117,10 +117,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 33: visibility, lock, solo ---------------------------------------------------
+    // ---- Visibility, lock, solo ---------------------------------------------------
 
     [AvaloniaFact]
-    public void Job33_Eye_Lock_And_Solo_Act_On_Every_Selected_Layer()
+    public void Eye_Lock_And_Solo_Act_On_Every_Selected_Layer()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -145,7 +145,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job33_Locked_Layers_Refuse_A_Cel_Edit_And_Say_So()
+    public void Locked_Layers_Refuse_A_Cel_Edit_And_Say_So()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -159,10 +159,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 34: select cells, ranges and layers ----------------------------------------------
+    // ---- Select cells, ranges and layers ----------------------------------------------
 
     [AvaloniaFact]
-    public void Job34_A_Press_And_Drag_Selects_A_Range_And_Shift_Press_Takes_The_Rows_Between()
+    public void A_Press_And_Drag_Selects_A_Range_And_Shift_Press_Takes_The_Rows_Between()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -189,7 +189,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job34_Ctrl_Press_Toggles_A_Layer_But_Never_The_Active_One_And_Ctrl_Shift_Arrows_Grow_It()
+    public void Ctrl_Press_Toggles_A_Layer_But_Never_The_Active_One_And_Ctrl_Shift_Arrows_Grow_It()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -214,7 +214,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job34_Arrows_Walk_The_Cells_And_Shift_Arrows_Widen_The_Range()
+    public void Arrows_Walk_The_Cells_And_Shift_Arrows_Widen_The_Range()
     {
         var vm = new MainViewModel();
         vm.BeginSelect(RowOf(vm, vm.ActiveLayer), 3, extend: false);
@@ -233,10 +233,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 35: copy, paste, clear, duplicate, move ----------------------------------------
+    // ---- Copy, paste, clear, duplicate, move ----------------------------------------
 
     [AvaloniaFact]
-    public void Job35_Copied_Cels_Paste_At_The_Selection_And_Clear_Empties_Them()
+    public void Copied_Cels_Paste_At_The_Selection_And_Clear_Empties_Them()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -262,7 +262,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job35_DuplicateFrame_On_The_Last_Frame_Appends_One_Undone_As_One_Step()
+    public void DuplicateFrame_On_The_Last_Frame_Appends_One_Undone_As_One_Step()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -282,7 +282,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job35_MoveSelection_Shifts_The_Cels_And_Refuses_Past_The_Start()
+    public void MoveSelection_Shifts_The_Cels_And_Refuses_Past_The_Start()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -300,10 +300,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 36: exposures, frames and the length ----------------------------------------------
+    // ---- Exposures, frames and the length ----------------------------------------------
 
     [AvaloniaFact]
-    public void Job36_Extend_Holds_The_Drawing_Insert_And_Remove_Shift_The_Frames()
+    public void Extend_Holds_The_Drawing_Insert_And_Remove_Shift_The_Frames()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -332,7 +332,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job36_Removing_Every_Frame_Is_Refused_With_A_Note()
+    public void Removing_Every_Frame_Is_Refused_With_A_Note()
     {
         var vm = new MainViewModel();
         int count = vm.Project.FrameCount;
@@ -351,7 +351,7 @@ public class TimelineJobTests
     [InlineData("1.5", 1, 18, true)]      // seconds at 12 fps
     [InlineData("0:03", 2, 36, true)]     // minutes as a clock
     [InlineData("abc", 1, -1, false)]     // not a length: nothing to apply
-    public void Job36_The_Length_Box_Reads_Its_Unit_And_Applies_Only_A_Valid_Length(
+    public void The_Length_Box_Reads_Its_Unit_And_Applies_Only_A_Valid_Length(
         string text, int unit, int frames, bool valid)
     {
         var vm = new MainViewModel();
@@ -370,7 +370,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job36_A_Shorter_Length_Warns_And_Pulls_The_Play_Head_In()
+    public void A_Shorter_Length_Warns_And_Pulls_The_Play_Head_In()
     {
         var vm = new MainViewModel();
         vm.AuthorFps = 12;
@@ -385,10 +385,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 37: keyframes -----------------------------------------------------------------
+    // ---- Keyframes -----------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job37_F6_Keys_Every_Selected_Layer_Shift_F6_Removes_And_A_Dragged_Key_Moves()
+    public void F6_Keys_Every_Selected_Layer_Shift_F6_Removes_And_A_Dragged_Key_Moves()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -411,7 +411,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job37_A_Locked_Key_Stays_And_A_Rest_Key_Without_A_Rig_Says_So()
+    public void A_Locked_Key_Stays_And_A_Rest_Key_Without_A_Rig_Says_So()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -429,7 +429,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job37_Copied_Keys_Paste_At_The_Play_Head_Keeping_Their_Spacing()
+    public void Copied_Keys_Paste_At_The_Play_Head_Keeping_Their_Spacing()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -450,7 +450,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job37_The_Feel_Panel_Eases_The_Key_And_Saves_Its_Curve()
+    public void The_Feel_Panel_Eases_The_Key_And_Saves_Its_Curve()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -479,10 +479,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 38: alternates and the Drawings panel ---------------------------------------------
+    // ---- Alternates and the Drawings panel ---------------------------------------------
 
     [AvaloniaFact]
-    public void Job38_Brackets_Cycle_The_Cel_Through_The_Layers_Drawings()
+    public void Brackets_Cycle_The_Cel_Through_The_Layers_Drawings()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -504,7 +504,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job38_The_Drawings_Panel_Applies_Renames_And_Forgets_A_Drawing()
+    public void The_Drawings_Panel_Applies_Renames_And_Forgets_A_Drawing()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -536,7 +536,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job38_A_Bitmap_Layer_Lists_No_Drawings_And_Says_Why()
+    public void A_Bitmap_Layer_Lists_No_Drawings_And_Says_Why()
     {
         var vm = new MainViewModel();
         vm.AddBitmapLayerCommand.Execute(null);
@@ -547,10 +547,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 39: tween / morph -------------------------------------------------------------
+    // ---- Tween / morph -------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job39_Morph_Fills_The_Frames_Between_Two_Drawings_As_Its_Preview_Shows()
+    public void Morph_Fills_The_Frames_Between_Two_Drawings_As_Its_Preview_Shows()
     {
         var vm = new MainViewModel();
         var layer = vm.ActiveLayer;
@@ -577,7 +577,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job39_Morph_With_One_Drawing_Says_There_Is_Nothing_To_Tween()
+    public void Morph_With_One_Drawing_Says_There_Is_Nothing_To_Tween()
     {
         var vm = new MainViewModel();
         Draw(vm.ActiveLayer, 0);
@@ -590,10 +590,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 40: masks -----------------------------------------------------------------------
+    // ---- Masks -----------------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job40_Mask_With_The_Layer_Below_Invert_Show_The_Shape_And_Unmask()
+    public void Mask_With_The_Layer_Below_Invert_Show_The_Shape_And_Unmask()
     {
         var vm = new MainViewModel();
         var shape = vm.ActiveLayer;
@@ -617,7 +617,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job40_The_Bottom_Layer_Has_Nothing_Below_To_Mask_With()
+    public void The_Bottom_Layer_Has_Nothing_Below_To_Mask_With()
     {
         var vm = new MainViewModel();
         vm.AddColorCardCommand.Execute(null);                // a card is no shape either
@@ -631,7 +631,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job40_A_Chosen_Layer_Masks_A_Layer_Or_A_Whole_Group()
+    public void A_Chosen_Layer_Masks_A_Layer_Or_A_Whole_Group()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -673,7 +673,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job34_The_Grid_Selects_By_Press_And_Drag_And_Ctrl_Wheel_Widens_The_Columns()
+    public void The_Grid_Selects_By_Press_And_Drag_And_Ctrl_Wheel_Widens_The_Columns()
     {
         var vm = new MainViewModel();
         vm.AddLayerCommand.Execute(null);
@@ -696,7 +696,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job34_The_Wheel_Over_The_Names_Scrolls_The_Cells_And_The_Names_Stay_In_Line()
+    public void The_Wheel_Over_The_Names_Scrolls_The_Cells_And_The_Names_Stay_In_Line()
     {
         var vm = new MainViewModel();
         for (int i = 0; i < 20; i++) vm.AddLayerCommand.Execute(null);
@@ -714,10 +714,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 41: folders and groups ------------------------------------------------------------
+    // ---- Folders and groups ------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job41_The_Folder_Button_Folds_A_Group_On_The_Timeline_And_Ungroup_Takes_It_Apart()
+    public void The_Folder_Button_Folds_A_Group_On_The_Timeline_And_Ungroup_Takes_It_Apart()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -752,7 +752,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job41_A_Group_Never_Spans_Two_Levels()
+    public void A_Group_Never_Spans_Two_Levels()
     {
         var vm = new MainViewModel();
         var a = vm.ActiveLayer;
@@ -766,10 +766,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 42: the timeline's look ---------------------------------------------------------
+    // ---- The timeline's look ---------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job42_The_Look_Lays_Out_The_Grid_And_Is_Saved_In_The_Settings()
+    public void The_Look_Lays_Out_The_Grid_And_Is_Saved_In_The_Settings()
     {
         var vm = new MainViewModel();
         vm.ResetTimelineLookCommand.Execute(null);
@@ -797,7 +797,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job42_Out_Of_Range_Sizes_Clamp_And_A_Colour_That_Is_Not_Hex_Is_Ignored()
+    public void Out_Of_Range_Sizes_Clamp_And_A_Colour_That_Is_Not_Hex_Is_Ignored()
     {
         var vm = new MainViewModel();
         vm.ResetTimelineLookCommand.Execute(null);
@@ -813,7 +813,7 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- jobs 43-45: playback ------------------------------------------------------------------
+    // ---- Playback ------------------------------------------------------------------
 
     /// <summary>Plays through the frame requests the window would answer, one every 50 ms, for the given seconds.</summary>
     private static void Tick(MainViewModel vm, ref Action<TimeSpan>? pending, double seconds, ref double clock)
@@ -827,7 +827,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job43_Play_Advances_At_The_Frame_Rate_Pause_Stops_And_The_Steps_Stay_Inside()
+    public void Play_Advances_At_The_Frame_Rate_Pause_Stops_And_The_Steps_Stay_Inside()
     {
         var vm = new MainViewModel();
         Action<TimeSpan>? pending = null;
@@ -861,7 +861,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job44_The_Range_Bounds_First_Last_And_Play_And_Play_Loops_Inside_It()
+    public void The_Range_Bounds_First_Last_And_Play_And_Play_Loops_Inside_It()
     {
         var vm = new MainViewModel();
         Action<TimeSpan>? pending = null;
@@ -901,7 +901,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job44_Without_Loop_Play_Stops_At_The_Ranges_End()
+    public void Without_Loop_Play_Stops_At_The_Ranges_End()
     {
         var vm = new MainViewModel();
         Action<TimeSpan>? pending = null;
@@ -925,7 +925,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job45_Play_Speed_Cycles_And_Half_Speed_Covers_Half_The_Frames()
+    public void Play_Speed_Cycles_And_Half_Speed_Covers_Half_The_Frames()
     {
         var vm = new MainViewModel();
         Assert.Equal("1×", vm.PlaySpeedText);
@@ -951,7 +951,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job45_The_Fps_Menus_Set_The_Projects_Rates_And_Ignore_What_Is_Not_A_Number()
+    public void The_Fps_Menus_Set_The_Projects_Rates_And_Ignore_What_Is_Not_A_Number()
     {
         var vm = new MainViewModel();
 
@@ -966,10 +966,10 @@ public class TimelineJobTests
         vm.Dispose();
     }
 
-    // ---- job 46: onion skin ------------------------------------------------------------------
+    // ---- Onion skin ------------------------------------------------------------------
 
     [AvaloniaFact]
-    public void Job46_The_Onion_Settings_Clamp_Pick_Colour_Pairs_And_Are_Saved()
+    public void The_Onion_Settings_Clamp_Pick_Colour_Pairs_And_Are_Saved()
     {
         var vm = new MainViewModel();
         bool on = vm.OnionSkin;
@@ -992,7 +992,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job46_The_Main_Windows_Canvas_Draws_With_The_Onion_Look_And_Morph_Options_Set()
+    public void The_Main_Windows_Canvas_Draws_With_The_Onion_Look_And_Morph_Options_Set()
     {
         var vm = new MainViewModel();
         var window = new MainWindow { DataContext = vm };
@@ -1010,7 +1010,7 @@ public class TimelineJobTests
     }
 
     [AvaloniaFact]
-    public void Job32_The_Rows_Options_Button_Opens_The_Layer_Options_Whose_Delete_Removes_That_Layer()
+    public void The_Rows_Options_Button_Opens_The_Layer_Options_Whose_Delete_Removes_That_Layer()
     {
         var vm = new MainViewModel();
         var bottom = vm.ActiveLayer;
