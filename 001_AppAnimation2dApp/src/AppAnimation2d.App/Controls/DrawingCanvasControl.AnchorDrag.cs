@@ -349,7 +349,7 @@ public sealed partial class DrawingCanvasControl
         double size = _hudSize * Math.Pow(2, across / SizeDoubling);
         // The pencil's size belongs to the option bar, so it is asked for rather than set.
         if (Tool == ToolKind.Pencil) PencilSizeRequested?.Invoke(Math.Round(Math.Clamp(size, 0.5, WidthReachPixels), 1));
-        else BrushSize = Math.Round(Math.Clamp(size, 1, 80));
+        else BrushSize = Math.Round(Math.Clamp(size, SettingsLimits.MinBrushSize, SettingsLimits.MaxBrushSize));
         if (Tool == ToolKind.Brush) BrushOpacity = Math.Round(Math.Clamp(_hudOpacity - up / OpacityRange, MinZoom, 1), 2);
         InvalidateVisual();
     }

@@ -367,7 +367,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         if (InCameraView) return;
         if (FocusWheel(e)) { e.Handled = true; return; }
         var before = ToSheet(e.GetPosition(this));
-        Zoom = Math.Clamp(Zoom * (e.Delta.Y > 0 ? 1.1 : 1 / 1.1), MinZoom, 16);
+        Zoom = Math.Clamp(Zoom * (e.Delta.Y > 0 ? 1.1 : 1 / 1.1), MinZoom, MaxZoom);
         // keep the sheet point under the wheel where it was
         _pan = new Point(e.GetPosition(this).X - before.X * Zoom,
                          e.GetPosition(this).Y - before.Y * Zoom);

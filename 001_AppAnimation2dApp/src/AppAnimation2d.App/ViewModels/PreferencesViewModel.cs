@@ -375,7 +375,7 @@ public sealed partial class PreferencesViewModel : ViewModelBase, IDisposable
 
     private const int SaveDelayMs = 300;
     private const int ScaleDecimals = 2;
-    private static readonly string[] Paces = ["instant", "normal", "slow"];
+    private static readonly string[] Paces = [SettingsLimits.InstantAgentPace, SettingsLimits.NormalAgentPace, SettingsLimits.SlowAgentPace];
     private static readonly string[] SectionIds = [KeyboardSection, "interface", "drawing", "playback", "performance"];
     private static readonly string[] LanguageCodes = ["auto", "es", "en"];
     private static readonly string[] ThemeCodes = ["dark", "light"];

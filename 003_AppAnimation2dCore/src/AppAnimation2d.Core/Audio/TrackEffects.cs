@@ -28,9 +28,9 @@ public readonly record struct TrackEffects(float HighPassHz, float LowDb, float 
     /// <summary>Clean up any external value: NaN is anchored and extreme values are brought to limits.</summary>
     public TrackEffects Normalized() => new(
         HighPassHz < MinHighPassHz || !float.IsFinite(HighPassHz) ? 0f : Math.Min(HighPassHz, MaxHighPassHz),
-        Clamp(LowDb, -12f, MaxEqDb),
-        Clamp(MidDb, -12f, MaxEqDb),
-        Clamp(HighDb, -12f, MaxEqDb),
+        Clamp(LowDb, -MaxEqDb, MaxEqDb),
+        Clamp(MidDb, -MaxEqDb, MaxEqDb),
+        Clamp(HighDb, -MaxEqDb, MaxEqDb),
         Clamp(ThresholdDb, MinThresholdDb, 0f),
         Clamp(Ratio, 1f, MaxRatio, 1f),
         Clamp(ReverbMix, 0, 1),

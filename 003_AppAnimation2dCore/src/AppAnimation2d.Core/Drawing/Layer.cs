@@ -702,7 +702,7 @@ public sealed class Layer
 
     private sealed class ShiftStep(Layer layer, FrameShift shift, Dropped dropped) : IUndoStep
     {
-        public long Cost => 48 + dropped.Cels.Count * 24 + dropped.Rasters.Count * 24 + dropped.Keys.Length * 40;
+        public long Cost => StepOverhead + dropped.Cels.Count * 24 + dropped.Rasters.Count * 24 + dropped.Keys.Length * 40;
 
         public void Undo()
         {
@@ -1578,7 +1578,7 @@ public sealed class Layer
 
     private sealed class RigStep(Layer layer, RigData? before, RigData? after) : IUndoStep
     {
-        public long Cost => 48 + 256;
+        public long Cost => StepOverhead + 256;
 
         public void Undo() => Apply(before);
         public void Redo() => Apply(after);

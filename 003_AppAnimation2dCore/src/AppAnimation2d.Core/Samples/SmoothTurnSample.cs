@@ -116,7 +116,7 @@ public static class SmoothTurnSample
     {
         project.AddPadDrawingTarget(pad, layer.Node);
         layer.Cel(0).AddRange(draw(0));
-        layer.Hold(0, FrameCount - 8);
+        layer.Hold(0, FrameCount - Views);
 
         int next = 0;
         for (int view = 1; view < Views; view++)
@@ -128,7 +128,7 @@ public static class SmoothTurnSample
                 project.SetPadCellOpacity(pad, view, layer.Node, 0f);
                 continue;
             }
-            layer.Cel(FrameCount - 8 + view).AddRange(strokes);
+            layer.Cel(FrameCount - Views + view).AddRange(strokes);
             project.SetPadCellDrawing(pad, view, layer.Node, ++next);
         }
         // View 0: the drawing the cell already holds.
@@ -182,7 +182,7 @@ public static class SmoothTurnSample
     static Vector2 Surface(Vector2 c, int view, float longitude, float y)
     {
         float radius = BaseRadius(y) + Radius * Relief(longitude, y);
-        float half = MathF.Sqrt(MathF.Max(0, radius * radius - y * y * (float)Radius * Radius));
+        float half = MathF.Sqrt(MathF.Max(0, radius * radius - y * y * Radius * Radius));
         return new Vector2(c.X + half * MathF.Sin(longitude + Angle(view)), c.Y + y * Radius);
     }
 
@@ -225,7 +225,7 @@ public static class SmoothTurnSample
             float rho = -MathF.PI / 2 + i * MathF.PI / HairPoints;
             float phi = rho - Angle(view);
             float border = Hairline(phi);
-            float radius = MathF.Sqrt(MathF.Max(0, 240 * 240 - border * border));
+            float radius = MathF.Sqrt(MathF.Max(0, Radius * Radius - border * border));
             var point = new Vector2(c.X + radius * MathF.Sin(rho), c.Y - border + 12f * MathF.Max(0, MathF.Cos(phi)) * MathF.Abs(MathF.Sin(i * MathF.PI * 4 / HairPoints)));
             stroke.Add(new StrokePoint(point.X, point.Y, 1, false));
             if (i == 0) end[0] = point;
@@ -252,9 +252,9 @@ public static class SmoothTurnSample
         float facing = Facing(phi, view);
         if (facing < 0.2f) return null;
         float depth = MathF.Max(0.3f, facing);
-        var centre = new Vector2(c.X + Across(phi, view, 0.68f * 240), c.Y - 0.1f * 240);
-        var pupil = centre + new Vector2(0.03f * 240 * MathF.Sin(phi + Angle(view)), 0.01f * 240);
-        return new[] { Ellipse(centre, 0.14f * 240 * depth, 0.19f * 240, White), Ellipse(pupil, 0.06f * 240 * depth, 0.065f * 240, Ink, false) };
+        var centre = new Vector2(c.X + Across(phi, view, 0.68f * Radius), c.Y - 0.1f * Radius);
+        var pupil = centre + new Vector2(0.03f * Radius * MathF.Sin(phi + Angle(view)), 0.01f * Radius);
+        return new[] { Ellipse(centre, 0.14f * Radius * depth, 0.19f * Radius, White), Ellipse(pupil, 0.06f * Radius * depth, 0.065f * Radius, Ink, false) };
     }
 
     /// <summary>The nose: a single line down the face, not drawn from behind.</summary>
@@ -304,8 +304,8 @@ public static class SmoothTurnSample
     static Stroke[] EarShape(Vector2 c, int view, float phi)
     {
         float facing = Facing(phi, view);
-        var centre = new Vector2(c.X + Across(phi, view, 0.98f * 240), c.Y + 0.08f * 240);
-        return new[] { Ellipse(centre, 0.12f * 240 * (0.35f + 0.65f * MathF.Max(0, facing)), 0.2f * 240, Skin) };
+        var centre = new Vector2(c.X + Across(phi, view, 0.98f * Radius), c.Y + 0.08f * Radius);
+        return new[] { Ellipse(centre, 0.12f * Radius * (0.35f + 0.65f * MathF.Max(0, facing)), 0.2f * Radius, Skin) };
     }
 
     static Stroke Closed(uint fill) => new(Ink, LineSize, false, true, fill, true, 0, 0, true, default(StrokeStyle), default(ArtLayer), default(StrokeShade));

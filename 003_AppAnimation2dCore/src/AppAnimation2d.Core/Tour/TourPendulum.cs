@@ -94,8 +94,8 @@ public static class TourPendulum
                 TourGoal.PickTool, ToolKind.Deform, "tools", sheet: Sheet),
             new TourStep("pendulum.bones", "deform.bones", Help,
                 goal: TourGoal.BonesAt, panel: "toolOptions", sheet: Sheet),
-            Bone("upper", 0.08f, 0.44f),
-            Bone("lower", 0.44f, 0.8f),
+            Bone("upper", PinY, JointY),
+            Bone("lower", JointY, TipY),
 
             new TourStep("pendulum.apply", "deform.apply", Help, goal: TourGoal.DeformSet, panel: "toolOptions",
                 sheet: Sheet, count: BoneCount),

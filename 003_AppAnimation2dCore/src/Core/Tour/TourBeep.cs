@@ -16,7 +16,7 @@ public static class TourBeep
         var mix = new float[rate * 2];
         for (var i = 0; i < rate; i++)
         {
-            var t = i / 48000f;
+            var t = i / (float)rate;
             var env = MathF.Min(MathF.Min(t, 1 - t) / FadeSeconds, 1);
             var s = Volume * env * MathF.Sin(2 * MathF.PI * Pitch * t);
             for (var c = 0; c < 2; c++) mix[i * 2 + c] = s;

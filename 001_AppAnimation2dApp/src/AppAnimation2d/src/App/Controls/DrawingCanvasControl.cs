@@ -247,7 +247,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     }
 
     public void ZoomTo(double zoom)
-        => ZoomBy(Math.Clamp(zoom, MinZoom, 16) / Zoom);
+        => ZoomBy(Math.Clamp(zoom, MinZoom, MaxZoom) / Zoom);
 
     public bool ZoomToSelection()
     {
@@ -265,7 +265,7 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
         var area = VisibleArea;
         var fit = Math.Min((area.Width - 128) / Math.Max(bounds.Width, 1),
                            (area.Height - 128) / Math.Max(bounds.Height, 1));
-        Zoom = Math.Clamp(fit, MinZoom, 16);
+        Zoom = Math.Clamp(fit, MinZoom, MaxZoom);
         _pan = new Point(area.X + area.Width / 2 - bounds.Center.X * Zoom,
                          area.Y + area.Height / 2 - bounds.Center.Y * Zoom);
         InvalidateVisual();
