@@ -88,7 +88,7 @@ public sealed class HelpRenderer
         {
             AddRow(grid, row, header: false);
         }
-        var frame = new Border
+        return new Border
         {
             Child = grid,
             CornerRadius = new CornerRadius(10),
@@ -96,7 +96,6 @@ public sealed class HelpRenderer
             BorderBrush = Brush("AppBorderBrush"),
             ClipToBounds = true
         };
-        return frame;
     }
 
     private void AddRow(Grid grid, IReadOnlyList<IReadOnlyList<HelpInline>> cells, bool header)

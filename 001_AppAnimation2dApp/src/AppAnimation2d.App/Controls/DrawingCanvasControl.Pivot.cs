@@ -126,10 +126,9 @@ public sealed partial class DrawingCanvasControl : Control, IStrokeSelection
     /// <summary>这一下是不是吸色:吸管工具,或在画笔 / 填充类工具上按住 Alt。</summary>
     private bool IsPickClick(KeyModifiers modifiers)
     {
-        bool wanted = Tool == ToolKind.Eyedropper
+        return Tool == ToolKind.Eyedropper
             || (modifiers.HasFlag(KeyModifiers.Alt)
                 && Tool is ToolKind.Stroke or ToolKind.Bucket or ToolKind.Brush);
-        return wanted;
     }
 
     /// <summary>画面坐标对应的摄影表坐标。</summary>

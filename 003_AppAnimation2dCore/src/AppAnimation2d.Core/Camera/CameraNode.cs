@@ -42,7 +42,7 @@ public sealed record CameraSettings(
     /// <summary>Every number forced onto its sane side.</summary>
     public CameraSettings Sanitized()
     {
-        var settings = this with
+        return this with
         {
             OutputWidth = Math.Clamp(OutputWidth, MinSize, MaxSize),
             OutputHeight = Math.Clamp(OutputHeight, MinSize, MaxSize),
@@ -58,6 +58,5 @@ public sealed record CameraSettings(
                 ? DepthReference
                 : null,
         };
-        return settings;
     }
 }

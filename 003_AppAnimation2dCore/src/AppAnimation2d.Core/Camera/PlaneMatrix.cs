@@ -55,7 +55,7 @@ public readonly record struct PlaneMatrix(Matrix3x2 Top, Vector3 W, Vector3 Keep
     /// </summary>
     public PlaneMatrix Then(in Matrix3x2 m)
     {
-        var r = this with
+        return this with
         {
             Top = new Matrix3x2(
                 Top.M11 * m.M11 + Top.M12 * m.M21 + W.X * m.M31,
@@ -65,7 +65,6 @@ public readonly record struct PlaneMatrix(Matrix3x2 Top, Vector3 W, Vector3 Keep
                 Top.M31 * m.M11 + Top.M32 * m.M21 + W.Z * m.M31,
                 Top.M31 * m.M12 + Top.M32 * m.M22 + W.Z * m.M32),
         };
-        return r;
     }
 
     /// <summary>

@@ -80,8 +80,7 @@ public static partial class RigPatch
                 else Append(ref buffer, ref count, stroke);
             }
             if (!done) return null;
-            ReadOnlySpan<StrokeSnapshot> carved = buffer.AsSpan(0, count);
-            return carved.ToArray();
+            return buffer.AsSpan(0, count).ToArray();
         }
         finally { ArrayPool<StrokeSnapshot>.Shared.Return(buffer, true); }
     }

@@ -33,16 +33,14 @@ public readonly record struct OrchestratorLook(Matrix3x2 Matrix, float Opacity) 
                 {
                     Content = Array.ConvertAll(e.Group.Content, inner => Moved(inner, m))
                 };
-                var out1 = e with { Group = contained };
-                return out1;
+                return e with { Group = contained };
             case MaskedItem masked:
                 var content = masked.Group with
                 {
                     Content = Array.ConvertAll(masked.Group.Content, inner => Moved(inner, m)),
                     Matte = Array.ConvertAll(masked.Group.Matte, inner => Moved(inner, m))
                 };
-                var out2 = masked with { Group = content };
-                return out2;
+                return masked with { Group = content };
             default:
                 var tilt = item.Linear?.Tilt;
                 return tilt is null
@@ -61,18 +59,15 @@ public readonly record struct OrchestratorLook(Matrix3x2 Matrix, float Opacity) 
                 {
                     Content = Array.ConvertAll(e.Group.Content, inner => Faded(inner, opacity))
                 };
-                var out1 = e with { Group = contained };
-                return out1;
+                return e with { Group = contained };
             case MaskedItem m:
                 var content = m.Group with
                 {
                     Content = Array.ConvertAll(m.Group.Content, inner => Faded(inner, opacity))
                 };
-                var out2 = m with { Group = content };
-                return out2;
+                return m with { Group = content };
             default:
-                var kept = item with { Opacity = item.Opacity * opacity };
-                return kept;
+                return item with { Opacity = item.Opacity * opacity };
         }
     }
 

@@ -400,8 +400,7 @@ public sealed partial class AnimationProject
     /// <summary>A turn pad's turn at this frame: its rest plus its keyed offset.</summary>
     private static float KeyedTurn(PosePad pad, int frame)
     {
-        var track = pad.Track.OffsetAt(frame);
-        return pad.Rest.X + track.Item1;
+        return pad.Rest.X + pad.Track.OffsetAt(frame).Item1;
     }
 
     /// <summary>The group a layer sits in, which its patch flag applies to, or none.</summary>
