@@ -149,7 +149,7 @@ internal sealed class GifPalette : IDisposable
     /// </summary>
     private static (int Spread, int Axis) LongestAxis(ReadOnlySpan<int> box)
     {
-        var miningRed = ChannelMask; var miningGreen = ChannelMask; var minBlue = ChannelMask;
+        var minRed = ChannelMask; var minGreen = ChannelMask; var minBlue = ChannelMask;
         var maxRed = 0; var maxGreen = 0; var maxBlue = 0;
         for (var i = 0; i < box.Length; i++)
         {
@@ -158,13 +158,13 @@ internal sealed class GifPalette : IDisposable
             var green = (bin >> ChannelBits) & ChannelMask;
             var blue = bin & ChannelMask;
 
-            miningRed = Math.Min(miningRed, red); maxRed = Math.Max(maxRed, red);
-            miningGreen = Math.Min(miningGreen, green); maxGreen = Math.Max(maxGreen, green);
+            minRed = Math.Min(minRed, red); maxRed = Math.Max(maxRed, red);
+            minGreen = Math.Min(minGreen, green); maxGreen = Math.Max(maxGreen, green);
             minBlue = Math.Min(minBlue, blue); maxBlue = Math.Max(maxBlue, blue);
         }
 
-        var redSpread = maxRed - miningRed;
-        var greenSpread = maxGreen - miningGreen;
+        var redSpread = maxRed - minRed;
+        var greenSpread = maxGreen - minGreen;
         var blueSpread = maxBlue - minBlue;
         if (redSpread >= greenSpread && redSpread >= blueSpread) return (redSpread, 0);
         return greenSpread >= blueSpread ? (greenSpread, 1) : (blueSpread, 2);
@@ -180,11 +180,11 @@ internal sealed class GifPalette : IDisposable
         for (var i = start; i < end; i++)
             total += _counts[entries[i]];
 
-        long sofar = 0;
+        long soFar = 0;
         for (var i = start; i < end - 1; i++)
         {
-            sofar += _counts[entries[i]];
-            if (sofar * 2 >= total)
+            soFar += _counts[entries[i]];
+            if (soFar * 2 >= total)
                 return i + 1;
         }
 

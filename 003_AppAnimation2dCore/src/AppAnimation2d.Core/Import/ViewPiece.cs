@@ -42,7 +42,7 @@ public static class ViewPieces
 
     public static List<ViewPiece> Of(SheetFigure figure)
     {
-        var toGemini = Matrix3x2.CreateTranslation(-figure.Center.X, -figure.Max.Y) * Matrix3x2.CreateScale(1 / MathF.Max(0.001f, figure.Height));
+        var toFigureUnits = Matrix3x2.CreateTranslation(-figure.Center.X, -figure.Max.Y) * Matrix3x2.CreateScale(1 / MathF.Max(0.001f, figure.Height));
         var pieces = new List<ViewPiece>();
 
         foreach (var item in figure.Items)
@@ -53,7 +53,7 @@ public static class ViewPieces
             {
                 if (subpath.Segments.Count < 2) continue;
 
-                var outline = Outline.Sample(subpath, toGemini);
+                var outline = Outline.Sample(subpath, toFigureUnits);
                 var area = Outline.Area(outline);
 
                 // Un neto de la altura que se cerró es una viga de una coordenada, y

@@ -676,7 +676,7 @@ public sealed partial class MainViewModel
 		// (PoseNodes.Pad), so a layer dropped on it belongs in that folder, below the pad.
 		var folder = row.IsGroupRow
 			? row.Node
-			: row.Pad is { } npad ? TimelineFolders.PadFolder(Project.Graph, npad) : Project.Graph.ParentOf(row.Node);
+			: row.Pad is { } pad ? TimelineFolders.PadFolder(Project.Graph, pad) : Project.Graph.ParentOf(row.Node);
 		return folder.IsNone ? null : Project.Layers.LastOrDefault(l => Project.Graph.IsAncestor(folder, l.Node));
 	}
 

@@ -72,8 +72,8 @@ public sealed partial class ToolOptionsPanel : UserControl
     {
         var vm = Vm; if (vm is null || sender is not ComboBox cb || cb.SelectedIndex < 0 || (!cb.IsDropDownOpen && !cb.IsKeyboardFocusWithin)) return;
         vm.BrushProfileIndex = cb.SelectedIndex;
-        var prof = vm.BrushProfile;
-        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Profile = prof });
+        var profile = vm.BrushProfile;
+        CanvasHost.Canvas?.ChangeSelectionStyle(s => s with { Profile = profile });
     }
 
     // OnJoinClick: the built handler is in src/Apps/App/Views/Panels/ToolOptionsPanel.axaml.cs (the built XAML tags its buttons with StrokeJoin values, not strings).

@@ -608,9 +608,9 @@ public sealed partial class ProjectService
         {
             var (width, height) = project.OutputSize;
             // The GIF is exported at half the output size.
-            int giftWidth = Math.Max(1, (int)MathF.Round((float)(width / GifShrink)));
-            int giftHeight = Math.Max(1, (int)MathF.Round((float)(height / GifShrink)));
-            byte[] bytes = await GifExporter.ExportTimelineAsync(project, 0, project.FrameCount - 1, giftWidth, giftHeight, default, 0);
+            int gifWidth = Math.Max(1, (int)MathF.Round((float)(width / GifShrink)));
+            int gifHeight = Math.Max(1, (int)MathF.Round((float)(height / GifShrink)));
+            byte[] bytes = await GifExporter.ExportTimelineAsync(project, 0, project.FrameCount - 1, gifWidth, gifHeight, default, 0);
             await File.WriteAllBytesAsync(target, bytes);
             await ShowMessageAsync(Loc.T("file.exported.title"), Loc.F("file.exported.body", target));
         }
