@@ -17,7 +17,7 @@ public sealed class PerspectiveRenderer : IDisposable
 
     private static SKRuntimeEffect? Compile()
     {
-        // The SkSL text is built once, in PerspectiveShader.Source (source/2dAnimation/AppAnimation2d.Rendering/PerspectiveShader.cs).
+        // The SkSL text is built once, in PerspectiveShader.Source (PerspectiveShader.cs).
         var sksl = PerspectiveShader.Source;
         var effect = SKRuntimeEffect.CreateShader(sksl, out var error);
         if (effect is null) Trace.TraceWarning($"Shader de perspectiva: {error}");
