@@ -434,19 +434,11 @@ public sealed partial class AnimationProject
         {
             return;
         }
-        if (IsPosing)
+        if (IsPosing && TryPoseController(controller, frame, ControllerEditPose(controller, frame) with { X = x, Y = y }))
         {
-            ControllerPose pose = ControllerEditPose(controller, frame);
-            pose = pose with { X = x, Y = y };
-            if (!TryPoseController(controller, frame, pose))
-            {
-                MutateController(controller, track => track.Set(frame, x, y));
-            }
+            return;
         }
-        else
-        {
-            MutateController(controller, track => track.Set(frame, x, y));
-        }
+        MutateController(controller, track => track.Set(frame, x, y));
     }
 
     /// <summary>
