@@ -15,6 +15,7 @@ using AppAnimation2d.App.ViewModels;
 using AppAnimation2d.App.Views.Panels;
 using AppAnimation2d.Core;
 using AppAnimation2d.Core.Nodes;
+using AppAnimation2d.Core.Perspective;
 using AppAnimation2d.Rendering;
 
 namespace AppAnimation2d.Tests;
@@ -215,6 +216,28 @@ public class NodesJobTests
         Assert.Empty(LayersInView(scene));
         Press(ToolbarButton(scene, "tip.nodes.fit"));
         Assert.Contains(layer, LayersInView(scene));
+        scene.Window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Cutter_AcrossOneOfTwoCablesOutOfACollapsedGroup_CutsThatCableAlone()
+    {
+        var scene = Open();
+        var project = scene.Project;
+        var layer = project.Layers[0];
+        var peg = project.AddNode(NodeKind.Peg, null, 40, 40);
+        var guide = project.AddGuideNode(PerspectiveKind.OnePoint, "Guide", 40, 120);
+        project.ConnectNodes(peg, 0, layer.Node, 0);
+        project.ConnectNodes(guide, 0, layer.Node, 1);
+        project.GroupNodes([peg, guide]);
+        project.MoveNodes([(layer.Node, 300, 300)]);
+
+        // The cutter (X) drawn just above the layer's motion input crosses only the control's cable.
+        Key(scene, PhysicalKey.X);
+        var motion = MotionInput(project, layer.Node);
+        Drag(scene, motion + new Point(-12, -6), motion + new Point(12, -6));
+        Assert.True(Source(project, layer.Node, 0).IsNone);
+        Assert.Equal(guide, Source(project, layer.Node, 1));
         scene.Window.Close();
     }
 
