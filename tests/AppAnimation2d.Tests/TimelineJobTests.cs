@@ -466,6 +466,9 @@ public class TimelineJobTests
         Assert.Equal(card.Curve, layer.KeyAt(0)!.CurveOf(MotionChannel.X));
         Assert.True(card.IsSelected);
 
+        feel.Weight = 0.7;                                   // the slider's heavy stop is the Heavy card's curve
+        Assert.True(feel.Cards.Single(c => c.Preset.Id == "heavy").IsSelected);
+
         var custom = EaseCurve.CubicBezier(0.9f, 0.05f, 0.1f, 0.95f);
         feel.EditCurve(custom);                              // the advanced editor's curve
         int saved = feel.SavedCards.Count;

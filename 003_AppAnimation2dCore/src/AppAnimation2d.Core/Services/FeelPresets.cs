@@ -23,7 +23,7 @@ public static class FeelPresets
     [
         new("robotic", "feel.robotic", EaseCurve.Linear, 0.0f),
         new("smooth", "feel.smooth", EaseCurve.EaseInOut, 0.3f),
-        new("heavy", "feel.heavy", EaseCurve.CubicBezier(0.85f, 0f, 0.15f, 1f), 0.7f),
+        new("heavy", "feel.heavy", EaseCurve.CubicBezier(0.65f, 0f, 0.35f, 1f), 0.7f),
         new("snappy", "feel.snappy", EaseCurve.CubicBezier(0.16f, 1f, 0.3f, 1f), 0.5f),
         new("bounce", "feel.bounce", EaseCurve.Bounce(3, 0.5f, EaseMode.Out), 1.0f),
         new("elastic", "feel.elastic", EaseCurve.Elastic(1f, 0.3f, EaseMode.Out), 1.0f),
