@@ -217,6 +217,15 @@ public class WindowsJobTests
         Assert.NotEmpty(ThirdPartyComponents.All);
         Assert.Contains(about.GetVisualDescendants().OfType<Image>(), i => i.Source is not null);
         about.Close();
+
+        // In English the privacy and terms links lead to the English pages, as Learn does.
+        Loc.Instance.SetPreference("en");
+        var english = new AboutWindow();
+        english.Show();
+        var tips = english.FindControl<WrapPanel>("Links")!.Children.Select(ToolTip.GetTip).ToList();
+        Assert.Contains("https://animation-studio.example/en/privacy", tips);
+        Assert.Contains("https://animation-studio.example/en/terms", tips);
+        english.Close();
     }
 
     [AvaloniaFact]

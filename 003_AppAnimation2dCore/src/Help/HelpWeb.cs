@@ -15,7 +15,9 @@ public static class HelpWeb
     public static string Page(string locale, HelpMeta meta) =>
         string.IsNullOrEmpty(meta.Slug) ? Learn(locale) : $"{Learn(locale)}/{meta.Slug}";
 
-    public static string Privacy(string locale) => $"{Site}/{Locale(locale)}/privacidad";
+    public static string Privacy(string locale) =>
+        Locale(locale) == "es" ? $"{Site}/es/privacidad" : $"{Site}/en/privacy";
 
-    public static string Terms(string locale) => $"{Site}/{Locale(locale)}/terminos";
+    public static string Terms(string locale) =>
+        Locale(locale) == "es" ? $"{Site}/es/terminos" : $"{Site}/en/terms";
 }
